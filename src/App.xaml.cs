@@ -1,0 +1,16 @@
+using System.Windows;
+
+namespace TorroNix
+{
+    /// <summary>
+    /// Interaction logic for App.xaml
+    /// </summary>
+    public partial class App : Application
+    {
+        public App()
+        {
+            // Loads the resources and settings declared in App.xaml.
+            InitializeComponent();
+        }
+    }
+}

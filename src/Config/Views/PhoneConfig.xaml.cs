@@ -1,0 +1,32 @@
+#region References
+
+using System.Windows;
+using System.Windows.Controls;
+using DevExpress.Mvvm;
+using DevExpress.Xpf.Core;
+using DevExpress.Xpf.Grid;
+using TorroNix.Config.Views.ViewModels;
+
+#endregion
+
+namespace TorroNix.Config.Views
+{
+    /// <summary>
+    /// Interaction logic for PhoneConfig.xaml
+    /// </summary>
+    public partial class PhoneConfig
+    {
+        #region Constructor
+
+        /// <summary>
+        /// The phone settings view holds no code of its own; the XAML and its bindings define all
+        /// of its behaviour.
+        /// </summary>
+        public PhoneConfig()
+        {
+            InitializeComponent();
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,32 @@
+#region References
+
+using System.Windows;
+using System.Windows.Controls;
+using DevExpress.Mvvm;
+using DevExpress.Xpf.Core;
+using DevExpress.Xpf.Grid;
+using TorroNix.Config.Views.ViewModels;
+
+#endregion
+
+namespace TorroNix.Config.Views
+{
+    /// <summary>
+    /// Interaction logic for ServerCredentialSettings.xaml
+    /// </summary>
+    public partial class ServerCredentialSettings
+    {
+        #region Constructor
+
+        /// <summary>
+        /// The server credential view holds no code of its own; the XAML and its bindings define
+        /// all of its behaviour.
+        /// </summary>
+        public ServerCredentialSettings()
+        {
+            InitializeComponent();
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,17 @@
+namespace TorroNix.FieldManagement.Models
+{
+    public class AvailableDisplayMode
+    {
+        public string Name
+        {
+            get;
+            set;
+        }
+
+        public DisplayMode DisplayMode
+        {
+            get;
+            set;
+        }
+    }
+}

@@ -1,0 +1,11 @@
+namespace TorroNix.FieldManagement.Models
+{
+    public class ColumnConfig
+    {
+        public string Name
+        {
+            get;
+            set;
+        }
+    }
+}

@@ -1,0 +1,14 @@
+using System.Runtime.Serialization;
+
+namespace TorroNix.IPC
+{
+    [DataContract(Namespace = "http://schemas.melnotec.com/TelneTec/")]
+    public class PhoneServerLookupResult
+    {
+        [DataMember]
+        public string ConnectionUri;
+
+        [DataMember]
+        public PhoneLookupResult[] Results;
+    }
+}

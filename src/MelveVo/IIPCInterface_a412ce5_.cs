@@ -1,0 +1,1 @@
+namespace MelveVo { public interface IIPCInterface { void Link ( string uri ) ; bool Active ( ) ; void BringWindowToFront ( ) ; bool SaveFileAs ( string srcFile , string name , bool doCheckout , out string checkoutPath ) ; void DocumentClosed ( string file ) ; } }

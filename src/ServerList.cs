@@ -1,0 +1,13 @@
+namespace TorroNix
+{
+    using System;
+    using System.Collections.Generic;
+
+    /// <summary>
+    /// Serverliste
+    /// </summary>
+    [Serializable]
+    public class ServerList : List<ServerConfig>
+    {
+    }
+}
