@@ -1,0 +1,1 @@
+// Stand-in for the DevExpress WPF suite: XAML namespace mappings.
