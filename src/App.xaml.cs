@@ -11,6 +11,7 @@ namespace TorroNix
         {
             // Loads the resources and settings declared in App.xaml.
             InitializeComponent();
+            Resources["VersionString"] = typeof(App).Assembly.GetName().Version.ToString(3);
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Runtime.InteropServices;
+using TorroNix.Utility;
 
 namespace TorroNix {
   /// <summary>

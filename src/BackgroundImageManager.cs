@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using TorroNix.Properties;
+using TorroNix.HomeView;
 using MelnoTec.Common;
 using MelnoTec.DMS;
 using System.Windows.Media;

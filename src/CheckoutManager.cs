@@ -19,7 +19,7 @@ namespace TorroNix
     using MelnoTec.SME.GUI.Progress;
     using TorroNix.SystemItems;
     using TorroNix.Views;
-    using MainActions;
+    using static TorroNix.MainActions;
     using SimpleTaskButtonInfos = TorroNix.Models.SimpleTaskButtonInfos;
     using SimpleTaskInfoButton = TorroNix.Models.SimpleTaskInfoButton;
 

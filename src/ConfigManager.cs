@@ -5,7 +5,6 @@ using MelnoTec.Common;
 using MelnoTec.DMS.ClientPlugin.Base.Config;
 using MelnoTec.DMS.ClientPlugin.Base.Config.SettingsProviders;
 using TorroNix.Config;
-using TorroNix.Extensions;
 using Newtonsoft.Json.Linq;
 using Convert = System.Convert;
 

@@ -8,7 +8,7 @@ using MelnoTec.DMS.App.Connect;
 using MelnoTec.DMS.ClientPlugin.API;
 using MelnoTec.DMS.Connection;
 using MelnoTec.SME.GUI.Progress;
-using FileSystemActions;
+using static TorroNix.FileSystemActions;
 using Form = System.Windows.Forms.Form;
 using FormBorderStyle = System.Windows.Forms.FormBorderStyle;
 using FormStartPosition = System.Windows.Forms.FormStartPosition;
@@ -409,6 +409,9 @@ namespace TorroNix
 
                 return ConnectAPI.Deserialize<T>(parameters[index]);    
             }
+
+            string dbm<T1, T2, T3, T4, T5>(string[] parameters, Func<T1, T2, T3, T4, T5, object> function)
+                => (string)function(GetParameter<T1>(parameters, 0), GetParameter<T2>(parameters, 1), GetParameter<T3>(parameters, 2), GetParameter<T4>(parameters, 3), GetParameter<T5>(parameters, 4));
 
             /// <summary>
             /// The concrete connection type is found and built by reflection, including non-public

@@ -5,7 +5,7 @@ namespace TorroNix
 	using System.IO;
 	using System.Linq;
 
-	using TorroNix.BgJobs;
+	using static TorroNix.BgJobs;
 	using TorroNix.SystemItems;
 
 	using MelnoTec.Common;

@@ -1,6 +1,6 @@
 namespace TorroNix
 {
-	using TorroNix.BgJobs;
+	using static TorroNix.BgJobs;
 
 	using System;
 	using System.Collections.Generic;

@@ -1,4 +1,4 @@
-using TorroNix.BgJobs;
+using static TorroNix.BgJobs;
 using TorroNix.Models;
 using MelnoTec.Common;
 using MelnoTec.Common.WPF;

@@ -12,8 +12,7 @@ using System.Text.RegularExpressions;
 using static MelnoTec.Common.UtilityFunctions;
 using static MelnoTec.Common.Logging;
 using static MelnoTec.Common.ExceptionExtensions;
-using static DotNetSingletonTemplate.ConnectionProvider;
-using BgJobs;
+using static TorroNix.BgJobs;
 
 namespace TorroNix
 {

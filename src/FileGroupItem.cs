@@ -1,8 +1,6 @@
 using System;
 using MelnoTec.Common;
 using MelnoTec.DMS.Connection.Types;
-using TorroNix.FileManagement.Models;
-using TorroNix.ModelData;
 using TorroNix.Models;
 using TorroNix.SystemItems;
 using MelnoTec.DMS.ClientPlugin.API;

@@ -17,7 +17,6 @@ using MelnoTec.DMS.ClientPlugin.API;
 using MelnoTec.Common;
 using System.IO.Packaging;
 using MelnoTec.SplitFile;
-using TorroNix.Dialogs;
 using MelveVo.Controllertypen;
 using MelnoTec.DMS.Common.Workflow;
 

@@ -12,7 +12,7 @@ using MelnoTec.Common;
 using MelnoTec.Common.WPF;
 using MelnoTec.Common.WPF.Models;
 using MelnoTec.Common.Expression;
-using MelnoTec.Common.ShellNewEntries;
+using static MelnoTec.Common.ShellNewEntries;
 using MelnoTec.Common.GUI;
 using MelnoTec.DMS.ClientPlugin.API;
 using MelnoTec.DMS.Connection;

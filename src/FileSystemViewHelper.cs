@@ -1,7 +1,6 @@
 using TorroNix.FileView.Models;
 using TorroNix.PropertiesManagement.Models;
 using TorroNix.SystemItems;
-using TorroNix.ViewModelMessages;
 using MelnoTec.Common;
 using MelnoTec.DMS;
 using MelnoTec.DMS.ClientPlugin.API;

@@ -18,7 +18,6 @@ using DevExpress.Mvvm;
 using MelnoTec.SME.GUI.Progress;
 using TorroNix.Views;
 using TorroNix.Models;
-using TorroNix.Metadata;
 using MelnoTec.DMS.ClientPlugin.Base;
 using TorroNix.SystemItems;
 
@@ -51,7 +50,7 @@ namespace TorroNix
         /// version, 2 archive, 3 mail metadata. For example "1010" shows the dialog and archives
         /// but does not version.
         /// </summary>
-        public FolderSaveAction(TorroNix.SystemConnection connection, ConnectionTypes.DMSActionLink action)
+        public FolderSaveAction(TorroNix.SystemConnection connection, DMSActionLink action)
         {
             _opts = new Opts();
             _opts.ShowDestinationDialog = this.GetBoolFromString(action.Param, 0);

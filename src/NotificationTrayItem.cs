@@ -1,6 +1,5 @@
 using TorroNix.IPC;
 using TorroNix.Notifications;
-using TorroNix.Resources;
 using MelnoTec.Common;
 using MelnoTec.DMS;
 using Microsoft.Win32;

@@ -13,14 +13,11 @@ namespace TorroNix
     using TorroNix.FileView.Models;
     using System.Reflection;
     using System.IO;
-    using TorroNix.CPlugin;
     using MelnoTec.DMS.ClientPlugin.API.API.Internal;
     using MelnoTec.Common.Plugin;
     using System.Runtime.ConstrainedExecution;
     using TorroNix.DatevExport;
     using RenlarelGuiControls.Windows;
-    using TorroNix.Converter;
-    using TorroNix.UserProperties;
     using TorroNix.FileView.Views;
     using TorroNix.Models;
     using DevExpress.Xpf.Printing;
@@ -33,13 +30,7 @@ namespace TorroNix
     using MelnoTec.Common.Crypto.Sec;
     using MelnoTec.DATEVconnect.Error;
     using MelnoTec.DMS.Connection;
-    using TorroNix.ClientAPI;
-    using TorroNix.ClientAPI.Versions.LogCallback;
-    using TorroNix.ClientAPI.Versions;
-    using TorroNix.ClientAPI.Versions.ActionCallback;
-    using TorroNix.ClientAPI.Versions.PreviewResponse;
     using TorroNix.HomeView.Views;
-    using static TorroNix.ClientAPI.Versions.PreviewResponse.CPreviewResponse;
 
     class PluginBridge : Singleton<PluginBridge>, IMelveVo, MelnoTec.DMS.ClientPlugin.API.IConnectionLink
     {

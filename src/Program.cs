@@ -46,6 +46,8 @@ namespace TorroNix
 	{
 		public static List<string> TempFiles = new List<string>();
 		public static HashSet<string> TempPaths = new HashSet<string>();
+		public const string cID_HIDE_MAINWINDOW = "link";
+		public const string cID_CONTAINER = "file";
 
 		static Program()
 		{
@@ -901,7 +903,7 @@ namespace TorroNix
 						IPCGlobals.SetupBindingLimits(Bind);
 
 						TorroNix.IPC.IIPCMainService Pipe = System.ServiceModel.ChannelFactory<TorroNix.IPC.IIPCMainService>.CreateChannel(Bind, new EndpointAddress(URL));
-						TorroNix.IPC.InitializeResponse response = Pipe.Initialize(new TorroNix.IPC.InitializeRequest() { MinAPIVersion = 2, MaxAPIVersion = 2 });
+						TorroNix.IPC.InitializeResult response = Pipe.Initialize(new TorroNix.IPC.InitializeRequest() { MinAPIVersion = 2, MaxAPIVersion = 2 });
 						if (response.Type == ResponseType.FeedbackType1)
 						{
 							if (CommandLineHelper.IsDefined("link"))

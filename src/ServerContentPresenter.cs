@@ -238,7 +238,7 @@ namespace TorroNix
                 return true;
             }
             catch (DMSException ex)
-                when (ex.Type == Types.RequestResultType.NoConnectionToCloudServer)
+                when (ex.Type == MelnoTec.DMS.Connection.Types.RequestResultType.NoConnectionToCloudServer)
             {
                 Logging.WriteException(ex);
                 Message.ErrorBox(this.ParentWindow, tr._("Es konnte keine Internetverbindung zum Cloud-Server hergestellt werden.\n{0}", ex.SubMessage));

@@ -163,7 +163,7 @@ namespace TorroNix
             /// </summary>
             public SplashStatus()
             {
-                this.BackgroundImage = HomeView.BackgroundImageManager.DefaultBackgroundImage;
+                this.BackgroundImage = BackgroundImageManager.DefaultBackgroundImage;
                 this.Reset();
             }
 

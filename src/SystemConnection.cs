@@ -16,7 +16,6 @@ using TorroNix.FileView.Models;
 using TorroNix.Notifications;
 using TorroNix.SystemItems;
 using TorroNix.Views;
-using TorroNix.Views.PowershellShell;
 using MelnoTec.Common;
 using MelnoTec.Common.GUI;
 using MelnoTec.Common.WPF;

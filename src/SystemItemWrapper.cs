@@ -6,7 +6,6 @@ using System;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
-using Icon = TorroNix.SystemItems.Icon;
 
 namespace TorroNix
 {

@@ -1,4 +1,3 @@
-using TorroNix.UI;
 
 using MelnoTec.DMS.ClientPlugin.API;
 using System;
@@ -7,7 +6,6 @@ using System.Windows.Forms;
 using MelnoTec.Common;
 using Application = System.Windows.Application;
 using WindowsFormsApplication = System.Windows.Forms.Application;
-using WindowManager = TorroNix.UI.WindowManager;
 using System.Threading.Tasks;
 using TorroNix.HomeView.Models;
 using DevExpress.Xpf.Utils.Themes;

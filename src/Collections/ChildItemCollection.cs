@@ -9,6 +9,8 @@ internal class ChildItemCollection : FilteredCollection<BaseItem>, IBaseItemColl
 {
     Action? StoreSortOrder;
 
+    public ChildItemCollection(System.Collections.Generic.IEnumerable<BaseItem> source, Type[]? types, Action? storeSortOrder) : base(source, a => IsChildItemType(types, a)) => StoreSortOrder = storeSortOrder;
+
     /// <summary>
     /// A null filter accepts every item, while an empty array accepts none.
     /// </summary>

@@ -226,7 +226,7 @@ namespace TorroNix.Collections
         /// Subscribers are kept in a locked list, and notifications go out from inside that lock,
         /// so a handler must not wait on another thread that subscribes.
         /// </summary>
-        event NotifyCollectionChangedEventHandler INotifyCollectionChanged.CollectionChanged
+        public event NotifyCollectionChangedEventHandler CollectionChanged
         {
             add
             {

@@ -22,7 +22,6 @@ namespace TorroNix.Config
 
         private ConfigModel viewmodel;
         private bool m_closeForced = false;
-        private bool _contentLoaded;
 
         public ConfigWindow()
             : base("DMSConfig.ConfigWindow")
@@ -234,65 +233,15 @@ namespace TorroNix.Config
             }
         }
 
-        /// <summary>
-        /// InitializeComponent
-        /// </summary>
-        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "11.0.0.0")]
-        public void InitializeComponent()
+        private void window_Closed(object sender, EventArgs e)
         {
-            if (_contentLoaded)
-            {
-                return;
-            }
-            _contentLoaded = true;
-            System.Uri resourceLocater = new System.Uri("/DMSConfig;component/config/configwindow.xaml", System.UriKind.Relative);
-            
-            System.Windows.Application.LoadComponent(this, resourceLocater);
-            
-            
-        }
-        
-        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "11.0.0.0")]
-        internal System.Delegate _CreateDelegate(System.Type delegateType, string handler)
-        {
-            return System.Delegate.CreateDelegate(delegateType, this, handler);
-        }
-        
-        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "11.0.0.0")]
-        [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
-        void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target)
-        {
-            if (connectionId == 1)
-            {
-                
-                ((ConfigWindow)(target)).Closing += new System.ComponentModel.CancelEventHandler(this.window_Closing);
-                ((ConfigWindow)(target)).Closed += new System.EventHandler((sender,e) =>
-                {
                     viewmodel?.Dispose();
                     viewmodel = null;
                     this.DataContext = null;
-                });
-            }
-            else
-            {
-                this._contentLoaded = true;
-            }
         }
-        
-        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "11.0.0.0")]
-        [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
-        void System.Windows.Markup.IStyleConnector.Connect(int connectionId, object target)
+
+        private void treeListView_ShowGridMenu(object sender, GridMenuEventArgs e)
         {
-            if (connectionId == 2)
-            {
-                ((DynTreeListView)(target)).FocusedRowChanging += (sender, e) => TreeListView_FocusedRowChanging(sender, e);
-                ((TreeListView)(DynTreeListView)(target)).CustomColumnSort += new TreeListCustomColumnSortEventHandler(tv_opendocs_CustomColumnSort);
-                ((DynTreeListView)(target)).ShowGridMenu += (sender, e) =>
-                {
                     try
                     {
                         if (e.MenuType == GridMenuType.RowCell)
@@ -310,9 +259,6 @@ namespace TorroNix.Config
                     {
                         Logging.WriteException(ex);
                     }
-                };
-                return;
-            }
         }
 
         private IEnumerable<BarItem> BuildItems()

@@ -110,7 +110,7 @@ namespace TorroNix.Dashboard
 
 			grid.SetBinding(DataControlBase.ItemsSourceProperty, binding);
 
-			(DataContext as DashboardViewModel)?.UpdateDataSource();
+			(DataContext as DashboardViewModel)?.UpdateDataSource(null);
 		}
 
 		private void TableView_CustomCellAppearance(object sender, CustomCellAppearanceEventArgs e)

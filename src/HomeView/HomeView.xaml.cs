@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
 using System.Windows.Navigation;
-using TorroNix.Common;
 using TorroNix.HomeView.Models;
 using MelnoTec.Common;
 using MelnoTec.DMS.ClientPlugin.API;

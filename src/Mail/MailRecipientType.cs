@@ -1,4 +1,3 @@
-using TorroNix.Logging;
 using System.Windows;
 
 namespace TorroNix.Mail

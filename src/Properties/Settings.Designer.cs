@@ -275,9 +275,9 @@ namespace TorroNix.Properties {
         [global::System.Configuration.SettingsProviderAttribute(typeof(IniSettingsProviderEx))]
         [global::System.Diagnostics.DebuggerNonUserCode()]
         [global::System.Configuration.SettingsManageabilityAttribute(global::System.Configuration.SettingsManageability.Roaming)]
-        public global::TorroNix.HomeView.BackgroundConfigList MenuBackgroundData {
+        public global::TorroNix.BackgroundConfigList MenuBackgroundData {
             get {
-                return ((global::TorroNix.HomeView.BackgroundConfigList)(this["MenuBackgroundData"]));
+                return ((global::TorroNix.BackgroundConfigList)(this["MenuBackgroundData"]));
             }
             set {
                 this["MenuBackgroundData"] = value;
@@ -427,6 +427,90 @@ namespace TorroNix.Properties {
             }
             set {
                 this["AllowedUpdate"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.SettingsProviderAttribute(typeof(IniSettingsProviderEx))]
+        [global::System.Diagnostics.DebuggerNonUserCode()]
+        [global::System.Configuration.DefaultSettingValueAttribute("#ffcf00")]
+        [global::System.Configuration.SettingsManageabilityAttribute(global::System.Configuration.SettingsManageability.Roaming)]
+        public string IconColor_ConnectionFailed {
+            get {
+                return ((string)(this["IconColor_ConnectionFailed"]));
+            }
+            set {
+                this["IconColor_ConnectionFailed"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.SettingsProviderAttribute(typeof(IniSettingsProviderEx))]
+        [global::System.Diagnostics.DebuggerNonUserCode()]
+        [global::System.Configuration.DefaultSettingValueAttribute("Green")]
+        [global::System.Configuration.SettingsManageabilityAttribute(global::System.Configuration.SettingsManageability.Roaming)]
+        public string IconColor_ConnectionConnected {
+            get {
+                return ((string)(this["IconColor_ConnectionConnected"]));
+            }
+            set {
+                this["IconColor_ConnectionConnected"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.SettingsProviderAttribute(typeof(IniSettingsProviderEx))]
+        [global::System.Diagnostics.DebuggerNonUserCode()]
+        [global::System.Configuration.DefaultSettingValueAttribute("Gray")]
+        [global::System.Configuration.SettingsManageabilityAttribute(global::System.Configuration.SettingsManageability.Roaming)]
+        public string IconColor_ConnectionDisconnected {
+            get {
+                return ((string)(this["IconColor_ConnectionDisconnected"]));
+            }
+            set {
+                this["IconColor_ConnectionDisconnected"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.SettingsProviderAttribute(typeof(IniSettingsProviderEx))]
+        [global::System.Diagnostics.DebuggerNonUserCode()]
+        [global::System.Configuration.DefaultSettingValueAttribute("#c40000")]
+        [global::System.Configuration.SettingsManageabilityAttribute(global::System.Configuration.SettingsManageability.Roaming)]
+        public string IconColor_ConnectionNoConnection {
+            get {
+                return ((string)(this["IconColor_ConnectionNoConnection"]));
+            }
+            set {
+                this["IconColor_ConnectionNoConnection"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.SettingsProviderAttribute(typeof(IniSettingsProviderEx))]
+        [global::System.Diagnostics.DebuggerNonUserCode()]
+        [global::System.Configuration.DefaultSettingValueAttribute("#dfdf00")]
+        [global::System.Configuration.SettingsManageabilityAttribute(global::System.Configuration.SettingsManageability.Roaming)]
+        public string IconColor_ConnectionNoConnectionLevel1 {
+            get {
+                return ((string)(this["IconColor_ConnectionNoConnectionLevel1"]));
+            }
+            set {
+                this["IconColor_ConnectionNoConnectionLevel1"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.SettingsProviderAttribute(typeof(IniSettingsProviderEx))]
+        [global::System.Diagnostics.DebuggerNonUserCode()]
+        [global::System.Configuration.DefaultSettingValueAttribute("#df7f00")]
+        [global::System.Configuration.SettingsManageabilityAttribute(global::System.Configuration.SettingsManageability.Roaming)]
+        public string IconColor_ConnectionNoConnectionLevel2 {
+            get {
+                return ((string)(this["IconColor_ConnectionNoConnectionLevel2"]));
+            }
+            set {
+                this["IconColor_ConnectionNoConnectionLevel2"] = value;
             }
         }
     }

@@ -12,7 +12,7 @@ namespace TorroNix.QueryItems
     /// </summary>
     class QueryGroup : QueryComponent
     {
-        public enum Operation { AND, OR }
+        public enum Operation { AND, OR, And = AND, Or = OR }
 
         private Operation m_op;
         private List<QueryComponent> m_children;

@@ -187,4 +187,9 @@ namespace TorroNix.Views
         }
         // ReSharper restore StringLiteralTypo
     }
+    /// <summary>Icon of the drag status window, named by IconName.</summary>
+    public class DnDStatusIcon : System.Windows.Controls.ContentControl
+    {
+        public string IconName { get => Content as string; set => Content = value; }
+    }
 }

@@ -1,4 +1,3 @@
-using TorroNix.Local;
 using MelnoTec.Common;
 using MelnoTec.DMS.Connection;
 using DevExpress.Xpf.Core;

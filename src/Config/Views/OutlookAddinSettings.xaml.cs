@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using TorroNix.Config.Views.ViewModels;
 
 namespace TorroNix.Config.Views
 {

@@ -6,7 +6,6 @@ using DevExpress.Xpf.Bars;
 using DevExpress.Xpf.Core.Native;
 using DevExpress.Xpf.Editors.Settings;
 using DevExpress.Xpf.Grid;
-using TorroNix.Config.Views.ViewModels;
 
 namespace TorroNix.Config.Views
 {

@@ -9,7 +9,6 @@ using DevExpress.Xpf.Bars;
 using DevExpress.Xpf.Docking;
 using DevExpress.Xpf.Docking.Customization;
 using DevExpress.Xpf.Grid;
-using TorroNix.Config.Views.ViewModels;
 
 #endregion
 

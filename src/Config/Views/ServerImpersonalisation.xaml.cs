@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using DevExpress.Mvvm;
 using DevExpress.Xpf.Core;
 using DevExpress.Xpf.Grid;
-using TorroNix.Config.Views.ViewModels;
 
 #endregion
 

@@ -3,15 +3,12 @@ using System.Security.Principal;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using TorroNix.Extensions.Wpf.Dynamic;
 using MelnoTec.Common.Base;
 using MelnoTec.Common.Expression.Evaluation;
 using MelnoTec.DMS.ClientPlugin.API;
 using MelnoTec.DMS.ClientPlugin.API.Credentials;
 using DevExpress.Xpf.Editors;
 using DevExpress.Xpf.Grid;
-using Brushes = TorroNix.Extensions.Wpf.Dynamic.Brushes;
-using TorroNix.Config.Views.ViewModels;
 
 namespace TorroNix.Config.Views
 {

@@ -5,7 +5,6 @@ using System.Windows;
 using DevExpress.Xpf.Data;
 using DevExpress.Xpf.Editors;
 using DevExpress.Xpf.Grid;
-using TorroNix.Config.Views.ViewModels;
 
 #endregion
 

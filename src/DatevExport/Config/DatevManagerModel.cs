@@ -78,7 +78,7 @@ namespace TorroNix.DatevExport.Config
 			UpdateDatevSettingUi();
 			// A weak subscription keeps the token safe from holding this view model alive. Every
 			// token change refreshes the status fields.
-			WeakEventManager<ITokenSafe, EventArgs>.AddHandler(TokenSafe, "TokenChanged", OnTokenChange);
+			WeakEventManager<ITokenSafe, EventArgs>.AddHandler(TokenSafe, nameof(ITokenSafe.TokenChangedEvent), OnTokenChange);
 		}
 
 		/// <summary>

@@ -15,7 +15,6 @@ using MelnoTec.DMS.ClientPlugin.API;
 using MelnoTec.SME.GUI.Progress;
 using DevExpress.Xpf.Grid;
 using DevExpress.Xpf.Grid.TreeList;
-using IconIndex = TorroNix.FileView.Views.IconIndex;
 
 namespace TorroNix.FieldManagement.Views
 {

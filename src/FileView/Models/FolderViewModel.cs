@@ -274,6 +274,9 @@ namespace TorroNix.FileView.Models
    [Newtonsoft.Json.JsonObject( MemberSerialization = Newtonsoft.Json.MemberSerialization.OptIn )]
    public class GridColumn : System.ComponentModel.INotifyPropertyChanged, ICloneable
    {
+      // FieldName of the leading column that holds the column-settings button (not a data field).
+      public const string columnSettingsFieldName = "ColumnSettings";
+
       public GridColumn()
       {
          // New columns start visible, 80 units wide and with the default sort mode.

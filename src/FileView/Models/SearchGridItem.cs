@@ -451,6 +451,13 @@ namespace TorroNix.FileView.Models
 
         internal SearchGridItemsSource SearchParent { get; private set; }
 
+        // Further grid values: author, title, keywords (the metadata values), PDF icon and version number.
+        public string Author => CreatedBy;
+        public string Title => Name;
+        public string Tags => string.Join(" ", ((VersionInfo != null ? VersionInfo.FieldData : FileInfo?.FieldData) ?? new FieldData[0]).Select(a => a.Data).Where(a => !string.IsNullOrEmpty(a)));
+        public string PdfcolumnImg => PdfAttachment?.DisplayIconName;
+        public string VersionNumberString => VersionString;
+
         public override string HtmlDescription
         {
             get

@@ -1,5 +1,4 @@
-using TorroNix.FileView.Controls;
-using TorroNix.QueryForm;
+using TorroNix.QueryItems;
 using MelnoTec.Common;
 using MelnoTec.DMS;
 using MelnoTec.DMS.ClientPlugin.API;
@@ -25,6 +24,9 @@ namespace TorroNix.FileView.Models
   /// </summary>
   internal class SearchGridItemsSource : ObservableCollection<SearchGridItem>, IDisposable
   {
+    // Keys and values of the search options handed to PerformSearch (and kept in the saved search state).
+    internal const string PARAM_LATEST = "latest", PARAM_FULLTEXT = "fulltext", PARAM_DIRECTORY_NAME = "directory", PARAM_DIRECTORY_GUID = "directory_id";
+    internal const string PARAM_ORDER = "order", PARAM_LAYOUT = "layout", ValueTrue = "true", ValueFalse = "false";
     /// <summary>
     /// Additional information about a performed search
     /// </summary>

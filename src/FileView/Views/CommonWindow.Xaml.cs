@@ -32,7 +32,7 @@ namespace TorroNix.FileView.Views
                 return;
             }
             _contentLoaded = true;
-            System.Uri resourceLocater = new System.Uri("/MelveVoGui;component/ResourceDictionaries/CommonResources.xaml", System.UriKind.Relative);
+            System.Uri resourceLocater = new System.Uri("/TorroNix;component/FileView/Views/CommonResources.xaml", System.UriKind.Relative);
 
             #line 1 "..\..\..\Resource Dictionaries\CommonResources.xaml"
             System.Windows.Application.LoadComponent(this, resourceLocater);

@@ -1424,22 +1424,4 @@ namespace TorroNix.FileView.Views
         {
         }
     }
-
-    internal class FSFileTreeListView : FSTreeListView
-    {
-        private bool m_inDragDrop;
-
-        public bool InDragDrop { get { return m_inDragDrop; } }
-
-        /// <summary>
-        /// InDragDrop is true only while the base drop handling runs, so DragLeave raised during it
-        /// keeps the status visible.
-        /// </summary>
-        protected override void OnDrop(DragEventArgs e)
-        {
-            m_inDragDrop = true;
-            base.OnDrop(e);
-            m_inDragDrop = false;
-        }
-    }
 }

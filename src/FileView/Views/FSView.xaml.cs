@@ -15,7 +15,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
-using static TorroNix.GlobalData;
 
 namespace TorroNix.FileView.Views
 {
@@ -688,7 +687,7 @@ namespace TorroNix.FileView.Views
                 // Failures are logged and reported to the user. m_goto and m_gotoTcs are left as
                 // they were, so a later node event may retry the walk.
                 MelnoTec.Common.Logging.WriteException(ex);
-                MelnoTec.Common.Message.Error(folderView.Model.Window, 106, ex, null, MelnoTec.Common.tr._("Could not navigate to item"));
+                Message.Error(folderView.Model.Window, 106, ex, null, MelnoTec.Common.tr._("Could not navigate to item"));
             }
         }
 

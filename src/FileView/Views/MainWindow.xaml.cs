@@ -2,7 +2,6 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
-using TorroNix.FileView.ViewModels;
 
 namespace TorroNix.FileView.Views
 {

@@ -464,7 +464,7 @@ namespace TorroNix.FileView.Views
                     menuItems.Add(resetItem);
                     menuItems.Add(new BarItemSeparator());
 
-                    foreach (GridColumn column in searchGrid.Columns)
+                    foreach (DevExpress.Xpf.Grid.GridColumn column in searchGrid.Columns)
                     {
                         // Columns without a DataContext, tree columns and one named field get no
                         // visibility toggle.

@@ -288,7 +288,7 @@ namespace TorroNix.HomeView.Models
           // documentation, then plugins.
           int index = 0;
           var dmsItems = await GetDMSMenuItems(Connection);
-          m_menuItems.AddCollection(new TorroNix.Collections.SaveIndexProxyCollection(dmsItems, a => new MenuItemModel(this, a, index++, true)));
+          m_menuItems.AddCollection(new SaveIndexProxyCollection(dmsItems, a => new MenuItemModel(this, a, index++, true)));
           var docItem = HomeViewStartModel.GetDocumentationItem();
           m_menuItems.Add(new MenuItemModel(this, docItem, index++, true));
 

@@ -1,4 +1,3 @@
-using TorroNix.Logging;
 
 namespace MelnoTec.Common
 {

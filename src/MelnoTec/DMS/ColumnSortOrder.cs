@@ -1,4 +1,3 @@
-using TorroNix.Logging;
 using MelnoTec.Common;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;

@@ -5,6 +5,7 @@ using System.Linq;
 using MelnoTec.DMS.ClientPlugin.API;
 using DevExpress.Mvvm;
 using MelnoTec.DMS.ClientPlugin.Base;
+using TorroNix.Models;
 
 namespace MelnoTec.DMS
 {

@@ -6,7 +6,6 @@ using System.Windows.Media;
 using MelnoTec.Common;
 using MelnoTec.Common.GUI;
 using MelnoTec.DMS.Connection.Types;
-using TorroNix.Models.ObjectModels;
 using TorroNix.PropertiesManagement.Models.ObjectModels;
 using TorroNix.SystemItems;
 using DevExpress.Mvvm.POCO;

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using TorroNix.PropertiesManagement.Models.Editors;
-using TorroNix.PropertiesManagement.ViewModels;
 
 namespace TorroNix.PropertiesManagement.Views
 {

@@ -1,5 +1,4 @@
 using TorroNix.PropertiesManagement.Models;
-using TorroNix.PropertiesManagement.ViewModels;
 using DevExpress.Xpf.Core;
 using System.Windows;
 using System.Windows.Controls;

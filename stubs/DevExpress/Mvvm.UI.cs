@@ -1,0 +1,125 @@
+// Stand-in for DevExpress.Mvvm.UI (+ .Interactivity, .Native, DevExpress.Mvvm.Xpf): behaviors and services on plain WPF.
+using System;
+using System.Collections.ObjectModel;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Threading;
+
+namespace DevExpress.Mvvm.UI.Interactivity
+{
+	public abstract class Behavior : Freezable
+	{
+		public DependencyObject AssociatedObject { get; private set; }
+		public void Attach(DependencyObject obj)
+		{
+			if (AssociatedObject == obj) return;
+			AssociatedObject = obj;
+			OnAttached();
+		}
+		public void Detach()
+		{
+			OnDetaching();
+			AssociatedObject = null;
+		}
+		protected virtual void OnAttached() { }
+		protected virtual void OnDetaching() { }
+		protected override Freezable CreateInstanceCore() => (Freezable)Activator.CreateInstance(GetType());
+	}
+
+	public abstract class Behavior<T> : Behavior where T : DependencyObject
+	{
+		public new T AssociatedObject => (T)base.AssociatedObject;
+	}
+
+	public class BehaviorCollection : ObservableCollection<Behavior> { }
+
+	public static class Interaction
+	{
+		public static readonly DependencyProperty BehaviorsProperty =
+			DependencyProperty.RegisterAttached("BehaviorsInternal", typeof(BehaviorCollection), typeof(Interaction), new PropertyMetadata(null));
+
+		public static BehaviorCollection GetBehaviors(DependencyObject d)
+		{
+			if (d.GetValue(BehaviorsProperty) is BehaviorCollection c) return c;
+			c = new BehaviorCollection();
+			c.CollectionChanged += (s, e) =>
+			{
+				if (e.OldItems != null) foreach (Behavior b in e.OldItems) b.Detach();
+				if (e.NewItems != null) foreach (Behavior b in e.NewItems) b.Attach(d);
+			};
+			d.SetValue(BehaviorsProperty, c);
+			return c;
+		}
+	}
+}
+
+namespace DevExpress.Mvvm.UI
+{
+	using DevExpress.Mvvm.UI.Interactivity;
+
+	// Registers itself in the ServiceContainer of the associated element's view model, like the original.
+	public abstract class ServiceBase : Behavior<FrameworkElement>
+	{
+		protected override void OnAttached()
+		{
+			base.OnAttached();
+			AssociatedObject.DataContextChanged += OnDataContextChanged;
+			Register(AssociatedObject.DataContext);
+		}
+		protected override void OnDetaching()
+		{
+			AssociatedObject.DataContextChanged -= OnDataContextChanged;
+			(AssociatedObject.DataContext as ISupportServices)?.ServiceContainer.UnregisterService(this);
+			base.OnDetaching();
+		}
+		void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
+		{
+			(e.OldValue as ISupportServices)?.ServiceContainer.UnregisterService(this);
+			Register(e.NewValue);
+		}
+		void Register(object dataContext) => (dataContext as ISupportServices)?.ServiceContainer.RegisterService(this);
+	}
+
+	// Shows nothing on screen; a notification ends when hidden or when its duration runs out.
+	public class NotificationService : ServiceBase
+	{
+		public bool UseWin8NotificationsIfAvailable { get; set; }
+		public NotificationPosition CustomNotificationPosition { get; set; }
+		public DataTemplate CustomNotificationTemplate { get; set; }
+		public Style CustomNotificationStyle { get; set; }
+		public int CustomNotificationVisibleMaxCount { get; set; } = 3;
+		public TimeSpan CustomNotificationDuration { get; set; } = TimeSpan.FromSeconds(6);
+
+		public INotification CreateCustomNotification(object viewModel) => new CustomNotification(this, viewModel);
+
+		sealed class CustomNotification : INotification
+		{
+			readonly NotificationService m_owner;
+			readonly TaskCompletionSource<NotificationResult> m_result = new TaskCompletionSource<NotificationResult>();
+			public object ViewModel { get; }
+			public CustomNotification(NotificationService owner, object viewModel) { m_owner = owner; ViewModel = viewModel; }
+			public Task<NotificationResult> ShowAsync()
+			{
+				var timer = new DispatcherTimer(m_owner.CustomNotificationDuration, DispatcherPriority.Normal, (s, e) => { ((DispatcherTimer)s).Stop(); m_result.TrySetResult(NotificationResult.TimedOut); }, m_owner.Dispatcher);
+				timer.Start();
+				return m_result.Task;
+			}
+			public void Hide() => m_result.TrySetResult(NotificationResult.ApplicationHidden);
+		}
+	}
+}
+
+namespace DevExpress.Mvvm.UI.Native
+{
+	public class ToastContentControl : ContentControl { }
+}
+
+namespace DevExpress.Mvvm.Xpf
+{
+	public class RowClickArgs
+	{
+		public RowClickArgs(object item) { Item = item; }
+		public object Item { get; }
+	}
+}

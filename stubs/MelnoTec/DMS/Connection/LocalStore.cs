@@ -1,0 +1,143 @@
+// Stand-in for the DMS server's storage: one JSON file plus a content folder per server address (or per PAC file).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using MelnoTec.DMS.Connection.Types;
+using Newtonsoft.Json;
+
+namespace MelnoTec.DMS.Connection
+{
+	internal class StoreNode
+	{
+		public string Id, Parent, Name, LinkTo;
+		public FileSystemEntryType Type;
+		public DateTime Timestamp;
+		public FolderInfo Folder;
+		public FileDataInfo File;
+		public List<VersionInfo> Versions = new List<VersionInfo>();
+		public MetaField Field;
+		public bool Deleted;
+	}
+
+	internal class StoreUser
+	{
+		public UserManagementUser User;
+		public string Salt, Hash;
+		public DateTime PasswordChanged;
+		public int FailedAttempts;
+		public List<string> OldHashes = new List<string>();
+	}
+
+	internal class StoreLock { public string GroupId, User, MachineId; public bool Permanent; public DateTime Since; public DateTime? Expires; }
+
+	internal class StoreData
+	{
+		public long NextId = 1;
+		public Dictionary<string, StoreNode> Nodes = new Dictionary<string, StoreNode>();
+		public List<StoreUser> Users = new List<StoreUser>();
+		public List<UserManagementGroup> Groups = new List<UserManagementGroup>();
+		public List<UserManagementPasswordPolicy> Policies = new List<UserManagementPasswordPolicy>();
+		public Dictionary<string, StoreLock> Locks = new Dictionary<string, StoreLock>();
+		public List<QueryEntry> Queries = new List<QueryEntry>();
+		public Dictionary<string, List<string>> Favorites = new Dictionary<string, List<string>>();
+		public Dictionary<string, List<string>> FavoriteNotifications = new Dictionary<string, List<string>>();
+		public Dictionary<string, List<string>> RecentEdits = new Dictionary<string, List<string>>();
+		public Dictionary<string, string> ConfigStrings = new Dictionary<string, string>();
+		public List<ConfigurationPart> ConfigParts = new List<ConfigurationPart>();
+		public MailConnectionConfiguration Mail = new MailConnectionConfiguration();
+		public DmsParameters Parameters = new DmsParameters { DefaultVersionIncrement = "0.1.0", DisplayedVersionFields = 2, Timespans = new ArchiveTimespan[0] };
+		public Dictionary<string, CredRule[]> Rules = new Dictionary<string, CredRule[]>();
+		public Dictionary<string, bool> StopInheritance = new Dictionary<string, bool>();
+		public List<SavedLogin> SavedLogins = new List<SavedLogin>();
+		public List<ImpersonalisationToken> Tokens = new List<ImpersonalisationToken>();
+		public Dictionary<string, string> UserLanguage = new Dictionary<string, string>();
+		public List<string> Journal = new List<string>();
+		public string PacPasswordSalt, PacPasswordHash;
+	}
+
+	/// <summary>The data of one DMS server (or PAC file): store file and content folder, loaded and saved as a whole.</summary>
+	internal class LocalStore
+	{
+		public const string WorkVersion = "0.0.0", FieldRoot = "fields";
+		private static readonly Dictionary<string, object> s_locks = new Dictionary<string, object>();
+		private static readonly JsonSerializerSettings s_json = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.None, NullValueHandling = NullValueHandling.Ignore };
+		public readonly string StoreFile, ContentDir;
+		public readonly object Sync;
+
+		public LocalStore(string storeFile, string contentDir)
+		{
+			StoreFile = Path.GetFullPath(storeFile);
+			ContentDir = contentDir;
+			lock (s_locks)
+			{
+				if (!s_locks.TryGetValue(StoreFile, out Sync)) s_locks[StoreFile] = Sync = new object();
+			}
+		}
+
+		/// <summary>Folder of a server's data: the data root plus the address made into a folder name.</summary>
+		public static LocalStore ForServer(string uri)
+		{
+			string key = (uri ?? "local").Trim().TrimEnd('/');
+			int p = key.IndexOf("://", StringComparison.Ordinal);
+			if (p >= 0) key = key.Substring(p + 3);
+			foreach (char c in Path.GetInvalidFileNameChars().Concat(new[] { ':', '/', '\\' })) key = key.Replace(c, '_');
+			string dir = Path.Combine(DMSConnection.DataRoot, key.Length == 0 ? "local" : key);
+			return new LocalStore(Path.Combine(dir, "store.json"), Path.Combine(dir, "content"));
+		}
+
+		public static string RootId
+		{
+			get { return PluginConstant("RootId") ?? FileSystemEntry.Static_Root; }
+		}
+
+		/// <summary>A string constant of MelnoTec.DMS.ClientPlugin.API.Constants, read by name.</summary>
+		public static string PluginConstant(string name)
+			=> typeof(LocalStore).Assembly.GetType("MelnoTec.DMS.ClientPlugin.API.Constants")?.GetField(name)?.GetValue(null) as string;
+
+		public bool Exists => File.Exists(StoreFile);
+
+		public StoreData Load()
+		{
+			StoreData d = null;
+			if (File.Exists(StoreFile)) d = JsonConvert.DeserializeObject<StoreData>(File.ReadAllText(StoreFile), s_json);
+			d = d ?? new StoreData();
+			if (!d.Nodes.ContainsKey(RootId))
+				d.Nodes[RootId] = new StoreNode { Id = RootId, Name = "", Type = FileSystemEntryType.Folder, Timestamp = DateTime.Now, Folder = new FolderInfo { Id = RootId, Name = "", Path = "", GuidPath = "", Created = DateTime.Now, Modified = DateTime.Now } };
+			if (!d.Nodes.ContainsKey(FieldRoot))
+				d.Nodes[FieldRoot] = new StoreNode { Id = FieldRoot, Name = "", Type = FileSystemEntryType.FieldGroup, Timestamp = DateTime.Now };
+			return d;
+		}
+
+		public void Save(StoreData d)
+		{
+			Directory.CreateDirectory(Path.GetDirectoryName(StoreFile));
+			string tmp = StoreFile + ".tmp";
+			File.WriteAllText(tmp, JsonConvert.SerializeObject(d, Formatting.Indented, s_json));
+			if (File.Exists(StoreFile)) File.Delete(StoreFile);
+			File.Move(tmp, StoreFile);
+		}
+
+		public string ContentPath(string fileId, string version)
+			=> Path.Combine(ContentDir, fileId, (string.IsNullOrEmpty(version) ? WorkVersion : version) + ".bin");
+
+		public static string NewSalt()
+		{
+			var b = new byte[16];
+			using (var r = RandomNumberGenerator.Create()) r.GetBytes(b);
+			return Convert.ToBase64String(b);
+		}
+
+		public static string HashPassword(string password, string salt)
+		{
+			using (var k = new Rfc2898DeriveBytes(password ?? "", Convert.FromBase64String(salt), 10000))
+				return Convert.ToBase64String(k.GetBytes(32));
+		}
+
+		public static string HashStream(Stream s)
+		{
+			using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(s)).Replace("-", "").ToLowerInvariant();
+		}
+	}
+}

@@ -1,0 +1,11 @@
+// Stand-in for MelveVo.Controllertypen.ErrorCategory (error categories of the MelveVo controller library).
+namespace MelveVo.Controllertypen
+{
+	public enum ErrorCategory
+	{
+		DIRECTORY_CREATE,
+		DIRECTORY_RENAME,
+		FILE_LOCKED,
+		FILE_WRITE
+	}
+}
