@@ -27,7 +27,7 @@ namespace TorroNix
 
             if (connection.IsCloudConnection)
             {
-                link += connection.ClientId + "/dmsmanager/";
+                link += "dmsmanager/" + connection.ClientId;
             }
             else
             {
@@ -100,9 +100,9 @@ namespace TorroNix
             // ist es ein Cloud Link?
             if (uri.Authority.Equals("dmsmanager", StringComparison.CurrentCultureIgnoreCase) && new Regex("^{?[A-Z0-9a-z]{8}(-[A-Z0-9a-z]{4}){3}-([A-Z0-9a-z]{12})}?/$").IsMatch(seg[1]))
             {
-                // A cloud host becomes cloud/<guid>/..., built from every segment except the
+                // A cloud host becomes cloud://<guid>/..., built from every segment except the
                 // owner.
-                uriPath = "cloud";
+                uriPath = "cloud:/";
                 for (int i = 1; i < seg.Length - 1; ++i)
                 {
                     uriPath += "/" + seg[i].TrimEnd('/');

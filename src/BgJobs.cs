@@ -1721,8 +1721,8 @@ namespace TorroNix
                         {
                             vm = new NewVersionModel(w, parent.Connection, Items,
                                 flags.HasFlag(UploadFlags.StartedInMainServiceSaveFile)
-                                    ? PDFConversionSource.MainService
-                                    : PDFConversionSource.TemporaryFile);
+                                    ? PDFConversionSource.MainServiceSaveFile
+                                    : PDFConversionSource.Unrestricted);
                             if (tmpItems != null && tmpItems.Any())
                             {
                                 vm.BevoreVersionAction = (string a) =>
@@ -2332,7 +2332,7 @@ namespace TorroNix
         {
             // all this just for the file name ! this needs to be done at ListView Level !
             if (items.Count > 0)
-                FileViewModel.UpdateToFullInfo(items[0].Connection, items);
+                FileView.Models.FileViewModel.UpdateToFullInfo(items[0].Connection, items);
 
             foreach (var item in items)
                 if (!PrintFile(pwin, item))

@@ -133,7 +133,7 @@ namespace TorroNix
         {
             get
             {
-                var pwin = Singleton<WindowManager, WindowManager>.Instance.GetDMSWindow()?.Window;
+                IParentWindow pwin = Singleton<WindowManager, WindowManager>.Instance.GetDMSWindow()?.Window;
                 if (pwin == null)
                     pwin = Singleton<WindowManager, WindowManager>.Instance.GetAppWindow();
                 return pwin;
@@ -1225,9 +1225,9 @@ namespace TorroNix
             var filteredFileItems = its.Where(a =>
             {
                 string ext = Path.GetExtension(a.Name);
-                return String.Equals(ext, Path.GetExtension(MelnoTec.DMS.ShellExecuteVerbs.EmlEditor),
+                return String.Equals(ext, Path.GetExtension(ConfigConstants.EmlEditor),
                     StringComparison.InvariantCultureIgnoreCase) == true
-                || String.Equals(ext, Path.GetExtension(MelnoTec.DMS.ShellExecuteVerbs.MsgEditor),
+                || String.Equals(ext, Path.GetExtension(ConfigConstants.MsgEditor),
                     StringComparison.InvariantCultureIgnoreCase) == true;
             }).ToList();
 

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using MelnoTec.Common;
-using MelnoTec.DMS.ClientPlugin.Base.Config;
-using MelnoTec.DMS.ClientPlugin.Base.Config.SettingsProviders;
 using TorroNix.Config;
 using Newtonsoft.Json.Linq;
 using Convert = System.Convert;
@@ -12,6 +10,16 @@ namespace TorroNix
 {
     internal class ConfigManager : Singleton<ConfigManager>, IGroupParent
     {
+        /// <summary>Group names (also the keys of pushed configuration and ini sections) and ini keys of the client configuration.</summary>
+        private static class SettingsCategory
+        {
+            public const string ClientGeneral = "General", Phone = "Phone", Office = "Office", ClientMain = "Client";
+        }
+
+        private static class SettingsName
+        {
+            public const string Configuration = "Configuration";
+        }
         #region Instance Data
 
         private IniConfig _iniFile;
@@ -70,10 +78,10 @@ namespace TorroNix
         {
             var settingsProvider = new IniSettingsProviderEx();
             _iniFile = new IniConfig(settingsProvider.GetSettingsPath(true, true));
-            _generalConfig = new GeneralConfigGroup(this, General.SettingsCategory.ClientGeneral, _iniFile);
-            _phoneConfig = new PhoneConfigGroup(this, General.SettingsCategory.Phone, _iniFile);
+            _generalConfig = new GeneralConfigGroup(this, SettingsCategory.ClientGeneral, _iniFile);
+            _phoneConfig = new PhoneConfigGroup(this, SettingsCategory.Phone, _iniFile);
             // Unlike the other two groups, the office group does not get the INI file.
-            _officeConfig = new OfficeConfigGroup(this, General.SettingsCategory.Office);
+            _officeConfig = new OfficeConfigGroup(this, SettingsCategory.Office);
 
             LoadConfig(null);
         }
@@ -149,7 +157,7 @@ namespace TorroNix
                 }
                 
                 // The raw received text is stored in the INI file, not the parsed result.
-                _iniFile.Sections[General.SettingsCategory.ClientMain][General.SettingsName.Configuration].Value = configurationString;
+                _iniFile.Sections[SettingsCategory.ClientMain][SettingsName.Configuration].Value = configurationString;
                 _iniFile.Save();
                 // Reloads the application settings so that values read later reflect the file that
                 // was just saved.

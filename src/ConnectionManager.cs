@@ -17,12 +17,22 @@ using Makaretu.Dns;
 using System.Collections.Concurrent;
 using System.Resources;
 using TorroNix;
-using M4DB;
 
 namespace TorroNix
 {
     internal partial class ConnectionManager
     {
+        /// <summary>Section, key and value names of the server ini and the user settings ini, auto-discovery states, permission names.</summary>
+        private static class Constants
+        {
+            public const string VAL_SERVER = "server", VAL_CLOUD = "cloud";
+            public const string KEY_NAME = "Name", KEY_URI = "Uri", KEY_AUTOCONNECT = "AutoConnect", KEY_SHOWNOTIFICATIONS = "ShowNotifications",
+                KEY_DONORMALIZEPHONE = "DoNormalizePhone", KEY_CONNECTION_IDS = "ConnectionIds", KEY_GLOBAL_SETTINGS_CANDIDATE = "GlobalSettingsCandidate",
+                KEY_LOCAL_LOGIN = "LocalLogin", KEY_ALIASES = "Aliases", CONNECTION_IDS_SEPARATOR = ",";
+            public const string INI_GENERAL_SECTION = "General", INI_GLOBAL_SETTINGS_CONNECTION = "GlobalSettingsConnection", INI_UNDEFINED_SETTINGS_CONNECTION = "undefined";
+            public const int AUTO_DISCOVERY_NO = 0, AUTO_DISCOVERY_TEMP = 1, AUTO_DISCOVERY_FOUND = 2;
+            public const string PERMISSION_SALES = "SALES", PERMISSION_GLOBAL_SETTINGS = "GLOBAL_SETTINGS";
+        }
         static Dictionary<SystemConnection, CloudConfig> CloudConnectionList = null;
         static Dictionary<SystemConnection, ServerConfig> ServerList = null;
         static Dictionary<SystemConnection, PacFavorite> PACList = null;
@@ -732,6 +742,14 @@ namespace TorroNix
             if (sc == null)
                 sc = PACList.Keys.FirstOrDefault(a => a.Id == id);
             return sc;
+        }
+
+        /// <summary>Re-reads the licence state from the connected servers: licensed when one is, attachments limited by the lowest server limit.</summary>
+        public static void UpdateLicenseState()
+        {
+            var conns = (ServerList?.Keys ?? Enumerable.Empty<SystemConnection>()).Concat(CloudConnectionList?.Keys ?? Enumerable.Empty<SystemConnection>()).Where(IsLicensedConnection).ToList();
+            _isLicensedMachine = conns.Count > 0;
+            _licensedMaxAttachments = conns.Aggregate((short?)null, (m, c) => LowerBound(m, GetMaxAttachments(c)));
         }
 
         public static bool IsLicensedMachine

@@ -17,6 +17,11 @@ namespace TorroNix
     /// </summary>
     internal class CopyRecursive : RecursiveDBJob
     {
+        /// <summary>Indexed copy names "name (n)": group 1 is the index, group 2 the name before it.</summary>
+        private static class Constants
+        {
+            public const string RegExpNewName = @"^(?=.*\((\d+)\)$)(.*?)\s*\(\d+\)$", NewIndex = " (", IndexEnd = ")";
+        }
         /// <summary>
         /// Remembered answers: NotSet means ask the user, and Copy is used only for file links.
         /// </summary>
@@ -1250,8 +1255,8 @@ namespace TorroNix
             if ( isFile )
             {
                 // For files the index goes before the extension, so the extension is kept.
-                baseName = Path.GetFileNameWithoutExtension( name );
-                ext = Path.GetExtension( name );
+                baseName = System.IO.Path.GetFileNameWithoutExtension( name );
+                ext = System.IO.Path.GetExtension( name );
             }
             var num = 2;
             var match = regex.Match( baseName );

@@ -113,7 +113,7 @@ namespace TorroNix
 				// zero; otherwise the current item is kept.
 				if (!string.IsNullOrEmpty(versionId) && item is FileItem && !new CKVersion(versionId).IsZero)
 				{
-					var versionInfo = Connection.GetVersion(fullId, versionId);
+					var versionInfo = Connection.GetVersion(fullId, versionId, true);
 					if (versionInfo == null)
 					{
 						throw new Exception(tr._("Die Version des Objekts konnte nicht gefunden werden."));
@@ -128,7 +128,7 @@ namespace TorroNix
 					var fileItem1 = item as FileItem;
 					// Info is loaded first so the PDF and additional attachments are populated
 					// before they are searched.
-					if (fileItem1 is { HasInfo: false }) fileItem1.UpdateInfo();
+					if (fileItem1 is { HasInfo: false }) fileItem1.UpdateInfo(false);
 					if (item.PdfAttachment != null)
 						additionalItems.Add(item.PdfAttachment);
 					if (item.AdditionalAttachments != null)
@@ -230,7 +230,7 @@ namespace TorroNix
 					if (item is FileItem fitem)
 					{
 						if (!fitem.HasInfo)
-							fitem.UpdateInfo();
+							fitem.UpdateInfo(false);
 
 						if (!action.CanEdit && !preferOpen)
 						{
@@ -239,7 +239,7 @@ namespace TorroNix
 								// A file that has edit verbs but no edit rights asks whether to
 								// open it, unless it is checked in, archived or expired; any
 								// answer but Yes stops here.
-								if (fitem.State != FileState.CheckedIn && fitem.State != FileState.Archived && fitem.State != FileState.Expired &&
+								if (fitem.State != FileState.OnVersion && fitem.State != FileState.Archived && fitem.State != FileState.Expired &&
 								    Message.Question(pwin, tr._("Dokument {0} kann nicht bearbeitet werden. Soll das Dokument geöffnet werden?", fitem.Name)) != System.Windows.MessageBoxResult.Yes)
 								{
 									return;
@@ -248,9 +248,9 @@ namespace TorroNix
 						}
 					}
 					if (tryEdit)
-						CheckoutManager.EditItem(pwin, item);
+						CheckoutManager.EditItem(pwin, item, false);
 					else if (action.CanOpen)
-						ProgressWrapper.RunBackgroundJob(Helper.GetProgress(pwin), pwin, x => BgJobs.OpenFile(x, item, showPreview: false), false);
+						ProgressWrapper.RunBackgroundJob(Helper.GetProgress(pwin), pwin, x => BgJobs.OpenFile(x, item, false), false);
 				}
 			}
 			catch (System.Exception ex)

@@ -14,9 +14,6 @@ using MelnoTec.DMS.ClientPlugin.API;
 using MelnoTec.DMS.ClientPlugin.Base;
 using MelnoTec.DMS.Connection;
 using MelnoTec.DMS.Connection.Types;
-using MelnoTec.DMS.Mobility;
-using MelnoTec.DMS.Types;
-using MelnoTec.DocTemplate.API;
 using System.Windows.Threading;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -33,9 +30,7 @@ using System.Web;
 using DevExpress.Xpf.Core;
 using MelnoTec.Mapping;
 using TorroNix.Reports;
-using MelnoTec.DMS.ClientPlugin.Templates;
 using MelnoTec.DMS.PAC;
-using MelnoTec.DMS.Notifications;
 using System.Media;
 using DevExpress.XtraPrinting.Drawing;
 using MelnoTec.Common.Helper;
@@ -52,7 +47,7 @@ namespace TorroNix
         private readonly ILinkHandler handler;
         private readonly string query;
         private readonly LinkFlags flags;
-        public ResolveLinkResult(string query, ILinkHandler handler, LinkFlags flags)
+        public ResolveLinkResult(string query, ILinkHandler handler, LinkFlags flags = LinkFlags.None)
         {
             this.query = query;
             this.handler = handler;

@@ -27,7 +27,7 @@ namespace TorroNix
                 {
                     if (!fileItem.HasInfo)
                     {
-                        fileItem.UpdateInfo();
+                        fileItem.UpdateInfo(false);
                     }
                 }
 

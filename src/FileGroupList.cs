@@ -10,15 +10,12 @@ using MelnoTec.DMS.Connection;
 using MelnoTec.DMS.Connection.Lowlevel;
 using DevExpress.Xpf.Core;
 using DevExpress.Xpf.Utils;
-using MelnoTec.TimedTaskCreator;
 using MelveVo;
 using TorroNix.SystemItems;
 using MelnoTec.DMS.ClientPlugin.API;
 using MelnoTec.Common;
 using System.IO.Packaging;
-using MelnoTec.SplitFile;
 using MelveVo.Controllertypen;
-using MelnoTec.DMS.Common.Workflow;
 
 namespace TorroNix
 {

@@ -1548,7 +1548,7 @@ namespace TorroNix
                         {
                             // Files in OriginalContent, Archived or Expired state open without
                             // asking.
-                            if (fi.State != FileState.OriginalContent && fi.State != FileState.Archived && fi.State != FileState.Expired &&
+                            if (fi.State != FileState.OnVersion && fi.State != FileState.Archived && fi.State != FileState.Expired &&
                                 Message.Question(pwin, tr._("Cannot open '{0}' since it is expired.", fi.Name)) != System.Windows.MessageBoxResult.Yes)
                                 return;
                         }
@@ -2455,7 +2455,7 @@ namespace TorroNix
                             ILoginHandler handler = LoginHandling.GetLoginHandler(view.Window, testCon);
                             string userName = string.Empty;
                             bool savePassword = false;
-                            if (!handler.GetCredentials(GetCredentialsParams.PrimaryPassword, ref userName, ref pacPasswords, ref savePassword))
+                            if (!handler.GetCredentials(GetCredentialsParams.PrimaryPassword, ref userName, out pacPasswords, out savePassword))
                                 return;
                         }
                         catch (DMSLoginException dexGeneral)

@@ -728,7 +728,7 @@ namespace TorroNix
                         file.IsTempPath = true;
                         file.Created = files[i].CreationTime;
                         file.Modified = files[i].LastWriteTime;
-                        file.Size = files[i].Size;
+                        file.Size = (long)files[i].Size;
                         file.Options = FileSystemEditOptions.None;
 
                         uploadFiles.Add(file);
@@ -921,7 +921,7 @@ namespace TorroNix
                                             // An update clears the operation bits before setting
                                             // Update; it counts as a copy for the permission
                                             // checks below.
-                                            retState &= ~Views.DndState.Drag_flags_operation_mask;
+                                            retState &= ~Views.DndState.ActionMask;
                                             retState |= Views.DndState.Update;
                                             bCopy = true;
                                             bUpdate = true;
@@ -1044,7 +1044,7 @@ namespace TorroNix
                         }
                         else if ((retState & Views.DndState.File) != 0)
                         {
-                            retState = (retState & ~Views.DndState.Versions) | Views.DndState.Files;
+                            retState = (retState & ~Views.DndState.TypeMask) | Views.DndState.Files;
                         }
                         else if ((retState & (Views.DndState.File | Views.DndState.Files)) == 0)
                         {
@@ -1244,7 +1244,7 @@ namespace TorroNix
                                 {
                                     if ((e.KeyStates & DragDropKeyStates.AltKey) == 0)
                                     {
-                                        retState &= ~Views.DndState.Drag_flags_operation_mask;
+                                        retState &= ~Views.DndState.ActionMask;
                                         retState |= Views.DndState.Update;
                                         bIsUpdate = true;
                                         if (fileItem.CanCreateVersion)

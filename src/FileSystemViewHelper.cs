@@ -2258,7 +2258,7 @@ namespace TorroNix
                         encrypt.IsTempPath = true;
                         encrypt.Created = ma[i].CreationTime;
                         encrypt.Modified = ma[i].LastWriteTime;
-                        encrypt.Size = ma[i].Size;
+                        encrypt.Size = (long)ma[i].Size;
                         encrypt.Options = MelnoTec.DMS.Connection.Types.FileSystemEditOptions.Default;
                         filesToImport.Add(encrypt);
                     }

@@ -29,6 +29,9 @@ namespace TorroNix
     /// </summary>
     class FolderSaveAction : ViewModelBase, IExtAction
     {
+        public const string ActionName = "save_to_folder";
+
+        public ExtActionFeatures Features => ExtActionFeatures.None;
         class Opts
         {
             public bool ShowDestinationDialog;

@@ -1,6 +1,5 @@
 using MelnoTec.Common.WPF;
 using MelnoTec.DMS.ClientPlugin.API;
-using MelnoTec.Win32.ClientPlugin;
 using System;
 using System.Windows;
 using System.Windows.Forms;
@@ -106,6 +105,11 @@ namespace TorroNix
         public override System.Threading.Tasks.Task InvokeAsync(Action action)
         {
             return System.Threading.Tasks.Task<object>.Factory.FromAsync(_control.BeginInvoke(action), a => _control.EndInvoke(a));
+        }
+
+        public override System.Threading.Tasks.Task<T> InvokeAsync<T>(Func<T> action)
+        {
+            return System.Threading.Tasks.Task<T>.Factory.FromAsync(_control.BeginInvoke(action), EndInvoke<T>);
         }
 
         public override bool? HostDialog(System.Windows.Window wnd)

@@ -1,6 +1,5 @@
 using MelnoTec.Common.WPF;
 using MelnoTec.DMS.ClientPlugin.API;
-using MelnoTec.Win32.ClientPlugin;
 using System;
 using System.Windows;
 using System.Windows.Forms;
@@ -88,6 +87,13 @@ namespace TorroNix
             if (_form == null)
                 return System.Threading.Tasks.Task.Run(action);
             return System.Threading.Tasks.Task<object>.Factory.FromAsync(_form.BeginInvoke(action), a => _form.EndInvoke(a));
+        }
+
+        public override System.Threading.Tasks.Task<T> InvokeAsync<T>(Func<T> action)
+        {
+            if (_form == null)
+                return System.Threading.Tasks.Task.Run(action);
+            return System.Threading.Tasks.Task<T>.Factory.FromAsync(_form.BeginInvoke(action), EndInvoke<T>);
         }
 
         object EndInvoke(IAsyncResult result)

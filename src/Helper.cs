@@ -139,6 +139,7 @@ namespace TorroNix
 			Directory.CreateDirectory(LogPath);
 			var listener = new System.Diagnostics.TextWriterTraceListener(Path.Combine(LogPath, GetShortAssemblyName() + ".log"));
 			System.Diagnostics.Trace.Listeners.Add(listener);
+			System.Diagnostics.Trace.Listeners.Add(new DatevTraceListener());
 			System.Diagnostics.Trace.AutoFlush = true;
 		}
 

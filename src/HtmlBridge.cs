@@ -48,7 +48,7 @@ namespace TorroNix
       }
     }
 
-    public static Image TypeImageBig(string type)
+    public static System.Windows.Media.ImageSource TypeImageBig(string type)
     {
       if (m_sysIconsBig is null)
         m_sysIconsBig = new SystemIconWrapper(MelnoTec.Common.IconSize.LargeIcon);

@@ -21,7 +21,6 @@ using TorroNix.HomeView.Views;
 using MelnoTec.DMS.Connection.Listing;
 using MelnoTec.DMS.Connection;
 using MelnoTec.DMS.Connection.Types;
-using MelnoTec.DMS.ClientPlugin.Base.CLI;
 using System.Windows.Controls;
 using MelnoTec.SME.Common;
 using MelnoTec.SME.GUI;
@@ -76,6 +75,8 @@ namespace TorroNix
 
     static class MainActions
     {
+        /// <summary>Named text resource of the program, looked up through the translation (the name is the message id).</summary>
+        public static string GetResource(string name) => tr._(name);
 
 
         /// <summary>
@@ -159,11 +160,11 @@ namespace TorroNix
             // Services not listed fall through to a plain browser visit after the switch.
             switch (webPresence.Service)
             {
-                case ToolbarActionHelper.WebPresenceService.GithubMelvevo:
-                case ToolbarActionHelper.WebPresenceService.Homepage:
+                case ToolbarActionHelper.WebPresenceService.Facebook:
+                case ToolbarActionHelper.WebPresenceService.LinkedIn:
                     VisitWebsite(pwin, webPresence.Url);
                     return;
-                case ToolbarActionHelper.WebPresenceService.GithubDonation:
+                case ToolbarActionHelper.WebPresenceService.Paypal:
                     ShowDonationBox(pwin, webPresence.Url);
                     return;
             }
@@ -297,7 +298,7 @@ namespace TorroNix
             else
             {
                 if (!conn.Connected)
-                    conn.Connect(showErrors: false, suppressPopups: true, async: false);
+                    conn.Connect(checkIfCanShowCredDialog: false, simpleMode: true);
                 return conn;
             }
         }
@@ -460,7 +461,7 @@ namespace TorroNix
                     version = searchResult.Version.ToString();
             }
 
-            return LinkHelper.Instance.GenerateDMSLink(item.Connection, id, version, LinkFlags.None, ignoreLocal: false, withPrefix: withPrefix);
+            return LinkHelper.Instance.GenerateDMSLink(item.Connection, id, version, LinkFlags.None, readOnly: false, withPrefix: withPrefix);
         }
 
         /// <summary>

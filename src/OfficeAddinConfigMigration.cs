@@ -17,13 +17,15 @@ namespace TorroNix
 
     internal static class OfficeAddinConfigMigration
     {
+        /// <summary>Ini file of the old (10.2.1) add-in settings, beside the new JSON file.</summary>
+        private const string OutlookAddinSettingsFilename = "AddinSettings.ini";
         /// <summary>
         /// Runs once: only when the old settings file exists and the new JSON file does not yet, so
         /// an existing new file is never overwritten.
         /// </summary>
         internal static void DoMigration()
         {
-            string old_filePath = Path.Combine( OutlookAddinSettingsCollector.GetSettingsPath(), OutlookAddinSettingsCollector.OutlookAddinSettingsFilename );
+            string old_filePath = Path.Combine( OutlookAddinSettingsCollector.GetSettingsPath(), OutlookAddinSettingsFilename );
             string new_filePath = OutlookAddinSettingsCollector.GetConfFileName();
 
             if( File.Exists( old_filePath ) && !File.Exists( new_filePath ) )
@@ -74,13 +76,13 @@ namespace TorroNix
 
                                 // MAPI import and dashboard actions have no server behind them and
                                 // are kept as local actions.
-                                if( plugInName.Equals(GlobalIDs.PlugIn_MapiImport) || plugInName.Equals( DMSConnection.DASHBOARD ) )
+                                if( plugInName.Equals(GlobalIDs.PlugIn_MapiImport) || plugInName.Equals( MelnoTec.DMS.Connection.DMSConnection.DASHBOARD ) )
                                 {
                                     localActions.Add( actionModel );
                                     continue;
                                 }
 
-                                var conn = MelnoTec.DMS.Connection.ConnectionManager.ConnectionForUri( configUri, out string tmpPassword );
+                                var conn = TorroNix.ConnectionManager.ConnectionForUri( configUri, out string tmpPassword );
                                 // Actions whose server is no longer configured are dropped.
                                 if( conn != null )
                                 {

@@ -39,6 +39,8 @@ using System;
 
 		public event EventHandler Deactivated;
 
+		public event EventHandler FSActivated, FSDeactivated;
+
 		protected void OnClosed()
 		{
 			Closed?.Invoke(this, EventArgs.Empty);
@@ -66,11 +68,13 @@ using System;
 		protected void OnActivated()
 		{
 			Activated?.Invoke(this, EventArgs.Empty);
+			FSActivated?.Invoke(this, EventArgs.Empty);
 		}
 
 		protected void OnDeactivated()
 		{
 			Deactivated?.Invoke(this, EventArgs.Empty);
+			FSDeactivated?.Invoke(this, EventArgs.Empty);
 		}
 
 		#endregion

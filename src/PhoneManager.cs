@@ -8,7 +8,6 @@ using MelnoTec.Common;
 using MelnoTec.DMS.ClientPlugin.Base;
 using MelnoTec.DMS.ClientPlugin.API;
 using JulMar.Atapi;
-using MelnoTec.DMS.GUI;
 using System.Windows.Threading;
 using CallState = MelnoTec.DMS.ClientPlugin.API.CallState;
 

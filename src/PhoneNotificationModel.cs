@@ -239,7 +239,7 @@ namespace TorroNix
                foreach (var v in Process.GetProcessesByName(cur.ProcessName))
                {
                    if (cur.SessionId != v.SessionId) continue;
-                   var Mutexname = @"Global\CDMSSI.PID." + v.Id;
+                   var Mutexname = "DMSMasterService" + v.Id;
                    Mutex socketMutex = null;
                    try
                    {

@@ -13,11 +13,9 @@ namespace TorroNix
     using TorroNix.FileView.Models;
     using System.Reflection;
     using System.IO;
-    using MelnoTec.DMS.ClientPlugin.API.API.Internal;
     using MelnoTec.Common.Plugin;
     using System.Runtime.ConstrainedExecution;
     using TorroNix.DatevExport;
-    using RenlarelGuiControls.Windows;
     using TorroNix.FileView.Views;
     using TorroNix.Models;
     using DevExpress.Xpf.Printing;
@@ -28,9 +26,9 @@ namespace TorroNix
     using TorroNix.Views;
     using MelnoTec.Common.Expression;
     using MelnoTec.Common.Crypto.Sec;
-    using MelnoTec.DATEVconnect.Error;
     using MelnoTec.DMS.Connection;
     using TorroNix.HomeView.Views;
+    using MelnoTec.DMS.ClientPlugin.Base;
 
     class PluginBridge : Singleton<PluginBridge>, IMelveVo, MelnoTec.DMS.ClientPlugin.API.IConnectionLink
     {
@@ -428,7 +426,7 @@ namespace TorroNix
                     }
 
                     var fieldManagement = new TorroNix.FieldManagement.Views.FieldManagement();
-                    var mode = request.MultiSelection ? TorroNix.FieldManagement.Models.FieldManagementModel.ManagementViewMode.Multi : TorroNix.FieldManagement.Models.FieldManagementModel.ManagementViewMode.Single;
+                    var mode = request.MultiSelection ? TorroNix.FieldManagement.Models.FieldManagementModel.ManagementViewMode.MultiSelection : TorroNix.FieldManagement.Models.FieldManagementModel.ManagementViewMode.SingleSelection;
                     // Fields the plug-in already has are passed as blocked so they cannot be
                     // picked again. A null list is treated as empty.
                     var model = new TorroNix.FieldManagement.Models.FieldManagementModel(new WpfParentWindow(fieldManagement), conn, mode) { BlockedForSelection = request.SelectedFields ?? new string[0] };

@@ -6,6 +6,7 @@ using System.Reflection;
 using System.IO;
 using System.Windows;
 using System.ComponentModel.Composition.Hosting;
+using System.ComponentModel.Composition.Primitives;
 using System.Collections.ObjectModel;
 using System.Windows.Forms;
 

@@ -20,8 +20,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using MelveVo;
-using MelveVo.Messages.Exceptions;
-using MelveVo.Messages.Requests;
 using TorroNix.HomeView;
 using TorroNix.HomeView.Models;
 using TorroNix.IPC;
@@ -142,13 +140,13 @@ namespace TorroNix
 				if (CommandLineHelper.AnyDefined("setup", "unsetup"))
 				{
 					bool doUnsetup = CommandLineHelper.IsDefined("unsetup");
-					SetupRegistryEntries(null, doUnsetup);
-
 					if (doUnsetup)
-					{
-						Logging.WriteInfo("Application Unregistered");
-						return;
-					}
+						RemoveAllOldLinks();
+					else
+						SetupRegistryEntries(null, false);
+
+					Logging.WriteInfo(doUnsetup ? "Application Unregistered" : "Application Registered");
+					return;
 				}
 				if (CommandLineHelper.HasValue("verify"))
 				{
@@ -195,7 +193,7 @@ namespace TorroNix
 					return;
 				}
 
-				if (CommandLineHelper.IsDefined("pma"))
+				if (CommandLineHelper.AnyDefined("pma", "notify"))
 				{
 					RunPMAApp();
 					return;
@@ -904,7 +902,7 @@ namespace TorroNix
 
 						TorroNix.IPC.IIPCMainService Pipe = System.ServiceModel.ChannelFactory<TorroNix.IPC.IIPCMainService>.CreateChannel(Bind, new EndpointAddress(URL));
 						TorroNix.IPC.InitializeResult response = Pipe.Initialize(new TorroNix.IPC.InitializeRequest() { MinAPIVersion = 2, MaxAPIVersion = 2 });
-						if (response.Type == ResponseType.FeedbackType1)
+						if (response.Type == RequestResultType.Ok)
 						{
 							if (CommandLineHelper.IsDefined("link"))
 							{

@@ -23,7 +23,6 @@ using MelnoTec.Common.WPF.Views;
 using MelnoTec.DMS.ClientPlugin.API;
 using MelnoTec.DMS.Connection;
 using MelnoTec.DMS.Connection.Types;
-using MelnoTec.DMS.Diff;
 using MelnoTec.SME.GUI;
 using MelnoTec.SME.GUI.Progress;
 using DevExpress.Mvvm;
@@ -1293,7 +1292,7 @@ namespace TorroNix
 			return ret.ToArray();
 		}
 
-		public EntryLock AcquireLock(string item, bool noExceptions)
+		public EntryLock AcquireLock(string item, bool noExceptions = false)
 		{
 			return AcquireLock(new string[] { item }, noExceptions);
 		}
@@ -1495,12 +1494,12 @@ namespace TorroNix
 			// Update the server actions collector for outlook items
 			foreach (var key in configuration.Keys)
 			{
-				if(key.StartsWith(OutlookAddinSettingsCollector.DMSOutlookActionsEnable) is var isEnable && isEnable
-					|| key.StartsWith(OutlookAddinSettingsCollector.DMSOutlookActionsHighlight) is var isHighlight && isHighlight)
+				if(key.StartsWith(OutlookAddinSettingsCollector.c_ConfigKey_ActionsOutlookPrefix) is var isEnable && isEnable
+					|| key.StartsWith(OutlookAddinSettingsCollector.c_ConfigKey_ActionsOfficePrefix) is var isHighlight && isHighlight)
 				{
 					OutlookAddinSettingsCollector.Instance.UpdateServerActions(this
-															, key.Substring(isEnable ? OutlookAddinSettingsCollector.DMSOutlookActionsEnable.Length 
-																					 : OutlookAddinSettingsCollector.DMSOutlookActionsHighlight.Length)
+															, key.Substring(isEnable ? OutlookAddinSettingsCollector.c_ConfigKey_ActionsOutlookPrefix.Length 
+																					 : OutlookAddinSettingsCollector.c_ConfigKey_ActionsOfficePrefix.Length)
 															, isEnable
 															, configuration[key]);
 				}
@@ -2165,7 +2164,7 @@ namespace TorroNix
 			}
 		}
 
-		public void AcquirePermanentLock(string groupId, string[] items, string machineId, DateTime? expire)
+		public void AcquirePermanentLock(string groupId, string[] items, string machineId, DateTime? expire = null)
 		{
 			m_connection.AcquirePermanentLock(groupId, items, machineId, expire);
 			UpdateItems(items);
@@ -2402,7 +2401,7 @@ namespace TorroNix
 			return m_connection.GetFavorites(types);
 		}
 
-		public IEnumerable<MetaField> GetFields(string[] ids)
+		public IEnumerable<MetaField> GetFields(params string[] ids)
 		{
 			return m_connection.GetFieldData(ids);
 		}
@@ -2412,7 +2411,7 @@ namespace TorroNix
 			return m_connection.GetFiles(new[] { id }, GetFilesFlag.None).First();
 		}
 
-		public FileDataInfo[] GetFiles(string[] ids)
+		public FileDataInfo[] GetFiles(params string[] ids)
 		{
 			return m_connection.GetFiles(ids, GetFilesFlag.None);
 		}
@@ -2432,7 +2431,7 @@ namespace TorroNix
 			return m_connection.GetJobNotifications(id);
 		}
 
-		public IEnumerable<FileSystemEntryItem> GetLockedItems(System.Type[] types)
+		public IEnumerable<FileSystemEntryItem> GetLockedItems(params System.Type[] types)
 		{
 			try
 			{
@@ -2471,7 +2470,7 @@ namespace TorroNix
 			return m_connection.GetVersion(fileId, version, withMetadata);
 		}
 
-		public IEnumerable<VersionInfo> GetVersions(string[] fileIds, bool withMetadata)
+		public IEnumerable<VersionInfo> GetVersions(string[] fileIds, bool withMetadata = false)
 		{
 			return m_connection.GetVersions(fileIds, withMetadata);
 		}

@@ -88,6 +88,14 @@ namespace TorroNix
 
 		public string CustomItemTypeName => null;
 
+		public string DisplayName => Item.DisplayName;
+
+		public int NumChildren => (int)Item.NumChildren;
+
+		public int NumContainers => (int)Item.NumContainers;
+
+		public bool StructureChanged => false;
+
 		public event PropertyChangedEventHandler PropertyChanged
 		{
 			// Handlers are kept in a private delegate and only invoked by PropertyRelay, never by
@@ -152,7 +160,7 @@ namespace TorroNix
 			get
 			{
 				if (Item?.PdfAttachment != null)
-					return LinkHelper.Instance.GenerateDMSLink(Item.Connection, Item.PdfAttachment.FileId, Item.PdfAttachment.Version?.ToString(), MelnoTec.DMS.ClientPlugin.API.LinkFlags.None, asnomad: true, convtemp: true);
+					return LinkHelper.Instance.GenerateDMSLink(Item.Connection, Item.PdfAttachment.FileId, Item.PdfAttachment.Version?.ToString(), MelnoTec.DMS.ClientPlugin.API.LinkFlags.None, readOnly: true, withPrefix: true);
 
 				return null;
 			}
@@ -169,7 +177,7 @@ namespace TorroNix
 			{
 				var attachment = Item?.AdditionalAttachments?.FirstOrDefault(a => a.PreviewType == previewType.Value);
 				if (attachment != null)
-					return LinkHelper.Instance.GenerateDMSLink(Item.Connection, attachment.FileId, attachment.Version?.ToString(), MelnoTec.DMS.ClientPlugin.API.LinkFlags.None, asnomad: true, convtemp: true);
+					return LinkHelper.Instance.GenerateDMSLink(Item.Connection, attachment.FileId, attachment.Version?.ToString(), MelnoTec.DMS.ClientPlugin.API.LinkFlags.None, readOnly: true, withPrefix: true);
 			}	
 			return null;
 		}

@@ -163,6 +163,7 @@ namespace TorroNix
             // Completing AppStartTcs releases threads blocked in ApplicationActive; it happens
             // after the first tab window exists.
             AppStartTcs.SetResult(null);
+            InitialMainWindowShown(tabWindow.InitialWindow);
             // Subscribes to session ending and events-thread shutdown only now, because the
             // session-ending handler needs linkDispatcher to be set.
             ListenForRemoteWindows();
@@ -1075,6 +1076,7 @@ namespace TorroNix
          if (DXSplashScreen.IsActive) {
             DXSplashScreen.Close();
          }
+         SplashScreen.Hide();
 
          return win.InvokeAsync(() => {
             CheckStartup(win);

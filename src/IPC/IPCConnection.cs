@@ -13,7 +13,7 @@ namespace TorroNix.IPC
 
     public IPCConnection(int processId)
     {
-      m_address = "net.pipe://localhost/IPCSME/" + processId.ToString();
+      m_address = "net.pipe://localhost/networking/DMSMasterService" + processId.ToString() + "/service";
     }
 
     #region Initialize
@@ -56,7 +56,7 @@ namespace TorroNix.IPC
         {
           if (m_mainService_channel == null)
           {
-            var address = new EndpointAddress(m_address + "/IPCSME.MainService");
+            var address = new EndpointAddress(m_address + "/DMS");
             var channel = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None);
             MelnoTec.DMS.IPCGlobals.SetupBindingLimits(channel, false);
             

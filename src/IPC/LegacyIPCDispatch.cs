@@ -36,9 +36,7 @@ namespace TorroNix.IPC
         /// <returns>true if the application is active, false if it is not</returns>
         public bool Active()
         {
-            // Returns the negation of ApplicationActive, so the result is the opposite of that
-            // flag.
-            return !Singleton<WindowManager, WindowManager>.Instance.ApplicationActive;
+            return Singleton<WindowManager, WindowManager>.Instance.ApplicationActive;
         }
 
         /// <summary>

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using MelnoTec.Common;
 using Makaretu.Dns;
 using Newtonsoft.Json;
-using MelnoTec.DMS.App.Connect.IPC;
 using System.Windows;
 using MelnoTec.DMS.ClientPlugin;
 using System.Diagnostics;
@@ -28,8 +27,6 @@ using MelnoTec.DMS.PAC;
 using MelnoTec.Mapping;
 using MelnoTec.Common.GUIWPF;
 using MelnoTec.Mapping.Abstractions;
-using MelnoTec.Mapping.MappingStrategies;
-using MelnoTec.DMS.ClientPlugin.IPC;
 using static MelnoTec.Common.tr;
 
 
@@ -89,7 +86,7 @@ namespace TorroNix.IPC
 		{
 			if (!WindowManager.Instance.ApplicationActive) return;
 			var win = WindowManager.Instance.GetOrStartAppWindow();
-			var link = LinkHelper.Instance.ResolveLink(win, uri);
+			var link = LinkHelper.Instance.ResolveLink(win, uri, null);
 			if (link == null)
 				return;
 			win.InvokeAsync(new Action(() =>
@@ -108,11 +105,11 @@ namespace TorroNix.IPC
 			SaveFileAsResult res = new SaveFileAsResult();
 			// Unlike the void handlers, this one throws so the caller gets a result type instead
 			// of silence.
-			if (!WindowManager.Instance.ApplicationActive) throw new RequestException(RequestResultType.InstanceNotReady);
+			if (!WindowManager.Instance.ApplicationActive) throw new RequestException(RequestResultType.InstanceNotReady, -1, null);
 			var main2 = WindowManager.Instance.GetDMSWindow();
 			// Richtigen Parent-Window auswählen. Wenn ein BaseWindow aktiv ist, wird dieses geöffnet
 			var win = (IParentWindowEx)main2?.Window ?? WindowManager.Instance.GetOrStartAppWindow();
-			if (win == null) throw new RequestException(RequestResultType.InstanceNotReady);
+			if (win == null) throw new RequestException(RequestResultType.InstanceNotReady, -1, null);
 			// When called off the UI thread, the whole method reruns on the UI thread. If a
 			// progress window or a connect is running there, it sleeps 500 ms and retries until
 			// that is done, so the save dialog never opens on top of them.
@@ -190,7 +187,7 @@ namespace TorroNix.IPC
 
 				if (!(FileDialog.Show(win, dialog, model) ?? false))
 				{
-					throw new RequestException(RequestResultType.UserCancel);
+					throw new RequestException(RequestResultType.UserCancel, -1, null);
 				}
 
 				dstItem = model.DestItem;
@@ -240,8 +237,8 @@ namespace TorroNix.IPC
 						    if (file == null)
 							    return false;
 						    if (!file.HasInfo)
-							    file.UpdateInfo();
-						    var co = CheckoutManager.CreateCheckout(p, p.Progress, file);
+							    file.UpdateInfo(false);
+						    var co = CheckoutManager.CreateCheckout(p, p.Progress, file, null, false);
 						    if (co == null)
 							    return false;
 						    co.FromThisSession = true;
@@ -253,7 +250,7 @@ namespace TorroNix.IPC
 					    return true;
 				    }, ProgressWindow.Options.OverrideClose))
 			{
-				throw new RequestException(RequestResultType.Failed);
+				throw new RequestException(RequestResultType.Failed, -1, null);
 			}
 
 			res.FileLink = newName;
@@ -314,9 +311,9 @@ namespace TorroNix.IPC
 
 		public static PerformFileActionResult PerformFileAction(string action, MainFileData[] files)
 		{
-			if (!WindowManager.Instance.ApplicationActive) throw new RequestException(RequestResultType.InstanceNotReady);
+			if (!WindowManager.Instance.ApplicationActive) throw new RequestException(RequestResultType.InstanceNotReady, -1, null);
 			var win = WindowManager.Instance.GetOrStartAppWindow();
-			if (win == null) throw new RequestException(RequestResultType.InstanceNotReady);
+			if (win == null) throw new RequestException(RequestResultType.InstanceNotReady, -1, null);
 
 			// Blocks on the async lookup. Its inner Invoke calls marshal to the UI thread, so the
 			// wait is on this thread only.
@@ -329,7 +326,7 @@ namespace TorroNix.IPC
 			}
 			catch (OperationCanceledException)
 			{
-				throw new RequestException(RequestResultType.UserCancel);
+				throw new RequestException(RequestResultType.UserCancel, -1, null);
 			}
 
 			// Checkouts anlegen, falls einer der MainFileDatas CreateCheckout == true hat
@@ -353,8 +350,8 @@ namespace TorroNix.IPC
 								if (connAndAction.Item1.GetItem(a.FileId) is FileItem item)
 								{
 									if (!item.HasInfo)
-										item.UpdateInfo();
-									var chck = CheckoutManager.CreateCheckout(p, p.Progress, item);
+										item.UpdateInfo(false);
+									var chck = CheckoutManager.CreateCheckout(p, p.Progress, item, null, false);
 									// A failed checkout leaves CheckoutFile unset for that entry
 									// and does not fail the request.
 									if (chck != null)
@@ -368,7 +365,7 @@ namespace TorroNix.IPC
 					}
 					catch(OperationCanceledException)
 					{
-						throw new RequestException(RequestResultType.UserCancel);
+						throw new RequestException(RequestResultType.UserCancel, -1, null);
 					}
 					results.FileLinks = fileLinks.ToArray();
 				};
@@ -426,6 +423,13 @@ namespace TorroNix.IPC
 		{
 			var url = new Uri(actionUrl);
 			var urlType = url.GetLeftPart(UriPartial.Path);
+			byte[] linkData = null;
+			// sme:// action links name their server inside the link; the data is the action itself
+			if (url.Scheme == "sme")
+			{
+				ActionLink.SplitLink(actionUrl, out url, out string _, out linkData);
+				urlType = "sme://";
+			}
 			// GetConnection throws when no connection is found, so conn is non-null past this
 			// point.
 			var conn = await Invoke(window, () => GetConnection(window, url));
@@ -449,20 +453,24 @@ namespace TorroNix.IPC
 					// thread is not blocked.
 					if (!await Task.Run(() => conn.PluginLoadingTask.Wait(30000)))
 					{
-						throw new RequestException(RequestResultType.Timeout);
+						throw new RequestException(RequestResultType.InstanceNotReady, -1, null);
 					}
 
 					var addon = conn.Plugins.FirstOrDefault(a => a.Name == actionName);
 
 					var act = addon?.Addon as IExtAction;
 					// The plugin must be an IExtAction with the AsPreFlow feature. Otherwise the
-					// result is UnsupportedCommand.
+					// result is InvalidAction.
 					if (act == null || (act.Features & ExtActionFeatures.AsPreFlow) == 0)
-						throw new RequestException(RequestResultType.UnsupportedCommand, new Exception(_("Action not found: '{0}'", actionName)));
+						throw new RequestException(RequestResultType.InvalidAction, -1, _("Action not found: '{0}'", actionName));
 					return new Tuple<SystemConnection, IExtAction>(conn, act);
 				}
+				case "sme://":
+					if (!connected)
+						throw new Exception(_("Action for unknown server. Please connect to server: {0}", url));
+					return new Tuple<SystemConnection, IExtAction>(conn, ActionLink.ResolveLocalAction(conn, linkData));
 				default:
-					throw new RequestException(RequestResultType.UnsupportedCommand);
+					throw new RequestException(RequestResultType.NotSupported, -1, null);
 			}
 		}
 

@@ -111,7 +111,7 @@ namespace TorroNix.Notifications
             {
                 // The hub's mutex only exists while the hub runs; if it cannot be opened there is
                 // no pipe to connect to, and null is returned instead of creating a channel.
-                using( System.Threading.Mutex mutex = System.Threading.Mutex.OpenExisting( GlobalIDs.DMSManagerNotificationPipeID ) )
+                using( System.Threading.Mutex mutex = System.Threading.Mutex.OpenExisting( ipcId ) )
                         IPCStarted = true;
             }
             catch( Exception )
@@ -124,7 +124,7 @@ namespace TorroNix.Notifications
 
             try
             {
-                string ipcUrl = "net.pipe://localhost/" + ipcId + "/TorroNix/IPC";
+                string ipcUrl = "net.pipe://localhost/networking/" + ipcId + "/service/DMS";
 
                 // Security mode None must match the hub's binding, or the channel is refused.
                 NetNamedPipeBinding bindning = new NetNamedPipeBinding( NetNamedPipeSecurityMode.None );
@@ -218,7 +218,7 @@ namespace TorroNix.Notifications
                             } );
 
                         // Notifications are only pushed after the hub accepts API version 1.
-                        if( res != null && res.Type == InitializeErrorCode.None )
+                        if( res != null && res.Type == RequestResultType.Ok )
                         {
                             foreach( SystemConnection connection in ConnectionManager.GetServers().Union(ConnectionManager.GetCloudConnections()) )
                             {
@@ -289,7 +289,7 @@ namespace TorroNix.Notifications
                                             notificationsRequest.Notifications = notifications.ToArray();
                                             service.PushNotifications( notificationsRequest );
 
-                                            if( res.Type != InitializeErrorCode.None )
+                                            if( res.Type != RequestResultType.Ok )
                                             {
                                                 m_notificationStates.Remove( connection.Uri );
                                             }

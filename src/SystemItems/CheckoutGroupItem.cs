@@ -9,7 +9,6 @@ using Collections;
 using MelnoTec.Common;
 using MelnoTec.DMS.ClientPlugin.API;
 using MelnoTec.DMS.Connection.Types;
-using Interfaces;
 using Types;
 
 /// <summary>

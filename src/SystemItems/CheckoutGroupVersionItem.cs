@@ -5,9 +5,7 @@ using System.IO;
 using MelnoTec.Common;
 using MelnoTec.DMS.ClientPlugin.API;
 using MelnoTec.DMS.Connection.Types;
-using Interfaces;
 using Types;
-using Utilities;
 
 /// <summary>
 /// A pinned version of a grouped file, shown with the file name and version stored in the group.

@@ -1,11 +1,9 @@
 namespace TorroNix.SystemItems;
 
 
-using TorroNix.Interfaces;
 using TorroNix.Types;
 using MelnoTec.Common;
 using MelnoTec.DMS.ClientPlugin.API;
-using Utilities;
 
 [IconData(name = @"Server")]
 class CloudItem : ServerItem

@@ -4,7 +4,6 @@ using SME.GUI.Images;
 using Types;
 using MelnoTec.Common;
 using MelnoTec.DMS.Connection.Types;
-using Interfaces;
 using System.Collections.Generic;
 using System.Linq;
 

@@ -27,6 +27,9 @@ namespace TorroNix.SystemItems
         /// <summary>
         /// This can be used by inqueries in the future to display the actions.
         /// </summary>
-        ActionStructure
+        ActionStructure,
+
+        // Other names the items use for the tree structure view.
+        StructureView = TreeViewStructure, ContainerView = TreeViewStructure, TreeView = TreeViewStructure
     }
 }

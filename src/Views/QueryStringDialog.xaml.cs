@@ -15,9 +15,17 @@ namespace TorroNix.Views
             InitializeComponent();
         }
 
-        public string DialogTitle { get; set; }
+        public string DialogTitle
+        {
+            get => Title;
+            set => Title = value;
+        }
 
-        public QueryStringValuesProperties[] Values { get; set; }
+        public QueryStringValuesProperties[] Values
+        {
+            get => valueList.ItemsSource as QueryStringValuesProperties[];
+            set => valueList.ItemsSource = value;
+        }
 
         /// <summary>A value without Criteria only has to be non-empty.</summary>
         private static bool IsValid(QueryStringValuesProperties v)

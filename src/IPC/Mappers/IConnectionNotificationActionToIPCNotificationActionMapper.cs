@@ -1,4 +1,3 @@
-using MelnoTec.DMS.App.Connect.IPC;
 using MelnoTec.DMS.ClientPlugin.API;
 using MelnoTec.Mapping.Abstractions;
 

@@ -1,7 +1,6 @@
 using TorroNix.Mail;
 using TorroNix.Properties;
 using MelnoTec.Common.Properties;
-using MelnoTec.PAC.Integration;
 using MelnoTec.SME.GUI;
 using DevExpress.Data;
 using Microsoft.Win32;

@@ -299,7 +299,7 @@ namespace MelnoTec.Common
 	public static class GlobalIDs
 	{
 		public const string DMSManagerConfigSection = "DMSManager";
-		public const string DMSManagerNotificationPipeID = "DMSManagerNotification";
+		public const string DMSManagerNotificationPipeID = "DMSMasterService";
 		public const string PlugIn_MapiImport = "MapiImport";
 	}
 	public static class IniConfigGlobalDefs { public const string Config_SaveAsMsg = "SaveAsMsg"; }

@@ -30,6 +30,39 @@ namespace MelnoTec.Common.WPF
 		void EditSelectedRow();
 	}
 
+	/// <summary>Shows a WPF window modally over a native (Win32 / Windows Forms) owner or a WPF owner.</summary>
+	public static class WindowHostExtensions
+	{
+		public static bool? ShowDialog(this Window wnd, IntPtr owner)
+		{
+			if (owner != IntPtr.Zero)
+				new System.Windows.Interop.WindowInteropHelper(wnd).Owner = owner;
+			return wnd.ShowDialog();
+		}
+
+		public static bool? ShowDialog(this Window wnd, Window owner)
+		{
+			if (owner != null && owner != wnd)
+				wnd.Owner = owner;
+			return wnd.ShowDialog();
+		}
+
+		/// <summary>Shows the window modelessly over a native owner (none for IntPtr.Zero).</summary>
+		public static void Show(this Window wnd, IntPtr owner)
+		{
+			if (owner != IntPtr.Zero)
+				new System.Windows.Interop.WindowInteropHelper(wnd).Owner = owner;
+			wnd.Show();
+		}
+
+		/// <summary>Hosted dialogs of embedded windows stay out of the task bar.</summary>
+		public static bool? HostDialog(this Window wnd, IntPtr owner)
+		{
+			wnd.ShowInTaskbar = false;
+			return wnd.ShowDialog(owner);
+		}
+	}
+
 	public static class ThemeManager
 	{
 		public const string CommonThemeName = "Office2019Colorful";

@@ -177,7 +177,7 @@ namespace MelnoTec.DMS.Connection
 		#region users, groups, password policies, rights
 		private static bool IsAdmin(StoreData d, string userId) => d.Groups.Any(g => g.Name == AdminGroup && g.ChildUsers.Contains(userId));
 
-		private void CheckAdmin() { CheckSession(); if (!m_admin) throw new DMSException(RequestResultType.MissingPermissions, -1, tr._("Administrator rights are needed.")); }
+		private void CheckAdmin() { CheckSession(); if (!m_admin) throw new DMSException(RequestResultType.NotAuthorized, -1, tr._("Administrator rights are needed.")); }
 
 		private static UserManagementUser UserOut(StoreData d, StoreUser su)
 		{

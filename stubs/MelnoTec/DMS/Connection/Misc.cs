@@ -216,11 +216,6 @@ namespace MelnoTec.DMS.Connection
 		public IQueryable<T> Queryable { get; }
 	}
 
-	internal static class ConnectionManager
-	{
-		public static TorroNix.SystemConnection ConnectionForUri(Uri uri, out string context) => TorroNix.ConnectionManager.ConnectionForUri(uri, out context);
-	}
-
 	public static class DMSConnectionFactory
 	{
 		public static DMSConnection GetConnection(string uri, string name, string appId, object redirector, object proxy, object culture)

@@ -1,4 +1,3 @@
-using Microsoft.DwayneNeed.Win32.Kernel32;
 using Microsoft.DwayneNeed.Win32.User32;
 using System;
 using System.Security.Permissions;

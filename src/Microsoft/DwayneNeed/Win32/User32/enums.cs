@@ -1,4 +1,3 @@
-using Microsoft.DwayneNeed.Win32.Interop;
 
 namespace Microsoft.DwayneNeed.Win32.User32
 {
