@@ -62,7 +62,7 @@ namespace TorroNix
         /// <summary>
         /// When no handler was resolved, nothing happens and no error is raised.
         /// </summary>
-        public void Process(IParentWindow pwin, LinkOpenType type)
+        public void Process(IParentWindow pwin, LinkOpenType type = LinkOpenType.Automatic)
         {
             (Handler)?.ProcessLink(Query, type, pwin, Flags);
         }

@@ -18,7 +18,7 @@ namespace TorroNix
     {
         private Dictionary<string, string> m_oImages = new Dictionary<string, string>();
 
-        public string DownloadFile(IProgressStatus progress, BaseItem item, Func<bool> cancel, bool reloadHash = false)
+        public string DownloadFile(IProgressStatus progress, BaseItem item, Func<bool> cancel, bool reloadHash = false, bool allowVersionedCache = true)
         {
             // Serialises all downloads so two callers cannot write the same temp file at once.
             lock (this)
@@ -59,7 +59,7 @@ namespace TorroNix
                 // ".pdf", so identical content with another extension is cached separately.
                 string hash_ext = hash + dot_ext;
 
-                if (m_oImages.ContainsKey(hash_ext))
+                if (allowVersionedCache && m_oImages.ContainsKey(hash_ext))
                 {
                     return m_oImages[hash_ext];
                 }

@@ -116,7 +116,7 @@ namespace TorroNix
         /// <param name="pwin"></param>
         /// <param name="items"></param>
         /// <param name="openAs"></param>
-        public static void ActionOpenFiles(IParentWindow pwin, List<BaseItem> items, bool openAs)
+        public static void ActionOpenFiles(IParentWindow pwin, List<BaseItem> items, bool openAs = false)
         {
             //Do the long work within a background job
             ProgressWrapper.RunJob(pwin, tr._("Open files"),

@@ -225,12 +225,12 @@ namespace TorroNix
 			return config?.Permissions != null && !string.IsNullOrEmpty(permission) && config.Permissions.Contains(permission);
 		}
 
-		public static bool AllEqual<T, V>(IEnumerable<T> items, Func<T, V> selector)
+		public static bool AllEqual<T, V>(this IEnumerable<T> items, Func<T, V> selector)
 		{
 			return items.Select(selector).Distinct().Count() <= 1;
 		}
 
-		public static V AllOrDefault<T, V>(IEnumerable<T> items, V defaultValue, Func<T, V> selector)
+		public static V AllOrDefault<T, V>(this IEnumerable<T> items, V defaultValue, Func<T, V> selector)
 		{
 			var values = items.Select(selector).Distinct().Take(2).ToArray();
 			return values.Length == 1 ? values[0] : defaultValue;

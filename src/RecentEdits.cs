@@ -1,5 +1,6 @@
 // TorroNix.RecentEdits: the connection's list of recently edited entries, fetched from the server on Reload.
 using System.Collections.ObjectModel;
+using MelnoTec.DMS.Connection;
 using TorroNix.SystemItems;
 
 namespace TorroNix
@@ -12,6 +13,9 @@ namespace TorroNix
         public RecentEdits(SystemConnection connection)
         {
             m_Connection = connection;
+            // Same lifetime as the connection: filled on every new session (where permitted), emptied when it is lost.
+            connection.NewSession += (s, e) => { if (Helper.HasPermission(m_Connection.Configuration, DMSConnection.RECENT_EDITS)) Reload(); };
+            connection.SessionLost += (s, e) => { lock (m_Items) m_Items.Clear(); m_Connection.RecentEditsRootItem?.OnStructureChanged(); };
         }
 
         public ObservableCollection<BaseItem> Items => m_Items;

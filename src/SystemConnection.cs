@@ -376,7 +376,7 @@ namespace TorroNix
 		/// Returns null when disconnected. With force false, a cached field is returned without a
 		/// server round trip.
 		/// </summary>
-		public Task<MetaField> GetFieldAsync(string id, bool force)
+		public Task<MetaField> GetFieldAsync(string id, bool force = false)
 		=> 	SyncedTask<MetaField>(() =>
 			{
 				TaskCompletionSource<MetaField> t = new TaskCompletionSource<MetaField>();
@@ -772,7 +772,7 @@ namespace TorroNix
 		}
 
 		public string UploadNewFile(IProgressStatus progress, string parent, string srcName, string dstName,
-			FieldData[] metadata, FileSystemEditOptions opt = 0)
+			FieldData[] metadata = null, FileSystemEditOptions opt = 0)
 		{
 			// Open failures are rethrown with the path in the message. The stream is always closed
 			// after the upload, whatever the outcome.
@@ -826,7 +826,7 @@ namespace TorroNix
 			RevertToVersion(item.FileId, item.Version.ToString(), opt);
 		}
 
-		public async Task<IBaseItemCollection> GetItems(BaseItem parent, System.Type[] types, bool ignorePermissionDenied)
+		public async Task<IBaseItemCollection> GetItems(BaseItem parent, System.Type[] types, bool ignorePermissionDenied = false)
 		{
 			// The semaphore only staggers concurrent loads. After 500 ms the load proceeds anyway,
 			// and the semaphore is released only when it was actually acquired.
@@ -2633,7 +2633,7 @@ namespace TorroNix
 			UpdateItems(file);
 		}
 
-		public void SaveCredRules(string obj, CredRule[] rules, bool stopInheritance, bool? hideInaccessible = default)
+		public void SaveCredRules(string obj, CredRule[] rules, bool stopInheritance = false, bool? hideInaccessible = default)
 		{
 			if (Helper.HasPermission(Configuration, Constants.HIERARCHICAL_EA))
 			{

@@ -1,4 +1,3 @@
-using TorroNix.Utils;
 using MelnoTec.Common;
 using MelnoTec.DMS.ClientPlugin.API;
 using DevExpress.Mvvm;

@@ -1,7 +1,5 @@
 using TorroNix.Collections;
-using TorroNix.Core.Extensions;
 using TorroNix.SystemItems;
-using TorroNix.Utils;
 using MelnoTec;
 using MelnoTec.Common;
 using MelnoTec.Common.DMS;

@@ -1,4 +1,3 @@
-using TorroNix.Utils;
 using MelnoTec.Common.WPF.Toolbar;
 using MelnoTec.Common.WPF.TreeView;
 using DevExpress.Mvvm;

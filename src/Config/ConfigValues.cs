@@ -10,7 +10,6 @@ using System.Security.Cryptography;
 using Newtonsoft.Json.Linq;
 
 using DevExpress.Mvvm;
-using TorroNix.Class;
 using MelnoTec.Common;
 using MelnoTec.DMS.Connection.Types;
 

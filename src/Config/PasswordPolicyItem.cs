@@ -1,6 +1,5 @@
 using MelnoTec.Common;
 using MelnoTec.DMS.ClientPlugin.API;
-using TorroNix.Config.ConfigModelBase;
 using TorroNix.Config.Views;
 using System;
 using System.Linq;

@@ -50,6 +50,11 @@ namespace TorroNix.Config
             RaisePropertyChanged(nameof(DefaultVisible));
         }
 
+        /// <summary>
+        /// True while the value differs from the default, so the reset-to-default mark is shown.
+        /// </summary>
+        public bool DefaultVisible => !Equal(Value, DefaultValue);
+
         public override bool CanModify
         {
             get

@@ -27,6 +27,15 @@ namespace TorroNix.Config
     /// </summary>
     internal class UserAuthEntityModel : AuthEntityModelBase
     {
+        // The server's default password policy name and the name shown for it, the root folder id and the allowed user names.
+        private static class Config
+        {
+            public const string DefaultName = "Default";
+            public const string DefaultShortName = "Default";
+            public const string RootFolder = FileSystemEntry.Static_Root;
+            public const string UserNamePattern = @"^[A-Za-z0-9_.\-]{3,22}$";
+        }
+
         #region Private fields
         /// <summary>
         /// Holds the login name separately from base.Name; both are written together in SetNameInt.

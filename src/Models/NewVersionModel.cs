@@ -17,16 +17,14 @@ using MelnoTec.DMS.Connection;
 using MelnoTec.DMS.Connection.Types;
 using MelnoTec.SME.GUI;
 using MelnoTec.SME.GUI.Progress;
-using TorroNix.ExceptionHandling;
 using TorroNix.PropertiesManagement.Models;
 using TorroNix.PropertiesManagement.Models.Editors;
 using DevExpress.Mvvm;
 using DevExpress.Mvvm.DataAnnotations;
-using TorroNix.MainActions;
+using static TorroNix.MainActions;
 using MelnoTec.DMS.ClientPlugin.Base;
 using TorroNix.SystemItems;
 using System.IO;
-using TorroNix.Models.ConfigurationSettings;
 using MelnoTec.DMS.DefinitionFile.Expression;
 
 namespace TorroNix.Models

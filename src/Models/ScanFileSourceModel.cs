@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using MelnoTec.DMS.ClientPlugin.API;
-using BgJobs;
+using static TorroNix.BgJobs;
 using MelnoTec.Scanning.ScanGui;
 using MelnoTec.Common;
 using MelnoTec.DMS.ClientPlugin;

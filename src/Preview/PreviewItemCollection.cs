@@ -5,8 +5,6 @@ using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Linq;
 using System.Windows;
-using TorroNix.FileView.ViewModel;
-using TorroNix.ViewModel;
 using MelnoTec.DMS.ClientPlugin.API;
 using MelnoTec.Common;
 using System.Collections.ObjectModel;

@@ -9,7 +9,7 @@ namespace TorroNix.SystemItems
 	/// </summary>
 	internal class FileLinkItem : LinkItem<FileItem>
 	{
-		public FileLinkItem(TorroNix.SystemItems.SystemConnection conn, FileSystemEntry fi)
+		public FileLinkItem(TorroNix.SystemConnection conn, FileSystemEntry fi)
 			: base(conn, fi, conn.GetItem(fi.LinkTo) as FileItem)
 		{
         }

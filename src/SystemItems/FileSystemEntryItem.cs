@@ -6,7 +6,6 @@ using MelnoTec.SME.GUI;
 using MelnoTec.Common;
 using MelnoTec.DMS.ClientPlugin.API;
 using TorroNix.Collections;
-using TorroNix.Converter;
 using ScanGui;
 using MelnoTec.DMS.Classification;
 
@@ -22,7 +21,7 @@ namespace TorroNix.SystemItems
         protected LockInfo m_lockInfo;
         protected string m_name;
         protected string m_parentId;
-        public FileSystemEntryItem(TorroNix.SystemItems.SystemConnection conn, MelnoTec.DMS.Connection.Types.FileSystemEntry fi)
+        public FileSystemEntryItem(TorroNix.SystemConnection conn, MelnoTec.DMS.Connection.Types.FileSystemEntry fi)
             : base(conn, fi.Id)
         {
             m_name = fi.Name;

@@ -8,7 +8,6 @@ using MelnoTec.Common;
 using MelnoTec.DMS;
 using MelnoTec.DMS.ClientPlugin.API;
 using TorroNix.Collections;
-using TorroNix.Converter;
 using System.Threading.Tasks;
 using System.IO;
 using ScanGui;
@@ -29,7 +28,7 @@ namespace TorroNix.SystemItems
         private HashSet<Credential> m_credentials;
         private HashSet<string> m_parentItemIds;
         private List<IExtAction> m_actions;
-        public FolderItem(TorroNix.SystemItems.SystemConnection conn, MelnoTec.DMS.Connection.Types.FileSystemEntry fi)
+        public FolderItem(TorroNix.SystemConnection conn, MelnoTec.DMS.Connection.Types.FileSystemEntry fi)
             : base(conn, fi)
         {
             Type = MelnoTec.Common.tr._("folder");

@@ -8,7 +8,7 @@ namespace TorroNix.SystemItems
 	/// </summary>
 	internal class FolderLinkItem : LinkItem<FolderItem>
 	{
-		public FolderLinkItem(TorroNix.SystemItems.SystemConnection conn, FileSystemEntry fi)
+		public FolderLinkItem(TorroNix.SystemConnection conn, FileSystemEntry fi)
 			: base(conn, fi, conn.GetItem(fi.LinkTo) as FolderItem)
 		{
         }

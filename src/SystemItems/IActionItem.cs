@@ -1,4 +1,3 @@
-using TorroNix.OfficeWrapper;
 using MelnoTec.Common;
 using MelnoTec.DMS.Connection.Types;
 using System;

@@ -9,7 +9,6 @@ using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Media;
-using Ani = TorroNix.Animations;
 
 namespace TorroNix.SystemItems
 {

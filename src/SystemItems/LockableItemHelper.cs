@@ -1,6 +1,5 @@
 using System;
 using MelnoTec.DMS.Connection.Types;
-using TorroNix.Plugins;
 using GI = MelnoTec.Common.GraphicIcons;
 
 namespace TorroNix.SystemItems

@@ -1,17 +1,13 @@
 using MelnoTec.Common;
 using MelnoTec.DMS.Connection;
 using MelnoTec.DMS.Connection.Types;
-using TorroNix.Animations;
 using TorroNix.Collections;
 using MelnoTec.DMS.ClientPlugin.API;
-using TorroNix.Plugins.BuiltIn.Tools;
-using TorroNix.WPF.Windows;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
-using Ani = TorroNix.Animations;
 
 namespace TorroNix.SystemItems
 {

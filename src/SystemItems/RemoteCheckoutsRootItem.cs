@@ -1,4 +1,5 @@
 using TorroNix.Collections;
+using MelnoTec.Common;
 using MelnoTec.DMS.ClientPlugin.API;
 using System.Threading.Tasks;
 

@@ -1,7 +1,5 @@
 using TorroNix;
 using TorroNix.Collections;
-using TorroNix.ViewModels;
-using TorroNix.Windows;
 using MelnoTec.Common;
 using MelnoTec.Common.Extensions;
 using MelnoTec.DMS.ClientPlugin.API;

@@ -1,6 +1,5 @@
 using System;
 using TorroNix.Collections;
-using TorroNix.ComparerService;
 using TorroNix.Resources;
 using MelnoTec.Common;
 using MelnoTec.DMS.ClientPlugin.API;

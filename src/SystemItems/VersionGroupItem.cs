@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using TorroNix.Collections;
-using TorroNix.ComparerService;
 using TorroNix.Resources;
 using MelnoTec.Common;
 using MelnoTec.DMS.ClientPlugin.API;
@@ -14,6 +13,9 @@ namespace TorroNix.SystemItems
     /// </summary>
     internal class VersionGroupItem : BaseItem
     {
+        // Separates file id and version in a version's id (see VersionItem).
+        public const string IdSeparator = " ";
+
         private ObservableCollection<BaseItem> mContainedItems;
         private string mName;
 

@@ -21,5 +21,11 @@ namespace TorroNix.Views
                 return;
             }
         }
+
+        /// <summary>Base style sheet (res://base.css) of the about box HTML panels.</summary>
+        private static class DefaultStyle
+        {
+            public const string Css = "body { font-family: 'Segoe UI', Arial, sans-serif; font-size: 9pt; margin: 0; } a { color: #0063B1; } table { border-collapse: collapse; }";
+        }
     }
 }

@@ -20,6 +20,11 @@ namespace TorroNix.Views
     /// </summary>
     public partial class ExportDialog : ThemedWindow, IProgressReceiver, IExportHandler, INotifyPropertyChanged
     {
+        /// <summary>Id of the root folder and the separator of DMS folder paths.</summary>
+        private static class Constants
+        {
+            public const string RootFolder = FolderInfo.RootFolderId, DIRECTORY_SEPARATOR = DMSConnection.MAX_STRING_SEPERATOR;
+        }
 
         private bool m_running;
         private bool m_cancel;

@@ -37,3 +37,6 @@ namespace JulMar.Atapi
 		public void Shutdown() { }
 	}
 }
+
+// Short namespace name of the TAPI library that src/ imports with using but takes no type from (declared empty).
+namespace Atapi { }

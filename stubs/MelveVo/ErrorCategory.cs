@@ -9,3 +9,6 @@ namespace MelveVo.Controllertypen
 		FILE_WRITE
 	}
 }
+
+// Namespace of the MelveVo library that src/ imports with using but takes no type from (declared empty).
+namespace MelveVo.Common.Enums { }

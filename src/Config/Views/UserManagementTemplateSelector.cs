@@ -2,7 +2,6 @@
 
 using System.Windows;
 using System.Windows.Controls;
-using TorroNix.Config.Views.ViewModels;
 
 #endregion
 

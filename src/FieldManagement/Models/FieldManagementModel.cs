@@ -131,34 +131,34 @@ namespace TorroNix.FieldManagement.Models
 		{
 			MainToolbarItems = new ObservableCollection<IToolbarItem>();
 			var add                        = new BaseToolbarItem{ Name = tr._("Neues Feld erstellen"), IconName = Images.DocAdd16 };
-			add.Mode                       = DisplayMode.IconWithText;
+			add.Mode                       = MelnoTec.Common.WPF.Toolbar.DisplayMode.IconWithText;
 			add.Command                    = new DelegateCommand(AddField, CanAddField);
 			MainToolbarItems.Add(add);
 
 			var addGroup                   = new BaseToolbarItem{ Name = tr._("Neue Feldgruppe erstellen"), IconName = Images.FolderAdd16 };
-			addGroup.Mode                  = DisplayMode.IconWithText;
+			addGroup.Mode                  = MelnoTec.Common.WPF.Toolbar.DisplayMode.IconWithText;
 			addGroup.Command               = new DelegateCommand(AddGroup, CanAddGroup);
 			MainToolbarItems.Add(addGroup);
 
 			var delete                     = new BaseToolbarItem{ Name = tr._("Löschen"), IconName = Images.Delete16 };
-			delete.Mode                    = DisplayMode.IconWithText;
+			delete.Mode                    = MelnoTec.Common.WPF.Toolbar.DisplayMode.IconWithText;
 			delete.Command                 = new DelegateCommand(Delete, CanDelete);
 			MainToolbarItems.Add(delete);
 
 			MainToolbarItems.Add(new BaseToolbarItem{ IsSeparator = true });
 
 			var save                       = new BaseToolbarItem{ Name = tr._("Speichern"), IconName = Images.Save16 };
-			save.Mode                      = DisplayMode.IconWithText;
+			save.Mode                      = MelnoTec.Common.WPF.Toolbar.DisplayMode.IconWithText;
 			save.Command                   = new DelegateCommand(Save, CanSave);
 			MainToolbarItems.Add(save);
 
 			var revert                     = new BaseToolbarItem{ Name = tr._("Änderungen verwerfen"), IconName = Images.DocUndo16 };
-			revert.Mode                    = DisplayMode.IconWithText;
+			revert.Mode                    = MelnoTec.Common.WPF.Toolbar.DisplayMode.IconWithText;
 			revert.Command                 = new DelegateCommand(Revert, CanRevert);
 			MainToolbarItems.Add(revert);
 
 			var close                      = new BaseToolbarItem{ Name = tr._("Dialog schließen"), IconName = Images.Close16 };
-			close.Mode                     = DisplayMode.IconWithText;
+			close.Mode                     = MelnoTec.Common.WPF.Toolbar.DisplayMode.IconWithText;
 			// The close button only shows in management mode. The selection modes close through
 			// Select, Cancel or Escape.
 			close.IsVisible                = IsManagement;

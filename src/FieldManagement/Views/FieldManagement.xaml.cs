@@ -211,7 +211,7 @@ namespace TorroNix.FieldManagement.Views
                 };
 
                 // The root id has no node of its own, so its children are the top-level nodes.
-                if (parent.Id == FSModel.RootId)
+                if (parent.Id == grid.Model?.RootItem?.Id)
                 {
                     checkChilds(treeView.Nodes);
                     return;

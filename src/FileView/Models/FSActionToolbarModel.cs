@@ -1,6 +1,7 @@
 using MelnoTec.Common;
 using MelnoTec.DMS.ClientPlugin;
 using MelnoTec.DMS.ClientPlugin.API;
+using API = MelnoTec.DMS.ClientPlugin.API;
 using DevExpress.Data;
 using DevExpress.Mvvm;
 using System;

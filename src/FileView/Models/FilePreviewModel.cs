@@ -11,7 +11,6 @@ using MelnoTec.Common;
 using DevExpress.Xpf.Grid;
 using MelnoTec.Common.DataType;
 using MelnoTec.Common.IO;
-using TorroNix.Client.Client;
 
 
 namespace TorroNix.FileView.Models {

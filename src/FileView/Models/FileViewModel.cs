@@ -12,7 +12,7 @@ using DevExpress.Data;
 using DevExpress.Mvvm;
 using DevExpress.Mvvm.DataAnnotations;
 using MelnoTec.DMS.ClientPlugin.API;
-using MelnoTec.Common.Logging;
+using static MelnoTec.Common.Logging;
 using MelnoTec.DMS.Connection;
 using MelnoTec.DMS.Connection.Types;
 using MelnoTec.DMS.ClientPlugin.Base;

@@ -4,7 +4,6 @@ using TorroNix.FileView.Views;
 using TorroNix.HomeView.Models;
 using TorroNix.Properties;
 using TorroNix.PropertiesManagement.Models;
-using TorroNix.Search;
 using TorroNix.SystemItems;
 using MelnoTec.Common;
 using MelnoTec.Common.ExceptionTypes;

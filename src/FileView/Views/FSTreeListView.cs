@@ -1,5 +1,4 @@
 using TorroNix.FileView.Models;
-using TorroNix.FileView.ViewModels.Operations;
 using MelnoTec.DMS.Connection;
 using DevExpress.Mvvm.POCO;
 using DevExpress.Xpf.Editors;

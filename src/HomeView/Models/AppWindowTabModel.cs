@@ -34,7 +34,7 @@ namespace TorroNix.HomeView.Models
             var t = new Views.TabTemplates();
             // Each tab loads its own copy of the template so the decorator can host this tab's
             // window control.
-            this.Template = ((DataTemplate)t[nameof(Views.AppWindowTabTemplate)]).LoadContent() as AdornerDecorator;
+            this.Template = ((DataTemplate)t["AppWindowTabTemplate"]).LoadContent() as AdornerDecorator;
             this.TabParentWindow = new TabParentWindow(this);
         }
 

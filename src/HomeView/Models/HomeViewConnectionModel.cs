@@ -20,7 +20,6 @@ using TorroNix.Collections;
 using Microsoft.Win32;
 using MelnoTec.DMS.ClientPlugin.API;
 using MelnoTec.DMS.Connection;
-using TorroNix.Extension;
 using MelnoTec.DMS.Connection.Types;
 using MelnoTec.DMS.ClientPlugin.Base;
 using TorroNix.Config;

@@ -104,7 +104,7 @@ namespace TorroNix.HomeView.Models
 					catch(System.Exception ex)
 					{
 						Logging.WriteException(ex);
-						MelnoTec.DMS.Client.Message.ErrorBox(Parent.Parent?.ParentWindow, ex.Unwrap().Message);
+						TorroNix.Message.ErrorBox(Parent.Parent?.ParentWindow, ex.Unwrap().Message);
 					}
 				}
 			},

@@ -10,6 +10,7 @@ namespace MelnoTec.DMS
     [Flags]
     internal enum OfficeApplication
     {
+        Undefined = 0x00,
         Word = 0x01,
         Excel = 0x02,
         PowerPoint = 0x04,

@@ -9,6 +9,13 @@ namespace MelnoTec.DMS
     /// </summary>
     public class OfficeField
     {
+        /// <summary>Metadata fields filled by default when a mail is filed (version note/date, delivery date/time, blind copy).</summary>
+        internal const string MAPPING_VERSIONSDATUM = "versionsdatum", MAPPING_VERSIONSHINWEIS = "versionshinweis",
+            MAPPING_EMF_DELIVERY_DATE = "emf zustelldatum", MAPPING_EMF_DELIVERY_TIME = "emf zustellzeit", MAPPING_EMF_BCC = "emf bcc";
+
+        /// <summary>Item id of the "no folder" choice; field name of the attachment name (not offered for mapping).</summary>
+        internal const string FIELD_VALUE_NAME_NO_FOLDER = "nofolder", FIELD_VALUE_NAME_ATTACHMENT_NAME = "A_ATTACHMENT_NAME";
+
         public OfficeField() { }
         public string FieldName { get; set; }
         public string DisplayName { get; set; }

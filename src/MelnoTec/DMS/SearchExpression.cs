@@ -13,6 +13,9 @@ namespace MelnoTec.DMS
         /// <summary>
         /// Free slot for callers; nothing in this parser reads or writes it.
         /// </summary>
+        /// <summary>Id of the root group that holds every filterable field group.</summary>
+        public const string PARENT = "parent";
+
         public object Tag = null;
 
         public enum Operator

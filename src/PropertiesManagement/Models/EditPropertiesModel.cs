@@ -184,7 +184,7 @@ namespace TorroNix.PropertiesManagement.Models
 		/// Method for persisting certain parameters of the client state.
 		/// </summary>
 		/// <param name="state">A reference to the current UIState.</param>
-		public static void SaveState(MelnoTec.DMS.ClientPlugin.API.UIState state)
+		public static void SaveState(TorroNix.UIState state)
 		{
 			if (LastDialogSize != null)
 			{
@@ -197,7 +197,7 @@ namespace TorroNix.PropertiesManagement.Models
 		/// Method for restoring the last used size of the dialog when reopened.
 		/// </summary>
 		/// <param name="state">A reference to the current UIState.</param>
-		public static void RestoreState(MelnoTec.DMS.ClientPlugin.API.UIState state)
+		public static void RestoreState(TorroNix.UIState state)
 		{
 			if (state.IntParameters.ContainsKey("dialogwidth") && state.IntParameters.ContainsKey("dialogheight"))
 			{
@@ -1348,7 +1348,7 @@ namespace TorroNix.PropertiesManagement.Models
 						var path = (fpm.SystemItem as TorroNix.SystemItems.FolderItem)?.GotoPath;
 						if (path != null)
 						{
-							MelnoTec.DMS.ClientPlugin.API.GotoPath goTo = new MelnoTec.DMS.ClientPlugin.API.GotoPath();
+							TorroNix.GotoPath goTo = new TorroNix.GotoPath();
 							// The last path segment becomes the content path, so the explorer
 							// opens the parent and selects the new folder. For a path of three
 							// segments the first two form the structure path.

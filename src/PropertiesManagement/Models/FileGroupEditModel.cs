@@ -7,8 +7,6 @@ using MelnoTec.Common;
 using MelnoTec.DMS.Connection.Types;
 using MelnoTec.DMS.WebApi.Types;
 using TorroNix.Models;
-using TorroNix.Models.ObjectModels;
-using TorroNix.MultiLineColumnDialog;
 using TorroNix.PropertiesManagement.Models.ObjectModels;
 using TorroNix.SystemItems;
 using TorroNix.Views;

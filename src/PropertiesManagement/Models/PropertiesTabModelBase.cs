@@ -5,8 +5,6 @@ using System.IO;
 
 using DevExpress.Mvvm;
 
-using TorroNix.Core.MVVM;
-using TorroNix.Core.MVVM.Factories;
 using TorroNix.PropertiesManagement.Models.Editors;
 
 using MelnoTec.Common.Diag;

@@ -1,4 +1,3 @@
-using TorroNix.PropertiesManagement.Data;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -72,9 +72,10 @@ namespace MelnoTec.Common
 		/// <summary>The first <paramref name="fields"/> parts (1..4).</summary>
 		public string ToString(int fields) => ToString(Math.Max(1, Math.Min(4, fields)) - 1, fields);
 
-		/// <summary>At most <paramref name="maxFields"/> parts; trailing zero parts are left out down to the part <paramref name="minLevel"/> (see <see cref="Level"/>).</summary>
-		public string ToString(int minLevel, int maxFields)
+		/// <summary>At most <paramref name="what"/> parts; trailing zero parts are left out down to the part <paramref name="channel"/> (see <see cref="Level"/>).</summary>
+		public string ToString(int channel, int what)
 		{
+			int minLevel = channel, maxFields = what;
 			uint[] f = Fields;
 			int n = Math.Max(1, Math.Min(4, maxFields));
 			int min = Math.Max(1, Math.Min(n, minLevel + 1));

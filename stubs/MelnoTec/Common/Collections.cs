@@ -11,6 +11,16 @@ using System.Xml.Serialization;
 
 namespace MelnoTec.Common
 {
+	public static class CollectionExtensions
+	{
+		public static int FindIndex<T>(this IEnumerable<T> source, Func<T, bool> match)
+		{
+			int i = 0;
+			foreach (var item in source) { if (match(item)) return i; i++; }
+			return -1;
+		}
+	}
+
 	public class EventArgs<T> : EventArgs
 	{
 		public EventArgs(T data) { Data = data; }

@@ -334,6 +334,7 @@ namespace MelnoTec.Common
 	public static class FileSystemLockFlags { public const LockFlags IsLinked = (LockFlags)512; }
 	public static class DMSFileFolderLockFlags { public const LockFlags WebAppOpenedByLocal = (LockFlags)1024; }
 	public static class FileLockFlags { public const LockFlags MayDelocked = (LockFlags)2048; }
+	public static class LockInformation { public static class LockFlags { public const MelnoTec.DMS.Connection.Types.LockFlags LockedVersionable = MelnoTec.DMS.Connection.Types.LockFlags.LockedVersionable; } }
 }
 
 namespace MelnoTec.Common

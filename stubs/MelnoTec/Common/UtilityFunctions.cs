@@ -1,5 +1,6 @@
 // Stand-in for MelnoTec.Common.UtilityFunctions, LocalizedStrings, CommonConstants (maker's general helper functions).
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -33,6 +34,9 @@ namespace MelnoTec.Common
 
 		/// <summary>Equality of two strings where null and empty count as equal.</summary>
 		public static bool NullEmptyEquals(string a, string b) => string.IsNullOrEmpty(a) ? string.IsNullOrEmpty(b) : a == b;
+
+		/// <summary>Null and empty sequences are equal; otherwise the elements must be equal in order.</summary>
+		public static bool NullEmptyEquals<T>(IEnumerable<T> a, IEnumerable<T> b) => (a == null || !a.Any()) ? (b == null || !b.Any()) : b != null && a.SequenceEqual(b);
 
 		public static bool ToBool(this string value)
 		{

@@ -1,4 +1,3 @@
-using TorroNix.Particles;
 using TorroNix.PropertiesManagement.Models.Editors;
 using TorroNix.SystemItems;
 using MelnoTec.Common;
@@ -347,7 +346,7 @@ namespace TorroNix.PropertiesManagement.Models.ObjectModels
             inheritedCredRules = null;
 
             // The two out values returned with the rules are discarded.
-            var allCredRules = Connection.GetCredRules(Id, out _, out _);
+            var allCredRules = Connection.GetCredRules(Id, out var _, out var _);
             if (allCredRules != null)
             {
                 // When the service returns null, both lists stay null. This turns CredRules into

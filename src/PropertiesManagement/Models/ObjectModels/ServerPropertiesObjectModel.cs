@@ -1,4 +1,3 @@
-using TorroNix.PropertiesManagement.ViewModels;
 using TorroNix.SystemItems;
 using MelnoTec.DMS.Connection;
 using MelnoTec.DMS.Connection.Types;

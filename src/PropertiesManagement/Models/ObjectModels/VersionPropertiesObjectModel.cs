@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Windows.Media;
 using Atapi;
 using TorroNix.PropertiesManagement.Models.Editors;
-using TorroNix.PropertiesManagement.ViewModels.Controls;
 using TorroNix.SystemItems;
 using MelnoTec.Common;
 using MelnoTec.Common.GUI.Converters;

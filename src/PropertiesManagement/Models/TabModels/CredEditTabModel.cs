@@ -3,7 +3,6 @@ namespace TorroNix.PropertiesManagement.Models.TabModels
     #region Usings
 
     using TorroNix.Config;
-    using TorroNix.UserManagement_ViewModels;
 
     using MelnoTec.Common;
     using MelnoTec.DMS.ClientPlugin.API.Credentials;

@@ -1,4 +1,5 @@
 using System;
+using static MelnoTec.Common.tr;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;

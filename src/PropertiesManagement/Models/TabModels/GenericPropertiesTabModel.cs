@@ -1,4 +1,5 @@
 using System;
+using static MelnoTec.Common.tr;
 using System.Linq;
 using TorroNix.PropertiesManagement.Models.ObjectModels;
 using MelnoTec.Common;

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using MelnoTec.DMS.ClientPlugin.API;
 using MelnoTec.Common;
-using TorroNix.Search.Models;
 using TorroNix.PropertiesManagement.Models.ObjectModels;
 
 namespace TorroNix.PropertiesManagement.Models.TabModels

@@ -96,6 +96,11 @@ namespace MelnoTec.Common.WPF
 		{
 			lock (s_custom) return s_custom.TryGetValue(name ?? string.Empty, out var i) ? i : null;
 		}
+
+		public static string[] CustomIconNames
+		{
+			get { lock (s_custom) return s_custom.Keys.OrderBy(k => k).ToArray(); }
+		}
 	}
 
 	/// <summary>Plain WPF task dialog for a <see cref="SimpleTaskDialogModel"/> (set as DataContext): texts, one button per choice, optional check box.</summary>

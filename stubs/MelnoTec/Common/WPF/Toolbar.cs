@@ -30,6 +30,8 @@ namespace MelnoTec.Common.WPF.Toolbar
 		bool AlignRight { get; }
 		bool IsPermanent { get; }
 		string ToolTip { get; }
+		System.Collections.Generic.IEnumerable<IToolbarItem> SubItems { get; }
+		System.Collections.Generic.IEnumerable<string> AlternativeNames { get; }
 	}
 
 	/// <summary>Toolbar item with settable properties.</summary>
@@ -52,6 +54,8 @@ namespace MelnoTec.Common.WPF.Toolbar
 		public bool AlignRight { get; set; }
 		public bool IsPermanent { get; set; }
 		public string ToolTip { get; set; }
+		public System.Collections.Generic.IEnumerable<IToolbarItem> SubItems { get; set; }
+		public System.Collections.Generic.IEnumerable<string> AlternativeNames { get; set; } = new string[0];
 
 		private void Raise(string name) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
 	}

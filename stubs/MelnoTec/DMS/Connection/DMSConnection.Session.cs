@@ -76,6 +76,7 @@ namespace MelnoTec.DMS.Connection
 			var p = new List<string> { FAVORITES, OPEN_FAVORITES_FOLDER, FAVORITE_CHANGE_NOTIFICATIONS, RECENT_EDITS, SUPPORTS_LINKS, NEW_LINK_STYLE, DESTROY_ACTION,
 				EXTENDED_FOLDER_CONFIG, USER_AUTH_PW_CHANGE, PERMISSIONNAME_FAVORITE_GET_FAVORITES, PERMISSIONNAME_FAVORITE_SET_FAVORITES, NO_SMIME, NO_OAUTH_EMAIL,
 				NO_ELASTICSEARCH_SORTING, NO_VIRTUAL_GROUPS, NO_SUBFILES, NO_PUSH_SETTINGS };
+			p.Add("SALES"); // no licence: the local store is an unlicensed (sales) server, so a connection licenses no machine
 			string h = LocalStore.PluginConstant("HIERARCHICAL_EA");
 			if (h != null) p.Add(h);
 			if (admin) p.AddRange(new[] { ADMIN, MelnoTec.DMS.Connection.Collections.DMSPermissions.ManageFields, USER_MANAGEMENT, LOAD_USER_MGMT, ConnectionConfiguration.CONNECTION_ADMIN, ConnectionConfiguration.SERVER_INFO, ConnectionConfiguration.USER_READER });
@@ -89,7 +90,7 @@ namespace MelnoTec.DMS.Connection
 				Configuration = new ConnectionConfiguration
 				{
 					Permissions = Permissions(m_admin).ToArray(), Configuration = new Dictionary<string, string>(d.ConfigStrings),
-					ArchiveTimespans = d.Parameters.Timespans ?? new ArchiveTimespan[0], DefaultVersionIncrement = d.Parameters.DefaultVersionIncrement,
+					ArchiveTimespans = d.Parameters.Timespans ?? new ArchiveTimespan[0], DefaultVersionIncrement = d.Parameters.DefaultVersionIncrement?.ToString(3),
 					DisplayedVersionFields = d.Parameters.DisplayedVersionFields
 				};
 				MailConfiguration = d.Mail;

@@ -195,8 +195,8 @@ namespace MelnoTec.DMS.Connection
 			{
 				Id = n.Id, Name = n.Name, Parent = n.Parent, LinkTo = n.LinkTo, Timestamp = n.Timestamp, Lock = LockOf(d, n.Id),
 				Type = n.Type | (n.Type == FileSystemEntryType.File && d.Nodes.Values.Any(a => a.LinkTo == n.Id && !a.Deleted) ? FileSystemEntryType.LinkTarget : 0),
-				NumContainers = ch.Count(c => c.Type == FileSystemEntryType.Folder || c.Type == FileSystemEntryType.FolderLink || c.Type == FileSystemEntryType.FieldGroup),
-				NumChildren = ch.Count(c => c.Type == FileSystemEntryType.File || c.Type == FileSystemEntryType.FileLink || c.Type == FileSystemEntryType.Field)
+				NumContainers = (uint)ch.Count(c => c.Type == FileSystemEntryType.Folder || c.Type == FileSystemEntryType.FolderLink || c.Type == FileSystemEntryType.FieldGroup),
+				NumChildren = (uint)ch.Count(c => c.Type == FileSystemEntryType.File || c.Type == FileSystemEntryType.FileLink || c.Type == FileSystemEntryType.Field)
 			};
 		}
 
@@ -272,7 +272,7 @@ namespace MelnoTec.DMS.Connection
 				var p = Node(d, parent);
 				CheckName(d, p.Id, info.Name);
 				var n = new StoreNode { Id = NewId(d), Parent = p.Id, Name = info.Name, Type = FileSystemEntryType.Folder, Timestamp = DateTime.Now, Folder = info };
-				info.Created = info.Modified = DateTime.Now; info.CreatedBy = info.ModifiedBy = UserDisplayName;
+				info.Modified = info.Created = DateTime.Now; info.CreatedBy = info.ModifiedBy = UserDisplayName;
 				info.Fields = info.Fields ?? p.Folder?.Fields?.ToArray() ?? new FolderField[0];
 				foreach (var f in info.Fields) f.FolderId = n.Id;
 				d.Nodes[n.Id] = n;
@@ -310,7 +310,7 @@ namespace MelnoTec.DMS.Connection
 				n.File = new FileDataInfo
 				{
 					Created = importDates?.Created ?? now, Modified = importDates?.Modified ?? now, Imported = importDates?.Imported ?? now, Archived = importDates?.Archived,
-					CreatedBy = UserDisplayName, ModifiedBy = UserDisplayName, ImportedBy = UserDisplayName, GroupData = new GroupData[0], AttachmentData = new GroupData[0],
+					CreatedBy = string.IsNullOrEmpty(importDates?.CreatedBy) ? UserDisplayName : importDates.CreatedBy, ModifiedBy = string.IsNullOrEmpty(importDates?.ModifiedBy) ? UserDisplayName : importDates.ModifiedBy, ImportedBy = UserDisplayName, GroupData = new GroupData[0], AttachmentData = new GroupData[0],
 					FieldData = (metadata ?? new FieldData[0]).Select(a => new FieldData { FieldId = a.FieldId, Data = a.Data, FileId = n.Id, Flags = a.Flags }).ToArray()
 				};
 				StoreContent(n, src);
@@ -370,7 +370,7 @@ namespace MelnoTec.DMS.Connection
 			Notify(DMSItemNotification.NotificationType.Modified, info.Id, null);
 		}
 
-		public void DownloadToStream(IProgressStatus progress, string fileId, string version, Stream stream, string hash, bool reloadHash)
+		public void DownloadToStream(IProgressStatus progress, string fileId, string version, Stream stream, byte[] hash, bool reloadHash)
 		{
 			CheckSession();
 			string path = Read(d =>
@@ -383,6 +383,7 @@ namespace MelnoTec.DMS.Connection
 			});
 			if (!File.Exists(path)) throw new DMSException(RequestResultType.NotFound, -1, tr._("Content of '{0}' not found.", fileId));
 			using (var fs = File.OpenRead(path)) fs.CopyTo(stream);
+			if (stream is PipeStream) stream.Close();
 		}
 
 		public VersionInfo[] GetVersions(string[] fileIds, bool withMetadata)

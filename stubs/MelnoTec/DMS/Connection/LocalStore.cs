@@ -47,7 +47,7 @@ namespace MelnoTec.DMS.Connection
 		public Dictionary<string, string> ConfigStrings = new Dictionary<string, string>();
 		public List<ConfigurationPart> ConfigParts = new List<ConfigurationPart>();
 		public MailConnectionConfiguration Mail = new MailConnectionConfiguration();
-		public DmsParameters Parameters = new DmsParameters { DefaultVersionIncrement = "0.1.0", DisplayedVersionFields = 2, Timespans = new ArchiveTimespan[0] };
+		public DmsParameters Parameters = new DmsParameters { DefaultVersionIncrement = new MelnoTec.Common.CKVersion(0, 1, 0, 0), DisplayedVersionFields = 2, Timespans = new ArchiveTimespan[0] };
 		public Dictionary<string, CredRule[]> Rules = new Dictionary<string, CredRule[]>();
 		public Dictionary<string, bool> StopInheritance = new Dictionary<string, bool>();
 		public List<SavedLogin> SavedLogins = new List<SavedLogin>();

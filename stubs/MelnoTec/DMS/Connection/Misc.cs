@@ -196,6 +196,12 @@ namespace MelnoTec.DMS.Connection
 		public void Dispose() => Release();
 	}
 
+	public class ConfigurationPart
+	{
+		public string GroupId { get; set; }
+		public ConfigurationPartConfig[] Configs { get; set; } = new ConfigurationPartConfig[0];
+	}
+
 	public class ConfigurationPartConfig
 	{
 		public string DisplayName { get; set; }

@@ -46,7 +46,7 @@ namespace MelnoTec.DMS.Connection.Types
 		public string SubfileVersion { get; set; }
 		public SubfileFlags Flags { get; set; }
 		public string LastName { get; set; }
-		public bool Deleted { get; set; }
+		public DateTime? Deleted { get; set; }
 		public string DeletedBy { get; set; }
 		public string DeletedOnBehalfOf { get; set; }
 	}
@@ -70,8 +70,8 @@ namespace MelnoTec.DMS.Connection.Types
 		public FileSystemEntryType Type { get; set; }
 		public LockInfo Lock { get; set; }
 		public string LinkTo { get; set; }
-		public int NumChildren { get; set; }
-		public int NumContainers { get; set; }
+		public uint NumChildren { get; set; }
+		public uint NumContainers { get; set; }
 		public DateTime Timestamp { get; set; }
 	}
 
@@ -107,7 +107,7 @@ namespace MelnoTec.DMS.Connection.Types
 		public DateTime Created { get; set; }
 		public string CreatedBy { get; set; }
 		public string CreatedOnBehalfOf { get; set; }
-		public DateTime Modified { get; set; }
+		public DateTime? Modified { get; set; }
 		public string ModifiedBy { get; set; }
 		public string ModifiedOnBehalfOf { get; set; }
 		public DateTime? Imported { get; set; }
@@ -121,9 +121,9 @@ namespace MelnoTec.DMS.Connection.Types
 		public long Size { get; set; }
 		public string Hash { get; set; }
 		public bool AccessDenied { get; set; }
-		public Dictionary<string, string> AdditionalInformation { get; set; }
+		public string AdditionalInformation { get; set; }
 		public Credential[] Credentials { get; set; }
-		public string GetMaxVersion() => MaxVersion;
+		public MelnoTec.Common.CKVersion GetMaxVersion() => new MelnoTec.Common.CKVersion(MaxVersion);
 	}
 
 	public class FolderInfo
@@ -140,7 +140,7 @@ namespace MelnoTec.DMS.Connection.Types
 		public DateTime Created { get; set; }
 		public string CreatedBy { get; set; }
 		public string CreatedOnBehalfOf { get; set; }
-		public DateTime Modified { get; set; }
+		public DateTime? Modified { get; set; }
 		public string ModifiedBy { get; set; }
 		public string ModifiedOnBehalfOf { get; set; }
 		public Credential[] Credentials { get; set; }
@@ -150,13 +150,8 @@ namespace MelnoTec.DMS.Connection.Types
 		public Dictionary<string, string> Configuration { get; set; } = new Dictionary<string, string>();
 		public string GetFilenameRegex() => Configuration != null && Configuration.TryGetValue("FilenameRegex", out var r) ? r : null;
 		public void SetFilenameRegex(string regex) { (Configuration ??= new Dictionary<string, string>())["FilenameRegex"] = regex; }
-		public Dictionary<string, string> GetColumnStates()
-		{
-			var d = new Dictionary<string, string>();
-			if (Configuration != null) foreach (var kv in Configuration) if (kv.Key.StartsWith("Column.")) d[kv.Key.Substring(7)] = kv.Value;
-			return d;
-		}
-		public void SetColumnState(KeyValuePair<string, string> state) { (Configuration ??= new Dictionary<string, string>())["Column." + state.Key] = state.Value; }
+		internal MelnoTec.DMS.ColumnStates GetColumnStates() => Configuration != null && Configuration.TryGetValue("ColumnStates", out var c) && !string.IsNullOrEmpty(c) ? Newtonsoft.Json.JsonConvert.DeserializeObject<MelnoTec.DMS.ColumnStates>(c) : null;
+		internal void SetColumnState(MelnoTec.DMS.ColumnStates state) { (Configuration ??= new Dictionary<string, string>())["ColumnStates"] = state == null ? null : Newtonsoft.Json.JsonConvert.SerializeObject(state); }
 	}
 
 	public class MetaField
@@ -269,14 +264,14 @@ namespace MelnoTec.DMS.Connection.Types
 		public uint MinLength { get; set; }
 		public uint MaxLength { get; set; }
 		public uint MinCharTypes { get; set; }
-		public ulong MinLifetime { get; set; }
-		public ulong MaxLifetime { get; set; }
+		public uint MinLifetime { get; set; }
+		public uint MaxLifetime { get; set; }
 		public uint CompareLastPasswords { get; set; }
 		public uint CompareDictionaryLength { get; set; }
 		public uint CompareUserDataLenth { get; set; }
 		public uint MaxFailedAttemps { get; set; }
-		public ulong LockoutDuration { get; set; }
-		public ulong LockoutObservationWindow { get; set; }
+		public uint LockoutDuration { get; set; }
+		public uint LockoutObservationWindow { get; set; }
 	}
 
 	public class ArchiveTimespan
@@ -307,15 +302,9 @@ namespace MelnoTec.DMS.Connection.Types
 
 	public class DmsParameters
 	{
-		public string DefaultVersionIncrement { get; set; }
+		public MelnoTec.Common.CKVersion DefaultVersionIncrement { get; set; }
 		public int DisplayedVersionFields { get; set; }
 		public ArchiveTimespan[] Timespans { get; set; }
-	}
-
-	public class ConfigurationPart
-	{
-		public string GroupId { get; set; }
-		public MelnoTec.DMS.Connection.ConfigurationPartConfig[] Configs { get; set; } = new MelnoTec.DMS.Connection.ConfigurationPartConfig[0];
 	}
 
 	public class ImpersonalisationToken
@@ -347,6 +336,17 @@ namespace MelnoTec.DMS.Connection.Types
 		public string PrivateKeyPem { get; set; }
 		public bool CertKeyPemSet { get; set; }
 		public bool PrivateKeyPemSet { get; set; }
+		private System.Security.Cryptography.X509Certificates.X509Certificate2 Cert
+		{
+			get
+			{
+				var m = System.Text.RegularExpressions.Regex.Match(CertPem ?? "", "-----BEGIN CERTIFICATE-----(.*?)-----END CERTIFICATE-----", System.Text.RegularExpressions.RegexOptions.Singleline);
+				try { return m.Success ? new System.Security.Cryptography.X509Certificates.X509Certificate2(System.Convert.FromBase64String(m.Groups[1].Value.Trim())) : null; } catch (Exception) { return null; }
+			}
+		}
+		public string Thumbprint => Cert?.Thumbprint;
+		public string Subject => Cert?.Subject;
+		public DateTime? NotAfter => Cert?.NotAfter;
 	}
 
 	public class SmtpServerConfiguration
@@ -402,8 +402,8 @@ namespace MelnoTec.DMS.Connection.Types
 	{
 		public string Id { get; set; }
 		public string DeviceDisplay { get; set; }
-		public DateTime FirstLogin { get; set; }
-		public DateTime LastLogin { get; set; }
+		public DateTime? FirstLogin { get; set; }
+		public DateTime? LastLogin { get; set; }
 		public SavedLoginState State { get; set; }
 	}
 
@@ -429,8 +429,10 @@ namespace MelnoTec.DMS.Connection.Types
 		public DateTime? Modified { get; set; }
 		public DateTime? Imported { get; set; }
 		public DateTime? Archived { get; set; }
-		public static FileImportDates Create(DateTime? created, DateTime? modified, DateTime? imported, DateTime? archived)
-			=> created == null && modified == null && imported == null && archived == null ? null : new FileImportDates { Created = created, Modified = modified, Imported = imported, Archived = archived };
+		public string CreatedBy { get; set; }
+		public string ModifiedBy { get; set; }
+		public static FileImportDates Create(DateTime? created, string createdBy, DateTime? modified, string modifiedBy)
+			=> new FileImportDates { Created = created, CreatedBy = createdBy, Modified = modified, ModifiedBy = modifiedBy };
 	}
 
 	public static class LoginParameter { public const string TestLogin = "TestLogin"; }

@@ -44,7 +44,7 @@ namespace MelnoTec.DMS.PAC
 		public string Id => m_connection.PacId;
 		public string Description => m_connection.PacDescription;
 		public string Project => m_connection.PacProject;
-		public string DefaultVersionIncrement => m_connection.PacParameters?.DefaultVersionIncrement;
+		public string DefaultVersionIncrement => m_connection.PacParameters?.DefaultVersionIncrement?.ToString(3);
 		public int DisplayedVersionFields => m_connection.PacParameters?.DisplayedVersionFields ?? 0;
 
 		public PacArchiveTimespan[] ArchiveTimespans => m_connection.PacParameters?.Timespans?
@@ -59,7 +59,7 @@ namespace MelnoTec.DMS.PAC
 			var old = m_connection.PacParameters;
 			m_connection.PacParameters = new DmsParameters
 			{
-				DefaultVersionIncrement = configuration.DefaultVersionIncrement ?? old?.DefaultVersionIncrement,
+				DefaultVersionIncrement = configuration.DefaultVersionIncrement != null ? new CKVersion(configuration.DefaultVersionIncrement) : old?.DefaultVersionIncrement,
 				DisplayedVersionFields = configuration.DisplayedVersionFields ?? old?.DisplayedVersionFields ?? 0,
 				Timespans = configuration.ArchiveTimespans?.Select(t => new ArchiveTimespan { Name = t.Name, Years = t.Years, Months = t.Months, Days = t.Days }).ToArray() ?? old?.Timespans
 			};

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace MelnoTec.DMS.ClientPlugin.API.Credentials
 {
-	public interface ICredentialObject
+	public interface ICredentialObject : System.IComparable<ICredentialObject>
 	{
 		string Id { get; }
 		CredentialObjectType Type { get; }

@@ -36,8 +36,7 @@ namespace MelnoTec.DMS.ClientPlugin.API
 
 	public enum PluginConfigItemValueType { String, Boolean }
 
-	[Flags]
-	public enum GroupFlags { None = 0, ConfigMode = 1 }
+	public static class GroupFlags { public const MelnoTec.DMS.Connection.Types.LockFlags ConfigMode = (MelnoTec.DMS.Connection.Types.LockFlags)16384; }
 }
 
 namespace MelnoTec.DMS.ClientPlugin.API.Credentials

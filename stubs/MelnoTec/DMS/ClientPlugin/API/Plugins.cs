@@ -208,9 +208,9 @@ namespace MelnoTec.DMS.ClientPlugin.API
 
 	public interface IPluginStatusItemWithProgress : IPluginStatusItem
 	{
-		double CurrentValue { get; }
-		double MinValue { get; }
-		double MaxValue { get; }
+		int CurrentValue { get; }
+		int MinValue { get; }
+		int MaxValue { get; }
 	}
 
 	public interface IConnectionNotification

@@ -10,7 +10,7 @@ namespace MelnoTec.DMS.ClientPlugin.API
 	public interface IPreviewController
 	{
 		UIElement Control { get; }
-		string InfoText { get; }
+		string InfoText { get; set; }
 		bool AlwaysShowDocumentTabHeader { get; set; }
 		IList<IPreviewItemCollection> PreviewItems { get; }
 		IPreviewItemCollection SelectedItem { get; set; }
@@ -23,7 +23,7 @@ namespace MelnoTec.DMS.ClientPlugin.API
 
 	public interface IPreviewItemCollection : IDisposable
 	{
-		string Name { get; }
+		string Name { get; set; }
 		bool Visible { get; set; }
 		IList<IPreviewItem> Items { get; }
 	}

@@ -26,6 +26,7 @@ namespace MelnoTec.DMS.ClientPlugin.Base.Credentials
 		public virtual bool IsEverybody => false;
 		public string Description => DescriptionString;
 		public virtual string DisplayName => string.IsNullOrEmpty(DescriptionString) ? Name : DescriptionString;
+		public virtual int CompareTo(ICredentialObject other) => other == null ? 1 : Type != other.Type ? Type.CompareTo(other.Type) : string.CompareOrdinal(Id, other.Id);
 	}
 
 	public class CredentialInfo : ICredentialInfo
