@@ -132,6 +132,12 @@ namespace TorroNix
                 JobCanceled();
                 return false;
             }
+            catch (DMSException ex) when (ex.Type == RequestResultType.NotFound && !canceled)
+            {
+                // The server no longer knows the job: it has ended and its notifications are gone.
+                JobFinished(new Dictionary<string, string>());
+                return true;
+            }
             catch (DMSException ex)
             {
                 JobError(ex);

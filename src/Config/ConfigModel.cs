@@ -308,7 +308,7 @@ namespace TorroNix.Config
         /// Prompts about unsaved changes on the node; returns false when the user cancels or saving
         /// fails, meaning the caller must not leave the node.
         /// </summary>
-        public bool AskForSave(ConfigTreeItemBase item, bool inShutdown)
+        public bool AskForSave(ConfigTreeItemBase item, bool inShutdown = false)
         {
             var result = true;
 
@@ -482,7 +482,7 @@ namespace TorroNix.Config
                 var item = new ServerConfigItem(this, connection);
                 this.RootItem.ChildItems.Add(item);
                 // Forced update so the new entry shows current data right away.
-                item.Update(force: true);
+                item.Update(true);
 
                 var cloudConnections = new List<SystemConnection>(ConnectionManager.GetCloudConnections());
                 var serverConnections = new List<SystemConnection>(ConnectionManager.GetServers());

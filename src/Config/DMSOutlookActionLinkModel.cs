@@ -61,11 +61,11 @@ namespace TorroNix.Config
                         return;
                     }
 
-                    foreach (var field in Fields)
+                    foreach (var @field in Fields)
                     {
-                        if (FieldData.ContainsKey(field.FieldInfo.FieldName))
+                        if (FieldData.ContainsKey(@field.FieldInfo.FieldName))
                         {
-                            FieldData.Remove(field.FieldInfo.FieldName);
+                            FieldData.Remove(@field.FieldInfo.FieldName);
                         }
                     }
                 }
@@ -117,11 +117,11 @@ namespace TorroNix.Config
                 {
                     if (HelperService?.Invoke()?.ShowMessage(tr._("Do you want to keep the values of the default mail fields?"), tr._("Default mail fields"), MessageButton.YesNo) != MessageResult.Yes)
                     {
-                        foreach (var field in m_DefaultMailMetaDataFields)
+                        foreach (var @field in m_DefaultMailMetaDataFields)
                         {
-                            if (FieldData.ContainsKey(field.Id))
+                            if (FieldData.ContainsKey(@field.Id))
                             {
-                                FieldData.Remove(field.Id);
+                                FieldData.Remove(@field.Id);
                             }
                         }
                     }
@@ -505,7 +505,7 @@ namespace TorroNix.Config
         private void PerformSelectFolderCommand()
         {
             var fileDialog = new FileDialog("Destination folder");
-            using var openFileDialogModel = new OpenFileDialogModel(fileDialog.Window, Connection, isDestinationSelection: true, isSearchDialog: false) { MultiSelection = false };
+            using var openFileDialogModel = new OpenFileDialogModel(fileDialog.Window, Connection, true, false) { MultiSelection = false };
             var res = FileDialog.Show(new WpfParentWindow(HelperService?.Invoke()?.CurrentWindow), fileDialog, openFileDialogModel);
             if (res == true)
             {

@@ -12,6 +12,8 @@ namespace TorroNix.Config
     /// </summary>
     internal class IniConfigValue<T> : FileConfigValue<T>
     {
+        // Ini key (per section) listing the keys the user has set explicitly, as a JSON array.
+        private const string CONF_USER_CONFIGURED = "UserConfigured";
         private IniConfig m_config;
         private string m_iniSection;
         private string m_iniKey;

@@ -125,7 +125,7 @@ namespace TorroNix.Config
         public void AddOutlookAction()
         {
             var dlg = new FileDialog(DmsResources.Template_ChooseAction);
-            using (var openFileDialogModel = new TorroNix.Models.OpenFileDialogModel(dlg.Window, Connection, isSelectableItem: true, canDragItem: false) { MultiSelection = false })
+            using (var openFileDialogModel = new TorroNix.Models.OpenFileDialogModel(dlg.Window, Connection, true, false) { MultiSelection = false })
             {
                 if (FileDialog.Show(new WpfParentWindow(m_HelperService?.Invoke()?.CurrentWindow), dlg, openFileDialogModel) == true)
                 {
@@ -166,7 +166,7 @@ namespace TorroNix.Config
         public void AddOfficeAction()
         {
             var dlg = new FileDialog(DmsResources.Template_ChooseAction);
-            using (var openFileDialogModel = new TorroNix.Models.OpenFileDialogModel(dlg.Window, Connection, isSelectableItem: true, canDragItem: false) { MultiSelection = false })
+            using (var openFileDialogModel = new TorroNix.Models.OpenFileDialogModel(dlg.Window, Connection, true, false) { MultiSelection = false })
             {
                 if (FileDialog.Show(new WpfParentWindow(m_HelperService?.Invoke()?.CurrentWindow), dlg, openFileDialogModel) == true)
                 {

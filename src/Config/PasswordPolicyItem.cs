@@ -75,7 +75,7 @@ namespace TorroNix.Config
             {
                 // Stops when disconnected or when the user declines to save; otherwise unsaved
                 // edits are rolled back before the parent re-acquires the lock.
-                if (!Connection.Connected || !Model.AskForSave(this, suppressException: false))
+                if (!Connection.Connected || !Model.AskForSave(this, false))
                 {
                     return; // no changes (allowed to) made
                 }

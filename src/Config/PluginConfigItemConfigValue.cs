@@ -14,6 +14,13 @@ namespace TorroNix.Config
 
         public IPluginConfigItem Item => m_item;
 
+        // The plugin item's current value is the starting (and default) value.
+        public PluginConfigItemConfigValue(ConfigGroup parent, IPluginConfigItem item, IConfigValueConverter<T> valConv)
+            : base(parent, nameof(IPluginConfigItem.Value), item?.Value is T value ? value : default(T), valConv)
+        {
+            m_item = item;
+        }
+
         internal override void LoadValue()
         {
             try

@@ -179,7 +179,7 @@ namespace TorroNix.Config
                     // is not left on the server.
                     PerformReleaseLock();
                     var dex = ex as DMSException;
-                    if (dex != null && dex.Type == Connection.Types.RequestResultType.NotAuthorized)
+                    if (dex != null && dex.Type == MelnoTec.DMS.Connection.Types.RequestResultType.NotAuthorized)
                     {
                         ShowError(tr._("You don't have permission to change the authorization database.\n\n({0})", dex.SubMessage));
                     }

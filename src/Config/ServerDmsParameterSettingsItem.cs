@@ -267,7 +267,7 @@ namespace TorroNix.Config
                 {
                     PerformReleaseLock();
                     var dex = ex as DMSException;
-                    if (dex != null && dex.Type == Connection.Types.RequestResultType.NotAuthorized)
+                    if (dex != null && dex.Type == MelnoTec.DMS.Connection.Types.RequestResultType.NotAuthorized)
                     {
                         ShowError(tr._("You don't have permission to change the authorization database.\n\n({0})", dex.SubMessage));
                     }

@@ -189,7 +189,7 @@ namespace TorroNix.Config
                 // A change of lock or read-only state can change the item's name and icon, so both
                 // are re-read on the UI thread.
                 case nameof(ConfigTreeItemBase.HasLock):
-                case nameof(ConfigTreeItemBase.IsReadOnly):
+                case "IsReadOnly":
                     {
                         if (!HelperService?.ThreadDispatcher.CheckAccess() ?? false)
                             HelperService.ThreadDispatcher.BeginInvoke(new System.Action(() =>

@@ -9,7 +9,7 @@ namespace TorroNix.Config
     /// </summary>
     internal class SmtpPreset : MailServerSettings
     {
-        public SmtpPreset(MailSettingsModel parent, string displayName, string name) : base(parent, name, readOnly: true)
+        public SmtpPreset(MailSettingsModel parent, string displayName, string name) : base(parent, name, fromServer: true)
         {
             // A blank or whitespace display name falls back to a generated one.
             DisplayName = !String.IsNullOrWhiteSpace(displayName) ? displayName : CreateDisplayName();

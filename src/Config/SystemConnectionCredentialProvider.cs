@@ -228,7 +228,7 @@ namespace TorroNix.Config
                         Object = new CredObject()
                         {
                             Id = rule.Object.Id,
-                            Type = rule.Object.Type,
+                            Type = ToCredObjectType(rule.Object.Type),
                             Name = rule.Object.Name,
                             Description = rule.Object.Description,
                             Login = rule.Object.Login
@@ -242,6 +242,21 @@ namespace TorroNix.Config
 
             // This is called even when rules is null, and then an empty array is sent.
             connection.SaveServerRules(newRules.ToArray());
+        }
+
+        /// <summary>
+        /// The server's object type for a permission object type (the reverse of CredObjectWrapper.Type).
+        /// </summary>
+        internal static MelnoTec.DMS.Connection.Types.CredObjectType ToCredObjectType(CredentialObjectType type)
+        {
+            switch (type)
+            {
+                case CredentialObjectType.User: return MelnoTec.DMS.Connection.Types.CredObjectType.User;
+                case CredentialObjectType.Group: return MelnoTec.DMS.Connection.Types.CredObjectType.Group;
+                case CredentialObjectType.Mode: return MelnoTec.DMS.Connection.Types.CredObjectType.Mode;
+                case CredentialObjectType.Theme: return MelnoTec.DMS.Connection.Types.CredObjectType.Theme;
+                default: return MelnoTec.DMS.Connection.Types.CredObjectType.unknown;
+            }
         }
 
         /// <summary>

@@ -287,9 +287,6 @@ namespace TorroNix.Config
           break;
         // Not possible / know for this scenario
         case MessageBoxResult.None:
-        case MessageBoxResult.Abort:
-        case MessageBoxResult.Retry:
-        case MessageBoxResult.Ignore:
         default:
           break;
       }

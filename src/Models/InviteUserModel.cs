@@ -372,6 +372,20 @@ namespace TorroNix.Models
         }
 
         /// <summary>
+        /// Rights the invited user gets in the home folder: reading always, with AllowWriteAccess also
+        /// the editor rights (create, edit, version, rename, delete, move, copy, check out).
+        /// </summary>
+        private Credential[] GetAllowedCredentials()
+        {
+            var creds = new System.Collections.Generic.List<Credential> { Credential.Read, Credential.OPEN, Credential.READ_INFO, Credential.READ_FILE };
+            if (AllowWriteAccess)
+                creds.AddRange(new[] { Credential.Write, Credential.Create, Credential.CreateFilesFolders, Credential.ModifyContent, Credential.EditItem,
+                    Credential.CreateVersion, Credential.UPDATE, Credential.UPDATE_NAME, Credential.RenameDeleteFilesFolders, Credential.DELETE_FILE,
+                    Credential.DELETE_FOLDER, Credential.MoveHere, Credential.CopyFilesFolders, Credential.Check_Out });
+            return creds.ToArray();
+        }
+
+        /// <summary>
         /// Setzt die Credentials innerhalb des Home-Directory, auf die Bearbeiter-Rolle für authentifizierte Benutzer. 
         /// </summary>
         /// <param name="userId">Die ID des Benutzers</param>

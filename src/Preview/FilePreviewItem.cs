@@ -31,6 +31,11 @@ namespace TorroNix.Preview
             InitModel();
         }
 
+        // The item's name names the preview.
+        public FilePreviewItem(PreviewController c, BaseItem item) : this(c, item?.Name, item)
+        {
+        }
+
         public FilePreviewItem(PreviewController c, String itemName) : base(c, itemName)
         {
             InitModel();

@@ -24,6 +24,12 @@ namespace TorroNix.Preview
         }
 
         
+        // A word drawn in one fixed colour.
+        public HighlightWord(string content, Color color, bool exactMatch = false, bool infixes = true)
+            : this(content, w => color, exactMatch, infixes)
+        {
+        }
+
         public String Content => m_content;        
 
 

@@ -115,7 +115,7 @@ namespace TorroNix.SystemItems
 		/// </summary>
 		private IconOverlay m_loadFailedOverlay = new IconOverlay
 		{
-			IconName = Icon.LoadFailed,
+			IconName = IconNames.OverlayLoadFailed,
 			IsVisible = false
 		};
 

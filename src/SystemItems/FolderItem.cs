@@ -460,7 +460,7 @@ namespace TorroNix.SystemItems
         {
             get
             {
-                if (m_info == null)
+                if (this.m_info == null)
                     UpdateInfo(false);
                 var m_info = this.m_info;
                 if (m_info == null)

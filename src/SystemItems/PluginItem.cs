@@ -26,6 +26,20 @@ namespace TorroNix.SystemItems
 
         private bool disposed = false;
 
+        public PluginItem(SystemConnection conn, string pluginName, ISystemItem item)
+            : base(conn, item.Id)
+        {
+            m_item = item;
+            PluginName = pluginName;
+            NumChildren = (uint)Math.Max(0, item.NumChildren);
+            NumContainers = (uint)Math.Max(0, item.NumContainers);
+            IconName = item.IconName;
+            if (item.Icon != null)
+                UpdateIconImage();
+            LoadFailed = item.LoadFailed;
+            item.PropertyChanged += OnPropertyChanged;
+        }
+
         /// <summary>
         /// Unsubscribing from the plugin item only on explicit disposal keeps a live subscription
         /// from holding this item alive after it leaves the tree.

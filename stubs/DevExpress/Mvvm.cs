@@ -51,6 +51,7 @@ namespace DevExpress.Mvvm
 
 		protected void RaisePropertyChanged([CallerMemberName] string propertyName = null) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 		protected void RaisePropertyChanged<T>(Expression<Func<T>> expression) => RaisePropertyChanged(GetPropertyName(expression));
+		protected void RaisePropertiesChanged<T>(Expression<Func<T>> expression) => RaisePropertyChanged(GetPropertyName(expression));
 		protected void RaisePropertiesChanged(params string[] propertyNames)
 		{
 			if (propertyNames == null || propertyNames.Length == 0)

@@ -23,6 +23,7 @@ namespace TorroNix.Tests
 		{
 			var sc = MiscTestEnv.Connect();
 			FileItem item = MiscTestEnv.Upload(sc, "Rechnung.pdf", "%PDF-1.4 invoice", MiscTestEnv.Invoice());
+			string before = item.MaxVersion.ToString();
 			var exporter = new DatevExporter(sc);
 			BgJobs.DoDatevExport(null, new List<BaseItem> { item }, exporter);
 			string zipFile = Path.Combine(MiscTestEnv.NewDir(), "export.zip");
@@ -31,17 +32,17 @@ namespace TorroNix.Tests
 
 			using (ZipFile zip = ZipFile.Read(zipFile))
 			{
-				string Text(ZipEntry e) { using (var ms = new MemoryStream()) { e.Extract(ms); return Encoding.UTF8.GetString(ms.ToArray()); } }
-				XElement index = XDocument.Parse(Text(zip["EXTF_Buchungsstapel.xml"])).Root;
+				MemoryStream Read(string name) { var ms = new MemoryStream(); zip[name].Extract(ms); ms.Position = 0; return ms; }
+				XElement index = XDocument.Load(Read("EXTF_Buchungsstapel.xml")).Root;
 				XElement doc = index.Descendants(Index + "document").Single();
 				Assert.Equal("1", index.Descendants(Index + "documentCount").Single().Value);
 				Assert.Equal("RE-4711", (string)doc.Attribute("invoiceId"));
 				Assert.Equal("2024", (string)doc.Attribute("bookingPeriod"));
 				string ledgerName = doc.Element(Index + "ledger").Value, fileName = doc.Element(Index + "file").Value;
 				Assert.StartsWith("RE-4711_" + item.Id + "_", ledgerName);
-				Assert.Equal("%PDF-1.4 invoice", Text(zip[fileName]));
+				Assert.Equal("%PDF-1.4 invoice", Encoding.UTF8.GetString(Read(fileName).ToArray()));
 
-				XElement consolidate = XDocument.Parse(Text(zip[ledgerName])).Root.Element(Ledger + "consolidate");
+				XElement consolidate = XDocument.Load(Read(ledgerName)).Root.Element(Ledger + "consolidate");
 				Assert.Equal("119.00", (string)consolidate.Attribute("consolidatedAmount"));
 				Assert.Equal("EUR", (string)consolidate.Attribute("consolidatedCurrencyCode"));
 				var parts = consolidate.Elements(Ledger + "accountsPayableLedger").ToList();
@@ -53,8 +54,18 @@ namespace TorroNix.Tests
 			// the exported document gets a new version carrying today's export date
 			var after = (FileItem)sc.GetItem(item.Id);
 			after.UpdateInfo(false);
-			Assert.True(after.MaxVersion.IsHigher(item.MaxVersion));
+			Assert.True(after.MaxVersion.IsHigher(new CKVersion(before)), before + " -> " + after.MaxVersion);
 			Assert.Equal(DateTime.Now.ToString("dd.MM.yyyy"), after.DataInfo.FieldData.Single(f => f.FieldId == SystemDef.DATEV_FIELD).Data);
+		}
+
+		[Fact]
+		public void DatevOnlineStandInReportsNoConnectionAndOffersConnect()
+		{
+			var model = new TorroNix.DatevExport.Config.DatevManagerModel(true, false, new TokenSafe(true));
+			Assert.Equal(tr._("Nicht Aktiv"), model.Status);
+			Assert.Equal(string.Empty, model.AuthenticatedAs);
+			Assert.True(model.CanConnect());
+			Assert.False(model.CanRevoke());
 		}
 	}
 }

@@ -81,7 +81,7 @@ namespace TorroNix.FieldManagement.Models
 			m_ViewMode = viewMode;
 			m_connection = connection;
 			Window = parentWindow;
-			RootItem = connection.GetItem(SystemItemType.Root);
+			RootItem = connection.FieldRootItem;
 			// Without the ManageFields permission all editing commands are disabled, but selecting
 			// fields still works.
 			ReadOnly = !Helper.HasPermission(connection.Configuration, DMSPermissions.ManageFields);

@@ -19,6 +19,7 @@ using DevExpress.Mvvm;
 using DevExpress.Mvvm.DataAnnotations;
 using DevExpress.Mvvm.Native;
 using ExtProgressWin;
+using MelnoTec.SME.GUI.Progress;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -1494,7 +1495,7 @@ namespace TorroNix.FileView.Models
                 }
                 if (tmpState != null)
                 {
-                    if (tmpState.Columns?.Any(a => a.SortOrder != ColumnSortOrder.None) == true)
+                    if (tmpState.Columns?.Any(a => a.SortOrder != MelnoTec.DMS.ColumnSortOrder.None) == true)
                     {
                         return tmpState;
                     }

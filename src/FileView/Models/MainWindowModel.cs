@@ -151,9 +151,9 @@ namespace TorroNix.FileView.Models
 		}
 
 		public MainWindowModel(IAppParentWindow pwin)
-			: base(pwin, new SystemRootItem(null), isActiveModel: true)
+			: base(pwin, new SystemRootItem(null), true)
 		{
-			m_actionToolbar = new FSActionToolbarModel(readonlyMode: false, notificationsMode: false);
+			m_actionToolbar = new FSActionToolbarModel(false, false);
 			m_actionToolbar.FileSystemView = this;
 			m_searchModels = new Dictionary<SystemConnection, SearchViewModel>();
 			Title = "MelveVo " + Application.Current.Resources["VersionString"];

@@ -2003,7 +2003,7 @@ namespace TorroNix.FileView.Models
             ObservableCollection<GridColumn> columns = new ObservableCollection<GridColumn>()
             {
                 new GridColumn() { Header = "", FieldName = GridColumn.columnSettingsFieldName, ColumnType = ColumnType.ColumnSettings, Index = i++, Width = 24, SortMode = DevExpress.XtraGrid.ColumnSortMode.Default},
-                m_nameColumn = new GridColumn() { Header = tr._("Name"), FieldName = "Name", ColumnType = ColumnType.Name, Index = i++, Width = 220, SearchColumnName = "%1" },
+                (m_nameColumn = new GridColumn() { Header = tr._("Name"), FieldName = "Name", ColumnType = ColumnType.Name, Index = i++, Width = 220, SearchColumnName = "%1" }),
             };
 
             m_StdColumns.Add(new GridColumn() { Header = tr._("Location"), FieldName = "Filepath", ColumnType = ColumnType.Default, Index = i++, Width = 200, SearchColumnName = "$" });

@@ -162,7 +162,7 @@ namespace TorroNix.FileView.Views
         /// children. A parent token is linked in so that cancelling the parent load also stops this
         /// one.
         /// </summary>
-        public async Task ReloadChildren(CancellationToken? parentToken)
+        public async Task ReloadChildren(CancellationToken? parentToken = null)
         {
             m_cancelSource?.Cancel();
             IsLoading = true;

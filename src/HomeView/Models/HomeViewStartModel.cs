@@ -737,7 +737,7 @@ namespace TorroNix.HomeView.Models
 
         public static MenuItemBase GetDocumentationItem()
         {
-            var startToolbox = new MelnoTec.DMS.ClientPlugin.Base.MenuItemBase(nameof(startToolbox), tr._("Help"));
+            var startToolbox = new MelnoTec.DMS.ClientPlugin.Base.MenuItemBase("startToolbox", tr._("Help"));
             startToolbox.IconName = $"/{ApplicationResources.AssemblyName};{ApplicationResources.IconsFolderName};{ApplicationResources.HelpIconFileName}";
             startToolbox.SubItems = new ObservableCollection<IMenuItem>();
             // The high sort index places Help after the other entries wherever sorting is applied.
@@ -798,7 +798,7 @@ namespace TorroNix.HomeView.Models
                 // adds the update entry to that instance.
                 Action updateFound = () =>
                 {
-                    var item = new MenuItemBase(nameof(item), tr._("Update available!"));
+                    var item = new MenuItemBase("item", tr._("Update available!"));
                     item.IconName = $"/{ApplicationResources.AssemblyName};{ApplicationResources.IconsFolderName};{ApplicationResources.WhatNewIconFileName}";
                     item.Command = new DelegateCommand<IParentWindow>((a) => {
                         try

@@ -18,7 +18,7 @@ namespace TorroNix.HomeView.Models
 		/// SourceIndex is handed down to every sub-item, so a whole subtree shares the index of its
 		/// top entry.
 		/// </summary>
-		public MenuItemModel(IHomeViewContent parent, IMenuItem item, int sourceIndex, bool deselectOnAction = true)
+		public MenuItemModel(IHomeViewContent parent, IMenuItem item, int sourceIndex = 0, bool deselectOnAction = true)
 		{
 			Parent = parent;
 			MergeId = item.Id;

@@ -302,7 +302,7 @@ namespace TorroNix.Preview.Models
         #region IDisposable Support
         private bool disposedValue = false;
 
-        void IDisposable.Dispose()
+        public void Dispose()
         {
             Dispose(true);
         }

@@ -474,7 +474,7 @@ namespace TorroNix.Preview.Models
         #region IDisposable Support
         private bool disposedValue = false;
 
-        void IDisposable.Dispose()
+        public void Dispose()
         {
             Dispose(true);
         }

@@ -332,7 +332,7 @@ namespace TorroNix.PropertiesManagement.Models
 			// A version group is replaced by its version children so each version gets its own
 			// model; a null child list from GetChildItemsLegacy makes AddRange throw.
 			List<BaseItem> itemList = new List<BaseItem>(items); // cannot remove items from an array
-			VersionGroupItem[] versionGroupItems = itemList.Where(a => (a is VersionGroupItem)).ToArray();
+			VersionGroupItem[] versionGroupItems = itemList.OfType<VersionGroupItem>().ToArray();
 			foreach (VersionGroupItem vgi in versionGroupItems)
 			{
 				itemList.AddRange(vgi.GetChildItemsLegacy(ViewMode.ContentViewStructure)?.Where(a => (a is VersionItem)).ToArray());
@@ -1114,7 +1114,7 @@ namespace TorroNix.PropertiesManagement.Models
 				IEnumerable<VersionPropertiesObjectModel> possibleVersions = files.OfType<VersionPropertiesObjectModel>();
 				FilePropertiesObjectModel fom = possibleVersions?.FirstOrDefault()?.ReferencedFileModel;
 				//Only a single file or versions of the same file are allowed to use the metadata tab.
-				if (files.All(a => (a.FileInfo is not { Archived: true }))
+				if (files.All(a => (a.FileInfo?.Archived == null))
 					&& files.All(a => (a.ParentFolder == files.First().ParentFolder))
 					&& ((!possibleVersions?.Any() ?? true) || (files.All(a => (a.File == fom))
 																&& !fom.LinkedVersionModel.IsWorkingVersionSelected)))

@@ -20,7 +20,7 @@ namespace TorroNix.PropertiesManagement.Models.ObjectModels
         private bool mPushVersionConfigToChilds;
         private bool mPushOCRConfigToChilds;
 
-        public FolderGroupPropertiesObjectModel(IFolderPropertyObjectModel[] folders) : 
+        public FolderGroupPropertiesObjectModel(params IFolderPropertyObjectModel[] folders) : 
             base(string.Empty, null)
         {
             mFolders = new ReadOnlyCollection<IFolderPropertyObjectModel>(folders);

@@ -400,7 +400,7 @@ internal class VersionPropertiesObjectModel : PropertiesObjectModelBase, IFileSy
 						Logging.WriteWarn(tr._("Unable to find definition for metadata type"));
 						continue;
 					}
-					MetadataWrapper wrapper = MetadataWrapper.Create(version.VersionId, metaField, fieldData.Data, isActive: true);
+					MetadataWrapper wrapper = MetadataWrapper.Create(version.VersionId, metaField, fieldData.Data, true);
 					wrapper.IsOptional = false;
 					wrapper.IsDeleted = false;
 					modifiedFields.Add(wrapper);

@@ -218,7 +218,7 @@ namespace TorroNix.PropertiesManagement.Models.TabModels
             // written, even with empty rights.
             if (allowed.Any() || denied.Any() || (!inheritable && rule is CredEditModel.DeletedCredentialRule))
             {
-                var credRule = new CredRule { Object = new CredObject() { Id = rule.Object.Id, Type = rule.Object.Type, Name = rule.Object.Name, Description = rule.Object.Description, Login = rule.Object.Login, SourceDisplayName = rule.Object.SourceDisplayName, SourceName = rule.Object.SourceName }, Allowed = allowed, Denied = denied, Inheritable = inheritable, SourceName = rule.SourceName, SourceDisplayName = rule.SourceDisplayName };
+                var credRule = new CredRule { Object = new CredObject() { Id = rule.Object.Id, Type = SystemConnectionCredentialProvider.ToCredObjectType(rule.Object.Type), Name = rule.Object.Name, Description = rule.Object.Description, Login = rule.Object.Login, SourceDisplayName = rule.Object.SourceDisplayName, SourceName = rule.Object.SourceName }, Allowed = allowed, Denied = denied, Inheritable = inheritable, SourceName = rule.SourceName, SourceDisplayName = rule.SourceDisplayName };
                 toSave.Add(credRule);
             }
         }
@@ -227,6 +227,12 @@ namespace TorroNix.PropertiesManagement.Models.TabModels
         {
             return CredEditModel.CanSave;
         }
+
+        /// <summary>
+        /// The users and groups of the items' connection that rules can be given to.
+        /// </summary>
+        public IEnumerable<ICredentialObject> GetCredentialObjects() => m_Connection == null
+            ? Enumerable.Empty<ICredentialObject>() : new SystemConnectionCredentialProvider(m_Connection).GetCredentialObjects();
 
         /// <summary>
         /// Changes count only when the selection is uniform.

@@ -69,7 +69,7 @@ namespace TorroNix.PropertiesManagement.Models.TabModels
                 if (!MultiFieldValues)
                 {
                     // Felder haben sich geändert ...
-                    if (Fields.Any(field => field.HasChanges || field.Added) || m_InitialFields.Length != Fields.Count || m_ApplyParentFields)
+                    if (Fields.Any(@field => @field.HasChanges || @field.Added) || m_InitialFields.Length != Fields.Count || m_ApplyParentFields)
                     {
                         return true;
                     }
