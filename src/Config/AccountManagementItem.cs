@@ -15,7 +15,6 @@ using Newtonsoft;
 using MelnoTec.DMS.ClientPlugin.API.Strings;
 using DevExpress.Xpf.Core.Native;
 using System.Windows.Controls;
-using CD = TorroNix.Desing.CustomDraging;
 
 namespace TorroNix.Config
 {
@@ -33,7 +32,7 @@ namespace TorroNix.Config
             : base(parent, parent.Id + ".Accounts", tr._("Account Management"))
         {
             this.m_parent = parent;
-            this.IconName = CD.getNameOfIcon(CD.Icons.Icon_users);
+            this.IconName = "icon@User.png";
             // Null LockId means this node takes no edit lock.
             this.LockId = null;
             Init();

@@ -19,6 +19,10 @@ namespace TorroNix.Config
     /// </summary>
     internal class GroupAuthEntityModel : AuthEntityModelBase
     {
+        private static class Constants
+        {
+            public const string IncludeAllName = MelnoTec.DMS.ClientPlugin.Base.Credentials.Strings.everybody, IncludeAllNameOld = "everyone", DMSAuthEntityModelKey = UserManagementEntity.TwoFactorAuth;
+        }
         internal GroupAuthEntityModel(UserManagementModel parent) : base(parent)
         {
             Children = new();

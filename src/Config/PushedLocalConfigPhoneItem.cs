@@ -26,7 +26,7 @@ namespace TorroNix.Config
         /// Read on every access, so the line list reflects the current state of the PhoneManager
         /// singleton.
         /// </summary>
-        public string[] LineNames => MelnoTec.DMS.WebBrowser.AppWrapping.PhoneManager.Instance.GetLineNames();
+        public string[] LineNames => PhoneManager.Instance.GetLineNames();
 
         public ModelValue<bool> Enabled { get; private set; }
 

@@ -78,13 +78,13 @@ internal class ServerGeneralConfigGroup : PluginConfigGroup, IDisposable
 		{
 			if (DefaultSettingsConnection.Value)
 			{
-				ConnectionManager.SetGlobalSettingsConnection(Connection, unset: true);
+				ConnectionManager.SetGlobalSettingsConnection(Connection, writeToIni: true);
 			}
 			else
 			{
 				// Clearing the flag passes null, which removes the global-settings connection from
 				// every server, not only this one.
-				ConnectionManager.SetGlobalSettingsConnection(null, unset: true);
+				ConnectionManager.SetGlobalSettingsConnection(null, writeToIni: true);
 			}
 		}
 	}

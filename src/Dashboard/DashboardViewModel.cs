@@ -111,7 +111,7 @@ namespace TorroNix.Dashboard
                     ThreadPool.QueueUserWorkItem(a =>
                     {
                         Thread.Sleep(200);
-                        try { SelectByKey(nameof(DashboardEntry.Id), false, ids); } catch { }
+                        try { SelectByKey(nameof(IDashboardEntry.Id), false, ids); } catch { }
                     });
                 }
                 DataSourceUpdated?.Invoke(this, EventArgs.Empty);
@@ -182,7 +182,7 @@ namespace TorroNix.Dashboard
                         // Each id is looked up to find its new row handle. Ids that are no longer
                         // present come back as int.MinValue (-2147483648) and are dropped, so only
                         // rows that still exist get selected again.
-                        var rh = (await Task.WhenAll(ids.Select(async a => await grid.FindRowByValueAsync(nameof(DashboardEntry.Id), a))))
+                        var rh = (await Task.WhenAll(ids.Select(async a => await grid.FindRowByValueAsync(nameof(IDashboardEntry.Id), a))))
                             .Where(a => a != -2147483648L)
                             .ToArray();
 
@@ -250,7 +250,7 @@ namespace TorroNix.Dashboard
                     grid.View.RefreshDataSourceAsync();
                 }
 
-                SelectByKey(nameof(DashboardEntry.Id), doFocus, ids);
+                SelectByKey(nameof(IDashboardEntry.Id), doFocus, ids);
             }
         }
 
@@ -284,7 +284,7 @@ namespace TorroNix.Dashboard
                 case QueryableType.OData:
                     return new MelnoTec.DMS.ODataInstantFeedbackDataSourceEx()
                     {
-                        KeyExpression = nameof(DashboardEntry.Id),
+                        KeyExpression = nameof(IDashboardEntry.Id),
                         DataServiceContext = query.DataService,
                         Query = query.Queryable,
                         AreSourceRowsThreadSafe = true,

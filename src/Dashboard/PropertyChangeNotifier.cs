@@ -4,6 +4,7 @@ namespace TorroNix.Dashboard
     using System.Threading;
     using System.Windows;
     using System.Windows.Data;
+    using MelnoTec.Common;
 
     /// <summary>
     /// Turns changes of one dependency property on another object into a plain ValueChanged event,

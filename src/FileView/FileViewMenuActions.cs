@@ -58,40 +58,37 @@ namespace TorroNix.FileView
 				return;
 			}
 			this.created = true;
-			this.items.Add(new FSContextMenuAction(tr._("Add Server", new object[0]), null).CommandItem((IFileSystemView a, BaseItem b) =>
+			this.items.Add(new FSContextMenuAction(tr._("Add Server", new object[0]), null).Command(delegate(object a, FileSystemViewHelper b)
 			{
-				if (b as IActionItem != null)
-				{
-					a.Window.InvokeAsync<Task<BaseItem>>(() => a.GotoPath((b as IActionItem).GotoPath));
-				}
-			}).VisibleAnd(nameof(ViewActions.CanAddserver)).BuildButton(() => this.viewHelper));
+				FileSystemActions.AddServer(b.FileSystemView);
+			}).VisibleAnd("ActionAdd").BuildButton(() => this.viewHelper));
 			this.items.Add(new FSContextMenuAction(tr._("Connect", new object[0]), null).CommandItem((IFileSystemView a, BaseItem b) =>
 			{
 				b.Connection.Connect(false, true, false);
-			}).VisibleAnd(nameof(ViewActions.CanConnect)).BuildButton(() => this.viewHelper));
+			}).VisibleAnd("ActionConnect").BuildButton(() => this.viewHelper));
 			this.items.Add(new FSContextMenuAction(tr._("Reconnect", new object[0]), null).CommandItem((IFileSystemView a, BaseItem b) =>
 			{
 				b.Connection.Connect(false, true, false);
-			}).VisibleAnd(nameof(ViewActions.CanReconnect)).BuildButton(() => this.viewHelper));
-			this.items.Add(new FSContextMenuAction(tr._("Save PAC journal...", new object[0]), null).CommandParent(new Action<IFileSystemView, BaseItem>(FileSystemActions.ActionSavePacJournal)).VisibleAnd(nameof(ViewActions.CanSavepacjournal)).BuildButton(() => this.viewHelper));
+			}).VisibleAnd("ActionReload").BuildButton(() => this.viewHelper));
+			this.items.Add(new FSContextMenuAction(tr._("Save PAC journal...", new object[0]), null).CommandParent(new Action<IFileSystemView, BaseItem>(FileSystemActions.ActionSavePacJournal)).VisibleAnd("ActionPACJournal").BuildButton(() => this.viewHelper));
 			this.items.Add(new BarItemSeparator());
 			this.items.Add(new FSContextMenuAction(tr._("Add Cloud", new object[0]), null).Command(delegate(object a, FileSystemViewHelper b)
 			{
 				FileSystemActions.AddCloud(b.FileSystemView);
-			}).VisibleAnd(nameof(ViewActions.CanAddcloud)).BuildButton(() => this.viewHelper));
+			}).VisibleAnd("ActionAddCloud").BuildButton(() => this.viewHelper));
 			this.items.Add(new FSContextMenuAction(tr._("New Server", new object[0]), null).Command(delegate(object a, FileSystemViewHelper b)
 			{
 				FileSystemActions.AddServer(b.FileSystemView);
-			}).VisibleAnd(nameof(ViewActions.CanNewserver)).BuildButton(() => this.viewHelper));
+			}).VisibleAnd("ActionAdd").BuildButton(() => this.viewHelper));
 			this.items.Add(new FSContextMenuAction(tr._("Add PAC", new object[0]), null).Command(delegate(object a, FileSystemViewHelper b)
 			{
 				FileSystemActions.AddPAC(b.FileSystemView);
-			}).VisibleAnd(nameof(ViewActions.CanAddpac)).BuildButton(() => this.viewHelper));
+			}).VisibleAnd("ActionAddPAC").BuildButton(() => this.viewHelper));
 			this.items.Add(new BarItemSeparator());
 			this.items.Add(new FSContextMenuAction(tr._("Disconnect", new object[0]), null).CommandItem(delegate(IFileSystemView a, BaseItem b)
 			{
 				MainActions.DisconnectConnection(a.Window, b.Connection);
-			}).VisibleAnd(nameof(ViewActions.CanDisconnect)).BuildButton(() => this.viewHelper));
+			}).VisibleAnd("ActionDisconnect").BuildButton(() => this.viewHelper));
 			this.items.Add(new FSContextMenuAction(tr._("Log off", new object[0]), null).CommandItem(delegate(IFileSystemView a, BaseItem b)
 			{
 				MainActions.DisconnectConnection(a.Window, b.Connection);
@@ -102,10 +99,10 @@ namespace TorroNix.FileView
 				{
 					ConnectionManager.RemoveConnection(b.Connection, false);
 				}
-			}).VisibleAnd(nameof(ViewActions.CanRemoveserver)).BuildButton(() => this.viewHelper));
+			}).VisibleAnd("ActionSettingsRemove").BuildButton(() => this.viewHelper));
 			this.items.Add(new BarItemSeparator());
 			BarSubItem barSubItem;
-			this.items.Add(barSubItem = (new FSContextMenuAction(tr._("New document", new object[0]), null)).VisibleAnd(nameof(ViewActions.CanCreatedocument)).BuildMenu());
+			this.items.Add(barSubItem = (new FSContextMenuAction(tr._("New document", new object[0]), null)).VisibleAnd("ActionNewFolder").BuildMenu());
 			barSubItem.Items.Add(new FSContextMenuAction(tr._("New folder", new object[0]), null).CommandParent((IFileSystemView a, BaseItem b) =>
 			{
 				FileSystemActions.ActionNewFolder(a.Window, b, this.viewHelper.FileSystemView);
@@ -125,13 +122,13 @@ namespace TorroNix.FileView
 					}.CommandParent(delegate(IFileSystemView a, BaseItem b, IFSExtension c)
 					{
 						FileSystemActions.ActionNewFile(a, b, item3, c);
-					}).EnabledAnd(nameof(ViewActions.CanNewfile)).BuildButton(() => this.viewHelper));
+					}).EnabledAnd("ActionFileNew").BuildButton(() => this.viewHelper));
 				}
 			}
 			this.items.Add(new FSContextMenuAction(Intls.Addfile, null).CommandParent(delegate(IFileSystemView a, BaseItem b, IFSExtension c)
 			{
 				FileSystemActions.ActionAddFile(a, b, c);
-			}).VisibleAnd(nameof(ViewActions.CanAddfile)).BuildButton(() => this.viewHelper));
+			}).VisibleAnd("ActionAddFiles").BuildButton(() => this.viewHelper));
 			this.items.Add(new FSContextMenuAction(tr._("Scan", new object[0]), null).CommandParent(delegate(IFileSystemView a, BaseItem b, IFSExtension c)
 			{
 				FileSystemActions.ActionScanFile(a, b, c);
@@ -144,50 +141,50 @@ namespace TorroNix.FileView
 				FileSystemActions.ActionEditFiles(a.Window, b);
 			}).VisibleOr(new string[]
 			{
-				nameof(ViewActions.CanEditsinglefile),
-				nameof(ViewActions.CanEditfiles)
-			}).EnabledAnd(nameof(ViewActions.CanEditfiles)).Highlight(delegate(ViewActions a)
+				"ActionFileEdit",
+				"edit"
+			}).EnabledAnd("edit").Highlight(delegate(ViewActions a)
 			{
 				// The Edit, Read and Open highlight conditions are mutually exclusive in priority
 				// order (edit, then read-only, then single read-write, then multi read-write), so
 				// at most one of these default entries is highlighted.
-				return a.DefaultActions.Contains(nameof(ViewActions.CanEditfiles)) && !a.DefaultActions.Contains(nameof(ViewActions.CanDownload));
+				return a.DefaultActions.Contains("edit") && !a.DefaultActions.Contains(nameof(ViewActions.CanDownload));
 			}).BuildButton(() => this.viewHelper));
 			this.items.Add(new FSContextMenuAction(tr._("Edit", new object[0]), null).CommandItem(delegate(IFileSystemView a, BaseItem b)
 			{
 				FileSystemActions.ActionEditFile(a.Window, b, true);
-			}).VisibleAnd(nameof(ViewActions.CanOpenfilereadwrite)).Highlight((ViewActions a) => (!a.DefaultActions.Contains(nameof(ViewActions.CanEditfiles)) || a.DefaultActions.Contains(nameof(ViewActions.CanDownload))) && !a.DefaultActions.Contains(nameof(ViewActions.CanOpenfilesreadonly)) && a.DefaultActions.Contains(nameof(ViewActions.CanOpenfilereadwrite))).BuildButton(() => this.viewHelper));
+			}).VisibleAnd("ActionFileEditOld").Highlight((ViewActions a) => (!a.DefaultActions.Contains("edit") || a.DefaultActions.Contains(nameof(ViewActions.CanDownload))) && !a.DefaultActions.Contains("ActionOpen") && a.DefaultActions.Contains("ActionFileEditOld")).BuildButton(() => this.viewHelper));
 			this.items.Add(new FSContextMenuAction(tr._("Read", new object[0]), null).CommandItems(delegate(IFileSystemView a, List<BaseItem> b)
 			{
 				FileSystemActions.ActionOpenFiles(a.Window, b, false);
 			}).VisibleOr(new string[]
 			{
-				nameof(ViewActions.CanOpensinglefilereadonly),
-				nameof(ViewActions.CanOpenfilesreadonly)
-			}).EnabledAnd(nameof(ViewActions.CanOpenfilesreadonly)).Highlight((ViewActions a) => (!a.DefaultActions.Contains(nameof(ViewActions.CanEditfiles)) || a.DefaultActions.Contains(nameof(ViewActions.CanDownload))) && a.DefaultActions.Contains(nameof(ViewActions.CanOpenfilesreadonly))).BuildButton(() => this.viewHelper));
+				"ActionFileOpen",
+				"ActionOpen"
+			}).EnabledAnd("ActionOpen").Highlight((ViewActions a) => (!a.DefaultActions.Contains("edit") || a.DefaultActions.Contains(nameof(ViewActions.CanDownload))) && a.DefaultActions.Contains("ActionOpen")).BuildButton(() => this.viewHelper));
 			this.items.Add(new FSContextMenuAction(tr._("Open", new object[0]), null).CommandItems(delegate(IFileSystemView a, List<BaseItem> b)
 			{
 				FileSystemActions.ActionOpenFiles(a.Window, b, true);
 			}).VisibleOr(new string[]
 			{
-				nameof(ViewActions.CanOpensinglefilereadwrite),
-				nameof(ViewActions.CanOpenfilesreadwrite)
-			}).EnabledAnd(nameof(ViewActions.CanOpenfilesreadwrite)).Highlight((ViewActions a) => (!a.DefaultActions.Contains(nameof(ViewActions.CanEditfiles)) || a.DefaultActions.Contains(nameof(ViewActions.CanDownload))) && !a.DefaultActions.Contains(nameof(ViewActions.CanOpenfilesreadonly)) && !a.DefaultActions.Contains(nameof(ViewActions.CanOpenfilereadwrite)) && a.DefaultActions.Contains(nameof(ViewActions.CanOpenfilesreadwrite))).BuildButton(() => this.viewHelper));
+				"ActionFileShellOpen",
+				"open"
+			}).EnabledAnd("open").Highlight((ViewActions a) => (!a.DefaultActions.Contains("edit") || a.DefaultActions.Contains(nameof(ViewActions.CanDownload))) && !a.DefaultActions.Contains("ActionOpen") && !a.DefaultActions.Contains("ActionFileEditOld") && a.DefaultActions.Contains("open")).BuildButton(() => this.viewHelper));
 			this.items.Add(new FSContextMenuAction(tr._("Print", new object[0]), null).CommandItems(new Action<IFileSystemView, List<BaseItem>>(FileSystemActions.Print)).VisibleOr(new string[]
 			{
-				nameof(ViewActions.CanPrintfile),
-				nameof(ViewActions.CanPrintfiles)
-			}).EnabledAnd(nameof(ViewActions.CanPrintfiles)).BuildButton(() => this.viewHelper));
+				"ActionFilePrint",
+				"print"
+			}).EnabledAnd("print").BuildButton(() => this.viewHelper));
 			this.items.Add(new FSContextMenuAction(tr._("Compare", new object[0]), null).CommandItems(new Action<IParentWindow, List<BaseItem>>(FileSystemActions.ActionCompareFiles)).VisibleOr(new string[]
 			{
-				nameof(ViewActions.CanComparesinglefile),
-				nameof(ViewActions.CanComparefiles)
-			}).EnabledAnd(nameof(ViewActions.CanComparefiles)).DisabledToolTip(tr._("Select 2 or 3 files to compare", new object[0])).BuildButton(() => this.viewHelper));
+				"ActionFileCompare",
+				"ActionFileCompare2"
+			}).EnabledAnd("ActionFileCompare2").DisabledToolTip(tr._("Select 2 or 3 files to compare", new object[0])).BuildButton(() => this.viewHelper));
 			this.items.Add(new FSContextMenuAction(tr._("Convert to PDF", new object[0]), null).CommandItems(new Action<IFileSystemView, List<BaseItem>>(FileSystemActions.ActionConvertToPdf)).VisibleOr(new string[]
 			{
-				nameof(ViewActions.CanConverttoPDF),
-				nameof(ViewActions.CanConverttoPDFV2)
-			}).EnabledAnd(nameof(ViewActions.CanConverttoPDFV2)).BuildButton(() => this.viewHelper));
+				"ActionConvertToPDFsingle",
+				"ActionConvertToPDF"
+			}).EnabledAnd("ActionConvertToPDF").BuildButton(() => this.viewHelper));
 			this.items.Add(new FSContextMenuAction(tr._("OCR", new object[0]), null).CommandItems(delegate(IFileSystemView a, List<BaseItem> b)
 			{
 				// Copied into a local so the background job captures the list passed to this
@@ -229,29 +226,29 @@ namespace TorroNix.FileView
 			this.items.Add(new FSContextMenuAction(tr._("Revert to version", new object[0]), null).CommandItem(new Action<IParentWindow, BaseItem>(FileSystemActions.ActionRevertToVersion)).VisibleOr(new string[]
 			{
 				nameof(ViewActions.CanRevertversion),
-				nameof(ViewActions.CanReverttoversion)
-			}).EnabledAnd(nameof(ViewActions.CanReverttoversion)).DisabledToolTip(tr._("Select a single version", new object[0])).BuildButton(() => this.viewHelper));
+				"ActionFileVersionRevert"
+			}).EnabledAnd("ActionFileVersionRevert").DisabledToolTip(tr._("Select a single version", new object[0])).BuildButton(() => this.viewHelper));
 			this.items.Add(new FSContextMenuAction(tr._("Stop checkout", new object[0]), null).CommandItems(new Action<IParentWindow, List<BaseItem>>(FileSystemActions.ActionStopCheckouts)).VisibleOr(new string[]
 			{
-				nameof(ViewActions.CanStopcheckout),
-				nameof(ViewActions.CanStopcheckouts)
-			}).EnabledAnd(nameof(ViewActions.CanStopcheckouts)).BuildButton(() => this.viewHelper));
+				"ActionFileCheckin",
+				"ActionFolderCheckin"
+			}).EnabledAnd("ActionFolderCheckin").BuildButton(() => this.viewHelper));
 			this.items.Add(new FSContextMenuAction(tr._("DATEV export", new object[0]), null).CommandItems(new Action<IFileSystemView, List<BaseItem>>(FileSystemActions.DatevExport)).VisibleOr(new string[]
 			{
-				nameof(ViewActions.CanDatevexportfile),
-				nameof(ViewActions.CanDatevexport)
-			}).EnabledAnd(nameof(ViewActions.CanDatevexport)).BuildButton(() => this.viewHelper));
+				"ActionFileDatevExport",
+				"ActionFileDatev"
+			}).EnabledAnd("ActionFileDatev").BuildButton(() => this.viewHelper));
 			this.items.Add(new BarItemSeparator());
 			this.items.Add(new FSContextMenuAction(tr._("Version", new object[0]), null).CommandItems(new Action<IParentWindow, List<BaseItem>, IFSExtension>(FileSystemActions.ActionCreateVersion)).VisibleOr(new string[]
 			{
-				nameof(ViewActions.CanCreateversion),
-				nameof(ViewActions.CanCreateversions)
-			}).EnabledAnd(nameof(ViewActions.CanCreateversions)).BuildButton(() => this.viewHelper));
+				"ActionFileVersion",
+				"ActionFolderVersion"
+			}).EnabledAnd("ActionFolderVersion").BuildButton(() => this.viewHelper));
 			this.items.Add(new FSContextMenuAction(tr._("Checkin", new object[0]), null).CommandItems(new Action<IParentWindow, List<BaseItem>>(FileSystemActions.ActionArchiveFiles)).VisibleOr(new string[]
 			{
-				nameof(ViewActions.CanArchivefile),
-				nameof(ViewActions.CanArchivefiles)
-			}).EnabledAnd(nameof(ViewActions.CanArchivefiles)).BuildButton(() => this.viewHelper));
+				"ActionFileArchive",
+				"ActionFolderArchive"
+			}).EnabledAnd("ActionFolderArchive").BuildButton(() => this.viewHelper));
 			this.items.Add(new BarItemSeparator());
 			// The submenu is visible if any rename or mail/link flag is set, but enabled only when
 			// mailing or linking is actually allowed.
@@ -299,27 +296,27 @@ namespace TorroNix.FileView
 			this.items.Add(new FSContextMenuAction(tr._("Copy", new object[0]), null).Command(delegate(object a, FileSystemViewHelper b)
 			{
 				this.viewHelper.ActionCopyData(a, false, null, null);
-			}).VisibleAnd(nameof(ViewActions.CanClipboard)).EnabledAnd(nameof(ViewActions.CanCopy)).BuildButton(() => this.viewHelper));
+			}).VisibleAnd("ActionCopyPath").EnabledAnd("ActionCopy").BuildButton(() => this.viewHelper));
 			this.items.Add(new FSContextMenuAction(tr._("Cut", new object[0]), null).Command(delegate(object a, FileSystemViewHelper b)
 			{
 				this.viewHelper.ActionCopyData(a, true, null, null);
-			}).VisibleAnd(nameof(ViewActions.CanClipboard)).EnabledAnd(nameof(ViewActions.CanCut)).BuildButton(() => this.viewHelper));
+			}).VisibleAnd("ActionCopyPath").EnabledAnd("ActionCut").BuildButton(() => this.viewHelper));
 			this.items.Add(new FSContextMenuAction(tr._("Paste", new object[0]), null).Command(delegate(object a, FileSystemViewHelper b)
 			{
 				this.viewHelper.ActionPaste(a);
-			}).VisibleAnd(nameof(ViewActions.CanClipboard)).EnabledAnd(nameof(ViewActions.CanPaste)).BuildButton(() => this.viewHelper));
+			}).VisibleAnd("ActionCopyPath").EnabledAnd("ActionPaste").BuildButton(() => this.viewHelper));
 			this.items.Add(new BarItemSeparator());
 			this.items.Add(new FSContextMenuAction(tr._("Mark as Favorite", new object[0]), null).CommandItems(new Action<IFileSystemView, List<BaseItem>>(FileSystemActions.ActionChangeFavorite)).VisibleOr(new string[]
 			{
-				nameof(ViewActions.CanMarkfavory),
-				nameof(ViewActions.CanMarkfavories)
-			}).EnabledAnd(nameof(ViewActions.CanMarkfavories)).CheckState(delegate(ViewActions a)
+				"ActionFileFavorite",
+				"ActionFolderFavorite"
+			}).EnabledAnd("ActionFolderFavorite").CheckState(delegate(ViewActions a)
 			{
-				if (a.DefaultActions.Contains(nameof(ViewActions.IsFavory)))
+				if (a.DefaultActions.Contains("ActionFolderUnfavorite"))
 				{
 					return new bool?(true);
 				}
-				if (a.DefaultActions.Contains(nameof(ViewActions.IsFavoryPartial)))
+				if (a.DefaultActions.Contains("ActionFolderOnlysomeUnfavorite"))
 				{
 					return null;
 				}
@@ -328,19 +325,19 @@ namespace TorroNix.FileView
 			// Notifications can only be toggled on items that are already favourites.
 			this.items.Add(new FSContextMenuAction(tr._("Receive Notification", new object[0]), null).CommandItems(new Action<IFileSystemView, List<BaseItem>>(FileSystemActions.ActionToggleUserNotification)).VisibleOr(new string[]
 			{
-				nameof(ViewActions.CanReceivenotification),
-				nameof(ViewActions.CanReceivenotifications)
+				"ActionFileAlertOnChange",
+				"ActionAlertOnChange"
 			}).EnabledAnd(new string[]
 			{
-				nameof(ViewActions.IsFavory),
-				nameof(ViewActions.CanReceivenotifications)
+				"ActionFolderUnfavorite",
+				"ActionAlertOnChange"
 			}).CheckState(delegate(ViewActions a)
 			{
-				if (a.DefaultActions.Contains(nameof(ViewActions.IsNotified)))
+				if (a.DefaultActions.Contains("ActionUnalertOnChange"))
 				{
 					return new bool?(true);
 				}
-				if (a.DefaultActions.Contains(nameof(ViewActions.IsNotifiedPartial)))
+				if (a.DefaultActions.Contains("ActionOnlysomeUnalertOnChange"))
 				{
 					return null;
 				}
@@ -348,49 +345,49 @@ namespace TorroNix.FileView
 			}).BuildCheck(() => this.viewHelper));
 			this.items.Add(new FSContextMenuAction(tr._("Link", new object[0]), null).CommandChildItems(new Action<IFileSystemView, BaseItem, List<BaseItem>>(FileSystemActions.LinkItems)).VisibleOr(new string[]
 			{
-				nameof(ViewActions.CanLinkeditor),
-				nameof(ViewActions.CanLinkItem)
-			}).EnabledAnd(nameof(ViewActions.CanLinkItem)).BuildButton(() => this.viewHelper));
+				"ActionFileLinkTo",
+				"ActionSyncAddFiles"
+			}).EnabledAnd("ActionSyncAddFiles").BuildButton(() => this.viewHelper));
 			this.items.Add(new FSContextMenuAction(tr._("Delete", new object[0]), null).CommandItems(new Action<IParentWindow, List<BaseItem>>(FileSystemActions.ActionDelete)).VisibleOr(new string[]
 			{
-				nameof(ViewActions.CanDeletefile),
-				nameof(ViewActions.CanDeletefiles)
-			}).EnabledAnd(nameof(ViewActions.CanDeletefiles)).BuildButton(() => this.viewHelper));
+				"ActionFileDelete",
+				"ActionDelete"
+			}).EnabledAnd("ActionDelete").BuildButton(() => this.viewHelper));
 			this.items.Add(new FSContextMenuAction(tr._("Remove", new object[0]), null).CommandItems((IParentWindow a, List<BaseItem> b) =>
 			{
 				FileSystemActions.ActionDestroy(a, b, null);
 			}).VisibleOr(new string[]
 			{
-				nameof(ViewActions.CanDestroy),
-				nameof(ViewActions.CanDestroyfiles)
-			}).EnabledAnd(nameof(ViewActions.CanDestroy)).BuildButton(() => this.viewHelper));
+				"ActionDestroy",
+				"ActionFileDestroy"
+			}).EnabledAnd("ActionDestroy").BuildButton(() => this.viewHelper));
 			this.items.Add(new FSContextMenuAction(tr._("Rename", new object[0]), null).CommandItem(delegate(IFileSystemView a, BaseItem b)
 			{
 				a.RenameSelectedElement(b);
-			}).VisibleAnd(nameof(ViewActions.CanRename)).Key(Intls.KeyRename).BuildButton(() => this.viewHelper));
+			}).VisibleAnd("ActionRename").Key(Intls.KeyRename).BuildButton(() => this.viewHelper));
 			this.items.Add(barSubItem = new FSContextMenuAction(tr._("Properties", new object[0]), null).VisibleOr(new string[]
 			{
 				nameof(ViewActions.CanViewFileinfodetails),
-				nameof(ViewActions.CanViewFolderpro),
-				nameof(ViewActions.CanCheckoutinfo),
+				"ActionProperties",
+				"ActionSyncUpdateCheckout",
 				nameof(ViewActions.CanUpdatemetadata),
-				nameof(ViewActions.CanDropalllocks),
-				nameof(ViewActions.CanDroplock),
-				nameof(ViewActions.CanDropuserlocks),
+				"ActionOnlysomeLockHere",
+				"ActionFileOnlysomeLockHere",
+				"ActionFolderOnlysomeLockHere",
 				nameof(ViewActions.CanUpdatemetadatafiles),
-				nameof(ViewActions.CanDropalllocksfiles),
-				nameof(ViewActions.CanDroplockfiles),
-				nameof(ViewActions.CanDropuserlocksfiles)
+				"ActionLockHere",
+				"ActionFileLockHere",
+				"ActionFolderLockHere"
 			}).BuildMenu());
 			barSubItem.Items.Add(new FSContextMenuAction(tr._("Save As", new object[0]), null).CommandItem(new Action<IFileSystemView, BaseItem>(FileSystemActions.SaveAs)).VisibleOr(new string[]
 			{
 				nameof(ViewActions.CanViewFileinfodetails),
-				nameof(ViewActions.CanViewFolderpro)
+				"ActionProperties"
 			}).BuildButton(() => this.viewHelper));
 			barSubItem.Items.Add(new FSContextMenuAction(tr._("Checkout", new object[0]), null).CommandItem(delegate(IFileSystemView a, BaseItem b)
 			{
 				CheckoutManager.UpdateCheckout(a.Window, b);
-			}).VisibleAnd(nameof(ViewActions.CanCheckoutinfo)).BuildButton(() => this.viewHelper));
+			}).VisibleAnd("ActionSyncUpdateCheckout").BuildButton(() => this.viewHelper));
 			barSubItem.Items.Add(new BarItemSeparator());
 			barSubItem.Items.Add(new FSContextMenuAction(tr._("Update metadata", new object[0]), null).CommandItems(new Action<IParentWindow, List<BaseItem>, IFSExtension>(FileSystemActions.ActionUpdateMetadata)).VisibleOr(new string[]
 			{
@@ -404,40 +401,41 @@ namespace TorroNix.FileView
 				FileSystemActions.DropLock(a, b);
 			}).VisibleOr(new string[]
 			{
-				nameof(ViewActions.CanDroplock),
-				nameof(ViewActions.CanDroplockfiles)
-			}).EnabledAnd(nameof(ViewActions.CanDroplockfiles)).BuildButton(() => this.viewHelper));
+				"ActionFileOnlysomeLockHere",
+				"ActionFileLockHere"
+			}).EnabledAnd("ActionFileLockHere").BuildButton(() => this.viewHelper));
 			barSubItem.Items.Add(new FSContextMenuAction(tr._("Drop All Locks", new object[0]), null).CommandItems(delegate(IFileSystemView a, List<BaseItem> b)
 			{
 				FileSystemActions.DropLock(a, b);
 			}).VisibleOr(new string[]
 			{
-				nameof(ViewActions.CanDropalllocks),
-				nameof(ViewActions.CanDropalllocksfiles)
-			}).EnabledAnd(nameof(ViewActions.CanDropalllocksfiles)).BuildButton(() => this.viewHelper));
+				"ActionOnlysomeLockHere",
+				"ActionLockHere"
+			}).EnabledAnd("ActionLockHere").BuildButton(() => this.viewHelper));
 			barSubItem.Items.Add(new FSContextMenuAction(tr._("Drop User Locks", new object[0]), null).CommandItems(delegate(IFileSystemView a, List<BaseItem> b)
 			{
 				FileSystemActions.DropLock(a, b);
 			}).VisibleOr(new string[]
 			{
-				nameof(ViewActions.CanDropuserlocks),
-				nameof(ViewActions.CanDropuserlocksfiles)
-			}).EnabledAnd(nameof(ViewActions.CanDropuserlocksfiles)).BuildButton(() => this.viewHelper));
+				"ActionFolderOnlysomeLockHere",
+				"ActionFolderLockHere"
+			}).EnabledAnd("ActionFolderLockHere").BuildButton(() => this.viewHelper));
 			this.items.Add(new FSContextMenuAction(tr._("Security", new object[0]), null).CommandItem(new Action<IFileSystemView, BaseItem>(FileSystemActions.ShowFieldManager)).VisibleAnd(nameof(ViewActions.CanShowfieldmanager)).BuildButton(() => this.viewHelper));
-			this.items.Add(new FSContextMenuAction(tr._("Goto Path", new object[0]), null).CommandItem(delegate(IFileSystemView a, BaseItem b)
+			this.items.Add(new FSContextMenuAction(tr._("Goto Path", new object[0]), null).CommandItem((IFileSystemView a, BaseItem b) =>
 			{
-				// A null connection yields just the settings-page query, since null concatenates
-				// as an empty string.
-				ConfigWindow.Show(a.Window, b.Connection?.Id + "?settingspage=folders");
-			}).VisibleAnd(nameof(ViewActions.CanEditpaths)).BuildButton(() => this.viewHelper));
+				if (b as IActionItem != null)
+				{
+					a.Window.InvokeAsync<Task<BaseItem>>(() => a.GotoPath((b as IActionItem).GotoPath));
+				}
+			}).VisibleAnd("ActionFileGoto").BuildButton(() => this.viewHelper));
 			this.items.Add(new FSContextMenuAction(tr._("Edit Server", new object[0]), null).CommandItem(delegate(IFileSystemView a, BaseItem b)
 			{
 				ConfigWindow.Show(a.Window, b.Connection?.Id);
-			}).VisibleAnd(nameof(ViewActions.CanEditpacServer)).BuildButton(() => this.viewHelper));
+			}).VisibleAnd("ActionModify").BuildButton(() => this.viewHelper));
 			this.items.Add(new FSContextMenuAction(tr._("Edit Server", new object[0]), null).CommandItem(delegate(IFileSystemView a, BaseItem b)
 			{
 				ConfigWindow.Show(a.Window, null);
-			}).VisibleAnd(nameof(ViewActions.CanEditserver)).BuildButton(() => this.viewHelper));
+			}).VisibleAnd("ActionSettings").BuildButton(() => this.viewHelper));
 			this.items.Add(new BarItemSeparator());
 			this.items.Add(new FSContextMenuAction(tr._("Change Password", new object[0]), null).CommandItem(delegate(IFileSystemView a, BaseItem b)
 			{
@@ -447,9 +445,9 @@ namespace TorroNix.FileView
 			this.items.Add(new FSContextMenuAction(tr._("Subscribe to folder", new object[0]), null).CommandItem(delegate(IFileSystemView a, BaseItem b)
 			{
 				FileSystemActions.InviteUser(a, b);
-			}).VisibleAnd(nameof(ViewActions.CanInvite)).BuildButton(() => this.viewHelper));
+			}).VisibleAnd("ActionCloudAccess").BuildButton(() => this.viewHelper));
 			this.items.Add(new FSContextMenuAction(tr._("Data export", new object[0]), null).CommandItem(new Action<IFileSystemView, BaseItem>(FileSystemActions.DataExport)).VisibleAnd(nameof(ViewActions.CanDataExport)).BuildButton(() => this.viewHelper));
-			this.items.Add(new FSContextMenuAction(tr._("Data import", new object[0]), null).CommandItem(new Action<IFileSystemView, BaseItem>(FileSystemActions.DataImport)).VisibleAnd(nameof(ViewActions.CanDataImport)).BuildButton(() => this.viewHelper));
+			this.items.Add(new FSContextMenuAction(tr._("Data import", new object[0]), null).CommandItem(new Action<IFileSystemView, BaseItem>(FileSystemActions.DataImport)).VisibleAnd("ActionImport").BuildButton(() => this.viewHelper));
 			this.items.Add(new BarItemSeparator());
 			this.items.Add(new FSContextMenuAction(tr._("Search files", new object[0]), null).CommandItems(delegate(IParentWindow a, List<BaseItem> b)
 			{

@@ -63,7 +63,7 @@ namespace TorroNix.SystemItems
 			this.IsZUGFeRD = false;
 			m_canBeFavorite = Helper.HasPermission(this.Connection.Configuration, DMSConnection.FAVORITES);
 			// The weak handler means the connection does not keep this item alive.
-			WeakEventManager<SystemConnection, DMSItemNotificationEventArgs>.AddHandler(conn, nameof(SystemConnection.ItemNotification), ProcessItemNotifications);
+			WeakEventManager<SystemConnection, DMSItemNotificationEventArgs>.AddHandler(conn, nameof(SystemConnection.ItemNotifications), ProcessItemNotifications);
 		}
 
 		public override string Name => m_name;

@@ -6,7 +6,6 @@ using MelnoTec.DMS.ClientPlugin.API;
 using MelnoTec.DMS.Connection;
 using MelnoTec.DMS.Connection.Exceptions;
 using MelnoTec.DMS.Connection.Types;
-using MelnoTec.DMS.Expression;
 using MelnoTec.DMS.Localization;
 using System;
 using System.Collections.Generic;

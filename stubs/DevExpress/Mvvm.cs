@@ -48,6 +48,13 @@ namespace DevExpress.Mvvm
 		protected T GetProperty<T>(Expression<Func<T>> expression) => GetValue<T>(GetPropertyName(expression));
 		protected bool SetProperty<T>(Expression<Func<T>> expression, T value) => SetValue(value, (Action)null, GetPropertyName(expression));
 		protected bool SetProperty<T>(Expression<Func<T>> expression, T value, Action changedCallback) => SetValue(value, changedCallback, GetPropertyName(expression));
+		protected bool SetProperty<T>(ref T storage, T value, Expression<Func<T>> expression)
+		{
+			if (EqualityComparer<T>.Default.Equals(storage, value)) return false;
+			storage = value;
+			RaisePropertyChanged(GetPropertyName(expression));
+			return true;
+		}
 
 		protected void RaisePropertyChanged([CallerMemberName] string propertyName = null) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 		protected void RaisePropertyChanged<T>(Expression<Func<T>> expression) => RaisePropertyChanged(GetPropertyName(expression));

@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.ComponentModel.Composition;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -131,7 +130,7 @@ namespace TorroNix.Tests
 			return r;
 		}
 
-		// A plugins folder beside the executable holds the probe plug-in (a copy of this assembly), as the program's own folder would.
+		// A plugins folder beside the executable holds the probe plug-in, as the program's own folder would.
 		private static IEnumerable<KeyValuePair<string, string>> Plugins()
 		{
 			var r = new Dictionary<string, string>();
@@ -140,7 +139,6 @@ namespace TorroNix.Tests
 			r["plugins"] = string.Join(",", Singleton<PluginManager, PluginManager>.Instance.ConnectionPlugins.Select(a => a.Metadata.Name));
 			r["listed"] = string.Join(",", Singleton<PluginManager, PluginManager>.Instance.AllPlugins.Select(a => a.Metadata.Name + ":" + a.Status));
 			var addon = sc.GetAddonByName(ProbePlugin.PluginName);
-			// The plug-in file is a copy of this assembly and may be loaded as a second one: only its interfaces are used.
 			var conf0 = addon?.Addon.GetConfiguration().Result;
 			r["addonConfig"] = conf0?["greeting"];
 			r["addonUri"] = conf0?["uri"];
@@ -150,7 +148,7 @@ namespace TorroNix.Tests
 			string q = UtilityFunctions.Base64ToUrlBase64(Convert.ToBase64String(Encoding.UTF8.GetBytes(ProbePlugin.PluginName + "/open?x=1")));
 			conf.ProcessLink(q, LinkOpenType.Show, null, LinkFlags.None);
 			r["confHandler"] = conf.GetType().Name;
-			r["processed"] = AppDomain.CurrentDomain.GetData(ProbeAddon.LastLinkKey) as string;
+			r["processed"] = AppDomain.CurrentDomain.GetData(ProbePlugin.LastLinkKey) as string;
 			var phone = MainService.LookupPhoneNumber(new[] { TLinksEnv.ServerUri, "https://unknown.local" }, "0221 4711");
 			r["phoneType"] = phone.Type.ToString();
 			r["phoneServers"] = string.Join(",", phone.Results.Select(a => a.ConnectionUri));
@@ -159,66 +157,77 @@ namespace TorroNix.Tests
 		}
 	}
 
-	[MetadataAttribute, AttributeUsage(AttributeTargets.Class)]
-	public sealed class ProbePluginMetadataAttribute : Attribute
+	/// <summary>Source of the probe connection plug-in, built here and loaded by the PluginManager from the plugins folder in the child process.</summary>
+	internal static class ProbePlugin
 	{
-		public string Name => ProbePlugin.PluginName;
-		public string DisplayName => "tlinks probe";
-		public string Version => "1.0";
-		public string AssemblyPath => typeof(ProbePlugin).Assembly.Location;
-		// The API version the host was built with, as a plug-in built against it declares.
-		public string PluginAPIVersion => typeof(IDMSPluginMetadata).Assembly.GetCustomAttribute<AssemblyFileVersionAttribute>()?.Version;
-	}
+		public const string PluginName = "TLinksProbe", LastLinkKey = "tlinks.lastLink";
 
-	/// <summary>Connection plug-in loaded by the PluginManager from the plugins folder in the child process.</summary>
-	[Export(typeof(IConnectionPlugin)), Export(typeof(IDMSPlugin)), ProbePluginMetadata]
-	public sealed class ProbePlugin : IConnectionPlugin, IDMSPlugin
-	{
-		public const string PluginName = "TLinksProbe";
-		public Task<ObservableCollection<IConfigItem>> ConfigItems => Task.FromResult(new ObservableCollection<IConfigItem>());
-		public IConnectionAddon Createinstance(string connectionUri, string id, Dictionary<string, string> configuration)
-			=> new ProbeAddon { Configuration = new Dictionary<string, string>(configuration) { ["uri"] = connectionUri } };
-		public void Dispose() { }
-	}
-
-	public sealed class ProbeAddon : IConnectionAddon, ILinkHandler
-	{
-		public const string LastLinkKey = "tlinks.lastLink";
-		public Dictionary<string, string> Configuration;
-
-		public IEnumerable<ILinkHandler> LinkHandler => new ILinkHandler[] { this };
-		public IEnumerable<ISystemItem> RootItems => null;
-		public Task<ObservableCollection<IConfigItem>> ConfigItems => Task.FromResult(new ObservableCollection<IConfigItem>());
-		public Task<ObservableCollection<IMenuItem>> MenuItems => Task.FromResult(new ObservableCollection<IMenuItem>());
-		public Task<bool> HasDatev => Task.FromResult(false);
-		public bool Disconnecting() => true;
-		public void GetActions(IActionContext context, out IEnumerable<IAction> actions, out IEnumerable<IToolbarAction> toolbarActions) { actions = null; toolbarActions = null; }
-		public Task<IDictionary<string, string>> GetConfiguration() => Task.FromResult<IDictionary<string, string>>(Configuration);
-		public Task<IEnumerable<IPluginStatusItem>> GetPluginStatusItems() => Task.FromResult(Enumerable.Empty<IPluginStatusItem>());
-		public IEnumerable<IConnectionNotification> GetNotifications(ref object context, ref bool hasChanged) => null;
-		public IEnumerable<IPhoneLookupResult> LookupPhoneNumber(string phoneNumber)
-			=> phoneNumber == "0221 4711" ? new[] { new PhoneResult { ResultGroup = "Contacts", DisplayText = "Papier GmbH", Actions = new[] { new PhoneAction { DisplayName = "Open", Link = "melvevo://contact/1", IsDefault = true } } } } : null;
-		public IEnumerable<IPluginConfigItem> LoadPluginConfigurationItems() => null;
-		public void SavePluginConfigurationItems(IEnumerable<IPluginConfigItem> items) { }
-		public void ProcessLink(string query, LinkOpenType type, IParentWindow pwin) => AppDomain.CurrentDomain.SetData(LastLinkKey, query + "|" + type);
-		public IAppWindow RestoreWindow(IAppParentWindow parent, string restoreId, string restoreParameters) => null;
-		public bool CanProcessLink(string handleName) => handleName == "tlinksprobe";
-		public void ProcessLink(string query, LinkOpenType type, IParentWindow pwin, LinkFlags flags) => AppDomain.CurrentDomain.SetData(LastLinkKey, query);
-		public void Dispose() { }
-
-		private sealed class PhoneResult : IPhoneLookupResult
+		public static void Build(string file)
 		{
-			public string ResultGroup { get; set; }
-			public string DisplayText { get; set; }
-			public IEnumerable<IActionLink> Actions { get; set; }
+			var cp = new System.CodeDom.Compiler.CompilerParameters(new[] { typeof(IConnectionPlugin).Assembly.Location, "System.dll", "System.Core.dll", "System.ComponentModel.Composition.dll", "System.Windows.Forms.dll", "WindowsBase.dll" }, file);
+			var cr = new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(cp, Source);
+			Assert.False(cr.Errors.HasErrors, string.Join("; ", cr.Errors.Cast<System.CodeDom.Compiler.CompilerError>()));
 		}
 
-		private sealed class PhoneAction : IActionLink
-		{
-			public string DisplayName { get; set; }
-			public string Link { get; set; }
-			public bool IsDefault { get; set; }
-		}
+		private const string Source = @"using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Threading.Tasks;
+using MelnoTec.DMS.ClientPlugin.API;
+[MetadataAttribute, AttributeUsage(AttributeTargets.Class)]
+public sealed class ProbeMetaAttribute : Attribute
+{
+	public string Name { get { return ""TLinksProbe""; } }
+	public string DisplayName { get { return ""tlinks probe""; } }
+	public string Version { get { return ""1.0""; } }
+	public string AssemblyPath { get { return typeof(ProbeMetaAttribute).Assembly.Location; } }
+	public string PluginAPIVersion { get { var a = (System.Reflection.AssemblyFileVersionAttribute[])typeof(IDMSPluginMetadata).Assembly.GetCustomAttributes(typeof(System.Reflection.AssemblyFileVersionAttribute), false); return a.Length > 0 ? a[0].Version : null; } }
+}
+[Export(typeof(IConnectionPlugin)), Export(typeof(IDMSPlugin)), ProbeMeta]
+public sealed class ProbePlugin : IConnectionPlugin, IDMSPlugin
+{
+	public Task<ObservableCollection<IConfigItem>> ConfigItems { get { return Task.FromResult(new ObservableCollection<IConfigItem>()); } }
+	public IConnectionAddon Createinstance(string connectionUri, string id, Dictionary<string, string> configuration)
+	{ var c = new Dictionary<string, string>(configuration); c[""uri""] = connectionUri; return new ProbeAddon { Configuration = c }; }
+	public void Dispose() { }
+}
+public sealed class ProbeAddon : IConnectionAddon, ILinkHandler
+{
+	public Dictionary<string, string> Configuration;
+	public IEnumerable<ILinkHandler> LinkHandler { get { return new ILinkHandler[] { this }; } }
+	public IEnumerable<ISystemItem> RootItems { get { return null; } }
+	public Task<ObservableCollection<IConfigItem>> ConfigItems { get { return Task.FromResult(new ObservableCollection<IConfigItem>()); } }
+	public Task<ObservableCollection<IMenuItem>> MenuItems { get { return Task.FromResult(new ObservableCollection<IMenuItem>()); } }
+	public Task<bool> HasDatev { get { return Task.FromResult(false); } }
+	public bool Disconnecting() { return true; }
+	public void GetActions(IActionContext context, out IEnumerable<IAction> actions, out IEnumerable<IToolbarAction> toolbarActions) { actions = null; toolbarActions = null; }
+	public Task<IDictionary<string, string>> GetConfiguration() { return Task.FromResult<IDictionary<string, string>>(Configuration); }
+	public Task<IEnumerable<IPluginStatusItem>> GetPluginStatusItems() { return Task.FromResult(Enumerable.Empty<IPluginStatusItem>()); }
+	public IEnumerable<IConnectionNotification> GetNotifications(ref object context, ref bool hasChanged) { return null; }
+	public IEnumerable<IPhoneLookupResult> LookupPhoneNumber(string phoneNumber)
+	{ return phoneNumber == ""0221 4711"" ? new IPhoneLookupResult[] { new PhoneResult() } : null; }
+	public IEnumerable<IPluginConfigItem> LoadPluginConfigurationItems() { return null; }
+	public void SavePluginConfigurationItems(IEnumerable<IPluginConfigItem> items) { }
+	public void ProcessLink(string query, LinkOpenType type, IParentWindow pwin) { AppDomain.CurrentDomain.SetData(""tlinks.lastLink"", query + ""|"" + type); }
+	public IAppWindow RestoreWindow(IAppParentWindow parent, string restoreId, string restoreParameters) { return null; }
+	public bool CanProcessLink(string handleName) { return handleName == ""tlinksprobe""; }
+	public void ProcessLink(string query, LinkOpenType type, IParentWindow pwin, LinkFlags flags) { AppDomain.CurrentDomain.SetData(""tlinks.lastLink"", query); }
+	public void Dispose() { }
+	sealed class PhoneResult : IPhoneLookupResult
+	{
+		public string ResultGroup { get { return ""Contacts""; } }
+		public string DisplayText { get { return ""Papier GmbH""; } }
+		public IEnumerable<IActionLink> Actions { get { return new IActionLink[] { new PhoneAction() }; } }
+	}
+	sealed class PhoneAction : IActionLink
+	{
+		public string DisplayName { get { return ""Open""; } }
+		public string Link { get { return ""melvevo://contact/1""; } }
+		public bool IsDefault { get { return true; } }
+	}
+}
+";
 	}
 
 	public class PluginJobsTests
@@ -228,7 +237,7 @@ namespace TorroNix.Tests
 			string dir = TLinksEnv.NewDir();
 			string pdir = Path.Combine(dir, "plugins", ProbePlugin.PluginName);
 			Directory.CreateDirectory(pdir);
-			File.Copy(typeof(ProbePlugin).Assembly.Location, Path.Combine(pdir, ProbePlugin.PluginName + ".Plugin.dll"));
+			ProbePlugin.Build(Path.Combine(pdir, ProbePlugin.PluginName + ".Plugin.dll"));
 			return TLinksEnv.RunChild("plugins", dir, "");
 		});
 
@@ -241,7 +250,7 @@ namespace TorroNix.Tests
 			Assert.Equal(ProbePlugin.PluginName + ":Compatible", r["listed"]);
 			Assert.Equal("hello", r["addonConfig"]);
 			Assert.Equal(new Uri(TLinksEnv.ServerUri).ToString(), r["addonUri"]);
-			Assert.Equal(nameof(ProbeAddon), r["pluginHandler"]);
+			Assert.Equal("ProbeAddon", r["pluginHandler"]);
 		}
 
 		[Fact]

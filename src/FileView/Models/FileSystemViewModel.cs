@@ -569,7 +569,7 @@ namespace TorroNix.FileView.Models
                     ContentView = null;
                     if (!SelectedFolder.Connection.Connected && !SelectedFolder.Connection.LastConnectFailed && m_reconnectSelection)
                     {
-                        SelectedFolder.Connection.Connect(Window, authorized: true);
+                        SelectedFolder.Connection.Connect(Window);
                     }
                     m_pathItem.DisplayPath = @"\" + string.Join(@"\", SelectedPath.Select(a => a.Name));
                     if (forceNewFileModel || FileViewModel?.RootItem != SelectedFolder)

@@ -13,6 +13,12 @@ namespace TorroNix.FileView.Models
 {
     class SearchGridItem : SearchResultItem, IComparable, IComparable<SearchGridItem>
     {
+        private static class Constants
+        {
+            public const string MailSubjectFieldID = MelnoTec.DMS.Globals.FieldEmailSubject, MailReceivedFieldID = MelnoTec.DMS.Globals.FieldEmailReceived, MailSenderFieldID = MelnoTec.DMS.Globals.FieldEmailSender,
+                MailToFieldID = MelnoTec.DMS.Globals.FieldEmailTo, MailCCFieldID = MelnoTec.DMS.Globals.FieldEmailCc, MailAttachmentsFieldID = MelnoTec.DMS.Globals.FieldEmailHasAttachments,
+                MailReceivedFieldFormat = "s", MailFieldsNewLineToken = "; ", TrueString = "True", FalseString = "False", LeftObliqueToken = "\\", NewLineToken = "\n";
+        }
         internal SearchGridItem(SearchGridItemsSource parent, FileDataInfo fi, VersionInfo vi)
             : base(parent.Connection, fi, vi)
         {

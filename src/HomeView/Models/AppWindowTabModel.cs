@@ -29,7 +29,7 @@ namespace TorroNix.HomeView.Models
             // Subscribed weakly to a static event (null source) so the manager does not keep
             // closed tabs alive; the handler refreshes highlight bindings.
             System.Windows.WeakEventManager<BackgroundImageManager, DataEventArgs<SystemConnection>>
-                .AddHandler(null, nameof(BackgroundImageManager.ConnectionBackgroundInfoChanged), HighlightChanged);
+                .AddHandler(null, nameof(BackgroundImageManager.HighlightChanged), HighlightChanged);
 
             var t = new Views.TabTemplates();
             // Each tab loads its own copy of the template so the decorator can host this tab's

@@ -299,7 +299,7 @@ namespace TorroNix.HomeView.Models
               var items = await plugin.Addon.MenuItems;
               if (items != null)
               {
-                var collection = new SaveIndexProxyCollection(items, a => new MenuItemModel(plugin.PluginContext, a, index++, true));
+                var collection = new SaveIndexProxyCollection(items, a => new MenuItemModel(this, a, index++, true));
                 m_menuItems.AddCollection(collection);
                 // An empty or null plugin list does not count as having menu items.
                 hasMenuItems |= items.Count > 0;

@@ -484,7 +484,7 @@ namespace TorroNix.HomeView.Models
                         {
                             // The server dialog is prefilled with the current user name followed
                             // by "@".
-                            var connection = MainActions.AddServer(param.Item1.Parent.ParentWindow, $"{UserInfo.UserName}@");
+                            var connection = MainActions.AddServer(param.Item1.Parent.ParentWindow, $"{Environment.UserName}@");
                             if (connection != null)
                             {
                                 var view = Parent.Servers.FirstOrDefault(a => a.Connection == connection);

@@ -10,6 +10,10 @@ namespace TorroNix.PropertiesManagement.Models.TabModels
 {
     internal class GenericPropertiesTabModel : PropertiesTabModelBase
     {
+        private static class Constants
+        {
+            public const string ROOT_NAME = DMSConnection.MAX_STRING_SEPERATOR;
+        }
         internal GenericPropertiesTabModel(PropertiesObjectModelBase[] objMods)
         {
             // Both null and empty input throw.

@@ -1,7 +1,6 @@
 using MelnoTec.Common;
 using MelnoTec.DMS.Connection;
 using MelnoTec.DMS.Connection.Types;
-using MelnoTec.DMS.Common;
 using MelnoTec.DMS.ClientPlugin.API;
 using TorroNix.PropertiesManagement.Models.ObjectModels;
 using TorroNix.FieldManagement.Models;
@@ -508,12 +507,12 @@ namespace TorroNix.PropertiesManagement.Models.TabModels
             {
                 if (m_connection != null)
                 {
-                    WeakEventManager<SystemConnection, DMSItemNotificationEventArgs>.RemoveHandler(m_connection, nameof(m_connection.ItemNotification), ItemNotifications);
+                    WeakEventManager<SystemConnection, DMSItemNotificationEventArgs>.RemoveHandler(m_connection, nameof(m_connection.ItemNotifications), ItemNotifications);
                 }
                 m_connection = value;
                 if (m_connection != null && !IsReadOnly)
                 {
-                    WeakEventManager<SystemConnection, DMSItemNotificationEventArgs>.AddHandler(m_connection, nameof(m_connection.ItemNotification), ItemNotifications);
+                    WeakEventManager<SystemConnection, DMSItemNotificationEventArgs>.AddHandler(m_connection, nameof(m_connection.ItemNotifications), ItemNotifications);
                 }
             }
         }
@@ -785,7 +784,7 @@ namespace TorroNix.PropertiesManagement.Models.TabModels
         {
             if (m_connection != null)
             {
-                WeakEventManager<SystemConnection, DMSItemNotificationEventArgs>.RemoveHandler(m_connection, nameof(m_connection.ItemNotification), ItemNotifications);
+                WeakEventManager<SystemConnection, DMSItemNotificationEventArgs>.RemoveHandler(m_connection, nameof(m_connection.ItemNotifications), ItemNotifications);
             }
         }
     }

@@ -124,7 +124,7 @@ namespace MelnoTec.Common.WPF
 			foreach (var c in model.Controls)
 			{
 				var tpl = c.GetTemplate();
-				if (tpl != null)
+				if (tpl != null && !(c is SimpleTaskButton))
 				{
 					panel.Children.Add(new ContentControl { Content = c, ContentTemplate = tpl, Margin = new Thickness(0, 4, 0, 4) });
 					continue;
@@ -135,7 +135,7 @@ namespace MelnoTec.Common.WPF
 					text.Children.Add(new TextBlock { Text = c.Description, TextWrapping = TextWrapping.Wrap });
 				if (c is SimpleTaskButton b)
 				{
-					var btn = new Button { Content = text, HorizontalContentAlignment = HorizontalAlignment.Left, Padding = new Thickness(8), Margin = new Thickness(0, 4, 0, 4) };
+					var btn = new Button { Content = tpl != null ? c : text, ContentTemplate = tpl, HorizontalContentAlignment = HorizontalAlignment.Left, Padding = new Thickness(8), Margin = new Thickness(0, 4, 0, 4) };
 					btn.Click += (s, e) => { model.Choose(b); DialogResult = true; };
 					panel.Children.Add(btn);
 				}
