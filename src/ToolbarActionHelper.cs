@@ -78,7 +78,7 @@ namespace TorroNix
                         Type = ToolbarEntryType.Box,
                         IsDefault = false,
                         IconName = "FolderWrite64",
-                        CanExecute = () => focussedTopLevelWindow() && (actions.Contains("Action.Add") || actions.Contains("Action.New"))
+                        CanExecute = () => focussedTopLevelWindow() && (actions.Contains("Action.Add") || actions.Contains("ActionNewFolder"))
                     };
                     return action;
                 }), c =>
@@ -88,7 +88,7 @@ namespace TorroNix
                             // instead of those captured when it was first built.
                             if (c is DelegateToolbarAction action)
                             {
-                                action.CanExecute = new Func<bool>(() => focussedTopLevelWindow() && (actions.Contains("Action.Add") || actions.Contains("Action.New")));
+                                action.CanExecute = new Func<bool>(() => focussedTopLevelWindow() && (actions.Contains("Action.Add") || actions.Contains("ActionNewFolder")));
                             }
                         }));
 
@@ -118,13 +118,13 @@ namespace TorroNix
                         // A freshly built entry omits the focus check that the refresh delegate
                         // below adds. Only actions reused from the cache have their CanExecute
                         // tied to window focus.
-                        action.CanExecute = new Func<bool>(() => actions.Contains("Action.NewFile") && (actions.Contains("Action.Add") || actions.Contains("Action.New")));
+                        action.CanExecute = new Func<bool>(() => actions.Contains("ActionFileNew") && (actions.Contains("Action.Add") || actions.Contains("ActionNewFolder")));
                         return action;
                     }), c =>
                     {
                         if (c is DelegateToolbarAction action)
                         {
-                            action.CanExecute = new Func<bool>(() => focussedTopLevelWindow() && actions.Contains("Action.NewFile") && (actions.Contains("Action.Add") || actions.Contains("Action.New")));
+                            action.CanExecute = new Func<bool>(() => focussedTopLevelWindow() && actions.Contains("ActionFileNew") && (actions.Contains("Action.Add") || actions.Contains("ActionNewFolder")));
                         }
                     }));
                 }
@@ -132,7 +132,7 @@ namespace TorroNix
 
             // The button appears with any of three permissions, but ActionImportFile alone leaves
             // it disabled because CanExecute does not check it.
-            if (actions.Contains("Action.AddFile") || actions.Contains("ActionMenuAddFile") || actions.Contains("ActionImportFile"))
+            if (actions.Contains("ActionAddFiles") || actions.Contains("ActionMenuAddFile") || actions.Contains("ActionImportFile"))
             {
                 actions_toolbar.AddOrInsert(hlp.GetOrCreateToolbarAction("ActionMenuAddFile", new Func<FileSystemViewHelper, IToolbarAction>(delegate(FileSystemViewHelper viewHelper)
                 {
@@ -147,7 +147,7 @@ namespace TorroNix
                     }, null, null)
                     {
                         // IsDefault marks this as the main action of the File group.
-                        CanExecute = () => focussedTopLevelWindow() && (actions.Contains("Action.AddFile") || actions.Contains("ActionMenuAddFile")),
+                        CanExecute = () => focussedTopLevelWindow() && (actions.Contains("ActionAddFiles") || actions.Contains("ActionMenuAddFile")),
                         Type = ToolbarEntryType.File,
                         IsDefault = true
                     };
@@ -156,7 +156,7 @@ namespace TorroNix
                 {
                     if (c is DelegateToolbarAction action)
                     {
-                        action.CanExecute = new Func<bool>(() => focussedTopLevelWindow() && (actions.Contains("Action.AddFile") || actions.Contains("ActionMenuAddFile")));
+                        action.CanExecute = new Func<bool>(() => focussedTopLevelWindow() && (actions.Contains("ActionAddFiles") || actions.Contains("ActionMenuAddFile")));
                     }
                 }));
             }
@@ -191,7 +191,7 @@ namespace TorroNix
                 }));
             }
 
-            if (actions.Contains("ActionMenuDelete"))
+            if (actions.Contains("ActionDelete"))
             {
                 actions_toolbar.AddOrInsert(hlp.GetOrCreateToolbarAction("ActionMenuDelete", new Func<FileSystemViewHelper, IToolbarAction>(delegate(FileSystemViewHelper viewHelper)
                 {
@@ -227,7 +227,7 @@ namespace TorroNix
 
             // Permanent deletion shares the Delete group but is not the default, so the normal
             // "Löschen" button stays the main one.
-            if (actions.Contains("ActionMenuDestroy"))
+            if (actions.Contains("ActionDestroy"))
             {
                 actions_toolbar.AddOrInsert(hlp.GetOrCreateToolbarAction("ActionMenuDestroy", new Func<FileSystemViewHelper, IToolbarAction>(delegate(FileSystemViewHelper viewHelper)
                 {
@@ -262,12 +262,12 @@ namespace TorroNix
             // edit is not. For example, ActionMenuOpen without ActionMenuEdit gives "Open". Both
             // together give "Edit", unless Action.Open is present.
             bool openByDefault = actions.Contains("Action.Open")
-                || (!actions.Contains("ActionMenuEdit") && actions.Contains("ActionMenuOpen"))
+                || (!actions.Contains("edit") && actions.Contains("ActionOpen"))
                 || (!actions.Contains("Action.Edit") && actions.Contains("ActionOpenContainingFolder"));
 
             // Only one of Compare, Open and Edit is added. Compare takes precedence over both,
             // whatever openByDefault says.
-            if (actions.Contains("ActionMenuCompare"))
+            if (actions.Contains("ActionFileCompare2"))
             {
                 actions_toolbar.AddOrInsert(hlp.GetOrCreateToolbarAction("ActionMenuCompare", new Func<FileSystemViewHelper, IToolbarAction>(delegate(FileSystemViewHelper viewHelper)
                 {
@@ -299,7 +299,7 @@ namespace TorroNix
                     return action;
                 }), null));
             }
-            else if (actions.Contains("ActionMenuEdit") || actions.Contains("Action.Edit"))
+            else if (actions.Contains("edit") || actions.Contains("Action.Edit"))
             {
                 actions_toolbar.AddOrInsert(hlp.GetOrCreateToolbarAction("ActionMenuEdit", new Func<FileSystemViewHelper, IToolbarAction>(delegate(FileSystemViewHelper viewHelper)
                 {
@@ -316,7 +316,7 @@ namespace TorroNix
                 }), null));
             }
 
-            if (actions.Contains("Action.Check"))
+            if (actions.Contains("ActionFolderCheckin"))
             {
                 // The button text speaks of checking out, but the handler calls
                 // ActionStopCheckouts.
@@ -336,7 +336,7 @@ namespace TorroNix
             }
 
             // CreateNewVersion
-            if ((actions.Contains("Action.Version")))
+            if ((actions.Contains("ActionFolderVersion")))
             {
                 actions_toolbar.AddOrInsert(hlp.GetOrCreateToolbarAction("ActionMenuVersions", new Func<FileSystemViewHelper, IToolbarAction>(delegate(FileSystemViewHelper viewHelper)
                 {
@@ -354,7 +354,7 @@ namespace TorroNix
             }
 
             // Archive (7Z)
-            if (actions.Contains("Action.NewArchive"))
+            if (actions.Contains("ActionFolderArchive"))
             {
                 // The archive button is in the Version group next to "new version", and it is not
                 // the group default.
@@ -526,7 +526,7 @@ namespace TorroNix
                 // that follows.
                 actions_toolbar.AddOrInsert(new SeparatorAction(ToolbarEntryType.Information));
 
-                if (actions.Contains("ActionMenuHistory"))
+                if (actions.Contains("ActionUpdateApplication"))
                 {
                     actions_toolbar.AddOrInsert(hlp.GetOrCreateToolbarAction("ActionMenuHistory", new Func<FileSystemViewHelper, IToolbarAction>(delegate(FileSystemViewHelper viewHelper)
                     {
@@ -628,13 +628,13 @@ namespace TorroNix
                     var action = new DelegateToolbarAction(tr._("DMS Cloud"), () =>
                     {
                         FileSystemActions.AddCloud(viewHelper.FileSystemView);
-                    }, () => actions.Contains("Action.ConnectCloud"), null) { Type = ToolbarEntryType.Connection, IsDefault = false, IconName = "CloudLg" };
+                    }, () => actions.Contains("ActionAddCloud"), null) { Type = ToolbarEntryType.Connection, IsDefault = false, IconName = "CloudLg" };
                     return action;
                 }), c =>
                 {
                     if (c is DelegateToolbarAction action)
                     {
-                        action.CanExecute = new Func<bool>(() => actions.Contains("Action.ConnectCloud"));
+                        action.CanExecute = new Func<bool>(() => actions.Contains("ActionAddCloud"));
                     }
                 }));
 
@@ -643,13 +643,13 @@ namespace TorroNix
                     var action = new DelegateToolbarAction(tr._("DMS Server"), () =>
                     {
                         FileSystemActions.AddServer(viewHelper.FileSystemView);
-                    }, () => actions.Contains("Action.ConnectServer"), null) { Type = ToolbarEntryType.Connection, IsDefault = false, IconName = "ComputerServer64" };
+                    }, () => actions.Contains("ActionAdd"), null) { Type = ToolbarEntryType.Connection, IsDefault = false, IconName = "ComputerServer64" };
                     return action;
                 }), c =>
                 {
                     if (c is DelegateToolbarAction action)
                     {
-                        action.CanExecute = new Func<bool>(() => actions.Contains("Action.ConnectServer"));
+                        action.CanExecute = new Func<bool>(() => actions.Contains("ActionAdd"));
                     }
                 }));
 
@@ -658,13 +658,13 @@ namespace TorroNix
                     var action = new DelegateToolbarAction(tr._("PAC"), () =>
                     {
                         FileSystemActions.AddPAC(viewHelper.FileSystemView);
-                    }, () => actions.Contains("ActionConnectPac"), null) { Type = ToolbarEntryType.Connection, IsDefault = false, IconName = "Datev64" };
+                    }, () => actions.Contains("ActionAddPAC"), null) { Type = ToolbarEntryType.Connection, IsDefault = false, IconName = "Datev64" };
                     return action;
                 }), c =>
                 {
                     if (c is DelegateToolbarAction action)
                     {
-                        action.CanExecute = new Func<bool>(() => actions.Contains("ActionConnectPac"));
+                        action.CanExecute = new Func<bool>(() => actions.Contains("ActionAddPAC"));
                     }
                 }));
 

@@ -183,16 +183,16 @@ namespace TorroNix.Models
         /// </summary>
         private string[] AllowedActions = new string[]
         {
-            "gotoItem",
+            "ActionFileGoto",
             "openInWindowsExplorer",
             "doLookout",
             "editItemMetaData",
-            "doDMSVersion",
+            "ActionFolderVersion",
             "createDMSArchiveItem",
             "createDocument",
             "sendDocumentToServer",
             "sendToServerObject",
-            "doDMSArchive",
+            "ActionFolderArchive",
             "doCloudVersion",
             "downloadPacsContent"
         };

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
-using System.ServiceModel;
 using System.Threading;
 using System.Threading.Tasks;
 using MelnoTec.DMS.ClientPlugin.API;
@@ -30,6 +29,13 @@ namespace TorroNix.Tests
 
 	public class IpcJobsTests
 	{
+		// IContextChannel.RemoteAddress of a WCF client channel (System.ServiceModel is not referenced by this project).
+		private static string RemoteAddress(object channel)
+		{
+			var addr = Type.GetType("System.ServiceModel.IContextChannel, System.ServiceModel, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089").GetProperty("RemoteAddress").GetValue(channel);
+			return addr.GetType().GetProperty("Uri").GetValue(addr).ToString();
+		}
+
 		[Fact]
 		public void HandshakeIsRefusedBeforeStartAndAgreesOnVersionTwoAfter()
 		{
@@ -81,8 +87,7 @@ namespace TorroNix.Tests
 			Assert.Null(get.Invoke(PushNotificationManager.Instance, null));
 			using (new Mutex(true, "DMSMasterService" + session))
 			{
-				var channel = (IClientChannel)get.Invoke(PushNotificationManager.Instance, null);
-				Assert.Equal(hosted, channel.RemoteAddress.Uri.ToString());
+				Assert.Equal(hosted, RemoteAddress(get.Invoke(PushNotificationManager.Instance, null)));
 			}
 		}
 
@@ -93,7 +98,7 @@ namespace TorroNix.Tests
 			// RunDMSApp: net.pipe://localhost/networking/DMSMasterService<pid>/service + "/DMS".
 			string hosted = "net.pipe://localhost/networking/DMSMasterService" + pid + "/service" + "/DMS";
 			using (var conn = new IPCConnection(pid))
-				Assert.Equal(hosted, ((IClientChannel)conn.MainService).RemoteAddress.Uri.ToString());
+				Assert.Equal(hosted, RemoteAddress(conn.MainService));
 		}
 
 		[Fact]

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Web;
 using MelnoTec.DMS.ClientPlugin.API;
 using MelnoTec.DMS.Connection;
 using Newtonsoft.Json;
@@ -63,7 +62,7 @@ namespace TorroNix.Tests
 			string link = LinkHelper.Instance.GenerateDMSLink(sc, "4 2", "3", LinkFlags.None, readOnly: true, withPrefix: true);
 			Assert.StartsWith(Constants.CV_PROTOCOL, link);
 			string query = new Uri(link).Query.TrimStart('?');
-			Assert.Equal("1", HttpUtility.ParseQueryString(query)[Constants.PARAM_DOCREADONLY]);
+			Assert.Contains(Constants.PARAM_DOCREADONLY + "=" + Constants.PARAM_DOCREADONLY_TRUE, query.Split('&'));
 			Assert.Equal("4 2.att.3", new DMSLinkHandler(sc, null).GetItemId(query));
 		}
 

@@ -136,7 +136,8 @@ namespace TorroNix.Tests
 			var r = new Dictionary<string, string>();
 			var sc = TLinksEnv.Server(new Dictionary<string, string> { ["plugin:" + ProbePlugin.PluginName + ":greeting"] = "hello" });
 			r["loaded"] = sc.PluginLoadingTask.Wait(30000) ? sc.PluginLoadingTask.Result.ToString() : "timeout";
-			r["plugins"] = string.Join(",", Singleton<PluginManager, PluginManager>.Instance.ConnectionPlugins.Select(a => a.Metadata.Name));
+			// ConnectionPlugins is typed with MEF's Lazy<,>, which this project does not reference.
+			r["plugins"] = ((System.Collections.IEnumerable)typeof(PluginManager).GetProperty("ConnectionPlugins").GetValue(Singleton<PluginManager, PluginManager>.Instance)).Cast<object>().Count().ToString();
 			r["listed"] = string.Join(",", Singleton<PluginManager, PluginManager>.Instance.AllPlugins.Select(a => a.Metadata.Name + ":" + a.Status));
 			var addon = sc.GetAddonByName(ProbePlugin.PluginName);
 			var conf0 = addon?.Addon.GetConfiguration().Result;
@@ -246,7 +247,7 @@ public sealed class ProbeAddon : IConnectionAddon, ILinkHandler
 		{
 			var r = s_plugins.Value;
 			Assert.Equal("True", r["loaded"]);
-			Assert.Equal(ProbePlugin.PluginName, r["plugins"]);
+			Assert.Equal("1", r["plugins"]);
 			Assert.Equal(ProbePlugin.PluginName + ":Compatible", r["listed"]);
 			Assert.Equal("hello", r["addonConfig"]);
 			Assert.Equal(new Uri(TLinksEnv.ServerUri).ToString(), r["addonUri"]);

@@ -879,7 +879,7 @@ namespace TorroNix.FileView.Views
                 var actions = m_helper.AllowedActions(this);
 
                 // Delete runs only when the helper lists Delete as allowed for the current state.
-                if (actions.DefaultActions.Contains("Delete") && FileSystemActions.GetSelectedItems(m_intModel, sender, out items))
+                if (actions.DefaultActions.Contains("ActionDelete") && FileSystemActions.GetSelectedItems(m_intModel, sender, out items))
                 {
                     ProcessEnterAction(ActionType.Delete, items);
                 }

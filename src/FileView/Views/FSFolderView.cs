@@ -434,7 +434,7 @@ namespace TorroNix.FileView.Views
                 var allowed = m_helper.AllowedActions(this, AllowedActionFlags.None);
                 // Delete is executed only when the current allowed actions include it, but the key
                 // is always consumed.
-                if (allowed.DefaultActions.Contains("Delete"))
+                if (allowed.DefaultActions.Contains("ActionDelete"))
                 {
                     List<BaseItem> items;
                     if (FileSystemActions.GetSelectedItems(m_intModel, sender, out items))

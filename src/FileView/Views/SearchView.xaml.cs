@@ -376,7 +376,7 @@ namespace TorroNix.FileView.Views
             {
                 // Delete is marked handled even when deletion isn't allowed, so the grid never
                 // acts on the key itself.
-                if (searchGridHelper.AllowedActions(this, AllowedActionFlags.None).DefaultActions.Contains("Delete") && FileSystemActions.GetSelectedItems(searchGridFileView, sender, out sel))
+                if (searchGridHelper.AllowedActions(this, AllowedActionFlags.None).DefaultActions.Contains("ActionDelete") && FileSystemActions.GetSelectedItems(searchGridFileView, sender, out sel))
                 {
                     FileSystemActions.ActionDelete(Window, sel);
                 }
