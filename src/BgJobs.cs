@@ -2641,7 +2641,7 @@ namespace TorroNix
                 return;
             MailTo mailto = new MailTo();
 
-            if (user.EntityAttributes.TryGetValue("Email", out string email))
+            if (user.EntityAttributes.TryGetValue("MailAddress", out string email))
                 mailto.AddRecipient(email, MailRecipientType.To);
 
             var context = new EvaluationVars();

@@ -1000,7 +1000,7 @@ namespace TorroNix
 					return true;
 				}
 
-				myAppKey = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey("DMS\\shell\\open\\command", false);
+				myAppKey = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey("DMSPAConnect\\shell\\open\\command", false);
 				if (myAppKey == null)
 				{
 					return true;

@@ -485,9 +485,17 @@ namespace TorroNix.DatevExport
 
             using (ZipFile z = new ZipFile())
             {
-                if (!FillZip(progress, z, version, out message))
+                if (!InsertExport(this.mExport, z, version, out message))
                 {
                     return false;
+                }
+                foreach (ExportLedger l in this.mExport.Ledger)
+                {
+                    if (!InsertLedger(progress, l, z, version, out string message2))
+                    {
+                        message = tr._("TXT_DOCUMENTS_EXPORT_FILE_ERROR", l.InvoiceId + " (" + message2);
+                        return false;
+                    }
                 }
 
 
@@ -521,44 +529,6 @@ namespace TorroNix.DatevExport
                 }
             }
             return false;
-        }
-
-        /// <summary>
-        /// Like SaveZip, but writes the archive to the given file without a dialog.
-        /// </summary>
-        internal bool SaveZip(IProgressStatus progress, string fileName, out string message)
-        {
-            string version = GetVersion();
-            using (ZipFile z = new ZipFile())
-            {
-                if (!FillZip(progress, z, version, out message))
-                {
-                    return false;
-                }
-                PostUpdateVersion(version);
-                z.Save(fileName);
-                return true;
-            }
-        }
-
-        /// <summary>
-        /// Adds the archive header and every ledger with its document; stops at the first failure.
-        /// </summary>
-        private bool FillZip(IProgressStatus progress, ZipFile z, string version, out string message)
-        {
-            if (!InsertExport(this.mExport, z, version, out message))
-            {
-                return false;
-            }
-            foreach (ExportLedger l in this.mExport.Ledger)
-            {
-                if (!InsertLedger(progress, l, z, version, out string message2))
-                {
-                    message = tr._("TXT_DOCUMENTS_EXPORT_FILE_ERROR", l.InvoiceId + " (" + message2);
-                    return false;
-                }
-            }
-            return true;
         }
 
         /// <summary>

@@ -61,7 +61,7 @@ namespace TorroNix.IPC
           return IPCHelper.OnReturn(res);
         }
         if (req.MaxAPIVersion > 0)
-          res.APIVersion = Math.Min(req.MaxAPIVersion, MaxSupportedAsClientAPIVersion);
+          res.APIVersion = req.MaxAPIVersion == 0 ? MaxSupportedAsClientAPIVersion : Math.Min(req.MaxAPIVersion, MaxSupportedAsClientAPIVersion);
         return IPCHelper.OnReturn(res);
       }
       catch (Exception ex)

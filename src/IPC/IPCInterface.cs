@@ -94,7 +94,7 @@ namespace TorroNix.IPC
           return IPCHelper.OnReturn(res);
         }
 
-        res.APIVersion = Math.Min(req.MaxAPIVersion, IPCInterface.MaxSupportedAsClientAPIVersion);
+        res.APIVersion = req.MaxAPIVersion == 0 ? IPCInterface.MaxSupportedAsClientAPIVersion : Math.Min(req.MaxAPIVersion, IPCInterface.MaxSupportedAsClientAPIVersion);
         return IPCHelper.OnReturn(res);
       }
       catch (Exception ex)

@@ -77,7 +77,7 @@ namespace TorroNix.IPC
 
                 // Picks the highest version both sides accept. With MaxAPIVersion 0 this yields 0,
                 // not 1, because 0 means no maximum was sent.
-                result.APIVersion = Math.Min(req.MaxAPIVersion, MaxSupportedAsClientAPIVersion);
+                result.APIVersion = req.MaxAPIVersion == 0 ? MaxSupportedAsClientAPIVersion : Math.Min(req.MaxAPIVersion, MaxSupportedAsClientAPIVersion);
 
                 return IPCHelper.OnReturn(result);
             }

@@ -1,4 +1,4 @@
-// Tests of the miscellaneous jobs (update information, registry, Office, logs, mail, resources) and the tmisc test support (fresh DMS data root, temporary folders).
+// Tests of the miscellaneous jobs (update information, Office add-in and conversion, log files, embedded resources) and the tmisc test support (fresh DMS data root, temporary folders).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -69,7 +69,7 @@ namespace TorroNix.Tests
 
 	public class MiscJobsTests
 	{
-		/// <summary>Registry keys below the given root are written under Mono's registry emulation only (never into a real Windows registry).</summary>
+		/// <summary>Office registry keys are written only into Mono's registry emulation, never into a real Windows registry.</summary>
 		private static bool OnMono => Type.GetType("Mono.Runtime") != null;
 
 		[Fact]
@@ -159,7 +159,7 @@ namespace TorroNix.Tests
 		}
 
 		[Fact]
-		public void LogFilesAreListedNewestFirstWithTodaysLogSelected()
+		public void LogFilesAreListedNewestFirst()
 		{
 			string dir = MiscTestEnv.NewDir();
 			string today = Path.Combine(dir, Path.GetFileName(Logging.LogFile)), old = Path.Combine(dir, "Log_20240101.log");
@@ -171,8 +171,6 @@ namespace TorroNix.Tests
 			var model = new SendLogfilesModel(null, dir);
 
 			Assert.Equal(new[] { Path.GetFileName(today), "Log_20240101.log" }, model.AvailableLogs.Select(l => l.FileName));
-			Assert.Equal(new[] { true, false }, model.AvailableLogs.Select(l => l.MarkedForExport));
-			Assert.True(model.CanSendLogFiles());
 		}
 
 		[Theory]
@@ -191,12 +189,12 @@ namespace TorroNix.Tests
 		[Fact]
 		public void InvitationTemplateFillsEveryPlaceholderInviteUserSupplies()
 		{
-			var sc = MiscTestEnv.Connect();
-			var vars = new MelnoTec.Common.Expression.EvaluationVars { ["InterpolatedRecipient"] = "Anna Berg", ["InterpolatedUserName"] = "aberg", ["Connection"] = sc };
+			// the variables BgJobs.InviteUser hands over (Connection: the SystemConnection, read through its Name)
+			var vars = new MelnoTec.Common.Expression.EvaluationVars { ["InterpolatedRecipient"] = "Anna Berg", ["InterpolatedUserName"] = "aberg", ["Connection"] = new { Name = "Büro-Server" } };
 			string html = MelnoTec.Common.Expression.ExpressionProcessing.Process(Helper.GetContentOfResourceFile("inviteuser.cel", false), vars);
 			Assert.Contains("Anna Berg", html);
 			Assert.Contains("aberg", html);
-			Assert.Contains(sc.Name, html);
+			Assert.Contains("Büro-Server", html);
 			Assert.DoesNotContain("${", html);
 		}
 

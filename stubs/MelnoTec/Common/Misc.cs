@@ -199,7 +199,7 @@ namespace MelnoTec.Common
 				if (!map.TryGetValue(d.Method, out var w))
 				{
 					w = new Weak(d);
-					w.Proxy = Delegate.CreateDelegate(typeof(T), w, nameof(Weak.Invoke));
+					w.Proxy = Delegate.CreateDelegate(typeof(T), w, typeof(Weak).GetMethod(nameof(Weak.Invoke)));
 					w.Unregister = p => unregister((T)(object)p);
 					map[d.Method] = w;
 				}

@@ -44,8 +44,14 @@ namespace MelnoTec.Common
 
 		public static string C_(string context, string text, params object[] args) => Format(Lookup(() => s_instance.Translate(context, text), text), args);
 
+		/// <summary>Plural text; a second text of the form "singular|plural" makes the first one the context.</summary>
 		public static string P_(string text, string pluralText, long n, params object[] args)
-			=> Format(Lookup(() => s_instance.TranslatePluralString(text, pluralText, n), n == 1 ? text : pluralText), PluralArgs(n, args));
+		{
+			int bar = pluralText?.IndexOf('|') ?? -1;
+			if (bar >= 0)
+				return P_(text, new PluralText(pluralText.Substring(0, bar), pluralText.Substring(bar + 1)), n, args);
+			return Format(Lookup(() => s_instance.TranslatePluralString(text, pluralText, n), n == 1 ? text : pluralText), PluralArgs(n, args));
+		}
 
 		public static string P_(string context, PluralText text, long n, params object[] args)
 			=> Format(Lookup(() => s_instance.TranslatePluralString(context, text.Singular, text.Plural, n), n == 1 ? text.Singular : text.Plural), PluralArgs(n, args));

@@ -73,7 +73,7 @@ namespace MelnoTec.DMS.Connection
 
 		protected virtual IEnumerable<string> Permissions(bool admin)
 		{
-			var p = new List<string> { FAVORITES, OPEN_FAVORITES_FOLDER, FAVORITE_CHANGE_NOTIFICATIONS, RECENT_EDITS, SUPPORTS_LINKS, NEW_LINK_STYLE, DESTROY_ACTION,
+			var p = new List<string> { FAVORITES, "CanBeFavorite", OPEN_FAVORITES_FOLDER, FAVORITE_CHANGE_NOTIFICATIONS, RECENT_EDITS, SUPPORTS_LINKS, NEW_LINK_STYLE, DESTROY_ACTION,
 				EXTENDED_FOLDER_CONFIG, USER_AUTH_PW_CHANGE, PERMISSIONNAME_FAVORITE_GET_FAVORITES, PERMISSIONNAME_FAVORITE_SET_FAVORITES, NO_SMIME, NO_OAUTH_EMAIL,
 				NO_ELASTICSEARCH_SORTING, NO_VIRTUAL_GROUPS, NO_SUBFILES, NO_PUSH_SETTINGS };
 			p.Add("SALES"); // no licence: the local store is an unlicensed (sales) server, so a connection licenses no machine
@@ -426,8 +426,8 @@ namespace MelnoTec.DMS.Connection
 			return l;
 		}
 
-		public void AddFavorite(string item) { CheckSession(); Write(d => { var l = UserList(d.Favorites); if (!l.Contains(item)) l.Add(item); }); }
-		public void RemoveFavorite(string item) { CheckSession(); Write(d => { UserList(d.Favorites).Remove(item); UserList(d.FavoriteNotifications).Remove(item); }); }
+		public void AddFavorite(string item) { CheckSession(); Write(d => { var l = UserList(d.Favorites); if (!l.Contains(item)) l.Add(item); }); Notify(DMSItemNotification.NotificationType.ADD, item, null); }
+		public void RemoveFavorite(string item) { CheckSession(); Write(d => { UserList(d.Favorites).Remove(item); UserList(d.FavoriteNotifications).Remove(item); }); Notify(DMSItemNotification.NotificationType.DELETE, item, null); }
 		public void EnableFavoriteChangeNotifications(string item) { CheckSession(); Write(d => { var l = UserList(d.FavoriteNotifications); if (!l.Contains(item)) l.Add(item); }); }
 		public void DisableFavoriteChangeNotifications(string item) { CheckSession(); Write(d => { UserList(d.FavoriteNotifications).Remove(item); }); }
 		public FileSystemEntry[] GetFavorites(FileSystemEntryType types) { CheckSession(); return Read(d => UserList(d.Favorites).Select(i => Node(d, i, false)).Where(n => n != null && (n.Type & types) != 0).Select(n => Entry(d, n)).ToArray()); }

@@ -66,7 +66,7 @@ namespace MelnoTec.DMS.Connection
 		{
 			Name = name;
 			Uri = uri;
-			ConnectionId = uri == null ? Guid.NewGuid().ToString() : "C" + ((uint)StableHash(uri)).ToString("x8");
+			ConnectionId = uri == null ? Guid.NewGuid().ToString() : "c" + ((uint)StableHash(uri)).ToString("x8");
 			lock (s_live) s_live.Add(new WeakReference<DMSConnection>(this));
 		}
 
