@@ -722,7 +722,7 @@ namespace TorroNix
                 if (CloudConnectionList == null)
                     InitConnections();
 
-                var ccsc = CloudConnectionList.Keys.FirstOrDefault(a => a.ClientId.Equals(uri.Authority));
+                var ccsc = CloudConnectionList.Keys.FirstOrDefault(a => a.ClientId.Equals(uri.Authority, StringComparison.OrdinalIgnoreCase));
                 clientID = uri.Authority;
                 return ccsc;
             }

@@ -181,18 +181,17 @@ namespace TorroNix
             }
             else
             {
-                // Every other remote id is handed to the online handler as "remoteId=<id>",
-                // followed by "&<query>" when a query exists. For example, id "42" with query
-                // "v=2" gives "remoteId=42&v=2".
+                // Every other remote id is handed to the online handler as "id=<id>[?<query>]"
+                // (encoded), which DMSLinkHandler splits into item, version and attachment.
                 var handler = connection.FindLinkHandler(Constants.ONLINE_URI, fw);
                 if (handler != null)
                 {
-                    var queryString = $"remoteId={remoteId}";
+                    var queryString = Uri.UnescapeDataString(remoteId);
                     if (!string.IsNullOrEmpty(query))
                     {
-                        queryString = queryString + "&" + query;
+                        queryString = queryString + "?" + query;
                     }
-                    return new ResolveLinkResult(queryString, handler);
+                    return new ResolveLinkResult("id=" + HttpUtility.UrlEncode(queryString), handler);
                 }
             }
 
@@ -489,7 +488,7 @@ namespace TorroNix
 
         /// <summary>
         /// Builds
-        /// "[CV_PROTOCOL]api/!&lt;connectionId&gt;[!&lt;flags&gt;]/&lt;target&gt;/&lt;addon&gt;".
+        /// "[CV_PROTOCOL]http://&lt;connectionId&gt;[:&lt;flags&gt;]/&lt;target&gt;/&lt;addon&gt;".
         /// The target is CD_PROTOCOL plus the client id for cloud connections, and otherwise the
         /// scheme, authority and non-empty path segments of the connection URI. The flags part is
         /// left out for LinkFlags.None.
@@ -497,11 +496,11 @@ namespace TorroNix
         private string GenerateLinkPrefix(SystemConnection connection, string addonName, LinkFlags flag, bool withPrefix)
         {
             string query = withPrefix ? Constants.CV_PROTOCOL : string.Empty;
-            query += "api/!";
+            query += Constants.HTTP_PREFIX + "://";
             query += connection.ConnectionId;
             if (flag != LinkFlags.None)
             {
-                query = query + "!" + ((int)flag).ToString();
+                query = query + ":" + ((int)flag).ToString();
             }
             query = query + "/";
 
@@ -562,17 +561,17 @@ namespace TorroNix
         }
 
         /// <summary>
-        /// Older prefix: "api/&lt;clientId&gt;/" for cloud connections, otherwise
-        /// "api/&lt;authority&gt;/&lt;scheme&gt;&lt;absolutePath&gt;". The '/' check keeps exactly
+        /// Older prefix: "https://api/&lt;clientId&gt;/" for cloud connections, otherwise
+        /// "https://&lt;authority&gt;/&lt;scheme&gt;&lt;absolutePath&gt;". The '/' check keeps exactly
         /// one separator before the path.
         /// </summary>
         private string RemoteLinkPrefix(SystemConnection connection, bool withPrefix)
         {
             string query = withPrefix ? Constants.CV_PROTOCOL : string.Empty;
-            query += "api/";
+            query += Constants.HTTPS_PREFIX + "://";
             if (connection.IsCloudConnection)
             {
-                query = query + connection.ClientId + "/";
+                query = query + Constants.API_PREFIX + "/" + connection.ClientId + "/";
             } else
             {
                 Uri uri = new Uri(connection.Uri);
@@ -630,8 +629,7 @@ namespace TorroNix
                 }
             }
 
-            // Normalises the link through Uri. This throws when the built string is not an
-            // absolute URI, which can happen when withPrefix is false and there is no scheme.
+            // Normalises the link through Uri.
             var uri = new Uri(query);
             return uri.AbsoluteUri;
         }

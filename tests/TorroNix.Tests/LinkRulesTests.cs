@@ -32,6 +32,24 @@ namespace TorroNix.Tests
 		}
 
 		[Theory]
+		[InlineData("http://c0ffee:4/https/tlinks.local/dms/melvevo?id=4+2%2f1&att=3&ro=1")]
+		[InlineData("https://unknown.local/https/dms/42?3")]
+		public void GeneratedLinksParseWithAndWithoutProtocolPrefix(string link)
+		{
+			// The forms GenerateDMSLink writes (local: connection id and flags as authority; remote: older style), bare for the clipboard and with CV_PROTOCOL normalised through Uri.
+			TLinksEnv.NoConnections();
+			Assert.Null(LinkHelper.Instance.ResolveLink(null, link, null, allowAddConnection: false));
+			Assert.Null(LinkHelper.Instance.ResolveLink(null, new Uri(Constants.CV_PROTOCOL + link).AbsoluteUri, null, allowAddConnection: false));
+		}
+
+		[Fact]
+		public void GotoRequestOnlyNavigates()
+		{
+			// DMSLinkHandler opens or edits for every type but Show.
+			Assert.Equal(LinkOpenType.Show, TorroNix.IPC.IPCTypeMapping.MapTo<TorroNix.IPC.OpenType, LinkOpenType>(TorroNix.IPC.OpenType.Goto));
+		}
+
+		[Theory]
 		[InlineData("id=42", "42")]
 		[InlineData("id=42&att=pdf", "42.att.pdf")]
 		[InlineData("att=pdf", null)]

@@ -15,7 +15,7 @@ namespace MelnoTec.DMS.ClientPlugin.API
 	[Flags]
 	public enum LinkFlags { None = 0, PreferPdf = 1, HwndPassThrough = 2, NoNavigation = 4, Noop = 8 }
 
-	public enum LinkOpenType { Automatic, Open, Show, Page, OpenOnParent, SME }
+	public enum LinkOpenType { Automatic, Open, Show, Goto = Show, Page, OpenOnParent, SME }
 
 	[Flags]
 	public enum ViewProperties { None = 0, Overview = 1, PreviewContent = 2 }
@@ -55,7 +55,7 @@ namespace MelnoTec.DMS.ClientPlugin.API
 	// Link, permission and configuration names shared by the client and its plug-ins.
 	public static class Constants
 	{
-		public const string CV_PROTOCOL = "melvevo://";
+		public const string CV_PROTOCOL = "melvevo:";
 		public const string CLIENT_URI_SCHEME = "melvevo";
 		public const string PREVIEW_LINK_PREFIX = "pvw:";
 		public const string HTTP_PREFIX = "http";
