@@ -379,18 +379,7 @@ namespace TorroNix
 
 		public static GroupData[] CloneGroupDataArr(GroupData[] data)
 		{
-			return data?.Select(g => new GroupData
-			{
-				Flags = g.Flags,
-				SubfileId = g.SubfileId,
-				SubfileVersion = g.SubfileVersion,
-				LastName = g.LastName,
-				Deleted = g.Deleted,
-				FileId = g.FileId,
-				Version = g.Version,
-				DeletedBy = g.DeletedBy,
-				DeletedOnBehalfOf = g.DeletedOnBehalfOf,
-			}).ToArray();
+			return data?.Select(TorroNix.PropertiesManagement.Models.FileGroupEditModel.Clone).ToArray();
 		}
 
 		public static string TranslateBoolMetafield(string value)

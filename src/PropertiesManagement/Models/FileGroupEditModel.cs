@@ -428,7 +428,7 @@ namespace TorroNix.PropertiesManagement.Models
         /// A field-by-field copy, so edits to a row never change the source data. A field added to
         /// GroupData must be added here too.
         /// </summary>
-        private static GroupData Clone (GroupData gd)
+        internal static GroupData Clone (GroupData gd)
         {
             return new GroupData {
                                      Deleted           = gd.Deleted,
