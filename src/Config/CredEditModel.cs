@@ -65,6 +65,8 @@ namespace TorroNix.Config
             m_allEntities.Clear();
             RuleLines.Clear();
             Entities.Clear();
+            // LoadEntities selects the first entity again, which binds the new rule lines to it.
+            SelectedEntity = null;
             // Records the empty state as the baseline so HasChanges is false right after clearing.
             SaveState();
         }

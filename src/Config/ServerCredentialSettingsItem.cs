@@ -36,7 +36,7 @@ namespace TorroNix.Config
             m_Connection = parent.Connection;
             m_CredEditModel = new CredEditModel(false);
             // Stays read-only until the page's lock is held. Model_PropertyChanged switches this
-            // when IsLocked changes.
+            // when the model's CurrentLock changes.
             m_CredEditModel.IsEditable = false;
             m_CredEditModel.Title = Name;
             m_CredEditModel.WithInheritance = false;
@@ -101,7 +101,7 @@ namespace TorroNix.Config
 
         private void Model_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (m_CredEditModel != null && e.PropertyName.Equals("IsLocked"))
+            if (m_CredEditModel != null && e.PropertyName.Equals(nameof(ConfigModel.CurrentLock)))
             {
                 m_CredEditModel.IsEditable = HasLock;
             }

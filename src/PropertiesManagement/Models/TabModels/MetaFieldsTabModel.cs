@@ -679,8 +679,8 @@ namespace TorroNix.PropertiesManagement.Models.TabModels
         private void SelectedFields_CollectionChanged(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
         {
             // The selection summary properties are read from SelectedFields, so they are raised
-            // again whenever the selection changes. SelectedDefault is not included in that list.
-            RaisePropertiesChanged("EnableFieldInput", "SelectedName", "SelectedType", "SelectedContinue", "SelectedOptional", "HasChanges");
+            // again whenever the selection changes.
+            RaisePropertiesChanged("EnableFieldInput", "SelectedName", "SelectedType", "SelectedContinue", "SelectedOptional", "SelectedDefault", "HasChanges");
         }
 
         public string SelectedName
