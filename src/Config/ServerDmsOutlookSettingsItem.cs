@@ -89,7 +89,7 @@ namespace TorroNix.Config
     }
     void Model_PropertyChanged(object sender, PropertyChangedEventArgs e)
     {
-      if (e.PropertyName.Equals("IsLocked"))
+      if (e.PropertyName.Equals(nameof(ConfigModel.CurrentLock)))
       {
         m_Model.IsEditable = HasLock;
       }
