@@ -1,6 +1,7 @@
 using MelnoTec.Common;
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 
 namespace TorroNix
@@ -79,6 +80,12 @@ namespace TorroNix
                 try
                 {
                     wrappedArgs = ParseWrappedArgsFromCommandLine();
+                    // A link in one of the forms the program writes for itself is read as the wrapped "link".
+                    string link = ProgramLink();
+                    if (link != null && !wrappedArgs.ContainsKey("link"))
+                    {
+                        wrappedArgs["link"] = link;
+                    }
                 }
                 catch (Exception e)
                 {
@@ -87,6 +94,52 @@ namespace TorroNix
                 }
             }
             return wrappedArgs;
+        }
+
+        /// <summary>
+        /// The link of -connection "&lt;link&gt;" (notifications), --open "&lt;file&gt;" (a .dmslink file holding the link),
+        /// the protocol handlers' bare "DMSPAConnect://…" / "DMSPAConnects://…" (read as http / https) or "dms://&lt;link&gt;";
+        /// null without one.
+        /// </summary>
+        private static string ProgramLink()
+        {
+            if (CommandLine.Instance.ValueSpecified("connection"))
+            {
+                return CommandLine.Instance["connection"];
+            }
+            if (CommandLine.Instance.ValueSpecified("open"))
+            {
+                return File.ReadAllText(CommandLine.Instance["open"]).Trim();
+            }
+            foreach (string a in Environment.GetCommandLineArgs().Skip(1))
+            {
+                if (a.StartsWith("dms://", StringComparison.OrdinalIgnoreCase))
+                {
+                    return a.Substring("dms://".Length);
+                }
+                if (a.StartsWith("DMSPAConnect", StringComparison.OrdinalIgnoreCase) && a.IndexOf(':') > 0)
+                {
+                    return "http" + a.Substring("DMSPAConnect".Length);
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// The connection to start with: dmsuri, or a desktop shortcut's --url=&lt;uri&gt; / --clientid=&lt;id&gt; (the cloud
+        /// connection of that client id); null without one.
+        /// </summary>
+        public static string StartUri()
+        {
+            if (HasValue("dmsuri"))
+            {
+                return GetValue("dmsuri");
+            }
+            if (HasValue("url"))
+            {
+                return GetValue("url");
+            }
+            return HasValue("clientid") ? "cloud://" + GetValue("clientid") : null;
         }
 
         /// <summary>

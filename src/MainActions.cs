@@ -264,6 +264,19 @@ namespace TorroNix
             return OpenPacFromFile(pwin, fd.FileName);
         }
 
+        /// <summary>
+        /// Opens the PAC file <paramref name="filename"/> (command line file=) as its connection and goes to it in the
+        /// DMS window.
+        /// </summary>
+        internal static void OpenPacFile(IParentWindow pwin, string filename)
+        {
+            var pac = OpenPacFromFile(pwin, filename);
+            if (pac != null)
+            {
+                Singleton<WindowManager, WindowManager>.Instance.GetOrStartDMSWindow()?.GotoPath(new GotoPath { Server = pac });
+            }
+        }
+
         internal static SystemConnection OpenPacFromFile(IParentWindow pwin, string filename)
         {
             // The path is turned into a file URI so it compares equal to stored PAC URIs; if that

@@ -141,7 +141,7 @@ namespace TorroNix
 				{
 					bool doUnsetup = CommandLineHelper.IsDefined("unsetup");
 					if (doUnsetup)
-						RemoveAllOldLinks();
+						RemoveRegistration();
 					else
 						SetupRegistryEntries(null, false);
 
@@ -193,7 +193,7 @@ namespace TorroNix
 					return;
 				}
 
-				if (CommandLineHelper.AnyDefined("pma", "notify"))
+				if (CommandLineHelper.AnyDefined("pma", "notify", "background"))
 				{
 					RunPMAApp();
 					return;
@@ -495,16 +495,16 @@ namespace TorroNix
 
 			List<SystemConnection> systemConnections = new List<SystemConnection>();
 
-			if (CommandLineHelper.HasValue("dmsuri"))
+			if (CommandLineHelper.StartUri() != null)
 			{
-				if (!Uri.IsWellFormedUriString(CommandLineHelper.GetValue("dmsuri"), UriKind.Absolute))
+				if (!Uri.IsWellFormedUriString(CommandLineHelper.StartUri(), UriKind.Absolute))
 				{
 					Message.Error(SplashScreen.Window, 103, null, null, tr._("The given url is invalid."));
 					return;
 				}
 
 				string context;
-				var connection = ConnectionManager.ConnectionForUri(new Uri(CommandLineHelper.GetValue("dmsuri")), out context);
+				var connection = ConnectionManager.ConnectionForUri(new Uri(CommandLineHelper.StartUri()), out context);
 				if (connection == null)
 				{
 					Message.Error(SplashScreen.Window, 104, null, null, tr._("The dms could not be found for the given url."));
@@ -916,7 +916,7 @@ namespace TorroNix
 							{
 								Pipe.GotoLink(new TorroNix.IPC.GotoLinkRequest
 								{
-									Uri = MainActions.FilenameToPACLink(CommandLineHelper.GetValue("file")),
+									Uri = Path.GetFullPath(CommandLineHelper.GetValue("file")),
 									Action = TorroNix.IPC.OpenType.Default
 								});
 							}
@@ -951,7 +951,7 @@ namespace TorroNix
 					}
 					else if (CommandLineHelper.IsDefined("file"))
 					{
-						Dispatch.Link(MainActions.FilenameToPACLink(CommandLineHelper.GetValue("file")));
+						Dispatch.Link(Path.GetFullPath(CommandLineHelper.GetValue("file")));
 					}
 					else
 					{
@@ -1193,6 +1193,24 @@ namespace TorroNix
 			catch
 			{
 				throw;
+			}
+		}
+
+		/// <summary>unsetup: removes the per-user links and the keys LocalRegistration writes.</summary>
+		private static void RemoveRegistration()
+		{
+			try
+			{
+				RemoveAllOldLinks();
+				foreach (string name in new[] { "DMSPAConnect", "DMSPAConnects", "MelveVo.Link", ".dmslink" })
+				{
+					Microsoft.Win32.Registry.ClassesRoot.DeleteSubKeyTree(name, false);
+				}
+				RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, RegistryView.Registry64).DeleteSubKeyTree(@"SOFTWARE\Renlarel\MelveVo\Manager", false);
+			}
+			catch (Exception ex)
+			{
+				Message.Error(null, 59, ex, null, tr._("Unable to setup because: {0}", ex.Unwrap().Message));
 			}
 		}
 

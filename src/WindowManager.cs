@@ -212,11 +212,11 @@ namespace TorroNix
                      }
                   }
                   else if (CommandLineHelper.IsDefined(Program.cID_CONTAINER)) {
-                     // The container path is turned into a link and opened as a page after the
-                     // window has been activated.
+                     // The container (PAC file) is opened as its connection after the window has
+                     // been activated.
                      main.Window.Activate();
                      main.Window.InvokeAsync(() =>
-                     main.GotoLink(MainActions.FilenameToPACLink(CommandLineHelper.GetValue(Program.cID_CONTAINER)), LinkOpenType.Page, false));
+                     MainActions.OpenPacFile(main.Window, CommandLineHelper.GetValue(Program.cID_CONTAINER)));
                   }
                });
             }

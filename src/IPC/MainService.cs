@@ -86,6 +86,12 @@ namespace TorroNix.IPC
 		{
 			if (!WindowManager.Instance.ApplicationActive) return;
 			var win = WindowManager.Instance.GetOrStartAppWindow();
+			// A PAC file handed on by a second instance (file=) opens as its connection.
+			if (File.Exists(uri))
+			{
+				win.InvokeAsync(new Action(() => MainActions.OpenPacFile(win, uri)));
+				return;
+			}
 			var link = LinkHelper.Instance.ResolveLink(win, uri, null);
 			if (link == null)
 				return;

@@ -14,7 +14,7 @@ using MelnoTec.DMS.Connection.Types;
 
 namespace MelnoTec.Common
 {
-	/// <summary>Parameters of the program's command line: -name, /name, -name=value, /name:value or -name value (names ignore case).</summary>
+	/// <summary>Parameters of the program's command line: -name, /name, a bare name of letters (as the program's own "setup"), -name=value, /name:value or -name value (names ignore case).</summary>
 	public class CommandLine : Singleton<CommandLine>
 	{
 		private readonly Dictionary<string, string> m_params = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -27,7 +27,7 @@ namespace MelnoTec.Common
 			for (int i = 0; i < args.Length; i++)
 			{
 				string a = args[i];
-				if (a.Length < 2 || (a[0] != '-' && a[0] != '/')) continue;
+				if (a.Length < 2 || (a[0] != '-' && a[0] != '/' && !a.All(char.IsLetter))) continue;
 				string name = a.TrimStart('-', '/');
 				string value = null;
 				int sep = name.IndexOfAny(new[] { '=', ':' });
