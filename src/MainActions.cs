@@ -268,7 +268,7 @@ namespace TorroNix
         /// Opens the PAC file <paramref name="filename"/> (command line file=) as its connection and goes to it in the
         /// DMS window.
         /// </summary>
-        internal static void OpenPacFile(IParentWindow pwin, string filename)
+        internal static void ShowPacFile(IParentWindow pwin, string filename)
         {
             var pac = OpenPacFromFile(pwin, filename);
             if (pac != null)

@@ -216,7 +216,7 @@ namespace TorroNix
                      // been activated.
                      main.Window.Activate();
                      main.Window.InvokeAsync(() =>
-                     MainActions.OpenPacFile(main.Window, CommandLineHelper.GetValue(Program.cID_CONTAINER)));
+                     MainActions.ShowPacFile(main.Window, CommandLineHelper.GetValue(Program.cID_CONTAINER)));
                   }
                });
             }

@@ -106,7 +106,7 @@ namespace TorroNix.Dashboard
 
 		private void SetBindings()
 		{
-			var binding = new Binding("Entries");
+			var binding = new Binding(nameof(DashboardViewModel.DataSource));
 
 			grid.SetBinding(DataControlBase.ItemsSourceProperty, binding);
 

@@ -80,7 +80,7 @@ namespace TorroNix.IPC
         RequestImpersonalisationDataModel model = s_dispatcher.Invoke(() =>
         {
           var m = new RequestImpersonalisationDataModel(req, req.ParentWindow);
-          var w = new Window { Title = req.ApplicationName ?? string.Empty, DataContext = m, Content = m, SizeToContent = SizeToContent.WidthAndHeight, WindowStartupLocation = WindowStartupLocation.CenterOwner };
+          var w = new Window { Title = req.ApplicationName ?? string.Empty, DataContext = m, Content = new TorroNix.Views.RequestImpersonalisationView(), SizeToContent = SizeToContent.WidthAndHeight, WindowStartupLocation = WindowStartupLocation.CenterOwner };
           new WindowInteropHelper(w).Owner = req.ParentWindow;
           w.ShowDialog();
           return m;

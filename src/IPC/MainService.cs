@@ -89,7 +89,7 @@ namespace TorroNix.IPC
 			// A PAC file handed on by a second instance (file=) opens as its connection.
 			if (File.Exists(uri))
 			{
-				win.InvokeAsync(new Action(() => MainActions.OpenPacFile(win, uri)));
+				win.InvokeAsync(new Action(() => MainActions.ShowPacFile(win, uri)));
 				return;
 			}
 			var link = LinkHelper.Instance.ResolveLink(win, uri, null);

@@ -13,6 +13,7 @@ namespace TorroNix.HomeView.Views
     internal partial class TabWindow : Window
     {
         private bool m_shown;
+        private bool m_tabsClosed;
 
         public TabWindow()
         {
@@ -104,15 +105,34 @@ namespace TorroNix.HomeView.Views
                             return false;
                     }
                 }
+                m_tabsClosed = true;
                 Close();
+                m_tabsClosed = false;
                 return !IsLoaded || !IsVisible;
             }).Task.Unwrap();
         }
 
+        /// <summary>
+        /// Closed by its X: the window closes its tabs first, as CloseTabWindow does, so the app
+        /// windows leave the window manager's list with it.
+        /// </summary>
         private void TabWindow_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
+            if (!e.Cancel && !m_tabsClosed && DataContext is TabWindowModel)
+            {
+                e.Cancel = true;
+                CloseTabWindow();
+                return;
+            }
             if (!e.Cancel && IsLoaded)
                 SaveState();
+        }
+
+        /// <summary>The tab header's close button: closes that tab (it may refuse).</summary>
+        private async void CloseTab_Click(object sender, RoutedEventArgs e)
+        {
+            if ((sender as FrameworkElement)?.DataContext is ITabModel tab)
+                await tab.Close();
         }
     }
 }

@@ -28,7 +28,7 @@ namespace MelnoTec.DMS.ClientPlugin.API
 	public enum CallState { Unknown, Ringing, RINGING = Ringing, Dialing, Connected, CONNECTED = Connected, ONTHEPHONE, Busy, Disconnected }
 
 	[Flags]
-	public enum CallOrgins { Unknown = 0, Inbound = 1, Outbound = 2, Internal = 4, External = 8, Origin_Call = 16, Origin_Dial = 32, Mailbox_Missed = 64, Mailbox_Voicemail = 128 }
+	public enum CallOrgins { Unknown = 0, Inbound = 1, Outbound = 2, Internal = 4, External = 8, Origin_Call = Inbound, Origin_Dial = Outbound, Mailbox_Missed = 64, Mailbox_Voicemail = 128 }
 
 	public enum AttachmentType { EInvoicePreview, EInvoiceValidation, EInvoiceValidationData }
 
