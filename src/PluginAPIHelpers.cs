@@ -43,8 +43,8 @@ namespace TorroNix
             if (string.IsNullOrEmpty(link))
                 throw new Exception(tr._("Link is null or empty."));
 
-            //remove a leading "DMS:" if present because it confuses the Uri parser
-            if (link.StartsWith(@"DMS:", StringComparison.CurrentCultureIgnoreCase))
+            //remove a leading "DMS:" if present because it confuses the Uri parser (a plain "dms:/" link keeps its scheme)
+            if (link.StartsWith(@"DMS:", StringComparison.CurrentCultureIgnoreCase) && !link.StartsWith(@"dms:/", StringComparison.CurrentCultureIgnoreCase))
                 link = link.Substring(4);
 
             //parse link into Uri and get a/the connection from that
@@ -60,7 +60,20 @@ namespace TorroNix
             }
 
             if (!uri.Scheme.Equals("dms", StringComparison.InvariantCultureIgnoreCase))
-                throw new Exception(tr._("Invalid URI scheme '{0}'.", link));
+            {
+                // The host's own links (MainActions.ToMelveVoURL, with or without "melvevo:") are read as
+                // the link helper and the DMS link handler read them; an "id?version" is split as the handler does.
+                if (!link.StartsWith(Constants.CV_PROTOCOL, StringComparison.CurrentCultureIgnoreCase) && !uri.Scheme.Equals(Constants.HTTP_PREFIX, StringComparison.InvariantCultureIgnoreCase) && !uri.Scheme.Equals(Constants.HTTPS_PREFIX, StringComparison.InvariantCultureIgnoreCase))
+                    throw new Exception(tr._("Invalid URI scheme '{0}'.", link));
+                var resolved = LinkHelper.Instance.ResolveLink(null, link, null, false);
+                if (resolved == null)
+                    throw new Exception(tr._("Connection not available."));
+                var id = (resolved.Handler as DMSLinkHandler)?.GetItemId(resolved.Query);
+                if (id == null)
+                    throw new Exception(tr._("Error parsing DMS-Link '{0}'.", link));
+                var idParts = id.Split('?');
+                return GetItemAsync(((DMSLinkHandler)resolved.Handler).Connection, idParts[0], idParts.Length > 1 ? idParts[1] : null);
+            }
 
             // A valid link has at least the root segment, a location or scheme segment and the
             // final item segment.
@@ -117,7 +130,12 @@ namespace TorroNix
                 // requests version "3".
                 addressedVersion = uri.Query.Substring(1);
             }
+            return GetItemAsync(con, parentPath, addressedVersion);
+        }
 
+        // Fetches the item and, for a file item, the addressed version.
+        private static Task<BaseItem> GetItemAsync(SystemConnection con, string parentPath, string addressedVersion)
+        {
             var itemTask = con.GetItemAsync(parentPath);
             if (itemTask == null)
                 throw new Exception(tr._("Item not found"));

@@ -144,9 +144,10 @@ namespace TorroNix
 
                         this.containers.Add(container);
 
-                        // Plugins import IMelveVo, so the bridge must be in the container before
+                        // Plugins import IMelveVo and IConnectionLink, so the bridge must be in the container before
                         // any exports are pulled.
                         AttributedModelServices.ComposeExportedValue<IMelveVo>(container, PluginBridge.Instance);
+                        AttributedModelServices.ComposeExportedValue<IConnectionLink>(container, PluginBridge.Instance);
 
                         // AllPlugins lists every plugin with its status, while the connection and
                         // preview lists keep only compatible ones.

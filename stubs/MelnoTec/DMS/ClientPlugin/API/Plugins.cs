@@ -283,18 +283,106 @@ namespace MelnoTec.DMS.ClientPlugin.API
 		void HangUp();
 	}
 
-	public interface IPhoneManager { }
-	public interface IMelveVo { }
-	public interface IConnectionLink { }
-	public interface IDatevConnect { }
-	public interface IMailConfiguration { }
+	// The host's telephony (TorroNix.PhoneManager).
+	public interface IPhoneManager
+	{
+		bool IsEnabled { get; }
+		bool Enabled { get; }
+		string Line { get; }
+		string IsLocalRegex { get; }
+		string ExtLinePrefix { get; }
+		string CountryPrefix { get; }
+		string AreaPrefix { get; }
+		string CountryCode { get; }
+		string AreaCode { get; }
+		string IntPhonePrefix { get; }
+		bool ShowNotifications { get; }
+		IPhoneCall MakeCall(string number);
+		string[] GetLineNames();
+	}
+
+	// The host's services as plug-ins receive them (TorroNix.PluginBridge).
+	public interface IMelveVo
+	{
+		string AppId { get; }
+		bool UseExtendedLogging { get; }
+		string ClientLanguage { get; }
+		IPhoneManager PhoneManager { get; }
+		IDatevConnect DatevConnect { get; }
+		event EventHandler ResetConfig;
+		event EventHandler RefreshRequested;
+		void BringWindowToFront();
+		void UpdateActions();
+		void GotoLink(string link, LinkOpenType type = LinkOpenType.OpenOnParent);
+		Task<IDMSSystemItem> GetItemAsync(string link);
+		string GetConfigPath();
+		string GetExecutablePath();
+		void InvokeResetConfig();
+		void RequestRefresh();
+		bool EnsureHasWebView(string parentId);
+		MelnoTec.DMS.App.Connect.OpenFileResult OpenFile(MelnoTec.DMS.App.Connect.OpenFileRequest request);
+		MelnoTec.DMS.App.Connect.SaveFileResult SaveFile(MelnoTec.DMS.App.Connect.SaveFileRequest request);
+		IScanImportResult ScanImport(MelnoTec.DMS.App.Connect.ScanImportRequest request);
+		MelnoTec.DMS.App.Connect.SelectFieldsResult SelectFields(MelnoTec.DMS.App.Connect.SelectFieldsRequest request);
+		IPreviewController GetPreviewController(IParentWindow parentWindow);
+		bool HasPreviewSupport();
+		void WakeNotifictionManager();
+		IParentWindow GetAppWindow();
+		IParentWindow GetOrStartDMSWindow();
+		Task<IParentWindowEx> ShowAppWindowAsync(string parentId, Func<IAppParentWindow, IAppWindow> createWindow);
+		IParentWindowEx ShowAppWindow(string parentId, Func<IAppParentWindow, IAppWindow> createWindow);
+		void OpenConfiguration(string parentId, string path);
+		IEnumerable<IParentWindowEx> GetWindows(string parentId);
+		System.Windows.Controls.Control CreateMenuPreviewControl();
+		void AddTempFile(string filename);
+		string GenerateActionLink(string connectionId, byte[] data, string owner);
+		void OnConfigurationChanged(string connectionId);
+		void StartDragAndDrop(IParentWindow parent, bool notMove, params IDMSSystemItem[] items);
+		void StartDragAndDrop(IParentWindow parent, bool notMove, Dictionary<string, byte[]> additionalData, params IDMSSystemItem[] items);
+		bool AskForSecondFactor(IParentWindow parent, string connectionId, out string secondFactor);
+		IMailConfiguration[] GetMailConfigurations(string connectionId);
+	}
+
+	// Serialized DMS access through connection handles (TorroNix.PluginBridge).
+	public interface IConnectionLink
+	{
+		MelnoTec.DMS.App.Connect.ConnectionCreateHandleResult ConnectionCreateHandle(MelnoTec.DMS.App.Connect.ConnectionCreateHandleRequest request);
+		MelnoTec.DMS.App.Connect.ConnectionActionResult ConnectionAction(MelnoTec.DMS.App.Connect.ConnectionActionRequest request);
+		void ConnectionDestroyHandle(MelnoTec.DMS.App.Connect.ConnectionDestroyHandleRequest request);
+	}
+
+	// DATEV online upload (TorroNix.DatevExport.DatevConnect).
+	public interface IDatevConnect
+	{
+		Task<bool> performUpload(IEnumerable<MelnoTec.DATEVconnect.IDatevExportArchive> exportArchives, Action<MelnoTec.DATEVconnect.IDatevExportArchive> onSuccess, IWebViewBrowserHelper browserHelper);
+	}
+
+	// A mail (SMTP) configuration of a connection (TorroNix.MailConfigurationWrapper).
+	public interface IMailConfiguration
+	{
+		string Name { get; }
+		string DisplayName { get; }
+	}
 	public interface IWebViewBrowserHelper
 	{
 		Func<IParentWindow> HelperService { get; }
 		bool DeleteCookies { get; }
 	}
-	public interface IScanImportResult { }
-	public interface IScanImportElementResult { }
+	// Outcome of a scan import (TorroNix.ScanImportResultWrapper).
+	public interface IScanImportResult
+	{
+		IReadOnlyList<IScanImportElementResult> Sucessfull { get; }
+		IReadOnlyList<IScanImportElementResult> Failed { get; }
+		IReadOnlyList<IScanImportElementResult> Invalid { get; }
+	}
+
+	// One element of a scan import outcome (TorroNix.ScanImportElementResultWrapper).
+	public interface IScanImportElementResult
+	{
+		int Count { get; }
+		string Name { get; }
+		string Detail { get; }
+	}
 
 	public interface IPdfCreator
 	{
