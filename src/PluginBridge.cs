@@ -633,7 +633,7 @@ namespace TorroNix
 
         public IPhoneManager PhoneManager => TorroNix.PhoneManager.Instance;
 
-        public Control CreateMenuPreviewControl()
+        public DependencyObject CreateMenuPreviewControl()
         {
             return new MenuPreviewControl();
         }

@@ -333,7 +333,7 @@ namespace MelnoTec.DMS.ClientPlugin.API
 		IParentWindowEx ShowAppWindow(string parentId, Func<IAppParentWindow, IAppWindow> createWindow);
 		void OpenConfiguration(string parentId, string path);
 		IEnumerable<IParentWindowEx> GetWindows(string parentId);
-		System.Windows.Controls.Control CreateMenuPreviewControl();
+		DependencyObject CreateMenuPreviewControl();
 		void AddTempFile(string filename);
 		string GenerateActionLink(string connectionId, byte[] data, string owner);
 		void OnConfigurationChanged(string connectionId);
