@@ -333,6 +333,7 @@ namespace MelnoTec.DMS.ClientPlugin.API
 		IParentWindowEx ShowAppWindow(string parentId, Func<IAppParentWindow, IAppWindow> createWindow);
 		void OpenConfiguration(string parentId, string path);
 		IEnumerable<IParentWindowEx> GetWindows(string parentId);
+		// The menu preview control (a WPF Control); typed by its WindowsBase base so that PluginBridge also loads where WPF is missing.
 		DependencyObject CreateMenuPreviewControl();
 		void AddTempFile(string filename);
 		string GenerateActionLink(string connectionId, byte[] data, string owner);
