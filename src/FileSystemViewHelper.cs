@@ -266,6 +266,11 @@ namespace TorroNix
                     result.DefaultActions.Add("ActionViewLogFile");
                 }
 
+                if (Helper.HasPermission(config, MelnoTec.DMS.Connection.Collections.DMSPermissions.ManageFields))
+                {
+                    result.DefaultActions.Add("ActionFieldManager");
+                }
+
                 // Reduction replication requires server info and changeset rights and the absence
                 // of the reader-only right.
                 if (!Helper.HasPermission(config, ConnectionConfiguration.USER_READER) &&

@@ -161,9 +161,9 @@ namespace TorroNix
                 }));
             }
 
-            // The same pattern applies here: ActionNewScan shows the button, but only Action.Scan
+            // The same pattern applies here: ActionNewScan shows the button, but only ActionAddFiles
             // or ActionMenuScan enables it.
-            if (actions.Contains("Action.Scan") || actions.Contains("ActionMenuScan") || actions.Contains("ActionNewScan"))
+            if (actions.Contains("ActionAddFiles") || actions.Contains("ActionMenuScan") || actions.Contains("ActionNewScan"))
             {
                 actions_toolbar.AddOrInsert(hlp.GetOrCreateToolbarAction("ActionMenuScan", new Func<FileSystemViewHelper, IToolbarAction>(delegate(FileSystemViewHelper viewHelper)
                 {
@@ -177,7 +177,7 @@ namespace TorroNix
                         FileSystemActions.ActionScanFile(viewHelper.FileSystemView, item, viewHelper.FSExtension);
                     }, null, null)
                     {
-                        CanExecute = () => focussedTopLevelWindow() && (actions.Contains("Action.Scan") || actions.Contains("ActionMenuScan")),
+                        CanExecute = () => focussedTopLevelWindow() && (actions.Contains("ActionAddFiles") || actions.Contains("ActionMenuScan")),
                         Type = ToolbarEntryType.File,
                         IsDefault = false
                     };
@@ -186,7 +186,7 @@ namespace TorroNix
                 {
                     if (c is DelegateToolbarAction action)
                     {
-                        action.CanExecute = new Func<bool>(() => focussedTopLevelWindow() && (actions.Contains("Action.Scan") || actions.Contains("ActionMenuScan")));
+                        action.CanExecute = new Func<bool>(() => focussedTopLevelWindow() && (actions.Contains("ActionAddFiles") || actions.Contains("ActionMenuScan")));
                     }
                 }));
             }
@@ -388,13 +388,13 @@ namespace TorroNix
                                 return;
                             }
                             ProgressWrapper.RunJob(viewHelper.FileSystemView.Window, tr._("E-Mail wird vorbereitet..."), progressWindow => BgJobs.MailTo(progressWindow, targetedItems), ProgressWindow.Options.NoCancel);
-                        }, () => actions.Contains("Action.Mail"), null) { CanExecute = focussedTopLevelWindow, Type = ToolbarEntryType.Copy, IsDefault = false };
+                        }, () => actions.Contains("ActionOpen"), null) { CanExecute = focussedTopLevelWindow, Type = ToolbarEntryType.Copy, IsDefault = false };
                         return action;
                     }), c =>
                     {
                         if (c is DelegateToolbarAction action)
                         {
-                            action.CanExecute = new Func<bool>(() => focussedTopLevelWindow() && actions.Contains("Action.Mail"));
+                            action.CanExecute = new Func<bool>(() => focussedTopLevelWindow() && actions.Contains("ActionOpen"));
                         }
                     }));
 
@@ -425,13 +425,13 @@ namespace TorroNix
                             // The links are created with a flag from Outlook detection, so their
                             // format follows the mail client that is installed as the default.
                             ProgressWrapper.RunJob(viewHelper.FileSystemView.Window, tr._("E-Mail wird vorbereitet..."), progressWindow => BgJobs.MailLinks(progressWindow, MainActions.CreateLinks(targetedItems, false, EMailClientDetection.IsOutlookDefaultMailClient(), true)), ProgressWindow.Options.NoCancel);
-                        }, () => actions.Contains("ActionCopyLinkCopy"), null) { CanExecute = focussedTopLevelWindow, Type = ToolbarEntryType.Copy, IsDefault = false };
+                        }, () => actions.Contains("ActionOpen"), null) { CanExecute = focussedTopLevelWindow, Type = ToolbarEntryType.Copy, IsDefault = false };
                         return action;
                     }), c =>
                     {
                         if (c is DelegateToolbarAction action)
                         {
-                            action.CanExecute = new Func<bool>(() => focussedTopLevelWindow() && actions.Contains("ActionCopyLinkCopy"));
+                            action.CanExecute = new Func<bool>(() => focussedTopLevelWindow() && actions.Contains("ActionOpen"));
                         }
                     }));
 
@@ -459,13 +459,13 @@ namespace TorroNix
                                 return;
                             }
                             MainActions.CopyLinks(targetedItems);
-                        }, () => actions.Contains("ActionCopyLinkCopy"), null) { CanExecute = focussedTopLevelWindow, Type = ToolbarEntryType.Copy, IsDefault = false };
+                        }, () => actions.Contains("ActionOpen"), null) { CanExecute = focussedTopLevelWindow, Type = ToolbarEntryType.Copy, IsDefault = false };
                         return action;
                     }), c =>
                     {
                         if (c is DelegateToolbarAction action)
                         {
-                            action.CanExecute = new Func<bool>(() => focussedTopLevelWindow() && actions.Contains("ActionCopyLinkCopy"));
+                            action.CanExecute = new Func<bool>(() => focussedTopLevelWindow() && actions.Contains("ActionOpen"));
                         }
                     }));
                 }

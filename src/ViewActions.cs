@@ -49,16 +49,5 @@ namespace TorroNix
         {
             get; private set;
         }
-
-        /// <summary>
-        /// Keys of the menu entries for which FileSystemViewHelper adds no action name (the others use the "Action..." names it adds): never set, so those entries stay hidden.
-        /// </summary>
-        private bool Has([System.Runtime.CompilerServices.CallerMemberName] string key = null) => DefaultActions.Contains(key);
-
-        public bool CanChangepassword => Has(); public bool CanCreateDesktopShortcut => Has(); public bool CanDataExport => Has(); public bool CanDownload => Has();
-        public bool CanFind => Has(); public bool CanFindfiles => Has(); public bool CanLinkIn => Has(); public bool CanLinkInRenameto => Has();
-        public bool CanLogoff => Has(); public bool CanMailRenameto => Has(); public bool CanMailto => Has(); public bool CanOcrfilesaddtext => Has();
-        public bool CanOcrfilesoverride => Has(); public bool CanOcrfilesoverwrite => Has(); public bool CanRevertversion => Has(); public bool CanScanfile => Has();
-        public bool CanShowfieldmanager => Has(); public bool CanUpdatemetadata => Has(); public bool CanUpdatemetadatafiles => Has(); public bool CanViewFileinfodetails => Has();
     }
 }

@@ -92,7 +92,7 @@ namespace TorroNix.FileView
 			this.items.Add(new FSContextMenuAction(tr._("Log off", new object[0]), null).CommandItem(delegate(IFileSystemView a, BaseItem b)
 			{
 				MainActions.DisconnectConnection(a.Window, b.Connection);
-			}).VisibleAnd(nameof(ViewActions.CanLogoff)).BuildButton(() => this.viewHelper));
+			}).VisibleAnd("ActionDisconnect").BuildButton(() => this.viewHelper));
 			this.items.Add(new FSContextMenuAction(tr._("Remove Server", new object[0]), null).CommandItem(delegate(IFileSystemView a, BaseItem b)
 			{
 				if (MainActions.DisconnectConnection(a.Window, b.Connection))
@@ -132,7 +132,7 @@ namespace TorroNix.FileView
 			this.items.Add(new FSContextMenuAction(tr._("Scan", new object[0]), null).CommandParent(delegate(IFileSystemView a, BaseItem b, IFSExtension c)
 			{
 				FileSystemActions.ActionScanFile(a, b, c);
-			}).VisibleAnd(nameof(ViewActions.CanScanfile)).BuildButton(() => this.viewHelper));
+			}).VisibleAnd("ActionAddFiles").BuildButton(() => this.viewHelper));
 			// Most entries pair a single-item and a multi-item flag: either makes the entry
 			// visible, but only the multi-item flag enables it, so the entry stays on screen yet
 			// greyed out when the selection does not fit.
@@ -148,12 +148,12 @@ namespace TorroNix.FileView
 				// The Edit, Read and Open highlight conditions are mutually exclusive in priority
 				// order (edit, then read-only, then single read-write, then multi read-write), so
 				// at most one of these default entries is highlighted.
-				return a.DefaultActions.Contains("edit") && !a.DefaultActions.Contains(nameof(ViewActions.CanDownload));
+				return a.DefaultActions.Contains("edit") && !a.DefaultActions.Contains("ActionFolderOpenSync");
 			}).BuildButton(() => this.viewHelper));
 			this.items.Add(new FSContextMenuAction(tr._("Edit", new object[0]), null).CommandItem(delegate(IFileSystemView a, BaseItem b)
 			{
 				FileSystemActions.ActionEditFile(a.Window, b, true);
-			}).VisibleAnd("ActionFileEditOld").Highlight((ViewActions a) => (!a.DefaultActions.Contains("edit") || a.DefaultActions.Contains(nameof(ViewActions.CanDownload))) && !a.DefaultActions.Contains("ActionOpen") && a.DefaultActions.Contains("ActionFileEditOld")).BuildButton(() => this.viewHelper));
+			}).VisibleAnd("ActionFileEditOld").Highlight((ViewActions a) => (!a.DefaultActions.Contains("edit") || a.DefaultActions.Contains("ActionFolderOpenSync")) && !a.DefaultActions.Contains("ActionOpen") && a.DefaultActions.Contains("ActionFileEditOld")).BuildButton(() => this.viewHelper));
 			this.items.Add(new FSContextMenuAction(tr._("Read", new object[0]), null).CommandItems(delegate(IFileSystemView a, List<BaseItem> b)
 			{
 				FileSystemActions.ActionOpenFiles(a.Window, b, false);
@@ -161,7 +161,7 @@ namespace TorroNix.FileView
 			{
 				"ActionFileOpen",
 				"ActionOpen"
-			}).EnabledAnd("ActionOpen").Highlight((ViewActions a) => (!a.DefaultActions.Contains("edit") || a.DefaultActions.Contains(nameof(ViewActions.CanDownload))) && a.DefaultActions.Contains("ActionOpen")).BuildButton(() => this.viewHelper));
+			}).EnabledAnd("ActionOpen").Highlight((ViewActions a) => (!a.DefaultActions.Contains("edit") || a.DefaultActions.Contains("ActionFolderOpenSync")) && a.DefaultActions.Contains("ActionOpen")).BuildButton(() => this.viewHelper));
 			this.items.Add(new FSContextMenuAction(tr._("Open", new object[0]), null).CommandItems(delegate(IFileSystemView a, List<BaseItem> b)
 			{
 				FileSystemActions.ActionOpenFiles(a.Window, b, true);
@@ -169,7 +169,7 @@ namespace TorroNix.FileView
 			{
 				"ActionFileShellOpen",
 				"open"
-			}).EnabledAnd("open").Highlight((ViewActions a) => (!a.DefaultActions.Contains("edit") || a.DefaultActions.Contains(nameof(ViewActions.CanDownload))) && !a.DefaultActions.Contains("ActionOpen") && !a.DefaultActions.Contains("ActionFileEditOld") && a.DefaultActions.Contains("open")).BuildButton(() => this.viewHelper));
+			}).EnabledAnd("open").Highlight((ViewActions a) => (!a.DefaultActions.Contains("edit") || a.DefaultActions.Contains("ActionFolderOpenSync")) && !a.DefaultActions.Contains("ActionOpen") && !a.DefaultActions.Contains("ActionFileEditOld") && a.DefaultActions.Contains("open")).BuildButton(() => this.viewHelper));
 			this.items.Add(new FSContextMenuAction(tr._("Print", new object[0]), null).CommandItems(new Action<IFileSystemView, List<BaseItem>>(FileSystemActions.Print)).VisibleOr(new string[]
 			{
 				"ActionFilePrint",
@@ -196,28 +196,28 @@ namespace TorroNix.FileView
 				}, MelnoTec.SME.GUI.Progress.ProgressWindow.Options.Delayed | MelnoTec.SME.GUI.Progress.ProgressWindow.Options.AutoOpen);
 			}).VisibleOr(new string[]
 			{
-				nameof(ViewActions.CanOcrfilesoverride),
-				nameof(ViewActions.CanOcrfilesaddtext)
+				"ActionFileVersion",
+				"ActionFolderVersion"
 			}).Enabled(delegate(ViewActions a)
 			{
 				// Override mode is enabled only when overwrite is allowed as well; add-text mode
 				// is shown but always disabled; with neither flag the entry is invisible anyway.
-				if (a.DefaultActions.Contains(nameof(ViewActions.CanOcrfilesoverride)))
+				if (a.DefaultActions.Contains("ActionFileVersion"))
 				{
-					return a.DefaultActions.Contains(nameof(ViewActions.CanOcrfilesoverwrite));
+					return a.DefaultActions.Contains("ActionFolderVersion");
 				}
-				if (a.DefaultActions.Contains(nameof(ViewActions.CanOcrfilesaddtext)))
+				if (a.DefaultActions.Contains("ActionFolderVersion"))
 				{
 					return false;
 				}
 				return true;
 			}).ToolTip(delegate(ViewActions a)
 			{
-				if (a.DefaultActions.Contains(nameof(ViewActions.CanOcrfilesoverride)))
+				if (a.DefaultActions.Contains("ActionFileVersion"))
 				{
 					return tr._("The existing text is replaced", new object[0]);
 				}
-				if (a.DefaultActions.Contains(nameof(ViewActions.CanOcrfilesaddtext)))
+				if (a.DefaultActions.Contains("ActionFolderVersion"))
 				{
 					return tr._("The recognized text is added", new object[0]);
 				}
@@ -225,7 +225,7 @@ namespace TorroNix.FileView
 			}).BuildButton(() => this.viewHelper));
 			this.items.Add(new FSContextMenuAction(tr._("Revert to version", new object[0]), null).CommandItem(new Action<IParentWindow, BaseItem>(FileSystemActions.ActionRevertToVersion)).VisibleOr(new string[]
 			{
-				nameof(ViewActions.CanRevertversion),
+				"ActionFileVersion",
 				"ActionFileVersionRevert"
 			}).EnabledAnd("ActionFileVersionRevert").DisabledToolTip(tr._("Select a single version", new object[0])).BuildButton(() => this.viewHelper));
 			this.items.Add(new FSContextMenuAction(tr._("Stop checkout", new object[0]), null).CommandItems(new Action<IParentWindow, List<BaseItem>>(FileSystemActions.ActionStopCheckouts)).VisibleOr(new string[]
@@ -254,14 +254,14 @@ namespace TorroNix.FileView
 			// mailing or linking is actually allowed.
 			this.items.Add(barSubItem = new FSContextMenuAction(tr._("Account", new object[0]), null).VisibleOr(new string[]
 			{
-				nameof(ViewActions.CanMailRenameto),
-				nameof(ViewActions.CanLinkInRenameto),
-				nameof(ViewActions.CanMailto),
-				nameof(ViewActions.CanLinkIn)
+				"ActionFileOpen",
+				"ActionFileOpen",
+				"ActionOpen",
+				"ActionOpen"
 			}).EnabledOr(new string[]
 			{
-				nameof(ViewActions.CanMailto),
-				nameof(ViewActions.CanLinkIn)
+				"ActionOpen",
+				"ActionOpen"
 			}).BuildMenu());
 			barSubItem.Items.Add(new FSContextMenuAction(tr._("Mail To", new object[0]), null).CommandItems(delegate(IFileSystemView a, List<BaseItem> b)
 			{
@@ -272,9 +272,9 @@ namespace TorroNix.FileView
 				}, MelnoTec.SME.GUI.Progress.ProgressWindow.Options.Delayed);
 			}).VisibleOr(new string[]
 			{
-				nameof(ViewActions.CanMailto),
-				nameof(ViewActions.CanMailRenameto)
-			}).EnabledAnd(nameof(ViewActions.CanMailto)).BuildButton(() => this.viewHelper));
+				"ActionOpen",
+				"ActionFileOpen"
+			}).EnabledAnd("ActionOpen").BuildButton(() => this.viewHelper));
 			barSubItem.Items.Add(new FSContextMenuAction(tr._("Link In Email", new object[0]), null).CommandItems(delegate(IFileSystemView a, List<BaseItem> b)
 			{
 				List<BaseItem> items = b;
@@ -284,14 +284,14 @@ namespace TorroNix.FileView
 				}, MelnoTec.SME.GUI.Progress.ProgressWindow.Options.Delayed);
 			}).VisibleOr(new string[]
 			{
-				nameof(ViewActions.CanLinkIn),
-				nameof(ViewActions.CanLinkInRenameto)
-			}).EnabledAnd(nameof(ViewActions.CanLinkIn)).BuildButton(() => this.viewHelper));
+				"ActionOpen",
+				"ActionFileOpen"
+			}).EnabledAnd("ActionOpen").BuildButton(() => this.viewHelper));
 			barSubItem.Items.Add(new FSContextMenuAction(tr._("Link in Clipboard", new object[0]), null).CommandItems((IFileSystemView a, List<BaseItem> b) => MainActions.CopyLinks(b)).VisibleOr(new string[]
 			{
-				nameof(ViewActions.CanLinkInRenameto),
-				nameof(ViewActions.CanLinkIn)
-			}).EnabledAnd(nameof(ViewActions.CanLinkIn)).BuildButton(() => this.viewHelper));
+				"ActionFileOpen",
+				"ActionOpen"
+			}).EnabledAnd("ActionOpen").BuildButton(() => this.viewHelper));
 			this.items.Add(new BarItemSeparator());
 			this.items.Add(new FSContextMenuAction(tr._("Copy", new object[0]), null).Command(delegate(object a, FileSystemViewHelper b)
 			{
@@ -367,21 +367,21 @@ namespace TorroNix.FileView
 			}).VisibleAnd("ActionRename").Key(Intls.KeyRename).BuildButton(() => this.viewHelper));
 			this.items.Add(barSubItem = new FSContextMenuAction(tr._("Properties", new object[0]), null).VisibleOr(new string[]
 			{
-				nameof(ViewActions.CanViewFileinfodetails),
+				"ActionFileOpen",
 				"ActionProperties",
 				"ActionSyncUpdateCheckout",
-				nameof(ViewActions.CanUpdatemetadata),
+				"ActionFileVersion",
 				"ActionOnlysomeLockHere",
 				"ActionFileOnlysomeLockHere",
 				"ActionFolderOnlysomeLockHere",
-				nameof(ViewActions.CanUpdatemetadatafiles),
+				"ActionFolderVersion",
 				"ActionLockHere",
 				"ActionFileLockHere",
 				"ActionFolderLockHere"
 			}).BuildMenu());
 			barSubItem.Items.Add(new FSContextMenuAction(tr._("Save As", new object[0]), null).CommandItem(new Action<IFileSystemView, BaseItem>(FileSystemActions.SaveAs)).VisibleOr(new string[]
 			{
-				nameof(ViewActions.CanViewFileinfodetails),
+				"ActionFileOpen",
 				"ActionProperties"
 			}).BuildButton(() => this.viewHelper));
 			barSubItem.Items.Add(new FSContextMenuAction(tr._("Checkout", new object[0]), null).CommandItem(delegate(IFileSystemView a, BaseItem b)
@@ -391,9 +391,9 @@ namespace TorroNix.FileView
 			barSubItem.Items.Add(new BarItemSeparator());
 			barSubItem.Items.Add(new FSContextMenuAction(tr._("Update metadata", new object[0]), null).CommandItems(new Action<IParentWindow, List<BaseItem>, IFSExtension>(FileSystemActions.ActionUpdateMetadata)).VisibleOr(new string[]
 			{
-				nameof(ViewActions.CanUpdatemetadata),
-				nameof(ViewActions.CanUpdatemetadatafiles)
-			}).EnabledAnd(nameof(ViewActions.CanUpdatemetadatafiles)).BuildButton(() => this.viewHelper));
+				"ActionFileVersion",
+				"ActionFolderVersion"
+			}).EnabledAnd("ActionFolderVersion").BuildButton(() => this.viewHelper));
 			// The three lock entries call the same DropLock handler and differ only in the flags
 			// that show and enable them.
 			barSubItem.Items.Add(new FSContextMenuAction(tr._("Drop Lock", new object[0]), null).CommandItems(delegate(IFileSystemView a, List<BaseItem> b)
@@ -420,7 +420,7 @@ namespace TorroNix.FileView
 				"ActionFolderOnlysomeLockHere",
 				"ActionFolderLockHere"
 			}).EnabledAnd("ActionFolderLockHere").BuildButton(() => this.viewHelper));
-			this.items.Add(new FSContextMenuAction(tr._("Security", new object[0]), null).CommandItem(new Action<IFileSystemView, BaseItem>(FileSystemActions.ShowFieldManager)).VisibleAnd(nameof(ViewActions.CanShowfieldmanager)).BuildButton(() => this.viewHelper));
+			this.items.Add(new FSContextMenuAction(tr._("Security", new object[0]), null).CommandItem(new Action<IFileSystemView, BaseItem>(FileSystemActions.ShowFieldManager)).VisibleAnd("ActionFieldManager").BuildButton(() => this.viewHelper));
 			this.items.Add(new FSContextMenuAction(tr._("Goto Path", new object[0]), null).CommandItem((IFileSystemView a, BaseItem b) =>
 			{
 				if (b as IActionItem != null)
@@ -440,13 +440,13 @@ namespace TorroNix.FileView
 			this.items.Add(new FSContextMenuAction(tr._("Change Password", new object[0]), null).CommandItem(delegate(IFileSystemView a, BaseItem b)
 			{
 				b.Connection.ChangePassword(a.Window);
-			}).VisibleAnd(nameof(ViewActions.CanChangepassword)).BuildButton(() => this.viewHelper));
-			this.items.Add(new FSContextMenuAction(tr._("Create desktop shortcut", new object[0]), null).CommandItem(new Action<IFileSystemView, BaseItem>(FileSystemActions.CreateMenuShortcut)).VisibleAnd(nameof(ViewActions.CanCreateDesktopShortcut)).BuildButton(() => this.viewHelper));
+			}).VisibleAnd("ActionDisconnect").BuildButton(() => this.viewHelper));
+			this.items.Add(new FSContextMenuAction(tr._("Create desktop shortcut", new object[0]), null).CommandItem(new Action<IFileSystemView, BaseItem>(FileSystemActions.CreateMenuShortcut)).VisibleAnd("ActionDisconnect").BuildButton(() => this.viewHelper));
 			this.items.Add(new FSContextMenuAction(tr._("Subscribe to folder", new object[0]), null).CommandItem(delegate(IFileSystemView a, BaseItem b)
 			{
 				FileSystemActions.InviteUser(a, b);
 			}).VisibleAnd("ActionCloudAccess").BuildButton(() => this.viewHelper));
-			this.items.Add(new FSContextMenuAction(tr._("Data export", new object[0]), null).CommandItem(new Action<IFileSystemView, BaseItem>(FileSystemActions.DataExport)).VisibleAnd(nameof(ViewActions.CanDataExport)).BuildButton(() => this.viewHelper));
+			this.items.Add(new FSContextMenuAction(tr._("Data export", new object[0]), null).CommandItem(new Action<IFileSystemView, BaseItem>(FileSystemActions.DataExport)).VisibleAnd("ActionGotoFilesystem").BuildButton(() => this.viewHelper));
 			this.items.Add(new FSContextMenuAction(tr._("Data import", new object[0]), null).CommandItem(new Action<IFileSystemView, BaseItem>(FileSystemActions.DataImport)).VisibleAnd("ActionImport").BuildButton(() => this.viewHelper));
 			this.items.Add(new BarItemSeparator());
 			this.items.Add(new FSContextMenuAction(tr._("Search files", new object[0]), null).CommandItems(delegate(IParentWindow a, List<BaseItem> b)
@@ -454,9 +454,9 @@ namespace TorroNix.FileView
 				FileSystemActions.ActionShowProperties(a, b.ToArray(), this.viewHelper.FileSystemView);
 			}).Key(Intls.KeyFind).VisibleOr(new string[]
 			{
-				nameof(ViewActions.CanFind),
-				nameof(ViewActions.CanFindfiles)
-			}).EnabledAnd(nameof(ViewActions.CanFindfiles)).BuildButton(() => this.viewHelper));
+				"ActionProperties",
+				"ActionProperties"
+			}).EnabledAnd("ActionProperties").BuildButton(() => this.viewHelper));
 			// The popup holds the same BarItem instances as items; additional plugin entries are
 			// returned by Items but are not added to this popup.
 			this.popupMenu = new PopupMenu();
