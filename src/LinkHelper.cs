@@ -371,11 +371,12 @@ namespace TorroNix
                     string seg = segments[i].TrimEnd('/');
                     if (!string.IsNullOrEmpty(seg))
                     {
-                        // The first non-empty segment is taken as a scheme and gets "@" appended.
-                        // Each later segment is joined with "/".
+                        // The first non-empty segment is taken as a scheme and gets ":/" appended
+                        // ("cloud:" of CD_PROTOCOL keeps one colon). Each later segment is joined
+                        // with "/", so "https/host/dms" reads as "https://host/dms".
                         if (string.IsNullOrEmpty(joined))
                         {
-                            joined = joined + seg + "@";
+                            joined = seg.TrimEnd(':') + ":/";
                         } else
                         {
                             joined = joined + "/" + seg;

@@ -823,7 +823,7 @@ namespace TorroNix
 
 		public void RevertToVersion(IActionItem item, FileSystemEditOptions opt = 0)
 		{
-			RevertToVersion(item.FileId, item.Version.ToString(), opt);
+			RevertToVersion(item.FileId, item.Version.ToString(3), opt);
 		}
 
 		public async Task<IBaseItemCollection> GetItems(BaseItem parent, System.Type[] types, bool ignorePermissionDenied = false)

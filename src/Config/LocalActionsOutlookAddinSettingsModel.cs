@@ -117,7 +117,7 @@ namespace TorroNix.Config
                 var link = model.GetActionLinkModel();
                 // Each link string is rebuilt from the connection and the current data, replacing
                 // any stored link.
-                link.ActionLink = ActionLink.CreateLink(model.Connection, model.GenerateLinkData(), String.Empty);
+                link.ActionLink = ActionLink.CreateLink(model.Connection, model.GenerateLinkData(), "DocumentOperations");
                 outlookConfigList.Add(link);
             }
 
@@ -126,7 +126,7 @@ namespace TorroNix.Config
             foreach (DMSOfficeActionLinkModel model in Links.OfType<DMSOfficeActionLinkModel>())
             {
                 var link = model.GetActionLinkModel();
-                link.ActionLink = ActionLink.CreateLink(model.Connection, model.GenerateLinkData(), String.Empty);
+                link.ActionLink = ActionLink.CreateLink(model.Connection, model.GenerateLinkData(), "DocumentOperations");
                 officeConfigList.Add(link);
             }
 

@@ -430,10 +430,15 @@ namespace TorroNix.IPC
 				ActionLink.SplitLink(actionUrl, out url, out string _, out linkData);
 				urlType = "sme://";
 			}
+			// dms-action://PreFlow/<plug-in> names no server (the Uri lower-cases the host), so no
+			// connection is looked up for it here.
+			bool preFlow = url.Scheme == "dms-action" && url.Host.Equals("PreFlow", StringComparison.OrdinalIgnoreCase);
+			if (preFlow)
+				urlType = "dms-action://PreFlow/";
 			// GetConnection throws when no connection is found, so conn is non-null past this
 			// point.
-			var conn = await Invoke(window, () => GetConnection(window, url));
-			var connected = await Invoke(window, () =>
+			var conn = preFlow ? null : await Invoke(window, () => GetConnection(window, url));
+			var connected = !preFlow && await Invoke(window, () =>
 			{
 				BringWindowToFront();
 				if (!conn.Connect(window, false, false, false))
@@ -445,25 +450,30 @@ namespace TorroNix.IPC
 			{
 				case "dms-action://PreFlow/":
 				{
-					var actionName = actionUrl.Substring(urlType.Length);
-					if (conn == null || !connected)
+					var actionName = Uri.UnescapeDataString(url.AbsolutePath.Trim('/'));
+					// The connection is the connected one that has this plug-in loaded.
+					var conns = await Invoke(window, () => ConnectionManager.GetServers().Union(ConnectionManager.GetCloudConnections()).Union(ConnectionManager.GetPACS()).Where(a => a.Connected).ToArray());
+					if (conns.Length == 0)
 						throw new Exception(_("Action for unknown server. Please connect to server: {0}", url));
 
-					// Waits at most 30 s for plugins to load, on a pool thread, so the caller's
-					// thread is not blocked.
-					if (!await Task.Run(() => conn.PluginLoadingTask.Wait(30000)))
+					foreach (var c in conns)
 					{
-						throw new RequestException(RequestResultType.InstanceNotReady, -1, null);
+						// Waits at most 30 s for plugins to load, on a pool thread, so the caller's
+						// thread is not blocked.
+						if (!await Task.Run(() => c.PluginLoadingTask.Wait(30000)))
+						{
+							throw new RequestException(RequestResultType.InstanceNotReady, -1, null);
+						}
+
+						var addon = c.Plugins.FirstOrDefault(a => a.Name == actionName);
+
+						var act = addon?.Addon as IExtAction;
+						// The plugin must be an IExtAction with the AsPreFlow feature. Otherwise the
+						// result is InvalidAction.
+						if (act != null && (act.Features & ExtActionFeatures.AsPreFlow) != 0)
+							return new Tuple<SystemConnection, IExtAction>(c, act);
 					}
-
-					var addon = conn.Plugins.FirstOrDefault(a => a.Name == actionName);
-
-					var act = addon?.Addon as IExtAction;
-					// The plugin must be an IExtAction with the AsPreFlow feature. Otherwise the
-					// result is InvalidAction.
-					if (act == null || (act.Features & ExtActionFeatures.AsPreFlow) == 0)
-						throw new RequestException(RequestResultType.InvalidAction, -1, _("Action not found: '{0}'", actionName));
-					return new Tuple<SystemConnection, IExtAction>(conn, act);
+					throw new RequestException(RequestResultType.InvalidAction, -1, _("Action not found: '{0}'", actionName));
 				}
 				case "sme://":
 					if (!connected)

@@ -1382,7 +1382,7 @@ namespace TorroNix.FileView.Models
             }
             QueryEntry[] queries = GetQueries(connection);
 
-            LoadQuery lq = new LoadQuery(this.Window, queries, connection, m_fields, m_fieldNames, StatesReverse);
+            LoadQuery lq = new LoadQuery(this.Window, queries, connection, m_fields, m_fieldNames, States);
             bool? bRet = this.Window.HostDialog(lq);
 
             if (bRet.HasValue && bRet.Value)
