@@ -110,15 +110,15 @@ namespace TorroNix.FieldManagement.Models
 			if (string.IsNullOrEmpty(serverType))
 				return null;
 
-			if (serverType == "")
+			if (serverType == "line")
 				return new MetaDataLineConfiguration(parent, readOnly, config);
-			if (serverType == "")
+			if (serverType == "selection")
 				return new MetaDataSelectionConfiguration(parent, readOnly, config);
-			if (serverType == "")
+			if (serverType == "multiselection")
 				return new MetaDataMultiSelectionConfiguration(parent, readOnly, config);
-			if (serverType == "")
+			if (serverType == "table")
 				return new MetaDataTableConfiguration(parent, readOnly, config);
-			if (serverType == "")
+			if (serverType == "boolean")
 				return new MetaDataYesNoConfiguration(parent, readOnly, config);
 
 			return null;

@@ -16,14 +16,14 @@ namespace TorroNix.FieldManagement.Models
         /// </summary>
         public static TypeElement[] Types = new TypeElement[]
         {
-            new TypeElement() { Type = "TEXT", TypeName = tr._("Description") },
+            new TypeElement() { Type = "text", TypeName = tr._("Description") },
             new TypeElement() { Type = "INT", TypeName = tr._("Number") },
-            new TypeElement() { Type = "DATE", TypeName = tr._("Date") },
+            new TypeElement() { Type = "date", TypeName = tr._("Date") },
             new TypeElement() { Type = "MEMO", TypeName = tr._("Memo") },
-            new TypeElement() { Type = "LINE", TypeName = tr._("Free text") },
-            new TypeElement() { Type = "MULTISEL", TypeName = tr._("Multiselection") },
-            new TypeElement() { Type = "COMBO", TypeName = tr._("Selection") },
-            new TypeElement() { Type = "BOOL", TypeName = tr._("Yes/No") }
+            new TypeElement() { Type = "line", TypeName = tr._("Free text") },
+            new TypeElement() { Type = "multiselection", TypeName = tr._("Multiselection") },
+            new TypeElement() { Type = "selection", TypeName = tr._("Selection") },
+            new TypeElement() { Type = "boolean", TypeName = tr._("Yes/No") }
         };
 
 

@@ -38,11 +38,13 @@ namespace TorroNix.PropertiesManagement.Views
             {
                 case "annotation":
                     return s_resourceDictionary["AnnotationMetadataTemplate"] as DataTemplate;
-                case "list":
+                case "selection":
+                case "boolean":
                     return s_resourceDictionary["ListMetadataTemplate"] as DataTemplate;
                 case "date":
+                case "datetime":
                     return s_resourceDictionary["DateMetadataTemplate"] as DataTemplate;
-                case "string":
+                case "line":
                     return s_resourceDictionary["StringMetadataTemplate"] as DataTemplate;
                 case "number":
                     // The key spelling "NumberMetaDataTemplate" must match the key in the template
@@ -50,7 +52,7 @@ namespace TorroNix.PropertiesManagement.Views
                     return s_resourceDictionary["NumberMetaDataTemplate"] as DataTemplate;
                 case "signatureUser":
                     return s_resourceDictionary["UserMetadataTemplate"] as DataTemplate;
-                case "stringMultiline":
+                case "text":
                     return s_resourceDictionary["MultilineStringMetadataTemplate"] as DataTemplate;
             }
 
