@@ -463,7 +463,7 @@ namespace TorroNix
             {
                 VersionItem vi = ProxyItem.As<VersionItem>(item);
                 id = vi.FileId;
-                version = vi.Version?.ToString();
+                version = vi.Version?.ToString(3);
             }
             var searchResult = item as SearchResultItem;
             if (searchResult != null)
@@ -471,7 +471,7 @@ namespace TorroNix
                 id = searchResult.FileId;
                 // A search hit adds a version only when it stands for a version.
                 if (searchResult.IsVersion)
-                    version = searchResult.Version.ToString();
+                    version = searchResult.Version.ToString(3);
             }
 
             return LinkHelper.Instance.GenerateDMSLink(item.Connection, id, version, LinkFlags.None, readOnly: false, withPrefix: withPrefix);

@@ -762,7 +762,7 @@ namespace TorroNix
 
 		public VersionInfo GetVersion(VersionItem item, bool withMetadata)
 		{
-			return GetVersion(item.FileId, item.Version.ToString(), withMetadata);
+			return GetVersion(item.FileId, item.Version.ToString(3), withMetadata);
 		}
 
 		public string UploadNewFile(IProgressStatus progress, string parent, string name, FieldData[] metadata,

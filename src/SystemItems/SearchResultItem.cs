@@ -701,7 +701,7 @@ namespace TorroNix.SystemItems
 			}
 			else if (!Version.IsZero)
 			{
-				m_versionInfo = base.Connection.GetVersion(base.Id, Version.ToString(), true);
+				m_versionInfo = base.Connection.GetVersion(base.Id, Version.ToString(3), true);
 			}
 			m_hasFullInfo = true;
 			// A changed GuidPath means the file was moved. The cached parent ids and credentials
