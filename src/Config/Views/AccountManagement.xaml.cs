@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -14,6 +15,19 @@ namespace TorroNix.Config.Views
         public AccountManagement()
         {
             InitializeComponent();
+        }
+
+        /// <summary>
+        /// Hands the devices picked in the list to the model's SelectedDeviceCollection, which "remove device" removes.
+        /// </summary>
+        private void deviceList_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            var selected = (DataContext as AccountManagementModel)?.SelectedDeviceCollection;
+            if (selected == null)
+                return;
+            selected.Clear();
+            foreach (var device in deviceList.SelectedItems.OfType<DeviceData>())
+                selected.Add(device);
         }
     }
 }

@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using MelnoTec.Common;
@@ -15,6 +16,18 @@ namespace TorroNix.Config.Views
         public FileTypesConfig()
         {
             InitializeComponent();
+        }
+
+        /// <summary>
+        /// Keeps the item's SelectedItems, which its Edit and Remove commands read, equal to the list's selection.
+        /// </summary>
+        private void list_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            var selected = (DataContext as LocalConfigFiletypesItem)?.SelectedItems ?? (DataContext as PushedLocalConfigFileTypesItem)?.SelectedItems;
+            if (selected == null)
+                return;
+            selected.Clear();
+            selected.AddRange(list.SelectedItems.Cast<string>());
         }
     }
 }

@@ -108,6 +108,8 @@ namespace TorroNix.Config.Views
             // Scrolls back to the top so the details of the newly selected entity start at their
             // first field and not where the last entity was left.
             generalScrollView.ScrollToTop();
+            // Leaving an entity with unsaved changes asks whether to save them.
+            (DataContext as UserManagementModel)?.AskForSave(e);
         }
     }
 }

@@ -15,11 +15,8 @@ namespace TorroNix.DatevExport.Config
     using System.Diagnostics;
     using TorroNix.Config;
 
-    public class DatevControl : UserControl, IComponentConnector
+    public partial class DatevControl : UserControl
     {
-        internal Button ConnectButton;
-        internal Button CloseButton;
-        private bool _contentLoaded;
 
         public DatevControl()
         {
@@ -31,49 +28,6 @@ namespace TorroNix.DatevExport.Config
             var url =  new ProcessStartInfo(e.Uri.AbsoluteUri);
             Process.Start(url);
             e.Handled = true;
-        }
-
-        /// <summary>
-        /// InitializeComponent
-        /// </summary>
-        [DebuggerNonUserCode]
-        [GeneratedCode("PresentationBuildTasks", "11.0.0.0")]
-        public void InitializeComponent()
-        {
-            if (_contentLoaded)
-            {
-                return;
-            }
-
-            _contentLoaded = true;
-
-            Uri resourceLocator = new Uri(al.atn(-1783902132), UriKind.Relative);
-            Application.LoadComponent(this, resourceLocator);
-        }
-
-        /// <summary>
-        /// AttachEvents
-        /// </summary>
-        [DebuggerNonUserCode]
-        [GeneratedCode("PresentationBuildTasks", "11.0.0.0")]
-        [EditorBrowsable(EditorBrowsableState.Never)]
-        void IComponentConnector.Connect(int connectionId, object target)
-        {
-            switch (connectionId)
-            {
-                case 1:
-                    ConnectButton = (Button)target;
-                    break;
-                case 2:
-                    CloseButton = (Button)target;
-                    break;
-                case 3:
-                    ((System.Windows.Documents.Hyperlink)target).RequestNavigate += new System.Windows.Navigation.RequestNavigateEventHandler(NavigateToLink);
-                    break;
-                default:
-                    this._contentLoaded = true;
-                    break;
-            }
         }
     }
 }
