@@ -74,7 +74,16 @@ namespace TorroNix.Config
 				items.Add(new ServerMailSettingsItem(this));
 				items.Add(new ServerCredentialSettingsItem(this));
 				items.Add(new ServerDmsParameterSettingsItem(this));
-				items.Add(new MenuBackgroundItem(this));
+				// The menu-background page rests on hidden strings and may fail to build; the
+				// other pages are added regardless.
+				try
+				{
+					items.Add(new MenuBackgroundItem(this));
+				}
+				catch (Exception ex)
+				{
+					MelnoTec.Common.Logging.WriteException(ex);
+				}
 				if (!Helper.HasPermission(c, DMSConnection.NO_PUSH_SETTINGS))
 				{
 					items.Add(new PushedGlobalSettingsParentItem(this));
