@@ -14,6 +14,7 @@ namespace MelnoTec.DMS.Connection
 		public virtual void Login(IProgressStatus progress, string userName = null, string password = null, string secondFactor = null, string primaryPassword = null, string loginParameters = null)
 		{
 			if (string.IsNullOrWhiteSpace(userName)) throw new DMSLoginException(LoginResultType.WrongPassword, tr._("Please enter a user name."));
+			LoginResultType? needCode = null;
 			var u = Write(d =>
 			{
 				if (d.Users.Count == 0)
@@ -35,8 +36,17 @@ namespace MelnoTec.DMS.Connection
 				su.FailedAttempts = 0;
 				if (loginParameters != LoginParameter.TestLogin)
 				{
-					d.SavedLogins.RemoveAll(a => a.Id == Environment.MachineName + "/" + su.User.Id);
-					d.SavedLogins.Add(new SavedLogin { Id = Environment.MachineName + "/" + su.User.Id, DeviceDisplay = Environment.MachineName, FirstLogin = DateTime.Now, LastLogin = DateTime.Now, State = SavedLoginState.Recent });
+					// second factor: the confirmed secret's code; a user who must use one and has none gets a new secret, confirmed by its first code
+					if (su.TotpSecret != null ? !CodeValid(su.TotpSecret, secondFactor) : TwoFactorRequired(d, su) && !(CodeValid(su.TotpPending, secondFactor) && ConfirmSecret(su)))
+					{
+						if (su.TotpSecret == null) su.TotpPending = su.TotpPending ?? NewSecret();
+						needCode = su.TotpSecret != null ? LoginResultType.SecondFactorRequired : LoginResultType.InitialSecondFactorRequired;
+						return su;
+					}
+					string device = Environment.MachineName + "/" + su.User.Id;
+					var old = d.SavedLogins.FirstOrDefault(a => a.Id == device);
+					d.SavedLogins.RemoveAll(a => a.Id == device);
+					d.SavedLogins.Add(new SavedLogin { Id = device, DeviceDisplay = Environment.MachineName, FirstLogin = old?.FirstLogin ?? DateTime.Now, LastLogin = DateTime.Now, State = old?.State ?? SavedLoginState.Recent });
 					foreach (var k in d.Locks.Where(a => a.Value.User == su.User.Id && !a.Value.Permanent).Select(a => a.Key).ToList()) d.Locks.Remove(k);
 				}
 				return su;
@@ -48,6 +58,9 @@ namespace MelnoTec.DMS.Connection
 			if (u.User.PasswordChangeForced || (pol != null && pol.MaxLifetime > 0 && (DateTime.Now - u.PasswordChanged).TotalSeconds > pol.MaxLifetime))
 				throw new DMSLoginException(LoginResultType.PasswordExpired, tr._("The password has expired and must be changed."));
 			if (loginParameters == LoginParameter.TestLogin) return;
+			if (needCode != null)
+				throw new DMSLoginException(needCode.Value, string.IsNullOrEmpty(secondFactor) ? tr._("Please enter the code of your authenticator app.") : tr._("The code is wrong."),
+					needCode == LoginResultType.InitialSecondFactorRequired ? SecondFactorInfoOf(u.TotpPending, u.User) : null);
 			m_userId = u.User.Id;
 			UserName = u.User.Name;
 			UserDisplayName = string.IsNullOrEmpty(u.User.DisplayName) ? u.User.Name : u.User.DisplayName;
@@ -75,11 +88,14 @@ namespace MelnoTec.DMS.Connection
 		{
 			var p = new List<string> { FAVORITES, "CanBeFavorite", OPEN_FAVORITES_FOLDER, FAVORITE_CHANGE_NOTIFICATIONS, RECENT_EDITS, SUPPORTS_LINKS, NEW_LINK_STYLE, DESTROY_ACTION,
 				EXTENDED_FOLDER_CONFIG, USER_AUTH_PW_CHANGE, PERMISSIONNAME_FAVORITE_GET_FAVORITES, PERMISSIONNAME_FAVORITE_SET_FAVORITES, NO_SMIME, NO_OAUTH_EMAIL,
-				NO_ELASTICSEARCH_SORTING, NO_VIRTUAL_GROUPS, NO_SUBFILES, NO_PUSH_SETTINGS };
+				NO_ELASTICSEARCH_SORTING, NO_VIRTUAL_GROUPS, NO_SUBFILES };
+			if (!admin) p.Add(NO_PUSH_SETTINGS);
 			p.Add("SALES"); // no licence: the local store is an unlicensed (sales) server, so a connection licenses no machine
 			string h = LocalStore.PluginConstant("HIERARCHICAL_EA");
 			if (h != null) p.Add(h);
-			if (admin) p.AddRange(new[] { ADMIN, MelnoTec.DMS.Connection.Collections.DMSPermissions.ManageFields, USER_MANAGEMENT, LOAD_USER_MGMT, ConnectionConfiguration.CONNECTION_ADMIN, ConnectionConfiguration.SERVER_INFO, ConnectionConfiguration.USER_READER });
+			// licence and paid-module rights stay out: the store reports no licence
+			if (admin) p.AddRange(new[] { ADMIN, MelnoTec.DMS.Connection.Collections.DMSPermissions.ManageFields, USER_MANAGEMENT, LOAD_USER_MGMT, ConnectionConfiguration.CONNECTION_ADMIN, ConnectionConfiguration.SERVER_INFO, ConnectionConfiguration.USER_READER,
+				"DROPLOCK", TWO_FACTOR_AUTH, DEVICE_MANAGEMENT, "Meta_DMS_Users_Read", DASHBOARD });
 			return p;
 		}
 
@@ -138,6 +154,8 @@ namespace MelnoTec.DMS.Connection
 		{
 			var pol = PolicyOf(d, su.User);
 			password = password ?? "";
+			// history: "salt|hash" of the earlier passwords and the current one, each hashed with its own salt
+			var history = su.OldHashes.Concat(su.Hash != null ? new[] { su.Salt + "|" + su.Hash } : new string[0]).Where(h => h.IndexOf('|') > 0).ToList();
 			if (pol != null)
 			{
 				int types = new Func<char, bool>[] { char.IsLower, char.IsUpper, char.IsDigit, c => !char.IsLetterOrDigit(c) }.Count(f => password.Any(f));
@@ -145,22 +163,123 @@ namespace MelnoTec.DMS.Connection
 					: pol.MaxLength > 0 && password.Length > pol.MaxLength ? tr._("The password must have at most {0} characters.", pol.MaxLength)
 					: types < pol.MinCharTypes ? tr._("The password must contain at least {0} kinds of characters.", pol.MinCharTypes)
 					: pol.CompareUserDataLenth > 0 && su.User.Name.Length >= pol.CompareUserDataLenth && password.IndexOf(su.User.Name, StringComparison.OrdinalIgnoreCase) >= 0 ? tr._("The password must not contain the user name.")
-					: pol.CompareLastPasswords > 0 && su.OldHashes.Skip(Math.Max(0, su.OldHashes.Count - (int)pol.CompareLastPasswords)).Contains(LocalStore.HashPassword(password, su.Salt)) ? tr._("The password was used before.")
+					: pol.CompareLastPasswords > 0 && history.Skip(Math.Max(0, history.Count - (int)pol.CompareLastPasswords)).Any(h => LocalStore.HashPassword(password, h.Split('|')[0]) == h.Split('|')[1]) ? tr._("The password was used before.")
 					: pol.Name == UserManagementPasswordPolicy.AsciiOnlyName && password.Any(c => c > 127) ? tr._("The password must contain ASCII characters only.") : null;
 				if (err != null) throw new DMSException(RequestResultType.InvalidParameter, -1, err);
 			}
-			if (su.Hash != null) su.OldHashes.Add(su.Hash);
+			if (su.Hash != null) su.OldHashes.Add(su.Salt + "|" + su.Hash);
 			su.Salt = LocalStore.NewSalt();
 			su.Hash = LocalStore.HashPassword(password, su.Salt);
-			su.OldHashes = su.OldHashes.Select(h => h).ToList();
 			su.PasswordChanged = DateTime.Now;
 			su.User.PasswordChangeForced = false;
 			su.User.HasPassword = true;
 		}
 
-		public void ConfirmTwoFactor(string code) => throw new DMSException(RequestResultType.NotSupported, -1, tr._("Two-factor authentication is not available."));
-		public void ResetTwoFactor() { CheckSession(); }
-		public void ResetTwoFactor(UserManagementEntity user) { CheckSession(); }
+		#region second factor (RFC 6238 time-based codes: HMAC-SHA1, 30 s steps, 6 digits, base32 secret)
+		private const string Base32 = "ABCDEFGHIJKLMNOPQRSTUVWXYZ234567";
+
+		private static string NewSecret()
+		{
+			var b = new byte[20];
+			using (var r = System.Security.Cryptography.RandomNumberGenerator.Create()) r.GetBytes(b);
+			var sb = new System.Text.StringBuilder();
+			int buf = 0, bits = 0;
+			foreach (byte x in b)
+				for (buf = (buf << 8) | x, bits += 8; bits >= 5; bits -= 5) sb.Append(Base32[(buf >> (bits - 5)) & 31]);
+			if (bits > 0) sb.Append(Base32[(buf << (5 - bits)) & 31]);
+			return sb.ToString();
+		}
+
+		private static byte[] FromBase32(string s)
+		{
+			var r = new List<byte>();
+			int buf = 0, bits = 0;
+			foreach (int v in s.ToUpperInvariant().Select(c => Base32.IndexOf(c)).Where(v => v >= 0))
+				for (buf = (buf << 5) | v, bits += 5; bits >= 8; bits -= 8) r.Add((byte)(buf >> (bits - 8)));
+			return r.ToArray();
+		}
+
+		private static string Totp(string secret, long step)
+		{
+			var msg = BitConverter.GetBytes(step);
+			if (BitConverter.IsLittleEndian) Array.Reverse(msg);
+			using (var h = new System.Security.Cryptography.HMACSHA1(FromBase32(secret)))
+			{
+				var hash = h.ComputeHash(msg);
+				int o = hash[hash.Length - 1] & 15;
+				return ((((hash[o] & 0x7f) << 24) | (hash[o + 1] << 16) | (hash[o + 2] << 8) | hash[o + 3]) % 1000000).ToString("D6");
+			}
+		}
+
+		/// <summary>Whether the code is the secret's code of now or of the step before or after (clock drift).</summary>
+		private static bool CodeValid(string secret, string code)
+		{
+			long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 30;
+			code = (code ?? "").Replace(" ", "").Trim();
+			return secret != null && code.Length == 6 && new[] { now - 1, now, now + 1 }.Any(t => Totp(secret, t) == code);
+		}
+
+		private static bool ConfirmSecret(StoreUser su)
+		{
+			su.TotpSecret = su.TotpPending;
+			su.TotpPending = null;
+			su.User.EntityAttributes[UserManagementUser.TwoFactorAuthAddedOn] = bool.TrueString;
+			return true;
+		}
+
+		/// <summary>Whether the user must log in with a second factor: the user's own setting (TwoFactorDisabled, stored inverted by the user editor), else TwoFactorAuth on the user or one of its groups.</summary>
+		private static bool TwoFactorRequired(StoreData d, StoreUser su)
+		{
+			if (su.User.EntityAttributes != null && su.User.EntityAttributes.TryGetValue(UserManagementUser.TwoFactorDisabled, out var v) && bool.TryParse(v, out var own)) return own;
+			var mine = Memberships(d, su.User.Id);
+			return new UserManagementEntity[] { su.User }.Concat(d.Groups.Where(g => mine.Contains(g.Id)))
+				.Any(e => e.EntityAttributes != null && e.EntityAttributes.TryGetValue(UserManagementEntity.TwoFactorAuth, out var a) && bool.TryParse(a, out var on) && on);
+		}
+
+		private SecondFactorInfo SecondFactorInfoOf(string secret, UserManagementUser user)
+		{
+			string issuer = string.IsNullOrEmpty(Name) ? "DMS" : Name;
+			return new SecondFactorInfo
+			{
+				Key = secret, UserName = user.Name, UserDisplayName = string.IsNullOrEmpty(user.DisplayName) ? user.Name : user.DisplayName,
+				Url = "otpauth://totp/" + System.Uri.EscapeDataString(issuer + ":" + user.Name) + "?secret=" + secret + "&issuer=" + System.Uri.EscapeDataString(issuer) + "&algorithm=SHA1&digits=6&period=30"
+			};
+		}
+
+		private StoreUser CurrentUser(StoreData d) => d.Users.FirstOrDefault(a => a.User.Id == m_userId) ?? throw new DMSException(RequestResultType.NotFound, -1, tr._("User not found."));
+
+		/// <summary>Starts setting up the second factor: a new secret, in force once ConfirmTwoFactor got one of its codes.</summary>
+		public SecondFactorInfo InitTwoFactor()
+		{
+			CheckSession();
+			return Write(d => { var su = CurrentUser(d); su.TotpPending = NewSecret(); return SecondFactorInfoOf(su.TotpPending, su.User); });
+		}
+
+		public void ConfirmTwoFactor(string code)
+		{
+			CheckSession();
+			Write(d =>
+			{
+				var su = CurrentUser(d);
+				if (!CodeValid(su.TotpPending, code)) throw new DMSException(RequestResultType.TwoFactorCodeInvalid, -1, tr._("The code is wrong."));
+				ConfirmSecret(su);
+			}, "ConfirmTwoFactor " + m_userId);
+		}
+
+		public void ResetTwoFactor() { CheckSession(); Write(d => ClearSecret(CurrentUser(d)), "ResetTwoFactor " + m_userId); }
+
+		public void ResetTwoFactor(UserManagementEntity user)
+		{
+			CheckAdmin();
+			Write(d => { foreach (var su in d.Users.Where(a => a.User.Id == user?.Id)) ClearSecret(su); }, "ResetTwoFactor " + user?.Id);
+		}
+
+		private static void ClearSecret(StoreUser su)
+		{
+			su.TotpSecret = su.TotpPending = null;
+			su.User.EntityAttributes?.Remove(UserManagementUser.TwoFactorAuthAddedOn);
+		}
+		#endregion
 
 		public string CreateImpersonalisationToken(string sessionId, string applicationName, string requesterName, string requesterDisplayName, TimeSpan lifetime)
 		{
@@ -172,7 +291,7 @@ namespace MelnoTec.DMS.Connection
 
 		public void DropImpersonalisationTokens(string[] tokens) { CheckSession(); Write(d => { d.Tokens.RemoveAll(a => tokens.Contains(a.Token)); }); }
 		public SavedLogin[] GetSavedLogins() { CheckSession(); return Read(d => d.SavedLogins.Where(a => a.Id.EndsWith("/" + m_userId)).ToArray()); }
-		public void DropSavedLogins(SavedLogin[] logins) { CheckSession(); Write(d => { d.SavedLogins.RemoveAll(a => logins.Any(l => l.Id == a.Id)); }); }
+		public void DropSavedLogins(SavedLogin[] logins) { CheckSession(); Write(d => { d.SavedLogins.RemoveAll(a => a.Id.EndsWith("/" + m_userId) && logins.Any(l => l.Id == a.Id)); }); }
 		#endregion
 
 		#region users, groups, password policies, rights
@@ -310,7 +429,7 @@ namespace MelnoTec.DMS.Connection
 
 		public void DeletePasswordPolicy(string name) { CheckAdmin(); Write(d => { d.Policies.RemoveAll(p => p.Name == name); }); }
 
-		public Credential[] GetCredentials(string obj) { CheckSession(); return AllCredentials; }
+		public Credential[] GetCredentials(string obj) { CheckSession(); return Read(d => Rights(d, obj ?? "")); }
 		public IEnumerable<Credential> GetConnectionCredentials() { CheckSession(); return AllCredentials; }
 
 		public CredObject[] GetCredObjects(string parent, CredObjectType[] types)
@@ -324,7 +443,7 @@ namespace MelnoTec.DMS.Connection
 		public CredRule[] GetCredRules(string obj, out bool stopInheritance, out bool? hideInaccessible)
 		{
 			CheckSession();
-			var r = Read(d => Tuple.Create(d.Rules.TryGetValue(obj ?? "", out var rules) ? rules : new CredRule[0], d.StopInheritance.TryGetValue(obj ?? "", out var s) && s));
+			var r = Read(d => Tuple.Create(RulesOf(d, obj ?? "").ToArray(), d.StopInheritance.TryGetValue(obj ?? "", out var s) && s));
 			stopInheritance = r.Item2;
 			hideInaccessible = null;
 			return r.Item1;
@@ -335,6 +454,68 @@ namespace MelnoTec.DMS.Connection
 			CheckAdmin();
 			Write(d => { d.Rules[obj ?? ""] = rules ?? new CredRule[0]; d.StopInheritance[obj ?? ""] = stopInheritance; }, "SaveCredRules " + obj);
 			Notify(DMSItemNotification.NotificationType.PermitsChanged, obj, null);
+		}
+
+		private static readonly Credential[] s_delete = { Credential.Delete, Credential.DELETE, Credential.DELETE_FILE, Credential.DELETE_FOLDER, Credential.DELETE_FINAL, Credential.CredDeleteVersionChild, Credential.ReferenceDelete, Credential.Destroy, Credential.DESTROY },
+			s_rename = { Credential.RENAME, Credential.ChangeName, Credential.UPDATE_NAME }, s_version = { Credential.CreateVersion, Credential.CreateVersions, Credential.CREATE_VERSION, Credential.Version, Credential.AllowAdoptVersion };
+
+		/// <summary>What a right of the rights editor (Helper.FolderCredentials/FileCredentials) gives: the names the program asks for.</summary>
+		private static readonly Dictionary<Credential, Credential[]> s_implied = new Dictionary<Credential, Credential[]>
+		{
+			[Credential.Read] = new[] { Credential.Read, Credential.ReadContent, Credential.Reporead, Credential.Reportemplateread, Credential.OPEN, Credential.READ_FILE, Credential.READ_INFO, Credential.read_children },
+			[Credential.CreateFilesFolders] = new[] { Credential.CreateFilesFolders, Credential.Create, Credential.MAY_ADD },
+			[Credential.Delete] = s_delete,
+			[Credential.RenameDeleteFilesFolders] = s_delete.Concat(s_rename).Concat(new[] { Credential.RenameDeleteFilesFolders }).ToArray(),
+			[Credential.ModifyContent] = new[] { Credential.ModifyContent, Credential.Write, Credential.Modify, Credential.CanModify, Credential.Update, Credential.UPDATE, Credential.CredUpdateFileEx, Credential.Check_Out, Credential.Release },
+			[Credential.EditItem] = s_rename.Concat(new[] { Credential.EditItem, Credential.CredUpdateFolder, Credential.CredUpdateFolderEx, Credential.modify_inherited_properties }).ToArray(),
+			[Credential.CreateVersion] = s_version,
+			[Credential.CreateVersions] = s_version,
+			[Credential.Archive] = new[] { Credential.Archive, Credential.ARCHIVE, Credential.ArchiveCheckoutCheckinOnly, Credential.CreateArchive },
+			[Credential.ChangeAccessRights] = new[] { Credential.ChangeAccessRights, Credential.AccessRightsControl, Credential.ManageUserRights },
+			[Credential.Administrator] = AllCredentials
+		};
+
+		private static IEnumerable<Credential> Implied(Credential c) => s_implied.TryGetValue(c, out var r) ? r : new[] { c };
+
+		/// <summary>The user and the groups it belongs to, directly or through other groups.</summary>
+		private static HashSet<string> Memberships(StoreData d, string userId)
+		{
+			var r = new HashSet<string> { userId };
+			while (d.Groups.Where(g => !r.Contains(g.Id) && ((g.ChildUsers ?? new string[0]).Contains(userId) || (g.ChildGroups ?? new string[0]).Any(r.Contains))).ToList().Select(g => r.Add(g.Id)).Any()) { }
+			return r;
+		}
+
+		/// <summary>The rules of an entry ("" = the connection): its own, then the ones handed down by its ancestors (marked Inherited) up to where inheritance stops.</summary>
+		private static List<CredRule> RulesOf(StoreData d, string id)
+		{
+			var r = new List<CredRule>();
+			if (id == "") return d.Rules.TryGetValue("", out var c) ? c.ToList() : r;
+			bool own = true;
+			for (var n = Node(d, id, false); n != null; n = n.Parent == null ? null : Node(d, n.Parent, false), own = false)
+			{
+				if (d.Rules.TryGetValue(n.Id, out var rules))
+					r.AddRange(own ? rules : rules.Where(a => a.Inheritable).Select(a => new CredRule { Object = a.Object, Allowed = a.Allowed, Denied = a.Denied, Inheritable = true, Inherited = true, ResourceId = n.Id, SourceName = a.SourceName, SourceDisplayName = a.SourceDisplayName }));
+				if (d.StopInheritance.TryGetValue(n.Id, out var stop) && stop) break;
+			}
+			return r;
+		}
+
+		/// <summary>The user's rights on an entry: administrators hold all; with no allowing rule on the way all rights, else the allowed ones; denied ones are taken away.</summary>
+		private Credential[] Rights(StoreData d, string id)
+		{
+			if (m_admin) return AllCredentials;
+			var rules = RulesOf(d, id);
+			var mine = Memberships(d, m_userId);
+			var applying = rules.Where(a => a.Object?.Id != null && mine.Contains(a.Object.Id)).ToList();
+			var allowed = rules.Any(a => a.Allowed?.Length > 0) ? applying.SelectMany(a => a.Allowed ?? new Credential[0]).SelectMany(Implied) : AllCredentials;
+			var denied = new HashSet<Credential>(applying.SelectMany(a => a.Denied ?? new Credential[0]).SelectMany(Implied));
+			return allowed.Where(a => !denied.Contains(a)).Distinct().ToArray();
+		}
+
+		private void Demand(StoreData d, string id, Credential right)
+		{
+			if (!Rights(d, id).Contains(right))
+				throw new DMSException(RequestResultType.MissingPermissions, -1, tr._("You have no right '{0}' on '{1}'.", right, Node(d, id, false)?.Name ?? id));
 		}
 
 		public CredRule[] GetConnectionRules() => GetCredRules("", out _, out _);
@@ -354,7 +535,7 @@ namespace MelnoTec.DMS.Connection
 				{
 					foreach (var id in items)
 					{
-						if (!customEntry) Node(d, id);
+						// an id that is no entry is a named lock (e.g. "UserManagement")
 						if (d.Locks.TryGetValue(id, out var l) && (l.Expires == null || l.Expires > DateTime.Now))
 						{
 							if (l.User != m_userId) CheckNotLockedByOther(d, id);
@@ -366,7 +547,8 @@ namespace MelnoTec.DMS.Connection
 				}, "AcquireLock " + string.Join(",", items));
 			}
 			catch (DMSException) when (noExceptions) { return null; }
-			foreach (var id in taken) Notify(DMSItemNotification.NotificationType.LockChanged, id, null);
+			var mine = new StoreLock { GroupId = group, User = m_userId };
+			foreach (var id in taken) NotifyLock(DMSItemNotification.NotificationType.LockChanged, id, mine);
 			return new EntryLock(() => DropLock(group, taken.ToArray()));
 		}
 
@@ -375,8 +557,8 @@ namespace MelnoTec.DMS.Connection
 		public void DropLock(string lockGroup, string[] items)
 		{
 			if (m_store == null) return;
-			var dropped = Write(d => items.Where(i => d.Locks.TryGetValue(i, out var l) && (lockGroup == null || l.GroupId == lockGroup) && (l.User == m_userId || m_admin)).Where(i => d.Locks.Remove(i)).ToList(), "DropLock " + string.Join(",", items));
-			foreach (var id in dropped) Notify(DMSItemNotification.NotificationType.LockChanged, id, null);
+			var dropped = Write(d => items.Where(i => d.Locks.TryGetValue(i, out var l) && (lockGroup == null || l.GroupId == lockGroup) && (l.User == m_userId || m_admin)).Distinct().ToDictionary(i => i, i => d.Locks[i]).Where(kv => d.Locks.Remove(kv.Key)).ToList(), "DropLock " + string.Join(",", items));
+			foreach (var kv in dropped) NotifyLock(DMSItemNotification.NotificationType.LockChanged, kv.Key, kv.Value);
 		}
 
 		/// <summary>Check-out: a lock that stays after the session until released.</summary>
@@ -386,14 +568,17 @@ namespace MelnoTec.DMS.Connection
 			Write(d =>
 			{
 				foreach (var id in items) { Node(d, id); CheckNotLockedByOther(d, id); }
+				foreach (var id in items) Demand(d, id, Credential.Check_Out);
 				foreach (var id in items) d.Locks[id] = new StoreLock { GroupId = groupId ?? Guid.NewGuid().ToString("N"), User = m_userId, MachineId = machineId, Permanent = true, Since = DateTime.Now, Expires = expire };
 			}, "AcquirePermanentLock " + string.Join(",", items));
-			foreach (var id in items) Notify(DMSItemNotification.NotificationType.PermanentLockAdded, id, null);
+			var taken = new StoreLock { User = m_userId, MachineId = machineId, Permanent = true };
+			foreach (var id in items) { NotifyLock(DMSItemNotification.NotificationType.PermanentLockAdded, id, taken); NotifyLock(DMSItemNotification.NotificationType.LockChanged, id, taken); }
 		}
 
 		public bool ReleasePermanentLock(string groupId, string[] items, bool noExceptions)
 		{
 			CheckSession();
+			var released = new Dictionary<string, StoreLock>();
 			try
 			{
 				Write(d =>
@@ -401,6 +586,7 @@ namespace MelnoTec.DMS.Connection
 					foreach (var id in items)
 					{
 						if (!d.Locks.TryGetValue(id, out var l)) continue;
+						released[id] = l;
 						if (!l.Permanent || (groupId != null && l.GroupId != groupId) || (l.User != m_userId && !m_admin))
 							throw new DMSException(RequestResultType.LockIsNotReleased, -1, tr._("The lock of '{0}' can't be released.", id));
 					}
@@ -408,9 +594,13 @@ namespace MelnoTec.DMS.Connection
 				}, "ReleasePermanentLock " + string.Join(",", items));
 			}
 			catch (DMSException) when (noExceptions) { return false; }
-			foreach (var id in items) Notify(DMSItemNotification.NotificationType.PermanentLockDeleted, id, null);
+			foreach (var kv in released) { NotifyLock(DMSItemNotification.NotificationType.PermanentLockDeleted, kv.Key, kv.Value); NotifyLock(DMSItemNotification.NotificationType.LockChanged, kv.Key, kv.Value); }
 			return true;
 		}
+
+		/// <summary>A lock change with the keys CheckoutManager reads: the lock's user, its kind (a check-out is "Permanent", a short lock FullLock) and its id (the machine of a check-out).</summary>
+		private void NotifyLock(DMSItemNotification.NotificationType type, string id, StoreLock l)
+			=> Notify(type, id, null, new Dictionary<string, string> { ["UserId"] = l.User, ["LockType"] = l.Permanent ? "Permanent" : LockType.FullLock.ToString(), ["LockId"] = l.Permanent && l.MachineId != null ? l.MachineId : l.GroupId });
 
 		public FileSystemEntry[] GetLockedEntries(FileSystemEntryType types)
 		{
@@ -426,20 +616,83 @@ namespace MelnoTec.DMS.Connection
 			return l;
 		}
 
-		public void AddFavorite(string item) { CheckSession(); Write(d => { var l = UserList(d.Favorites); if (!l.Contains(item)) l.Add(item); }); Notify(DMSItemNotification.NotificationType.ADD, item, null); }
-		public void RemoveFavorite(string item) { CheckSession(); Write(d => { UserList(d.Favorites).Remove(item); UserList(d.FavoriteNotifications).Remove(item); }); Notify(DMSItemNotification.NotificationType.DELETE, item, null); }
-		public void EnableFavoriteChangeNotifications(string item) { CheckSession(); Write(d => { var l = UserList(d.FavoriteNotifications); if (!l.Contains(item)) l.Add(item); }); }
-		public void DisableFavoriteChangeNotifications(string item) { CheckSession(); Write(d => { UserList(d.FavoriteNotifications).Remove(item); }); }
+		public void AddFavorite(string item) { CheckSession(); Write(d => { var l = UserList(d.Favorites); if (!l.Contains(item)) l.Add(item); }); Notify(DMSItemNotification.NotificationType.ADD, item, null, null, true); }
+		public void RemoveFavorite(string item) { CheckSession(); Write(d => { UserList(d.Favorites).Remove(item); UserList(d.FavoriteNotifications).Remove(item); }); Notify(DMSItemNotification.NotificationType.DELETE, item, null, null, true); }
+		public void EnableFavoriteChangeNotifications(string item) { CheckSession(); Write(d => { var l = UserList(d.FavoriteNotifications); if (!l.Contains(item)) l.Add(item); }); Subscribing(item, "created"); }
+		public void DisableFavoriteChangeNotifications(string item) { CheckSession(); Write(d => { UserList(d.FavoriteNotifications).Remove(item); }); Subscribing(item, "deleted"); }
+		private void Subscribing(string item, string change) => Notify(DMSItemNotification.NotificationType.SUBSCRIBINGCHANGED, item, null, new Dictionary<string, string> { ["subscribetype"] = change }, true);
 		public FileSystemEntry[] GetFavorites(FileSystemEntryType types) { CheckSession(); return Read(d => UserList(d.Favorites).Select(i => Node(d, i, false)).Where(n => n != null && (n.Type & types) != 0).Select(n => Entry(d, n)).ToArray()); }
 		public string[] GetUserNotificationFavorites() { CheckSession(); return Read(d => UserList(d.FavoriteNotifications).ToArray()); }
 		public FileSystemEntry[] GetRecentEdits() { CheckSession(); return Read(d => UserList(d.RecentEdits).Select(i => Node(d, i, false)).Where(n => n != null).Select(n => Entry(d, n)).ToArray()); }
 
-		public Notification[] GetJobNotifications(int id) => throw new DMSException(RequestResultType.NotFound, -1, tr._("Background job {0} not found.", id));
-		public void CancelBackgroundJob(int id) => throw new DMSException(RequestResultType.NotFound, -1, tr._("Background job {0} not found.", id));
-		public void ResumeBackgroundJob(int id, Dictionary<string, string> args) => throw new DMSException(RequestResultType.NotFound, -1, tr._("Background job {0} not found.", id));
+		private static readonly Dictionary<int, List<Notification>> s_jobs = new Dictionary<int, List<Notification>>();
+		private static int s_nextJob;
 
-		public QueryableResult<MelnoTec.DMS.ClientPlugin.API.IDashboardEntry> GetDashboard() => new QueryableResult<MelnoTec.DMS.ClientPlugin.API.IDashboardEntry>(new MelnoTec.DMS.ClientPlugin.API.IDashboardEntry[0].AsQueryable());
-		public DateTime GetDashboardLastChanged() => DateTime.MinValue;
+		/// <summary>Records a job the store ran to its end (deletes, destroys and imports run at once) and gives its id for GetJobNotifications.</summary>
+		private static int FinishedJob(int count)
+		{
+			lock (s_jobs)
+			{
+				s_jobs[++s_nextJob] = new List<Notification> { new Notification { Timestamp = DateTime.Now, Type = MelnoTec.SME.GUI.Progress.BackgroundJob.TypeFinished, Parameters = new Dictionary<string, string> { ["Count"] = count.ToString() } } };
+				return s_nextJob;
+			}
+		}
+
+		/// <summary>The job's notifications not yet fetched; once its end has been fetched the job is gone (NotFound).</summary>
+		public Notification[] GetJobNotifications(int id)
+		{
+			lock (s_jobs)
+			{
+				if (!s_jobs.TryGetValue(id, out var l)) throw new DMSException(RequestResultType.NotFound, -1, tr._("Background job {0} not found.", id));
+				s_jobs.Remove(id);
+				return l.ToArray();
+			}
+		}
+
+		/// <summary>A job that has ended can't be cancelled or resumed any more: nothing to do, unknown ids are not found.</summary>
+		public void CancelBackgroundJob(int id) { lock (s_jobs) if (!s_jobs.ContainsKey(id)) throw new DMSException(RequestResultType.NotFound, -1, tr._("Background job {0} not found.", id)); }
+		public void ResumeBackgroundJob(int id, Dictionary<string, string> args) => CancelBackgroundJob(id);
+
+		/// <summary>The user's dashboard (changes on entries the user gets change notifications of), as the query DashboardViewModel.GetDataSource reads.</summary>
+		public QueryableResult<MelnoTec.DMS.ClientPlugin.API.IDashboardEntry> GetDashboard()
+		{
+			CheckSession();
+			var entries = Read(d => d.Dashboard.TryGetValue(m_userId, out var l) ? l.Cast<MelnoTec.DMS.ClientPlugin.API.IDashboardEntry>().ToArray() : new MelnoTec.DMS.ClientPlugin.API.IDashboardEntry[0]);
+			return new QueryableResult<MelnoTec.DMS.ClientPlugin.API.IDashboardEntry>(entries.AsQueryable()) { Type = QueryableType.OData, DataService = this };
+		}
+
+		public DateTime GetDashboardLastChanged() { CheckSession(); return Read(d => d.DashboardChanged); }
+
+		/// <summary>Puts a change of an entry on the dashboards of the other users who get change notifications of it (or of its folder) and tells their sessions (DashboardChanged).</summary>
+		private void UpdateDashboards(DMSItemNotification.NotificationType type, string itemId, string parentId)
+		{
+			string Text(string by) => type == DMSItemNotification.NotificationType.Modified ? tr._("Changed by {0}", by)
+				: type == DMSItemNotification.NotificationType.Added || type == DMSItemNotification.NotificationType.Copied ? tr._("Added by {0}", by) : tr._("Deleted by {0}", by);
+			bool Watches(KeyValuePair<string, List<string>> a) => a.Key != m_userId && (a.Value.Contains(itemId) || (parentId != null && a.Value.Contains(parentId)));
+			if (m_userId == null || !Read(d => d.FavoriteNotifications.Any(Watches))) return;
+			var users = Write(d =>
+			{
+				string name = d.Nodes.TryGetValue(itemId ?? "", out var n) ? n.Name : itemId;
+				var r = d.FavoriteNotifications.Where(Watches).Select(a => a.Key).ToList();
+				foreach (var u in r)
+				{
+					if (!d.Dashboard.TryGetValue(u, out var l)) d.Dashboard[u] = l = new List<StoreDashboardEntry>();
+					l.Add(new StoreDashboardEntry
+					{
+						Id = l.Count == 0 ? 1 : l.Max(a => a.Id) + 1, NotificationId = itemId, Title = name, Description = Text(UserDisplayName), Application = Name, DisplayDate = DateTime.Now, NotifyFrom = DateTime.Now, ShowFrom = DateTime.Now,
+						Link = MelnoTec.DMS.ClientPlugin.API.Constants.HTTP_PREFIX + "://" + ConnectionId + "/{{SERVERURI}}/" + MelnoTec.DMS.ClientPlugin.API.Constants.ONLINE_URI + "?" + MelnoTec.DMS.ClientPlugin.API.Constants.PARAM_DOCID + "=" + System.Uri.EscapeDataString(itemId)
+					});
+					if (l.Count > 100) l.RemoveRange(0, l.Count - 100);
+				}
+				d.DashboardChanged = DateTime.Now;
+				return r;
+			});
+			var targets = new List<DMSConnection>();
+			lock (s_live)
+				foreach (var w in s_live)
+					if (w.TryGetTarget(out var c) && c.m_store?.StoreFile == m_store.StoreFile && c.m_status == ConnectionStatus.Ready && users.Contains(c.m_userId)) targets.Add(c);
+			System.Threading.Tasks.Task.Run(() => { foreach (var c in targets) c.DashboardChanged?.Invoke(c, EventArgs.Empty); });
+		}
 		#endregion
 
 		#region queries and search
@@ -459,9 +712,9 @@ namespace MelnoTec.DMS.Connection
 			MelnoTec.DMS.SearchExpression expr = null;
 			try { if (!string.IsNullOrWhiteSpace(query)) expr = MelnoTec.DMS.SearchExpression.Parse(query, new Dictionary<string, string>()); } catch { }
 			string Opt(string k) => options != null && options.TryGetValue(k, out var v) ? v : null;
-			bool latest = Opt("latest") != "false", fulltext = Opt("fulltext") == "true";
+			bool latest = Opt("latest") == "true", fulltext = Opt("fulltext") == "true";
 			string dir = Opt("directory_id");
-			return Read(d => d.Nodes.Values.Where(n => n.File != null && !n.Deleted && (string.IsNullOrEmpty(dir) || IsRootId(dir) || Ancestors(d, n).Any(a => a.Id == dir)))
+			return Read(d => d.Nodes.Values.Where(n => n.File != null && !n.Deleted && (string.IsNullOrEmpty(dir) || IsRootId(dir) || Ancestors(d, n).Any(a => a.Id == dir)) && Rights(d, n.Id).Contains(Credential.Read))
 				.Select(n =>
 				{
 					var f = FileInfo(d, n);
@@ -497,12 +750,20 @@ namespace MelnoTec.DMS.Connection
 				case MelnoTec.DMS.SearchExpression.Not x: return !Match(d, n, fields, x.Inner, null, version);
 				case MelnoTec.DMS.SearchExpression.Metadata m:
 					var fd = fields.Where(f => f.FieldId == m.Key || (d.Nodes.TryGetValue(f.FieldId ?? "", out var fn) && (fn.Name == m.KeyName || fn.Name == m.Key))).Select(f => f.Data)
-						.Concat(string.Equals(m.KeyName ?? m.Key, "Name", StringComparison.OrdinalIgnoreCase) ? new[] { n.Name } : new string[0]).ToList();
+						.Concat(string.Equals(m.KeyName ?? m.Key, "Name", StringComparison.OrdinalIgnoreCase) ? new[] { n.Name } : new string[0])
+						.Concat(m.Key != null && s_systemValues.TryGetValue(m.Key, out var sv) ? new[] { sv(n) } : new string[0]).ToList();
 					return Words(m.Value).All(w => fd.Any(v => Compare(v, w, m.Op)));
 				default:
 					return Words(e).Where(w => !string.IsNullOrWhiteSpace(w)).All(Word);
 			}
 		}
+
+		/// <summary>Values of the system fields (GetFieldData) a file has.</summary>
+		private static readonly Dictionary<string, Func<StoreNode, string>> s_systemValues = new Dictionary<string, Func<StoreNode, string>>
+		{
+			["%1"] = n => n.Name, ["%APPUSER"] = n => n.File.CreatedBy, ["%MODIFICATIONAPPUSER"] = n => n.File.ModifiedBy,
+			["%APPDATE"] = n => n.File.Created.ToString("s"), ["%MODIFICATIONAPPDATE"] = n => n.File.Modified?.ToString("s")
+		};
 
 		private static bool Compare(string value, string w, MelnoTec.DMS.SearchExpression.Operator op)
 		{

@@ -153,18 +153,22 @@ namespace MelnoTec.DMS.Connection
 
 		private static Credential[] AllCredentials => (Credential[])Enum.GetValues(typeof(Credential));
 
-		private void Notify(DMSItemNotification.NotificationType type, string itemId, string parentId)
+		/// <summary>Tells the live sessions on this store (with ownUser only the sessions of this user) of a change; more = further keys of the notification.</summary>
+		private void Notify(DMSItemNotification.NotificationType type, string itemId, string parentId, Dictionary<string, string> more = null, bool ownUser = false)
 		{
 			var data = new Dictionary<string, string> { ["ItemId"] = itemId, ["ParentId"] = parentId };
+			foreach (var kv in more ?? data.Take(0)) data[kv.Key] = kv.Value;
 			var args = new DMSItemNotificationEventArgs(new[] { new DMSItemNotification(type, data) });
 			List<DMSConnection> targets = new List<DMSConnection>();
 			lock (s_live)
 			{
 				s_live.RemoveAll(w => !w.TryGetTarget(out _));
 				foreach (var w in s_live)
-					if (w.TryGetTarget(out var c) && c.m_store != null && c.m_store.StoreFile == m_store.StoreFile && c.m_status == ConnectionStatus.Ready) targets.Add(c);
+					if (w.TryGetTarget(out var c) && c.m_store != null && c.m_store.StoreFile == m_store.StoreFile && c.m_status == ConnectionStatus.Ready && (!ownUser || c.m_userId == m_userId)) targets.Add(c);
 			}
 			Task.Run(() => { foreach (var c in targets) c.ItemNotifications?.Invoke(c, args); });
+			if (type == DMSItemNotification.NotificationType.Modified || type == DMSItemNotification.NotificationType.Added || type == DMSItemNotification.NotificationType.Copied
+				|| type == DMSItemNotification.NotificationType.Deleted || type == DMSItemNotification.NotificationType.Destroyed) UpdateDashboards(type, itemId, parentId);
 		}
 		#endregion
 
@@ -208,7 +212,7 @@ namespace MelnoTec.DMS.Connection
 			f.Path = string.Concat(anc.Select(a => MAX_STRING_SEPERATOR + a.Name));
 			f.GuidPath = string.Join("/", anc.Select(a => a.Id));
 			f.Lock = LockOf(d, n.Id);
-			f.Credentials = AllCredentials;
+			f.Credentials = Rights(d, n.Id);
 			var last = n.Versions.LastOrDefault();
 			f.MaxVersion = last?.Version ?? string.Empty;
 			f.OnLastVersion = last != null && last.Hash == f.Hash;
@@ -223,7 +227,7 @@ namespace MelnoTec.DMS.Connection
 			f.Path = n.Id == LocalStore.RootId ? "" : string.Concat(anc.Select(a => MAX_STRING_SEPERATOR + a.Name));
 			f.GuidPath = string.Join("/", anc.Select(a => a.Id));
 			f.Lock = LockOf(d, n.Id);
-			f.Credentials = AllCredentials;
+			f.Credentials = Rights(d, n.Id);
 			var ch = Children(d, n.Id).ToList();
 			f.NumFolders = ch.Count(c => c.Type == FileSystemEntryType.Folder);
 			f.NumFiles = ch.Count(c => c.Type == FileSystemEntryType.File);
@@ -240,7 +244,7 @@ namespace MelnoTec.DMS.Connection
 				var p = Node(d, parent, false);
 				if ((types & (FileSystemEntryType.Field | FileSystemEntryType.FieldGroup)) != 0 && (types & (FileSystemEntryType.File | FileSystemEntryType.Folder)) == 0 && (p == null || p.Type != FileSystemEntryType.FieldGroup)) p = d.Nodes[LocalStore.FieldRoot];
 				if (p == null) throw new DMSException(RequestResultType.NotFound, -1, tr._("Entry '{0}' not found.", parent));
-				return new EntriesResult { Credentials = AllCredentials, Entries = Children(d, p.Id).Where(n => (n.Type & types) != 0).OrderBy(n => n.Name).Select(n => Entry(d, n)).ToArray() };
+				return new EntriesResult { Credentials = Rights(d, p.Id), Entries = Children(d, p.Id).Where(n => (n.Type & types) != 0 && Rights(d, n.Id).Contains(Credential.Read)).OrderBy(n => n.Name).Select(n => Entry(d, n)).ToArray() };
 			});
 		}
 
@@ -270,6 +274,7 @@ namespace MelnoTec.DMS.Connection
 			string id = Write(d =>
 			{
 				var p = Node(d, parent);
+				Demand(d, p.Id, Credential.CreateFilesFolders);
 				CheckName(d, p.Id, info.Name);
 				var n = new StoreNode { Id = NewId(d), Parent = p.Id, Name = info.Name, Type = FileSystemEntryType.Folder, Timestamp = DateTime.Now, Folder = info };
 				info.Modified = info.Created = DateTime.Now; info.CreatedBy = info.ModifiedBy = UserDisplayName;
@@ -289,6 +294,7 @@ namespace MelnoTec.DMS.Connection
 			{
 				var n = Node(d, info.Id);
 				CheckNotLockedByOther(d, n.Id);
+				Demand(d, n.Id, Credential.EditItem);
 				if (n.Id != LocalStore.RootId && !string.IsNullOrEmpty(info.Name) && info.Name != n.Name) { CheckName(d, n.Parent, info.Name, n.Id); n.Name = info.Name; }
 				info.Name = n.Name; info.Modified = DateTime.Now; info.ModifiedBy = UserDisplayName;
 				info.Created = n.Folder.Created; info.CreatedBy = n.Folder.CreatedBy;
@@ -304,6 +310,7 @@ namespace MelnoTec.DMS.Connection
 			{
 				var p = Node(d, parent);
 				if (p.Folder == null) throw new DMSException(RequestResultType.InvalidParameter, -1, tr._("'{0}' is not a folder.", p.Name));
+				Demand(d, p.Id, Credential.CreateFilesFolders);
 				CheckName(d, p.Id, name);
 				var now = DateTime.Now;
 				var n = new StoreNode { Id = NewId(d), Parent = p.Id, Name = name, Type = FileSystemEntryType.File, Timestamp = now };
@@ -346,6 +353,7 @@ namespace MelnoTec.DMS.Connection
 				var n = Node(d, fileId);
 				if (n.File == null) throw new DMSException(RequestResultType.InvalidParameter, -1, tr._("'{0}' is not a file.", n.Name));
 				CheckNotLockedByOther(d, n.Id);
+				Demand(d, n.Id, Credential.ModifyContent);
 				StoreContent(n, stream);
 				n.File.Modified = n.Timestamp = DateTime.Now; n.File.ModifiedBy = UserDisplayName;
 				AddRecent(d, n.Id);
@@ -360,6 +368,7 @@ namespace MelnoTec.DMS.Connection
 			{
 				var n = Node(d, info.Id);
 				CheckNotLockedByOther(d, n.Id);
+				Demand(d, n.Id, Credential.EditItem);
 				if (!string.IsNullOrEmpty(info.Name) && info.Name != n.Name) { CheckName(d, n.Parent, info.Name, n.Id); n.Name = info.Name; }
 				var f = n.File;
 				f.FieldData = info.FieldData ?? f.FieldData; f.GroupData = info.GroupData ?? f.GroupData; f.AttachmentData = info.AttachmentData ?? f.AttachmentData;
@@ -377,6 +386,7 @@ namespace MelnoTec.DMS.Connection
 			{
 				var n = Node(d, fileId);
 				if (n.LinkTo != null) n = Node(d, n.LinkTo);
+				Demand(d, n.Id, Credential.Read);
 				bool work = string.IsNullOrEmpty(version) || version == LocalStore.WorkVersion || (n.Versions.LastOrDefault()?.Version == version && n.Versions.Last().Hash == n.File.Hash);
 				if (!work && !n.Versions.Any(v => v.Version == version)) throw new DMSException(RequestResultType.NotFound, -1, tr._("Version {0} of '{1}' not found.", version, n.Name));
 				return m_store.ContentPath(n.Id, work ? LocalStore.WorkVersion : version);
@@ -405,6 +415,7 @@ namespace MelnoTec.DMS.Connection
 				var n = Node(d, info.Id);
 				if (n.File == null) throw new DMSException(RequestResultType.InvalidParameter, -1, tr._("'{0}' is not a file.", n.Name));
 				CheckNotLockedByOther(d, n.Id);
+				Demand(d, n.Id, Credential.CreateVersion);
 				if (string.IsNullOrEmpty(info.Version) || n.Versions.Any(v => v.Version == info.Version))
 					throw new DMSException(RequestResultType.Conflict, -1, tr._("Version {0} of '{1}' already exists.", info.Version, n.Name));
 				string src = m_store.ContentPath(n.Id, LocalStore.WorkVersion);
@@ -431,6 +442,7 @@ namespace MelnoTec.DMS.Connection
 			{
 				var n = Node(d, file);
 				CheckNotLockedByOther(d, n.Id);
+				Demand(d, n.Id, Credential.ModifyContent);
 				var v = n.Versions.FirstOrDefault(a => a.Version == version) ?? throw new DMSException(RequestResultType.NotFound, -1, tr._("Version {0} of '{1}' not found.", version, n.Name));
 				using (var fs = File.OpenRead(m_store.ContentPath(n.Id, version))) StoreContent(n, fs);
 				n.File.FieldData = v.FieldData; n.File.GroupData = v.GroupData;
@@ -446,6 +458,7 @@ namespace MelnoTec.DMS.Connection
 			{
 				var n = Node(d, id);
 				CheckNotLockedByOther(d, n.Id);
+				Demand(d, n.Id, Credential.Archive);
 				n.File.Archived = DateTime.Now; n.File.ArchivedBy = UserDisplayName; n.File.ExpirationDate = expirationDate;
 				if (!keepDate) n.File.Modified = DateTime.Now;
 			}, "ArchiveFile " + id);
@@ -461,6 +474,7 @@ namespace MelnoTec.DMS.Connection
 			{
 				var n = Node(d, id);
 				CheckNotLockedByOther(d, n.Id);
+				Demand(d, n.Id, Credential.RENAME);
 				CheckName(d, n.Parent, newName, n.Id);
 				n.Name = newName; n.Timestamp = DateTime.Now;
 				if (n.Field != null) n.Field.Name = newName;
@@ -477,6 +491,8 @@ namespace MelnoTec.DMS.Connection
 				var n = Node(d, src);
 				var p = Node(d, dst);
 				CheckNotLockedByOther(d, n.Id);
+				Demand(d, n.Id, Credential.Delete);
+				Demand(d, p.Id, Credential.MoveHere);
 				for (var a = p; a != null; a = a.Parent == null ? null : Node(d, a.Parent, false))
 					if (a.Id == n.Id) throw new DMSException(RequestResultType.InvalidParameter, -1, tr._("A folder can't be moved into itself."));
 				string name = string.IsNullOrEmpty(newName) ? n.Name : newName;
@@ -496,6 +512,7 @@ namespace MelnoTec.DMS.Connection
 			int count = Write(d =>
 			{
 				var p = Node(d, destination);
+				Demand(d, p.Id, Credential.CreateFilesFolders);
 				int c = 0;
 				foreach (var id in ids) { var n = Node(d, id); CheckName(d, p.Id, n.Name); added.Add(CopyNode(d, n, p.Id, ref c)); }
 				return c;
@@ -529,6 +546,7 @@ namespace MelnoTec.DMS.Connection
 			{
 				var p = Node(d, parent);
 				var s = Node(d, source);
+				Demand(d, p.Id, Credential.CreateFilesFolders);
 				name = string.IsNullOrEmpty(name) ? s.Name : name;
 				CheckName(d, p.Id, name);
 				var n = new StoreNode { Id = NewId(d), Parent = p.Id, Name = name, LinkTo = s.Id, Timestamp = DateTime.Now, Type = s.Folder != null ? FileSystemEntryType.FolderLink : FileSystemEntryType.FileLink };
@@ -550,6 +568,7 @@ namespace MelnoTec.DMS.Connection
 				{
 					if (!d.Nodes.TryGetValue(id ?? "", out var n) || IsRootId(id) || id == LocalStore.FieldRoot || (n.Deleted && !destroy)) continue;
 					CheckNotLockedByOther(d, id);
+					if (n.Field == null && n.Type != FileSystemEntryType.FieldGroup) Demand(d, id, Credential.Delete);
 					var all = new List<StoreNode> { n };
 					for (int i = 0; i < all.Count; i++) all.AddRange(d.Nodes.Values.Where(a => a.Parent == all[i].Id));
 					foreach (var a in all)
@@ -558,12 +577,14 @@ namespace MelnoTec.DMS.Connection
 						else a.Deleted = true;
 						c++;
 					}
+					if (all.Any(a => a.Field != null))
+						foreach (var f in d.Nodes.Values.Where(a => a.Folder?.Fields != null)) f.Folder.Fields = f.Folder.Fields.Where(x => !all.Any(a => a.Id == x.FieldId)).ToArray();
 					removed.Add(Tuple.Create(id, n.Parent));
 				}
 				return c;
 			}, action + " " + string.Join(",", ids));
 			foreach (var r in removed) Notify(destroy ? DMSItemNotification.NotificationType.Destroyed : DMSItemNotification.NotificationType.Deleted, r.Item1, r.Item2);
-			return count;
+			return FinishedJob(count);
 		}
 
 		public int DeleteEntries(string[] ids) => Remove(ids, false, "DeleteEntries");
@@ -591,15 +612,26 @@ namespace MelnoTec.DMS.Connection
 		#endregion
 
 		#region fields
+		/// <summary>System fields the search offers (SearchViewModel): id, type; their values come from the file (SystemValue).</summary>
+		private static readonly Dictionary<string, string> s_systemFields = new Dictionary<string, string>
+		{
+			["%1"] = MetaField.Values.Text, ["%STATE"] = MetaField.Values.Text, ["%APPUSER"] = MetaField.Values.Text, ["%MODIFICATIONAPPUSER"] = MetaField.Values.Text,
+			["%OPENFILEAPPUSER"] = MetaField.Values.Text, ["%RESERVEAPPUSER"] = MetaField.Values.Text, ["%CHECKOUTAPPUSER"] = MetaField.Values.Text,
+			["%APPDATE"] = MetaField.Values.Date, ["%MODIFICATIONAPPDATE"] = MetaField.Values.Date, ["%OPENFILEAPPDATE"] = MetaField.Values.Date, ["%RESERVEAPPDATE"] = MetaField.Values.Date
+		};
+
 		public MetaField[] GetFieldData(string[] ids)
 		{
 			CheckSession();
-			return Read(d => ids.Select(i => Node(d, i, false)).Where(n => n?.Field != null).Select(n => { n.Field.Id = n.Id; n.Field.Name = n.Name; return n.Field; }).ToArray());
+			return Read(d => ids.Select(i => Node(d, i, false)?.Field is MetaField f ? Named(f, Node(d, i)) : i != null && s_systemFields.TryGetValue(i, out var t) ? new MetaField { Id = i, Name = i, Type = t, ReadOnly = true } : null)
+				.Where(f => f != null).ToArray());
 		}
+
+		private static MetaField Named(MetaField f, StoreNode n) { f.Id = n.Id; f.Name = n.Name; return f; }
 
 		public string CreateField(string parentId, MetaField field)
 		{
-			CheckSession();
+			CheckAdmin();
 			string parent = null;
 			string id = Write(d =>
 			{
@@ -618,7 +650,7 @@ namespace MelnoTec.DMS.Connection
 
 		public string CreateFieldGroup(string parentId, string name)
 		{
-			CheckSession();
+			CheckAdmin();
 			string parent = null;
 			string id = Write(d =>
 			{

@@ -28,6 +28,28 @@ namespace MelnoTec.DMS.Connection
 		public DateTime PasswordChanged;
 		public int FailedAttempts;
 		public List<string> OldHashes = new List<string>();
+		public string TotpSecret, TotpPending;
+	}
+
+	/// <summary>A dashboard line of one user: a change on an entry the user asked to be notified of.</summary>
+	internal class StoreDashboardEntry : MelnoTec.DMS.ClientPlugin.API.IDashboardEntry, MelnoTec.DMS.ClientPlugin.API.IDashboardEntryData, MelnoTec.DMS.ClientPlugin.API.IDashboardEntryAction
+	{
+		public long Id { get; set; }
+		public string NotificationId { get; set; }
+		public string Title { get; set; }
+		public string Description { get; set; }
+		public string Application { get; set; }
+		public int ApplicationSortOrder { get; set; }
+		public int TitleSortOrder { get; set; }
+		public DateTime? DisplayDate { get; set; }
+		public DateTime? NotifyFrom { get; set; }
+		public DateTime ShowFrom { get; set; }
+		public string Link { get; set; }
+		[JsonIgnore] public MelnoTec.DMS.ClientPlugin.API.IDashboardEntryData Data => this;
+		[JsonIgnore] public MelnoTec.DMS.ClientPlugin.API.IDashboardEntryAction MainAction => this;
+		[JsonIgnore] public IEnumerable<MelnoTec.DMS.ClientPlugin.API.IDashboardEntryAction> AdditionalActions => new MelnoTec.DMS.ClientPlugin.API.IDashboardEntryAction[0];
+		[JsonIgnore] public string Name => Title;
+		[JsonIgnore] public string Icon => null;
 	}
 
 	internal class StoreLock { public string GroupId, User, MachineId; public bool Permanent; public DateTime Since; public DateTime? Expires; }
@@ -54,13 +76,15 @@ namespace MelnoTec.DMS.Connection
 		public List<ImpersonalisationToken> Tokens = new List<ImpersonalisationToken>();
 		public Dictionary<string, string> UserLanguage = new Dictionary<string, string>();
 		public List<string> Journal = new List<string>();
+		public Dictionary<string, List<StoreDashboardEntry>> Dashboard = new Dictionary<string, List<StoreDashboardEntry>>();
+		public DateTime DashboardChanged;
 		public string PacPasswordSalt, PacPasswordHash;
 	}
 
 	/// <summary>The data of one DMS server (or PAC file): store file and content folder, loaded and saved as a whole.</summary>
 	internal class LocalStore
 	{
-		public const string WorkVersion = "0.0.0", FieldRoot = "fields";
+		public const string WorkVersion = "0.0.0", FieldRoot = "fields", ZipStoreEntry = "store.json";
 		private static readonly Dictionary<string, object> s_locks = new Dictionary<string, object>();
 		private static readonly JsonSerializerSettings s_json = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.None, NullValueHandling = NullValueHandling.Ignore };
 		public readonly string StoreFile, ContentDir;
@@ -101,7 +125,7 @@ namespace MelnoTec.DMS.Connection
 		public StoreData Load()
 		{
 			StoreData d = null;
-			if (File.Exists(StoreFile)) d = JsonConvert.DeserializeObject<StoreData>(File.ReadAllText(StoreFile), s_json);
+			if (File.Exists(StoreFile)) d = Parse(ReadStoreText(StoreFile));
 			d = d ?? new StoreData();
 			if (!d.Nodes.ContainsKey(RootId))
 				d.Nodes[RootId] = new StoreNode { Id = RootId, Name = "", Type = FileSystemEntryType.Folder, Timestamp = DateTime.Now, Folder = new FolderInfo { Id = RootId, Name = "", Path = "", GuidPath = "", Created = DateTime.Now, Modified = DateTime.Now } };
@@ -110,11 +134,27 @@ namespace MelnoTec.DMS.Connection
 			return d;
 		}
 
+		public static StoreData Parse(string json) => JsonConvert.DeserializeObject<StoreData>(json, s_json);
+		public static string ToJson(StoreData d) => JsonConvert.SerializeObject(d, Formatting.Indented, s_json);
+
+		/// <summary>The store text of a file: the file itself, or its entry ZipStoreEntry when it is a data export (.dmsx, a zip).</summary>
+		private static string ReadStoreText(string file)
+		{
+			using (var fs = File.OpenRead(file))
+			{
+				bool zip = fs.ReadByte() == 'P' && fs.ReadByte() == 'K';
+				fs.Position = 0;
+				if (!zip) using (var r = new StreamReader(fs)) return r.ReadToEnd();
+				using (var z = new System.IO.Compression.ZipArchive(fs, System.IO.Compression.ZipArchiveMode.Read))
+				using (var r = new StreamReader((z.GetEntry(ZipStoreEntry) ?? throw new InvalidDataException(ZipStoreEntry)).Open())) return r.ReadToEnd();
+			}
+		}
+
 		public void Save(StoreData d)
 		{
 			Directory.CreateDirectory(Path.GetDirectoryName(StoreFile));
 			string tmp = StoreFile + ".tmp";
-			File.WriteAllText(tmp, JsonConvert.SerializeObject(d, Formatting.Indented, s_json));
+			File.WriteAllText(tmp, ToJson(d));
 			if (File.Exists(StoreFile)) File.Delete(StoreFile);
 			File.Move(tmp, StoreFile);
 		}

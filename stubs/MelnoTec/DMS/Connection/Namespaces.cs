@@ -27,9 +27,6 @@ namespace MelnoTec.DMS.Connection
 		/// <summary>Scan import is a server job (conversion, recognition) the local store can't do: the task fails.</summary>
 		public BackgroundTask<MelnoTec.DMS.ClientPlugin.Base.ScanImportResult> ScanImport(System.IO.Stream source, string scanRefName = null)
 			=> new BackgroundTask<MelnoTec.DMS.ClientPlugin.Base.ScanImportResult>(Task.FromException<MelnoTec.DMS.ClientPlugin.Base.ScanImportResult>(new DMSException(Types.RequestResultType.NotSupported, -1, MelnoTec.Common.tr._("Scan import is not available."))));
-
-		/// <summary>Two-factor set-up stand-in: refuses.</summary>
-		public Types.SecondFactorInfo InitTwoFactor() => throw new DMSException(Types.RequestResultType.NotSupported, -1, MelnoTec.Common.tr._("Two-factor authentication is not available."));
 	}
 }
 
