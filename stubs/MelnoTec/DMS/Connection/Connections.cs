@@ -70,6 +70,10 @@ namespace MelnoTec.DMS.Connection
 			string dir = Path.Combine(Path.GetTempPath(), "TorroNixPAC", Guid.NewGuid().ToString("N"));
 			m_store = new LocalStore(Path.Combine(dir, "new.pac"), Path.Combine(dir, "new.pac.content"));
 			Filename = string.Empty;
+			// a new PAC has no password yet: it is open from the start
+			UserName = UserDisplayName = Environment.UserName;
+			SetUser("pac:" + Environment.UserName, true);
+			StartSession();
 		}
 
 		public PACConnection(string filename, string name, string AppId) : base(name, new System.Uri(Path.GetFullPath(filename)).AbsoluteUri)

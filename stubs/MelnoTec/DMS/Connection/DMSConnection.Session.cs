@@ -830,11 +830,62 @@ namespace MelnoTec.DMS.Connection
 			MailConfigurationChanged?.Invoke(this, EventArgs.Empty);
 		}
 
-		public void GenerateNewMailCertificate(string profileName) => throw new DMSException(RequestResultType.NotSupported, -1, tr._("Mail certificates are not available."));
+		private SmtpConnectionConfiguration Profile(StoreData d, string name)
+			=> d.Mail.SmtpConnectionConfigurations?.FirstOrDefault(a => a.Name == name) ?? throw new DMSException(RequestResultType.NotFound, -1, tr._("Mail profile '{0}' not found.", name));
 
-		/// <summary>Mail sending stand-in: no mail leaves the machine.</summary>
-		public void SendSystemMail(string to, string[] cc, string[] bcc, string subject, string profile, string language)
-			=> throw new DMSException(RequestResultType.NotSupported, -1, tr._("Sending mail is not available."));
+		/// <summary>A new self-signed certificate for the profile's OAuth client credentials: the certificate (PEM) goes to the profile, certificate and key (PKCS#12) stay in the store.</summary>
+		public void GenerateNewMailCertificate(string profileName)
+		{
+			CheckAdmin();
+			Write(d =>
+			{
+				var p = Profile(d, profileName);
+				using (var rsa = System.Security.Cryptography.RSA.Create())
+				{
+					rsa.KeySize = 2048;
+					var req = new System.Security.Cryptography.X509Certificates.CertificateRequest("CN=" + (Name ?? "DMS") + " " + profileName, rsa, System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.RSASignaturePadding.Pkcs1);
+					req.CertificateExtensions.Add(new System.Security.Cryptography.X509Certificates.X509KeyUsageExtension(System.Security.Cryptography.X509Certificates.X509KeyUsageFlags.DigitalSignature, false));
+					using (var cert = req.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(2)))
+					{
+						p.OAuth = p.OAuth ?? new SmtpOAuthConfiguration();
+						p.OAuth.ClientCredentials = p.OAuth.ClientCredentials ?? new SmtpOAuthClientCredentialsConfiguration();
+						p.OAuth.ClientCredentials.CertificatePem = "-----BEGIN CERTIFICATE-----\r\n" + Convert.ToBase64String(cert.RawData, Base64FormattingOptions.InsertLineBreaks) + "\r\n-----END CERTIFICATE-----\r\n";
+						d.Mail.AdditionalData["certificate:" + profileName] = Convert.ToBase64String(cert.Export(System.Security.Cryptography.X509Certificates.X509ContentType.Pkcs12));
+					}
+				}
+				MailConfiguration = d.Mail;
+			}, "GenerateNewMailCertificate " + profileName);
+			MailConfigurationChanged?.Invoke(this, EventArgs.Empty);
+		}
+
+		/// <summary>Sends a test mail through the SMTP server of the mail profile. As ServerMailSettingsItem.SendTestMail calls it: from = the sender address it asks for,
+		/// to = the recipient address(es); an SMTP error is reported as DMSException (its text in SubMessage).</summary>
+		public void SendSystemMail(string from, string[] cc, string[] bcc, string to, string profile, string language)
+		{
+			CheckSession();
+			var p = Read(d => Profile(d, profile));
+			if (string.IsNullOrEmpty(p.Server?.Url)) throw new DMSException(RequestResultType.InvalidParameter, -1, tr._("The mail profile '{0}' has no SMTP server.", profile));
+			string host = p.Server.Url.Contains("://") ? new System.Uri(p.Server.Url).Host : p.Server.Url;
+			try
+			{
+				using (var m = new System.Net.Mail.MailMessage())
+				using (var c = new System.Net.Mail.SmtpClient(host, p.Server.Port > 0 ? p.Server.Port : 25) { EnableSsl = p.Server.UseSsl })
+				{
+					m.From = new System.Net.Mail.MailAddress(string.IsNullOrWhiteSpace(from) ? p.User?.SenderAddress : from, p.User?.SenderDisplayName);
+					m.To.Add((to ?? "").Replace(';', ','));
+					foreach (var a in cc ?? new string[0]) m.CC.Add(a);
+					foreach (var a in bcc ?? new string[0]) m.Bcc.Add(a);
+					m.Subject = tr._("Test mail from '{0}'", Name);
+					m.Body = tr._("This is a test mail of the mail profile '{0}'.", string.IsNullOrEmpty(p.DisplayName) ? p.Name : p.DisplayName);
+					if (!string.IsNullOrEmpty(p.User?.UserName)) c.Credentials = new System.Net.NetworkCredential(p.User.UserName, p.User.Password);
+					c.Send(m);
+				}
+			}
+			catch (Exception ex) when (ex is System.Net.Mail.SmtpException || ex is FormatException || ex is ArgumentException || ex is InvalidOperationException)
+			{
+				throw new DMSException(RequestResultType.Error, -1, tr._("The mail could not be sent."), this, ex.Message);
+			}
+		}
 		#endregion
 	}
 }

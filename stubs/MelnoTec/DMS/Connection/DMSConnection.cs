@@ -1,4 +1,5 @@
 // Stand-in for MelnoTec.DMS.Connection.DMSConnection (DMS server client): every call works on a local store (LocalStore), no network.
+// Text recognition (OcrFile) and scan import (ScanImport, Namespaces.cs) are plain stand-ins that refuse: no recognition engine or scan-batch reader can be had; an unknown entry answers NotFound as in every other call.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -465,7 +466,13 @@ namespace MelnoTec.DMS.Connection
 			Notify(DMSItemNotification.NotificationType.Modified, id, null);
 		}
 
-		public void OcrFile(string id) => throw new DMSException(RequestResultType.OcrNotPossible, -1, tr._("No text recognition is available."));
+		/// <summary>Text recognition stand-in: refuses (no recognition engine); an unknown entry is not found.</summary>
+		public void OcrFile(string id)
+		{
+			CheckSession();
+			Read(d => Node(d, id));
+			throw new DMSException(RequestResultType.OcrNotPossible, -1, tr._("No text recognition is available."));
+		}
 
 		public void RenameEntry(string id, string newName)
 		{
@@ -594,20 +601,41 @@ namespace MelnoTec.DMS.Connection
 		public void RemoveField(string id) => Remove(new[] { id }, true, "RemoveField");
 		public void RemoveFieldGroup(string id) => Remove(new[] { id }, true, "RemoveFieldGroup");
 
+		/// <summary>Imports a data export (RepositoryExport: store entry and contents in a zip) below parent: folders, files with their versions and metadata; gives the job id.</summary>
 		public int DMSXImport(string parent, Stream stream, string password)
 		{
 			int count = 0;
 			using (var zip = new System.IO.Compression.ZipArchive(stream, System.IO.Compression.ZipArchiveMode.Read, true))
-				foreach (var e in zip.Entries.Where(a => a.Name.Length > 0))
+			{
+				StoreData src;
+				using (var r = new StreamReader((zip.GetEntry(LocalStore.ZipStoreEntry) ?? throw new DMSException(RequestResultType.InvalidParameter, -1, tr._("This is no data export."))).Open())) src = LocalStore.Parse(r.ReadToEnd());
+				if (src.PacPasswordHash != null && LocalStore.HashPassword(password, src.PacPasswordSalt) != src.PacPasswordHash) throw new DMSException(RequestResultType.NotAllowed, -1, tr._("Wrong password for the data export."));
+				ImportChildren(src, zip, LocalStore.RootId, parent, ref count);
+			}
+			return FinishedJob(count);
+		}
+
+		private void ImportChildren(StoreData src, System.IO.Compression.ZipArchive zip, string from, string to, ref int count)
+		{
+			foreach (var n in src.Nodes.Values.Where(a => a.Parent == from && !a.Deleted && a.Id != LocalStore.RootId).OrderBy(a => a.Name).ToList())
+			{
+				Stream Content(string v) => zip.GetEntry("content/" + n.Id + "/" + v + ".bin")?.Open() ?? new MemoryStream();
+				if (n.Folder != null) { n.Folder.Name = n.Name; ImportChildren(src, zip, n.Id, CreateFolder(to, n.Folder), ref count); continue; }
+				if (n.File == null) continue;
+				string id = null;
+				foreach (var v in n.Versions)
 				{
-					string dir = parent;
-					var parts = e.FullName.Split('/');
-					for (int i = 0; i < parts.Length - 1; i++)
-						dir = GetChildEntries(dir, FileSystemEntryType.Folder).Entries.FirstOrDefault(a => a.Name == parts[i])?.Id ?? CreateFolder(dir, new FolderInfo { Name = parts[i] });
-					using (var s = e.Open()) CreateFile(null, dir, e.Name, s, null);
-					count++;
+					using (var s = Content(v.Version))
+						if (id == null) id = CreateFile(null, to, n.Name, s, v.FieldData, FileSystemEditOptions.None, FileImportDates.Create(n.File.Created, n.File.CreatedBy, v.Created, v.CreatedBy));
+						else UpdateFile(null, id, s);
+					CreateVersion(new VersionInfo { Id = id, Version = v.Version, FieldData = v.FieldData, GroupData = v.GroupData, AttachmentData = v.AttachmentData }, true);
 				}
-			return count;
+				using (var s = Content(LocalStore.WorkVersion))
+					if (id == null) id = CreateFile(null, to, n.Name, s, n.File.FieldData, FileSystemEditOptions.None, FileImportDates.Create(n.File.Created, n.File.CreatedBy, n.File.Modified, n.File.ModifiedBy));
+					else if (n.File.Hash != n.Versions.Last().Hash) UpdateFile(null, id, s);
+				ModifyFile(new FileDataInfo { Id = id, FieldData = n.File.FieldData, GroupData = n.File.GroupData, AttachmentData = n.File.AttachmentData, ExpirationDate = n.File.ExpirationDate, AdditionalInformation = n.File.AdditionalInformation });
+				count++;
+			}
 		}
 		#endregion
 

@@ -121,7 +121,9 @@ namespace MelnoTec.DMS.Connection
 			{
 				if (ask)
 				{
-					var flags = (forceAsk ? GetCredentialsParams.ForceAsk : 0) | (saveCredentials ? GetCredentialsParams.SaveCredentials : 0)
+					// SaveCredentials (prompt offering to save) only when new credentials are to be saved: a new user, or a new try after a failed log-in;
+					// else the handler may take the stored credentials
+					var flags = (forceAsk ? GetCredentialsParams.ForceAsk : 0) | (saveCredentials && (forceAsk || m_conn.IsEmptyStore) ? GetCredentialsParams.SaveCredentials : 0)
 						| (m_conn.IsEmptyStore ? GetCredentialsParams.CreateUser : 0) | (m_conn is PACConnection ? GetCredentialsParams.PrimaryPassword : 0);
 					if (!m_handler.GetCredentials(flags, ref user, out password, out _)) return false;
 				}
@@ -254,10 +256,11 @@ namespace MelnoTec.DMS.Connection
 		protected ExportBase(IProgressReceiver receiver, DMSConnection connection, string root, string target) { m_receiver = receiver; m_connection = connection; m_root = root; m_target = target; }
 		public bool Export(IProgressStatus progress)
 		{
-			try { ExportFolder(m_root, m_target); return !(m_receiver?.Cancel ?? false); }
+			try { ExportAll(); return !(m_receiver?.Cancel ?? false); }
 			catch (Exception ex) { m_receiver?.ShowError(ex.Message); return false; }
 		}
 		public virtual string GetSuccessMessage() => tr._("{0} files exported.", m_count);
+		protected virtual void ExportAll() => ExportFolder(m_root, m_target);
 		protected abstract void ExportFile(FileSystemEntry file, string dir);
 		private void ExportFolder(string id, string dir)
 		{
@@ -292,17 +295,51 @@ namespace MelnoTec.DMS.Connection
 		}
 	}
 
+	/// <summary>Data export: &lt;target&gt;/&lt;name&gt;.dmsx, a zip of the store of the exported part (entry LocalStore.ZipStoreEntry, as a PAC store, so the
+	/// import's test log-in opens it) and its contents (content/&lt;id&gt;/&lt;version&gt;.bin), read back by DMSConnection.DMSXImport.</summary>
 	public class RepositoryExport : ExportBase
 	{
 		private readonly bool m_latestOnly;
+		private readonly string m_password;
+		private System.IO.Compression.ZipArchive m_zip;
+		private StoreData m_data;
 		public RepositoryExport(IProgressReceiver receiver, DMSConnection connection, string root, string target, string password, bool latestOnly)
-			: base(receiver, connection, root, target) { m_latestOnly = latestOnly; }
+			: base(receiver, connection, root, target) { m_latestOnly = latestOnly; m_password = password; }
+
+		protected override void ExportAll()
+		{
+			string name = m_connection.GetEntries(m_root).FirstOrDefault()?.Name;
+			name = string.IsNullOrEmpty(name) ? m_connection.Name ?? "export" : name;
+			foreach (char c in Path.GetInvalidFileNameChars()) name = name.Replace(c, '_');
+			Directory.CreateDirectory(m_target);
+			m_data = new StoreData();
+			if (!string.IsNullOrEmpty(m_password)) { m_data.PacPasswordSalt = LocalStore.NewSalt(); m_data.PacPasswordHash = LocalStore.HashPassword(m_password, m_data.PacPasswordSalt); }
+			using (m_zip = System.IO.Compression.ZipFile.Open(Path.Combine(m_target, name + ".dmsx"), System.IO.Compression.ZipArchiveMode.Create))
+			{
+				Walk(m_root, LocalStore.RootId);
+				using (var w = new StreamWriter(m_zip.CreateEntry(LocalStore.ZipStoreEntry).Open())) w.Write(LocalStore.ToJson(m_data));
+			}
+		}
+
+		private void Walk(string id, string parent)
+		{
+			foreach (var e in m_connection.GetChildEntries(id, FileSystemEntryType.File | FileSystemEntryType.Folder).Entries)
+			{
+				if (m_receiver?.Cancel ?? false) return;
+				var n = new StoreNode { Id = e.Id, Parent = parent, Name = e.Name, Type = e.Type & (FileSystemEntryType.File | FileSystemEntryType.Folder), Timestamp = e.Timestamp };
+				m_data.Nodes[n.Id] = n;
+				if (n.Type == FileSystemEntryType.Folder) { n.Folder = m_connection.GetFolder(e.Id); Walk(e.Id, e.Id); }
+				else { m_receiver?.AddMessage(e.Name); ExportFile(e, null); m_count++; }
+			}
+		}
+
 		protected override void ExportFile(FileSystemEntry file, string dir)
 		{
-			Save(file.Id, LocalStore.WorkVersion, Path.Combine(dir, file.Name));
-			if (!m_latestOnly)
-				foreach (var v in m_connection.GetVersions(new[] { file.Id }, false))
-					Save(file.Id, v.Version, Path.Combine(dir, file.Name + "." + v.Version));
+			var n = m_data.Nodes[file.Id];
+			n.File = m_connection.GetFiles(new[] { file.Id }, GetFilesFlag.None).First();
+			n.Versions = m_latestOnly ? new List<VersionInfo>() : m_connection.GetVersions(new[] { file.Id }, true).ToList();
+			foreach (var v in n.Versions.Select(a => a.Version).Concat(new[] { LocalStore.WorkVersion }))
+				using (var s = m_zip.CreateEntry("content/" + file.Id + "/" + v + ".bin").Open()) m_connection.DownloadToStream(null, file.Id, v, s, null, false);
 		}
 	}
 }

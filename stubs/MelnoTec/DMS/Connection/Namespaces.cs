@@ -1,4 +1,5 @@
 // Stand-in for the sub-namespaces of the DMS server client library (MelnoTec.DMS.Connection.*) that src/ imports; only the members src/ uses.
+// Scan import is a plain stand-in that refuses: no scan-batch reader (conversion, recognition) can be had.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
