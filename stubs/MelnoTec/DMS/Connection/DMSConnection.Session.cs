@@ -452,7 +452,8 @@ namespace MelnoTec.DMS.Connection
 		public void SaveCredRules(string obj, CredRule[] rules, bool stopInheritance, bool? hideInaccessible, string comment)
 		{
 			CheckAdmin();
-			Write(d => { d.Rules[obj ?? ""] = rules ?? new CredRule[0]; d.StopInheritance[obj ?? ""] = stopInheritance; }, "SaveCredRules " + obj);
+			// inherited rules (as GetCredRules hands them out) are the ancestors' and not stored again
+			Write(d => { d.Rules[obj ?? ""] = (rules ?? new CredRule[0]).Where(a => !a.Inherited).ToArray(); d.StopInheritance[obj ?? ""] = stopInheritance; }, "SaveCredRules " + obj);
 			Notify(DMSItemNotification.NotificationType.PermitsChanged, obj, null);
 		}
 
@@ -679,7 +680,7 @@ namespace MelnoTec.DMS.Connection
 					if (!d.Dashboard.TryGetValue(u, out var l)) d.Dashboard[u] = l = new List<StoreDashboardEntry>();
 					l.Add(new StoreDashboardEntry
 					{
-						Id = l.Count == 0 ? 1 : l.Max(a => a.Id) + 1, NotificationId = itemId, Title = name, Description = Text(UserDisplayName), Application = Name, DisplayDate = DateTime.Now, NotifyFrom = DateTime.Now, ShowFrom = DateTime.Now,
+						Id = l.Count == 0 ? 1 : l.Max(a => a.Id) + 1, NotificationId = itemId, Title = name, Description = Text(UserDisplayName), Application = Name, DisplayDate = DateTime.Now, NotifyFrom = DateTime.Today, ShowFrom = DateTime.Today,
 						Link = MelnoTec.DMS.ClientPlugin.API.Constants.HTTP_PREFIX + "://" + ConnectionId + "/{{SERVERURI}}/" + MelnoTec.DMS.ClientPlugin.API.Constants.ONLINE_URI + "?" + MelnoTec.DMS.ClientPlugin.API.Constants.PARAM_DOCID + "=" + System.Uri.EscapeDataString(itemId)
 					});
 					if (l.Count > 100) l.RemoveRange(0, l.Count - 100);
