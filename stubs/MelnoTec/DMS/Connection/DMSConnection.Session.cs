@@ -841,9 +841,8 @@ namespace MelnoTec.DMS.Connection
 			Write(d =>
 			{
 				var p = Profile(d, profileName);
-				using (var rsa = System.Security.Cryptography.RSA.Create())
+				using (var rsa = System.Security.Cryptography.RSA.Create(2048))
 				{
-					rsa.KeySize = 2048;
 					var req = new System.Security.Cryptography.X509Certificates.CertificateRequest("CN=" + (Name ?? "DMS") + " " + profileName, rsa, System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.RSASignaturePadding.Pkcs1);
 					req.CertificateExtensions.Add(new System.Security.Cryptography.X509Certificates.X509KeyUsageExtension(System.Security.Cryptography.X509Certificates.X509KeyUsageFlags.DigitalSignature, false));
 					using (var cert = req.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(2)))
@@ -884,7 +883,7 @@ namespace MelnoTec.DMS.Connection
 			}
 			catch (Exception ex) when (ex is System.Net.Mail.SmtpException || ex is FormatException || ex is ArgumentException || ex is InvalidOperationException)
 			{
-				throw new DMSException(RequestResultType.Error, -1, tr._("The mail could not be sent."), this, ex.Message);
+				throw new DMSException(RequestResultType.Error, -1, tr._("The mail could not be sent."), this, ex.InnerException == null ? ex.Message : ex.Message + " " + ex.GetBaseException().Message);
 			}
 		}
 		#endregion
