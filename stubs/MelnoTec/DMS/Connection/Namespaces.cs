@@ -1,4 +1,5 @@
 // Stand-in for the sub-namespaces of the DMS server client library (MelnoTec.DMS.Connection.*) that src/ imports; only the members src/ uses.
+// Scan import is a plain stand-in that refuses: no scan-batch reader (conversion, recognition) can be had.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -27,9 +28,6 @@ namespace MelnoTec.DMS.Connection
 		/// <summary>Scan import is a server job (conversion, recognition) the local store can't do: the task fails.</summary>
 		public BackgroundTask<MelnoTec.DMS.ClientPlugin.Base.ScanImportResult> ScanImport(System.IO.Stream source, string scanRefName = null)
 			=> new BackgroundTask<MelnoTec.DMS.ClientPlugin.Base.ScanImportResult>(Task.FromException<MelnoTec.DMS.ClientPlugin.Base.ScanImportResult>(new DMSException(Types.RequestResultType.NotSupported, -1, MelnoTec.Common.tr._("Scan import is not available."))));
-
-		/// <summary>Two-factor set-up stand-in: refuses.</summary>
-		public Types.SecondFactorInfo InitTwoFactor() => throw new DMSException(Types.RequestResultType.NotSupported, -1, MelnoTec.Common.tr._("Two-factor authentication is not available."));
 	}
 }
 
