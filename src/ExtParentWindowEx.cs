@@ -198,11 +198,13 @@ namespace TorroNix
         public override void Show()
         {
             m_oParent?.Show();
+            OnShowWindowRequest();
         }
 
         public override void Close()
         {
             m_oParent?.Close();
+            OnCloseWindowRequest();
         }
 
         public override void Activate()

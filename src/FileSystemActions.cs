@@ -406,7 +406,7 @@ namespace TorroNix
                 catch (Exception ex) { Logging.WriteException(ex); }
                 try { WeakEventManager<SystemConnection, SessionLostEventArgs>.RemoveHandler(parent.Connection, "SessionLost", onSessionLost); }
                 catch (Exception ex) { Logging.WriteException(ex); }
-                try { WeakEventManager<SystemConnection, DMSItemNotificationEventArgs>.RemoveHandler(parent.Connection, "ItemNotification", onItemNotification); }
+                try { WeakEventManager<SystemConnection, DMSItemNotificationEventArgs>.RemoveHandler(parent.Connection, "ItemNotifications", onItemNotification); }
                 catch (Exception ex) { Logging.WriteException(ex); }
             };
 
@@ -497,7 +497,7 @@ namespace TorroNix
             WeakEventManager<ScanFileSourceModel, EventArgs>.AddHandler(dataSrcModel as ScanFileSourceModel, "WindowClosed", onClosed);
             WeakEventManager<MelnoTec.Scanning.ScanGui.Models.ScanWindowModel, EventArgs>.AddHandler(scanModel, "WindowClosed", onScanWindowClosed);
             WeakEventManager<SystemConnection, SessionLostEventArgs>.AddHandler(parent.Connection, "SessionLost", onSessionLost);
-            WeakEventManager<SystemConnection, DMSItemNotificationEventArgs>.AddHandler(parent.Connection, "ItemNotification", onItemNotification);
+            WeakEventManager<SystemConnection, DMSItemNotificationEventArgs>.AddHandler(parent.Connection, "ItemNotifications", onItemNotification);
 
             // Not modal, so the action returns at once and all later work happens in the handlers.
             scanWin.Show();

@@ -123,6 +123,7 @@ namespace TorroNix
 			{
 				this.m_form.Show();
 			}
+			this.OnShowWindowRequest();
 		}
 
 		/// <inheritdoc />
@@ -132,6 +133,7 @@ namespace TorroNix
 			{
 				this.m_form.Close();
 			}
+			this.OnCloseWindowRequest();
 		}
 
 		/// <inheritdoc />

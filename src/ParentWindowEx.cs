@@ -41,6 +41,18 @@ using System;
 
 		public event EventHandler FSActivated, FSDeactivated;
 
+		public event EventHandler ShowWindowRequest, CloseWindowRequest;
+
+		protected void OnShowWindowRequest()
+		{
+			ShowWindowRequest?.Invoke(this, EventArgs.Empty);
+		}
+
+		protected void OnCloseWindowRequest()
+		{
+			CloseWindowRequest?.Invoke(this, EventArgs.Empty);
+		}
+
 		protected void OnClosed()
 		{
 			Closed?.Invoke(this, EventArgs.Empty);

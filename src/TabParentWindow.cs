@@ -126,6 +126,7 @@ namespace TorroNix
         public override void Close()
         {
             CloseInt();
+            OnCloseWindowRequest();
         }
 
         internal bool CloseInt()
@@ -168,6 +169,7 @@ namespace TorroNix
                 pwin.Window.Window?.Show();
                 Activate();
             }
+            OnShowWindowRequest();
         }
 
         public override MessageBoxResult ShowMessage(string message, string caption, MessageBoxButton button, MessageBoxImage image, MessageBoxResult defaultResult)

@@ -209,11 +209,13 @@ namespace TorroNix
         public override void Show()
         {
             _window?.Show();
+            OnShowWindowRequest();
         }
 
         public override void Close()
         {
             _window?.Close();
+            OnCloseWindowRequest();
         }
 
         public override void Activate()

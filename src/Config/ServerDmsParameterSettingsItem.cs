@@ -39,7 +39,7 @@ namespace TorroNix.Config
             m_connection = parent.Connection;
             // Weak subscription. Server-side parameter changes reload the values without the
             // connection keeping this page alive.
-            WeakEventManager<SystemConnection, EventArgs>.AddHandler(m_connection, "ParametersModified", LoadConfigValues);
+            WeakEventManager<SystemConnection, EventArgs>.AddHandler(m_connection, "ServerConfigurationChanged", LoadConfigValues);
 
             this.IconName = "view_DetailView_32x32";
             this.LockId = "{82E5DE21-2322-48A0-AFBC-BC33959A390D}";
@@ -56,7 +56,7 @@ namespace TorroNix.Config
         {
             if (disposing)
             {
-                WeakEventManager<SystemConnection, EventArgs>.RemoveHandler(m_connection, "ParametersModified", LoadConfigValues);
+                WeakEventManager<SystemConnection, EventArgs>.RemoveHandler(m_connection, "ServerConfigurationChanged", LoadConfigValues);
             }
             base.Dispose(disposing);
         }

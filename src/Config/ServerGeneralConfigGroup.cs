@@ -34,7 +34,7 @@ internal class ServerGeneralConfigGroup : PluginConfigGroup, IDisposable
 		_defaultSettingsConn = new SimpleValueConfigValue<bool>(this, "connection.defaultsettingsconnection", false, _defaultSettingsConnection, _defaultSettingsConnection);
 		// Null source subscribes to the static ConnectionManager event; the weak manager keeps the
 		// subscription from holding this group alive.
-		WeakEventManager<ConnectionManager, EventArgs>.AddHandler(null, "ConnectionChanged", OnConnectionChanged);
+		WeakEventManager<ConnectionManager, EventArgs>.AddHandler(null, "GlobalSettingsConnectionChanged", OnConnectionChanged);
 	}
 
 	public SystemConnection Connection
@@ -95,7 +95,7 @@ internal class ServerGeneralConfigGroup : PluginConfigGroup, IDisposable
 		{
 			if (disposing)
 			{
-				WeakEventManager<ConnectionManager, EventArgs>.RemoveHandler(null, "ConnectionChanged", OnConnectionChanged);
+				WeakEventManager<ConnectionManager, EventArgs>.RemoveHandler(null, "GlobalSettingsConnectionChanged", OnConnectionChanged);
 			}
 			_disposedValue = true;
 		}

@@ -85,7 +85,7 @@ internal class ServerMailSettingsItem : ConfigTreeItemBase
 		IconName = "mail";
 		LockId = "$.Email";
 		Init();
-		WeakEventManager<SystemConnection, EventArgs>.AddHandler(m_connection, "ConnectionChanged", UpdateData);
+		WeakEventManager<SystemConnection, EventArgs>.AddHandler(m_connection, "MailConfigurationChanged", UpdateData);
 	}
 
 	private void Init()
@@ -313,7 +313,7 @@ internal class ServerMailSettingsItem : ConfigTreeItemBase
 	{
 		if (disposing)
 		{
-			WeakEventManager<SystemConnection, EventArgs>.RemoveHandler(m_connection, "ConnectionChanged", UpdateData);
+			WeakEventManager<SystemConnection, EventArgs>.RemoveHandler(m_connection, "MailConfigurationChanged", UpdateData);
 			m_model?.Dispose();
 			if (m_editControl != null)
 			{

@@ -52,6 +52,12 @@ namespace TorroNix.Models
 		public event EventHandler ImportFinished;
 		#endregion
 
+		// Raised by a source that closes the scan window itself (WindowCloseStateChanged first,
+		// then WindowClosed); this source leaves closing to the scan window.
+		public event EventHandler WindowCloseStateChanged;
+
+		public event EventHandler WindowClosed;
+
 		#region IScanDataProvider Members
 
 		public IEnumerable<IScanDataDefinition> DataDefinitions

@@ -16,6 +16,7 @@ namespace TorroNix.Config.Models
         private List<MergedConfigItemEntry> _mergedItems = new List<MergedConfigItemEntry>();
         private TorroNix.Collections.CompositeCollection<IConfigItem> _childItems = new TorroNix.Collections.CompositeCollection<IConfigItem>();
         public event EventHandler UpdateItem;
+        public event EventHandler LocksChanged;
         public event PropertyChangedEventHandler PropertyChanged;
 
         public MergedConfigItem(IConfigItem item)
@@ -70,6 +71,11 @@ namespace TorroNix.Config.Models
             }
         }
 
+        private void Item_LocksChanged(object sender, EventArgs e)
+        {
+            this.LocksChanged?.Invoke(this, e);
+        }
+
         /// <summary>
         /// Subscribes to the item's events; RemoveItem must unsubscribe the same item, or the
         /// merged node stays referenced and keeps reacting to it.
@@ -80,6 +86,7 @@ namespace TorroNix.Config.Models
             entry.ChildItems = item.ChildItems;
 
             item.UpdateItem += Item_UpdateItem;
+            item.LocksChanged += Item_LocksChanged;
             item.PropertyChanged += CompareChildItems;
             // A null child collection is tracked as null and skipped in the composite.
             if (entry.ChildItems != null)
@@ -100,6 +107,7 @@ namespace TorroNix.Config.Models
             {
                 this._mergedItems.Remove(entry);
                 entry.Item.UpdateItem -= Item_UpdateItem;
+                entry.Item.LocksChanged -= Item_LocksChanged;
                 entry.Item.PropertyChanged -= CompareChildItems;
                 if (entry.ChildItems != null)
                 {

@@ -176,7 +176,8 @@ namespace TorroNix.FileView.Models
 			}
 			TreeContentFactor = 0.25;
 			ContentPreviewFactor = 0.67;
-			WeakEventManager<PluginBridge, EventArgs>.AddHandler(Singleton<PluginBridge, PluginBridge>.Instance, "StateReset", ResetState);
+			WeakEventManager<PluginBridge, EventArgs>.AddHandler(Singleton<PluginBridge, PluginBridge>.Instance, "ResetConfig", ResetState);
+			WeakEventManager<PluginBridge, EventArgs>.AddHandler(Singleton<PluginBridge, PluginBridge>.Instance, "RefreshRequested", PluginBridge_RefreshRequested);
 			m_defaultUIState = new UIState();
 			m_currentStateIndex = 0;
 			// Snapshot the layout before any saved state is applied, so m_defaultUIState holds the
@@ -210,7 +211,8 @@ namespace TorroNix.FileView.Models
 				selectedFolder.Connection.NewSession -= Connection_ConnectionStatusChanged;
 				selectedFolder.Connection.SessionLost -= Connection_ConnectionStatusChanged;
 			}
-			WeakEventManager<PluginBridge, EventArgs>.RemoveHandler(Singleton<PluginBridge, PluginBridge>.Instance, "StateReset", ResetState);
+			WeakEventManager<PluginBridge, EventArgs>.RemoveHandler(Singleton<PluginBridge, PluginBridge>.Instance, "ResetConfig", ResetState);
+			WeakEventManager<PluginBridge, EventArgs>.RemoveHandler(Singleton<PluginBridge, PluginBridge>.Instance, "RefreshRequested", PluginBridge_RefreshRequested);
 			WeakEventManager<IParentWindowEx, EventArgs>.RemoveHandler(Window, "ShowWindowRequest", UpdateToolbarActions);
 			WeakEventManager<IParentWindowEx, EventArgs>.RemoveHandler(Window, "CloseWindowRequest", UpdateToolbarActions);
 			base.Dispose(disposing);
@@ -502,6 +504,12 @@ namespace TorroNix.FileView.Models
 			{
 				RestoreState(m_defaultUIState);
 			}
+		}
+
+		private void PluginBridge_RefreshRequested(object sender, EventArgs e)
+		{
+			// Plug-ins may ask from any thread; the refresh runs on the window thread.
+			Window.InvokeAsync(Refresh);
 		}
 
 		[Command]

@@ -113,7 +113,7 @@ namespace TorroNix.FileView.Models
       buildHighlightList(this.query, ref highlighting);
       existingFileIds = new HashSet<string>();
 
-      WeakEventManager<SystemConnection, DMSItemNotificationEventArgs>.AddHandler(Connection, "Notified", Connection_Notified);
+      WeakEventManager<SystemConnection, DMSItemNotificationEventArgs>.AddHandler(Connection, "ItemNotifications", Connection_Notified);
 
       ThreadPool.QueueUserWorkItem(AsyncResultLoaderStart);
     }
@@ -195,7 +195,7 @@ namespace TorroNix.FileView.Models
     /// </summary>
     public void Dispose()
     {
-      WeakEventManager<SystemConnection, DMSItemNotificationEventArgs>.RemoveHandler(Connection, "Notified", Connection_Notified);
+      WeakEventManager<SystemConnection, DMSItemNotificationEventArgs>.RemoveHandler(Connection, "ItemNotifications", Connection_Notified);
 
       foreach (MetadataField mf in watchedFields)
       {

@@ -97,6 +97,7 @@ namespace MelnoTec.DMS.Connection
 		public event EventHandler MailConfigurationChanged;
 		public event EventHandler<TwoFactorEventArgs> TwoFactorAuthRequired;
 		public event EventHandler DashboardChanged;
+		public event EventHandler PushChanged;
 
 		#region store access
 		private protected T Read<T>(Func<StoreData, T> f) { lock (m_store.Sync) return f(m_store.Load()); }

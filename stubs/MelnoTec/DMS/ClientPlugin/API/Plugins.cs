@@ -145,6 +145,7 @@ namespace MelnoTec.DMS.ClientPlugin.API
 		ObservableCollection<IConfigItem> ChildItems { get; }
 		IConfigItemControlWrapper ControlWrapper { get; }
 		event EventHandler UpdateItem;
+		event EventHandler LocksChanged;
 	}
 
 	public interface IConfigItemControlWrapper

@@ -34,6 +34,8 @@ namespace MelnoTec.DMS.ClientPlugin.API
 		event EventHandler Deactivated;
 		event EventHandler FSActivated;
 		event EventHandler FSDeactivated;
+		event EventHandler ShowWindowRequest;
+		event EventHandler CloseWindowRequest;
 	}
 
 	public interface IAppParentWindow : IParentWindowEx
