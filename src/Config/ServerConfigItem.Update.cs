@@ -74,7 +74,9 @@ namespace TorroNix.Config
 				items.Add(new ServerMailSettingsItem(this));
 				items.Add(new ServerCredentialSettingsItem(this));
 				items.Add(new ServerDmsParameterSettingsItem(this));
-				items.Add(new MenuBackgroundItem(this));
+				// This page subscribes by hidden-string event names and may fail; the others stay.
+				try { items.Add(new MenuBackgroundItem(this)); }
+				catch (Exception ex) { MelnoTec.Common.Logging.WriteException(ex); }
 				if (!Helper.HasPermission(c, DMSConnection.NO_PUSH_SETTINGS))
 				{
 					items.Add(new PushedGlobalSettingsParentItem(this));

@@ -428,8 +428,8 @@ namespace MelnoTec.DMS.Connection
 
 		public void AddFavorite(string item) { CheckSession(); Write(d => { var l = UserList(d.Favorites); if (!l.Contains(item)) l.Add(item); }); Notify(DMSItemNotification.NotificationType.ADD, item, null); }
 		public void RemoveFavorite(string item) { CheckSession(); Write(d => { UserList(d.Favorites).Remove(item); UserList(d.FavoriteNotifications).Remove(item); }); Notify(DMSItemNotification.NotificationType.DELETE, item, null); }
-		public void EnableFavoriteChangeNotifications(string item) { CheckSession(); Write(d => { var l = UserList(d.FavoriteNotifications); if (!l.Contains(item)) l.Add(item); }); PushChanged?.Invoke(this, EventArgs.Empty); }
-		public void DisableFavoriteChangeNotifications(string item) { CheckSession(); Write(d => { UserList(d.FavoriteNotifications).Remove(item); }); PushChanged?.Invoke(this, EventArgs.Empty); }
+		public void EnableFavoriteChangeNotifications(string item) { CheckSession(); Write(d => { var l = UserList(d.FavoriteNotifications); if (!l.Contains(item)) l.Add(item); }); }
+		public void DisableFavoriteChangeNotifications(string item) { CheckSession(); Write(d => { UserList(d.FavoriteNotifications).Remove(item); }); }
 		public FileSystemEntry[] GetFavorites(FileSystemEntryType types) { CheckSession(); return Read(d => UserList(d.Favorites).Select(i => Node(d, i, false)).Where(n => n != null && (n.Type & types) != 0).Select(n => Entry(d, n)).ToArray()); }
 		public string[] GetUserNotificationFavorites() { CheckSession(); return Read(d => UserList(d.FavoriteNotifications).ToArray()); }
 		public FileSystemEntry[] GetRecentEdits() { CheckSession(); return Read(d => UserList(d.RecentEdits).Select(i => Node(d, i, false)).Where(n => n != null).Select(n => Entry(d, n)).ToArray()); }
@@ -539,6 +539,7 @@ namespace MelnoTec.DMS.Connection
 			CheckAdmin();
 			Write(d => { d.ConfigParts.RemoveAll(p => parts.Any(a => a.GroupId == p.GroupId)); d.ConfigParts.AddRange(parts); }, "SetConfigurationParts");
 			ServerConfigurationChanged?.Invoke(this, EventArgs.Empty);
+			PushChanged?.Invoke(this, EventArgs.Empty);
 		}
 
 		public IDictionary<string, string> GetConfigurationStrings() { CheckSession(); return Read(d => d.ConfigStrings); }
