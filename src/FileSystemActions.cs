@@ -1529,7 +1529,7 @@ namespace TorroNix
                 return;
             }
 
-            if (type == ActionType.Edit ||
+            if (type == ActionType.Edit || type == ActionType.Enter ||
                 type == ActionType.EnterMod)
             {
                 if (items.Count == 1 && items[0] is IActionItem)

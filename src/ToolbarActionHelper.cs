@@ -774,6 +774,16 @@ namespace TorroNix
                     m_defaultValues[ToolbarEntryType.Connection] = new ToolbarActionDefaulValues() { Text = tr._("Hinzufügen"), IconName = "Connection64" };
                     m_defaultValues[ToolbarEntryType.SubMenu] = new ToolbarActionDefaulValues() { Text = tr._("Submenu"), IconName = "SubMenu" };
                     m_defaultValues[ToolbarEntryType.Update] = new ToolbarActionDefaulValues() { Text = tr._("Aktuelle Neuigkeiten und Nachrichten"), IconName = "TabGroupBlue" };
+                    m_defaultValues[ToolbarEntryType.NewDocument] = new ToolbarActionDefaulValues() { Text = tr._("Neues Dokument"), IconName = "FileNew64" };
+                    m_defaultValues[ToolbarEntryType.Print] = new ToolbarActionDefaulValues() { Text = tr._("Drucken"), IconName = "Print64" };
+                    m_defaultValues[ToolbarEntryType.CopyTo] = new ToolbarActionDefaulValues() { Text = tr._("Kopieren nach"), IconName = "CopyTo64" };
+                    m_defaultValues[ToolbarEntryType.Preview] = new ToolbarActionDefaulValues() { Text = tr._("Vorschau"), IconName = "Preview64" };
+                    m_defaultValues[ToolbarEntryType.Cut] = new ToolbarActionDefaulValues() { Text = tr._("Ausschneiden"), IconName = "Cut64" };
+                    m_defaultValues[ToolbarEntryType.Paste] = new ToolbarActionDefaulValues() { Text = tr._("Einfügen"), IconName = "Paste64" };
+                    m_defaultValues[ToolbarEntryType.Duplicate] = new ToolbarActionDefaulValues() { Text = tr._("Duplizieren"), IconName = "Duplicate64" };
+                    m_defaultValues[ToolbarEntryType.Move] = new ToolbarActionDefaulValues() { Text = tr._("Verschieben"), IconName = "Move64" };
+                    m_defaultValues[ToolbarEntryType.Rename] = new ToolbarActionDefaulValues() { Text = tr._("Umbenennen"), IconName = "Rename64" };
+                    m_defaultValues[ToolbarEntryType.Mail] = new ToolbarActionDefaulValues() { Text = tr._("Per E-Mail senden"), IconName = "mail" };
 
                     // The WebPresence default exists only if a featured presence was available
                     // when the defaults were first built on this thread. Reading it also advances

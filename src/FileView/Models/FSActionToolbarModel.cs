@@ -63,7 +63,7 @@ namespace TorroNix.FileView.Models
                 // update.
                 var newItem = new FSToolbarAction
                 {
-                    Mode = type == ToolbarEntryType.FeaturedWebPresence ? MelnoTec.Common.WPF.Toolbar.DisplayMode.Multi : MelnoTec.Common.WPF.Toolbar.DisplayMode.Empty,
+                    Mode = type == ToolbarEntryType.WebPresence ? MelnoTec.Common.WPF.Toolbar.DisplayMode.Multi : MelnoTec.Common.WPF.Toolbar.DisplayMode.Empty,
                 };
                 m_actions.Add(new Tuple<ToolbarEntryType, FSToolbarAction>(type, newItem));
                 mainActions.Add(newItem);
@@ -73,9 +73,18 @@ namespace TorroNix.FileView.Models
             if (!actionsOnly)
             {
                 newitem(ToolbarEntryType.NewDocument);
+                newitem(ToolbarEntryType.Box);
+                newitem(ToolbarEntryType.File);
                 mainActions.Add(new FSToolbarAction { IsSeparator = true });
             }
             newitem(ToolbarEntryType.Open);
+            if (!actionsOnly)
+            {
+                newitem(ToolbarEntryType.Edit);
+                newitem(ToolbarEntryType.Compare);
+                newitem(ToolbarEntryType.Checkout);
+                newitem(ToolbarEntryType.Version);
+            }
             newitem(ToolbarEntryType.Print);
             newitem(ToolbarEntryType.Copy);
             newitem(ToolbarEntryType.Cut);
@@ -90,11 +99,15 @@ namespace TorroNix.FileView.Models
                 moveAction.AlternativeNames.Add(tr._("Verschieben"));
                 newitem(ToolbarEntryType.Rename);
                 newitem(ToolbarEntryType.Mail);
+                newitem(ToolbarEntryType.SubMenu);
+                newitem(ToolbarEntryType.Information);
+                newitem(ToolbarEntryType.Connection);
+                newitem(ToolbarEntryType.Update);
                 // The web-presence entry is created only when the helper provides one when the
                 // model is built. Setting it up later adds no button.
                 if (ToolbarActionHelper.FeaturedWebPresence != null)
                 {
-                    newitem(ToolbarEntryType.FeaturedWebPresence);
+                    newitem(ToolbarEntryType.WebPresence);
                 }
             }
 
@@ -207,10 +220,10 @@ namespace TorroNix.FileView.Models
             {
                 item.IsVisible = newActions.ContainsKey(ToolbarEntryType.Mail);
             }
-            foreach (var item in m_actions.Where(a => a.Item1 == ToolbarEntryType.FeaturedWebPresence).Select(a => a.Item2))
+            foreach (var item in m_actions.Where(a => a.Item1 == ToolbarEntryType.WebPresence).Select(a => a.Item2))
             {
                 // show button if (featured) webpresence is available
-                item.IsVisible = newActions.ContainsKey(ToolbarEntryType.FeaturedWebPresence);
+                item.IsVisible = newActions.ContainsKey(ToolbarEntryType.WebPresence);
                 // align right
                 item.AlignRight = true;
             }
@@ -223,7 +236,6 @@ namespace TorroNix.FileView.Models
         /// </summary>
         public static void InitToolbarItems(FSToolbarAction tba, Dictionary<ToolbarEntryType, List<API.IToolbarAction>> dict, ToolbarEntryType type, bool hideIfNoAction = false)
         {
-            // Throws if type has no entry in ToolbarDefaults.
             ToolbarActionDefaulValues defaults = ToolbarActionHelper.ToolbarDefaults[type];
             List<API.IToolbarAction> actions = dict.ContainsKey(type) ? dict[type] : new List<API.IToolbarAction>();
             List<API.IToolbarAction> actions2 = actions.Where(a => !a.IsSeparator).ToList();
