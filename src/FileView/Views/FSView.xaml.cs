@@ -67,6 +67,8 @@ namespace TorroNix.FileView.Views
         public FSView()
         {
             InitializeComponent();
+            // The view model's PreviewMode (preview off, right or below) drives the panel layout.
+            SetBinding(PreviewModeProperty, new System.Windows.Data.Binding(nameof(PreviewMode)));
             PushLayout();
             // Every expand or load in either tree re-enters GotoPath(), so a navigation that
             // stopped at an unloaded node resumes once that node is ready. With no pending m_goto
@@ -710,6 +712,13 @@ namespace TorroNix.FileView.Views
         /// IsKeyboardPressedWithin is true from any key down until the next key up inside this
         /// view. With more than one key held, the first release already clears it.
         /// </summary>
+        private void fsView_Loaded(object sender, RoutedEventArgs e)
+        {
+            // Releases navigation requests, which wait in FileSystemViewModel.GotoPath until the
+            // view exists.
+            (DataContext as FileView.Models.FileSystemViewModel)?.FSViewLoaded();
+        }
+
         private void fsView_PreviewKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
         {
             IsKeyboardPressedWithin = true;
