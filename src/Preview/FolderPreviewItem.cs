@@ -26,7 +26,6 @@ namespace TorroNix.Preview
         public FolderPreviewItem(PreviewController c, string itemName, BaseItem item = null) : base(c, itemName)
         {
             m_ctrl = new FolderPreview();
-            m_ctrl.DataContext = this;
             
             WeakEventManager<FSFileView, UpdateContextMenuEventArgs>.AddHandler(m_ctrl.fileView, nameof(FSFileView.UpdateContextMenu), FileView_UpdateContextMenu);
 
@@ -38,6 +37,8 @@ namespace TorroNix.Preview
             this.FilePreviewController  = new NestedPreviewController(c.Window);
             this.FilePreviewModel       = new FilePreviewModel(this.FilePreviewController);
             this.FilePreviewModel.CreatePreview();
+            // Set last: the view binds FilePreviewController, which raises no change.
+            m_ctrl.DataContext = this;
         }
         
         /// <inheritdoc />
