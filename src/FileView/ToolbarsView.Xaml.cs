@@ -41,7 +41,7 @@ namespace TorroNix.FileView
             {
                 return ActionToolbarTemplate;
             }
-            else if (item is IFSModel)
+            else if (item is IFSModel || item is FileSystemViewModel)
             {
                 return SimpleNavigationToolbarTemplate;
             }

@@ -87,7 +87,19 @@ namespace TorroNix.FileView.Views
                 searchGridHelper = null;
 
             if (searchGridFileView is SearchViewModel sm)
+            {
                 sm.SelectFirstVisibleRow += SearchViewModel_SelectFirstVisibleRow;
+                // A model handed to a shown view loads its fields as on becoming visible.
+                if (IsVisible)
+                    sm.VisibilityChanged();
+            }
+        }
+
+        private void SearchView_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            // Loads fields and the folder limits of the search when the search tab is shown.
+            if (IsVisible)
+                (DataContext as SearchViewModel)?.VisibilityChanged();
         }
 
         private void tableView_OnMouseDoubleClick(object sender, MouseButtonEventArgs e)
