@@ -801,6 +801,7 @@ namespace MelnoTec.DMS.Connection
 			CheckAdmin();
 			Write(d => { d.ConfigParts.RemoveAll(p => parts.Any(a => a.GroupId == p.GroupId)); d.ConfigParts.AddRange(parts); }, "SetConfigurationParts");
 			ServerConfigurationChanged?.Invoke(this, EventArgs.Empty);
+			PushChanged?.Invoke(this, EventArgs.Empty);
 		}
 
 		public IDictionary<string, string> GetConfigurationStrings() { CheckSession(); return Read(d => d.ConfigStrings); }
