@@ -81,7 +81,8 @@ namespace DevExpress.Mvvm.UI
 		void Register(object dataContext) => (dataContext as ISupportServices)?.ServiceContainer.RegisterService(this);
 	}
 
-	// Shows nothing on screen; a notification ends when hidden or when its duration runs out.
+	// A custom notification is a small topmost window in a corner of the work area showing the view model with CustomNotificationTemplate
+	// (in a ToastContentControl styled with CustomNotificationStyle); it closes when hidden or when its duration runs out.
 	public class NotificationService : ServiceBase
 	{
 		public bool UseWin8NotificationsIfAvailable { get; set; }
@@ -97,15 +98,38 @@ namespace DevExpress.Mvvm.UI
 		{
 			readonly NotificationService m_owner;
 			readonly TaskCompletionSource<NotificationResult> m_result = new TaskCompletionSource<NotificationResult>();
+			DispatcherTimer m_timer;
+			Window m_window;
 			public object ViewModel { get; }
 			public CustomNotification(NotificationService owner, object viewModel) { m_owner = owner; ViewModel = viewModel; }
 			public Task<NotificationResult> ShowAsync()
 			{
-				var timer = new DispatcherTimer(m_owner.CustomNotificationDuration, DispatcherPriority.Normal, (s, e) => { ((DispatcherTimer)s).Stop(); m_result.TrySetResult(NotificationResult.TimedOut); }, m_owner.Dispatcher);
-				timer.Start();
+				var content = new Native.ToastContentControl { Content = ViewModel, ContentTemplate = m_owner.CustomNotificationTemplate };
+				if (m_owner.CustomNotificationStyle != null) content.Style = m_owner.CustomNotificationStyle;
+				m_window = new Window
+				{
+					Content = content, WindowStyle = WindowStyle.None, ResizeMode = ResizeMode.NoResize, SizeToContent = SizeToContent.WidthAndHeight,
+					Topmost = true, ShowInTaskbar = false, ShowActivated = false, Left = SystemParameters.WorkArea.Right, Top = SystemParameters.WorkArea.Bottom,
+				};
+				m_window.Loaded += (s, e) =>
+				{
+					var area = SystemParameters.WorkArea;
+					m_window.Left = area.Right - m_window.ActualWidth;
+					m_window.Top = m_owner.CustomNotificationPosition == NotificationPosition.TopRight ? area.Top : area.Bottom - m_window.ActualHeight;
+				};
+				m_window.Closed += (s, e) => { m_window = null; Finish(NotificationResult.UserCanceled); };
+				m_timer = new DispatcherTimer(m_owner.CustomNotificationDuration, DispatcherPriority.Normal, (s, e) => Finish(NotificationResult.TimedOut), m_owner.Dispatcher);
+				m_timer.Start();
+				m_window.Show();
 				return m_result.Task;
 			}
-			public void Hide() => m_result.TrySetResult(NotificationResult.ApplicationHidden);
+			public void Hide() => Finish(NotificationResult.ApplicationHidden);
+			void Finish(NotificationResult result)
+			{
+				m_timer?.Stop();
+				if (!m_result.TrySetResult(result)) return;
+				m_window?.Close();
+			}
 		}
 	}
 }

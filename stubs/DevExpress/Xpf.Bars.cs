@@ -1,12 +1,17 @@
-// Stand-in for DevExpress.Xpf.Bars (menus and bar items): plain WPF elements with the properties and events the program uses; no rendering.
+// Stand-in for DevExpress.Xpf.Bars (menus and bar items): bar items shown as plain WPF MenuItems (in a popup or a bar) with the properties and events the program uses.
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.Globalization;
+using System.Linq;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Markup;
+using System.Windows.Media;
 
 namespace DevExpress.Xpf.Bars
 {
@@ -43,6 +48,36 @@ namespace DevExpress.Xpf.Bars
 		public KeyGesture KeyGesture { get => (KeyGesture)GetValue(KeyGestureProperty); set => SetValue(KeyGestureProperty, value); }
 
 		public event ItemClickEventHandler ItemClick;
+
+		// A click: a check item toggles, ItemClick is raised, then Command runs with CommandParameter.
+		internal void PerformClick(BarItemLink link)
+		{
+			if (this is BarCheckItem check) check.IsChecked = check.IsChecked != true;
+			ItemClick?.Invoke(this, new ItemClickEventArgs(this, link) { RoutedEvent = MenuItem.ClickEvent });
+			if (Command?.CanExecute(CommandParameter) == true) Command.Execute(CommandParameter);
+		}
+
+		// Menu entries for bar items: caption, glyph, key gesture, sub-items and separators; hidden items are left out.
+		internal static IEnumerable<Control> BuildMenuItems(IEnumerable items, BarItemLink link, Action afterClick)
+		{
+			foreach (var item in (items ?? new object[0]).OfType<BarItem>())
+			{
+				if (!item.IsVisible) continue;
+				if (item is BarItemSeparator) { yield return new Separator(); continue; }
+				var entry = new MenuItem { Header = item.Content, HeaderTemplate = item.ContentTemplate, IsEnabled = item.IsEnabled, ToolTip = item.ToolTip };
+				if (item.GlyphTemplate != null) entry.Icon = new ContentPresenter { ContentTemplate = item.GlyphTemplate, Content = item.DataContext };
+				if (item.KeyGesture != null) entry.InputGestureText = item.KeyGesture.GetDisplayStringForCulture(CultureInfo.CurrentUICulture);
+				if (item is BarCheckItem check) entry.IsChecked = check.IsChecked == true;
+				if (item is BarSubItem sub)
+					foreach (var child in BuildMenuItems(sub.Items.Count > 0 ? sub.Items : sub.ItemLinksSource, link, afterClick)) entry.Items.Add(child);
+				else
+				{
+					if (item.Command != null && !item.Command.CanExecute(item.CommandParameter)) entry.IsEnabled = false;
+					entry.Click += (s, e) => { e.Handled = true; item.PerformClick(link); afterClick(); };
+				}
+				yield return entry;
+			}
+		}
 	}
 
 	public class BarButtonItem : BarItem { }
@@ -64,6 +99,7 @@ namespace DevExpress.Xpf.Bars
 		public BarItemCollection Items { get; } = new BarItemCollection();
 	}
 
+	// Shows Items (else ItemLinksSource) as a vertical menu whenever it opens; a click runs the item, then closes it. Link.Parent of a click is this menu.
 	[ContentProperty(nameof(Items))]
 	public class PopupMenu : Popup
 	{
@@ -73,21 +109,63 @@ namespace DevExpress.Xpf.Bars
 
 		public event CancelEventHandler Opening;
 
+		readonly Menu m_menu = new Menu { IsMainMenu = false, ItemsPanel = new ItemsPanelTemplate(new FrameworkElementFactory(typeof(StackPanel))) };
+		readonly BarItemLink m_link = new BarItemLink();
+		public PopupMenu()
+		{
+			AddLogicalChild(m_link);
+			StaysOpen = false;
+			Placement = PlacementMode.MousePoint;
+			Child = new Border { Child = m_menu, BorderThickness = new Thickness(1), BorderBrush = SystemColors.ControlDarkBrush, Background = SystemColors.MenuBrush };
+		}
+		IEnumerable Shown => Items.Count > 0 ? (IEnumerable)Items : ItemLinksSource;
+
 		public void ShowPopup(UIElement control)
 		{
 			var e = new CancelEventArgs();
 			Opening?.Invoke(this, e);
-			if (e.Cancel) return;
+			if (e.Cancel || !(Shown ?? new object[0]).OfType<BarItem>().Any(i => i.IsVisible)) return;
 			UpdatePlacement(control);
+			IsOpen = false;
 			IsOpen = true;
 		}
 		protected virtual void UpdatePlacement(UIElement control) => PlacementTarget = control;
+
+		protected override void OnOpened(EventArgs e)
+		{
+			m_menu.Items.Clear();
+			foreach (var entry in BarItem.BuildMenuItems(Shown, m_link, () => IsOpen = false)) m_menu.Items.Add(entry);
+			base.OnOpened(e);
+		}
 	}
 
+	// Shows Items as a bar of menu entries.
 	[ContentProperty(nameof(Items))]
 	public class ToolBarControl : System.Windows.Controls.Control
 	{
 		public BarItemCollection Items { get; } = new BarItemCollection();
+
+		readonly Menu m_bar = new Menu { IsMainMenu = false };
+		readonly BarItemLink m_link = new BarItemLink();
+		public ToolBarControl()
+		{
+			AddLogicalChild(m_link);
+			AddLogicalChild(m_bar);
+			AddVisualChild(m_bar);
+			Items.CollectionChanged += (s, e) => Fill();
+			Loaded += (s, e) => Fill();
+		}
+		void Fill()
+		{
+			foreach (var item in Items.OfType<FrameworkContentElement>().Where(i => i.Parent == null)) AddLogicalChild(item);
+			m_bar.Items.Clear();
+			foreach (var entry in BarItem.BuildMenuItems(Items, m_link, () => { })) m_bar.Items.Add(entry);
+		}
+		protected override int VisualChildrenCount => 1;
+		protected override Visual GetVisualChild(int index) => m_bar;
+		protected override IEnumerator LogicalChildren => Items.Cast<object>().Concat(new object[] { m_bar, m_link }).GetEnumerator();
+		protected override Size MeasureOverride(Size constraint) { m_bar.Measure(constraint); return m_bar.DesiredSize; }
+		protected override Size ArrangeOverride(Size arrangeBounds) { m_bar.Arrange(new Rect(arrangeBounds)); return arrangeBounds; }
 	}
 
 	public class PopupMenuInfo : PopupMenu
@@ -96,11 +174,24 @@ namespace DevExpress.Xpf.Bars
 		public System.Windows.Controls.DataTemplateSelector ItemTemplateSelector { get => (System.Windows.Controls.DataTemplateSelector)GetValue(ItemTemplateSelectorProperty); set => SetValue(ItemTemplateSelectorProperty, value); }
 	}
 
+	// DXContextMenu: a right click on the element that nothing inside handled shows the menu.
 	public static class BarManager
 	{
-		public static readonly DependencyProperty DXContextMenuProperty = DependencyProperty.RegisterAttached("DXContextMenu", typeof(PopupMenu), typeof(BarManager));
+		public static readonly DependencyProperty DXContextMenuProperty = DependencyProperty.RegisterAttached("DXContextMenu", typeof(PopupMenu), typeof(BarManager),
+			new PropertyMetadata(null, (d, e) =>
+			{
+				if (!(d is UIElement element)) return;
+				element.MouseRightButtonUp -= ShowContextMenu;
+				if (e.NewValue != null) element.MouseRightButtonUp += ShowContextMenu;
+			}));
 		public static void SetDXContextMenu(UIElement element, PopupMenu value) => element.SetValue(DXContextMenuProperty, value);
 		public static PopupMenu GetDXContextMenu(UIElement element) => (PopupMenu)element.GetValue(DXContextMenuProperty);
+		static void ShowContextMenu(object sender, MouseButtonEventArgs e)
+		{
+			if (!(sender is UIElement element) || GetDXContextMenu(element) == null) return;
+			e.Handled = true;
+			GetDXContextMenu(element).ShowPopup(element);
+		}
 	}
 
 	public class InsertBarItemAction : IBarManagerControllerAction

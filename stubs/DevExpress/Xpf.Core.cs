@@ -50,7 +50,7 @@ namespace DevExpress.Xpf.Core
 
 	public enum HeaderLocation { None, Left, Top, Right, Bottom }
 
-	public class DXTabItem : HeaderedContentControl { }
+	public class DXTabItem : TabItem { }
 
 	public class TabControlCommonEventArgsBase : CancelEventArgs
 	{
@@ -64,7 +64,8 @@ namespace DevExpress.Xpf.Core
 		public TabControlTabStartDraggingEventArgs(int tabIndex, object item) : base(tabIndex, item) { }
 	}
 
-	public class DXTabControl : Selector
+	// A plain TabControl: tab headers and the selected item's content.
+	public class DXTabControl : TabControl
 	{
 		public DXTabControl() { }
 		public event EventHandler<TabControlTabStartDraggingEventArgs> TabStartDragging;

@@ -1,4 +1,4 @@
-// Stand-in for DevExpress.Xpf.Editors (+ .Settings): editors on plain WPF TextBox/CheckBox with EditValue and its events.
+// Stand-in for DevExpress.Xpf.Editors (+ .Settings): editors on plain WPF TextBox/ComboBox/CheckBox with EditValue and its events.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -130,11 +130,68 @@ namespace DevExpress.Xpf.Editors
 		public DateEdit() { EditValueType = typeof(DateTime); }
 	}
 
-	public class ComboBoxEdit : TextEdit
+	// An editable ComboBox: EditValue is the picked item (its ValueMember value where set) or the typed text, both ways.
+	public class ComboBoxEdit : ComboBox, IBaseEdit
 	{
-		public static readonly DependencyProperty ItemsSourceProperty = DependencyProperty.Register(nameof(ItemsSource), typeof(System.Collections.IEnumerable), typeof(ComboBoxEdit));
-		public System.Collections.IEnumerable ItemsSource { get => (System.Collections.IEnumerable)GetValue(ItemsSourceProperty); set => SetValue(ItemsSourceProperty, value); }
+		public static readonly DependencyProperty EditValueProperty = BaseEdit.EditValueProperty.AddOwner(typeof(ComboBoxEdit),
+			new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, (d, e) => ((ComboBoxEdit)d).OnEditValueChanged(e), (d, v) => EditEvents.Coerce((UIElement)d, ((ComboBoxEdit)d).EditValue, v)));
+		public static readonly DependencyProperty DisplayMemberProperty = DependencyProperty.Register(nameof(DisplayMember), typeof(string), typeof(ComboBoxEdit),
+			new PropertyMetadata(null, (d, e) => ((ComboBoxEdit)d).DisplayMemberPath = (string)e.NewValue));
+		public static readonly DependencyProperty ValueMemberProperty = DependencyProperty.Register(nameof(ValueMember), typeof(string), typeof(ComboBoxEdit),
+			new PropertyMetadata(null, (d, e) => ((ComboBoxEdit)d).SelectedValuePath = (string)e.NewValue));
+		public static readonly DependencyProperty NullTextProperty = DependencyProperty.Register(nameof(NullText), typeof(string), typeof(ComboBoxEdit));
+
+		bool m_syncing;
+		static ComboBoxEdit() { TextProperty.OverrideMetadata(typeof(ComboBoxEdit), new FrameworkPropertyMetadata((d, e) => ((ComboBoxEdit)d).OnTextChanged())); }
+		public ComboBoxEdit() { IsEditable = true; }
+
+		public object EditValue { get => GetValue(EditValueProperty); set => SetValue(EditValueProperty, value); }
+		public string DisplayMember { get => (string)GetValue(DisplayMemberProperty); set => SetValue(DisplayMemberProperty, value); }
+		public string ValueMember { get => (string)GetValue(ValueMemberProperty); set => SetValue(ValueMemberProperty, value); }
+		public string NullText { get => (string)GetValue(NullTextProperty); set => SetValue(NullTextProperty, value); }
+		public string DisplayText => Text;
 		public void RefreshData() => GetBindingExpression(ItemsSourceProperty)?.UpdateTarget();
+
+		public event EditValueChangedEventHandler EditValueChanged { add => AddHandler(EditEvents.EditValueChanged, value); remove => RemoveHandler(EditEvents.EditValueChanged, value); }
+		public event EditValueChangingEventHandler EditValueChanging { add => AddHandler(EditEvents.EditValueChanging, value); remove => RemoveHandler(EditEvents.EditValueChanging, value); }
+		public event ValidationEventHandler Validate { add => AddHandler(EditEvents.Validate, value); remove => RemoveHandler(EditEvents.Validate, value); }
+
+		void OnEditValueChanged(DependencyPropertyChangedEventArgs e)
+		{
+			ShowEditValue();
+			RaiseEvent(new EditValueChangedEventArgs(EditEvents.EditValueChanged, this, e.OldValue, e.NewValue));
+		}
+		// The item (or text) for EditValue.
+		void ShowEditValue()
+		{
+			if (m_syncing) return;
+			m_syncing = true;
+			try
+			{
+				if (!string.IsNullOrEmpty(ValueMember)) SelectedValue = EditValue;
+				else SelectedItem = Items.Contains(EditValue) ? EditValue : null;
+				if (SelectedItem == null) Text = Convert.ToString(EditValue);
+			}
+			finally { m_syncing = false; }
+		}
+		void Take(object value)
+		{
+			if (m_syncing) return;
+			m_syncing = true;
+			try { EditValue = value; }
+			finally { m_syncing = false; }
+		}
+		protected override void OnSelectionChanged(SelectionChangedEventArgs e)
+		{
+			base.OnSelectionChanged(e);
+			if (SelectedItem != null) Take(string.IsNullOrEmpty(ValueMember) ? SelectedItem : SelectedValue);
+		}
+		void OnTextChanged() { if (SelectedItem == null) Take(string.IsNullOrEmpty(Text) ? null : Text); }
+		protected override void OnItemsChanged(System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
+		{
+			base.OnItemsChanged(e);
+			if (EditValue != null) ShowEditValue();
+		}
 	}
 
 	public class CheckEdit : CheckBox, IBaseEdit
