@@ -71,8 +71,13 @@ namespace MelnoTec.Common.WPF.TreeView
 		ObservableCollection<IDynTreeItem> ChildItems { get; }
 	}
 
-	/// <summary>Tree list view for <see cref="IDynTreeItem"/> trees (plain DevExpress tree list view).</summary>
+	/// <summary>Tree list view for <see cref="IDynTreeItem"/> trees: a node's children are its ChildItems, its expanded state is IsExpanded.</summary>
 	public class DynTreeListView : DevExpress.Xpf.Grid.TreeListView
 	{
+		public DynTreeListView()
+		{
+			ChildNodesPath = nameof(IDynTreeItem.ChildItems);
+			ExpandStateFieldName = nameof(IDynTreeItem.IsExpanded);
+		}
 	}
 }
