@@ -352,7 +352,7 @@ namespace DevExpress.Xpf.Grid
 		// The user changed the list's selection.
 		void ListSelectionChanged(object sender, SelectionChangedEventArgs e)
 		{
-			if (m_sync) return;
+			if (m_sync || e.OriginalSource != m_list) return;
 			var focused = e.AddedItems.Count > 0 ? e.AddedItems[e.AddedItems.Count - 1] : m_list.SelectedItem;
 			if (focused != m_focused && m_view != null && !m_view.AllowFocusChange(HandleOf(m_focused), HandleOf(focused)))
 			{
@@ -557,7 +557,11 @@ namespace DevExpress.Xpf.Grid
 		}
 
 		void NodesChanged(object sender, NotifyCollectionChangedEventArgs e) => InvalidateRows();
-		void NodeChanged(object sender, PropertyChangedEventArgs e) { if (e.PropertyName == nameof(TreeListNode.IsExpanded)) InvalidateRows(); }
+		void NodeChanged(object sender, PropertyChangedEventArgs e)
+		{
+			if (e.PropertyName == nameof(TreeListNode.IsExpanded)) InvalidateRows();
+			if (e.PropertyName == nameof(TreeListNode.IsChecked)) View?.RaiseNodeCheckStateChanged((TreeListNode)sender);
+		}
 
 		// Visible nodes, siblings sorted as SortInfo asks (CustomColumnSort first, then the data controller's comparer).
 		IEnumerable<TreeListNode> SortedVisible(IEnumerable<TreeListNode> nodes, TreeListNode parent)
@@ -735,7 +739,7 @@ namespace DevExpress.Xpf.Grid
 		internal virtual void RaiseHiddenEditor() { }
 
 		public Task RefreshDataSourceAsync() => Task.CompletedTask;
-		protected virtual void UpdateRows() { }
+		protected virtual void UpdateRows() => DataControl?.InvalidateRows();
 		protected virtual DataViewBehavior CreateViewBehavior() => null;
 		protected virtual SelectionStrategyBase CreateSelectionStrategy() => null;
 		protected virtual void UpdateAfterIncrementalSearch() { }
@@ -770,6 +774,8 @@ namespace DevExpress.Xpf.Grid
 			new PropertyMetadata(null, (d, e) => ((DataViewBase)d).DataControl?.FocusRowItem(e.NewValue, null, false)));
 		public static readonly DependencyProperty ChildNodesPathProperty = DependencyProperty.Register(nameof(ChildNodesPath), typeof(string), typeof(TreeListView));
 		public static readonly DependencyProperty ExpandStateFieldNameProperty = DependencyProperty.Register(nameof(ExpandStateFieldName), typeof(string), typeof(TreeListView));
+		public static readonly DependencyProperty ShowCheckboxesProperty = DependencyProperty.Register(nameof(ShowCheckboxes), typeof(bool), typeof(TreeListView),
+			new PropertyMetadata(false, (d, e) => ((TreeListView)d).DataControl?.RefreshData()));
 
 		TreeListDataProvider m_dataProvider;
 		TreeListViewBehavior m_behavior;
@@ -781,6 +787,8 @@ namespace DevExpress.Xpf.Grid
 		// With ItemsSource: the row property holding a row's children, and the bool row property its expanded state follows.
 		public string ChildNodesPath { get => (string)GetValue(ChildNodesPathProperty); set => SetValue(ChildNodesPathProperty, value); }
 		public string ExpandStateFieldName { get => (string)GetValue(ExpandStateFieldNameProperty); set => SetValue(ExpandStateFieldNameProperty, value); }
+		// A check box before each node's first cell; a check state change raises NodeCheckStateChanged.
+		public bool ShowCheckboxes { get => (bool)GetValue(ShowCheckboxesProperty); set => SetValue(ShowCheckboxesProperty, value); }
 		public double RowIndent { get; set; } = 16;
 		public bool EditorSetInactiveAfterClick { get; set; }
 		public bool ShowSelectionRectangle { get; set; }
@@ -828,6 +836,7 @@ namespace DevExpress.Xpf.Grid
 		}
 		internal override void RaiseHiddenEditor() => HiddenEditor?.Invoke(this, new TreeListEditorEventArgs());
 		internal void RaiseCustomColumnSort(TreeListCustomColumnSortEventArgs e) => CustomColumnSort?.Invoke(this, e);
+		internal void RaiseNodeCheckStateChanged(TreeListNode node) => NodeCheckStateChanged?.Invoke(this, new TreeListNodeEventArgs(node));
 		internal object UnboundData(TreeListNode node, ColumnBase column, object value, bool get)
 		{
 			var e = new TreeListUnboundColumnDataEventArgs { Column = column, Node = node, IsGetData = get, Value = value };
@@ -849,6 +858,8 @@ namespace DevExpress.Xpf.Grid
 		TreeListNodeCollection m_nodes;
 		bool m_expanded;
 		DefaultBoolean m_expandButton = DefaultBoolean.Default;
+		bool? m_checked;
+		bool m_checkEnabled = true;
 
 		public TreeListNode() { RowHandle = System.Threading.Interlocked.Increment(ref s_nextHandle); }
 		public TreeListNode(object content) : this() { Content = content; }
@@ -860,8 +871,8 @@ namespace DevExpress.Xpf.Grid
 		public TreeListNode ParentNode { get; internal set; }
 		public bool IsExpanded { get => m_expanded; set { if (m_expanded == value) return; m_expanded = value; RaisePropertyChanged(nameof(IsExpanded)); } }
 		public DefaultBoolean IsExpandButtonVisible { get => m_expandButton; set { if (m_expandButton == value) return; m_expandButton = value; RaisePropertyChanged(nameof(IsExpandButtonVisible)); } }
-		public bool? IsChecked { get; set; }
-		public bool IsCheckBoxEnabled { get; set; } = true;
+		public bool? IsChecked { get => m_checked; set { if (m_checked == value) return; m_checked = value; RaisePropertyChanged(nameof(IsChecked)); } }
+		public bool IsCheckBoxEnabled { get => m_checkEnabled; set { if (m_checkEnabled == value) return; m_checkEnabled = value; RaisePropertyChanged(nameof(IsCheckBoxEnabled)); } }
 		public TreeListNodeCollection Nodes => m_nodes ??= CreateNodeCollection() as TreeListNodeCollection ?? new TreeListNodeCollection(this);
 
 		protected virtual global::DevExpress.Data.TreeList.ITreeListNodeCollection CreateNodeCollection() => new TreeListNodeCollection(this);
@@ -931,6 +942,7 @@ namespace DevExpress.Xpf.Grid
 		DataControlBase m_owner;
 		TreeListNode m_node;
 		ExpandButton m_expander;
+		CheckBox m_check;
 		public RowPresenter()
 		{
 			Orientation = Orientation.Horizontal;
@@ -956,7 +968,12 @@ namespace DevExpress.Xpf.Grid
 			m_node.Nodes.CollectionChanged += ChildrenChanged;
 		}
 		void Refresh(object item) { if (item == null || item == DataContext) Build(); }
-		void NodeChanged(object sender, PropertyChangedEventArgs e) => OnUi(() => { if (e.PropertyName == "Item") Build(); else m_expander?.Update(); });
+		void NodeChanged(object sender, PropertyChangedEventArgs e) => OnUi(() =>
+		{
+			if (e.PropertyName == "Item") Build();
+			m_expander?.Update();
+			if (m_check != null) { m_check.IsChecked = m_node.IsChecked; m_check.IsEnabled = m_node.IsCheckBoxEnabled; }
+		});
 		void ChildrenChanged(object sender, NotifyCollectionChangedEventArgs e) => OnUi(() => m_expander?.Update());
 		void OnUi(Action a) { if (Dispatcher.CheckAccess()) a(); else Dispatcher.BeginInvoke(a); }
 
@@ -965,6 +982,7 @@ namespace DevExpress.Xpf.Grid
 			if (Children.OfType<CellPresenter>().Any(c => c.IsEditing)) return;
 			Children.Clear();
 			m_expander = null;
+			m_check = null;
 			if (m_owner == null || DataContext == null) return;
 			int level = 0;
 			for (var p = m_node?.ParentNode; p != null; p = p.ParentNode) level++;
@@ -977,6 +995,14 @@ namespace DevExpress.Xpf.Grid
 					m_expander = new ExpandButton(m_owner.ViewBase as TreeListView, m_node) { Margin = new Thickness(level * indent, 0, 0, 0) };
 					Children.Add(m_expander);
 					cell.Width = Math.Max(20, column.ShownWidth - level * indent - m_expander.Width);
+					if ((m_owner.ViewBase as TreeListView)?.ShowCheckboxes == true)
+					{
+						var node = m_node;
+						var check = m_check = new CheckBox { IsChecked = node.IsChecked, IsEnabled = node.IsCheckBoxEnabled, VerticalAlignment = VerticalAlignment.Center, Focusable = false };
+						check.Click += (s, e) => node.IsChecked = check.IsChecked == true;
+						Children.Add(check);
+						cell.Width = Math.Max(20, cell.Width - 18);
+					}
 				}
 				Children.Add(cell);
 			}
@@ -1032,7 +1058,6 @@ namespace DevExpress.Xpf.Grid
 			Column = column;
 			m_item = item;
 			Focusable = false;
-			Padding = new Thickness(3, 1, 3, 1);
 			VerticalContentAlignment = VerticalAlignment.Center;
 			Show();
 		}
@@ -1044,8 +1069,8 @@ namespace DevExpress.Xpf.Grid
 			var value = m_owner.GetCellValue(m_item, Column);
 			ContentTemplate = Column.CellTemplate;
 			if (Column.CellTemplate != null) { Content = new CellData { Value = value, RowData = m_owner.RowDataOf(m_item), Column = Column }; return; }
-			if (value is ImageSource image) { Content = new Image { Source = image, Stretch = Stretch.None }; return; }
-			var text = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
+			if (value is ImageSource image) { Content = new Image { Source = image, Stretch = Stretch.None, Margin = new Thickness(3, 1, 3, 1) }; return; }
+			var text = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(3, 1, 3, 1) };
 			if (Column.Binding != null) { text.DataContext = row; text.SetBinding(TextBlock.TextProperty, Column.Binding); }
 			else if (m_owner.IsBound(row, Column)) text.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding(Column.FieldName) { Source = row, Mode = BindingMode.OneWay });
 			else text.Text = Convert.ToString(value);
