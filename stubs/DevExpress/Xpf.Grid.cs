@@ -292,7 +292,9 @@ namespace DevExpress.Xpf.Grid
 		// Column changes (of Columns or of a column) rebuild the headers and the cells once.
 		internal void ColumnsChanged(object sender, EventArgs e)
 		{
-			foreach (var c in AllColumns) { c.Changed -= ColumnChanged; c.Changed += ColumnChanged; }
+			// Reordering Columns puts the visible columns in the new collection order.
+			var move = (e as NotifyCollectionChangedEventArgs)?.Action == NotifyCollectionChangedAction.Move;
+			foreach (var c in AllColumns) { c.Changed -= ColumnChanged; c.Changed += ColumnChanged; if (move) c.VisibleIndex = -1; }
 			ColumnChanged(sender, e);
 		}
 		void ColumnChanged(object sender, EventArgs e)
@@ -492,7 +494,7 @@ namespace DevExpress.Xpf.Grid
 		TreeListNode[] VisibleNodes => View == null ? new TreeListNode[0] : SortedVisible(View.Nodes, null).ToArray();
 		public override int VisibleRowCount => VisibleNodes.Length;
 		public override int GetRowHandleByVisibleIndex(int visibleIndex) => visibleIndex >= 0 && visibleIndex < VisibleNodes.Length ? VisibleNodes[visibleIndex].RowHandle : int.MinValue;
-		public override object GetRow(int rowHandle) => View?.GetNodeByRowHandle(rowHandle)?.Content;
+		public override object GetRow(int rowHandle) => (RowItemByHandle(rowHandle) as TreeListNode)?.Content;
 		public TreeListControl()
 		{
 			SortInfo.CollectionChanged += (s, e) => { View?.DataProviderBase.Synchronize(SortInfo, 0, FilterCriteria, true); InvalidateRows(); };
@@ -506,7 +508,8 @@ namespace DevExpress.Xpf.Grid
 		internal override IEnumerable ListRows => m_visible;
 		internal override object RowOf(object rowItem) => (rowItem as TreeListNode)?.Content;
 		internal override int HandleOf(object rowItem) => (rowItem as TreeListNode)?.RowHandle ?? int.MinValue;
-		internal override object RowItemByHandle(int rowHandle) => View?.GetNodeByRowHandle(rowHandle);
+		// Handles are the nodes' own; 0 (which no node has) is the first visible row, as callers of the original expect.
+		internal override object RowItemByHandle(int rowHandle) => rowHandle == 0 ? VisibleNodes.FirstOrDefault() : View?.GetNodeByRowHandle(rowHandle);
 		internal override IEnumerable<ColumnBase> AllColumns => Columns;
 		internal override void RaiseSelectedItemChanged(object oldItem, object newItem) => SelectedItemChanged?.Invoke(this, new SelectedItemChangedEventArgs { OldItem = oldItem, NewItem = newItem });
 		internal override void RaiseSelectionChanged() => SelectionChanged?.Invoke(this, new TreeListSelectionChangedEventArgs());
