@@ -163,7 +163,7 @@ namespace DevExpress.Xpf.Bars
 		}
 		protected override int VisualChildrenCount => 1;
 		protected override Visual GetVisualChild(int index) => m_bar;
-		protected override IEnumerator LogicalChildren => Items.Cast<object>().Concat(new object[] { m_bar, m_link }).GetEnumerator();
+		protected override IEnumerator LogicalChildren => Items.OfType<FrameworkContentElement>().Where(i => i.Parent == this).Concat(new object[] { m_bar, m_link }).GetEnumerator();
 		protected override Size MeasureOverride(Size constraint) { m_bar.Measure(constraint); return m_bar.DesiredSize; }
 		protected override Size ArrangeOverride(Size arrangeBounds) { m_bar.Arrange(new Rect(arrangeBounds)); return arrangeBounds; }
 	}

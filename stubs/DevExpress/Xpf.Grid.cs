@@ -269,6 +269,7 @@ namespace DevExpress.Xpf.Grid
 			if (m_list != null) m_list.SelectionChanged -= ListSelectionChanged;
 			m_list = list;
 			if (list == null) return;
+			if (list is RowList rows) rows.PassLeftRight = this is TreeListControl;
 			list.SelectionChanged += ListSelectionChanged;
 			RebuildRows();
 			RebuildColumns();
@@ -500,6 +501,17 @@ namespace DevExpress.Xpf.Grid
 			SortInfo.CollectionChanged += (s, e) => { View?.DataProviderBase.Synchronize(SortInfo, 0, FilterCriteria, true); InvalidateRows(); };
 			Columns.CollectionChanged += ColumnsChanged;
 			View = new TreeListView();
+			// Added once loaded, so the views' own KeyDown handlers come first.
+			Loaded += (s, e) => { RemoveHandler(KeyDownEvent, (KeyEventHandler)ExpandKeys); AddHandler(KeyDownEvent, (KeyEventHandler)ExpandKeys); };
+		}
+
+		// Right expands the focused node, Left collapses it.
+		void ExpandKeys(object sender, KeyEventArgs e)
+		{
+			if (e.Handled || e.Key != Key.Left && e.Key != Key.Right || !(FocusedRowItem is TreeListNode node)) return;
+			e.Handled = true;
+			if (e.Key == Key.Right && !node.IsExpanded) View?.ExpandNode(node.RowHandle);
+			if (e.Key == Key.Left) node.IsExpanded = false;
 		}
 
 		// The rows are the visible nodes: the view's Nodes as the program fills them, or nodes built from ItemsSource (children from the view's ChildNodesPath).
@@ -559,7 +571,17 @@ namespace DevExpress.Xpf.Grid
 			}
 		}
 
-		void NodesChanged(object sender, NotifyCollectionChangedEventArgs e) => InvalidateRows();
+		// New nodes are followed at once (a check state set right after adding raises NodeCheckStateChanged).
+		void NodesChanged(object sender, NotifyCollectionChangedEventArgs e)
+		{
+			foreach (var n in TreeListNode.All(e.NewItems?.OfType<TreeListNode>() ?? Enumerable.Empty<TreeListNode>())) Follow(n);
+			InvalidateRows();
+		}
+		void Follow(TreeListNode n)
+		{
+			n.PropertyChanged -= NodeChanged; n.PropertyChanged += NodeChanged;
+			n.Nodes.CollectionChanged -= NodesChanged; n.Nodes.CollectionChanged += NodesChanged;
+		}
 		void NodeChanged(object sender, PropertyChangedEventArgs e)
 		{
 			if (e.PropertyName == nameof(TreeListNode.IsExpanded)) InvalidateRows();
@@ -598,11 +620,7 @@ namespace DevExpress.Xpf.Grid
 		internal override void RebuildRows()
 		{
 			if (View != null)
-				foreach (var n in TreeListNode.All(View.Nodes))
-				{
-					n.PropertyChanged -= NodeChanged; n.PropertyChanged += NodeChanged;
-					n.Nodes.CollectionChanged -= NodesChanged; n.Nodes.CollectionChanged += NodesChanged;
-				}
+				foreach (var n in TreeListNode.All(View.Nodes)) Follow(n);
 			var now = VisibleNodes;
 			if (m_visible.Count == 0) m_visible = new ObservableCollection<object>(now);
 			else
@@ -898,9 +916,10 @@ namespace DevExpress.Xpf.Grid
 	internal class GridPresenter : ScrollViewer
 	{
 		internal readonly StackPanel Header = new StackPanel { Orientation = Orientation.Horizontal };
-		internal readonly ListBox List = new ListBox { SelectionMode = SelectionMode.Extended, HorizontalContentAlignment = HorizontalAlignment.Left };
+		internal readonly ListBox List = new RowList { SelectionMode = SelectionMode.Extended, HorizontalContentAlignment = HorizontalAlignment.Left };
 		public GridPresenter()
 		{
+			Focusable = false;
 			HorizontalScrollBarVisibility = ScrollBarVisibility.Auto;
 			VerticalScrollBarVisibility = ScrollBarVisibility.Disabled;
 			SetHorizontalScrollBarVisibility(List, ScrollBarVisibility.Disabled);
@@ -911,6 +930,20 @@ namespace DevExpress.Xpf.Grid
 			panel.Children.Add(List);
 			Content = panel;
 		}
+	}
+
+	// In a tree list the row list leaves Left/Right to the tree (and the views' key handlers); a row's mouse presses go on to the views after selecting it.
+	internal class RowList : ListBox
+	{
+		internal bool PassLeftRight;
+		protected override DependencyObject GetContainerForItemOverride() => new RowContainer();
+		protected override bool IsItemItsOwnContainerOverride(object item) => item is RowContainer;
+		protected override void OnKeyDown(KeyEventArgs e) { if (!PassLeftRight || e.Key != Key.Left && e.Key != Key.Right) base.OnKeyDown(e); }
+	}
+	internal class RowContainer : ListBoxItem
+	{
+		protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e) { base.OnMouseLeftButtonDown(e); e.Handled = false; }
+		protected override void OnMouseRightButtonDown(MouseButtonEventArgs e) { base.OnMouseRightButtonDown(e); e.Handled = false; }
 	}
 
 	internal class HeaderPresenter : ContentControl
