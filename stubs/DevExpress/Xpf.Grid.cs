@@ -551,11 +551,14 @@ namespace DevExpress.Xpf.Grid
 		void SourceChanged(object sender, NotifyCollectionChangedEventArgs e) => OnUiThread(() => { if (View != null) FillNodes(View.Nodes, ItemsSource as IEnumerable); });
 		void OnUiThread(Action a) { if (Dispatcher.CheckAccess()) a(); else Dispatcher.BeginInvoke(a); }
 
+		// Nodes of rows already shown are kept (with their children, expanded state and selection).
 		void FillNodes(TreeListNodeCollection nodes, IEnumerable items)
 		{
+			var shown = nodes.Where(n => n.Content != null).GroupBy(n => n.Content).ToDictionary(g => g.Key, g => g.First());
 			nodes.Clear();
 			foreach (var item in items ?? new object[0])
 			{
+				if (item != null && shown.TryGetValue(item, out var kept)) { nodes.Add(kept); continue; }
 				var node = new TreeListNode(item);
 				nodes.Add(node);
 				var path = View?.ChildNodesPath;
@@ -946,29 +949,18 @@ namespace DevExpress.Xpf.Grid
 		protected override void OnMouseRightButtonDown(MouseButtonEventArgs e) { base.OnMouseRightButtonDown(e); e.Handled = false; }
 	}
 
-	internal class HeaderPresenter : ContentControl
+	internal class HeaderPresenter : Border
 	{
 		internal readonly ColumnBase Column;
 		public HeaderPresenter(ColumnBase column)
 		{
 			Column = column;
-			Content = column.Caption;
 			Width = column.ShownWidth;
 			Padding = new Thickness(4, 2, 4, 2);
 			BorderThickness = new Thickness(0, 0, 1, 1);
 			BorderBrush = SystemColors.ControlDarkBrush;
 			Background = SystemColors.ControlBrush;
-			Template = new ControlTemplate(typeof(HeaderPresenter)) { VisualTree = Border() };
-		}
-		static FrameworkElementFactory Border()
-		{
-			var border = new FrameworkElementFactory(typeof(Border));
-			border.SetValue(System.Windows.Controls.Border.BorderThicknessProperty, new TemplateBindingExtension(BorderThicknessProperty));
-			border.SetValue(System.Windows.Controls.Border.BorderBrushProperty, new TemplateBindingExtension(BorderBrushProperty));
-			border.SetValue(System.Windows.Controls.Border.BackgroundProperty, new TemplateBindingExtension(BackgroundProperty));
-			border.SetValue(System.Windows.Controls.Border.PaddingProperty, new TemplateBindingExtension(PaddingProperty));
-			border.AppendChild(new FrameworkElementFactory(typeof(ContentPresenter)));
-			return border;
+			Child = new ContentPresenter { Content = column.Caption };
 		}
 	}
 
