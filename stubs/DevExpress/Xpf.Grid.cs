@@ -426,6 +426,12 @@ namespace DevExpress.Xpf.Grid
 			return row?.Children.OfType<CellPresenter>().FirstOrDefault(c => c.Column == column);
 		}
 		internal void FocusList() => (m_list?.ItemContainerGenerator.ContainerFromItem(m_focused) as UIElement ?? m_list)?.Focus();
+		// Keyboard focus given to the grid or its view goes on to the rows.
+		protected override void OnGotKeyboardFocus(KeyboardFocusChangedEventArgs e)
+		{
+			base.OnGotKeyboardFocus(e);
+			if (e.NewFocus == this || e.NewFocus == m_view) FocusList();
+		}
 		static T FindChild<T>(DependencyObject d) where T : DependencyObject
 		{
 			if (d == null || d is T) return d as T;
