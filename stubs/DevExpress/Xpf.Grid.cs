@@ -391,7 +391,7 @@ namespace DevExpress.Xpf.Grid
 			RaiseSelectionEvents(oldRow);
 		}
 
-		// A cell's value: the row's FieldName property, else (tree list) the view's unbound data.
+		// A cell's value: the row's FieldName property, else (tree list) the view's unbound data; an edited value goes to a writable FieldName property, else to the unbound data.
 		internal bool IsBound(object row, ColumnBase column) =>
 			column.UnboundType == UnboundColumnType.Bound && !string.IsNullOrEmpty(column.FieldName) && row?.GetType().GetProperty(column.FieldName) != null;
 		internal object GetCellValue(object item, ColumnBase column)
@@ -405,7 +405,7 @@ namespace DevExpress.Xpf.Grid
 			var row = RowOf(item);
 			var p = IsBound(row, column) ? row.GetType().GetProperty(column.FieldName) : null;
 			if (p != null && p.CanWrite) p.SetValue(row, Convert.ChangeType(value, Nullable.GetUnderlyingType(p.PropertyType) ?? p.PropertyType));
-			else if (p == null) (m_view as TreeListView)?.UnboundData(item as TreeListNode, column, value, false);
+			else (m_view as TreeListView)?.UnboundData(item as TreeListNode, column, value, false);
 		}
 		internal RowData RowDataOf(object item)
 		{
