@@ -73,25 +73,8 @@ public sealed class HostProbe : IConnectionPlugin, IDMSPlugin
 			var cr = new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(new System.CodeDom.Compiler.CompilerParameters(refs.Concat(new[] { typeof(IMelveVo).Assembly.Location }).ToArray(), Path.Combine(pdir, "HostProbe.Plugin.dll")), Source);
 			Assert.False(cr.Errors.HasErrors, string.Join("; ", cr.Errors.Cast<System.CodeDom.Compiler.CompilerError>()));
 
-			// A launcher beside the plugins folder starts PluginApiChild, as the program's executable would load its plugins.
-			string exe = Path.Combine(dir, "pluginapichild.exe");
-			cr = new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(new System.CodeDom.Compiler.CompilerParameters { GenerateExecutable = true, OutputAssembly = exe },
-				"using System; using System.IO; using System.Reflection; class P { static void Main(string[] a) { string t = Environment.GetEnvironmentVariable(\"PLUGINAPI_TESTS\"), d = Path.GetDirectoryName(t);" +
-				" AppDomain.CurrentDomain.AssemblyResolve += (s, e) => { foreach (var x in new[] { \".dll\", \".exe\" }) { var f = Path.Combine(d, new AssemblyName(e.Name).Name + x); if (File.Exists(f)) return Assembly.LoadFrom(f); } return null; };" +
-				" Assembly.LoadFrom(t).GetType(\"TorroNix.Tests.PluginApiChild\").GetMethod(\"Run\").Invoke(null, new object[] { a }); } }");
-			Assert.False(cr.Errors.HasErrors, string.Join("; ", cr.Errors.Cast<System.CodeDom.Compiler.CompilerError>()));
-			bool mono = Type.GetType("Mono.Runtime") != null;
-			var psi = new ProcessStartInfo(mono ? "mono" : exe, mono ? "\"" + exe + "\"" : "") { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = dir };
-			psi.EnvironmentVariables["PLUGINAPI_TESTS"] = new Uri(typeof(PluginApiChild).Assembly.CodeBase).LocalPath;
-			var r = new Dictionary<string, string>();
-			using (var p = Process.Start(psi))
-			{
-				foreach (var l in p.StandardOutput.ReadToEnd().Split('\n').Where(a => a.Contains('=')))
-					r[l.Substring(0, l.IndexOf('='))] = l.Substring(l.IndexOf('=') + 1).TrimEnd('\r');
-				Assert.True(p.WaitForExit(90000));
-			}
-
-			Assert.False(r.ContainsKey("error"), r.TryGetValue("error", out var e) ? e : null);
+			// Run beside the plugins folder, as the program's executable loads its plugins.
+			var r = TLinksEnv.RunChild("pluginapi", dir, "", nameof(PluginApiChild));
 			Assert.Equal(r["configPath"] + "|True", r["fromPlugin"]);
 		}
 	}

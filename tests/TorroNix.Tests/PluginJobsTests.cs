@@ -31,17 +31,18 @@ namespace TorroNix.Tests
 		}
 
 		/// <summary>
-		/// Runs the test assembly's <see cref="TLinksChild"/> entry in a new process (a small launcher built here) whose
-		/// command line is <paramref name="args"/> and whose executable lies in <paramref name="exeDir"/>; returns its "key=value" lines.
+		/// Runs the test assembly's <paramref name="entry"/> class (its static Run(string[])) in a new process (a small launcher built
+		/// here) whose command line is <paramref name="args"/> and whose executable lies in <paramref name="exeDir"/>; returns its
+		/// "key=value" lines.
 		/// </summary>
-		public static Dictionary<string, string> RunChild(string mode, string exeDir, string args)
+		public static Dictionary<string, string> RunChild(string mode, string exeDir, string args, string entry = nameof(TLinksChild))
 		{
 			string exe = Path.Combine(exeDir, "tlinkschild.exe");
 			var cp = new System.CodeDom.Compiler.CompilerParameters { GenerateExecutable = true, OutputAssembly = exe };
 			var cr = new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(cp,
 				"using System; using System.IO; using System.Reflection; class P { static void Main(string[] a) { string t = Environment.GetEnvironmentVariable(\"TLINKS_TESTS\"), d = Path.GetDirectoryName(t);" +
 				" AppDomain.CurrentDomain.AssemblyResolve += (s, e) => { foreach (var x in new[] { \".dll\", \".exe\" }) { var f = Path.Combine(d, new AssemblyName(e.Name).Name + x); if (File.Exists(f)) return Assembly.LoadFrom(f); } return null; };" +
-				" Assembly.LoadFrom(t).GetType(\"TorroNix.Tests.TLinksChild\").GetMethod(\"Run\").Invoke(null, new object[] { a }); } }");
+				" Assembly.LoadFrom(t).GetType(\"TorroNix.Tests." + entry + "\").GetMethod(\"Run\").Invoke(null, new object[] { a }); } }");
 			Assert.False(cr.Errors.HasErrors, string.Join("; ", cr.Errors.Cast<System.CodeDom.Compiler.CompilerError>()));
 			bool mono = Type.GetType("Mono.Runtime") != null;
 			var psi = new ProcessStartInfo(mono ? "mono" : exe, (mono ? "\"" + exe + "\" " : "") + args)
