@@ -114,6 +114,9 @@ namespace TorroNix.Tests
 			var conf = addon.GetConfiguration().Result;
 			r["addonConfig"] = conf["greeting"] + "@" + conf["uri"];
 			r["handler"] = addon.LinkHandler.Single().CanProcessLink("tlinksprobe").ToString();
+			// The plug-in's own code calls the host it received.
+			r["fromPlugin"] = (string)plugin.GetType().GetMethod("AskHost").Invoke(plugin, null);
+			r["configPath"] = Helper.ConfigPath;
 			return r;
 		}
 	}
@@ -151,6 +154,11 @@ public sealed class ProbeMetaAttribute : Attribute
 [Export(typeof(IConnectionPlugin)), Export(typeof(IDMSPlugin)), ProbeMeta]
 public sealed class ProbePlugin : IConnectionPlugin, IDMSPlugin
 {
+	private readonly IMelveVo m_host;
+	private readonly IConnectionLink m_link;
+	[ImportingConstructor]
+	public ProbePlugin(IMelveVo host, IConnectionLink link) { m_host = host; m_link = link; }
+	public string AskHost() { return m_host.GetConfigPath() + ""|"" + ReferenceEquals(m_host, m_link); }
 	public Task<ObservableCollection<IConfigItem>> ConfigItems { get { return Task.FromResult(new ObservableCollection<IConfigItem>()); } }
 	public IConnectionAddon Createinstance(string connectionUri, string id, Dictionary<string, string> configuration)
 	{ var c = new Dictionary<string, string>(configuration); c[""uri""] = connectionUri; return new ProbeAddon { Configuration = c }; }
@@ -200,6 +208,13 @@ public sealed class ProbeAddon : IConnectionAddon, ILinkHandler
 			Assert.Equal("1", r["plugins"]);
 			Assert.Equal("hello@https://tlinks.local/", r["addonConfig"]);
 			Assert.Equal("True", r["handler"]);
+		}
+
+		[Fact]
+		public void PluginReceivesHostAndCallsItThroughIMelveVo()
+		{
+			var r = s_plugins.Value;
+			Assert.Equal(r["configPath"] + "|True", r["fromPlugin"]);
 		}
 	}
 }
