@@ -136,6 +136,9 @@ namespace DevExpress.Xpf.Grid
 			new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, (d, e) => ((DataControlBase)d).OnRowSet(e.OldValue, e.NewValue)));
 		public static readonly DependencyProperty CurrentItemProperty = DependencyProperty.Register(nameof(CurrentItem), typeof(object), typeof(DataControlBase),
 			new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, (d, e) => ((DataControlBase)d).OnRowSet(e.OldValue, e.NewValue)));
+		// A list bound here is kept filled with the selected rows.
+		public static readonly DependencyProperty SelectedItemsProperty = DependencyProperty.Register(nameof(SelectedItems), typeof(IList), typeof(DataControlBase),
+			new PropertyMetadata(null, (d, e) => ((DataControlBase)d).FillBoundSelection()));
 		public static readonly DependencyProperty FilterStringProperty = DependencyProperty.Register(nameof(FilterString), typeof(string), typeof(DataControlBase));
 		public static readonly DependencyProperty FilterCriteriaProperty = DependencyProperty.Register(nameof(FilterCriteria), typeof(CriteriaOperator), typeof(DataControlBase));
 		public static readonly DependencyProperty IsFilterEnabledProperty = DependencyProperty.Register(nameof(IsFilterEnabled), typeof(bool), typeof(DataControlBase), new PropertyMetadata(true));
@@ -193,7 +196,16 @@ namespace DevExpress.Xpf.Grid
 			RaiseSelectionEvents(old);
 		}
 		public int[] GetSelectedRowHandles() => m_selected.OrderBy(i => m_list?.Items.IndexOf(i) ?? 0).Select(HandleOf).Where(h => h != int.MinValue).ToArray();
-		public IList SelectedItems => this is GridControl && m_list != null ? m_list.SelectedItems : m_selected.Select(RowOf).ToList();
+		public IList SelectedItems { get => GetValue(SelectedItemsProperty) as IList ?? ShownSelection; set => SetValue(SelectedItemsProperty, value); }
+		IList ShownSelection => this is GridControl && m_list != null ? m_list.SelectedItems : m_selected.Select(RowOf).ToList();
+		void FillBoundSelection()
+		{
+			if (!(GetValue(SelectedItemsProperty) is IList bound) || bound.IsReadOnly) return;
+			var rows = ShownSelection.Cast<object>().ToList();
+			if (bound.Cast<object>().SequenceEqual(rows)) return;
+			bound.Clear();
+			foreach (var row in rows) bound.Add(row);
+		}
 		public IList VisibleItems => Rows;
 		public string GetCellDisplayText(int rowHandle, string fieldName)
 		{
@@ -288,6 +300,7 @@ namespace DevExpress.Xpf.Grid
 			if (!ReferenceEquals(m_list.ItemsSource, rows)) Sync(() => m_list.ItemsSource = rows);
 			m_selected.RemoveAll(r => !m_list.Items.Contains(r));
 			PushSelection();
+			FillBoundSelection();
 		}
 
 		// Column changes (of Columns or of a column) rebuild the headers and the cells once.
@@ -334,6 +347,7 @@ namespace DevExpress.Xpf.Grid
 
 		void RaiseSelectionEvents(object oldItem)
 		{
+			FillBoundSelection();
 			if (!Equals(oldItem, SelectedItem)) RaiseSelectedItemChanged(oldItem, SelectedItem);
 			RaiseSelectionChanged();
 		}
