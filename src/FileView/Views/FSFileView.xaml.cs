@@ -264,6 +264,9 @@ namespace TorroNix.FileView.Views
                         newColumn.TypeName += "NonTreeListColumn";
                     }
                     newColumn.DataContext = column;
+                    // The attachment column shows a link that opens the attachment (Hyperlink_Click).
+                    if (typeName == "Attachment")
+                        newColumn.CellTemplate = (DataTemplate)Resources["AttachmentLinkTemplate"];
 
                     // Add it to the display
                     grid.Columns.Insert(index, newColumn);
