@@ -842,6 +842,12 @@ namespace TorroNix.FileView.Views
             }
         }
 
+        // The views report selection and context-menu changes to their models' commands (toolbar actions, focus state).
+        private void FolderView_UpdateActions(object sender, EventArgs e) => (folderView.DataContext as FileView.Models.FolderViewModel)?.OnUpdateActions();
+        private void FolderView_ContextMenuOpenOrClose(object sender, EventArgs<bool> e) => (folderView.DataContext as FileView.Models.FolderViewModel)?.UpdateContextMenuState(e);
+        private void FileView_UpdateActions(object sender, EventArgs e) => (fileView.DataContext as FileView.Models.FileViewModel)?.OnUpdateActions();
+        private void FileView_ContextMenuOpenOrClose(object sender, EventArgs<bool> e) => (fileView.DataContext as FileView.Models.FileViewModel)?.UpdateContextMenuState(e);
+
         private void FileView_UpdateContextMenu(object sender, UpdateContextMenuEventArgs e)
         {
             if (e.Type == UpdateContextMenuEventArgs.MenuType.Column)
