@@ -118,13 +118,15 @@ namespace DevExpress.Xpf.Bars
 			Placement = PlacementMode.MousePoint;
 			Child = new Border { Child = m_menu, BorderThickness = new Thickness(1), BorderBrush = SystemColors.ControlDarkBrush, Background = SystemColors.MenuBrush };
 		}
-		IEnumerable Shown => Items.Count > 0 ? (IEnumerable)Items : ItemLinksSource;
+		protected IEnumerable Shown => Items.Count > 0 ? (IEnumerable)Items : ItemLinksSource;
+		protected virtual bool HasEntries => (Shown ?? new object[0]).OfType<BarItem>().Any(i => i.IsVisible);
+		protected ItemCollection Entries => m_menu.Items;
 
 		public void ShowPopup(UIElement control)
 		{
 			var e = new CancelEventArgs();
 			Opening?.Invoke(this, e);
-			if (e.Cancel || !(Shown ?? new object[0]).OfType<BarItem>().Any(i => i.IsVisible)) return;
+			if (e.Cancel || !HasEntries) return;
 			UpdatePlacement(control);
 			IsOpen = false;
 			IsOpen = true;
@@ -172,6 +174,16 @@ namespace DevExpress.Xpf.Bars
 	{
 		public static readonly DependencyProperty ItemTemplateSelectorProperty = DependencyProperty.Register(nameof(ItemTemplateSelector), typeof(System.Windows.Controls.DataTemplateSelector), typeof(PopupMenuInfo));
 		public System.Windows.Controls.DataTemplateSelector ItemTemplateSelector { get => (System.Windows.Controls.DataTemplateSelector)GetValue(ItemTemplateSelectorProperty); set => SetValue(ItemTemplateSelectorProperty, value); }
+
+		// Entries that are no bar items (view models) are shown through ItemTemplateSelector; a button clicked in one closes the menu.
+		public PopupMenuInfo() => Child.AddHandler(System.Windows.Controls.Primitives.ButtonBase.ClickEvent, new RoutedEventHandler((s, e) => IsOpen = false));
+		IEnumerable<object> Models => (Shown ?? new object[0]).Cast<object>().Where(i => !(i is BarItem));
+		protected override bool HasEntries => base.HasEntries || Models.Any();
+		protected override void OnOpened(EventArgs e)
+		{
+			base.OnOpened(e);
+			foreach (var model in Models) Entries.Add(new ContentPresenter { Content = model, ContentTemplateSelector = ItemTemplateSelector });
+		}
 	}
 
 	// DXContextMenu: a right click on the element that nothing inside handled shows the menu.
