@@ -113,6 +113,17 @@ namespace TorroNix.Dashboard
 			(DataContext as DashboardViewModel)?.UpdateDataSource(null);
 		}
 
+		// A double-click runs the entry's main action, the row menu offers its actions (DashboardViewModel).
+		private void TableView_RowDoubleClick(object sender, RowDoubleClickEventArgs e)
+		{
+			(DataContext as DashboardViewModel)?.RowDoubleClick(new DevExpress.Mvvm.Xpf.RowClickArgs(grid.GetRow(e.RowHandle)));
+		}
+
+		private void TableView_ShowGridMenu(object sender, GridMenuEventArgs e)
+		{
+			(DataContext as DashboardViewModel)?.ShowGridMenu(e);
+		}
+
 		private void TableView_CustomCellAppearance(object sender, CustomCellAppearanceEventArgs e)
 		{
 			GridControlHighlightHelper.ProcessCustomAppearanceEventArgs(grid, e, e.CellSelectionState != 0 || e.RowSelectionState != 0);

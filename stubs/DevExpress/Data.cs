@@ -270,7 +270,7 @@ namespace DevExpress.Data.ODataLinq
 		public ServerModeGroupInfoData GetTopGroupInfo() => TopGroupInfo;
 	}
 
-	// No OData server here: the list stays empty; GetSource/DismissSource are raised around each fetch.
+	// No OData server here: the list holds the rows of the query GetSource hands over (no server-mode queries); GetSource is raised once until DismissSource.
 	public class ODataInstantFeedbackSource : IListSource, IDisposable
 	{
 		GetSourceEventArgs m_current;
@@ -289,7 +289,7 @@ namespace DevExpress.Data.ODataLinq
 				m_current = new GetSourceEventArgs { AreSourceRowsThreadSafe = AreSourceRowsThreadSafe, KeyExpression = KeyExpressions == null ? null : string.Join(";", KeyExpressions) };
 				GetSource?.Invoke(this, m_current);
 			}
-			return new AsyncListWrapper(new ArrayList());
+			return new AsyncListWrapper(new ArrayList((m_current.Query as IEnumerable)?.Cast<object>().ToArray() ?? new object[0]));
 		}
 		public void Refresh() => Dismiss();
 		public void Dispose() => Dismiss();

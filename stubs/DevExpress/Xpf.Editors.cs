@@ -104,7 +104,35 @@ namespace DevExpress.Xpf.Editors
 		}
 	}
 
-	public class PasswordBoxEdit : TextEdit { }
+	// A TextEdit typed into through a PasswordBox (input masked): the box's password is the Text (and so the EditValue), and follows them when set.
+	public class PasswordBoxEdit : TextEdit
+	{
+		readonly PasswordBox m_box = new PasswordBox();
+		bool m_fromBox;
+		public PasswordBoxEdit()
+		{
+			Template = new ControlTemplate(typeof(PasswordBoxEdit)) { VisualTree = new FrameworkElementFactory(typeof(Border), "PART_Box") };
+			IsTabStop = false;
+			m_box.PasswordChanged += (s, e) => { m_fromBox = true; try { Text = m_box.Password; } finally { m_fromBox = false; } };
+		}
+		public override void OnApplyTemplate()
+		{
+			base.OnApplyTemplate();
+			if (GetTemplateChild("PART_Box") is Border b && b.Child != m_box) b.Child = m_box;
+		}
+		protected override void OnTextChanged(TextChangedEventArgs e)
+		{
+			base.OnTextChanged(e);
+			if (!m_fromBox && m_box.Password != Text) m_box.Password = Text;
+		}
+		// Focus given to the edit goes on to the box.
+		protected override void OnGotKeyboardFocus(System.Windows.Input.KeyboardFocusChangedEventArgs e)
+		{
+			base.OnGotKeyboardFocus(e);
+			if (e.NewFocus == this) m_box.Focus();
+		}
+		public new void SelectAll() => m_box.SelectAll();
+	}
 
 	public class SpinEdit : TextEdit
 	{

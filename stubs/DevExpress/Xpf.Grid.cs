@@ -423,6 +423,7 @@ namespace DevExpress.Xpf.Grid
 			m_list.ScrollIntoView(item);
 			m_list.UpdateLayout();
 			var row = FindChild<RowPresenter>(m_list.ItemContainerGenerator.ContainerFromItem(item) as DependencyObject);
+			row?.BuildNow(this);
 			return row?.Children.OfType<CellPresenter>().FirstOrDefault(c => c.Column == column);
 		}
 		internal void FocusList() => (m_list?.ItemContainerGenerator.ContainerFromItem(m_focused) as UIElement ?? m_list)?.Focus();
@@ -462,7 +463,7 @@ namespace DevExpress.Xpf.Grid
 			View = new TableView();
 		}
 		internal override IEnumerable<ColumnBase> AllColumns => Columns;
-		internal override void RaiseSelectedItemChanged(object oldItem, object newItem) => SelectedItemChanged?.Invoke(this, new SelectedItemChangedEventArgs { OldItem = oldItem, NewItem = newItem });
+		internal override void RaiseSelectedItemChanged(object oldItem, object newItem) => SelectedItemChanged?.Invoke(this, new SelectedItemChangedEventArgs(this) { OldItem = oldItem, NewItem = newItem });
 
 		// Builds one column per ColumnsSource item from the generator template; the item becomes the column's DataContext.
 		void OnColumnsSourceChanged(IEnumerable oldSource, IEnumerable newSource)
@@ -529,7 +530,7 @@ namespace DevExpress.Xpf.Grid
 		// Handles are the nodes' own; 0 (which no node has) is the first visible row, as callers of the original expect.
 		internal override object RowItemByHandle(int rowHandle) => rowHandle == 0 ? VisibleNodes.FirstOrDefault() : View?.GetNodeByRowHandle(rowHandle);
 		internal override IEnumerable<ColumnBase> AllColumns => Columns;
-		internal override void RaiseSelectedItemChanged(object oldItem, object newItem) => SelectedItemChanged?.Invoke(this, new SelectedItemChangedEventArgs { OldItem = oldItem, NewItem = newItem });
+		internal override void RaiseSelectedItemChanged(object oldItem, object newItem) => SelectedItemChanged?.Invoke(this, new SelectedItemChangedEventArgs(this) { OldItem = oldItem, NewItem = newItem });
 		internal override void RaiseSelectionChanged() => SelectionChanged?.Invoke(this, new TreeListSelectionChangedEventArgs());
 		internal override object RowItemOf(object row, bool reveal)
 		{
@@ -1002,6 +1003,8 @@ namespace DevExpress.Xpf.Grid
 			m_node.Nodes.CollectionChanged += ChildrenChanged;
 		}
 		void Refresh(object item) { if (item == null || item == DataContext) Build(); }
+		// A row just generated (not loaded yet) gets its cells at once for a caller that needs them; Loaded builds it again.
+		internal void BuildNow(DataControlBase owner) { if (m_owner != null) return; m_owner = owner; Hook(true); Build(); }
 		void NodeChanged(object sender, PropertyChangedEventArgs e) => OnUi(() =>
 		{
 			if (e.PropertyName == "Item") Build();
@@ -1213,6 +1216,8 @@ namespace DevExpress.Xpf.Grid
 
 	public class SelectedItemChangedEventArgs : RoutedEventArgs
 	{
+		// Source is the grid; RoutedEventArgs takes a source without a routed event only in its constructor.
+		public SelectedItemChangedEventArgs(object source) : base(null, source) { }
 		public object OldItem { get; set; }
 		public object NewItem { get; set; }
 	}
