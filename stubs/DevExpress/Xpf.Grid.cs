@@ -762,6 +762,14 @@ namespace DevExpress.Xpf.Grid
 			if (item == null || column == null || !(column.AllowEditing == DefaultBoolean.True || AllowEditing && column.AllowEditing != DefaultBoolean.False)) return;
 			control.FindCell(item, column)?.BeginEdit();
 		}
+		// F2 opens the in-place editor on the focused row's current cell (the last one clicked).
+		protected override void OnKeyDown(KeyEventArgs e)
+		{
+			base.OnKeyDown(e);
+			if (e.Handled || e.Key != Key.F2 || IsEditing) return;
+			ShowEditor();
+			e.Handled = IsEditing;
+		}
 		internal void SetActiveEditor(FrameworkElement editor)
 		{
 			ActiveEditor = editor;

@@ -24,5 +24,16 @@ namespace TorroNix.Config.Views
             // result.
             e.Handled = true;
         }
+
+        // Entering a server profile's password or client secret drops its placeholder, so what is typed is saved.
+        private void password_GotFocus(object sender, RoutedEventArgs e)
+        {
+            (DataContext as SmtpServerSettings)?.DisablePlaceholder();
+        }
+
+        private void secret_GotFocus(object sender, RoutedEventArgs e)
+        {
+            (DataContext as SmtpServerSettings)?.DisableSecretPlaceholder();
+        }
     }
 }

@@ -22,5 +22,13 @@ namespace TorroNix.Config.Views
         {
             InitializeComponent();
         }
+
+        /// <summary>
+        /// Leaving a policy with unsaved changes asks whether to save them.
+        /// </summary>
+        private void PolicyList_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            (DataContext as PasswordPolicyListModel)?.AskForSave(new SelectedItemChangedEventArgs(sender) { OldItem = e.RemovedItems.Count > 0 ? e.RemovedItems[0] : null, NewItem = e.AddedItems.Count > 0 ? e.AddedItems[0] : null });
+        }
     }
 }
