@@ -29,6 +29,8 @@ namespace TorroNix.Config
             viewmodel = new ConfigModel();
 
             InitializeComponent();
+            // Sorted by the name column, whose CustomColumnSort orders the pages by SortIndex.
+            treeList.SortInfo.Add(new GridSortInfo("Name", ListSortDirection.Ascending));
 
             DataContext = viewmodel;
 
