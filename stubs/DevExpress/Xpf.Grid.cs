@@ -131,7 +131,7 @@ namespace DevExpress.Xpf.Grid
 	public abstract class DataControlBase : Control, IDataControllerVisualClient
 	{
 		public static readonly DependencyProperty ItemsSourceProperty = DependencyProperty.Register(nameof(ItemsSource), typeof(object), typeof(DataControlBase),
-			new PropertyMetadata(null, (d, e) => { ((DataControlBase)d).DataController.ListSource = e.NewValue is IListSource s ? s.GetList() : e.NewValue; ((DataControlBase)d).OnItemsSourceChanged(); }));
+			new PropertyMetadata(null, (d, e) => ((DataControlBase)d).ReadItemsSource()));
 		public static readonly DependencyProperty SelectedItemProperty = DependencyProperty.Register(nameof(SelectedItem), typeof(object), typeof(DataControlBase),
 			new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, (d, e) => ((DataControlBase)d).OnRowSet(e.OldValue, e.NewValue)));
 		public static readonly DependencyProperty CurrentItemProperty = DependencyProperty.Register(nameof(CurrentItem), typeof(object), typeof(DataControlBase),
@@ -217,6 +217,8 @@ namespace DevExpress.Xpf.Grid
 		internal virtual object RowItemByHandle(int rowHandle) => GetRow(rowHandle);
 		internal virtual IEnumerable<ColumnBase> AllColumns => Enumerable.Empty<ColumnBase>();
 		internal virtual void OnItemsSourceChanged() => InvalidateRows();
+		// The rows of ItemsSource (an IListSource's list) are read (again).
+		internal void ReadItemsSource() { DataController.ListSource = ItemsSource is IListSource s ? s.GetList() : ItemsSource; OnItemsSourceChanged(); }
 		internal virtual void RaiseSelectedItemChanged(object oldItem, object newItem) { }
 		internal virtual void RaiseSelectionChanged() { }
 		internal DataViewBase ViewBase => m_view;
@@ -777,7 +779,7 @@ namespace DevExpress.Xpf.Grid
 		}
 		internal virtual void RaiseHiddenEditor() { }
 
-		public Task RefreshDataSourceAsync() => Task.CompletedTask;
+		public Task RefreshDataSourceAsync() { DataControl?.ReadItemsSource(); return Task.CompletedTask; }
 		protected virtual void UpdateRows() => DataControl?.InvalidateRows();
 		protected virtual DataViewBehavior CreateViewBehavior() => null;
 		protected virtual SelectionStrategyBase CreateSelectionStrategy() => null;
