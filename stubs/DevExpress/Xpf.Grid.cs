@@ -1135,7 +1135,9 @@ namespace DevExpress.Xpf.Grid
 			{
 				if (done) return;
 				done = true;
-				if (keep && editor.Text != old) m_owner.SetCellValue(m_item, Column, editor.Text);
+				// Text that is no value of the field's type (a letter in a number) is dropped.
+				try { if (keep && editor.Text != old) m_owner.SetCellValue(m_item, Column, editor.Text); }
+				catch (Exception e) when (e is FormatException || e is InvalidCastException || e is OverflowException) { }
 				Show();
 				view.SetActiveEditor(null);
 			}
