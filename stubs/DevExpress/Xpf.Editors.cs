@@ -1,4 +1,4 @@
-// Stand-in for DevExpress.Xpf.Editors (+ .Settings): editors on plain WPF TextBox/ComboBox/CheckBox with EditValue and its events.
+// Stand-in for DevExpress.Xpf.Editors (+ .Settings): editors on plain WPF TextBox/PasswordBox/ComboBox/CheckBox with EditValue and its events.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -12,7 +12,7 @@ namespace TorroNix.Config.Views
     public partial class AccountManagement : UserControl
     {
         /// <summary>
-        /// The view holds no code of its own; its logic lives in the XAML bindings.
+        /// Follows the model's device selection (SelectedDeviceCollection) in the device list.
         /// </summary>
         public AccountManagement()
         {
