@@ -131,7 +131,7 @@ namespace DevExpress.Xpf.Grid
 	public abstract class DataControlBase : Control, IDataControllerVisualClient
 	{
 		public static readonly DependencyProperty ItemsSourceProperty = DependencyProperty.Register(nameof(ItemsSource), typeof(object), typeof(DataControlBase),
-			new PropertyMetadata(null, (d, e) => { ((DataControlBase)d).DataController.ListSource = e.NewValue is IListSource s ? s.GetList() : e.NewValue; ((DataControlBase)d).OnItemsSourceChanged(); }));
+			new PropertyMetadata(null, (d, e) => ((DataControlBase)d).ReadItemsSource()));
 		public static readonly DependencyProperty SelectedItemProperty = DependencyProperty.Register(nameof(SelectedItem), typeof(object), typeof(DataControlBase),
 			new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, (d, e) => ((DataControlBase)d).OnRowSet(e.OldValue, e.NewValue)));
 		public static readonly DependencyProperty CurrentItemProperty = DependencyProperty.Register(nameof(CurrentItem), typeof(object), typeof(DataControlBase),
@@ -229,6 +229,8 @@ namespace DevExpress.Xpf.Grid
 		internal virtual object RowItemByHandle(int rowHandle) => GetRow(rowHandle);
 		internal virtual IEnumerable<ColumnBase> AllColumns => Enumerable.Empty<ColumnBase>();
 		internal virtual void OnItemsSourceChanged() => InvalidateRows();
+		// The rows of ItemsSource (an IListSource's list) are read (again).
+		internal void ReadItemsSource() { DataController.ListSource = ItemsSource is IListSource s ? s.GetList() : ItemsSource; OnItemsSourceChanged(); }
 		internal virtual void RaiseSelectedItemChanged(object oldItem, object newItem) { }
 		internal virtual void RaiseSelectionChanged() { }
 		internal DataViewBase ViewBase => m_view;
@@ -437,6 +439,7 @@ namespace DevExpress.Xpf.Grid
 			m_list.ScrollIntoView(item);
 			m_list.UpdateLayout();
 			var row = FindChild<RowPresenter>(m_list.ItemContainerGenerator.ContainerFromItem(item) as DependencyObject);
+			row?.BuildNow(this);
 			return row?.Children.OfType<CellPresenter>().FirstOrDefault(c => c.Column == column);
 		}
 		internal void FocusList() => (m_list?.ItemContainerGenerator.ContainerFromItem(m_focused) as UIElement ?? m_list)?.Focus();
@@ -476,7 +479,7 @@ namespace DevExpress.Xpf.Grid
 			View = new TableView();
 		}
 		internal override IEnumerable<ColumnBase> AllColumns => Columns;
-		internal override void RaiseSelectedItemChanged(object oldItem, object newItem) => SelectedItemChanged?.Invoke(this, new SelectedItemChangedEventArgs { OldItem = oldItem, NewItem = newItem });
+		internal override void RaiseSelectedItemChanged(object oldItem, object newItem) => SelectedItemChanged?.Invoke(this, new SelectedItemChangedEventArgs(this) { OldItem = oldItem, NewItem = newItem });
 
 		// Builds one column per ColumnsSource item from the generator template; the item becomes the column's DataContext.
 		void OnColumnsSourceChanged(IEnumerable oldSource, IEnumerable newSource)
@@ -543,7 +546,7 @@ namespace DevExpress.Xpf.Grid
 		// Handles are the nodes' own; 0 (which no node has) is the first visible row, as callers of the original expect.
 		internal override object RowItemByHandle(int rowHandle) => rowHandle == 0 ? VisibleNodes.FirstOrDefault() : View?.GetNodeByRowHandle(rowHandle);
 		internal override IEnumerable<ColumnBase> AllColumns => Columns;
-		internal override void RaiseSelectedItemChanged(object oldItem, object newItem) => SelectedItemChanged?.Invoke(this, new SelectedItemChangedEventArgs { OldItem = oldItem, NewItem = newItem });
+		internal override void RaiseSelectedItemChanged(object oldItem, object newItem) => SelectedItemChanged?.Invoke(this, new SelectedItemChangedEventArgs(this) { OldItem = oldItem, NewItem = newItem });
 		internal override void RaiseSelectionChanged() => SelectionChanged?.Invoke(this, new TreeListSelectionChangedEventArgs());
 		internal override object RowItemOf(object row, bool reveal)
 		{
@@ -775,6 +778,14 @@ namespace DevExpress.Xpf.Grid
 			if (item == null || column == null || !(column.AllowEditing == DefaultBoolean.True || AllowEditing && column.AllowEditing != DefaultBoolean.False)) return;
 			control.FindCell(item, column)?.BeginEdit();
 		}
+		// F2 opens the in-place editor on the focused row's current cell (the last one clicked).
+		protected override void OnKeyDown(KeyEventArgs e)
+		{
+			base.OnKeyDown(e);
+			if (e.Handled || e.Key != Key.F2 || IsEditing) return;
+			ShowEditor();
+			e.Handled = IsEditing;
+		}
 		internal void SetActiveEditor(FrameworkElement editor)
 		{
 			ActiveEditor = editor;
@@ -782,7 +793,7 @@ namespace DevExpress.Xpf.Grid
 		}
 		internal virtual void RaiseHiddenEditor() { }
 
-		public Task RefreshDataSourceAsync() => Task.CompletedTask;
+		public Task RefreshDataSourceAsync() { DataControl?.ReadItemsSource(); return Task.CompletedTask; }
 		protected virtual void UpdateRows() => DataControl?.InvalidateRows();
 		protected virtual DataViewBehavior CreateViewBehavior() => null;
 		protected virtual SelectionStrategyBase CreateSelectionStrategy() => null;
@@ -1016,6 +1027,8 @@ namespace DevExpress.Xpf.Grid
 			m_node.Nodes.CollectionChanged += ChildrenChanged;
 		}
 		void Refresh(object item) { if (item == null || item == DataContext) Build(); }
+		// A row just generated (not loaded yet) gets its cells at once for a caller that needs them; Loaded builds it again.
+		internal void BuildNow(DataControlBase owner) { if (m_owner != null) return; m_owner = owner; Hook(true); Build(); }
 		void NodeChanged(object sender, PropertyChangedEventArgs e) => OnUi(() =>
 		{
 			if (e.PropertyName == "Item") Build();
@@ -1136,7 +1149,9 @@ namespace DevExpress.Xpf.Grid
 			{
 				if (done) return;
 				done = true;
-				if (keep && editor.Text != old) m_owner.SetCellValue(m_item, Column, editor.Text);
+				// Text that is no value of the field's type (a letter in a number) is dropped.
+				try { if (keep && editor.Text != old) m_owner.SetCellValue(m_item, Column, editor.Text); }
+				catch (Exception e) when (e is FormatException || e is InvalidCastException || e is OverflowException) { }
 				Show();
 				view.SetActiveEditor(null);
 			}
@@ -1227,6 +1242,8 @@ namespace DevExpress.Xpf.Grid
 
 	public class SelectedItemChangedEventArgs : RoutedEventArgs
 	{
+		// Source is the grid; RoutedEventArgs takes a source without a routed event only in its constructor.
+		public SelectedItemChangedEventArgs(object source) : base(null, source) { }
 		public object OldItem { get; set; }
 		public object NewItem { get; set; }
 	}
