@@ -658,8 +658,14 @@ namespace MelnoTec.DMS.Connection
 		public QueryableResult<MelnoTec.DMS.ClientPlugin.API.IDashboardEntry> GetDashboard()
 		{
 			CheckSession();
-			var entries = Read(d => d.Dashboard.TryGetValue(m_userId, out var l) ? l.Cast<MelnoTec.DMS.ClientPlugin.API.IDashboardEntry>().ToArray() : new MelnoTec.DMS.ClientPlugin.API.IDashboardEntry[0]);
-			return new QueryableResult<MelnoTec.DMS.ClientPlugin.API.IDashboardEntry>(entries.AsQueryable()) { Type = QueryableType.OData, DataService = this };
+			// The query reads the store each time it runs, as a query to the server would, so a reload shows new lines.
+			return new QueryableResult<MelnoTec.DMS.ClientPlugin.API.IDashboardEntry>(DashboardEntries().AsQueryable()) { Type = QueryableType.OData, DataService = this };
+		}
+
+		private IEnumerable<MelnoTec.DMS.ClientPlugin.API.IDashboardEntry> DashboardEntries()
+		{
+			foreach (var e in Read(d => d.Dashboard.TryGetValue(m_userId, out var l) ? l.Cast<MelnoTec.DMS.ClientPlugin.API.IDashboardEntry>().ToArray() : new MelnoTec.DMS.ClientPlugin.API.IDashboardEntry[0]))
+				yield return e;
 		}
 
 		public DateTime GetDashboardLastChanged() { CheckSession(); return Read(d => d.DashboardChanged); }
