@@ -136,9 +136,9 @@ namespace DevExpress.Xpf.Grid
 			new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, (d, e) => ((DataControlBase)d).OnRowSet(e.OldValue, e.NewValue)));
 		public static readonly DependencyProperty CurrentItemProperty = DependencyProperty.Register(nameof(CurrentItem), typeof(object), typeof(DataControlBase),
 			new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, (d, e) => ((DataControlBase)d).OnRowSet(e.OldValue, e.NewValue)));
-		// A list bound here is kept filled with the selected rows.
+		// A list bound here is kept filled with the selected rows, and the rows the program puts in it are selected.
 		public static readonly DependencyProperty SelectedItemsProperty = DependencyProperty.Register(nameof(SelectedItems), typeof(IList), typeof(DataControlBase),
-			new PropertyMetadata(null, (d, e) => ((DataControlBase)d).FillBoundSelection()));
+			new PropertyMetadata(null, (d, e) => ((DataControlBase)d).OnSelectedItemsBound(e.OldValue as INotifyCollectionChanged, e.NewValue as INotifyCollectionChanged)));
 		public static readonly DependencyProperty FilterStringProperty = DependencyProperty.Register(nameof(FilterString), typeof(string), typeof(DataControlBase));
 		public static readonly DependencyProperty FilterCriteriaProperty = DependencyProperty.Register(nameof(FilterCriteria), typeof(CriteriaOperator), typeof(DataControlBase));
 		public static readonly DependencyProperty IsFilterEnabledProperty = DependencyProperty.Register(nameof(IsFilterEnabled), typeof(bool), typeof(DataControlBase), new PropertyMetadata(true));
@@ -203,8 +203,26 @@ namespace DevExpress.Xpf.Grid
 			if (!(GetValue(SelectedItemsProperty) is IList bound) || bound.IsReadOnly) return;
 			var rows = ShownSelection.Cast<object>().ToList();
 			if (bound.Cast<object>().SequenceEqual(rows)) return;
-			bound.Clear();
-			foreach (var row in rows) bound.Add(row);
+			Sync(() =>
+			{
+				bound.Clear();
+				foreach (var row in rows) bound.Add(row);
+			});
+		}
+		void OnSelectedItemsBound(INotifyCollectionChanged oldList, INotifyCollectionChanged newList)
+		{
+			if (oldList != null) oldList.CollectionChanged -= BoundSelectionChanged;
+			if (newList == null) { FillBoundSelection(); return; }
+			newList.CollectionChanged += BoundSelectionChanged;
+			BoundSelectionChanged(newList, null);
+		}
+		// The program changed the bound list: its rows become the selected ones.
+		void BoundSelectionChanged(object sender, NotifyCollectionChangedEventArgs e)
+		{
+			if (m_sync) return;
+			m_selected.Clear();
+			m_selected.AddRange(((IList)sender).Cast<object>().Select(r => RowItemOf(r, false)).Where(i => i != null));
+			PushSelection();
 		}
 		public IList VisibleItems => Rows;
 		public string GetCellDisplayText(int rowHandle, string fieldName)
