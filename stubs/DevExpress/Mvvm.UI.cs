@@ -1,9 +1,11 @@
 // Stand-in for DevExpress.Mvvm.UI (+ .Interactivity, .Native, DevExpress.Mvvm.Xpf): behaviors and services on plain WPF.
 using System;
-using System.Collections.ObjectModel;
+using System.Collections.Specialized;
+using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Threading;
 
 namespace DevExpress.Mvvm.UI.Interactivity
@@ -32,7 +34,11 @@ namespace DevExpress.Mvvm.UI.Interactivity
 		public new T AssociatedObject => (T)base.AssociatedObject;
 	}
 
-	public class BehaviorCollection : ObservableCollection<Behavior> { }
+	// A freezable collection, as in the original, so behaviors bind against the associated element's DataContext.
+	public class BehaviorCollection : FreezableCollection<Behavior>
+	{
+		protected override Freezable CreateInstanceCore() => new BehaviorCollection();
+	}
 
 	public static class Interaction
 	{
@@ -43,7 +49,7 @@ namespace DevExpress.Mvvm.UI.Interactivity
 		{
 			if (d.GetValue(BehaviorsProperty) is BehaviorCollection c) return c;
 			c = new BehaviorCollection();
-			c.CollectionChanged += (s, e) =>
+			((INotifyCollectionChanged)c).CollectionChanged += (s, e) =>
 			{
 				if (e.OldItems != null) foreach (Behavior b in e.OldItems) b.Detach();
 				if (e.NewItems != null) foreach (Behavior b in e.NewItems) b.Attach(d);
@@ -79,6 +85,37 @@ namespace DevExpress.Mvvm.UI
 			Register(e.NewValue);
 		}
 		void Register(object dataContext) => (dataContext as ISupportServices)?.ServiceContainer.RegisterService(this);
+	}
+
+	// Runs Command each time the associated object raises EventName, with the event's args when PassEventArgsToCommand, else with CommandParameter.
+	public class EventToCommand : Behavior
+	{
+		public static readonly DependencyProperty CommandProperty = DependencyProperty.Register(nameof(Command), typeof(ICommand), typeof(EventToCommand));
+		public static readonly DependencyProperty CommandParameterProperty = DependencyProperty.Register(nameof(CommandParameter), typeof(object), typeof(EventToCommand));
+		public ICommand Command { get => (ICommand)GetValue(CommandProperty); set => SetValue(CommandProperty, value); }
+		public object CommandParameter { get => GetValue(CommandParameterProperty); set => SetValue(CommandParameterProperty, value); }
+		public string EventName { get; set; } = "Loaded";
+		public bool PassEventArgsToCommand { get; set; }
+
+		EventInfo m_event;
+		Delegate m_handler;
+		protected override void OnAttached()
+		{
+			base.OnAttached();
+			m_event = AssociatedObject.GetType().GetEvent(EventName);
+			m_handler = Delegate.CreateDelegate(m_event.EventHandlerType, this, typeof(EventToCommand).GetMethod(nameof(OnEvent), BindingFlags.Instance | BindingFlags.NonPublic));
+			m_event.AddEventHandler(AssociatedObject, m_handler);
+		}
+		protected override void OnDetaching()
+		{
+			m_event.RemoveEventHandler(AssociatedObject, m_handler);
+			base.OnDetaching();
+		}
+		void OnEvent(object sender, EventArgs e)
+		{
+			var parameter = PassEventArgsToCommand ? e : CommandParameter;
+			if (Command?.CanExecute(parameter) == true) Command.Execute(parameter);
+		}
 	}
 
 	// A custom notification is a small topmost window in a corner of the work area showing the view model with CustomNotificationTemplate

@@ -100,6 +100,7 @@ namespace DevExpress.Xpf.Bars
 	}
 
 	// Shows Items (else ItemLinksSource) as a vertical menu whenever it opens; a click runs the item, then closes it. Link.Parent of a click is this menu.
+	// Items without another parent are its logical children, so they take its DataContext.
 	[ContentProperty(nameof(Items))]
 	public class PopupMenu : Popup
 	{
@@ -114,10 +115,16 @@ namespace DevExpress.Xpf.Bars
 		public PopupMenu()
 		{
 			AddLogicalChild(m_link);
+			Items.CollectionChanged += (s, e) =>
+			{
+				foreach (var item in (e.OldItems ?? new object[0]).OfType<FrameworkContentElement>().Where(i => i.Parent == this)) RemoveLogicalChild(item);
+				foreach (var item in (e.NewItems ?? new object[0]).OfType<FrameworkContentElement>().Where(i => i.Parent == null)) AddLogicalChild(item);
+			};
 			StaysOpen = false;
 			Placement = PlacementMode.MousePoint;
 			Child = new Border { Child = m_menu, BorderThickness = new Thickness(1), BorderBrush = SystemColors.ControlDarkBrush, Background = SystemColors.MenuBrush };
 		}
+		protected override IEnumerator LogicalChildren => Items.OfType<FrameworkContentElement>().Where(i => i.Parent == this).Concat(new object[] { Child, m_link }).Where(c => c != null).GetEnumerator();
 		protected IEnumerable Shown => Items.Count > 0 ? (IEnumerable)Items : ItemLinksSource;
 		protected virtual bool HasEntries => (Shown ?? new object[0]).OfType<BarItem>().Any(i => i.IsVisible);
 		protected ItemCollection Entries => m_menu.Items;
@@ -186,7 +193,7 @@ namespace DevExpress.Xpf.Bars
 		}
 	}
 
-	// DXContextMenu: a right click on the element that nothing inside handled shows the menu.
+	// DXContextMenu: a right click on the element that nothing inside handled shows the menu; a menu without a DataContext of its own takes the element's.
 	public static class BarManager
 	{
 		public static readonly DependencyProperty DXContextMenuProperty = DependencyProperty.RegisterAttached("DXContextMenu", typeof(PopupMenu), typeof(BarManager),
@@ -195,6 +202,8 @@ namespace DevExpress.Xpf.Bars
 				if (!(d is UIElement element)) return;
 				element.MouseRightButtonUp -= ShowContextMenu;
 				if (e.NewValue != null) element.MouseRightButtonUp += ShowContextMenu;
+				if (e.NewValue is PopupMenu menu && element is FrameworkElement owner && menu.ReadLocalValue(FrameworkElement.DataContextProperty) == DependencyProperty.UnsetValue)
+					menu.SetBinding(FrameworkElement.DataContextProperty, new System.Windows.Data.Binding(nameof(FrameworkElement.DataContext)) { Source = owner });
 			}));
 		public static void SetDXContextMenu(UIElement element, PopupMenu value) => element.SetValue(DXContextMenuProperty, value);
 		public static PopupMenu GetDXContextMenu(UIElement element) => (PopupMenu)element.GetValue(DXContextMenuProperty);

@@ -846,6 +846,7 @@ namespace TorroNix.FileView.Views
         private void FolderView_UpdateActions(object sender, EventArgs e) => (folderView.DataContext as FileView.Models.FolderViewModel)?.OnUpdateActions();
         private void FolderView_ContextMenuOpenOrClose(object sender, EventArgs<bool> e) => (folderView.DataContext as FileView.Models.FolderViewModel)?.UpdateContextMenuState(e);
         private void FileView_UpdateActions(object sender, EventArgs e) => (fileView.DataContext as FileView.Models.FileViewModel)?.OnUpdateActions();
+        private void FileView_SelectionChanged(object sender, EventArgs e) => (DataContext as FileView.Models.FileSystemViewModel)?.OnSelectionChanged();
         private void FileView_ContextMenuOpenOrClose(object sender, EventArgs<bool> e) => (fileView.DataContext as FileView.Models.FileViewModel)?.UpdateContextMenuState(e);
 
         private void FileView_UpdateContextMenu(object sender, UpdateContextMenuEventArgs e)
