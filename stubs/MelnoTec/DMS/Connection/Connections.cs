@@ -1,4 +1,4 @@
-// Stand-in for the DMS connection kinds (ServerConnection, CloudConnection, PACConnection, DummyConnection) on the local store; cloud sign-in refuses.
+// Stand-in for the DMS connection kinds (ServerConnection, CloudConnection, PACConnection, DummyConnection) on the local store; a cloud account logs in as a server does, on its own store.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -36,7 +36,7 @@ namespace MelnoTec.DMS.Connection
 		}
 	}
 
-	/// <summary>Cloud connection: its sign-in (OIDC) is a sign-in service and this stand-in refuses it.</summary>
+	/// <summary>Cloud connection: its sign-in service (OIDC) can't be had; it logs in with client id, user and password as a server connection does, on its own store at cloud://&lt;clientId&gt;.</summary>
 	public class CloudConnection : ServerConnection
 	{
 		public CloudConnection() : this(null, null, null) { }
@@ -46,10 +46,6 @@ namespace MelnoTec.DMS.Connection
 		}
 
 		public string ClientId { get; }
-		internal override bool NeedsCredentials => false;
-
-		public override void Login(IProgressStatus progress, string userName = null, string password = null, string secondFactor = null, string primaryPassword = null, string loginParameters = null)
-			=> throw new DMSLoginException(LoginResultType.ModuleNotSupported, tr._("Cloud sign-in is not available."));
 	}
 
 	/// <summary>Connection standing for no server (used by items without one); every call fails as not logged in.</summary>

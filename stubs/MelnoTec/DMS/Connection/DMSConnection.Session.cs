@@ -10,7 +10,7 @@ namespace MelnoTec.DMS.Connection
 	public partial class DMSConnection
 	{
 		#region session
-		/// <summary>Log-in against the users of the store; on an empty store the first log-in creates that user as administrator.</summary>
+		/// <summary>Log-in against the users of the store; on an empty store the first log-in creates that user as administrator. Expires of 1970-01-01 (the user page's "none") never expires.</summary>
 		public virtual void Login(IProgressStatus progress, string userName = null, string password = null, string secondFactor = null, string primaryPassword = null, string loginParameters = null)
 		{
 			if (string.IsNullOrWhiteSpace(userName)) throw new DMSLoginException(LoginResultType.WrongPassword, tr._("Please enter a user name."));
@@ -26,7 +26,7 @@ namespace MelnoTec.DMS.Connection
 				}
 				var su = d.Users.FirstOrDefault(a => string.Equals(a.User.Name, userName, StringComparison.OrdinalIgnoreCase));
 				var policy = su == null ? null : PolicyOf(d, su.User);
-				if (su == null || su.User.Locked || !su.User.Enabled || (su.User.Expires != null && su.User.Expires < DateTime.Now)) return su;
+				if (su == null || su.User.Locked || !su.User.Enabled || (su.User.Expires > new DateTime(1970, 1, 1) && su.User.Expires < DateTime.Now)) return su;
 				if (LocalStore.HashPassword(password, su.Salt) != su.Hash)
 				{
 					su.FailedAttempts++;
@@ -52,7 +52,7 @@ namespace MelnoTec.DMS.Connection
 				return su;
 			});
 			if (u == null) throw new DMSLoginException(LoginResultType.WrongPassword, tr._("Wrong user name or password."));
-			if (u.User.Locked || !u.User.Enabled || (u.User.Expires != null && u.User.Expires < DateTime.Now))
+			if (u.User.Locked || !u.User.Enabled || (u.User.Expires > new DateTime(1970, 1, 1) && u.User.Expires < DateTime.Now))
 				throw new DMSLoginException(LoginResultType.WrongPassword, tr._("The account '{0}' is locked, disabled or expired.", userName));
 			var pol = Read(d => PolicyOf(d, u.User));
 			if (u.User.PasswordChangeForced || (pol != null && pol.MaxLifetime > 0 && (DateTime.Now - u.PasswordChanged).TotalSeconds > pol.MaxLifetime))

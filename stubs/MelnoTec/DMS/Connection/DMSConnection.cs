@@ -122,7 +122,7 @@ namespace MelnoTec.DMS.Connection
 
 		private string NewId(StoreData d) => (d.NextId++).ToString();
 
-		private static bool IsRootId(string id) => string.IsNullOrEmpty(id) || id == LocalStore.RootId || id == FileSystemEntry.Static_Root || id == "-c";
+		private static bool IsRootId(string id) => string.IsNullOrEmpty(id) || id == LocalStore.RootId || id == FileSystemEntry.Static_Root || id == "-c" || id == "PAC";
 
 		private static StoreNode Node(StoreData d, string id, bool throwIfMissing = true)
 		{
@@ -350,7 +350,7 @@ namespace MelnoTec.DMS.Connection
 		public void UpdateFile(IProgressStatus progress, string fileId, Stream stream, FileSystemEditOptions opt = FileSystemEditOptions.None)
 		{
 			CheckSession();
-			Write(d =>
+			string parent = Write(d =>
 			{
 				var n = Node(d, fileId);
 				if (n.File == null) throw new DMSException(RequestResultType.InvalidParameter, -1, tr._("'{0}' is not a file.", n.Name));
@@ -359,8 +359,9 @@ namespace MelnoTec.DMS.Connection
 				StoreContent(n, stream);
 				n.File.Modified = n.Timestamp = DateTime.Now; n.File.ModifiedBy = UserDisplayName;
 				AddRecent(d, n.Id);
+				return n.Parent;
 			}, "UpdateFile " + fileId);
-			Notify(DMSItemNotification.NotificationType.Modified, fileId, null);
+			Notify(DMSItemNotification.NotificationType.Modified, fileId, parent);
 		}
 
 		public void ModifyFile(FileDataInfo info, FileSystemEditOptions opt = FileSystemEditOptions.None)
