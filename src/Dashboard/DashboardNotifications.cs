@@ -72,7 +72,7 @@ namespace TorroNix.Dashboard
             {
                 // Placeholders in the link are replaced with the connected server's URI; a null
                 // link becomes an empty string instead of failing.
-                this.ActionLink = (action.Link ?? "").Replace( "{{{{serverUri}}}}", LinkHelper.Instance.GetServerUriReplacement(connection));
+                this.ActionLink = (action.Link ?? "").Replace( "{{SERVERURI}}", LinkHelper.Instance.GetServerUriReplacement(connection));
                 this.DisplayName = action.Name;
                 this.IsDefault = isDefault;
             }

@@ -11,6 +11,7 @@ namespace IWshRuntimeLibrary
 	///    The Shortcut Object creates a new shortcut and defines its properties.</summary>
 
 	[ComImport(), Guid("F935DC23-1CF0-11D0-ADB9-00C04FD58A0B"), TypeLibType(4304), DefaultMember("FullName")]
+	[InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
 	public interface IWshShortcut
 	{
 		/// <summary>

@@ -1,4 +1,4 @@
-// Stand-in for MelnoTec.Common.GUI (maker's GUI helpers): system file icons, job runner, error codes, hosting requests (no hosting service here), column settings.
+// Stand-in for MelnoTec.Common.GUI (maker's GUI helpers): system file icons, job runner, error codes, hosting requests (a local order form and outbox file, no hosting service here), column settings.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -101,21 +101,40 @@ namespace MelnoTec.Common.GUI
 		}
 	}
 
-	/// <summary>Requests to the maker's hosting service; that service is not available here, so every request reports failure.</summary>
+	/// <summary>Requests to the maker's hosting service, which can't be had: a small local order form, and each request kept as one JSON line in a local outbox file.</summary>
 	public static class HostingRequest
 	{
+		/// <summary>The outbox file: %APPDATA%\TorroNix\HostingRequests.txt.</summary>
+		public static string Outbox => System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TorroNix", "HostingRequests.txt");
+
+		/// <summary>The order form (a UserControl bound to the model's keys, with BtnOk and BtnBack); each required field must have been filled and the consent given; no constraints
+		/// (an empty list, not null: with null the presenter clears the model on every change).</summary>
 		public static bool GetDetailView(string updateId, string version, out string xaml, out string[] validations, out string[] constraints)
 		{
-			xaml = null;
-			validations = constraints = null;
-			Logging.WriteInfo("Hosting service not available (detail view for {0})", updateId);
-			return false;
+			string E(string s) => System.Security.SecurityElement.Escape(s);
+			var fields = new[] { ("Company", tr._("Company") + " *"), ("Name", tr._("Contact person") + " *"), ("Email", tr._("E-mail address") + " *"), ("Remarks", tr._("Remarks")) };
+			var sb = new System.Text.StringBuilder("<UserControl xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\" xmlns:x=\"http://schemas.microsoft.com/winfx/2006/xaml\" Width=\"420\"><StackPanel Margin=\"10\">");
+			sb.Append("<TextBlock TextWrapping=\"Wrap\" Margin=\"0,0,0,10\" Text=\"" + E(tr._("Request a new server. Fields marked * are required.")) + "\"/>");
+			for (int i = 0; i < fields.Length; i++)
+				sb.Append("<TextBlock Text=\"" + E(fields[i].Item2) + "\"/><TextBox Margin=\"0,2,0,8\" TabIndex=\"" + i + "\" Text=\"{Binding [" + fields[i].Item1 + "], UpdateSourceTrigger=PropertyChanged}\"/>");
+			// OneWayToSource puts the unchecked state into the model at once, so a missing consent fails its validation.
+			sb.Append("<CheckBox TabIndex=\"4\" IsChecked=\"{Binding [Consent], Mode=OneWayToSource}\"><TextBlock TextWrapping=\"Wrap\" Text=\"" + E(tr._("I agree that these details are sent with the request.")) + "\"/></CheckBox>");
+			sb.Append("<StackPanel Orientation=\"Horizontal\" HorizontalAlignment=\"Right\" Margin=\"0,10,0,0\"><Button x:Name=\"BtnBack\" TabIndex=\"6\" MinWidth=\"80\" Margin=\"0,0,8,0\" Content=\"" + E(tr._("Back")) + "\"/>");
+			sb.Append("<Button x:Name=\"BtnOk\" TabIndex=\"5\" MinWidth=\"80\" IsDefault=\"True\" Content=\"" + E(tr._("Send request")) + "\"/></StackPanel></StackPanel></UserControl>");
+			xaml = sb.ToString();
+			validations = new[] { "${Model[Company]}", "${Model[Name]}", "${Model[Email]}", "${Model[Consent]}" };
+			constraints = new string[0];
+			return true;
 		}
 
+		/// <summary>Appends the payload as one line to the outbox file and accepts the request.</summary>
 		public static bool SendRequest(string updateId, string version, string payload, out string message)
 		{
-			message = tr._("The hosting service is not available.");
-			return false;
+			System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Outbox));
+			System.IO.File.AppendAllText(Outbox, payload + Environment.NewLine);
+			Logging.WriteInfo("Hosting request kept in {0}", Outbox);
+			message = string.Empty;
+			return true;
 		}
 	}
 }
