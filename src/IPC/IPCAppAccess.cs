@@ -1,6 +1,5 @@
 // Service of the "sme" process mode (IIPCAppAccess): version handshake, impersonalisation token request, keep-alive watchdog, exit.
 using System;
-using System.Reflection;
 using System.ServiceModel;
 using System.Threading;
 using System.Windows;
@@ -13,9 +12,6 @@ namespace TorroNix.IPC
   [ServiceBehavior(Namespace = "http://schemas.dms-vendor.example/TelneTec/", InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
   public class IPCAppAccess : MelnoTec.SME.IIPCAppAccess
   {
-    internal const uint MinSupportedAsClientAPIVersion = 1;
-    internal const uint MaxSupportedAsClientAPIVersion = 1;
-
     /// <summary>The process ends when no KeepAlive came for two keep-alive intervals.</summary>
     internal static readonly TimeSpan KeepAliveTimeout = TimeSpan.FromSeconds(2 * MelnoTec.DMS.Globals.KeepAliveInterval);
 
@@ -46,28 +42,11 @@ namespace TorroNix.IPC
       s_dispatcher?.BeginInvoke(new Action(() => Application.Current?.Shutdown()));
     }
 
+    /// <summary>The same version handshake as the notification service's.</summary>
     public InitializeResult Initialize(InitializeRequest req)
     {
-      try
-      {
-        InitializeResult res = new InitializeResult();
-        res.APIVersion = MaxSupportedAsClientAPIVersion;
-        res.ClientVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
-        if ((req.MaxAPIVersion > 0 && req.MaxAPIVersion < MinSupportedAsClientAPIVersion)
-          || (req.MaxAPIVersion == 0 && req.MinAPIVersion < MinSupportedAsClientAPIVersion)
-          || (req.MinAPIVersion > MaxSupportedAsClientAPIVersion))
-        {
-          res.Type = RequestResultType.InvalidAPIVersion;
-          return IPCHelper.OnReturn(res);
-        }
-        if (req.MaxAPIVersion > 0)
-          res.APIVersion = req.MaxAPIVersion == 0 ? MaxSupportedAsClientAPIVersion : Math.Min(req.MaxAPIVersion, MaxSupportedAsClientAPIVersion);
-        return IPCHelper.OnReturn(res);
-      }
-      catch (Exception ex)
-      {
-        return IPCHelper.OnReturn<InitializeResult>(ex);
-      }
+      using (var notificationService = new IPCNotificationInterface())
+        return notificationService.Initialize(req);
     }
 
     /// <summary>Asks the user (dialog over the requesting window) to log in and create an impersonalisation token.</summary>
