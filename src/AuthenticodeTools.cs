@@ -47,9 +47,9 @@ namespace TorroNix {
         return false;
 
       using (X509Certificate2 cert = new X509Certificate2(fileName)) {
-        // The subject is lowercased and ", " is removed so matching does not depend on spacing.
+        // The subject is lowercased and ", " becomes "," so matching does not depend on spacing.
         // For example, "CN=X, O=Y" becomes "cn=x,o=y".
-        string subject = cert.Subject.ToLowerInvariant().Replace(", ", string.Empty);
+        string subject = cert.Subject.ToLowerInvariant().Replace(", ", ",");
         // Zertifikat des Herstellers oder eines Partners
         return new string[] { "cn=melnotec gmbh,", "cn=example partner organisation" }
           .Any(item => subject.Contains(item));

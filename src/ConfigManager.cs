@@ -66,6 +66,9 @@ namespace TorroNix
             get => GlobalConfigType.Client;
         }
 
+        /// <summary>The configuration text last pushed by the server, kept in the ini file.</summary>
+        internal string LastReceivedConfiguration => _iniFile.Sections[SettingsCategory.ClientMain][SettingsName.Configuration].Value;
+
         #endregion
 
         #region Constructor
@@ -172,7 +175,7 @@ namespace TorroNix
         {
             // At startup the last received defaults are applied again, so the groups start from
             // those values and not only from the INI file.
-            var configurationString = Properties.Settings.Default.LastReceivedDefaultSettings;
+            var configurationString = LastReceivedConfiguration;
             if (!string.IsNullOrEmpty(configurationString))
             {
                 LoadConfigurationString(configurationString);

@@ -252,9 +252,9 @@ namespace TorroNix
 
                 if (policy.MaxLength > 0)
                 {
-                    result += "<li>" + tr._("Das Kennwort muss eine gewisse Mindestlänge haben.") + "<br/>";
+                    result += "<li>" + tr._("Das Kennwort darf eine gewisse Höchstlänge nicht überschreiten.") + "<br/>";
                     result += "&nbsp;&nbsp;" + policy.MaxLength.ToString() + "<br/>";
-                    result += "&nbsp;&nbsp;" + tr._("Kennwort-Mindestlänge") + "</li>";
+                    result += "&nbsp;&nbsp;" + tr._("Kennwort-Höchstlänge") + "</li>";
                     addedRule = true;
                 }
 

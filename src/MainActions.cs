@@ -97,7 +97,7 @@ namespace TorroNix
 
             if (!File.Exists(docfile))
             {
-                Message.Error(pwin, 72, null, null, tr._("Die Datei '{0}' wurde nicht gefunden!"));
+                Message.Error(pwin, 72, null, null, tr._("Die Datei '{0}' wurde nicht gefunden!", docfile));
                 return;
             }
 
@@ -113,7 +113,7 @@ namespace TorroNix
             }
             catch (Exception ex)
             {
-                Message.Error(pwin, 73, ex, null, tr._("Die Datei '{0}' konnte nicht geöffnet werden!"));
+                Message.Error(pwin, 73, ex, null, tr._("Die Datei '{0}' konnte nicht geöffnet werden!", docfile));
             }
         }
 
@@ -197,7 +197,7 @@ namespace TorroNix
                 MelnoTec.Common.Logging.WriteException(ex);
                 if(pwin != null)
                     Message.ErrorBox(pwin, 
-                        tr._("Die Seite '{0}' liess sich nicht öffnen. Grund: {1}", ex.Unwrap().Message));
+                        tr._("Die Seite '{0}' liess sich nicht öffnen. Grund: {1}", url, ex.Unwrap().Message));
             }
         }
 

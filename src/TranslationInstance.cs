@@ -237,8 +237,7 @@ namespace TorroNix
 
         /// <summary>
         /// Catalog for the default language: returns the source text unchanged, choosing the plural
-        /// form when n &gt; 1 (n = 1 gives text, n = 2 gives pluralText; 0 and negatives give
-        /// text).
+        /// form for every n other than 1 (n = 1 gives text; 0, 2 and negatives give pluralText).
         /// </summary>
         private sealed class NoOpCatalog : ICatalog
         {
@@ -264,7 +263,7 @@ namespace TorroNix
 
             public string GetPluralString(string text, string pluralText, long n)
             {
-                if (n > 1)
+                if (n != 1)
                     return pluralText;
 
                 return text;
@@ -272,7 +271,7 @@ namespace TorroNix
 
             public string GetPluralString(string text, string pluralText, long n, params object[] args)
             {
-                return string.Format(n <= 1 ? text : pluralText, args);
+                return string.Format(n == 1 ? text : pluralText, args);
             }
 
             public string GetString(string text)
@@ -400,7 +399,7 @@ namespace TorroNix
 
         public void Initialize()
         {
-            ReadLanguageSettingsFromSettingsFile(Properties.Settings.Default.LastReceivedDefaultSettings);
+            ReadLanguageSettingsFromSettingsFile(ConfigManager.Instance.LastReceivedConfiguration);
 
             UpdateLanguage();
         }

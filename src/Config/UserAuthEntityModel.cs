@@ -607,7 +607,7 @@ namespace TorroNix.Config
         {
             if (ExpiresSet)
             {
-                if(UserEntity.Expires > ExpiresDbNullValue)
+                if(UserEntity?.Expires > ExpiresDbNullValue)
                 {
                     Expires = UserEntity.Expires;
                 }

@@ -228,7 +228,7 @@ namespace TorroNix.Models
                             {
                                 // Repeats the notice and the password dialog until the change
                                 // succeeds or the user cancels. After the change, the outer loop
-                                // logs in again with the still unchanged Password property.
+                                // logs in again with the new password.
                                 while (true)
                                 {
                                     //  Hinweis anzeigen
@@ -257,6 +257,7 @@ namespace TorroNix.Models
                                     try
                                     {
                                         con.ChangePassword(UserName, modChgPassword.OldPassword, modChgPassword.NewPassword, null);
+                                        Password = modChgPassword.NewPassword;
                                         break;
                                     }
                                     catch (Exception exChgPass)
