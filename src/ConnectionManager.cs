@@ -674,7 +674,7 @@ namespace TorroNix
                 if (CloudConnectionIds.Any(a => a.Value == connectionId))
                 {
                     var key = CloudConnectionIds.First(a => a.Value == connectionId).Key;
-                    var tmp = ConnectionForUri(new Uri("http://" + key), out _); // potentialy changed clientId for this connectionId
+                    var tmp = ConnectionForUri(new Uri("cloud://" + key), out _); // potentialy changed clientId for this connectionId
                     if (tmp != null)
                         return tmp;
                 }

@@ -403,8 +403,8 @@ namespace TorroNix
             // isnew tells whether the connection manager already held this cloud account; an
             // existing one is reused.
             var cloud = ConnectionManager.GetCloudConnection(conn, out isnew);
-            // Plugin loading is held back while connecting and naming, and released only on
-            // success; on failure the flag stays set.
+            // Plugin loading is held back while connecting and naming, and released again on
+            // success and on failure.
             cloud.SuspendPluginLoad = true;
             if (!cloud.Connected)
                 cloud.Connect(pwin, username, password);
@@ -414,12 +414,11 @@ namespace TorroNix
                 if (server != null)
                 {
                     string login = server.UserName;
-                    string credential = password;
                     // For a reused account a warning is shown when the server user name differs
-                    // from the given password.
-                    if (!isnew && login != credential)
+                    // from the given user name.
+                    if (!isnew && login != username)
                     {
-                        Message.Warning(pwin, tr._("Das angegebene Passwort entspricht nicht denen der in TorroNix vorhandenen Daten von {0}."));
+                        Message.Warning(pwin, tr._("Das angegebene Passwort entspricht nicht denen der in TorroNix vorhandenen Daten von {0}.", login));
                     }
                 }
                 if (!string.IsNullOrEmpty(conn.ClientName))
@@ -437,6 +436,7 @@ namespace TorroNix
             }
             else
             {
+                cloud.SuspendPluginLoad = false;
                 return null;
             }
         }

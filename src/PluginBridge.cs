@@ -302,7 +302,7 @@ namespace TorroNix
                         if (model.DestItem is IActionItem)
                         {
                             result.ParentDirectoryId = model.DestItem.Id;
-                            result.ParentDirectoryLink = MainActions.ToMelveVoURL(model.DestItem.Parent, true);
+                            result.ParentDirectoryLink = MainActions.ToMelveVoURL(model.DestItem, true);
                         }
                         else
                         {

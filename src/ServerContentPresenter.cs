@@ -439,6 +439,7 @@ namespace TorroNix
                 this.model.CollectionChanged -= this.OnModelChanged;
                 this.model = new ObservableDictionary<string, object>();
                 this.model.CollectionChanged += this.OnModelChanged;
+                this.Content.DataContext = this.model;
                 this.requestSent = false;
             }
         }

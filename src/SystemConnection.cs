@@ -3284,7 +3284,7 @@ namespace TorroNix
 			{
 				if (m_connection is CloudConnection)
 				{
-					return new System.Uri("%CRP%" + ((CloudConnection)m_connection).ClientId);
+					return new System.Uri("cloud://" + ((CloudConnection)m_connection).ClientId);
 				}
 				else
 				{

@@ -24,7 +24,7 @@ namespace MelnoTec.Common.Expression
 			return s_placeholder.Replace(template, m => System.Convert.ToString(Evaluate(m.Groups[1].Value, vars), CultureInfo.CurrentCulture));
 		}
 
-		/// <summary>Evaluates each expression ("${...}" or a bare variable path); one that yields false (or an unknown variable) is an error.</summary>
+		/// <summary>Evaluates each expression ("${...}" or a bare variable path); one that yields false or nothing (a missing key, an empty value) is unmet; an unknown variable is an error.</summary>
 		public static void Process(string[] expressions, EvaluationVars vars)
 		{
 			foreach (string e in expressions ?? new string[0])
@@ -32,7 +32,8 @@ namespace MelnoTec.Common.Expression
 				if (string.IsNullOrWhiteSpace(e)) continue;
 				string t = e.Trim();
 				object r = t.Contains("${") ? Process(t, vars) : Evaluate(t, vars);
-				if (r is bool b ? !b : string.Equals(System.Convert.ToString(r, CultureInfo.InvariantCulture), "false", StringComparison.OrdinalIgnoreCase))
+				string s = System.Convert.ToString(r, CultureInfo.InvariantCulture);
+				if (r is bool b ? !b : s.Length == 0 || string.Equals(s, "false", StringComparison.OrdinalIgnoreCase))
 					throw new InvalidOperationException(tr._("The condition '{0}' is not met.", t));
 			}
 		}
@@ -48,7 +49,7 @@ namespace MelnoTec.Common.Expression
 				if (p.StartsWith("["))
 				{
 					string key = p.Substring(1, p.Length - 2).Trim('"', '\'');
-					cur = cur is System.Collections.IDictionary d ? d[key] : cur.GetType().GetProperty("Item")?.GetValue(cur, new object[] { key });
+					cur = cur is System.Collections.IDictionary d ? d[key] : cur is IDictionary<string, object> g ? (g.TryGetValue(key, out object v) ? v : null) : cur.GetType().GetProperty("Item")?.GetValue(cur, new object[] { key });
 				}
 				else
 					cur = cur.GetType().GetProperty(p, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase)?.GetValue(cur);

@@ -22,7 +22,7 @@ namespace MelnoTec.DMS.Connection
 		}
 
 		public object LanguageSettings { get; set; }
-		public string ClientName => null;
+		public string ClientName => (this as CloudConnection)?.ClientId;
 		public string ConnectionUri => Uri;
 		public bool LocalLogin { get; set; }
 		public string ServerVersion => "local store";
@@ -122,6 +122,7 @@ namespace MelnoTec.DMS.Connection
 				m_store = target;
 			}
 			Filename = filename;
+			Name = Path.GetFileNameWithoutExtension(filename);
 			Uri = new System.Uri(filename).AbsoluteUri;
 		}
 
