@@ -586,15 +586,15 @@ namespace TorroNix
                                     // The three child items are radio-like: each one's checked
                                     // predicate compares with a single PreviewWindowMode, so
                                     // exactly one is shown as checked.
-                                    preview.PreviewWindowMode = PreviewMode.Vertical;
-                                }, () => true, () => preview.PreviewWindowMode == PreviewMode.Vertical)
+                                    preview.PreviewWindowMode = PreviewMode.Horizontal;
+                                }, () => true, () => preview.PreviewWindowMode == PreviewMode.Horizontal)
                                 {
                                     IconName = "ArrowRight"
                                 },
                                 new DelegateMenuAction(tr._("Vorschau unten"), () =>
                                 {
-                                    preview.PreviewWindowMode = PreviewMode.Horizontal;
-                                }, () => true, () => preview.PreviewWindowMode == PreviewMode.Horizontal)
+                                    preview.PreviewWindowMode = PreviewMode.Vertical;
+                                }, () => true, () => preview.PreviewWindowMode == PreviewMode.Vertical)
                                 {
                                     IconName = "ArrowDown"
                                 },

@@ -410,13 +410,15 @@ namespace TorroNix.Dashboard
                                 Command = new DelegateCommand(() =>
                                 {
                                     var vals = new List<string>();
+                                    var heads = new List<string>();
                                     foreach (var v in gc.Columns.OrderBy(a => a.VisibleIndex).Where(a => a.Visible))
                                     {
+                                        heads.Add(v.Header?.ToString());
                                         vals.Add(gc.GetCellDisplayText(cmenu.Row.RowHandle.Value, v));
                                     }
-                                    // This entry joins the same cells with tabs. It copies no
-                                    // header row.
-                                    Clipboard.SetText(string.Join("\t", vals));
+                                    // This entry joins the same cells with tabs, below a line of
+                                    // the column headers.
+                                    Clipboard.SetText(string.Join("\t", heads) + Environment.NewLine + string.Join("\t", vals));
                                 }),
                                 IconName = "GridView/GridViewRowsLinesCopy_16x16.png|BaseCollection/BaseCollectionRowCopyWithHeadline_16x16",
                             });

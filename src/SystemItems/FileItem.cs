@@ -193,7 +193,7 @@ namespace TorroNix.SystemItems
 				}
 				Checkout ch = CheckoutManager.FindCheckout(this);
 				if (ch != null && ch.HasChanges)
-					return tr._("edited by other user");
+					return tr._("modified");
 				return Helper.GetFileStateString(current.FileInfo);
 			}
 		}
@@ -560,9 +560,8 @@ namespace TorroNix.SystemItems
 					builder.Append(obj);
 			}
 
-			// The ellipsis is appended only when the input exceeds 1024 elements. Inputs of 1022
-			// to 1024 elements are cut to 1021 without it.
-			if (inputAsStringInfo.LengthInTextElements > MAX_RESULT_LEN)
+			// The ellipsis is appended whenever the input was cut.
+			if (inputAsStringInfo.LengthInTextElements > MAX_RESULT_LEN - 3)
 				builder.Append("...");
 
 			return HttpUtility.HtmlEncode(builder.ToString());

@@ -391,9 +391,8 @@ namespace TorroNix.SystemItems
 		{
 			get
 			{
-				// CanEdit is false for versions, so this path reaches true only for a version that
-				// is the last version, which IsVersion already treats as the file.
-				if (!CanEdit)
+				// As for the file's CanEdit: the version itself is never editable.
+				if (!HasCredential(Credential.Write))
 				{
 					return false;
 				}

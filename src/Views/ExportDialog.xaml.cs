@@ -169,13 +169,11 @@ namespace TorroNix.Views
         {
             try
             {
-                // A missing target directory is only created here and no export starts; the user
-                // has to press Start a second time.
+                // A missing target directory is created first; the export then starts.
                 if (!Directory.Exists(TargetDirectory))
                 {
                     Directory.CreateDirectory(TargetDirectory);
                 }
-                else
                 {
                     ExportBase exporter = null;
 
@@ -470,10 +468,11 @@ namespace TorroNix.Views
 
         private void ExportFinished(bool success, ExportBase export)
         {
-            // Resets both flags before the commands re-query, so Start and Stop/Cancel are enabled
-            // again.
+            // Resets both flags and the input grid before the commands re-query, so Start and
+            // Stop/Cancel are enabled again.
             m_running = false;
             m_cancel = false;
+            inputGrid.IsEnabled = true;
 
             CancelCommand.RaiseCanExecuteChanged();
             StartCommand.RaiseCanExecuteChanged();

@@ -307,6 +307,7 @@ namespace TorroNix.Views{
 
 		private void btnReset_Click(object sender, RoutedEventArgs e) {
             Controls.Clear();
+			_error.Clear();
 			Init(_initialQuery, Parent());
 			OnPropertyChanged("HasNoErrors");
 		}

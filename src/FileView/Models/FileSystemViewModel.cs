@@ -1032,7 +1032,7 @@ namespace TorroNix.FileView.Models
             }
             if (sender is SystemConnection con)
             {
-                Message.Warning(Window, tr._("Sie haben mit '{0}' bereits {1} von Ihrem maximal zur Verfügung gestellten Speicher von {2} an {3} `{4}` belegt.", UtilityFunctions.FormatSize((ulong)e.CurrentSize), UtilityFunctions.FormatSize((ulong)e.DiskQuota), con.Name, con.ContentConnection.WarnTextDiskQuota));
+                Message.Warning(Window, tr._("Sie haben mit '{0}' bereits {1} von Ihrem maximal zur Verfügung gestellten Speicher von {2} belegt. {3}", con.Name, UtilityFunctions.FormatSize((ulong)e.CurrentSize), UtilityFunctions.FormatSize((ulong)e.DiskQuota), con.ContentConnection.WarnTextDiskQuota));
             }
         }
 

@@ -32,10 +32,9 @@ namespace TorroNix.Preview.Models
         public bool IsValid => Item is IActionItem;
 
         /// <summary>
-        /// Requires both the item's file name and the inner info's file name, so this is false
-        /// whenever no inner info was given.
+        /// True when the item has a file name; no inner info is needed.
         /// </summary>
-        public bool HasFileName => (Item as IActionItem)?.FileName != null && m_info?.FileName != null;
+        public bool HasFileName => (Item as IActionItem)?.FileName != null;
 
         public string FileName
         {
