@@ -391,7 +391,8 @@ namespace TorroNix.SystemItems
 		{
 			get
 			{
-				// As for the file's CanEdit: the version itself is never editable.
+				// The file must be editable (as VersionItem asks its file); the hit's own CanEdit is
+				// false for every version, so the write right is checked here and lock and state below.
 				if (!HasCredential(Credential.Write))
 				{
 					return false;
