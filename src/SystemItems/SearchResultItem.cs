@@ -391,9 +391,9 @@ namespace TorroNix.SystemItems
 		{
 			get
 			{
-				// CanEdit is false for versions, so this path reaches true only for a version that
-				// is the last version, which IsVersion already treats as the file.
-				if (!CanEdit)
+				// The file must be editable (as VersionItem asks its file); the hit's own CanEdit is
+				// false for every version, so the write right is checked here and lock and state below.
+				if (!HasCredential(Credential.Write))
 				{
 					return false;
 				}
