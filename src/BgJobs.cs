@@ -890,6 +890,7 @@ namespace TorroNix
                     {
                         checkSummaryInfos.Rename = true;
                         checkSummaryInfos.NewName = newName;
+                        newParentChildrenNames.Add(newName);
                     }
 
                     summaryInfosResult.Add(checkSummaryInfos);
@@ -3148,11 +3149,11 @@ namespace TorroNix
                 try
                 {
                     string target = tr._("jobs.link_fs_entry_link_name_prefix", item.Name);
-                    // The link name gets a number only if it already exists; newly made links are
-                    // not added to the list, so two links with the same name in one batch can
-                    // still clash.
+                    // The link name gets a number only if it already exists; each chosen name is
+                    // added to the list, so two links with the same name in one batch do not clash.
                     if (newParentChildrenNames.Contains(target))
                         target = GenNewName(target, false, newParentChildrenNames);
+                    newParentChildrenNames.Add(target);
                     newItems.Add(item.Connection.CreateLink(parent.Id, item.Id, target));
                 }
                 catch (Exception x)

@@ -121,11 +121,11 @@ namespace TorroNix
                             var cs = config.Sections[pair.Key];
                             config.Sections.Remove(pair.Key);
 
-                            if (cs.HasValue("localfile") && !string.IsNullOrEmpty(cs["localfile"].Value))
+                            if (cs.HasValue("path") && !string.IsNullOrEmpty(cs["path"].Value))
                             {
-                                if (File.Exists(cs["localfile"].Value))
+                                if (File.Exists(cs["path"].Value))
                                 {
-                                    missingFiles.Add(cs["localfile"].Value);
+                                    missingFiles.Add(cs["path"].Value);
                                 }
                             }
                         }

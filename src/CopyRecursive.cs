@@ -273,11 +273,7 @@ namespace TorroNix
                         return null;
                     }
 
-                    // Clears the parent's cache entry, but the loop tests src's own id; if that
-                    // entry is not refreshed elsewhere the check sees the same cached rights
-                    // again.
-                    if ( src.Parent != null )
-                        CredentialCache.Remove( src.Parent.Id );
+                    CredentialCache.Remove( src.Id );
                 }
 
                 BaseItem entry;
@@ -369,7 +365,7 @@ namespace TorroNix
                 // Fields are cleared so the copy is created with default fields for the target
                 // instead of the source's.
                 folder.Fields = null;
-                return CopyFolderIntern( parent, src, folder );
+                return CopyFolderIntern( parent, src, folder, opt );
             }
             catch ( DMSException err )
             {
@@ -391,8 +387,6 @@ namespace TorroNix
                 var errMsg = string.Empty;
                 try
                 {
-                    // opt is always Default when called from CopyFolder, since that method does
-                    // not pass its own options through.
                     newId = parent.Connection.CreateFolder( parent.Id, fi, opt);
                     Helper.CopyUIState( parent, newId );
                     break;
@@ -441,7 +435,7 @@ namespace TorroNix
             try
             {
                 // Requires CredDeleteVersionChild on the source file; the loop repeats after the
-                // user answers Cancel and the parent's cached credentials are dropped.
+                // user answers Cancel and its cached credentials are dropped.
                 while ( GetCred( src ).Contains( Credential.CredDeleteVersionChild ) == false )
                 {
                     if ( this.DefaultCredAction == ConflictAction.Skip )
@@ -480,7 +474,28 @@ namespace TorroNix
                         return;
                     }
 
-                    CredentialCache.Remove( src.ParentId );
+                    CredentialCache.Remove( src.Id );
+                }
+
+                BaseItem dstItem = null;
+                // A non-zero version copies that stored version; if it no longer exists the copy
+                // fails with an invalid-parameter error.
+                if ( srcVersion != CKVersion.Zero )
+                {
+                    var vers = src.Connection.GetVersions( src );
+                    var vv = vers.FirstOrDefault( delegate ( VersionItem a ) { return ( a.Version == srcVersion ); } );
+                    if ( vv != null )
+                    {
+                        dstItem = vv;
+                    }
+                    else
+                    {
+                        throw new DMSException( RequestResultType.InvalidParameter, -1, Locale.Errors.VersionNotAvail );
+                    }
+                }
+                else
+                {
+                    dstItem = src;
                 }
 
                 BaseItem entry;
@@ -562,7 +577,7 @@ namespace TorroNix
 
                     if ( ua == ConflictAction.Update )
                     {
-                        UpdateFile( src, srcVersion, entry, newName, opt );
+                        UpdateFile( dstItem, srcVersion, entry, newName, opt );
                         return;
                     }
 
@@ -579,27 +594,6 @@ namespace TorroNix
                     }
 
                     name = newName;
-                }
-
-                BaseItem dstItem = null;
-                // A non-zero version copies that stored version; if it no longer exists the copy
-                // fails with an invalid-parameter error.
-                if ( srcVersion != CKVersion.Zero )
-                {
-                    var vers = src.Connection.GetVersions( src );
-                    var vv = vers.FirstOrDefault( delegate ( VersionItem a ) { return ( a.Version == srcVersion ); } );
-                    if ( vv != null )
-                    {
-                        dstItem = vv;
-                    }
-                    else
-                    {
-                        throw new DMSException( RequestResultType.InvalidParameter, -1, Locale.Errors.VersionNotAvail );
-                    }
-                }
-                else
-                {
-                    dstItem = src;
                 }
 
                 CopyFileIntern( parent, dstItem, srcVersion, name, opt );
@@ -663,9 +657,7 @@ namespace TorroNix
                         return;
                     }
 
-                    // Unlike CopyFile, this drops src's own cache entry while the loop tests
-                    // fsi.FileId.
-                    CredentialCache.Remove( src.Id );
+                    CredentialCache.Remove( fsi.FileId );
                 }
 
                 BaseItem entry;

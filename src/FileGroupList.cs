@@ -209,7 +209,7 @@ namespace TorroNix
 					// A random suffix is retried until the name is free, up to 1000 attempts. A
 					// new Random per try can repeat values when created in quick succession, which
 					// the retry limit bounds.
-					newDir = dstDir + @"__" + string.Format(@"#{0:d5i}#", new Random().Next(0, 65535));
+					newDir = dstDir + @"__" + string.Format(@"#{0:d5}#", new Random().Next(0, 65535));
 					if (++maxTries > 1000)
 					{
 						Message.ErrorBox(pwin, tr._("Das zu kopierende Verzeichnis existiert bereits als Auswahl des Users, versuchte aber, es für die Ablage der Gruppen-Dateien im Dateisystem umzubenennen - Namenskonflikt beim Umbenennen."));
@@ -231,7 +231,7 @@ namespace TorroNix
 				var newFile = string.Empty;
 				do
 				{
-					newFile = Path.Combine(Path.GetDirectoryName(dstDir) ?? string.Empty, Path.GetFileNameWithoutExtension(dstDir) + @"__" + string.Format(@"#{0:d5i}#", new Random().Next(0, 65535)) + Path.GetExtension(dstDir));
+					newFile = Path.Combine(Path.GetDirectoryName(dstDir) ?? string.Empty, Path.GetFileNameWithoutExtension(dstDir) + @"__" + string.Format(@"#{0:d5}#", new Random().Next(0, 65535)) + Path.GetExtension(dstDir));
 					if (++maxTries > 1000)
 					{
 						Message.ErrorBox(pwin, tr._("Die zu kopierenden Datei-Gruppen-Dateien existieren bereits als Auswahl des Users, versuchte aber, sie für die Ablage der Gruppen-Dateien im Dateisystem umzubenennen - Namenskonflikt beim Umbenennen."));
@@ -280,7 +280,7 @@ namespace TorroNix
 				//Mit Benutzer klären 
 				if (i > 0)
 				{
-					if (Message.Question(pwin, tr.P_("Datei \"{0}\" ist im Zielverzeichnis bereits vorhanden und wird übergeschrieben.\nSoll der Vorgang fortgesetzt werden?", "Es sind {0} Dateien im Zielverzeichnis bereits vorhanden und werden übergeschrieben.\nSoll der Vorgang fortgesetzt werden?", i, includedFile)) != MessageBoxResult.Yes)
+					if (Message.Question(pwin, tr.P_("Datei \"{0}\" ist im Zielverzeichnis bereits vorhanden und wird übergeschrieben.\nSoll der Vorgang fortgesetzt werden?", "Es sind {1} Dateien im Zielverzeichnis bereits vorhanden und werden übergeschrieben.\nSoll der Vorgang fortgesetzt werden?", i, includedFile, i)) != MessageBoxResult.Yes)
 					{
 						return false;
 					}

@@ -2272,7 +2272,7 @@ namespace TorroNix
             if (!string.IsNullOrEmpty(lockedBy))
             {
                 if (Message.Question(view.Window,
-                    tr.P_("Do you really want to unlock the file locked by '{0}'?", "Do you really want to unlock all {1} files locked by '{0}'?", items.Count, lockedBy)) != MessageBoxResult.Yes)
+                    tr.P_("Do you really want to unlock the file locked by '{0}'?", "Do you really want to unlock all {1} files locked by '{0}'?", items.Count, lockedBy, items.Count)) != MessageBoxResult.Yes)
                     return;
             }
             else

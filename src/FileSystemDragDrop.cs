@@ -430,7 +430,7 @@ namespace TorroNix
 
                 // Dropping one file or version onto another file with the same extension, with
                 // neither Ctrl nor Alt held, replaces that file's content instead of adding a
-                // copy. Dropping an item onto itself (same Id) falls through to copy or move.
+                // copy. Dropping an item onto its own file (same FileId) falls through to copy or move.
                 if (m_dndNodes.Length == 1)
                 {
                     if (m_dndNodes[0] is SystemItems.FileItem || m_dndNodes[0] is SystemItems.VersionItem)
@@ -439,15 +439,16 @@ namespace TorroNix
                         {
                             SystemItems.FileItem fileItem = SystemItems.FileLinkItem.AsFileItem(dropNode);
                             SystemItems.IActionItem fileOrVersionItem = m_dndNodes[0] as SystemItems.IActionItem;
-                            if (fileItem != null && Path.GetExtension(fileOrVersionItem.FileName).Equals(Path.GetExtension(fileItem.Name), StringComparison.CurrentCultureIgnoreCase) && fileItem.Id != m_dndNodes[0].Id)
+                            if (fileItem != null && Path.GetExtension(fileOrVersionItem.FileName).Equals(Path.GetExtension(fileItem.Name), StringComparison.CurrentCultureIgnoreCase) && fileItem.Id != fileOrVersionItem.FileId)
                             {
                                 if (fileItem.CanEdit)
                                 {
                                     string warningId = "quickUpdateFile";
                                     // The confirmation appears only when the target is not on its
-                                    // latest version and the user has not suppressed it. Custom_0
-                                    // (the "Neu" button) continues into the update below; any
-                                    // other result aborts.
+                                    // latest version and the user has not suppressed it. Custom_1
+                                    // (the "Update" button) continues into the update below;
+                                    // Custom_0 ("Neu") copies the item as a new file; any other
+                                    // result aborts.
                                     if (!fileItem.OnLastVersion && !Helper.IsWarningIgnored(warningId))
                                     {
                                         MelnoTec.Common.WPF.Models.SimpleTaskDialogModel dialogModel = new MelnoTec.Common.WPF.Models.SimpleTaskDialogModel(tr._("Benutzerinteraktion notwendig"))
@@ -468,12 +469,14 @@ namespace TorroNix
                                         };
                                         dndView.Window.HostDialog(taskDlg);
                                         // The "do not show again" choice is stored only when the
-                                        // user picks Custom_0, the same result that lets the
+                                        // user picks Custom_1, the same result that lets the
                                         // update go ahead.
-                                        if (dialogModel.Result == MelnoTec.Common.WPF.Models.SimpleTaskResult.Custom_0 && dialogModel.CheckBoxChecked)
+                                        if (dialogModel.Result == MelnoTec.Common.WPF.Models.SimpleTaskResult.Custom_1 && dialogModel.CheckBoxChecked)
                                             Helper.AddWarningToIgnore(warningId);
 
-                                        if (dialogModel.Result != MelnoTec.Common.WPF.Models.SimpleTaskResult.Custom_0)
+                                        if (dialogModel.Result == MelnoTec.Common.WPF.Models.SimpleTaskResult.Custom_0)
+                                            goto copyAsNew;
+                                        if (dialogModel.Result != MelnoTec.Common.WPF.Models.SimpleTaskResult.Custom_1)
                                         {
                                             return false;
                                         }
@@ -517,6 +520,7 @@ namespace TorroNix
 
                 #region copy & move
 
+                copyAsNew:
                 // parentNode was already checked at entry, so this test never triggers. It remains
                 // as a guard for code placed above it.
                 if (parentNode == null)
@@ -647,9 +651,11 @@ namespace TorroNix
                                     DataContext = dialogModel
                                 };
                                 dndView.Window.HostDialog(taskDlg);
-                                if (dialogModel.Result == MelnoTec.Common.WPF.Models.SimpleTaskResult.Custom_0 && dialogModel.CheckBoxChecked)
+                                if (dialogModel.Result == MelnoTec.Common.WPF.Models.SimpleTaskResult.Custom_1 && dialogModel.CheckBoxChecked)
                                     Helper.AddWarningToIgnore(warningId);
-                                if (dialogModel.Result != MelnoTec.Common.WPF.Models.SimpleTaskResult.Custom_0)
+                                if (dialogModel.Result == MelnoTec.Common.WPF.Models.SimpleTaskResult.Custom_0)
+                                    goto uploadAsNew;
+                                if (dialogModel.Result != MelnoTec.Common.WPF.Models.SimpleTaskResult.Custom_1)
                                 {
                                     return false;
                                 }
@@ -668,6 +674,7 @@ namespace TorroNix
                     }
                 }
 
+                uploadAsNew:
                 BgJobs.UploadFile[] uploadFiles = new BgJobs.UploadFile[files.Length];
                 for (int i = 0; i < files.Length; i++)
                 {

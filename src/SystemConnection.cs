@@ -1003,8 +1003,8 @@ namespace TorroNix
 		}
 
 		/// <summary>
-		/// Maps item classes by full name onto a flag set. An empty name adds nothing. Any other
-		/// unknown class makes the whole result 0, even when earlier types matched.
+		/// Maps item classes by full name onto a flag set. An empty name or any other class that
+		/// is no entry type adds nothing.
 		/// </summary>
 		private FileSystemEntryType EntryTypes(IEnumerable<System.Type> types)
 		{
@@ -1031,10 +1031,8 @@ namespace TorroNix
 					case "TorroNix.SystemItems.FolderLinkItem":
 						o |= FileSystemEntryType.FolderLink;
 						break;
-					case "":
-						break;
 					default:
-						return 0;
+						break;
 				}
 			}
 
