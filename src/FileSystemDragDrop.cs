@@ -430,7 +430,8 @@ namespace TorroNix
 
                 // Dropping one file or version onto another file with the same extension, with
                 // neither Ctrl nor Alt held, replaces that file's content instead of adding a
-                // copy. Dropping an item onto its own file (same FileId) falls through to copy or move.
+                // copy. An item dropped onto its own file (same FileId) falls through to copy or
+                // move.
                 if (m_dndNodes.Length == 1)
                 {
                     if (m_dndNodes[0] is SystemItems.FileItem || m_dndNodes[0] is SystemItems.VersionItem)
