@@ -41,9 +41,7 @@ namespace TorroNix.Config
 				this.m_SelectedCredObject = value;
                 if (raise)
                 {
-                    // The notification names IsVisible, not SelectedCredObject, so bindings to
-                    // SelectedCredObject itself get no update.
-                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("IsVisible"));
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("SelectedCredObject"));
                 }
 			}
 		}

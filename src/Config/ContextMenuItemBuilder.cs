@@ -52,12 +52,12 @@ namespace TorroNix.Config
             }
             else
             {
-                // Plain buttons take no visibility from the wrapper and stay at the default.
                 var returnButton = new BarButtonItem()
                 {
                     Content = barItem.Name,
                     DataContext = barItem,
                     ToolTip = barItem.ToolTip,
+                    IsVisible = barItem.IsVisible,
                 };
                 if (barItem.IconName != null || barItem.Image != null)
                 {

@@ -72,6 +72,7 @@ namespace TorroNix.Config
                 if (String.Compare(actionsString, m_LastCommitedState) != 0)
                 {
                     OnCommitUpdate(actionsString);
+                    m_LastCommitedState = actionsString;
                 }
             }
         }

@@ -55,7 +55,7 @@ namespace TorroNix.Config
 
 		private ServerGeneralConfigGroup m_ConfigGroup;
 
-		private string[] sizeUnitNames = new string[5] { "Bytes", "Kilobytes", "Megabytes", "Gigabytes", "Terrabytes" };
+		private string[] sizeUnitNames = new string[5] { tr._("Byte"), tr._("KB"), tr._("MB"), tr._("GB"), tr._("TB") };
 
 		private const long ByteOverflow = 1024L;
 
@@ -608,13 +608,14 @@ namespace TorroNix.Config
 			switch (name)
 			{
 			case "ApplicationMemorySizeInBytes":
-				// Only this name is treated as a byte count and converted to a readable unit; the
-				// other two names get the raw text.
+				// All three names are byte counts and are converted to a readable unit.
 				isSize = true;
 				return tr._("Used memory");
 			case "RepositorySizeInBytes":
+				isSize = true;
 				return tr._("Used storage space");
 			case "AllowedRepositorySizeInBytes":
+				isSize = true;
 				return tr._("Account quota");
 			default:
 				return null;
@@ -635,17 +636,17 @@ namespace TorroNix.Config
                 ConvertSizes(ref currentSize, ref allowedSize, out var unit);
 				if (string.IsNullOrEmpty(currentValue))
 				{
-                    text = $"{allowedSize:0.00}{unit}";
+                    text = $"{allowedSize:N2} {unit}";
 				}
 				else if (string.IsNullOrEmpty(allowedValue))
 				{
-                    text = $"{currentSize:0.00}{unit}";
+                    text = $"{currentSize:N2} {unit}";
 				}
 				else
 				{
 					// Both values end up in one string with the same unit, formatted to two
 					// decimals.
-					text = $"{currentSize:0.00}{allowedSize:0.00}{unit}";
+					text = $"{currentSize:N2} {unit} / {allowedSize:N2} {unit}";
 				}
 			}
 			else if (string.IsNullOrEmpty(currentValue))
@@ -669,7 +670,7 @@ namespace TorroNix.Config
 			var i = 0;
 			// Both values are divided together so they share one unit, chosen by the larger of the
 			// two. Example: 512 bytes used of 2,097,152 allowed becomes 0.00049 and 2.00 with unit
-			// "Megabytes".
+			// "MB".
 			for (; i < sizeUnitNames.Length && Math.Max(currentSize, allowedSize) >= 1024.0; i++)
 			{
 				currentSize /= 1024.0;

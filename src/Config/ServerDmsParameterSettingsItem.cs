@@ -373,7 +373,7 @@ namespace TorroNix.Config
         {
             m_lastNumVersionFields = NumVersionFields;
             m_lastDefaultVersionIncrease = SelectedVersionIncrement.ToString();
-            m_lastTimespans = ArchiveTimespans.ToArray();
+            m_lastTimespans = ArchiveTimespans.Select(at => new ArchiveTimespan() { Name = at.Name, Years = at.Years, Months = at.Months, Days = at.Days }).ToArray();
         }
     }
 }

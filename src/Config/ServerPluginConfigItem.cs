@@ -229,13 +229,13 @@ namespace TorroNix.Config
 
         /// <summary>
         /// Overload for the model's PropertyChanged: the editor becomes editable exactly when this
-        /// node holds the lock after the lock id changes.
+        /// node holds the lock after the model's CurrentLock changes.
         /// </summary>
         private void Item_LocksChanged(object sender, PropertyChangedEventArgs e)
         {
             if (m_itemControl != null)
             {
-                if (e.PropertyName.Equals(nameof(ConfigTreeItemBase.LockId)))
+                if (e.PropertyName.Equals(nameof(ConfigModel.CurrentLock)))
                     m_itemControl.IsEditable = HasLock;
             }
         }

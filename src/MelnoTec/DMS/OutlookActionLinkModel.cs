@@ -7,8 +7,7 @@ using Newtonsoft.Json.Linq;
 namespace MelnoTec.DMS
 {
     /// <summary>
-    /// Outlook filing action. Only [JsonProperty] members persist; AssignCategory, Category and the
-    /// MoveToFolder settings are never serialized and reset after a reload.
+    /// Outlook filing action. Only [JsonProperty] members persist.
     /// </summary>
     [JsonObject(MemberSerialization.OptIn)]
     internal class OutlookActionLinkModel
@@ -32,8 +31,10 @@ namespace MelnoTec.DMS
         [JsonProperty]
         public string ActionLink { get; set; }
 
+        [JsonProperty]
         public bool AssignCategory { get; set; }
 
+        [JsonProperty]
         public string Category { get; set; }
 
         [JsonProperty]
@@ -45,12 +46,16 @@ namespace MelnoTec.DMS
         [JsonProperty]
         public bool MultiFile { get; set; }
 
+        [JsonProperty]
         public bool MoveToFolder { get; set; }
 
+        [JsonProperty]
         public string MoveToFolderName { get; set; }
 
+        [JsonProperty]
         public string MoveToFolderStoreId { get; set; }
 
+        [JsonProperty]
         public string MoveToFolderEntryId { get; set; }
 
         [JsonProperty]
