@@ -902,7 +902,7 @@ namespace TorroNix.PropertiesManagement.Models
 
 						IEnumerable<VersionPropertiesObjectModel> otherVersions = versions.Where(a => !newVersions.Contains(a));
 						List<VersionInfo> otherVersionInfos = otherVersions != null && otherVersions.Any()
-							? m_Connection.GetVersions(otherVersions.Select(a => a.Id.Replace('?', '@')).ToArray(), true).ToList()
+							? m_Connection.GetVersions(otherVersions.Select(a => a.Id).ToArray(), true).ToList()
 							: new List<VersionInfo>();
 						versionInfos.AddRange(otherVersionInfos);
 

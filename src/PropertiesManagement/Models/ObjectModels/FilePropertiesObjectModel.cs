@@ -290,9 +290,9 @@ namespace TorroNix.PropertiesManagement.Models.ObjectModels
 
             if (!string.IsNullOrWhiteSpace(FileInfo.MaxVersion))
             {
-                // The linked version is addressed as "fileId:maxVersion", for example "42:3". An
-                // existing model is reused even if MaxVersion has changed since it was created.
-                LinkedVersionModel ??= new VersionPropertiesObjectModel($"{FileInfo.Id}:{FileInfo.MaxVersion}", Connection);
+                // The linked version is addressed as file id, IdSeparator and maxVersion, for example
+                // "42 3". An existing model is reused even if MaxVersion has changed since it was created.
+                LinkedVersionModel ??= new VersionPropertiesObjectModel(FileInfo.Id + VersionGroupItem.IdSeparator + FileInfo.MaxVersion, Connection);
                 LinkedVersionModel.UpdateVersionInfo(false);
                 return;
             }

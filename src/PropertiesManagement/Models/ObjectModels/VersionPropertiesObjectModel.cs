@@ -113,9 +113,9 @@ internal class VersionPropertiesObjectModel : PropertiesObjectModelBase, IFileSy
 			{
 				return string.Empty;
 			}
-			// Id is expected to hold a '?' whenever it is not blank; without one IndexOf returns
-			// -1 and Substring throws.
-			return this.Id.Substring(0, this.Id.IndexOf('?'));
+			// Id is the file id, IdSeparator and the version (see VersionItem); the file id is the
+			// part before the separator.
+			return this.Id.Substring(0, this.Id.IndexOf(VersionGroupItem.IdSeparator, StringComparison.Ordinal));
 		}
 	}
 

@@ -543,11 +543,12 @@ namespace TorroNix.PropertiesManagement.Models.TabModels
                     selectedIndex = SelectedFields.Select(sf => this.Fields.IndexOf(sf)).Max();
                 }
                 SelectedFields.Clear();
+                bool append = selectedIndex == -1 || selectedIndex >= (Fields.Count - 1);
                 IEnumerable<MetadataField> fields = model.SelectedItems.Select(id => Connection.GetField(id));
                 foreach (var field in fields)
                 {
                     var metaField = new MetaFieldModel(this, field, 0, null, true);
-                    if (selectedIndex == -1 || selectedIndex >= (Fields.Count - 1))
+                    if (append)
                     {
                         Fields.Add(metaField);
                     }

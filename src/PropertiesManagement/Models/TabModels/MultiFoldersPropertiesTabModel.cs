@@ -325,10 +325,8 @@ namespace TorroNix.PropertiesManagement.Models.TabModels
             {
                 this.Path = TorroNix.Helper.AllOrDefault(this.m_Folders, MelnoTec.Common.tr._("gemischt"), (a) => a.FolderInfo.Path);
                 string numFolders = string.Empty, numFiles = string.Empty;
-                // The sum of NumFiles goes into foldercount and NumFolders into filecount, so the
-                // two labels show each other's totals.
-                var foldercount = this.m_Folders.Sum(a => a.FolderInfo.NumFiles);
-                var filecount = this.m_Folders.Sum(a => a.FolderInfo.NumFolders);
+                var foldercount = this.m_Folders.Sum(a => a.FolderInfo.NumFolders);
+                var filecount = this.m_Folders.Sum(a => a.FolderInfo.NumFiles);
                 if (foldercount == 0)
                 {
                     numFolders = MelnoTec.Common.tr._("kein Ordner");
@@ -345,7 +343,7 @@ namespace TorroNix.PropertiesManagement.Models.TabModels
                 {
                     numFiles = MelnoTec.Common.tr.P_("{0} Datei", "{0} Dateien", filecount, filecount);
                 }
-                this.FolderContent = string.Format("{0} in {1}", numFolders, numFiles);
+                this.FolderContent = string.Format("{0}, {1}", numFolders, numFiles);
                 this.Created = PropertiesTabModelBase.CommonDate(this.m_Folders, a => a.FolderInfo.Created);
                 this.CreatedOnBehalfOf = string.Empty;
                 if (TorroNix.Helper.AllEqual(this.m_Folders, a => a.FolderInfo.CreatedBy))

@@ -399,11 +399,12 @@ namespace MelnoTec.DMS.Connection
 			if (stream is PipeStream) stream.Close();
 		}
 
+		/// <summary>A file id gives all its versions; a version id "fileId version" (the client's form) gives that one version.</summary>
 		public VersionInfo[] GetVersions(string[] fileIds, bool withMetadata)
 		{
 			CheckSession();
-			return Read(d => fileIds.Select(i => Node(d, i, false)).Where(n => n?.File != null)
-				.SelectMany(n => n.Versions.Select(v => { v.Id = n.Id; if (!withMetadata) v.FieldData = null; return v; })).ToArray());
+			return Read(d => fileIds.Select(i => i.Split(new[] { ' ' }, 2)).Select(p => (n: Node(d, p[0], false), ver: p.Length > 1 ? p[1] : null)).Where(a => a.n?.File != null)
+				.SelectMany(a => a.n.Versions.Where(v => a.ver == null || v.Version == a.ver).Select(v => { v.Id = a.n.Id; if (!withMetadata) v.FieldData = null; return v; })).ToArray());
 		}
 
 		public Task<VersionInfo[]> GetVersionsAsync(string[] fileIds, bool withMetadata) => Task.Run(() => GetVersions(fileIds, withMetadata));
