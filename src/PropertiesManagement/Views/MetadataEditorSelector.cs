@@ -37,16 +37,22 @@ namespace TorroNix.PropertiesManagement.Views
             switch (metadata.Type)
             {
                 case "annotation":
+                // Memo fields get a plain wrapper without MaxLength, so they share this multi-line
+                // template rather than the text one that binds it.
+                case "MEMO":
                     return s_resourceDictionary["AnnotationMetadataTemplate"] as DataTemplate;
                 case "selection":
                 case "boolean":
                     return s_resourceDictionary["ListMetadataTemplate"] as DataTemplate;
+                case "multiselection":
+                    return s_resourceDictionary["MultiSelectionMetadataTemplate"] as DataTemplate;
                 case "date":
                 case "datetime":
                     return s_resourceDictionary["DateMetadataTemplate"] as DataTemplate;
                 case "line":
                     return s_resourceDictionary["StringMetadataTemplate"] as DataTemplate;
                 case "number":
+                case "INT":
                     // The key spelling "NumberMetaDataTemplate" must match the key in the template
                     // dictionary exactly.
                     return s_resourceDictionary["NumberMetaDataTemplate"] as DataTemplate;

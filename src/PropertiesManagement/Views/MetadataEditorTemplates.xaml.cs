@@ -1,7 +1,9 @@
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using TorroNix.PropertiesManagement.Models.Editors;
 using DevExpress.Xpf.Core;
+using DevExpress.Xpf.Editors;
 
 namespace TorroNix.PropertiesManagement.Views
 {
@@ -16,6 +18,44 @@ namespace TorroNix.PropertiesManagement.Views
         public MetadataEditorTemplates()
         {
             this.InitializeComponent();
+        }
+
+        /// <summary>
+        /// Shows a multi-selection field's selected items in its list; selected custom values are
+        /// added to the available items first, as the field's popup does. Picks are then written
+        /// back through <see cref="MultiSelectionChanged"/>.
+        /// </summary>
+        private void MultiSelectionLoaded(object sender, RoutedEventArgs e)
+        {
+            ListBox list = (ListBox)sender;
+            list.SelectionChanged -= this.MultiSelectionChanged;
+            if (list.DataContext is MultiSelectionMetadataWrapper metadata && metadata.AvailableItems != null)
+            {
+                list.SelectedItems.Clear();
+                foreach (string item in metadata.SelectedItems?.Select(a => a.ToString()).ToArray() ?? new string[0])
+                {
+                    if (!metadata.AvailableItems.Contains(item))
+                    {
+                        metadata.AvailableItems.Add(item);
+                    }
+                    list.SelectedItems.Add(item);
+                }
+            }
+            list.SelectionChanged += this.MultiSelectionChanged;
+        }
+
+        /// <summary>
+        /// Writes the list's selection to the field as a new list, as the field's editor value is
+        /// written, and lets the field note the edit.
+        /// </summary>
+        private void MultiSelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            ListBox list = (ListBox)sender;
+            if (list.DataContext is MultiSelectionMetadataWrapper metadata)
+            {
+                metadata.SelectedItems = list.SelectedItems.Cast<object>().ToList();
+                metadata.ValueChanged(new EditValueChangedEventArgs(e.RoutedEvent, list, null, metadata.SelectedItems));
+            }
         }
     }
 }
