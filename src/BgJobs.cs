@@ -1505,7 +1505,7 @@ namespace TorroNix
 
                         var versionIds = infos
                             .Where(a => !new CKVersion(a.MaxVersion).IsZero)
-                            .Select(a => a.Id + "*" + a.MaxVersion)
+                            .Select(a => a.Id + VersionGroupItem.IdSeparator + a.MaxVersion)
                             .ToArray();
 
                         if (versionIds.Length != 0)

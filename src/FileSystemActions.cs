@@ -778,8 +778,8 @@ namespace TorroNix
                 folder = items[0].Connection.GetFolder(parentId);
                 fileInfos = items[0].Connection.GetFiles(fileIds.ToArray());
                 // Files whose MaxVersion is zero have no version to fetch. Ids take the form
-                // "id:version".
-                string[] versionIds = fileInfos.Where(a => { return !new CKVersion(a.MaxVersion).IsZero; }).Select(a => { return a.Id + ":" + a.MaxVersion; }).ToArray();
+                // "id version" (VersionGroupItem.IdSeparator).
+                string[] versionIds = fileInfos.Where(a => { return !new CKVersion(a.MaxVersion).IsZero; }).Select(a => { return a.Id + VersionGroupItem.IdSeparator + a.MaxVersion; }).ToArray();
                 if (versionIds.Length > 0)
                 {
                     IEnumerable<VersionInfo> versionInfos = items[0].Connection.GetVersions(versionIds, true);
@@ -1371,7 +1371,7 @@ namespace TorroNix
                 fileInfos = connection.GetFiles(fileIds.ToArray()).ToArray();
                 // Version data is loaded only for files on their last version, and only when
                 // ManageTimes could use it.
-                string[] versionIds = fileInfos.Where(a => { return a.OnLastVersion; }).Select(a => { return a.Id + ":" + a.MaxVersion; }).ToArray();
+                string[] versionIds = fileInfos.Where(a => { return a.OnLastVersion; }).Select(a => { return a.Id + VersionGroupItem.IdSeparator + a.MaxVersion; }).ToArray();
                 if (Helper.HasPermission(connection.Configuration, DMSProperties.PermissionManageTimes) && versionIds.Length > 0)
                     versions = connection.GetVersions(versionIds, false).ToDictionary(a => { return a.Id; });
                 groupLock = connection.AcquireLock(fileIds.ToArray().ToArray(), true, false);

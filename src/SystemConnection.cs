@@ -3383,7 +3383,7 @@ namespace TorroNix
 				VersionInfo[] versions = null;
 				FileDataInfo[] files = Connection.ContentConnection.GetFiles(ids.ToArray(), GetFilesFlag.None);
 				string[] versionIds = files.Where(f => f.OnLastVersion)
-					.Select(f => f.Id + "" + f.MaxVersion).ToArray();
+					.Select(f => f.Id + VersionGroupItem.IdSeparator + f.MaxVersion).ToArray();
 				if (versionIds.Length != 0)
 				{
 					versions = Connection.ContentConnection.GetVersions(versionIds, true);

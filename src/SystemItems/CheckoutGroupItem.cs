@@ -90,7 +90,7 @@ class CheckoutGroupItem : BaseItem, IActionItem
             }
 
             // Pinned members are requested as "id#version" with three version fields.
-            var ids = this.group.Items.Where(a => !a.Version.IsZero).Select(a => a.Id + "#" + a.Version.ToString(3)).ToArray();
+            var ids = this.group.Items.Where(a => !a.Version.IsZero).Select(a => a.Id + VersionGroupItem.IdSeparator + a.Version.ToString(3)).ToArray();
             VersionInfo[] vis = null;
             if (ids.Length > 0)
             {

@@ -85,7 +85,7 @@ namespace TorroNix.Views
                 // Indexes must line up with infos, which is already sorted by name. The lookup
                 // keys come from the sorted array, and the code relies on GetVersions returning
                 // one entry per key in the same order.
-                versionDates = connection.GetVersions(infos.Select(a => a.Id + "/" + a.MaxVersion).ToArray(), false)
+                versionDates = connection.GetVersions(infos.Select(a => a.Id + SystemItems.VersionGroupItem.IdSeparator + a.MaxVersion).ToArray(), false)
                     .Select(a => a.Created).ToArray();
             }
             else

@@ -229,9 +229,9 @@ namespace TorroNix.FileView.Models
 
             MelnoTec.DMS.Connection.Types.FileDataInfo[] fileInfos = connection.GetFiles(ids);
             MelnoTec.DMS.Connection.Types.VersionInfo[] versionInfos = null;
-            // Version keys have the form "Id,MaxVersion", e.g. file "A7" with MaxVersion 3 gives
-            // "A7,3". Only files on their last version are requested.
-            string[] versionIds = fileInfos.Where(a => a.OnLastVersion == true).Select(a => a.Id + "," + a.MaxVersion).ToArray();
+            // Version keys have the form "Id MaxVersion", e.g. file "A7" with MaxVersion 3 gives
+            // "A7 3". Only files on their last version are requested.
+            string[] versionIds = fileInfos.Where(a => a.OnLastVersion == true).Select(a => a.Id + VersionGroupItem.IdSeparator + a.MaxVersion).ToArray();
             if (versionIds.Length > 0)
             {
               versionInfos = connection.GetVersions(versionIds, true).ToArray();

@@ -116,10 +116,10 @@ namespace TorroNix.FileView.Models
                FileDataInfo[]  fileInfos      = connection.GetFiles( fileIds );
                VersionInfo[]?  allVersionInfos = null;
 
-               // Version keys are "Id|MaxVersion", e.g. file "A7" at version 3 gives "A7|3"; only
+               // Version keys are "Id MaxVersion", e.g. file "A7" at version 3 gives "A7 3"; only
                // files on their last version get a version lookup.
                string[] resultsOnLastVersion = fileInfos.Where( a => a.OnLastVersion )
-                                                        .Select( a => a.Id + "|" + a.MaxVersion )
+                                                        .Select( a => a.Id + VersionGroupItem.IdSeparator + a.MaxVersion )
                                                         .ToArray();
 
                // Skips the version call when no file is on its last version, leaving
