@@ -21,9 +21,9 @@ namespace TorroNix.PropertiesManagement.Views
         }
 
         /// <summary>
-        /// Shows a multi-selection field's selected items in its list; selected custom values are
-        /// added to the available items first, as the field's popup does. Picks are then written
-        /// back through <see cref="MultiSelectionChanged"/>.
+        /// Shows a multi-selection field's selected items in its list; the field's popup opening
+        /// first adds selected custom values to the available items. Picks are then written back
+        /// through <see cref="MultiSelectionChanged"/>.
         /// </summary>
         private void MultiSelectionLoaded(object sender, RoutedEventArgs e)
         {
@@ -31,13 +31,10 @@ namespace TorroNix.PropertiesManagement.Views
             list.SelectionChanged -= this.MultiSelectionChanged;
             if (list.DataContext is MultiSelectionMetadataWrapper metadata && metadata.AvailableItems != null)
             {
+                metadata.PopupOpening(new OpenPopupEventArgs());
                 list.SelectedItems.Clear();
                 foreach (string item in metadata.SelectedItems?.Select(a => a.ToString()).ToArray() ?? new string[0])
                 {
-                    if (!metadata.AvailableItems.Contains(item))
-                    {
-                        metadata.AvailableItems.Add(item);
-                    }
                     list.SelectedItems.Add(item);
                 }
             }
