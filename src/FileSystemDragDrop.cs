@@ -445,6 +445,7 @@ namespace TorroNix
                                 if (fileItem.CanEdit)
                                 {
                                     string warningId = "quickUpdateFile";
+                                    bool asNew = false;
                                     // The confirmation appears only when the target is not on its
                                     // latest version and the user has not suppressed it. Custom_1
                                     // (the "Update" button) continues into the update below;
@@ -475,38 +476,40 @@ namespace TorroNix
                                         if (dialogModel.Result == MelnoTec.Common.WPF.Models.SimpleTaskResult.Custom_1 && dialogModel.CheckBoxChecked)
                                             Helper.AddWarningToIgnore(warningId);
 
-                                        if (dialogModel.Result == MelnoTec.Common.WPF.Models.SimpleTaskResult.Custom_0)
-                                            goto copyAsNew;
-                                        if (dialogModel.Result != MelnoTec.Common.WPF.Models.SimpleTaskResult.Custom_1)
+                                        asNew = dialogModel.Result == MelnoTec.Common.WPF.Models.SimpleTaskResult.Custom_0;
+                                        if (!asNew && dialogModel.Result != MelnoTec.Common.WPF.Models.SimpleTaskResult.Custom_1)
                                         {
                                             return false;
                                         }
                                     }
 
-                                    dndView.ClearSelection();
-                                    dndView.SelectItem(dropNode);
-                                    // The source content is extracted on a thread-pool thread into
-                                    // a pipe, while the modal job reads from the same pipe and
-                                    // uploads into the target. Both run at once, so the pipe never
-                                    // has to hold the whole file.
-                                    PipeStream ps = new PipeStream();
-                                    System.Threading.ThreadPool.QueueUserWorkItem((o) =>
+                                    if (!asNew)
                                     {
-                                        try
+                                        dndView.ClearSelection();
+                                        dndView.SelectItem(dropNode);
+                                        // The source content is extracted on a thread-pool thread into
+                                        // a pipe, while the modal job reads from the same pipe and
+                                        // uploads into the target. Both run at once, so the pipe never
+                                        // has to hold the whole file.
+                                        PipeStream ps = new PipeStream();
+                                        System.Threading.ThreadPool.QueueUserWorkItem((o) =>
                                         {
-                                            // Extraction errors are only reported to the user
-                                            // here; the reading side sees whatever the pipe
-                                            // delivers.
-                                            m_dndNodes[0].Connection.ExtractToStream(Singleton<MelnoTec.Common.DummyProgressStatus, MelnoTec.Common.DummyProgressStatus>.Instance, m_dndNodes[0], ps, false);
-                                        }
-                                        catch (Exception ex)
-                                        {
-                                            Message.Error(view.Window, Message.CommandMessageCode.DNDError, ex, null, tr._("Kopieren von '{0}' nicht möglich: {1}", m_dndNodes[0].Name, ex.Unwrap().Message));
-                                        }
-                                    });
-                                    ProgressWrapper.RunJob(view.Window, tr._("Daten von '{0}' übernehmen..."), progressParent => BgJobs.UpdateFileFromStream(progressParent, fileItem, ps, BgJobs.UploadFlags.None), ProgressWindow.Options.ModalWithoutCancel);
+                                            try
+                                            {
+                                                // Extraction errors are only reported to the user
+                                                // here; the reading side sees whatever the pipe
+                                                // delivers.
+                                                m_dndNodes[0].Connection.ExtractToStream(Singleton<MelnoTec.Common.DummyProgressStatus, MelnoTec.Common.DummyProgressStatus>.Instance, m_dndNodes[0], ps, false);
+                                            }
+                                            catch (Exception ex)
+                                            {
+                                                Message.Error(view.Window, Message.CommandMessageCode.DNDError, ex, null, tr._("Kopieren von '{0}' nicht möglich: {1}", m_dndNodes[0].Name, ex.Unwrap().Message));
+                                            }
+                                        });
+                                        ProgressWrapper.RunJob(view.Window, tr._("Daten von '{0}' übernehmen..."), progressParent => BgJobs.UpdateFileFromStream(progressParent, fileItem, ps, BgJobs.UploadFlags.None), ProgressWindow.Options.ModalWithoutCancel);
 
-                                    return true;
+                                        return true;
+                                    }
                                 }
                                 else
                                 {
@@ -521,7 +524,6 @@ namespace TorroNix
 
                 #region copy & move
 
-                copyAsNew:
                 // parentNode was already checked at entry, so this test never triggers. It remains
                 // as a guard for code placed above it.
                 if (parentNode == null)
@@ -630,6 +632,7 @@ namespace TorroNix
                         if (fileItem.CanEdit)
                         {
                             string warningId = "quickUpdateFile";
+                            bool asNew = false;
                             if (!fileItem.OnLastVersion && !Helper.IsWarningIgnored(warningId))
                             {
                                 MelnoTec.Common.WPF.Models.SimpleTaskDialogModel dialogModel = new MelnoTec.Common.WPF.Models.SimpleTaskDialogModel(tr._("Benutzerinteraktion notwendig"))
@@ -654,19 +657,21 @@ namespace TorroNix
                                 dndView.Window.HostDialog(taskDlg);
                                 if (dialogModel.Result == MelnoTec.Common.WPF.Models.SimpleTaskResult.Custom_1 && dialogModel.CheckBoxChecked)
                                     Helper.AddWarningToIgnore(warningId);
-                                if (dialogModel.Result == MelnoTec.Common.WPF.Models.SimpleTaskResult.Custom_0)
-                                    goto uploadAsNew;
-                                if (dialogModel.Result != MelnoTec.Common.WPF.Models.SimpleTaskResult.Custom_1)
+                                asNew = dialogModel.Result == MelnoTec.Common.WPF.Models.SimpleTaskResult.Custom_0;
+                                if (!asNew && dialogModel.Result != MelnoTec.Common.WPF.Models.SimpleTaskResult.Custom_1)
                                 {
                                     return false;
                                 }
                             }
 
-                            dndView.ClearSelection();
-                            dndView.SelectItem(dropNode);
-                            ProgressWrapper.RunJob(view.Window, tr._("Übernehme neue Version der Datei..."), pw => BgJobs.UpdateFile(pw, fileItem, files[0], flags), ProgressWindow.Options.ModalWithoutCancel);
+                            if (!asNew)
+                            {
+                                dndView.ClearSelection();
+                                dndView.SelectItem(dropNode);
+                                ProgressWrapper.RunJob(view.Window, tr._("Übernehme neue Version der Datei..."), pw => BgJobs.UpdateFile(pw, fileItem, files[0], flags), ProgressWindow.Options.ModalWithoutCancel);
 
-                            return true;
+                                return true;
+                            }
                         }
                         else
                         {
@@ -675,7 +680,6 @@ namespace TorroNix
                     }
                 }
 
-                uploadAsNew:
                 BgJobs.UploadFile[] uploadFiles = new BgJobs.UploadFile[files.Length];
                 for (int i = 0; i < files.Length; i++)
                 {

@@ -477,6 +477,7 @@ namespace TorroNix
 					m_suspendPluginLoad = value;
 					if (!m_suspendPluginLoad && m_pluginLoadSuspended)
 					{
+						m_pluginLoadSuspended = false;
 						LoadPlugins();
 					}
 				}

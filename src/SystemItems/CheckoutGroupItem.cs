@@ -89,7 +89,7 @@ class CheckoutGroupItem : BaseItem, IActionItem
                     this.itemCache.Add(this.group.Parent.Checkouts[item.Id].Item);
             }
 
-            // Pinned members are requested as "id#version" with three version fields.
+            // Pinned members are requested as id, VersionGroupItem.IdSeparator and the version with three fields.
             var ids = this.group.Items.Where(a => !a.Version.IsZero).Select(a => a.Id + VersionGroupItem.IdSeparator + a.Version.ToString(3)).ToArray();
             VersionInfo[] vis = null;
             if (ids.Length > 0)

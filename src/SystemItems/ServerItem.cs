@@ -472,7 +472,7 @@ namespace TorroNix.SystemItems
                 // reports children in the content view.
                 return base.NumChildren + base.NumContainers != 0U;
             }
-            if (mode == ViewMode.ContentViewStructure)
+            if (mode == ViewMode.ContentViewStructure || mode == ViewMode.TreeViewStructure)
             {
                 return base.NumContainers != 0U;
             }
@@ -489,7 +489,7 @@ namespace TorroNix.SystemItems
                 return folderItem != null
                         || item is PluginItem && ((PluginItem)item).VisibleIn(ViewMode.ActionStructure);
             }
-            if(mode == ViewMode.ContentViewStructure)
+            if(mode == ViewMode.ContentViewStructure || mode == ViewMode.TreeViewStructure)
             {
                 return item is FolderItem || item is VirtualFolderItem;
 

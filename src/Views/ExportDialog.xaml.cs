@@ -174,52 +174,50 @@ namespace TorroNix.Views
                 {
                     Directory.CreateDirectory(TargetDirectory);
                 }
+                ExportBase exporter = null;
+
+                if (radioButtonDirectoryExport.IsChecked.GetValueOrDefault())
                 {
-                    ExportBase exporter = null;
+                    // Verzeichnistexport
+                    DirectoryExportMode mode = DirectoryExportMode.ExportAll;
 
-                    if (radioButtonDirectoryExport.IsChecked.GetValueOrDefault())
+                    if (radioButtonDirExportLatest.IsChecked.GetValueOrDefault())
                     {
-                        // Verzeichnistexport
-                        DirectoryExportMode mode = DirectoryExportMode.ExportAll;
-
-                        if (radioButtonDirExportLatest.IsChecked.GetValueOrDefault())
+                        if (checkBoxMetaData.IsChecked.GetValueOrDefault())
                         {
-                            if (checkBoxMetaData.IsChecked.GetValueOrDefault())
-                            {
-                                mode = DirectoryExportMode.ExportLatestWithMetaData;
-                            }
-                            else
-                            {
-                                mode = DirectoryExportMode.ExportLatest;
-                            }
+                            mode = DirectoryExportMode.ExportLatestWithMetaData;
                         }
-
-                        // The metadata option counts only with "Latest version only"; with all
-                        // versions the checkbox is ignored even if it is checked.
-                        exporter = new DirectoryExport(this, this.m_connection, this.m_root, this.TargetDirectory, mode, false);
-                    }
-                    else
-                    {
-                        // DMSX-Export
-                        exporter = new RepositoryExport(this, this.m_connection, this.m_root, this.TargetDirectory, string.Empty, radioButtonDMSXExportLatest.IsChecked.GetValueOrDefault(false));
+                        else
+                        {
+                            mode = DirectoryExportMode.ExportLatest;
+                        }
                     }
 
-                    if (exporter != null)
-                    {
-                        // Export mit Hintergrundthread starten...
-                        inputGrid.IsEnabled = false;
-                        this.CancelCaption = tr._("Stop");
-                        buttonCancel.Focus();
+                    // The metadata option counts only with "Latest version only"; with all
+                    // versions the checkbox is ignored even if it is checked.
+                    exporter = new DirectoryExport(this, this.m_connection, this.m_root, this.TargetDirectory, mode, false);
+                }
+                else
+                {
+                    // DMSX-Export
+                    exporter = new RepositoryExport(this, this.m_connection, this.m_root, this.TargetDirectory, string.Empty, radioButtonDMSXExportLatest.IsChecked.GetValueOrDefault(false));
+                }
 
-                        m_running = true;
-                        StartCommand.RaiseCanExecuteChanged();
+                if (exporter != null)
+                {
+                    // Export mit Hintergrundthread starten...
+                    inputGrid.IsEnabled = false;
+                    this.CancelCaption = tr._("Stop");
+                    buttonCancel.Focus();
 
-                        AddMessage(tr._("Starting ..."));
+                    m_running = true;
+                    StartCommand.RaiseCanExecuteChanged();
 
-                        // Runs on a pool thread; everything that thread does to the UI goes
-                        // through CheckDispatcher.
-                        System.Threading.ThreadPool.QueueUserWorkItem(o => this.DoExport(exporter));
-                    }
+                    AddMessage(tr._("Starting ..."));
+
+                    // Runs on a pool thread; everything that thread does to the UI goes
+                    // through CheckDispatcher.
+                    System.Threading.ThreadPool.QueueUserWorkItem(o => this.DoExport(exporter));
                 }
             }
             catch (Exception ex)
