@@ -137,7 +137,7 @@ namespace MelnoTec.DMS.Connection
 			StartSession();
 		}
 
-		protected override IEnumerable<string> Permissions(bool admin) => base.Permissions(admin).Concat(new[] { ConnectionConfiguration.JOURNAL });
+		protected override IEnumerable<string> Permissions(bool admin) => base.Permissions(admin).Concat(new[] { ConnectionConfiguration.JOURNAL, CKPermission.CkService_GetFavorites, CKPermission.CkService_SetFavorites });
 
 		private protected override void OnJournal(StoreData d, string entry)
 		{

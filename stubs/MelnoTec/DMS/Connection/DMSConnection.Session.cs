@@ -88,7 +88,7 @@ namespace MelnoTec.DMS.Connection
 		{
 			var p = new List<string> { FAVORITES, "CanBeFavorite", OPEN_FAVORITES_FOLDER, FAVORITE_CHANGE_NOTIFICATIONS, RECENT_EDITS, SUPPORTS_LINKS, NEW_LINK_STYLE, DESTROY_ACTION,
 				EXTENDED_FOLDER_CONFIG, USER_AUTH_PW_CHANGE, PERMISSIONNAME_FAVORITE_GET_FAVORITES, PERMISSIONNAME_FAVORITE_SET_FAVORITES, NO_SMIME, NO_OAUTH_EMAIL,
-				NO_ELASTICSEARCH_SORTING, NO_VIRTUAL_GROUPS, NO_SUBFILES };
+				NO_ELASTICSEARCH_SORTING, NO_VIRTUAL_GROUPS, NO_SUBFILES, "USER_FAVORITES" };
 			if (!admin) p.Add(NO_PUSH_SETTINGS);
 			p.Add("SALES"); // no licence: the local store is an unlicensed (sales) server, so a connection licenses no machine
 			string h = LocalStore.PluginConstant("HIERARCHICAL_EA");
@@ -570,7 +570,7 @@ namespace MelnoTec.DMS.Connection
 			{
 				foreach (var id in items) { Node(d, id); CheckNotLockedByOther(d, id); }
 				foreach (var id in items) Demand(d, id, Credential.Check_Out);
-				foreach (var id in items) d.Locks[id] = new StoreLock { GroupId = groupId ?? Guid.NewGuid().ToString("N"), User = m_userId, MachineId = machineId, Permanent = true, Since = DateTime.Now, Expires = expire };
+				foreach (var id in items) d.Locks[id] = new StoreLock { GroupId = groupId, User = m_userId, MachineId = machineId, Permanent = true, Since = DateTime.Now, Expires = expire };
 			}, "AcquirePermanentLock " + string.Join(",", items));
 			var taken = new StoreLock { User = m_userId, MachineId = machineId, Permanent = true };
 			foreach (var id in items) { NotifyLock(DMSItemNotification.NotificationType.PermanentLockAdded, id, taken); NotifyLock(DMSItemNotification.NotificationType.LockChanged, id, taken); }

@@ -202,7 +202,7 @@ namespace MelnoTec.DMS.Connection
 				Id = n.Id, Name = n.Name, Parent = n.Parent, LinkTo = n.LinkTo, Timestamp = n.Timestamp, Lock = LockOf(d, n.Id),
 				Type = n.Type | (n.Type == FileSystemEntryType.File && d.Nodes.Values.Any(a => a.LinkTo == n.Id && !a.Deleted) ? FileSystemEntryType.LinkTarget : 0),
 				NumContainers = (uint)ch.Count(c => c.Type == FileSystemEntryType.Folder || c.Type == FileSystemEntryType.FolderLink || c.Type == FileSystemEntryType.FieldGroup),
-				NumChildren = (uint)ch.Count(c => c.Type == FileSystemEntryType.File || c.Type == FileSystemEntryType.FileLink || c.Type == FileSystemEntryType.Field)
+				NumChildren = n.Type == FileSystemEntryType.File ? (uint)n.Versions.Count : (uint)ch.Count(c => c.Type == FileSystemEntryType.File || c.Type == FileSystemEntryType.FileLink || c.Type == FileSystemEntryType.Field)
 			};
 		}
 
@@ -308,6 +308,7 @@ namespace MelnoTec.DMS.Connection
 		public string CreateFile(IProgressStatus progress, string parent, string name, Stream src, FieldData[] metadata, FileSystemEditOptions opt = FileSystemEditOptions.None, FileImportDates importDates = null)
 		{
 			CheckSession();
+			var content = Buffered(src);
 			string id = Write(d =>
 			{
 				var p = Node(d, parent);
@@ -322,7 +323,7 @@ namespace MelnoTec.DMS.Connection
 					CreatedBy = string.IsNullOrEmpty(importDates?.CreatedBy) ? UserDisplayName : importDates.CreatedBy, ModifiedBy = string.IsNullOrEmpty(importDates?.ModifiedBy) ? UserDisplayName : importDates.ModifiedBy, ImportedBy = UserDisplayName, GroupData = new GroupData[0], AttachmentData = new GroupData[0],
 					FieldData = (metadata ?? new FieldData[0]).Select(a => new FieldData { FieldId = a.FieldId, Data = a.Data, FileId = n.Id, Flags = a.Flags }).ToArray()
 				};
-				StoreContent(n, src);
+				StoreContent(n, content);
 				d.Nodes[n.Id] = n;
 				AddRecent(d, n.Id);
 				return n.Id;
@@ -330,6 +331,9 @@ namespace MelnoTec.DMS.Connection
 			Notify(DMSItemNotification.NotificationType.Added, id, parent);
 			return id;
 		}
+
+		/// <summary>The upload read into memory before the store lock is taken (its source may be an extraction that needs that lock).</summary>
+		private static MemoryStream Buffered(Stream src) { var m = new MemoryStream(); src?.CopyTo(m); m.Position = 0; return m; }
 
 		private void StoreContent(StoreNode n, Stream src)
 		{
@@ -350,13 +354,14 @@ namespace MelnoTec.DMS.Connection
 		public void UpdateFile(IProgressStatus progress, string fileId, Stream stream, FileSystemEditOptions opt = FileSystemEditOptions.None)
 		{
 			CheckSession();
+			var content = Buffered(stream);
 			string parent = Write(d =>
 			{
 				var n = Node(d, fileId);
 				if (n.File == null) throw new DMSException(RequestResultType.InvalidParameter, -1, tr._("'{0}' is not a file.", n.Name));
 				CheckNotLockedByOther(d, n.Id);
 				Demand(d, n.Id, Credential.ModifyContent);
-				StoreContent(n, stream);
+				StoreContent(n, content);
 				n.File.Modified = n.Timestamp = DateTime.Now; n.File.ModifiedBy = UserDisplayName;
 				AddRecent(d, n.Id);
 				return n.Parent;
@@ -403,9 +408,11 @@ namespace MelnoTec.DMS.Connection
 		public VersionInfo[] GetVersions(string[] fileIds, bool withMetadata)
 		{
 			CheckSession();
-			return Read(d => fileIds.Select(i => i.Split(new[] { ' ' }, 2)).Select(p => (n: Node(d, p[0], false), ver: p.Length > 1 ? p[1] : null)).Where(a => a.n?.File != null)
+			return Read(d => fileIds.Select(VersionIdParts).Select(p => (n: Node(d, p[0], false), ver: p.Length > 1 ? p[1] : null)).Where(a => a.n?.File != null)
 				.SelectMany(a => a.n.Versions.Where(v => a.ver == null || v.Version == a.ver).Select(v => { v.Id = a.n.Id; if (!withMetadata) v.FieldData = null; return v; })).ToArray());
 		}
+
+		private static string[] VersionIdParts(string id) => id.Split(new[] { ' ' }, 2);
 
 		public Task<VersionInfo[]> GetVersionsAsync(string[] fileIds, bool withMetadata) => Task.Run(() => GetVersions(fileIds, withMetadata));
 
@@ -524,7 +531,13 @@ namespace MelnoTec.DMS.Connection
 				var p = Node(d, destination);
 				Demand(d, p.Id, Credential.CreateFilesFolders);
 				int c = 0;
-				foreach (var id in ids) { var n = Node(d, id); CheckName(d, p.Id, n.Name); added.Add(CopyNode(d, n, p.Id, ref c)); }
+				foreach (var id in ids)
+				{
+					var v = VersionIdParts(id);
+					var n = Node(d, v[0]);
+					if (v.Length > 1) { added.Add(CopyVersion(d, n, v[1], p.Id)); c++; continue; }
+					CheckName(d, p.Id, n.Name); added.Add(CopyNode(d, n, p.Id, ref c));
+				}
 				return c;
 			}, "CopyEntries " + string.Join(",", ids) + " " + destination);
 			foreach (var a in added) Notify(DMSItemNotification.NotificationType.Copied, a, destination);
@@ -546,6 +559,21 @@ namespace MelnoTec.DMS.Connection
 			d.Nodes[c.Id] = c;
 			count++;
 			foreach (var ch in Children(d, n.Id).ToList()) CopyNode(d, ch, c.Id, ref count);
+			return c.Id;
+		}
+
+		/// <summary>A version id's copy: a new file "name-V&lt;version&gt;.ext" (as the client names a version's file) with that version's content and metadata and no versions.</summary>
+		private string CopyVersion(StoreData d, StoreNode n, string version, string parent)
+		{
+			var c = Newtonsoft.Json.JsonConvert.DeserializeObject<StoreNode>(Newtonsoft.Json.JsonConvert.SerializeObject(n));
+			var v = c.Versions.FirstOrDefault(a => a.Version == version) ?? throw new DMSException(RequestResultType.NotFound, -1, tr._("Version {0} of '{1}' not found.", version, n.Name));
+			c.Id = NewId(d); c.Parent = parent; c.Timestamp = DateTime.Now; c.Versions = new List<VersionInfo>();
+			c.Name = Path.GetFileNameWithoutExtension(n.Name) + "-V" + new CKVersion(version).ToString(1, d.Parameters.DisplayedVersionFields) + Path.GetExtension(n.Name);
+			CheckName(d, parent, c.Name);
+			c.File.FieldData = v.FieldData ?? new FieldData[0]; c.File.GroupData = v.GroupData;
+			foreach (var fd in c.File.FieldData) fd.FileId = c.Id;
+			using (var fs = File.OpenRead(m_store.ContentPath(n.Id, version))) StoreContent(c, fs);
+			d.Nodes[c.Id] = c;
 			return c.Id;
 		}
 
