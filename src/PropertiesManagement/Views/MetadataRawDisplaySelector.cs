@@ -36,12 +36,17 @@ namespace TorroNix.PropertiesManagement.Views
             switch (metadata.Type)
             {
                 case "annotation":
-                case "list":
+                case "MEMO":
+                case "selection":
+                case "boolean":
+                case "multiselection":
                 case "date":
-                case "string":
+                case "datetime":
+                case "line":
                 case "number":
+                case "INT":
                 case "signatureUser":
-                case "stringMultiline":
+                case "text":
                     return s_resourceDictionary["StringMetaDataRawDisplay"] as DataTemplate;
             }
 
