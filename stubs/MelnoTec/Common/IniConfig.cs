@@ -29,6 +29,7 @@ namespace MelnoTec.Common
 		public void Load()
 		{
 			Sections.Clear();
+			m_read = Entries();
 			if (string.IsNullOrEmpty(Filename) || !File.Exists(Filename))
 				return;
 			string[] lines;
@@ -52,11 +53,28 @@ namespace MelnoTec.Common
 				string key = (eq < 0 ? line : line.Substring(0, eq)).Trim();
 				cur[key].Value = eq < 0 ? string.Empty : Unescape(line.Substring(eq + 1).Trim());
 			}
+			m_read = Entries();
 		}
 
-		/// <summary>Writes all sections to the file (creating its folder).</summary>
+		/// <summary>The entries as read last, keyed "section\nkey", so that Save can tell what this copy changed since.</summary>
+		private Dictionary<string, string> m_read;
+
+		private Dictionary<string, string> Entries() => Sections.SelectMany(s => s.Select(v => new KeyValuePair<string, string>(s.Name + "\n" + v.Name, v.Value))).ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
+
+		/// <summary>Writes the file (creating its folder) as it is now on disk with what this copy added, changed or removed since it was read, so that what another copy wrote meanwhile is kept; afterwards this copy holds the written content.</summary>
 		public void Save()
 		{
+			Dictionary<string, string> read = m_read, mine = Entries();
+			Load();
+			foreach (var k in read.Keys.Where(k => !mine.ContainsKey(k)).Select(k => k.Split('\n')))
+			{
+				Sections[k[0]].Remove(k[1]);
+				if (Sections[k[0]].Count == 0)
+					Sections.Remove(k[0]);
+			}
+			foreach (var p in mine.Where(p => !read.TryGetValue(p.Key, out var old) || old != p.Value))
+				Sections[p.Key.Split('\n')[0]][p.Key.Split('\n')[1]].Value = p.Value;
+			m_read = Entries();
 			var sb = new StringBuilder();
 			foreach (var s in Sections)
 			{

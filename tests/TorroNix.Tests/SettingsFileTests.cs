@@ -1,0 +1,27 @@
+// The settings provider and ConfigManager share one ini file (issue 37, item 8): a settings save through ConfigManager keeps what the settings provider saved since ConfigManager read the file.
+using Xunit;
+
+namespace TorroNix.Tests
+{
+	public class SettingsFileTests
+	{
+		[Fact]
+		public void CloudConnectionIdsSavedBySettingsSurviveASaveOfTheConfiguration()
+		{
+			ConfigJobsTests.WithLocalConfig(ini =>
+			{
+				var config = new ConfigManager();
+				Properties.Settings.Default.CloudConnectionIds = new StringDict { new StringTuple { Key = "client1", Value = "conn1" } };
+				Properties.Settings.Default.Save();
+
+				config.General.SoftwareRendering.Value = true;
+				config.Save();
+
+				Properties.Settings.Default.Reload();
+				var ids = Properties.Settings.Default.CloudConnectionIds;
+				Assert.Equal("conn1", Assert.Single(ids).Value);
+				Assert.True(new ConfigManager().General.SoftwareRendering.Value);
+			});
+		}
+	}
+}
