@@ -877,6 +877,9 @@ bool hasNoUtimacoPermission = (pm != true);
                         // Saving counts only when the checkbox was actually visible, because
                         // SaveCredentials defaults to true.
                         save = CreateUserModel.ShowSaveCrendialts && CreateUserModel.SaveCredentials;
+                        // Kept like the save-credentials prompt, so LoginSucceeded stores the credential.
+                        askPasswordModel = new AskPasswordModel { Username = userName, Password = password,
+                            ShowSavePassword = CreateUserModel.ShowSaveCrendialts, SavePassword = CreateUserModel.SaveCredentials };
 
                         return true;
                     } 

@@ -441,6 +441,12 @@ namespace DevExpress.Xpf.Grid
 			if (p != null && p.CanWrite) p.SetValue(row, Convert.ChangeType(value, Nullable.GetUnderlyingType(p.PropertyType) ?? p.PropertyType));
 			else (m_view as TreeListView)?.UnboundData(item as TreeListNode, column, value, false);
 		}
+		// Row items ordered by a column (grid and tree list): the control's CustomColumnSort first (raise gets both items and their cell values, gives the result if handled), else the fallback.
+		internal void SortRows<T>(List<T> rows, ColumnBase column, Func<T, T, object, object, int?> raise, Comparison<T> fallback)
+		{
+			try { rows.Sort((a, b) => (column == null ? null : raise(a, b, GetCellValue(a, column), GetCellValue(b, column))) ?? fallback(a, b)); }
+			catch (InvalidOperationException) { }
+		}
 		internal RowData RowDataOf(object item)
 		{
 			var data = item is TreeListNode ? new TreeListRowData(null) : new RowData(null);
@@ -498,6 +504,35 @@ namespace DevExpress.Xpf.Grid
 		}
 		internal override IEnumerable<ColumnBase> AllColumns => Columns;
 		internal override void RaiseSelectedItemChanged(object oldItem, object newItem) => SelectedItemChanged?.Invoke(this, new SelectedItemChangedEventArgs(this) { OldItem = oldItem, NewItem = newItem });
+
+		// The rows are shown in the order of the sorted column (the first by SortIndex with a SortOrder), CustomColumnSort first, else by cell value;
+		// handles stay the rows' list indexes. Added or removed rows are sorted in again.
+		INotifyCollectionChanged m_source;
+		internal override void OnItemsSourceChanged()
+		{
+			if (m_source != null) m_source.CollectionChanged -= SourceChanged;
+			m_source = DataController.ListSource as INotifyCollectionChanged;
+			if (m_source != null) m_source.CollectionChanged += SourceChanged;
+			base.OnItemsSourceChanged();
+		}
+		void SourceChanged(object sender, NotifyCollectionChangedEventArgs e) => InvalidateRows();
+		internal override IEnumerable ListRows
+		{
+			get
+			{
+				var column = Columns.Where(c => c.SortOrder != ColumnSortOrder.None).OrderBy(c => c.SortIndex).FirstOrDefault();
+				if (column == null || !(DataController.ListSource is IList source)) return base.ListRows;
+				var rows = source.Cast<object>().ToList();
+				int sign = column.SortOrder == ColumnSortOrder.Descending ? -1 : 1;
+				SortRows(rows, column, (a, b, v1, v2) =>
+				{
+					var e = new CustomColumnSortEventArgs { Column = column, Value1 = v1, Value2 = v2, ListSourceRowIndex1 = source.IndexOf(a), ListSourceRowIndex2 = source.IndexOf(b), SortOrder = column.SortOrder };
+					CustomColumnSort?.Invoke(this, e);
+					return e.Handled ? e.Result : (int?)null;
+				}, (a, b) => Comparer.Default.Compare(GetCellValue(a, column), GetCellValue(b, column)) * sign);
+				return rows;
+			}
+		}
 
 		// Builds one column per ColumnsSource item from the generator template; the item becomes the column's DataContext.
 		void OnColumnsSourceChanged(IEnumerable oldSource, IEnumerable newSource)
@@ -641,17 +676,12 @@ namespace DevExpress.Xpf.Grid
 			if (sort != null && list.Count > 1 && controller.DoSortNodes(parent))
 			{
 				var column = Columns.FirstOrDefault(c => c.FieldName == sort.ColumnInfo.Name);
-				var comparer = controller.NodesComparer;
-				try
+				SortRows(list, column, (a, b, v1, v2) =>
 				{
-					list.Sort((a, b) =>
-					{
-						var e = new TreeListCustomColumnSortEventArgs { Column = column, Node1 = a, Node2 = b, SortOrder = sort.SortOrder };
-						if (column != null) { e.Value1 = GetCellValue(a, column); e.Value2 = GetCellValue(b, column); View.RaiseCustomColumnSort(e); }
-						return e.Handled ? e.Result : comparer.Compare(a, b);
-					});
-				}
-				catch (InvalidOperationException) { }
+					var e = new TreeListCustomColumnSortEventArgs { Column = column, Node1 = a, Node2 = b, Value1 = v1, Value2 = v2, SortOrder = sort.SortOrder };
+					View.RaiseCustomColumnSort(e);
+					return e.Handled ? e.Result : (int?)null;
+				}, controller.NodesComparer.Compare);
 			}
 			foreach (var n in list)
 			{
