@@ -1,6 +1,8 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using TorroNix.PropertiesManagement.Models.Editors;
 using DevExpress.Xpf.Core;
 using DevExpress.Xpf.Editors;
@@ -52,6 +54,27 @@ namespace TorroNix.PropertiesManagement.Views
             {
                 metadata.SelectedItems = list.SelectedItems.Cast<object>().ToList();
                 metadata.ValueChanged(new EditValueChangedEventArgs(e.RoutedEvent, list, null, metadata.SelectedItems));
+            }
+        }
+
+        /// <summary>
+        /// Enter in a multi-selection field's custom-value box (shown when custom values are
+        /// allowed) cleans the typed value with the field's RemoveInvalidChars, lets the field's
+        /// popup opening add it to the available items as a selected custom value, and selects it
+        /// in the list (the box's Tag), so it is written like a picked item.
+        /// </summary>
+        private void MultiSelectionCustomKeyDown(object sender, KeyEventArgs e)
+        {
+            TextBox box = (TextBox)sender;
+            if (e.Key == Key.Enter && !string.IsNullOrWhiteSpace(box.Text) && box.DataContext is MultiSelectionMetadataWrapper metadata)
+            {
+                List<object> typed = new List<object> { box.Text.Trim() };
+                metadata.RemoveInvalidChars(new EditValueChangingEventArgs(e.RoutedEvent, box, null, typed));
+                metadata.SelectedItems = metadata.SelectedItems.Union(typed).ToList();
+                metadata.PopupOpening(new OpenPopupEventArgs());
+                ((ListBox)box.Tag).SelectedItems.Add(typed[0]);
+                box.Clear();
+                e.Handled = true;
             }
         }
     }

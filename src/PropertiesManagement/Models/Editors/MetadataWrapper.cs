@@ -476,7 +476,9 @@ namespace TorroNix.PropertiesManagement.Models.Editors
 
         public virtual string RawData
         {
-            get { return FieldData; }
+            // Mixed values show the mixed-values text: some wrappers (date, multi-selection) keep
+            // one file's FieldData then.
+            get { return MixedData ? MixedDataText : FieldData; }
         }
 
         public virtual bool HasInvalidFieldData { get; protected set; }

@@ -129,6 +129,26 @@ namespace TorroNix.PropertiesManagement.Models.TabModels
         }
 
         /// <summary>
+        /// NoLock can make the tab read-only without the IsReadOnly setter, so it switches the
+        /// list model's raw display the same way.
+        /// </summary>
+        public override bool NoLock
+        {
+            get
+            {
+                return base.NoLock;
+            }
+            set
+            {
+                base.NoLock = value;
+                if (MetaListModel != null)
+                {
+                    MetaListModel.ShowRawFieldData = IsReadOnly;
+                }
+            }
+        }
+
+        /// <summary>
         /// Gets a value indicating whether the model's data differs from the data
         /// used during the last reload or initialization call. This value is used to determine
         /// whether <see cref="PropertiesTabModelBase.CommitData"/> needs to be called or not.

@@ -1,0 +1,20 @@
+// Tests of how metadata fields display their stored values.
+using MelnoTec.DMS.Connection.Types;
+using TorroNix.PropertiesManagement.Models.Editors;
+using Xunit;
+
+namespace TorroNix.Tests
+{
+	public class MetadataDisplayTests
+	{
+		[Fact]
+		public void ReadOnlyDateOfTwoVersionsWithDifferentValuesShowsNoSingleValue()
+		{
+			// The properties tab merges the versions' values of one field with AddFileData; a read-only field in raw display shows
+			// RawData, and the mixed values must show as the editor's mixed-values text, not as the first version's date.
+			var date = new DateTimeMetadataWrapper("1", new MetaField { Id = "d", Name = "Date", Type = "date" }, "2024-03-05", true, false);
+			date.AddFileData("1 2", "2024-04-01", true);
+			Assert.Equal(date.StaticText, date.RawData);
+		}
+	}
+}
