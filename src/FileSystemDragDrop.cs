@@ -506,7 +506,7 @@ namespace TorroNix
                                                 Message.Error(view.Window, Message.CommandMessageCode.DNDError, ex, null, tr._("Kopieren von '{0}' nicht möglich: {1}", m_dndNodes[0].Name, ex.Unwrap().Message));
                                             }
                                         });
-                                        ProgressWrapper.RunJob(view.Window, tr._("Daten von '{0}' übernehmen..."), progressParent => BgJobs.UpdateFileFromStream(progressParent, fileItem, ps, BgJobs.UploadFlags.None), ProgressWindow.Options.ModalWithoutCancel);
+                                        ProgressWrapper.RunJob(view.Window, tr._("Daten von '{0}' übernehmen...", m_dndNodes[0].Name), progressParent => BgJobs.UpdateFileFromStream(progressParent, fileItem, ps, BgJobs.UploadFlags.None), ProgressWindow.Options.ModalWithoutCancel);
 
                                         return true;
                                     }

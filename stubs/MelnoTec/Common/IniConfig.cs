@@ -28,14 +28,18 @@ namespace MelnoTec.Common
 		/// <summary>(Re)reads the file; a missing or unreadable file gives an empty configuration.</summary>
 		public void Load()
 		{
-			Sections.Clear();
-			m_read = Entries();
-			if (string.IsNullOrEmpty(Filename) || !File.Exists(Filename))
-				return;
 			string[] lines;
-			try { lines = File.ReadAllLines(Filename, Encoding.UTF8); }
-			catch (IOException ex) { Logging.WriteException(ex); return; }
-			catch (UnauthorizedAccessException ex) { Logging.WriteException(ex); return; }
+			try { lock (Sync) lines = ReadLines(); }
+			catch (IOException ex) { Logging.WriteException(ex); lines = new string[0]; }
+			catch (UnauthorizedAccessException ex) { Logging.WriteException(ex); lines = new string[0]; }
+			Parse(lines);
+		}
+
+		private string[] ReadLines() => string.IsNullOrEmpty(Filename) || !File.Exists(Filename) ? new string[0] : File.ReadAllLines(Filename, Encoding.UTF8);
+
+		private void Parse(string[] lines)
+		{
+			Sections.Clear();
 			ConfigSection cur = null;
 			foreach (string raw in lines)
 			{
@@ -61,11 +65,32 @@ namespace MelnoTec.Common
 
 		private Dictionary<string, string> Entries() => Sections.SelectMany(s => s.Select(v => new KeyValuePair<string, string>(s.Name + "\n" + v.Name, v.Value))).ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
 
-		/// <summary>Writes the file (creating its folder) as it is now on disk with what this copy added, changed or removed since it was read, so that what another copy wrote meanwhile is kept; afterwards this copy holds the written content.</summary>
+		/// <summary>One lock per file (full path), held by Load over reading and by Save over re-read, merge and write.</summary>
+		private static readonly Dictionary<string, object> s_locks = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+
+		private object Sync
+		{
+			get
+			{
+				string key = string.IsNullOrEmpty(Filename) ? string.Empty : Path.GetFullPath(Filename);
+				lock (s_locks)
+				{
+					if (!s_locks.TryGetValue(key, out var sync)) s_locks[key] = sync = new object();
+					return sync;
+				}
+			}
+		}
+
+		/// <summary>Writes the file (creating its folder) as it is now on disk with what this copy added, changed or removed since it was read, so that what another copy wrote meanwhile is kept; afterwards this copy holds the written content. A file that can't be re-read fails the save (this copy unchanged).</summary>
 		public void Save()
 		{
+			lock (Sync) Merge();
+		}
+
+		private void Merge()
+		{
 			Dictionary<string, string> read = m_read, mine = Entries();
-			Load();
+			Parse(ReadLines());
 			foreach (var k in read.Keys.Where(k => !mine.ContainsKey(k)).Select(k => k.Split('\n')))
 			{
 				Sections[k[0]].Remove(k[1]);

@@ -68,7 +68,7 @@ namespace MelnoTec.DMS.Connection
 			Filename = string.Empty;
 			// a new PAC has no password yet: it is open from the start
 			UserName = UserDisplayName = Environment.UserName;
-			SetUser("pac:" + Environment.UserName, true);
+			SetUser(PacUserId(), true);
 			StartSession();
 		}
 
@@ -91,6 +91,9 @@ namespace MelnoTec.DMS.Connection
 		public DmsParameters PacParameters { get => Read(d => d.Parameters); set => Write(d => { d.Parameters = value; }, "ModifyConfiguration"); }
 		public string PacDescription { get => Read(d => d.ConfigStrings.TryGetValue("Description", out var v) ? v : null); set => Write(d => { d.ConfigStrings["Description"] = value; }, "ModifyConfiguration"); }
 		public string PacProject { get => Read(d => d.ConfigStrings.TryGetValue("Project", out var v) ? v : null); set => Write(d => { d.ConfigStrings["Project"] = value; }, "ModifyConfiguration"); }
+		/// <summary>The id of the Windows user in this PAC: a GUID kept in the PAC (one per login), so unique across stores and usable in a file name; a read-only PAC without one gets a new one per session.</summary>
+		private string PacUserId() => Read(d => d.PacUsers.TryGetValue(Environment.UserName, out var v) ? v : null)
+			?? (ReadOnly ? Guid.NewGuid().ToString() : Write(d => d.PacUsers.TryGetValue(Environment.UserName, out var v) ? v : d.PacUsers[Environment.UserName] = Guid.NewGuid().ToString()));
 		public string PacId => Read(d => d.ConfigStrings.TryGetValue("Id", out var v) ? v : null) ?? Write(d => d.ConfigStrings["Id"] = Guid.NewGuid().ToString());
 
 		public void ChangePacPassword(string oldPassword, string newPassword)
@@ -133,7 +136,7 @@ namespace MelnoTec.DMS.Connection
 				throw new DMSLoginException(LoginResultType.WrongPassword, tr._("Wrong password for '{0}'.", Name));
 			if (loginParameters == LoginParameter.TestLogin) return;
 			UserName = UserDisplayName = Environment.UserName;
-			SetUser("pac:" + Environment.UserName, true);
+			SetUser(PacUserId(), true);
 			StartSession();
 		}
 

@@ -19,7 +19,7 @@ namespace MelnoTec.DMS.Connection
 			{
 				if (d.Users.Count == 0)
 				{
-					var nu = new StoreUser { User = new UserManagementUser { Id = NewId(d), Name = userName, DisplayName = userName, HasPassword = true }, Salt = LocalStore.NewSalt(), PasswordChanged = DateTime.Now };
+					var nu = new StoreUser { User = new UserManagementUser { Id = Guid.NewGuid().ToString(), Name = userName, DisplayName = userName, HasPassword = true }, Salt = LocalStore.NewSalt(), PasswordChanged = DateTime.Now };
 					nu.Hash = LocalStore.HashPassword(password, nu.Salt);
 					d.Users.Add(nu);
 					d.Groups.Add(new UserManagementGroup { Id = NewId(d), Name = AdminGroup, Description = AdminGroup, ChildUsers = new[] { nu.User.Id } });
@@ -326,7 +326,7 @@ namespace MelnoTec.DMS.Connection
 				if (string.IsNullOrWhiteSpace(user.Name) || d.Users.Any(a => string.Equals(a.User.Name, user.Name, StringComparison.OrdinalIgnoreCase)))
 					throw new DMSException(RequestResultType.ConstraintConflict, -1, tr._("The user name '{0}' is empty or exists already.", user.Name));
 				string pw = user.Password;
-				user.Id = NewId(d);
+				user.Id = Guid.NewGuid().ToString();
 				var su = new StoreUser { User = user };
 				if (!string.IsNullOrEmpty(pw)) { bool forced = user.PasswordChangeForced; SetPassword(d, su, pw); user.PasswordChangeForced = forced; }
 				user.Password = null;

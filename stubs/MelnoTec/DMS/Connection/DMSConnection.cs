@@ -150,7 +150,7 @@ namespace MelnoTec.DMS.Connection
 		private static string UserDisplay(StoreData d, string userId)
 		{
 			var u = d.Users.FirstOrDefault(a => a.User.Id == userId)?.User;
-			return u == null ? (userId != null && userId.StartsWith("pac:") ? userId.Substring(4) : userId) : string.IsNullOrEmpty(u.DisplayName) ? u.Name : u.DisplayName;
+			return u == null ? (d.PacUsers.FirstOrDefault(a => a.Value == userId).Key ?? userId) : string.IsNullOrEmpty(u.DisplayName) ? u.Name : u.DisplayName;
 		}
 
 		private static Credential[] AllCredentials => (Credential[])Enum.GetValues(typeof(Credential));
@@ -212,7 +212,7 @@ namespace MelnoTec.DMS.Connection
 			var anc = Ancestors(d, n);
 			f.Id = n.Id; f.Name = n.Name;
 			f.Path = string.Concat(anc.Select(a => MAX_STRING_SEPERATOR + a.Name));
-			f.GuidPath = string.Join("/", anc.Select(a => a.Id));
+			f.GuidPath = string.Join("\\", anc.Select(a => a.Id));
 			f.Lock = LockOf(d, n.Id);
 			f.Credentials = Rights(d, n.Id);
 			var last = n.Versions.LastOrDefault();
@@ -227,7 +227,7 @@ namespace MelnoTec.DMS.Connection
 			var anc = Ancestors(d, n);
 			f.Id = n.Id; f.Name = n.Name;
 			f.Path = n.Id == LocalStore.RootId ? "" : string.Concat(anc.Select(a => MAX_STRING_SEPERATOR + a.Name));
-			f.GuidPath = string.Join("/", anc.Select(a => a.Id));
+			f.GuidPath = string.Join("\\", anc.Select(a => a.Id));
 			f.Lock = LockOf(d, n.Id);
 			f.Credentials = Rights(d, n.Id);
 			var ch = Children(d, n.Id).ToList();
@@ -387,7 +387,14 @@ namespace MelnoTec.DMS.Connection
 			Notify(DMSItemNotification.NotificationType.Modified, info.Id, null);
 		}
 
+		/// <summary>Writes the content into stream; a PipeStream is ended also when the extraction fails, so that its reader ends.</summary>
 		public void DownloadToStream(IProgressStatus progress, string fileId, string version, Stream stream, byte[] hash, bool reloadHash)
+		{
+			try { Extract(fileId, version, stream); }
+			finally { if (stream is PipeStream) stream.Close(); }
+		}
+
+		private void Extract(string fileId, string version, Stream stream)
 		{
 			CheckSession();
 			string path = Read(d =>
@@ -401,7 +408,6 @@ namespace MelnoTec.DMS.Connection
 			});
 			if (!File.Exists(path)) throw new DMSException(RequestResultType.NotFound, -1, tr._("Content of '{0}' not found.", fileId));
 			using (var fs = File.OpenRead(path)) fs.CopyTo(stream);
-			if (stream is PipeStream) stream.Close();
 		}
 
 		/// <summary>A file id gives all its versions; a version id "fileId version" (the client's form) gives that one version.</summary>

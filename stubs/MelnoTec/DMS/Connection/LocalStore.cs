@@ -75,6 +75,7 @@ namespace MelnoTec.DMS.Connection
 		public List<SavedLogin> SavedLogins = new List<SavedLogin>();
 		public List<ImpersonalisationToken> Tokens = new List<ImpersonalisationToken>();
 		public Dictionary<string, string> UserLanguage = new Dictionary<string, string>();
+		public Dictionary<string, string> PacUsers = new Dictionary<string, string>();
 		public List<string> Journal = new List<string>();
 		public Dictionary<string, List<StoreDashboardEntry>> Dashboard = new Dictionary<string, List<StoreDashboardEntry>>();
 		public DateTime DashboardChanged;
