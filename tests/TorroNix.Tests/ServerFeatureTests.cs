@@ -65,6 +65,17 @@ namespace TorroNix.Tests
 			}
 		}
 
+		// The Files tab offers a file's links only with the connection's EditGroups right (Helper.HasPermission): the administrator holds it, bob doesn't.
+		[Fact]
+		public void EditGroups_HeldByTheAdministratorOnly()
+		{
+			using (new TempDataRoot())
+			{
+				Assert.True(Helper.HasPermission(AdminWithBob().Configuration, "EditGroups"));
+				Assert.False(Helper.HasPermission(LogIn("bob", "Bob-pass1").Configuration, "EditGroups"));
+			}
+		}
+
 		// A rule denying "rename and delete" handed down from a folder keeps bob from deleting a file in it.
 		[Fact]
 		public void PermissionRule_DenyHandedDown_RefusesDelete()

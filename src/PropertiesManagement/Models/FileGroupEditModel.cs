@@ -74,12 +74,12 @@ namespace TorroNix.PropertiesManagement.Models
                 // rows from the snapshot, so pending edits are dropped.
                 if (value == false) {
                     if (SetValue(false)) {
-                        RaisePropertiesChanged(nameof(ChangeEnabled));
+                        RaisePropertiesChanged(nameof(ChangeEnabled), nameof(ShowMultiValuesLabel));
                     }
                 }
                 else if (SetValue(!EqualMultiValues)) {
                     ResetGroupData();
-                    RaisePropertiesChanged(nameof(ChangeEnabled));
+                    RaisePropertiesChanged(nameof(ChangeEnabled), nameof(ShowMultiValuesLabel));
                 }
             }
         }

@@ -95,7 +95,7 @@ namespace MelnoTec.DMS.Connection
 			if (h != null) p.Add(h);
 			// licence and paid-module rights stay out: the store reports no licence
 			if (admin) p.AddRange(new[] { ADMIN, MelnoTec.DMS.Connection.Collections.DMSPermissions.ManageFields, USER_MANAGEMENT, LOAD_USER_MGMT, ConnectionConfiguration.CONNECTION_ADMIN, ConnectionConfiguration.SERVER_INFO, ConnectionConfiguration.USER_READER,
-				"DROPLOCK", TWO_FACTOR_AUTH, DEVICE_MANAGEMENT, "Meta_DMS_Users_Read", DASHBOARD });
+				"DROPLOCK", TWO_FACTOR_AUTH, DEVICE_MANAGEMENT, "Meta_DMS_Users_Read", DASHBOARD, "EditGroups" });
 			return p;
 		}
 
