@@ -16,5 +16,19 @@ namespace TorroNix.Tests
 			date.AddFileData("1 2", "2024-04-01", true);
 			Assert.Equal(date.StaticText, date.RawData);
 		}
+
+		[Fact]
+		public void SelectionValueMissingFromItemsIsDroppedOnlyWhenEditable()
+		{
+			// A read-only selection (a Filing-flagged field in the new-version dialog) loads no items: its stored value stays, as the
+			// dialog takes it (GetCurrentData, HasData); an editable one still drops a value its configured items lack.
+			var field = new MetaField { Id = "s", Name = "Area", Type = "selection", Config = "<SelectionConfiguration><Values><string>Haus</string></Values></SelectionConfiguration>" };
+			var readOnly = new SelectionMetadataWrapper("1", field, "Garten", true);
+			Assert.Equal("Garten", readOnly.GetCurrentData());
+			Assert.True(readOnly.HasData);
+			var editable = new SelectionMetadataWrapper("1", field, "Garten", false);
+			Assert.True(editable.HasInvalidFieldData);
+			Assert.Null(editable.DisplayData);
+		}
 	}
 }

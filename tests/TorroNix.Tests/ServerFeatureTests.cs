@@ -1,9 +1,11 @@
-// Server features the jobs use (second factor, permission rules, password history, named locks, data export), logged in through the program's LoginHandling/LoginHelper.
+// Server features the jobs use (second factor, permission rules, password history, named locks, lock notifications, data export), logged in through the program's LoginHandling/LoginHelper.
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using MelnoTec.DMS.Connection;
 using MelnoTec.DMS.Connection.Types;
 using Xunit;
@@ -118,6 +120,28 @@ namespace TorroNix.Tests
 				Assert.Null(b.AcquireLock(new[] { "UserManagement" }, true));
 				held.Release();
 				Assert.NotNull(b.AcquireLock(new[] { "UserManagement" }, true));
+			}
+		}
+
+		// The new-version dialog (NewVersionModel) and the archive dialog watch their files' locks through Locked notifications: a lock
+		// taken as the version creation takes it, and its release, reach another session as Locked.
+		[Fact]
+		public void Lock_TakenAndReleased_ReachesOtherSessionAsLocked()
+		{
+			using (new TempDataRoot())
+			{
+				var admin = LogIn("admin", "Secret1");
+				string folder = admin.CreateFolder(LocalStoreRoot, new FolderInfo { Name = "Docs" });
+				string file = admin.CreateFile(null, folder, "a.txt", new MemoryStream(Encoding.UTF8.GetBytes("a")), null);
+				var locked = new ConcurrentQueue<DMSItemNotification>();
+				var watcher = LogIn("admin", "Secret1");
+				watcher.ItemNotifications += (s, e) => { foreach (var n in e.Notifications.Where(a => a.Type == DMSItemNotification.NotificationType.Locked && a.ItemId == file)) locked.Enqueue(n); };
+
+				var held = admin.AcquireLock(new[] { file }, true, false);
+				Assert.True(SpinWait.SpinUntil(() => locked.Count == 1, 5000));
+				held.Release();
+				Assert.True(SpinWait.SpinUntil(() => locked.Count == 2, 5000));
+				Assert.Null(watcher.GetEntries(file).Single().Lock);
 			}
 		}
 

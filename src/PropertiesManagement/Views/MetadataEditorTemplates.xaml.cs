@@ -23,6 +23,19 @@ namespace TorroNix.PropertiesManagement.Views
         }
 
         /// <summary>
+        /// Tells a masked line field whether its text box holds the user's text, on load and on
+        /// each change, as its saved value and its required-field check go by HasUserContent.
+        /// </summary>
+        private void MaskedLineTextChanged(object sender, RoutedEventArgs e)
+        {
+            TextBox box = (TextBox)sender;
+            if (box.DataContext is LineMetadataWrapper metadata && metadata.IsMaskedLine)
+            {
+                metadata.HasUserContent = !string.IsNullOrWhiteSpace(box.Text);
+            }
+        }
+
+        /// <summary>
         /// Shows a multi-selection field's selected items in its list; the field's popup opening
         /// first adds selected custom values to the available items. Picks are then written back
         /// through <see cref="MultiSelectionChanged"/>.
@@ -59,17 +72,23 @@ namespace TorroNix.PropertiesManagement.Views
 
         /// <summary>
         /// Enter in a multi-selection field's custom-value box (shown when custom values are
-        /// allowed) cleans the typed value with the field's RemoveInvalidChars, lets the field's
-        /// popup opening add it to the available items as a selected custom value, and selects it
-        /// in the list (the box's Tag), so it is written like a picked item.
+        /// allowed) cleans the typed value with the field's RemoveInvalidChars, then trims it; a
+        /// value left blank is not taken. Otherwise the field's popup opening adds it to the
+        /// available items as a selected custom value, and it is selected in the list (the box's
+        /// Tag), so it is written like a picked item.
         /// </summary>
         private void MultiSelectionCustomKeyDown(object sender, KeyEventArgs e)
         {
             TextBox box = (TextBox)sender;
-            if (e.Key == Key.Enter && !string.IsNullOrWhiteSpace(box.Text) && box.DataContext is MultiSelectionMetadataWrapper metadata)
+            if (e.Key == Key.Enter && box.DataContext is MultiSelectionMetadataWrapper metadata)
             {
-                List<object> typed = new List<object> { box.Text.Trim() };
+                List<object> typed = new List<object> { box.Text };
                 metadata.RemoveInvalidChars(new EditValueChangingEventArgs(e.RoutedEvent, box, null, typed));
+                typed[0] = ((string)typed[0]).Trim();
+                if (((string)typed[0]).Length == 0)
+                {
+                    return;
+                }
                 metadata.SelectedItems = metadata.SelectedItems.Union(typed).ToList();
                 metadata.PopupOpening(new OpenPopupEventArgs());
                 ((ListBox)box.Tag).SelectedItems.Add(typed[0]);

@@ -133,8 +133,8 @@ namespace TorroNix.PropertiesManagement.Models.Editors
 
 		protected override void CheckCurrentData()
 		{
-			// make sure the read data is valid
-			if (AvailableItems?.Contains(DisplayData) != true && !AllowCustomItem)
+			// make sure the read data is valid (read-only wrappers load no items to check against)
+			if (!IsReadOnly && AvailableItems?.Contains(DisplayData) != true && !AllowCustomItem)
 			{ // set invalid value to empty and remove original value
 				HasInvalidFieldData = true;
 				DisplayData = null;

@@ -599,9 +599,14 @@ namespace MelnoTec.DMS.Connection
 			return true;
 		}
 
-		/// <summary>A lock change with the keys CheckoutManager reads: the lock's user, its kind (a check-out is "Permanent", a short lock FullLock) and its id (the machine of a check-out).</summary>
+		/// <summary>A lock change with the keys CheckoutManager reads: the lock's user, its kind (a check-out is "Permanent", a short lock FullLock) and its id (the machine of a check-out).
+		/// A lock taken or released (LockChanged) also goes out as Locked with the same data, which the new-version and archive dialogs watch.</summary>
 		private void NotifyLock(DMSItemNotification.NotificationType type, string id, StoreLock l)
-			=> Notify(type, id, null, new Dictionary<string, string> { ["UserId"] = l.User, ["LockType"] = l.Permanent ? "Permanent" : LockType.FullLock.ToString(), ["LockId"] = l.Permanent && l.MachineId != null ? l.MachineId : l.GroupId });
+		{
+			var data = new Dictionary<string, string> { ["UserId"] = l.User, ["LockType"] = l.Permanent ? "Permanent" : LockType.FullLock.ToString(), ["LockId"] = l.Permanent && l.MachineId != null ? l.MachineId : l.GroupId };
+			Notify(type, id, null, data);
+			if (type == DMSItemNotification.NotificationType.LockChanged) Notify(DMSItemNotification.NotificationType.Locked, id, null, data);
+		}
 
 		public FileSystemEntry[] GetLockedEntries(FileSystemEntryType types)
 		{
