@@ -182,7 +182,7 @@ namespace MelnoTec.DMS.Connection
 			return new LockInfo
 			{
 				LockId = !own ? OTHER_USER_LOCK : l.Permanent && l.MachineId != null ? l.MachineId : l.GroupId, LockGroup = l.GroupId, LockedBy = UserDisplay(d, l.User), Expires = l.Expires, LockTimestamp = l.Since,
-				Flags = LockFlags.Lock | LockFlags.Exists | (own ? LockFlags.OwnLock | LockFlags.FULLNAME | LockFlags.Local | LockFlags.ModifyMetadata : 0) | (own || m_admin ? LockFlags.MayDelocked : 0)
+				Flags = LockFlags.Lock | LockFlags.Exists | (own ? LockFlags.OwnLock | LockFlags.FULLNAME | LockFlags.Local | LockFlags.ModifyMetadata | LockFlags.LockedVersionable : 0) | (own || m_admin ? LockFlags.MayDelocked : 0)
 					| (own && d.Nodes.TryGetValue(id, out var n) && n.LinkTo != null ? LockFlags.IsLinked : 0) | (l.Permanent ? LockFlags.Permanent | LockFlags.Persistent | LockFlags.CheckedOut : 0)
 			};
 		}
