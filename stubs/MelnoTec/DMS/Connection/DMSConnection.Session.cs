@@ -227,12 +227,12 @@ namespace MelnoTec.DMS.Connection
 			return true;
 		}
 
-		/// <summary>Whether the user must log in with a second factor: the user's own setting (TwoFactorDisabled, stored inverted by the user editor), else TwoFactorAuth on the user or one of its groups.</summary>
+		/// <summary>Whether the user must log in with a second factor: the user's own setting (TwoFactorDisabled, stored inverted by the user editor), else TwoFactorAuth on one of its groups (a user's own TwoFactorAuth only answers its own setting, see UserOut).</summary>
 		private static bool TwoFactorRequired(StoreData d, StoreUser su)
 		{
 			if (su.User.EntityAttributes != null && su.User.EntityAttributes.TryGetValue(UserManagementUser.TwoFactorDisabled, out var v) && bool.TryParse(v, out var own)) return own;
 			var mine = Memberships(d, su.User.Id);
-			return new UserManagementEntity[] { su.User }.Concat(d.Groups.Where(g => mine.Contains(g.Id)))
+			return d.Groups.Where(g => mine.Contains(g.Id))
 				.Any(e => e.EntityAttributes != null && e.EntityAttributes.TryGetValue(UserManagementEntity.TwoFactorAuth, out var a) && bool.TryParse(a, out var on) && on);
 		}
 
@@ -305,6 +305,9 @@ namespace MelnoTec.DMS.Connection
 			u.Password = null;
 			u.HasPassword = su.Hash != null;
 			u.ParentGroups = d.Groups.Where(g => g.ChildUsers.Contains(u.Id)).Select(g => g.Id).ToArray();
+			// the user's own saved requirement (TwoFactorDisabled "True") is also answered as its TwoFactorAuth, which the user editor's box reads
+			if (u.EntityAttributes != null && u.EntityAttributes.TryGetValue(UserManagementUser.TwoFactorDisabled, out var v) && bool.TryParse(v, out var own) && own) u.EntityAttributes[UserManagementEntity.TwoFactorAuth] = bool.TrueString;
+			else u.EntityAttributes?.Remove(UserManagementEntity.TwoFactorAuth);
 			return u;
 		}
 
@@ -443,9 +446,9 @@ namespace MelnoTec.DMS.Connection
 		public CredRule[] GetCredRules(string obj, out bool stopInheritance, out bool? hideInaccessible)
 		{
 			CheckSession();
-			var r = Read(d => Tuple.Create(RulesOf(d, obj ?? "").ToArray(), d.StopInheritance.TryGetValue(obj ?? "", out var s) && s));
+			var r = Read(d => Tuple.Create(RulesOf(d, obj ?? "").ToArray(), d.StopInheritance.TryGetValue(obj ?? "", out var s) && s, !d.HideInaccessible.TryGetValue(obj ?? "", out var h) || h));
 			stopInheritance = r.Item2;
-			hideInaccessible = null;
+			hideInaccessible = r.Item3;
 			return r.Item1;
 		}
 
@@ -453,7 +456,7 @@ namespace MelnoTec.DMS.Connection
 		{
 			CheckAdmin();
 			// inherited rules (as GetCredRules hands them out) are the ancestors' and not stored again
-			Write(d => { d.Rules[obj ?? ""] = (rules ?? new CredRule[0]).Where(a => !a.Inherited).ToArray(); d.StopInheritance[obj ?? ""] = stopInheritance; }, "SaveCredRules " + obj);
+			Write(d => { d.Rules[obj ?? ""] = (rules ?? new CredRule[0]).Where(a => !a.Inherited).ToArray(); d.StopInheritance[obj ?? ""] = stopInheritance; if (hideInaccessible.HasValue) d.HideInaccessible[obj ?? ""] = hideInaccessible.Value; }, "SaveCredRules " + obj);
 			Notify(DMSItemNotification.NotificationType.PermitsChanged, obj, null);
 		}
 

@@ -246,7 +246,7 @@ namespace MelnoTec.DMS.Connection
 				var p = Node(d, parent, false);
 				if ((types & (FileSystemEntryType.Field | FileSystemEntryType.FieldGroup)) != 0 && (types & (FileSystemEntryType.File | FileSystemEntryType.Folder)) == 0 && (p == null || p.Type != FileSystemEntryType.FieldGroup)) p = d.Nodes[LocalStore.FieldRoot];
 				if (p == null) throw new DMSException(RequestResultType.NotFound, -1, tr._("Entry '{0}' not found.", parent));
-				return new EntriesResult { Credentials = Rights(d, p.Id), Entries = Children(d, p.Id).Where(n => (n.Type & types) != 0 && Rights(d, n.Id).Contains(Credential.Read)).OrderBy(n => n.Name).Select(n => Entry(d, n)).ToArray() };
+				return new EntriesResult { Credentials = Rights(d, p.Id), Entries = Children(d, p.Id).Where(n => (n.Type & types) != 0 && (d.HideInaccessible.TryGetValue(p.Id, out var hide) && !hide || Rights(d, n.Id).Contains(Credential.Read))).OrderBy(n => n.Name).Select(n => Entry(d, n)).ToArray() };
 			});
 		}
 

@@ -72,6 +72,7 @@ namespace MelnoTec.DMS.Connection
 		public DmsParameters Parameters = new DmsParameters { DefaultVersionIncrement = new MelnoTec.Common.CKVersion(0, 1, 0, 0), DisplayedVersionFields = 2, Timespans = new ArchiveTimespan[0] };
 		public Dictionary<string, CredRule[]> Rules = new Dictionary<string, CredRule[]>();
 		public Dictionary<string, bool> StopInheritance = new Dictionary<string, bool>();
+		public Dictionary<string, bool> HideInaccessible = new Dictionary<string, bool>();
 		public List<SavedLogin> SavedLogins = new List<SavedLogin>();
 		public List<ImpersonalisationToken> Tokens = new List<ImpersonalisationToken>();
 		public Dictionary<string, string> UserLanguage = new Dictionary<string, string>();
