@@ -862,6 +862,45 @@ namespace DevExpress.Xpf.Grid
 			var hit = CalcHitInfo(e.OriginalSource as DependencyObject);
 			if (e.ChangedButton == MouseButton.Left && hit.InRow) RowDoubleClick?.Invoke(this, new RowDoubleClickEventArgs { RowHandle = hit.RowHandle, RoutedEvent = e.RoutedEvent });
 		}
+
+		// With AllowDragDrop a row dragged with the left button is moved in the bound ObservableCollection to the row it is dropped on.
+		public static readonly DependencyProperty AllowDragDropProperty = DependencyProperty.Register(nameof(AllowDragDrop), typeof(bool), typeof(TableView),
+			new FrameworkPropertyMetadata(false, (d, e) => ((TableView)d).AllowDrop = (bool)e.NewValue));
+		public bool AllowDragDrop { get => (bool)GetValue(AllowDragDropProperty); set => SetValue(AllowDragDropProperty, value); }
+		Point m_dragStart;
+		int m_dragHandle = int.MinValue;
+		protected override void OnPreviewMouseLeftButtonDown(MouseButtonEventArgs e)
+		{
+			base.OnPreviewMouseLeftButtonDown(e);
+			var hit = CalcHitInfo(e.OriginalSource as DependencyObject);
+			m_dragHandle = AllowDragDrop && hit.InRow && !IsEditing ? hit.RowHandle : int.MinValue;
+			m_dragStart = e.GetPosition(this);
+		}
+		protected override void OnPreviewMouseMove(MouseEventArgs e)
+		{
+			base.OnPreviewMouseMove(e);
+			var moved = e.GetPosition(this) - m_dragStart;
+			if (m_dragHandle == int.MinValue || e.LeftButton != MouseButtonState.Pressed
+				|| Math.Abs(moved.X) < SystemParameters.MinimumHorizontalDragDistance && Math.Abs(moved.Y) < SystemParameters.MinimumVerticalDragDistance) return;
+			try { DragDrop.DoDragDrop(this, new DataObject(typeof(TableView), this), DragDropEffects.Move); }
+			finally { m_dragHandle = int.MinValue; }
+		}
+		protected override void OnDragOver(DragEventArgs e)
+		{
+			base.OnDragOver(e);
+			if (e.Data.GetData(typeof(TableView)) != this) return;
+			e.Effects = CalcHitInfo(e.OriginalSource as DependencyObject).InRow ? DragDropEffects.Move : DragDropEffects.None;
+			e.Handled = true;
+		}
+		protected override void OnDrop(DragEventArgs e)
+		{
+			base.OnDrop(e);
+			var hit = CalcHitInfo(e.OriginalSource as DependencyObject);
+			var list = DataControl?.DataController.ListSource;
+			if (e.Data.GetData(typeof(TableView)) != this || !hit.InRow || hit.RowHandle == m_dragHandle || list == null) return;
+			list.GetType().GetMethod("Move", new[] { typeof(int), typeof(int) })?.Invoke(list, new object[] { m_dragHandle, hit.RowHandle });
+			e.Handled = true;
+		}
 	}
 
 	public class TreeListView : DataViewBase
