@@ -85,6 +85,55 @@ namespace TorroNix.Tests
 			}
 		}
 
+		// Rights tab's "Hide inaccessible" (offered when GetCredRules answers a value): true unless saved otherwise, kept by a save
+		// that leaves it out; a folder saved false lists to bob also the file he may not read, one left at true leaves it out.
+		[Fact]
+		public void HideInaccessible_KeptPerFolder_ListingShowsUnreadableEntriesWhenFalse()
+		{
+			using (new TempDataRoot())
+			{
+				var admin = AdminWithBob();
+				string bob = admin.GetAllUser().First(u => u.Name == "bob").Id;
+				var denyRead = new[] { new CredRule { Object = new CredObject { Id = bob, Type = CredObjectType.User }, Denied = new[] { Credential.Read } } };
+				string shown = admin.CreateFolder(LocalStoreRoot, new FolderInfo { Name = "Shown" }), hidden = admin.CreateFolder(LocalStoreRoot, new FolderInfo { Name = "Hidden" });
+				foreach (var folder in new[] { shown, hidden })
+					admin.SaveCredRules(admin.CreateFile(null, folder, "a.txt", new MemoryStream(Encoding.UTF8.GetBytes("a")), null), denyRead, false, null, null);
+				admin.GetCredRules(hidden, out _, out bool? hide);
+				Assert.True(hide);
+				admin.SaveCredRules(shown, new CredRule[0], false, false, null);
+				admin.SaveCredRules(shown, new CredRule[0], false, null, null);
+				admin.GetCredRules(shown, out _, out hide);
+				Assert.False(hide);
+
+				var b = LogIn("bob", "Bob-pass1");
+				Assert.Single(b.GetChildEntries(shown, FileSystemEntryType.File).Entries);
+				Assert.Empty(b.GetChildEntries(hidden, FileSystemEntryType.File).Entries);
+			}
+		}
+
+		// User editor's "Two-factor authentication required" is saved inverted (TwoFactorDisabled "True") and read back as TwoFactorAuth:
+		// bob's saved requirement is answered as his TwoFactorAuth and asks him for a code; unticked (saved with the answered attribute
+		// copied along, as the editor does) neither is left.
+		[Fact]
+		public void SecondFactor_UserRequirement_AnsweredAsTwoFactorAuth()
+		{
+			using (new TempDataRoot())
+			{
+				var admin = AdminWithBob();
+				var bob = admin.GetAllUser().First(u => u.Name == "bob");
+				bob.EntityAttributes[UserManagementUser.TwoFactorDisabled] = bool.TrueString;
+				admin.ModifyUser(bob);
+				bob = admin.GetAllUser().First(u => u.Name == "bob");
+				Assert.Equal(bool.TrueString, bob.EntityAttributes[UserManagementEntity.TwoFactorAuth]);
+				Assert.Equal(LoginResultType.InitialSecondFactorRequired, Assert.Throws<DMSLoginException>(() => new ServerConnection("srv", Uri, "TorroNix").Login(null, "bob", "Bob-pass1")).Type);
+
+				bob.EntityAttributes[UserManagementUser.TwoFactorDisabled] = null;
+				admin.ModifyUser(bob);
+				Assert.False(admin.GetAllUser().First(u => u.Name == "bob").EntityAttributes.ContainsKey(UserManagementEntity.TwoFactorAuth));
+				LogIn("bob", "Bob-pass1");
+			}
+		}
+
 		private static string LocalStoreRoot => MelnoTec.DMS.Connection.Types.FileSystemEntry.Static_Root;
 
 		// A new user under a policy with a password history (crashed before), then the account page's password change
