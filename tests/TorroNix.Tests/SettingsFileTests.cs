@@ -1,4 +1,5 @@
 // The settings provider and ConfigManager share one ini file (issue 37, item 8): a settings save through ConfigManager keeps what the settings provider saved since ConfigManager read the file.
+using System.IO;
 using Xunit;
 
 namespace TorroNix.Tests
@@ -20,6 +21,22 @@ namespace TorroNix.Tests
 				Properties.Settings.Default.Reload();
 				var ids = Properties.Settings.Default.CloudConnectionIds;
 				Assert.Equal("conn1", Assert.Single(ids).Value);
+				Assert.True(new ConfigManager().General.SoftwareRendering.Value);
+			});
+		}
+
+		// Issue 48, item 5: a save whose write fails (the file held by another program) leaves the change to the next save.
+		[Fact]
+		public void AChangeWhoseWriteFailedIsWrittenByTheNextSave()
+		{
+			ConfigJobsTests.WithLocalConfig(ini =>
+			{
+				var config = new ConfigManager();
+				config.General.SoftwareRendering.Value = true;
+				using (new FileStream(ini, FileMode.Open, FileAccess.Read, FileShare.Read))
+					Assert.ThrowsAny<IOException>(() => config.Save());
+				config.Save();
+
 				Assert.True(new ConfigManager().General.SoftwareRendering.Value);
 			});
 		}

@@ -81,7 +81,7 @@ namespace MelnoTec.Common
 			}
 		}
 
-		/// <summary>Writes the file (creating its folder) as it is now on disk with what this copy added, changed or removed since it was read, so that what another copy wrote meanwhile is kept; afterwards this copy holds the written content. A file that can't be re-read fails the save (this copy unchanged).</summary>
+		/// <summary>Writes the file (creating its folder) as it is now on disk with what this copy added, changed or removed since it was read, so that what another copy wrote meanwhile is kept; afterwards this copy holds the written content (after a failed write its changes are still changes for the next save). A file that can't be re-read fails the save (this copy unchanged).</summary>
 		public void Save()
 		{
 			lock (Sync) Merge();
@@ -99,7 +99,6 @@ namespace MelnoTec.Common
 			}
 			foreach (var p in mine.Where(p => !read.TryGetValue(p.Key, out var old) || old != p.Value))
 				Sections[p.Key.Split('\n')[0]][p.Key.Split('\n')[1]].Value = p.Value;
-			m_read = Entries();
 			var sb = new StringBuilder();
 			foreach (var s in Sections)
 			{
@@ -112,6 +111,7 @@ namespace MelnoTec.Common
 			string dir = Path.GetDirectoryName(Path.GetFullPath(Filename));
 			Directory.CreateDirectory(dir);
 			File.WriteAllText(Filename, sb.ToString(), Encoding.UTF8);
+			m_read = Entries();
 		}
 
 		private static string Escape(string v) => (v ?? string.Empty).Replace("\\", "\\\\").Replace("\r", "\\r").Replace("\n", "\\n");
