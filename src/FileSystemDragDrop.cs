@@ -496,9 +496,9 @@ namespace TorroNix
                                         {
                                             try
                                             {
-                                                // Extraction errors are only reported to the user
-                                                // here; the reading side sees whatever the pipe
-                                                // delivers.
+                                                // Extraction errors are reported to the user here;
+                                                // the pipe ends with the error, so the upload job
+                                                // fails too and stores nothing.
                                                 m_dndNodes[0].Connection.ExtractToStream(Singleton<MelnoTec.Common.DummyProgressStatus, MelnoTec.Common.DummyProgressStatus>.Instance, m_dndNodes[0], ps, false);
                                             }
                                             catch (Exception ex)

@@ -1,6 +1,9 @@
 // Rules, branches and error paths the document jobs rest on: server address check, silent log-in, names for uploads and links.
 using System.IO;
 using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using MelnoTec.Common;
 using MelnoTec.DMS.Connection;
 using MelnoTec.DMS.Connection.Types;
 using Xunit;
@@ -58,6 +61,30 @@ namespace TorroNix.Tests
 		{
 			var list = existing.Split(new[] { '|' }, System.StringSplitOptions.RemoveEmptyEntries).ToList();
 			Assert.Equal(expected, BgJobs.GenNewName(name, isFile, list));
+		}
+
+		// F6 (issue 48, item 6): an update drop whose source is gone (FileSystemDragDrop: the source extracted into a pipe on
+		// another thread while UpdateFileFromStream updates the target from it) fails the update and leaves the target's content.
+		[Fact]
+		public void F6_UpdateFromAVanishedSource_FailsAndKeepsTheTarget()
+		{
+			using (new TempDataRoot())
+			{
+				var srv = new ServerConnection("srv", "http://testsrv/", "TorroNix");
+				srv.Login(null, "admin", "Secret1");
+				string target = srv.CreateFile(null, "0", "target.txt", new MemoryStream(Encoding.UTF8.GetBytes("kept")), null);
+				string source = srv.CreateFile(null, "0", "source.txt", new MemoryStream(Encoding.UTF8.GetBytes("gone")), null);
+				srv.DestroyEntries(new[] { source });
+
+				var pipe = new PipeStream();
+				var extract = Task.Run(() => srv.DownloadToStream(null, source, null, pipe, null, false));
+				Assert.ThrowsAny<IOException>(() => srv.UpdateFile(null, target, pipe));
+				Assert.ThrowsAny<DMSException>(() => extract.GetAwaiter().GetResult());
+
+				var content = new MemoryStream();
+				srv.DownloadToStream(null, target, null, content, null, false);
+				Assert.Equal("kept", Encoding.UTF8.GetString(content.ToArray()));
+			}
 		}
 	}
 }

@@ -8,12 +8,13 @@ using STATSTG = System.Runtime.InteropServices.ComTypes.STATSTG;
 
 namespace MelnoTec.Common
 {
-	/// <summary>In-memory pipe between a writing and a reading thread: reads block until data arrives or the pipe is closed (end of data); writes block while the buffer is full.</summary>
+	/// <summary>In-memory pipe between a writing and a reading thread: reads block until data arrives or the pipe is closed (end of data, or a failure); writes block while the buffer is full.</summary>
 	public class PipeStream : Stream
 	{
 		private readonly byte[] m_buf;
 		private int m_start, m_count;
 		private bool m_closed;
+		private Exception m_error;
 
 		public PipeStream() : this(1024 * 1024) { }
 		public PipeStream(int bufferSize) { m_buf = new byte[Math.Max(4096, bufferSize)]; }
@@ -32,6 +33,7 @@ namespace MelnoTec.Common
 			lock (m_buf)
 			{
 				while (m_count == 0 && !m_closed) Monitor.Wait(m_buf);
+				if (m_count == 0 && m_error != null) throw new IOException(m_error.Message, m_error);
 				int n = Math.Min(count, m_count);
 				for (int i = 0; i < n; i++) buffer[offset + i] = m_buf[(m_start + i) % m_buf.Length];
 				m_start = (m_start + n) % m_buf.Length;
@@ -62,6 +64,13 @@ namespace MelnoTec.Common
 		{
 			lock (m_buf) { m_closed = true; Monitor.PulseAll(m_buf); }
 			base.Close();
+		}
+
+		/// <summary>Ends the data with a failure: the reader gets the rest, then an IOException with the error's message.</summary>
+		public void Close(Exception error)
+		{
+			lock (m_buf) m_error = error;
+			Close();
 		}
 	}
 

@@ -387,10 +387,11 @@ namespace MelnoTec.DMS.Connection
 			Notify(DMSItemNotification.NotificationType.Modified, info.Id, null);
 		}
 
-		/// <summary>Writes the content into stream; a PipeStream is ended also when the extraction fails, so that its reader ends.</summary>
+		/// <summary>Writes the content into stream; a PipeStream is ended also when the extraction fails (with the failure, so that its reader fails too).</summary>
 		public void DownloadToStream(IProgressStatus progress, string fileId, string version, Stream stream, byte[] hash, bool reloadHash)
 		{
 			try { Extract(fileId, version, stream); }
+			catch (Exception ex) when (stream is PipeStream pipe) { pipe.Close(ex); throw; }
 			finally { if (stream is PipeStream) stream.Close(); }
 		}
 
