@@ -890,6 +890,40 @@ namespace TorroNix.FileView.Views
                 e.Items.Insert(i++, bbiPrintPreview);
 
                 e.Items.Insert(i++, new BarItemSeparator());
+
+                // Column layout entries: the view model's commands, each enabled by its Can... property.
+                var bbiSaveColumns = new BarButtonItem()
+                {
+                    Content = MelnoTec.Common.tr._("Save column layout for all users")
+                };
+                bbiSaveColumns.SetBinding(BarItem.IsEnabledProperty, new System.Windows.Data.Binding("CanSaveGlobalColumDefinition") { Source = this.DataContext });
+                bbiSaveColumns.SetBinding(BarItem.CommandProperty, new System.Windows.Data.Binding("SaveColumnsCommand") { Source = this.DataContext });
+                e.Items.Insert(i++, bbiSaveColumns);
+
+                var bbiResetColumns = new BarButtonItem()
+                {
+                    Content = MelnoTec.Common.tr._("Reset column layout")
+                };
+                bbiResetColumns.SetBinding(BarItem.CommandProperty, new System.Windows.Data.Binding("ResetColumnsCommand") { Source = this.DataContext });
+                e.Items.Insert(i++, bbiResetColumns);
+
+                var bbiSaveColumnsRecursive = new BarButtonItem()
+                {
+                    Content = MelnoTec.Common.tr._("Hand column layout to subfolders")
+                };
+                bbiSaveColumnsRecursive.SetBinding(BarItem.IsEnabledProperty, new System.Windows.Data.Binding("CanSaveColumnsRecursive") { Source = this.DataContext });
+                bbiSaveColumnsRecursive.SetBinding(BarItem.CommandProperty, new System.Windows.Data.Binding("SaveColumnsRecursiveCommand") { Source = this.DataContext });
+                e.Items.Insert(i++, bbiSaveColumnsRecursive);
+
+                var bbiSaveColumnsRecursiveGlobal = new BarButtonItem()
+                {
+                    Content = MelnoTec.Common.tr._("Hand column layout to subfolders for all users")
+                };
+                bbiSaveColumnsRecursiveGlobal.SetBinding(BarItem.IsEnabledProperty, new System.Windows.Data.Binding("CanSaveColumnsRecursiveGlobal") { Source = this.DataContext });
+                bbiSaveColumnsRecursiveGlobal.SetBinding(BarItem.CommandProperty, new System.Windows.Data.Binding("SaveColumnsRecursiveGlobalCommand") { Source = this.DataContext });
+                e.Items.Insert(i++, bbiSaveColumnsRecursiveGlobal);
+
+                e.Items.Insert(i++, new BarItemSeparator());
             }
         }
 
