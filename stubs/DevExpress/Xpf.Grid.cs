@@ -505,8 +505,8 @@ namespace DevExpress.Xpf.Grid
 		internal override IEnumerable<ColumnBase> AllColumns => Columns;
 		internal override void RaiseSelectedItemChanged(object oldItem, object newItem) => SelectedItemChanged?.Invoke(this, new SelectedItemChangedEventArgs(this) { OldItem = oldItem, NewItem = newItem });
 
-		// The rows are shown in the order of the sorted column (the first by SortIndex with a SortOrder), CustomColumnSort first, else by cell value;
-		// handles stay the rows' list indexes. Added or removed rows are sorted in again.
+		// The rows CustomRowFilter leaves visible are shown in the order of the sorted column (the first by SortIndex with a SortOrder), CustomColumnSort
+		// first, else by cell value; handles stay the rows' list indexes. Added or removed rows are filtered and sorted in again.
 		INotifyCollectionChanged m_source;
 		internal override void OnItemsSourceChanged()
 		{
@@ -521,8 +521,9 @@ namespace DevExpress.Xpf.Grid
 			get
 			{
 				var column = Columns.Where(c => c.SortOrder != ColumnSortOrder.None).OrderBy(c => c.SortIndex).FirstOrDefault();
-				if (column == null || !(DataController.ListSource is IList source)) return base.ListRows;
-				var rows = source.Cast<object>().ToList();
+				if (column == null && CustomRowFilter == null || !(DataController.ListSource is IList source)) return base.ListRows;
+				var rows = source.Cast<object>().Where((row, i) => RowVisible(i)).ToList();
+				if (column == null) return rows;
 				int sign = column.SortOrder == ColumnSortOrder.Descending ? -1 : 1;
 				SortRows(rows, column, (a, b, v1, v2) =>
 				{
@@ -532,6 +533,14 @@ namespace DevExpress.Xpf.Grid
 				}, (a, b) => Comparer.Default.Compare(GetCellValue(a, column), GetCellValue(b, column)) * sign);
 				return rows;
 			}
+		}
+
+		// A row is hidden where a CustomRowFilter handler handles it and sets Visible false.
+		bool RowVisible(int listSourceRowIndex)
+		{
+			var e = new RowFilterEventArgs { ListSourceRowIndex = listSourceRowIndex, Visible = true };
+			CustomRowFilter?.Invoke(this, e);
+			return !e.Handled || e.Visible;
 		}
 
 		// Builds one column per ColumnsSource item from the generator template; the item becomes the column's DataContext.
@@ -554,6 +563,7 @@ namespace DevExpress.Xpf.Grid
 
 		public event CustomColumnSortEventHandler CustomColumnSort;
 		public event CustomColumnDisplayTextEventHandler CustomColumnDisplayText;
+		public event RowFilterEventHandler CustomRowFilter;
 		public event RoutedEventHandler FilterChanged;
 		public event SelectedItemChangedEventHandler SelectedItemChanged;
 	}
