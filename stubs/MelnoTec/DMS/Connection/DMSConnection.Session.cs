@@ -109,6 +109,7 @@ namespace MelnoTec.DMS.Connection
 					ArchiveTimespans = d.Parameters.Timespans ?? new ArchiveTimespan[0], DefaultVersionIncrement = d.Parameters.DefaultVersionIncrement?.ToString(3),
 					DisplayedVersionFields = d.Parameters.DisplayedVersionFields
 				};
+				ComposeClientConfiguration(d, Configuration.Configuration);
 				MailConfiguration = d.Mail;
 				PluginConfig = d.ConfigStrings.Where(a => a.Key.StartsWith("plugin:")).Select(a => a.Key.Split(new[] { ':' }, 3)).Where(a => a.Length == 3)
 					.Select(a => new PluginConfiguration { PlugIn = a[1], Key = a[2], Value = d.ConfigStrings[string.Join(":", a)] }).ToArray();
