@@ -261,8 +261,8 @@ namespace TorroNix
         #endregion
 
         /// <summary>
-        /// Raises change only for properties derived from checkout state. Name, LastChange and
-        /// WarningControl are not raised, so bindings to them stay stale until rebound.
+        /// Raises change only for properties derived from checkout state. Name and LastChange
+        /// are not raised, so bindings to them stay stale until rebound.
         /// </summary>
         private void C_CheckoutChanged(object sender, EventArgs e)
         {
@@ -272,6 +272,7 @@ namespace TorroNix
                 PropertyChanged(this, new PropertyChangedEventArgs("InWarningState"));
                 PropertyChanged(this, new PropertyChangedEventArgs("ShowInfo"));
                 PropertyChanged(this, new PropertyChangedEventArgs("ShowWarning"));
+                PropertyChanged(this, new PropertyChangedEventArgs("WarningControl"));
             }
         }
     }

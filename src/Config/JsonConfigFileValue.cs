@@ -19,11 +19,11 @@ namespace TorroNix.Config
         public JsonConfigFileValue(ConfigGroup parent, string propertyName, JsonConfig config, T defaultValue = default(T), IConfigValueConverter<T> valConv = null) : base(parent, propertyName, defaultValue, valConv)
         {
             m_config = config;
-            // Both lookups are by name on the runtime type, so a missing property gives null. A
-            // missing value property only skips loading, while a missing options array makes every
-            // option read as not user-configured.
+            // Both lookups are by name on the runtime type (the value property's without regard to
+            // case), so a missing property gives null. A missing value property only skips
+            // loading, while a missing options array makes every option read as not user-configured.
             var type = config.ObjInstance.GetType();
-            m_ValuePropertyInfo = type.GetProperty(propertyName);
+            m_ValuePropertyInfo = type.GetProperty(propertyName, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
             m_UserConfiguredOptionsProperty = type.GetProperty("UserConfiguredOptions");
             // Runs from the constructor, so the JSON object must already be loaded when this value
             // is created.

@@ -32,8 +32,8 @@ namespace TorroNix.Views
             _parent = new WpfParentWindow(this);
 
             // The window is its own binding source, so XAML binds straight to Checkouts.
-            DataContext = this;
             _checkouts = new ObservableCollection<CheckoutInfoEntry>();
+            DataContext = this;
 
             this.SourceInitialized += CheckoutSelectionDlg_SourceInitialized;
             this.Initialized += delegate (object sender, EventArgs e)
@@ -223,8 +223,7 @@ namespace TorroNix.Views
         #endregion UI Control
         /// <summary>
         /// Entries are prechecked only when they come from this session and are not in a warning
-        /// state. The sequence is enumerated twice, so it must yield the same entry objects both
-        /// times.
+        /// state. They are appended to the collection the list is bound to.
         /// </summary>
         public void AddCheckouts(IEnumerable<CheckoutInfoEntry> checkouts)
         {
@@ -232,9 +231,8 @@ namespace TorroNix.Views
             {
                 entry.Checked = entry.Checkouts[0].FromThisSession && !entry.InWarningState;
                 entry.Checkouts[0].CheckoutStopped += CheckinSelectionDlg_CheckoutStopped;
+                Checkouts.Add(entry);
             }
-            // Replaces the collection instead of appending to it.
-            Checkouts = new ObservableCollection<CheckoutInfoEntry>(checkouts);
         }
 
     }

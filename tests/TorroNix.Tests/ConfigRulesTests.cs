@@ -39,6 +39,23 @@ namespace TorroNix.Tests
 			});
 		}
 
+		// Issue 51, item 4: the add-in's "save as MSG" value is found under its lower-case name, so the local page's value can be
+		// set, and a pushed Office/saveasmsg loads and its raw text is kept for the next start.
+		[Fact]
+		public void SaveAsMsgIsSetLocallyAndLoadsWhenPushed()
+		{
+			ConfigJobsTests.WithLocalConfig(ini =>
+			{
+				var config = new ConfigManager();
+				config.Office.SaveAsMsg.Value = true;
+				Assert.True(config.Office.SaveAsMsg.Value);
+
+				config.LoadConfigurationString("{\"Office\":{\"saveasmsg\":{\"Value\":\"False\",\"ConfigType\":2}}}");
+				Assert.False(config.Office.SaveAsMsg.Value);
+				Assert.Contains("saveasmsg", File.ReadAllText(ini));
+			});
+		}
+
 		/// <summary>A configuration as the pushed page saves it (PushedGlobalSettingsConfigItem.SaveData): its config manager's JSON.</summary>
 		private static ConfigurationPartConfig PushedConfig<T>(T manager, int position, string[] credentialIds, Action<T> edit) where T : PushConfigManager
 		{

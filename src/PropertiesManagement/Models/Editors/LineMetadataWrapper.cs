@@ -164,9 +164,10 @@ namespace TorroNix.PropertiesManagement.Models.Editors
         {
             get
             {
-                // For masked lines the mask placeholders make DisplayData non-empty, so actual
-                // content is tracked by HasUserContent.
-                if (IsMaskedLine)
+                // For editable masked lines the mask placeholders make DisplayData non-empty, so
+                // actual content is tracked by HasUserContent; a read-only one has no text box to
+                // tell it, and counts its value as the other lines do.
+                if (IsMaskedLine && !IsReadOnly)
                 {
                     return HasUserContent;
                 }

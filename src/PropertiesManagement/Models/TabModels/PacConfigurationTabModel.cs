@@ -128,6 +128,7 @@ namespace TorroNix.PropertiesManagement.Models.TabModels
             }
             foreach (var timespan in ArchiveTimeSpans)
             {
+                bool valid = false;
                 try
                 {
                     if (string.IsNullOrEmpty(timespan.Name))
@@ -157,14 +158,17 @@ namespace TorroNix.PropertiesManagement.Models.TabModels
                         ArchiveTimeSpansErrorText = tr._("At least one value has to set to more than zero in archive timespans in the PAC configuration");
                         return false;
                     }
+                    valid = true;
                 }
                 finally
                 {
-                    // Runs for every entry checked, including the one that failed, so after a
-                    // failure the offending row is the only selection; on success the last row
-                    // ends up selected.
-                    SelectedArchiveTimeSpans.Clear();
-                    SelectedArchiveTimeSpans.Add(timespan);
+                    // Only the row that failed becomes the selection; passing rows leave the
+                    // user's selection as it is.
+                    if (!valid)
+                    {
+                        SelectedArchiveTimeSpans.Clear();
+                        SelectedArchiveTimeSpans.Add(timespan);
+                    }
                 }
             }
             ArchiveTimeSpansErrorText = string.Empty;
