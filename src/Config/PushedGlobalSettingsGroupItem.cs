@@ -49,6 +49,8 @@ namespace TorroNix.Config {
 
             this.AddConfigCommand = new DelegateCommand(AddConfig, CanAddConfig);
             this.RemoveConfigCommand = new DelegateCommand(RemoveConfig, CanRemoveConfig);
+            this.MoveUpCommand = new DelegateCommand(MoveUp, CanMoveUp);
+            this.MoveDownCommand = new DelegateCommand(MoveDown, CanMoveDown);
 
             this.AddCredObjectCommand = new DelegateCommand(AddCredObject, CanAddCredObject);
             this.RemoveCredObjectCommand = new DelegateCommand(RemoveCredObject, CanRemoveCredObject);
@@ -290,7 +292,23 @@ namespace TorroNix.Config {
 
         public DelegateCommand MoveUpCommand { get; private set; }
 
+        private void MoveUp() {
+            m_Configs.Move(m_Configs.IndexOf(this.SelectedConfig), m_Configs.IndexOf(this.SelectedConfig) - 1);
+        }
+
+        private bool CanMoveUp() {
+            return HasLock && this.SelectedConfig != null && m_Configs.IndexOf(this.SelectedConfig) > 0;
+        }
+
         public DelegateCommand MoveDownCommand { get; private set; }
+
+        private void MoveDown() {
+            m_Configs.Move(m_Configs.IndexOf(this.SelectedConfig), m_Configs.IndexOf(this.SelectedConfig) + 1);
+        }
+
+        private bool CanMoveDown() {
+            return HasLock && this.SelectedConfig != null && m_Configs.IndexOf(this.SelectedConfig) < m_Configs.Count - 1;
+        }
 
 
         /// <summary>
