@@ -293,7 +293,8 @@ namespace TorroNix.Config {
         public DelegateCommand MoveUpCommand { get; private set; }
 
         private void MoveUp() {
-            m_Configs.Move(m_Configs.IndexOf(this.SelectedConfig), m_Configs.IndexOf(this.SelectedConfig) - 1);
+            int index = m_Configs.IndexOf(this.SelectedConfig);
+            m_Configs.Move(index, index - 1);
         }
 
         private bool CanMoveUp() {
@@ -303,7 +304,8 @@ namespace TorroNix.Config {
         public DelegateCommand MoveDownCommand { get; private set; }
 
         private void MoveDown() {
-            m_Configs.Move(m_Configs.IndexOf(this.SelectedConfig), m_Configs.IndexOf(this.SelectedConfig) + 1);
+            int index = m_Configs.IndexOf(this.SelectedConfig);
+            m_Configs.Move(index, index + 1);
         }
 
         private bool CanMoveDown() {
