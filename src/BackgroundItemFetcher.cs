@@ -110,9 +110,12 @@ namespace TorroNix
             var q = queue.ToList();
             queue.Clear();
             Monitor.Exit(queue);
-            // Returning leaves the snapshot's tasks unfinished; they are only cancelled if still
-            // queued when the outer loop sees the lost connection.
-            if (!Connection.Connected) return;
+            // On a lost connection the snapshot's tasks are cancelled before returning.
+            if (!Connection.Connected)
+            {
+                q.ForEach(bi => bi.GetTaskCompletionSource().TrySetCanceled());
+                return;
+            }
 
             do {
                 var ids = new List<string>();
@@ -128,6 +131,7 @@ namespace TorroNix
                 }
                 catch (MelnoTec.DMS.Connection.DMSSessionLostException)
                 {
+                    q.ForEach(bi => bi.GetTaskCompletionSource().TrySetCanceled());
                     break; // Verbindung verloren
                 }
                 catch (Exception ee)
