@@ -341,8 +341,11 @@ namespace TorroNix
                             onlyVersionItems.Select(item => item.Id)
                                 .ToArray(),
                             versionFlags))
+                    {
                         // falls es abgebrochen wurde
+                        ReleaseMoveLocks(items);
                         return;
+                    }
                 }
             }
 
@@ -361,9 +364,19 @@ namespace TorroNix
                             {
                                 // avoid deadlock in GetFileInfo
                                 var pipe = new PipeStream();
-                                var thread = new Thread(() => item.Item.Connection.ExtractToStream(
-                                    Singleton<DummyProgressStatus, DummyProgressStatus>.Instance,
-                                    item.Item, pipe));
+                                var thread = new Thread(() =>
+                                {
+                                    try
+                                    {
+                                        item.Item.Connection.ExtractToStream(
+                                            Singleton<DummyProgressStatus, DummyProgressStatus>.Instance,
+                                            item.Item, pipe);
+                                    }
+                                    catch (Exception ex)
+                                    {
+                                        Logging.WriteException(ex);
+                                    }
+                                });
                                 thread.Start();
 
                                 string target = item.Rename ? item.NewName : item.DisplayName;
@@ -378,6 +391,7 @@ namespace TorroNix
                         }
                         catch (DMSSessionLostException)
                         {
+                            ReleaseMoveLocks(items);
                             pwin.Progress.Status(100, tr._("jobs.done"));
                             return;
                         }
@@ -404,6 +418,7 @@ namespace TorroNix
                         }
                         catch (DMSSessionLostException)
                         {
+                            ReleaseMoveLocks(items);
                             pwin.Progress.Status(100, tr._("jobs.done"));
                             return;
                         }
@@ -414,12 +429,15 @@ namespace TorroNix
                             break;
                         }
 
-                        // The move lock is released only after MoveEntry succeeded; a failed item
-                        // breaks out of the loop with its lock still held.
+                        // The move lock is released here once MoveEntry succeeded; a failed item
+                        // breaks out of the loop and its lock is released after the loop.
                         item.MoveableItem.Release(false);
+                        item.MoveableItem = null;
                         ++i;
                     }
                 }
+
+                ReleaseMoveLocks(items);
 
                 // Both the target and the source folder are refreshed, and the moved items by id,
                 // so views of either side show the new place.
@@ -432,6 +450,15 @@ namespace TorroNix
             }
 
             pwin.Progress.Status(100, tr._("jobs.done"));
+        }
+
+        private static void ReleaseMoveLocks(SummaryInfos[] items)
+        {
+            foreach (var info in items)
+            {
+                info.MoveableItem?.Release(false);
+                info.MoveableItem = null;
+            }
         }
 
         #region CopyMoveItems Helper
@@ -1465,6 +1492,13 @@ namespace TorroNix
                 conn.MoveEntry(id, fileID, null);
         }
 
+        private static void ReleaseVersionLocks(Dictionary<string, EntryLock> locks, EntryLock folderLock)
+        {
+            foreach (var l in locks.Values)
+                l?.Release(true);
+            folderLock?.Release(true);
+        }
+
         private static void RemoveUploadedItemToVersionlessParents(string id, Dictionary<string, string> newitems)
         {
             if (newitems.ContainsKey(id))
@@ -1537,6 +1571,7 @@ namespace TorroNix
                     }
                     catch (DMSSessionLostException)
                     {
+                        ReleaseVersionLocks(locks, folderLock);
                         return false;
                     }
                     catch (Exception x)
@@ -1544,6 +1579,7 @@ namespace TorroNix
                         Message.Error(pwin, 15, x, null,
                             tr.@_("ocr_or_version.get_info_error",
                                 x.Unwrap().Message));
+                        ReleaseVersionLocks(locks, folderLock);
                         return false;
                     }
 
@@ -1555,6 +1591,7 @@ namespace TorroNix
                         if (versioning != null)
                         {
                             Message.ErrorBox(pwin, tr._("archive.version_only_single_file", versioning.Name));
+                            ReleaseVersionLocks(locks, folderLock);
                             return false;
                         }
                     }
@@ -1751,6 +1788,7 @@ namespace TorroNix
                                 {
                                     Message.ErrorBox(pwin,
                                         tr._("version.automatic_version_error"));
+                                    ReleaseVersionLocks(locks, folderLock);
                                     return false;
                                 }
                             }
@@ -1784,6 +1822,7 @@ namespace TorroNix
                                 }
                                 catch (DMSSessionLostException)
                                 {
+                                    ReleaseVersionLocks(locks, folderLock);
                                     return false;
                                 }
                                 catch (Exception x)
@@ -1791,6 +1830,7 @@ namespace TorroNix
                                     Message.Error(w, 16, x, null,
                                         tr.@_("ocr_or_version.get_info_error",
                                             x.Unwrap().Message));
+                                    ReleaseVersionLocks(locks, folderLock);
                                     return false;
                                 }
 
@@ -2307,8 +2347,8 @@ namespace TorroNix
             {
                 string fileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System),
                     "rundll32.exe");
-                fileName = fileName + " " + @"%SystemRoot%\SysWOW64\shell32.dll,OpenAs_RunDLL" + " " + tmpFile;
-                procInfo = new ProcessStartInfo("rundll32.exe", fileName);
+                string arguments = Environment.ExpandEnvironmentVariables(@"%SystemRoot%\SysWOW64\shell32.dll,OpenAs_RunDLL") + " " + tmpFile;
+                procInfo = new ProcessStartInfo(fileName, arguments);
             }
 
             var proc = new Process();
