@@ -518,7 +518,7 @@ namespace TorroNix
                 doIteration = DoChangeMetadataOnItem(entry, out numSubFolders);
             }
             else
-                numSubFolders = NumFolders;
+                numSubFolders = m_parentInfo.NumFolders;
 
             // Only folders with subfolders are checked for the certificate option; empty folders
             // go by the change result alone.
