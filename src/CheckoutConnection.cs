@@ -207,6 +207,8 @@ namespace TorroNix
                     pair.Value.Dispose();
                 }
 
+                if (locked_items != null)
+                    Connection.CheckoutsRootItem.LoadFailed = false;
                 Connection.CheckoutsRootItem.OnStructureChanged();
                 Connection.CheckoutsRootItem.RemoteCheckoutsRootItem.OnStructureChanged();
             }
