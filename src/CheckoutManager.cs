@@ -1047,7 +1047,12 @@ namespace TorroNix
 
             // The caller's stream now belongs to the watch list; setting the ref parameter to null
             // keeps the caller from closing it.
-            checkouts[c] = fStream;
+            lock (checkouts)
+            {
+                if (checkouts.ContainsKey(c) && checkouts[c] != null && checkouts[c] != fStream)
+                    checkouts[c].Close();
+                checkouts[c] = fStream;
+            }
             fStream = null;
             Checkin();
         }
@@ -1111,9 +1116,13 @@ namespace TorroNix
             }
             catch (Exception ex)
             {
-                // With rethrow the caller gets the exception without the stream being closed here;
+                // With rethrow the stream is closed and the caller gets the exception;
                 // on the other path the stream is always closed.
-                if (rethrow) throw;
+                if (rethrow)
+                {
+                    fStream?.Close();
+                    throw;
+                }
                 // LockIsNotReleased is passed over without a message, since the file will be tried
                 // again later.
                 if (!(ex is DMSException && (ex as DMSException).Type == MelnoTec.DMS.Connection.Types.RequestResultType.LockIsNotReleased))
@@ -1483,8 +1492,8 @@ namespace TorroNix
                         reextractFile = checkout.LocalFile;
                         itemName = checkout.Item.Name;
                         // The old local path is cleared while the file is extracted again and set
-                        // again after a successful extract; if the extract fails the checkout
-                        // keeps a null LocalFile.
+                        // again after a successful extract; if the old file cannot be opened the
+                        // old path is put back, otherwise the checkout keeps a null LocalFile.
                         checkout.LocalFile = null;
                     }
                     else
@@ -1517,19 +1526,27 @@ namespace TorroNix
                         }
                     }
                     //Öffnen des Files
+                    bool fileCreated = false;
                     try
                     {
                         using (FileStream stream = new FileStream(reextractFile, FileMode.Create))
+                        {
+                            fileCreated = true;
                             item.Connection.ExtractToStream(progress, item, stream, false);
+                        }
                     }
                     catch (System.IO.IOException ex)
                     {
+                        if (checkout != null && !fileCreated)
+                            checkout.LocalFile = reextractFile;
                         Logging.WriteException(ex);
                         Message.ErrorBox(pwin, tr._("Die Datei '{0}' konnte nicht zur Bearbeitung geöffnet werden. Grund: {1}", itemName, ex.Message));
                         return null;
                     }
                     catch (Exception ex)
                     {
+                        if (checkout != null && !fileCreated)
+                            checkout.LocalFile = reextractFile;
                         Message.Error(pwin, 0x44, ex, null, tr._("Bei der Bearbeitung von Datei '{0}' ist ein Fehler aufgetreten. Grund: {1}", itemName, ex.Unwrap().Message));
                         return null;
                     }
@@ -1598,8 +1615,8 @@ namespace TorroNix
             if (startInfo == null || String.IsNullOrEmpty(startInfo.Verb))
             {
                 string exePath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "rundll32.exe");
-                exePath += " shell32.dll,OpenAs_RunDLL " + checkout.LocalFile;
-                startInfo = new ProcessStartInfo("rundll32.exe", exePath);
+                string openAsArgs = "shell32.dll,OpenAs_RunDLL " + checkout.LocalFile;
+                startInfo = new ProcessStartInfo(exePath, openAsArgs);
                 startInfo.UseShellExecute = true;
             }
             var checkoutProcess = new Process();
@@ -1691,7 +1708,7 @@ namespace TorroNix
                 {
                     foreach (var c in connection.Checkouts.Values)
                     {
-                        if (c.FromThisSession && c.LocalFile.Equals(document, StringComparison.CurrentCultureIgnoreCase))
+                        if (c.FromThisSession && string.Equals(c.LocalFile, document, StringComparison.CurrentCultureIgnoreCase))
                         {
                             if (!String.IsNullOrEmpty(c.GroupId))
                             {
