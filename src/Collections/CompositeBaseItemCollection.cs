@@ -92,9 +92,9 @@ internal class CompositeCollection<T> : ObservableCollection<T>
                     RemoveBlock(block, e.OldItems!.Cast<T>());
                     break;
                 case NotifyCollectionChangedAction.Reset:
-                    // On Reset the block is only emptied and the source's current items are not
-                    // re-added.
+                    // On Reset the block is emptied and the source's current items are re-added.
                     RemoveBlock(block);
+                    AddBlock(block);
                     break;
                 case NotifyCollectionChangedAction.Replace:
                     RemoveBlock(block, e.OldItems!.Cast<T>());
