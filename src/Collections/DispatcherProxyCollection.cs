@@ -38,7 +38,7 @@ public class DispatcherProxyCollection<T, Source> : INotifyCollectionChanged, IL
         {
             lock (subscribersLock)
             {
-                foreach (var i in subscribers) i(this, b);
+                foreach (var i in subscribers.ToArray()) i(this, b);
             }
         };
     }
