@@ -38,7 +38,7 @@ namespace TorroNix.Collections
             {
                 lock(_accessLock)
                 {
-                    foreach (var handler in this._subscribers)
+                    foreach (var handler in this._subscribers.ToArray())
                     {
                         handler(this, e);
                     }
