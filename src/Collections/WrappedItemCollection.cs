@@ -87,9 +87,9 @@ namespace TorroNix.Collections
         {
             lock (_accessLock)
             {
-                // Handlers run inside the lock; a handler that subscribes or unsubscribes during
-                // the loop changes the list being enumerated.
-                foreach (var handler in this._subscribers)
+                // Handlers run inside the lock over a copy of the list, so a handler may subscribe
+                // or unsubscribe during the loop.
+                foreach (var handler in this._subscribers.ToList())
                 {
                     handler(this, e);
                 }
