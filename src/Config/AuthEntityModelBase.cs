@@ -265,7 +265,7 @@ namespace TorroNix.Config
                 return true;
 
             // test whether parents are still in the list
-            if (Entity?.ParentGroups?.Any(id => !ParentGroups.Any(pg => string.Equals(pg.Id, id))) ?? false)
+            if (Entity?.ParentGroups?.Any(id => !ParentGroups.Any(pg => (pg != null) && string.Equals(pg.Id, id))) ?? false)
                 return true;
 
             // A missing attribute reads as an empty string, so the stored flag counts as off
