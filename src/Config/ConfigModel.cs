@@ -171,6 +171,7 @@ namespace TorroNix.Config
                     {
                         // The flag is restored afterwards even if the refresh throws.
                         var oldValue = this.ProgramaticalNodeChange;
+                        this.ProgramaticalNodeChange = true;
                         try
                         {
                             // Marshalled through the helper service because the node may raise the
