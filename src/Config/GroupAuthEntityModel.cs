@@ -181,12 +181,12 @@ namespace TorroNix.Config
             if (!IsNewEntity)
             {
                 
-                foreach (var userId in GroupEntity.ChildUsers)
+                foreach (var userId in GroupEntity.ChildUsers ?? Array.Empty<string>())
                 {
                     Children.Add(GetSibling(userId));
                     
                 }
-                foreach (var groupId in GroupEntity.ChildGroups)
+                foreach (var groupId in GroupEntity.ChildGroups ?? Array.Empty<string>())
                 {
                     Children.Add(GetSibling(groupId));
                     
