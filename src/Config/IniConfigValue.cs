@@ -32,7 +32,7 @@ namespace TorroNix.Config
             {
                 m_value = newValue;
                 // Write-through: the INI entry is updated together with the cached value.
-                m_config.Sections[m_iniSection][m_iniKey].Value = m_valConv.ToString(newValue);
+                GetIniValue(m_iniSection, m_iniKey).Value = m_valConv.ToString(newValue);
                 RaisePropertyChanged(nameof(Value));
             }
         }
@@ -105,7 +105,7 @@ namespace TorroNix.Config
             if (!m_valConv.Equal(m_value, DefaultValue))
             {
                 m_value = m_valConv.Clone(DefaultValue);
-                m_config.Sections[m_iniSection][m_iniKey].Value = m_valConv.ToString(DefaultValue);
+                GetIniValue(m_iniSection, m_iniKey).Value = m_valConv.ToString(DefaultValue);
             }
         }
 
