@@ -23,8 +23,7 @@ namespace TorroNix.Config
             : base(parent, parent.Id + "LocalDMSOutlookSettings", tr._("DMS+Mail Konfiguration"))
         {
             IconName = "dms_signet_16x16.png";
-            // The can-execute check reads m_Model, which stays null until EditControl has been
-            // accessed.
+            // The can-execute check reports false until EditControl has created m_Model.
             RevertToDefaultCommand = new DelegateCommand(PerformRevertToDefault, () => CanRevertToDefault);
         }
 
@@ -108,6 +107,6 @@ namespace TorroNix.Config
             m_Model.RevertModelValuesToDefault();
         }
 
-        public override bool CanRevertToDefault => m_Model.CanRevertModelValuesToDefault;
+        public override bool CanRevertToDefault => m_Model != null && m_Model.CanRevertModelValuesToDefault;
     }
 }
