@@ -32,8 +32,8 @@ namespace TorroNix.Config
         #endregion
         /// <summary>
         /// Each selected link gets the helper service so its own dialogs can find the owning
-        /// window; the delete command and OutlookLink are refreshed because both depend on the
-        /// selection.
+        /// window; the delete command, OutlookLink and OfficeLink are refreshed because they
+        /// depend on the selection.
         /// </summary>
         public IDMSActionLinkModel SelectedLink
         {
@@ -50,7 +50,7 @@ namespace TorroNix.Config
                     value.HelperService = m_HelperService;
                 }
 
-                RaisePropertiesChanged("DeleteActionCommand", nameof(OutlookLink));
+                RaisePropertiesChanged("DeleteActionCommand", nameof(OutlookLink), nameof(OfficeLink));
             }
         }
 
