@@ -315,13 +315,16 @@ namespace TorroNix.Config
                 var wrapper = m_itemControl;
                 if (wrapper != null)
                 {
-                    PerformCommand(wrapper.SaveCommand);
+                    if (allowException)
+                        wrapper.SaveCommand?.Execute(null);
+                    else
+                        PerformCommand(wrapper.SaveCommand);
                 }
             }
             catch (Exception ex)
             {
-                // PerformCommand already catches and shows exceptions from the command itself, so
-                // this catch only sees errors raised outside it.
+                // When exceptions are passed on, the command runs directly so its errors reach
+                // this catch; otherwise PerformCommand catches and shows them itself.
                 if (allowException)
                     throw;
                 ShowSaveError(ex.Message);
