@@ -155,8 +155,8 @@ namespace TorroNix.Config
                     }
                     else if (i.Inheritable)
                     {
-                        wrapper.AllowedInherited.UnionWith(i.Allowed);
-                        wrapper.DeniedInherited.UnionWith(i.Denied);
+                        wrapper.Allowed.UnionWith(i.Allowed);
+                        wrapper.Denied.UnionWith(i.Denied);
                     }
                     else
                     {
