@@ -241,7 +241,7 @@ namespace TorroNix
                     // is created.
                     if (action == ConflictAction.Skip) 
                         return null;
-                    else if(action == ConflictAction.Update)
+                    else if(action == ConflictAction.Update && isFolder)
                     {
                         return existingEntry;
                     }
