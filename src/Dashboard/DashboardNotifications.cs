@@ -120,9 +120,10 @@ namespace TorroNix.Dashboard
             hasChanged = true;
             List<IConnectionNotification> notifications = new List<IConnectionNotification>();
 
-            // Only entries whose notify date has already been reached by today are turned into
+            // Only entries whose notify date falls on or before today are turned into
             // notifications.
-            foreach( var notification in connection.ContentConnection.GetDashboard().Queryable.Where( (xx) => xx.NotifyFrom <= DateTime.Today ) )
+            var tomorrow = DateTime.Today.AddDays(1);
+            foreach( var notification in connection.ContentConnection.GetDashboard().Queryable.Where( (xx) => xx.NotifyFrom < tomorrow ) )
             {
                 notifications.Add(new DashboardNotification(connection, notification));
             }
