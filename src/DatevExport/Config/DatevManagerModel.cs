@@ -148,14 +148,14 @@ namespace TorroNix.DatevExport.Config
 			{
 				string accessToken = TokenSafe.GetAccessToken();
 				string refreshToken = TokenSafe.GetRefreshToken();
-				// Revocation runs only when both tokens are present. If either is missing, nothing
-				// is revoked and the stored tokens stay.
-				if (!(string.IsNullOrEmpty(accessToken) || string.IsNullOrEmpty(refreshToken)))
+				// Revocation runs when at least one token is present. A missing token is skipped;
+				// if both are missing, nothing is revoked.
+				if (!(string.IsNullOrEmpty(accessToken) && string.IsNullOrEmpty(refreshToken)))
 				{
-					bool revokeAccessToken = RequestHandler.RevokeAccessToken(m_useSandbox, accessToken);
-					bool revokeRefreshToken = RequestHandler.RevokeRefreshToken(m_useSandbox, refreshToken);
-					// Local tokens are deleted only after both server revocations report success
-					// and the logout completes. Otherwise they remain stored.
+					bool revokeAccessToken = string.IsNullOrEmpty(accessToken) || RequestHandler.RevokeAccessToken(m_useSandbox, accessToken);
+					bool revokeRefreshToken = string.IsNullOrEmpty(refreshToken) || RequestHandler.RevokeRefreshToken(m_useSandbox, refreshToken);
+					// Local tokens are deleted only after every stored token's server revocation
+					// reports success and the logout completes. Otherwise they remain stored.
 					if (revokeAccessToken && revokeRefreshToken)
 					{
 						await new RequestHandler(m_useSandbox, new DummyMessageHandler(), new WebViewBrowser(new BrowserHelper(() => HelperService, true)), TokenSafe, m_useOfflineAccess, new TranslationHelper()).DatevLogout();
