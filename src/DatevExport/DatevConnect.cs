@@ -88,9 +88,9 @@ namespace TorroNix.DatevExport
 					select a)
 					{
 						IDatevImportFile[] files = exportArchive.GetFiles().ToArray();
-						// Replaced for each archive, so the finally block disposes the streams of
-						// the last archive reached.
-						importFilesToDispose = files;
+						// Collected for each archive, so the finally block disposes the streams of
+						// every archive reached.
+						importFilesToDispose = (importFilesToDispose == null) ? files : importFilesToDispose.Concat(files).ToArray();
 						DatevImportFile[] importFiles = ConvertFiles(files);
 						string invoiceType = (exportArchive.IsIncomingInvoice ? tr._("Eingangsrechnung") : tr._("Ausgangsrechnung"));
 						ProtocolEntryWrapper startEntry = new ProtocolEntryWrapper(DateTime.Now, tr._("Beginn der DATEV-Datenübertragung für Berater \"{0}\" und Mandant \"{1}\" mit Buchungsperiode \"{2}\" und Rechnungstyp \"{3}\".", exportArchive.ConsultantId, exportArchive.ClientId, exportArchive.BookingPeriod, invoiceType), "DATEVconnect Nachricht", string.Empty, TypeWrapper.Type.Information);
