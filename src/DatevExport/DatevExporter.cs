@@ -144,7 +144,8 @@ namespace TorroNix.DatevExport
 
             // Only the first three characters are kept and upper-cased, e.g. "eur (Euro)" becomes
             // "EUR".
-            ledger.CurrenyCode = GetValue(values, "@@DE_KZWAEHRUNG", false)?.Substring(0, 3)?.ToUpper();
+            string currency = GetValue(values, "@@DE_KZWAEHRUNG", false);
+            ledger.CurrenyCode = currency?.Substring(0, Math.Min(3, currency.Length)).ToUpper();
             if (string.IsNullOrEmpty(ledger.CurrenyCode))
             {
                 message = tr._("TXT_DOCUMENTS_EXPORT_CURRENCY_MISSING");
