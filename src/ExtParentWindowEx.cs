@@ -42,7 +42,7 @@ namespace TorroNix
 
         public override System.Windows.Forms.DialogResult HostDialog(System.Windows.Forms.Form form)
         {
-            return m_oParent.HostDialog(form);
+            return m_oParent?.HostDialog(form) ?? System.Windows.Forms.DialogResult.None;
         }
 
         public override System.Windows.MessageBoxResult ShowMessage(string message, string caption, MessageBoxButton button, MessageBoxImage image, MessageBoxResult defaultResult)
@@ -51,12 +51,12 @@ namespace TorroNix
             {
                 return this.Invoke(() => ShowMessage(message, caption, button, image, defaultResult));
             }
-            return m_oParent.ShowMessage(message, caption, button, image, defaultResult);
+            return m_oParent?.ShowMessage(message, caption, button, image, defaultResult) ?? defaultResult;
         }
 
         public override bool? HostDialog(Window wnd)
         {
-            return m_oParent.HostDialog(wnd);
+            return m_oParent?.HostDialog(wnd);
         }
 
         private void Parent_Activated(object sender, EventArgs e)
