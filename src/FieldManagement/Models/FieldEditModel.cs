@@ -77,15 +77,19 @@ namespace TorroNix.FieldManagement.Models
             }
             try
             {
-                // The edits are written into the server field object before the save job runs, so
-                // they stay on it if the save fails.
+                // The edits are written into the server field object before the save job runs, and
+                // the previous values are put back if the save fails.
                 if (m_Item?.Field?.ServerField != null)
                 {
+                    var oldName = m_Item.Field.ServerField.Name;
+                    var oldConfig = m_Item.Field.ServerField.Config;
                     m_Item.Field.ServerField.Name = Name;
                     if (ConfigModel != null)
                     {
                         m_Item.Field.ServerField.Config = ConfigModel.GetConfig();
                     }
+                    try
+                    {
                     ProgressWrapper.RunJob(m_ParentWindow, MelnoTec.Common.tr._("Save field"), progressParent =>
                     {
                         {
@@ -97,6 +101,13 @@ namespace TorroNix.FieldManagement.Models
                             }
                         }
                     }, ProgressWindow.Options.HalfModal);
+                    }
+                    catch
+                    {
+                        m_Item.Field.ServerField.Name = oldName;
+                        m_Item.Field.ServerField.Config = oldConfig;
+                        throw;
+                    }
                 }
 
                 // Reloads name and config from the item after a successful save.
