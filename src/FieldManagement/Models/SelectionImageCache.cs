@@ -37,7 +37,10 @@ namespace TorroNix.FieldManagement.Models
 				{
 					using (var stream = IconRenderer.RenderIconToStream(imageName, imageSize, imageSize))
 					{
-						res = new Bitmap(stream);
+						using (var loaded = new Bitmap(stream))
+						{
+							res = new Bitmap(loaded);
+						}
 					}
 				}
 				catch
