@@ -821,6 +821,11 @@ namespace TorroNix
             }
             catch (Exception ex)
             {
+                foreach (EntryLock l in locksIndividual.Values)
+                {
+                    l?.Release(false);
+                }
+                groupLock?.Release(false);
                 if (ex is DMSSessionLostException || (ex is MelnoTec.Common.ContainerException && ex.InnerException is DMSSessionLostException))
                     return;
                 Message.Error(pwin, 31, ex, null,
@@ -1390,6 +1395,8 @@ namespace TorroNix
 
             try
             {
+            try
+            {
                 ProgressWrapper.RunJob(pwin, tr._("Update for archiving"),
                     delegate { prepareExport(); });
             }
@@ -1397,8 +1404,8 @@ namespace TorroNix
             {
                 if (ex is DMSSessionLostException || (ex is MelnoTec.Common.ContainerException && ex.InnerException is DMSSessionLostException))
                     return;
-                // On this failure the method returns before the release code at the end, which is
-                // not in a finally block.
+                // On this failure the method returns, and the finally block at the end releases
+                // the locks taken so far.
                 Message.Error(pwin, 32, ex, null,
                     tr._("Lock of files failed. {0}", ex.Unwrap().Message));
                 return;
@@ -1506,12 +1513,16 @@ namespace TorroNix
                 file.ValidateAndShow(pwin);
             }
 
+            }
+            finally
+            {
             //Release locks
             foreach (KeyValuePair<string, EntryLock> lk in locksIndividual)
             {
                 lk.Value?.Release(false);
             }
             groupLock?.Release(false);
+            }
         }
 
         /// <summary>
@@ -2242,9 +2253,9 @@ namespace TorroNix
             IEnumerable<ILockableItem> lockableItems = null;
             try
             {
-                // Cast is lazy, so a wrong item type shows up when Any is called below, not in
+                // Cast is lazy, so the list is built here to make a wrong item type show up in
                 // this try block.
-                lockableItems = items.Cast<ILockableItem>();
+                lockableItems = items.Cast<ILockableItem>().ToList();
             }
             catch (InvalidCastException)
             {
