@@ -1943,11 +1943,19 @@ namespace TorroNix
             {
                 return;
             }
+            var previousCut = internalIsCut ? copyAndPasteItems : null;
             // A fresh guid makes earlier clipboard entries from this process stop matching the
             // internal format.
             copyAndPasteItems = selected.ToArray();
             copyAndPasteGuid = Guid.NewGuid();
             internalIsCut = cut;
+            if (previousCut != null)
+            {
+                foreach (var item in previousCut)
+                {
+                    item.IsCopyAndPasteCut = false;
+                }
+            }
 
             if (cut)
             {
