@@ -333,7 +333,7 @@ internal static class FSContextMenuActionExt
         };
 
         if (cma.Cmd != null)
-            mi.ItemClick += (a, b) => cma.Cmd(b.Link.Parent == null ? a : b.Link.Parent, getHelper());
+            mi.ItemClick += (a, b) => cma.Cmd(b.Link == null || b.Link.Parent == null ? a : b.Link.Parent, getHelper());
 
         if (!string.IsNullOrEmpty(cma.KeyGesture))
             mi.KeyGesture = (System.Windows.Input.KeyGesture?)new System.Windows.Input.KeyGestureConverter().ConvertFromString(cma.KeyGesture);
