@@ -37,9 +37,10 @@ namespace TorroNix.FileView
                 return base.Compare(node1, node2);
             }
 
-            return FileViewComparer.Compare(item1, item2, sortBy,
+            int result = FileViewComparer.Compare(item1, item2, sortBy,
                                             order == ColumnSortOrder.Ascending ? WinForms.SortOrder.Descending : WinForms.SortOrder.Ascending,
                                             field);
+            return order == ColumnSortOrder.Descending ? -result : result;
         }
     }
 }
