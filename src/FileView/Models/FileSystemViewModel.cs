@@ -763,9 +763,13 @@ namespace TorroNix.FileView.Models
                             FileSystemView?.GotoPath(ai.GotoPath);
                             break;
                         }
-                        // Failed targets are dropped. Dead references were pruned above, so each
-                        // pass shrinks the list.
+                        // Failed targets are dropped, as are references that died after pruning,
+                        // so each pass shrinks the list.
                         m_backList.RemoveLast();
+                    }
+                    else
+                    {
+                        m_forwardList.RemoveLast();
                     }
                 }
 
