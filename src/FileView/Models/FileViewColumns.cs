@@ -313,7 +313,7 @@ namespace TorroNix.FileView.Models
                 // The column Id is the metadata field Id, so it doubles as the key into the item's
                 // field values.
                 var fv = fileItem.GetFieldValue(this.Id);
-                if (this.Field.Type == MetaField.Values.Date)
+                if (this.FieldType == MetaField.Values.Date)
                 {
                     // Date values are stored as "yyyyMMdd" in invariant culture, e.g. "20240131"
                     // becomes 31 January 2024 at midnight; text that does not parse leaves the
@@ -323,7 +323,7 @@ namespace TorroNix.FileView.Models
                         value = result;
                     }
                 }
-                else if (this.Field.Type == MetaField.Values.Number)
+                else if (this.FieldType == MetaField.Values.Number)
                 {
                     if (DateTime.TryParseExact(fv, "yyyyMMddHHmmss", CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime result))
                     {
@@ -344,14 +344,14 @@ namespace TorroNix.FileView.Models
                 // Any missing link in the chain (no info, no field data, no entry for this field)
                 // gives null, which then leaves the cell empty.
                 var fv = vi?.FieldData?.FirstOrDefault(fd => fd.FieldId == this.Id)?.Data;
-                if (this.Field.Type == MetaField.Values.Date)
+                if (this.FieldType == MetaField.Values.Date)
                 {
                     if (DateTime.TryParseExact(fv, "yyyyMMdd", CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime result))
                     {
                         value = result;
                     }
                 }
-                else if (this.Field.Type == MetaField.Values.Number)
+                else if (this.FieldType == MetaField.Values.Number)
                 {
                     if (DateTime.TryParseExact(fv, "yyyyMMddHHmmss", CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime result))
                     {
