@@ -304,7 +304,11 @@ namespace TorroNix.FileView.Models
                         if (!item.HasInfo)
                             item.UpdateInfo(false);
 
-                        m_pathItem.DisplayPath = item.DisplayPath;
+                        Window.InvokeAsync(() =>
+                        {
+                            if (m_pathItem.Item == item)
+                                m_pathItem.DisplayPath = item.DisplayPath;
+                        });
                     }
                     catch (Exception ex)
                     {
