@@ -532,7 +532,7 @@ namespace TorroNix.FileView.Models
 
         public override int GetHashCode()
         {
-            return this.Id.GetHashCode() ^ this.State.GetHashCode();
+            return this.Id.GetHashCode();
         }
 
         public int CompareTo(object obj)
