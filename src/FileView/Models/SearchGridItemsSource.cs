@@ -973,6 +973,8 @@ namespace TorroNix.FileView.Models
       Dictionary<int, int> starts = new Dictionary<int, int>(factor.Keys.Count);
       foreach (String s in factor.Keys)
       {
+        if (string.IsNullOrEmpty(s.Trim(new char[] { '*' })))
+          continue;
         int pos = 0;
         int pos2 = 0;
         while (pos2 >= 0)
