@@ -795,6 +795,9 @@ namespace TorroNix.FileView.Models
                 this.GridSelectedItems.Clear();
             });
             this.DisposeSearchSource();
+            // The detached source can no longer report completion, so the running flag is
+            // released here.
+            this.m_SearchRunning = false;
         }
 
         private void ServerConfigurationChanged(object sender, EventArgs e)
@@ -862,8 +865,8 @@ namespace TorroNix.FileView.Models
 
         private void DoSearch(bool saveIds, bool keepGuess)
         {
-            // The flag is cleared only in SearchGridItems_SearchPerformed or in the catch below. A
-            // search started while another is still running is silently ignored.
+            // The flag is cleared in SearchGridItems_SearchPerformed, in SessionLost or in the
+            // catch below. A search started while another is still running is silently ignored.
             if (this.m_SearchRunning)
             {
                 return;
@@ -1112,6 +1115,7 @@ namespace TorroNix.FileView.Models
                 this.m_SearchGridItemsSource.UpdateActions -= this.SearchGridItems_UpdateActions;
                 this.m_SearchGridItemsSource.SearchPerformed -= this.SearchGridItems_SearchPerformed;
                 this.m_SearchGridItemsSource.Dispose();
+                this.m_SearchGridItemsSource = null;
             }
         }
         /// <summary>
