@@ -194,6 +194,8 @@ namespace TorroNix.FileView.Views
             // Every current column starts as unused and has its DataContext cleared; matched ones
             // are taken out of the set and get the new descriptor below.
             var unusedColumns = new HashSet<FSTreeListColumn>(grid.Columns.OfType<FSTreeListColumn>());
+            // Columns hidden by an earlier sync still have no DataContext.
+            var removedColumns = new HashSet<FSTreeListColumn>(unusedColumns.Where(a => a.DataContext == null));
             foreach (var unusedColumn in unusedColumns)
             {
                 unusedColumn.DataContext = null;
@@ -278,6 +280,10 @@ namespace TorroNix.FileView.Views
                     unusedColumns.Remove(newColumn);
                     var existingIndex = grid.Columns.IndexOf(newColumn);
                     newColumn.DataContext = column;
+                    if (removedColumns.Contains(newColumn))
+                    {
+                        newColumn.Visible = true;
+                    }
 
                     if (index != existingIndex)
                     {
