@@ -476,6 +476,11 @@ namespace TorroNix.FileView.Views
                 postExpandAction();
                 return;
             }
+            if (m_parent.Model?.HasChildren(m_item) != true)
+            {
+                postExpandAction();
+                return;
+            }
             lock (m_postExpandActions)
             {
                 m_postExpandActions.Add(postExpandAction);
