@@ -434,11 +434,11 @@ namespace TorroNix.FileView.Views
                             }
                         }
 
-                        // An id missing from the loaded children clears m_goto without completing
-                        // m_gotoTcs, so the awaiting task stays pending until a later request
-                        // cancels it.
+                        // An id missing from the loaded children ends the request with null.
                         if (childNode == null)
                         {
+                            m_gotoTcs?.SetResult(null);
+                            m_gotoTcs = null;
                             m_goto = null;
                             return;
                         }
@@ -598,7 +598,7 @@ namespace TorroNix.FileView.Views
 
                     if (fileItem == null || String.IsNullOrEmpty(version))
                     {
-                        m_gotoTcs?.SetResult(fileItem);
+                        m_gotoTcs?.SetResult(fileItem ?? structureNode.Item);
                         m_gotoTcs = null;
                         m_goto = null;
                         return;
@@ -653,6 +653,9 @@ namespace TorroNix.FileView.Views
                                     a.Expand();
                                     return;
                                 }
+
+                                if (a.IsLoading)
+                                    return;
 
                                 structureNode = a;
                                 selected = true;
