@@ -228,7 +228,7 @@ namespace TorroNix.FileView.Views
                     }
 
                     List<CustomComboBoxItem> comboItems = new List<CustomComboBoxItem>();
-                    comboItems.Add(new CustomComboBoxItem() { DisplayValue = tr._("-BLANK-"), EditValue = new CustomComboBoxItem() });
+                    comboItems.Add(new CustomComboBoxItem() { DisplayValue = tr._("-BLANK-"), EditValue = CriteriaOperator.Parse("[" + e.Column.FieldName + "] IS NULL") });
                     comboItems.Add(new CustomComboBoxItem() { DisplayValue = tr._("-NON BLANK-"), EditValue = CriteriaOperator.Parse("[" + e.Column.FieldName + "] IS NOT NULL") });
                     foreach (String author in authors)
                         comboItems.Add(new CustomComboBoxItem() { DisplayValue = author, EditValue = CriteriaOperator.Parse("Find([" + e.Column.FieldName + "], ?)", author) });
@@ -301,6 +301,7 @@ namespace TorroNix.FileView.Views
             // Recorded on every left press, even during editing, so the move threshold always
             // measures from the latest press.
             _DragStartPoint = e.GetPosition(null);
+            _DragItems = null;
 
             if (this.tableView.IsEditing)
                 return;
