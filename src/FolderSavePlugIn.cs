@@ -413,6 +413,7 @@ namespace TorroNix
                 {
                     // Equal sort values fall back to the order of SystemConnection.Connections,
                     // whichever connection is listed first sorts first.
+                    if (a.Connection != b.Connection)
                     foreach (SystemConnection conn in SystemConnection.Connections)
                     {
                         if (conn == a.Connection)
