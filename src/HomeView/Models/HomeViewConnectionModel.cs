@@ -96,9 +96,9 @@ namespace TorroNix.HomeView.Models
         RaisePropertyChanged(nameof(ToolItems));
         if (connectResult)
         {
-          // Blocks the calling thread until the root items are loaded, because HasMenuItems is
+          // Waits until the root items are loaded, because HasMenuItems is
           // only settled once LoadRootItems has finished.
-          LoadingTask.Wait();
+          await LoadingTask;
 
           // HasMenuItems is true only when some plugin returned at least one item. The DMS and
           // documentation items do not count.
