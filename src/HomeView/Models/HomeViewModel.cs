@@ -128,6 +128,12 @@ namespace TorroNix.HomeView.Models
         {
             lock (Servers)
             {
+                if (ParentWindow?.InvokeRequired ?? false)
+                {
+                    ParentWindow.InvokeAsync(() => SystemConnectionRootItemRemoved(sender, e));
+                    return;
+                }
+
                 int index = Servers.FindIndex(a => ReferenceEquals(a.Connection, e.Data.Connection));
                 if (index >= 0)
                 {
