@@ -64,6 +64,9 @@ namespace TorroNix.HomeView.Views
       Brush maskBrush = null;
       try
       {
+        if (child == null)
+          return;
+
         var childWidth = child.DesiredSize.Width;
         var displayWidth = width;
 
@@ -91,7 +94,8 @@ namespace TorroNix.HomeView.Views
       }
       finally
       {
-        child.OpacityMask = maskBrush;
+        if (child != null)
+          child.OpacityMask = maskBrush;
         IsTrimmed = maskBrush != null;
       }
     }
