@@ -65,7 +65,7 @@ namespace TorroNix
           theSrc = theSrc.Substring(0, theSrc.LastIndexOf('?'));
         }
 
-        var _type = Evaluate(theSrc.Substring(7),ref typename);
+        var _type = Evaluate(theSrc.Substring(13),ref typename);
         if (_type == null)
           return null;
 
@@ -94,7 +94,7 @@ namespace TorroNix
       {
         string typename = string.Empty; // default value
 
-        var _type = Evaluate(theSrc.Substring(9),ref typename);
+        var _type = Evaluate(theSrc.Substring(17),ref typename);
         if (_type == null)
           return null;
 
