@@ -68,6 +68,7 @@ namespace TorroNix
 				catch (UnauthorizedAccessException ex)
 				{
 					bgJob = -1;
+					ReleaseLock();
 					Message.ErrorBox(ParentWindow, ex.Message);
 				}
 
