@@ -14,6 +14,7 @@ namespace MelnoTec.DMS
         public static bool Increment(this CKVersion ver, CKVersion incVer, int displayedVersionFields)
         {
             bool fullCircle = false;
+            CKVersion original = new CKVersion(ver);
 
             // The most significant non-zero field of incVer decides which lower fields of ver
             // reset to zero; higher fields of incVer are still added.
@@ -77,7 +78,7 @@ namespace MelnoTec.DMS
             // lowest displayed field once, so the visible number still moves forward.
             if (ver.Major > 999)
             {
-                CKVersion old = new CKVersion(ver);
+                CKVersion old = new CKVersion(original);
 
                 // Any value other than 1 to 4 leaves the copy unchanged before the carry checks
                 // below.
@@ -103,15 +104,14 @@ namespace MelnoTec.DMS
                         break;
                 }
 
-                // These two checks test ver, not old. By this point ver has already been carried,
-                // so its Build and Patch are at most 999.
-                if (ver.Build > 999)
+                // The stepped field of the copy can overflow, so the copy is carried upward.
+                if (old.Build > 999)
                 {
                     old.Build = 0;
                     old.Patch++;
                 }
 
-                if (ver.Patch > 999)
+                if (old.Patch > 999)
                 {
                     old.Build = 0;
                     old.Patch = 0;
