@@ -122,10 +122,10 @@ namespace MelnoTec.DMS
         public const string MelveVoTokenIssuer = "melvevo";
 
         /// <summary>
-        /// Fields shown as dates. FieldCreatedOnBehalfOfId appears in both this list and
-        /// NameFields, so the two lists overlap.
+        /// Fields shown as dates. NameFields lists the fields shown as user names, and the two
+        /// lists do not overlap.
         /// </summary>
-        public static readonly List<string> DateFields = new List<string> { Globals.FieldCreatedOnBehalfOfId, Globals.FieldArchivedId, Globals.FieldVersionedId, Globals.FieldExpirationDateId, Globals.FieldImportedId, Globals.FieldSystemId };
+        public static readonly List<string> DateFields = new List<string> { Globals.FieldCreatedId, Globals.FieldArchivedId, Globals.FieldVersionedId, Globals.FieldExpirationDateId, Globals.FieldImportedId, Globals.FieldSystemId };
         public static readonly List<string> NameFields = new List<string> { Globals.FieldCreatedById, Globals.FieldArchivedById, Globals.FieldVersionedById, Globals.FieldImportedById, Globals.FieldCreatedOnBehalfOfId };
 
         public const string BAFTokenKey         = "<BAF_TOKEN_KEY>";
