@@ -564,12 +564,12 @@ namespace MelnoTec.DMS
             }
 
             /// <summary>
-            /// Copies share the value node and leave KeyName unset, so only the stored form of
-            /// ToString works on a copy.
+            /// Copies share the value node and keep KeyName, so both forms of ToString work on a
+            /// copy.
             /// </summary>
             public override SearchExpression MakeCopy()
             {
-                return new Metadata() { mKey = mKey, mOperator = mOperator, mValue = mValue };                
+                return new Metadata() { mKey = mKey, mKeyName = mKeyName, mOperator = mOperator, mValue = mValue };                
             }
         }
 
@@ -880,9 +880,9 @@ namespace MelnoTec.DMS
 
             public override SearchExpression MakeCopy()
             {
-                // The copy shares the key list and drops Text and WordSearch, so a copy prints its
-                // keys without the word marker.
-                return new Var() { mKeys = mKeys };
+                // The copy gets its own key list and keeps Text and WordSearch, so a copy prints
+                // the same as the original.
+                return new Var() { mKeys = new List<string>(mKeys), mText = mText, mWordSearch = mWordSearch };
             }
 
             public override string ToString(bool visible)
