@@ -353,6 +353,7 @@ internal class VersionList : IComparable, IComparable<VersionList>, IComparable<
             versionList.positiveVersions = null;
             if (a.positiveVersions == null)
             {
+                versionList.positiveVersions = new HashSet<CKVersion>();
                 versionList.negativeVersions = null;
             }
             else
