@@ -144,7 +144,7 @@ namespace MelnoTec.DMS
                         }
                         flag = false;
                         // A leading connector is skipped when it starts a word.
-                        num2 = ((!IsConnector(text[i]) || i + 1 >= num) ? i : (i + 1));
+                        num2 = ((!IsConnector(text[i]) || i + 1 >= num || !IsWordChar(text[i + 1])) ? i : (i + 1));
                         num2++;
                         int num3 = num2;
                         bool flag3 = false;
@@ -161,7 +161,7 @@ namespace MelnoTec.DMS
                                 break;
                             }
                         }
-                        string text2 = text.Substring(i, num3 - i).ToLower();
+                        string text2 = text.Substring(num2 - 1, num3 - num2 + 1).ToLower();
                         // Trailing connectors are dropped so that "abc-" and "abc" index the same.
                         text2 = text2.TrimEnd('-', '_');
                         if (flag3)
