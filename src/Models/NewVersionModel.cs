@@ -1065,9 +1065,9 @@ namespace TorroNix.Models
 
 		private void CreateAttachedFileData()
 		{
-			// SingleOrDefault throws if more than one non-dependency file has links. With none,
+			// At least one non-dependency file must have links. With none,
 			// there is no attached-file tree.
-			VersionData main = m_data?.Where(a => !a.IsDepFile && a.File.GroupData?.Length > 0).SingleOrDefault();
+			VersionData main = m_data?.Where(a => !a.IsDepFile && a.File.GroupData?.Length > 0).FirstOrDefault();
 			if (main == null)
 			{
 				AttachedFiles = null;
