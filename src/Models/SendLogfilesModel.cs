@@ -217,7 +217,7 @@ namespace TorroNix.Models
 			if (files == null || !files.Any())
 				return result;
 
-			string todayPrefix = DateTime.Now.ToString("yyyyMMdd") + "-";
+			string today = DateTime.Now.ToString("yyyyMMdd");
 
 			foreach (FileInfo i in files)
 			{
@@ -226,7 +226,7 @@ namespace TorroNix.Models
 					FileName = i.Name,
 					Directory = this.m_logFileDirectory.FullName,
 					LastWriteTime = i.LastWriteTime,
-					MarkedForExport = i.Name.StartsWith(todayPrefix),
+					MarkedForExport = i.Name.Contains(today),
 				});
 
 				result.Sort((a, b) => b.LastWriteTime.CompareTo(a.LastWriteTime));

@@ -171,6 +171,7 @@ namespace TorroNix.Tests
 			var model = new SendLogfilesModel(null, dir);
 
 			Assert.Equal(new[] { Path.GetFileName(today), "Log_20240101.log" }, model.AvailableLogs.Select(l => l.FileName));
+			Assert.Equal(new[] { true, false }, model.AvailableLogs.Select(l => l.MarkedForExport)); // today's log is preselected
 		}
 
 		[Theory]
