@@ -31,6 +31,7 @@ namespace TorroNix.Notifications
         private Thread m_wakeCheckThread;
         private Thread m_killThread;
         private bool m_stopped;
+        private volatile bool m_killStopped;
         private object m_lock = new object();
         private AutoResetEvent m_wakeSignal = new AutoResetEvent(false);
         private AutoResetEvent m_wakeSignalNotify = new AutoResetEvent(false);
@@ -76,6 +77,7 @@ namespace TorroNix.Notifications
 
         public void StartKill()
         {
+            m_killStopped = false;
             m_killThread = new Thread(KillThread);
             m_killThread.IsBackground = true;
             m_killThread.Start();
@@ -87,6 +89,7 @@ namespace TorroNix.Notifications
             // exited.
             if (m_killThread?.IsAlive == true)
             {
+                m_killStopped = true;
                 m_wakeSignalKill.Set();
                 if (m_killThread?.Join(10000) == false)
                 {
@@ -502,7 +505,7 @@ namespace TorroNix.Notifications
         {
             // Polls every 5 s, or at once when StopKill signals. When Program.FindOtherSession
             // returns null, the tray item is told to exit on the UI thread.
-            while (!m_stopped)
+            while (!m_killStopped)
             {
                 var session = Program.FindOtherSession();
                 if (session == null)
@@ -738,6 +741,8 @@ namespace TorroNix.Notifications
                         CloseDialog();
                     }
                     Stop();
+                    m_killStopped = true;
+                    m_wakeSignalKill.Set();
                 }
                 m_disposed = true;
             }
