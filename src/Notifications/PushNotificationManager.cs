@@ -311,6 +311,21 @@ namespace TorroNix.Notifications
                     {
                         Logging.WriteException( ex );
                     }
+                    finally
+                    {
+                        ICommunicationObject channel = service as ICommunicationObject;
+                        if( channel != null )
+                        {
+                            try
+                            {
+                                channel.Close();
+                            }
+                            catch( Exception )
+                            {
+                                channel.Abort();
+                            }
+                        }
+                    }
 
                     if( m_stopThread )
                         break;
