@@ -313,7 +313,7 @@ using System;
 					for (int i = 14; i <= 16; i++) {
 						string key = $@"SOFTWARE\Microsoft\Office\{i}.0\{app}\Resiliency\DisabledItems";
 						RegistryKey RegK = reg.OpenSubKey(key, false);
-						if (RegK != null && RegK.GetValue(FindSharedAddins()) != null) {
+						if (CheckForDeactivated(RegK)) {
 							ret.Add($"{i}.0");
 						}
 					}
@@ -328,7 +328,7 @@ using System;
 				for (int i = 14; i <= 16; i++) {
 					string key = $@"SOFTWARE\Microsoft\Office\{i}.0\{app}\Resiliency\DisabledItems";
 					RegistryKey RegK = reg.OpenSubKey(key, false);
-					if (RegK != null && RegK.GetValue(FindSharedAddins()) != null) {
+					if (CheckForDeactivated(RegK)) {
 						ret.Add($"{i}.0");
 					}
 				}

@@ -132,7 +132,7 @@ namespace TorroNix.Tests
 				using (var k = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).CreateSubKey(machine))
 					k.SetValue("LoadBehavior", 3, RegistryValueKind.DWord);
 				using (var k = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).CreateSubKey(@"SOFTWARE\Microsoft\Office\16.0\Word\Resiliency\DisabledItems"))
-					k.SetValue(name, 1, RegistryValueKind.DWord);
+					k.SetValue("C3D4", Encoding.Unicode.GetBytes(name), RegistryValueKind.Binary);
 				using (var k = Registry.CurrentUser.CreateSubKey(user))
 					k.SetValue("LoadBehavior", 2, RegistryValueKind.DWord);
 				using (var k = Registry.CurrentUser.CreateSubKey(resiliency + @"\DisabledItems"))
