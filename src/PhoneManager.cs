@@ -40,8 +40,8 @@ namespace TorroNix
         {
             get
             {
-                // Created lazily with listener mode off. CreateInstance replaces the stored
-                // instance without disposing the previous one.
+                // Created lazily with listener mode off. CreateInstance disposes the previous
+                // instance and replaces it.
                 if (_instance == null)
                     _instance = new PhoneManager(false);
                 return _instance;
@@ -61,6 +61,7 @@ namespace TorroNix
 
         public static void CreateInstance(bool listenerMode)
         {
+            _instance?.Dispose();
             _SetInstance(new PhoneManager(listenerMode));
         }
 
@@ -178,10 +179,11 @@ namespace TorroNix
             if (tapiCall == null)
                 return null;
 
+            var phoneCall = new PhoneCall(this, tapiCall, CallState.Dialing);
             if (ShowNotifications)
-                PhoneNotifications.Instance.Dialing(new PhoneCall(this, tapiCall, CallState.Dialing), number);
+                PhoneNotifications.Instance.Dialing(phoneCall, number);
 
-            return new PhoneCall(this, tapiCall, CallState.Dialing);
+            return phoneCall;
         }
 
         private void _OnCallStateChanged(object sender, CallStateEventArgs e)
@@ -274,6 +276,8 @@ namespace TorroNix
 
         public void Dispose()
         {
+            ConfigManager.Instance.Phone.Enabled.PropertyChanged -= _ConfigPhonePropertiesChanged;
+            ConfigManager.Instance.Phone.Line.PropertyChanged -= _ConfigPhonePropertiesChanged;
             _Dispose();
         }
 
