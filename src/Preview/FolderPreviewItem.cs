@@ -22,6 +22,7 @@ namespace TorroNix.Preview
     {
         private FolderPreview m_ctrl;
         private IFSExtension m_fsExt;
+        private List<IDMSSystemItem> m_menuWrappers;
 
         public FolderPreviewItem(PreviewController c, string itemName, BaseItem item = null) : base(c, itemName)
         {
@@ -65,6 +66,9 @@ namespace TorroNix.Preview
 
                 FilePreviewController?.Dispose();
                 FilePreviewController = null;
+
+                m_menuWrappers?.ForEach(a => (a as IDisposable)?.Dispose());
+                m_menuWrappers = null;
 
                 m_disposed = true;
             }
@@ -294,9 +298,10 @@ namespace TorroNix.Preview
                     }
                 }
 
-                // The wrappers are disposed once the menu is built. Commands created below still
-                // hold p, so they see disposed wrappers when invoked later.
-                wrapperItems.ForEach(a => (a as IDisposable)?.Dispose());
+                // The wrappers stay alive while the menu's commands may still use p; they are
+                // disposed when the next menu is built or when this item is disposed.
+                m_menuWrappers?.ForEach(a => (a as IDisposable)?.Dispose());
+                m_menuWrappers = wrapperItems;
             }
         }
 
