@@ -16,11 +16,11 @@ namespace TorroNix.Preview
         {
             m_alpha = a;
             // The modulo brings hue into 0 to 360 only for non-negative input; a negative h stays
-            // negative. The same holds for s and v in 0 to 1. Exactly 1 wraps to 0, so s = 1 gives
-            // grey.
+            // negative. The same holds for s and v in 0 to 1, except that exactly 1 is kept as 1, so
+            // s = 1 stays fully saturated.
             m_H = h % 360f;
-            m_S = s % 1f;
-            m_V = v % 1f;
+            m_S = s == 1f ? 1f : s % 1f;
+            m_V = v == 1f ? 1f : v % 1f;
         }
 
         public HsvColor(Single h, Single s, Single v) : this(255, h, s, v)
@@ -36,8 +36,8 @@ namespace TorroNix.Preview
         public Color ToRgb()
         {
             var H = Hue % 360f;
-            var S = Saturation % 1f;
-            var V = Value % 1f;
+            var S = Saturation == 1f ? 1f : Saturation % 1f;
+            var V = Value == 1f ? 1f : Value % 1f;
 
             // With zero saturation the result is grey at V. For example, V = 0.5 gives 127 on each
             // channel.
@@ -61,7 +61,7 @@ namespace TorroNix.Preview
             // "Hue prime gives the hexadecimal range (between 0 and 5) to which R'G'B' corresponds"
             Byte hp = (Byte)Math.Floor(H / 60f);
 
-            if (H > 300f)
+            if (H >= 300f)
                 H -= 360f;
 
             H /= 60f;
