@@ -299,27 +299,29 @@ namespace TorroNix.Preview
 
         public async Task ClearPreviews()
         {
-            if (PreviewItems is not null)
+            if (m_items is not null)
             {
-                // The items are copied before the UI thread clears the list, so the removed
-                // collections can still be disposed afterwards.
-                var curItems = PreviewItems.ToArray();
                 // Each call takes a new generation number. Only the latest pending clear empties
                 // the list on the UI thread, so an older clear that arrives late cannot wipe
-                // previews added after a newer one. The snapshot taken above is still disposed in
+                // previews added after a newer one. The snapshot taken below is still disposed in
                 // every case.
                 int ccnt = ++m_clearCnt;
-                await InvokeAsyncIfNeeded(() =>
+                var curItems = await InvokeAsyncIfNeeded(() =>
                 {
+                    // The items are copied on the UI thread before the list is cleared, so the
+                    // removed collections can still be disposed afterwards.
+                    var snapshot = PreviewItems.ToArray();
                     if (ccnt == m_clearCnt)
                         PreviewItems.Clear();
                     // The header is refreshed even when a newer clear skipped the Clear call.
                     RaisePropertyChanged(() => HeaderLocation);
+                    return snapshot;
                 });
-                foreach (var itm in curItems)
+                await InvokeAsyncIfNeeded(() =>
                 {
-                    itm.Dispose();
-                }
+                    foreach (var itm in curItems)
+                        itm.Dispose();
+                });
             }
         }
 
