@@ -113,7 +113,7 @@ namespace TorroNix.Preview
             string sHost = string.Empty;
 
             if (fClientUri.Authority.Equals("localhost",StringComparison.CurrentCultureIgnoreCase)
-                && new Regex(@"[\w]{1}[\d]$").IsMatch(segments[1]))
+                && new Regex(@"[\w]{1}[\d]$").IsMatch(segments[1].TrimEnd('/')))
             {
                 //This is a localhost link to a new enterprise
                 sHost = "http://127.0.0.1";
