@@ -52,11 +52,11 @@ namespace TorroNix.PropertiesManagement.Models.Editors
         {
             if (SelectedDate.HasValue)
             {
-                // Without a format provider the current culture is used. For example, 5 March 2024
+                // The invariant culture is used, matching LoadFieldData. For example, 5 March 2024
                 // 14:07:09 becomes "2024-03-05 14:07:09", or "2024-03-05" for date-only fields.
                 return IncludeTimeOfDay ?
-                    SelectedDate.Value.ToString("yyyy-MM-dd HH:mm:ss") :
-                    SelectedDate.Value.ToString("yyyy-MM-dd");
+                    SelectedDate.Value.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) :
+                    SelectedDate.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             }
 
             return null;
