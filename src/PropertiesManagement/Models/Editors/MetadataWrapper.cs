@@ -696,8 +696,9 @@ namespace TorroNix.PropertiesManagement.Models.Editors
             // Values are compared with ordinal string equality against the loaded value, so null
             // and "" count as different.
             MixedData = MultiData?.Count > 1 && MultiData.Values.Any(md => !string.Equals(md, FieldData));
-            // The |= only ever turns read-only on; it is undone only through ToggleMultiEdit.
-            IsReadOnly |= MixedData;
+            // This only ever turns read-only on; it is undone through ToggleMultiEdit or when
+            // removing some of the files ends the mixed values.
+            IsReadOnly = GetValue<bool>(nameof(IsReadOnly)) || MixedData;
 
             if (MixedData)
             {
@@ -735,8 +736,9 @@ namespace TorroNix.PropertiesManagement.Models.Editors
                 }
             }
 
-            MixedData = MultiData?.Count > 1 && MultiData.Values.Any(md => !string.Equals(md, FieldData));
-            IsReadOnly |= MixedData;
+            bool wasMixed = MixedData;
+            MixedData = MultiData?.Count > 1 && MultiData.Values.Any(md => !string.Equals(md, wasMixed ? MultiData.Values.First() : FieldData));
+            IsReadOnly = (GetValue<bool>(nameof(IsReadOnly)) && !(wasMixed && MultiData.Count > 0)) || MixedData;
 
             // Once no file is left, the editor is cleared and reloaded from the now-null
             // FieldData.
@@ -885,6 +887,10 @@ namespace TorroNix.PropertiesManagement.Models.Editors
                 // Mixed values are never shown; the editor is cleared so no single file's value
                 // looks like the common one.
                 SetFieldDataToNull();
+            }
+            else if (!HasErrors)
+            {
+                ShowStaticTextDisplay = false;
             }
         }
 
