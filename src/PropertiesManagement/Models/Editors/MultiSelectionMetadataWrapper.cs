@@ -272,9 +272,8 @@ namespace TorroNix.PropertiesManagement.Models.Editors
 
 			string[] retrievedItems = GetSelectedItems(DisplayData);
 			List<object> selectedItems = new List<object>();
-			// With no available items nothing is selected, and even custom values stored in the
-			// text are lost.
-			if (retrievedItems?.Any() == true && AvailableItems?.Any() == true)
+			// With no available items nothing is selected, unless custom values are allowed.
+			if (retrievedItems?.Any() == true && (AvailableItems?.Any() == true || AllowCustomItem))
 			{
 				foreach (string retrievedItem in retrievedItems)
 				{
@@ -282,7 +281,7 @@ namespace TorroNix.PropertiesManagement.Models.Editors
 					{
 						// Exact, case-sensitive match; the configured string instance is kept
 						// rather than the retrieved one.
-						string availableMatch = AvailableItems.Where((a) => a.Equals(retrievedItem)).FirstOrDefault();
+						string availableMatch = AvailableItems?.Where((a) => a.Equals(retrievedItem)).FirstOrDefault();
 						// Duplicates in the stored text are collapsed to a single selection.
 						if (!string.IsNullOrWhiteSpace(availableMatch) && !selectedItems.Contains(availableMatch))
 						{ // add existing values from GUI
