@@ -160,7 +160,7 @@ namespace TorroNix.PropertiesManagement.Models.Editors
 
                         // Headers that match no configured column still get a column, so no stored
                         // values are dropped.
-                        var headerHits = TableColumns.Where(a => a.ColumnName.Equals(header))?.OrderBy(a => a.DisplayName)?.ToList();
+                        var headerHits = TableColumns.Where(a => a.DisplayName.Equals(header))?.OrderBy(a => a.DisplayName)?.ToList();
                         if (headerHits == null || !headerHits.Any())
                         {
                             headerHits = new List<MetadataColumn>();
@@ -179,9 +179,9 @@ namespace TorroNix.PropertiesManagement.Models.Editors
 
                 foreach (var rowData in csv.Data)
                 {
-                    // A row wider than the column count stops loading with HasErrors set; rows
+                    // A row wider than the stored header count stops loading with HasErrors set; rows
                     // already added stay in place and change tracking is not prepared.
-                    if (rowData.Length > TableColumns.Count)
+                    if (rowData.Length > m_columnOrder.Count)
                     {
                         HasErrors = true;
                         return;
@@ -372,14 +372,14 @@ namespace TorroNix.PropertiesManagement.Models.Editors
 
                 var iRow = (IDictionary<string, object>)row;
 
-                foreach (var column in columns)
+                foreach (var column in TableColumns)
                 {
                     var value = string.Empty;
-                    // Values are looked up by DisplayName; a row keyed by an alias does not match,
-                    // and the cell is written as empty.
-                    if (iRow.ContainsKey(column))
+                    // Values are looked up by ColumnName, so each aliased column reads its own cell;
+                    // a missing key is written as empty.
+                    if (iRow.ContainsKey(column.ColumnName))
                     {
-                        value = iRow[column] as string;
+                        value = iRow[column.ColumnName] as string;
                     }
 
                     line.Add(CSVHelper.GetCSVString(value, ';', '\"', false));
