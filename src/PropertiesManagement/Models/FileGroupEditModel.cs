@@ -271,11 +271,12 @@ namespace TorroNix.PropertiesManagement.Models
                 if (!action.IsVersion) {
                     // A plain file defaults to common group data unless it is archived or expired,
                     // in which case it stays pinned to its max version.
-                    if (itemFound.FileItem.State != FileState.Archived && 
+                    if (itemFound.FileItem != null &&
+                        itemFound.FileItem.State != FileState.Archived && 
                         itemFound.FileItem.State != FileState.Expired      ) {
                         itemFound.Data.Flags = SubfileFlags.CommonGroupData;
                     }
-                    itemFound.Data.SubfileVersion = itemFound.FileItem.MaxVersion.ToString (3);
+                    itemFound.Data.SubfileVersion = itemFound.FileItem?.MaxVersion.ToString (3) ?? CKVersion.Zero.ToString (3);
                 }
                 else {
                     itemFound.Data.SubfileVersion = action.Version.ToString (3);
