@@ -26,7 +26,7 @@ namespace TorroNix.PropertiesManagement.Models.ObjectModels
 		public override void Reload()
 		{
 			// Dropping the pending name makes FileName fall back to the stored entry name.
-			_fileName = FSInfo?.Name;
+			_fileName = null;
 			LoadAdditionalData();
 		}
 
@@ -36,10 +36,10 @@ namespace TorroNix.PropertiesManagement.Models.ObjectModels
 			// _fileName means the user never edited the name.
 			if (CanSave && FSInfo != null && _fileName != null && _fileName != FSInfo.Name)
 			{ //File name was set to a new value => change the name in DMS
+				// The local entry is updated only after the server call succeeds, so if RenameEntry
+				// throws, FSInfo still shows the old name.
+				Connection.RenameEntry(FSInfo.Id, _fileName);
 				FSInfo.Name = _fileName;
-				// The local entry is updated before the server call, so if RenameEntry throws,
-				// FSInfo already shows the new name.
-				Connection.RenameEntry(FSInfo.Id, FSInfo.Name);
 			}
 
 			// Changes to the target file are saved even when the link itself cannot be saved.
