@@ -108,7 +108,7 @@ namespace TorroNix.PropertiesManagement.Models.ObjectModels
 
         private void LoadFieldData()
         {
-            if(FileInfo?.FieldData == null)
+            if(FileInfo?.FieldData == null && !HasMetadata)
             {
                 fieldData = null;
                 return;
@@ -162,7 +162,7 @@ namespace TorroNix.PropertiesManagement.Models.ObjectModels
                     {
                         allFields.Remove(task);
                     }
-                    if(task?.Result == null)
+                    if(task?.Status != TaskStatus.RanToCompletion || task.Result == null)
                     {
                         Logging.WriteWarn(_("Retrieved <null> from service"));
                         continue;
@@ -232,7 +232,7 @@ namespace TorroNix.PropertiesManagement.Models.ObjectModels
                     {
                         tasks.Remove(task);
                     }
-                    if(task?.Result == null)
+                    if(task?.Status != TaskStatus.RanToCompletion || task.Result == null)
                     {
                         Logging.WriteWarn(_("Retrieved <null> from service"));
                         continue;
