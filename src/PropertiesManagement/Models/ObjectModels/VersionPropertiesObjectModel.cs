@@ -316,8 +316,8 @@ internal class VersionPropertiesObjectModel : PropertiesObjectModelBase, IFileSy
 		}
 		GotoPath path = new GotoPath();
 		// Assigns Server and tests it in one step; Connection was already checked non-null above,
-		// so StructurePath is never set here.
-		if ((path.Server = this.Connection) == null)
+		// so StructurePath is always set here.
+		if ((path.Server = this.Connection) != null)
 		{
 			path.StructurePath = this.ReferencedFileModel.FileInfo.GuidPath.Split(new char[1] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
 		}
@@ -386,8 +386,12 @@ internal class VersionPropertiesObjectModel : PropertiesObjectModelBase, IFileSy
 					{
 						getFields.Remove(field);
 					}
-					if (field?.Result == null)
+					if (field?.Status != TaskStatus.RanToCompletion || field.Result == null)
 					{
+						if (field?.Exception != null)
+						{
+							Logging.WriteException(field.Exception);
+						}
 						Logging.WriteWarn(tr._("Unable to find definition for metadata type"));
 						continue;
 					}
