@@ -150,11 +150,11 @@ namespace TorroNix.PropertiesManagement.Models
 			// Levels are tried from finest to coarsest: e.g. 10:15:30.100 and 10:15:30.900 differ
 			// only in milliseconds, so the full time is shown; 10:15:30 and 10:15:45 show the
 			// short time only.
-			if (times.AllEqual(a => a.Subtract(new TimeSpan(0, 0, 0, 0, a.Millisecond))))
+			if (times.AllEqual(a => a.Subtract(TimeSpan.FromTicks(a.Ticks % TimeSpan.TicksPerSecond))))
 				return times[0].ToLongDateString() + " " + times[0].ToLongTimeString();
-			else if (times.AllEqual(a => a.Subtract(new TimeSpan(0, 0, 0, a.Second, a.Millisecond))))
+			else if (times.AllEqual(a => a.Subtract(TimeSpan.FromTicks(a.Ticks % TimeSpan.TicksPerMinute))))
 				return times[0].ToLongDateString() + " " + times[0].ToShortTimeString();
-			else if (times.AllEqual(a => a.Subtract(new TimeSpan(0, a.Hour, a.Minute, a.Second, a.Millisecond))))
+			else if (times.AllEqual(a => a.Subtract(TimeSpan.FromTicks(a.Ticks % TimeSpan.TicksPerDay))))
 				return times[0].ToLongDateString();
 			else if (times.AllEqual(a => (a.Year + a.Month * 10000)))
 				return times[0].ToString("MMMM yyyy");
