@@ -49,8 +49,7 @@ namespace TorroNix.PropertiesManagement.Models.TabModels
 
         internal CredEditTabModel(MelnoTec.DMS.ClientPlugin.API.IParentWindow parentWindow, ICredentialPropertiesObjectModel[] credObjs, RightsToShow rightsToShow, bool withInheritance, bool canHandDown)
         {
-            // A null selection is treated as empty, so First() in GetCredentialRules would throw
-            // if it is reached.
+            // A null selection is treated as empty.
             m_infos = credObjs ?? Array.Empty<ICredentialPropertiesObjectModel>();
             m_ParentWindow = parentWindow;
             m_RightsToShow = rightsToShow;
@@ -247,7 +246,7 @@ namespace TorroNix.PropertiesManagement.Models.TabModels
             // MultiValues disagree.
             if (EqualMultiValues)
             {
-                rules = m_infos.First().CredRules.ToArray();
+                rules = m_infos.FirstOrDefault()?.CredRules.ToArray() ?? Array.Empty<CredRule>();
             }
             else if (!MultiValues)
             {
