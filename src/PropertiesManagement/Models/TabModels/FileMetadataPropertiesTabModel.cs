@@ -171,9 +171,9 @@ namespace TorroNix.PropertiesManagement.Models.TabModels
         /// </returns>
         internal override bool CheckData()
         {
-            // Throws if MetadataList is null, which happens when no files were given; only changed
+            // A null MetadataList, which happens when no files were given, counts as valid; only changed
             // rows are validated.
-            return MetadataList.All(a => !a.HasChanges || a.CanSave);
+            return MetadataList?.All(a => !a.HasChanges || a.CanSave) != false;
         }
 
         /// <summary>
