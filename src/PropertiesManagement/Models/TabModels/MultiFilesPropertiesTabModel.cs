@@ -282,7 +282,7 @@ namespace TorroNix.PropertiesManagement.Models.TabModels
                 HasModificationDate = false;
             }
 
-            if (m_Files.All(a => a.FileInfo.ExpirationDate != null))
+            if (m_Files.All(a => a.FileInfo.ExpirationDate != null && a.FileInfo.Archived != null))
             {
                 HasExpirationDate = true;
                 ExpirationDate = m_Files.AllOrDefault(tr._("?"), a => a.FileInfo.ExpirationDate.Value.ToLongDateString());
