@@ -84,7 +84,7 @@ namespace TorroNix.QueryItems
 
             if (b)
             {
-                ctrl.ToolTip = e.Error.ErrorContent;
+                ctrl.ToolTip = Validation.GetErrors(ctrl)[0].ErrorContent;
                 ctrl.Background = (Brush)brushConverter.ConvertFromString("#FFCB7977");
             }
             else
@@ -144,9 +144,8 @@ namespace TorroNix.QueryItems
 
 
 
-            // Binds the panel width to the error message length, so the width in pixels follows
-            // the character count.
-            Binding errorWidthBinding = new Binding("(Validation.Errors)[0].ErrorContent.Length");
+            // Keeps the adorner panel as wide as the control so the placeholder is not clipped.
+            Binding errorWidthBinding = new Binding("ActualWidth");
             errorWidthBinding.Source = ctrl;
             errorWidthBinding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
             parent.SetBinding(FrameworkElement.WidthProperty, errorWidthBinding);
