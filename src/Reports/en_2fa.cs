@@ -146,7 +146,7 @@ namespace TorroNix.Reports {
             this.qrCodeBarCode.StylePriority.UseTextAlignment = false;
             qrCodeGenerator.CompactionMode = DevExpress.XtraPrinting.BarCode.QRCodeCompactionMode.Byte;
             qrCodeGenerator.ErrorCorrectionLevel = DevExpress.XtraPrinting.BarCode.QRCodeErrorCorrectionLevel.H;
-            qrCodeGenerator.Version = DevExpress.XtraPrinting.BarCode.QRCodeVersion.Version1;
+            qrCodeGenerator.Version = DevExpress.XtraPrinting.BarCode.QRCodeVersion.AutoVersion;
             this.qrCodeBarCode.Symbology = qrCodeGenerator;
             this.qrCodeBarCode.TextAlignment = DevExpress.XtraPrinting.TextAlignment.BottomCenter;
             //
