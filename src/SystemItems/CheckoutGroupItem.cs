@@ -79,8 +79,8 @@ class CheckoutGroupItem : BaseItem, IActionItem
         if (this.itemCache == null)
         {
             this.itemCache = new System.Collections.ObjectModel.ObservableCollection<BaseItem>();
-            var mainItem = this.group.Parent.Checkouts[this.group.Id].Item;
-            this.itemCache.Add(mainItem);
+            if (this.group.Parent.Checkouts.ContainsKey(this.group.Id))
+                this.itemCache.Add(this.group.Parent.Checkouts[this.group.Id].Item);
             // A zero version marks a member that follows the working copy rather than a pinned
             // version; members with no checkout entry are skipped.
             foreach (var item in this.group.Items.Where(a => a.Version.IsZero))
