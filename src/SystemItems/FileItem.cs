@@ -117,7 +117,7 @@ namespace TorroNix.SystemItems
 					UpdateInfo(async: true);
 					return -1;
 				}
-				return current.FileInfo.Size;
+				return current.FileInfo?.Size ?? -1;
 			}
 		}
 
@@ -823,7 +823,7 @@ namespace TorroNix.SystemItems
 			private set
 			{
 				m_info = value;
-				if (value != null)
+				if (value?.FileInfo != null)
 				{
 					OnLastVersion = value.FileInfo.OnLastVersion;
 					m_maxVersion = new CKVersion(value.FileInfo.MaxVersion);
@@ -1120,7 +1120,7 @@ namespace TorroNix.SystemItems
 			// For editing, dependencies come from the working file; otherwise they come from the
 			// latest version when one is loaded.
 			if (forEdit || MaxVersionInfo == null)
-				return m_info.FileInfo.GroupData?.Length > 0;
+				return m_info?.FileInfo?.GroupData?.Length > 0;
 			return MaxVersionInfo.GroupData?.Length > 0;
 		}
 
@@ -1129,7 +1129,7 @@ namespace TorroNix.SystemItems
 			if (m_info == null)
 				UpdateInfo(async: false);
 			if (forEdit || MaxVersionInfo == null)
-				return new FileGroupList(Connection, Id, null, Helper.CloneGroupDataArr(m_info.FileInfo.GroupData));
+				return new FileGroupList(Connection, Id, null, Helper.CloneGroupDataArr(m_info?.FileInfo?.GroupData));
 			return new FileGroupList(Connection, MaxVersionInfo.Id, MaxVersionInfo.Version, Helper.CloneGroupDataArr(MaxVersionInfo.GroupData));
 		}
 		#endregion
