@@ -89,7 +89,7 @@ namespace TorroNix.SystemItems
             }
         }
         /// <summary>
-        /// Loads synchronously if needed; still throws when the load fails and DataInfo stays null.
+        /// Loads synchronously if needed; returns false when the load fails and DataInfo stays null.
         /// </summary>
         public bool HasDatevFields
 		{
@@ -101,7 +101,7 @@ namespace TorroNix.SystemItems
                 bool result = true;
 
                 foreach (string item in DatevGlobals.MandatoryFields)
-                    result &= DataInfo.Fields.Any(p => p.FieldId == item);
+                    result &= DataInfo?.Fields.Any(p => p.FieldId == item) ?? false;
 
                 return result;
             }
@@ -362,6 +362,7 @@ namespace TorroNix.SystemItems
                     if (t_.IsCompleted && !t_.IsFaulted && !t_.IsCanceled)
                     {
                         m_info = t_.Result;
+                        m_fetchFailed = null;
                         m_lastGuidPath = m_info.GuidPath;
                         if (m_info.Credentials != null)
                         {
@@ -602,9 +603,9 @@ namespace TorroNix.SystemItems
 
         public override Task<IEnumerable<IExtAction>> GetExternalActions()
         {
-            // Actions are built once; a later change in CanAddFiles does not update the cached
-            // list.
-            if (m_actions == null)
+            // An empty list is rebuilt on the next call; once the save action is added, a later
+            // change in CanAddFiles does not update the cached list.
+            if (m_actions == null || m_actions.Count == 0)
             {
                 m_actions = new List<IExtAction>();
                 if (CanAddFiles)
