@@ -314,7 +314,7 @@ namespace TorroNix.SystemItems
                 // failure at 10:00:00 suppresses retries until 10:00:30.
                 if(this.m_fetchFailed != null && (DateTime.Now - this.m_fetchFailed.Value).TotalSeconds < 30)
                 {
-                    this.SetCredentials(Array.Empty<Credential>());
+                    this.m_credentials?.Clear();
                     return;
                 }
                 task = (this.m_fetchActive = Task.Run(() => this.Connection.GetCredentials(this.Id)));
@@ -329,7 +329,8 @@ namespace TorroNix.SystemItems
                     }
                     else
                     {
-                        SetCredentials(Array.Empty<Credential>());
+                        m_credentials?.Clear();
+                        m_credentials = null;
                         // A cancelled fetch records DateTime.MinValue, which lies far outside the
                         // 30 second window, so the next read retries at once.
                         m_fetchFailed = t.IsCanceled ? DateTime.MinValue : DateTime.Now;
@@ -615,9 +616,9 @@ namespace TorroNix.SystemItems
 
         public override Task<IEnumerable<IExtAction>> GetExternalActions()
         {
-            // The action list is built once; a CanAddFiles result that changes later is not
-            // reflected until a new item is created.
-            if (m_actions == null)
+            // The action list is built once, and rebuilt while it is empty if CanAddFiles has
+            // since become true, e.g. after the credentials finished loading.
+            if (m_actions == null || (m_actions.Count == 0 && this.CanAddFiles))
             {
                 m_actions = new List<IExtAction> { };
                 if (this.CanAddFiles)
