@@ -158,6 +158,8 @@ namespace TorroNix.SystemItems
         /// </summary>
         void SystemConnection_RootItemAdded(object sender, DataEventArgs<BaseItem> e)
         {
+            if (mDisposed)
+                return;
             e.Data.Connection.SessionLost += new EventHandler<SessionLostEventArgs>(Connection_SessionLost);
             e.Data.Connection.NewSession += new EventHandler(Connection_NewSession);
             e.Data.Connection.DiskQuotaInformation += new EventHandler<DMSDiskQuotaNotificationArgs>(Connection_DiskQuotaInformation);
