@@ -277,8 +277,10 @@ namespace TorroNix
                 if (this._sectionHandling.ContainsKey(sectionName))
                 {
                     // Marked null rather than removed so the next save deletes the section from
-                    // the file; nothing here starts a save.
+                    // the file; a save is scheduled here.
                     this._sectionHandling[sectionName] = null;
+
+                    this._internalSaveState();
                 }
             }
             finally
