@@ -538,6 +538,8 @@ namespace TorroNix.Views
                 {
                     // Setting EditValue raises EditValueChanged again, which runs this method once
                     // more and then computes the date.
+                    valid = true;
+                    selectedDate = lastSelectedDate.Value;
                     customArchiveDate.EditValue = this.lastSelectedDate;
                     lastSelectedDate = null;
                 }
