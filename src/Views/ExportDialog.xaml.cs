@@ -460,7 +460,13 @@ namespace TorroNix.Views
             }
             catch (Exception ex)
             {
-                Message.Error(this.GetParentWindow(), 98, ex, null, tr._("Error exporting records: {0}", ex.Unwrap().Message));
+                Action action = delegate ()
+                {
+                    Message.Error(this.GetParentWindow(), 98, ex, null, tr._("Error exporting records: {0}", ex.Unwrap().Message));
+                    this.ExportFinished(false, export);
+                };
+                // Fenstersachen im GUI-Thread machen
+                CheckDispatcher(this, action, false);
             }
         }
 
