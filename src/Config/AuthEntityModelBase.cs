@@ -543,13 +543,13 @@ namespace TorroNix.Config
                 {
                     if (newEntity is UserManagementUser)
                     {
-                        List<string> childs = parentGroup.ChildUsers.ToList();
+                        List<string> childs = (parentGroup.ChildUsers ?? []).ToList();
                         childs.Add(newEntity.Id);
                         parentGroup.ChildUsers = childs.ToArray();
                     }
                     else if (newEntity is UserManagementGroup)
                     {
-                        List<string> childs = parentGroup.ChildGroups.ToList();
+                        List<string> childs = (parentGroup.ChildGroups ?? []).ToList();
                         childs.Add(newEntity.Id);
                         parentGroup.ChildGroups = childs.ToArray();
                     }
