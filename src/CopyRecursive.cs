@@ -353,7 +353,7 @@ namespace TorroNix
 
                     // Update on a folder reuses the existing folder as the target and merges the
                     // children into it.
-                    if ( ua == ConflictAction.Update )
+                    if ( ua == ConflictAction.Update && entry is FolderItem )
                     {
                         return entry;
                     }
