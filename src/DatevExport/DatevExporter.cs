@@ -171,7 +171,8 @@ namespace TorroNix.DatevExport
 
             ledger.IBAN = GetValue(values, "@@DE_BUCHUNGSTEXT", true);
             // Only the first two characters are kept and upper-cased, e.g. "de" becomes "DE".
-            ledger.BankCountry = GetValue(values, "@@DE_BELEGFELD8", true)?.Substring(0, 2)?.ToUpper();
+            string bankCountry = GetValue(values, "@@DE_BELEGFELD8", true);
+            ledger.BankCountry = bankCountry?.Substring(0, Math.Min(2, bankCountry.Length)).ToUpper();
             ledger.SwiftCode = GetValue(values, "@@DE_BUCHUNGSTEXT2", true);
             ledger.BPName = GetValue(values, "@@DE_STAGVZWECK1", true);
             ledger.BPCity = GetValue(values, "@@DE_STAGVZWECK2", true);
