@@ -149,7 +149,10 @@ namespace TorroNix.Notifications
             {
                 IIPCNotificationService service = GetNotificationService();
                 if( service != null )
+                {
                     service.WakeUp( new WakeUpRequest() );
+                    ( service as ICommunicationObject )?.Close();
+                }
             }
             catch( Exception ex )
             {
