@@ -113,6 +113,8 @@ namespace TorroNix
                     comm = m_destination.Connection;
                     ret = DoCopy();
                 }
+                if (ret < 0)
+                    ReleaseLock();
                 return ret;
             }
             catch (DMSSessionLostException)
