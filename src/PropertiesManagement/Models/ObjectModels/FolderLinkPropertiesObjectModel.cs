@@ -41,8 +41,8 @@ namespace TorroNix.PropertiesManagement.Models.ObjectModels
                 // unchanged dialog makes no rename call.
                 if(mFolderName != null && FSInfo != null && mFolderName != FSInfo.Name)
                 {
+                    base.Connection.RenameEntry(FSInfo.Id, mFolderName);
                     FSInfo.Name = mFolderName;
-                    base.Connection.RenameEntry(FSInfo.Id, FSInfo.Name);
                 }
 
                 if (FolderInfo != null)
