@@ -265,7 +265,7 @@ namespace TorroNix.Config
                 return true;
 
             // test whether parents are still in the list
-            if (Entity?.ParentGroups?.Any(id => !ParentGroups.Any(pg => string.Equals(pg.Id, id))) ?? false)
+            if (Entity?.ParentGroups?.Any(id => !ParentGroups.Any(pg => (pg != null) && string.Equals(pg.Id, id))) ?? false)
                 return true;
 
             // A missing attribute reads as an empty string, so the stored flag counts as off
@@ -543,13 +543,13 @@ namespace TorroNix.Config
                 {
                     if (newEntity is UserManagementUser)
                     {
-                        List<string> childs = parentGroup.ChildUsers.ToList();
+                        List<string> childs = (parentGroup.ChildUsers ?? []).ToList();
                         childs.Add(newEntity.Id);
                         parentGroup.ChildUsers = childs.ToArray();
                     }
                     else if (newEntity is UserManagementGroup)
                     {
-                        List<string> childs = parentGroup.ChildGroups.ToList();
+                        List<string> childs = (parentGroup.ChildGroups ?? []).ToList();
                         childs.Add(newEntity.Id);
                         parentGroup.ChildGroups = childs.ToArray();
                     }

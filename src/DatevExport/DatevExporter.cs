@@ -144,7 +144,8 @@ namespace TorroNix.DatevExport
 
             // Only the first three characters are kept and upper-cased, e.g. "eur (Euro)" becomes
             // "EUR".
-            ledger.CurrenyCode = GetValue(values, "@@DE_KZWAEHRUNG", false)?.Substring(0, 3)?.ToUpper();
+            string currency = GetValue(values, "@@DE_KZWAEHRUNG", false);
+            ledger.CurrenyCode = currency?.Substring(0, Math.Min(3, currency.Length)).ToUpper();
             if (string.IsNullOrEmpty(ledger.CurrenyCode))
             {
                 message = tr._("TXT_DOCUMENTS_EXPORT_CURRENCY_MISSING");
@@ -170,7 +171,8 @@ namespace TorroNix.DatevExport
 
             ledger.IBAN = GetValue(values, "@@DE_BUCHUNGSTEXT", true);
             // Only the first two characters are kept and upper-cased, e.g. "de" becomes "DE".
-            ledger.BankCountry = GetValue(values, "@@DE_BELEGFELD8", true)?.Substring(0, 2)?.ToUpper();
+            string bankCountry = GetValue(values, "@@DE_BELEGFELD8", true);
+            ledger.BankCountry = bankCountry?.Substring(0, Math.Min(2, bankCountry.Length)).ToUpper();
             ledger.SwiftCode = GetValue(values, "@@DE_BUCHUNGSTEXT2", true);
             ledger.BPName = GetValue(values, "@@DE_STAGVZWECK1", true);
             ledger.BPCity = GetValue(values, "@@DE_STAGVZWECK2", true);

@@ -149,7 +149,10 @@ namespace TorroNix.Notifications
             {
                 IIPCNotificationService service = GetNotificationService();
                 if( service != null )
+                {
                     service.WakeUp( new WakeUpRequest() );
+                    ( service as ICommunicationObject )?.Close();
+                }
             }
             catch( Exception ex )
             {
@@ -310,6 +313,21 @@ namespace TorroNix.Notifications
                     catch( Exception ex )
                     {
                         Logging.WriteException( ex );
+                    }
+                    finally
+                    {
+                        ICommunicationObject channel = service as ICommunicationObject;
+                        if( channel != null )
+                        {
+                            try
+                            {
+                                channel.Close();
+                            }
+                            catch( Exception )
+                            {
+                                channel.Abort();
+                            }
+                        }
                     }
 
                     if( m_stopThread )

@@ -132,7 +132,7 @@ namespace TorroNix.Tests
 				using (var k = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).CreateSubKey(machine))
 					k.SetValue("LoadBehavior", 3, RegistryValueKind.DWord);
 				using (var k = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).CreateSubKey(@"SOFTWARE\Microsoft\Office\16.0\Word\Resiliency\DisabledItems"))
-					k.SetValue(name, 1, RegistryValueKind.DWord);
+					k.SetValue("C3D4", Encoding.Unicode.GetBytes(name), RegistryValueKind.Binary);
 				using (var k = Registry.CurrentUser.CreateSubKey(user))
 					k.SetValue("LoadBehavior", 2, RegistryValueKind.DWord);
 				using (var k = Registry.CurrentUser.CreateSubKey(resiliency + @"\DisabledItems"))
@@ -171,6 +171,7 @@ namespace TorroNix.Tests
 			var model = new SendLogfilesModel(null, dir);
 
 			Assert.Equal(new[] { Path.GetFileName(today), "Log_20240101.log" }, model.AvailableLogs.Select(l => l.FileName));
+			Assert.Equal(new[] { true, false }, model.AvailableLogs.Select(l => l.MarkedForExport)); // today's log is preselected
 		}
 
 		[Theory]
