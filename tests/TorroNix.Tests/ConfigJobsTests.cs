@@ -1,4 +1,4 @@
-// Job test of the local client configuration (H1): ConfigManager and the application settings in the ini file of IniSettingsProviderEx.
+// Job test of the local client configuration: ConfigManager and the application settings in the ini file of IniSettingsProviderEx.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -39,7 +39,7 @@ namespace TorroNix.Tests
 			});
 		}
 
-		// Issue 51, item 4: the add-in's "save as MSG" value is found under its lower-case name, so the local page's value can be
+		// The add-in's "save as MSG" value is found under its lower-case name, so the local page's value can be
 		// set, and a pushed Office/saveasmsg loads and its raw text is kept for the next start.
 		[Fact]
 		public void SaveAsMsgIsSetLocallyAndLoadsWhenPushed()
@@ -65,7 +65,7 @@ namespace TorroNix.Tests
 			return new ConfigurationPartConfig { DisplayName = "c" + position, Position = position, CredentialIds = credentialIds, JsonString = manager.GetJsonString() };
 		}
 
-		// Issue 48, item 1: settings an administrator pushes (SetConfigurationParts) reach the next log-in of a user they name: per group the
+		// Settings an administrator pushes (SetConfigurationParts) reach the next log-in of a user they name: per group the
 		// configuration with the lowest Position naming the user, one of its groups or Common, laid over the server's own client configuration.
 		[Fact]
 		public void PushedSettingsReachTheNextLogInOfTheUsersTheyName()

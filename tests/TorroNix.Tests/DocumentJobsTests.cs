@@ -27,10 +27,10 @@ namespace TorroNix.Tests
 
 	public class DocumentJobsTests
 	{
-		// C4: SystemConnection.Connect(pwin, user, password) logs in through LoginHelper with LoginHandling's simple handler;
+		// SystemConnection.Connect(pwin, user, password) logs in through LoginHelper with LoginHandling's simple handler;
 		// the first log-in on an empty server makes the user, a later session logs in as that user again.
 		[Fact]
-		public void C4_ConnectWithGivenCredentials_LogsInAndAgainInNewSession()
+		public void ConnectWithGivenCredentials_LogsInAndAgainInNewSession()
 		{
 			using (new TempDataRoot())
 			{
@@ -46,10 +46,10 @@ namespace TorroNix.Tests
 			}
 		}
 
-		// C3: opening a PAC file (MainActions.OpenPacFromFile) logs in with LoginHandling.GetLoginHandler; a PAC without
+		// Opening a PAC file (MainActions.OpenPacFromFile) logs in with LoginHandling.GetLoginHandler; a PAC without
 		// password opens without any prompt.
 		[Fact]
-		public void C3_OpenPacWithoutPassword_LogsInWithoutPrompt()
+		public void OpenPacWithoutPassword_LogsInWithoutPrompt()
 		{
 			using (var root = new TempDataRoot())
 			{

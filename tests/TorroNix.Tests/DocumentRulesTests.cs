@@ -12,7 +12,7 @@ namespace TorroNix.Tests
 {
 	public class DocumentRulesTests
 	{
-		// C1: only absolute http(s)/ws(s) addresses may be added as servers; an empty server name is refused.
+		// Only absolute http(s)/ws(s) addresses may be added as servers; an empty server name is refused.
 		[Theory]
 		[InlineData("http://testsrv/", true)]
 		[InlineData("https://testsrv:8443/dms", true)]
@@ -21,16 +21,16 @@ namespace TorroNix.Tests
 		[InlineData("file:///tmp/store", false)]
 		[InlineData("testsrv", false)]
 		[InlineData("http://", false)]
-		public void C1_AddServer_AcceptsOnlyWebAddresses(string uri, bool valid)
+		public void AddServer_AcceptsOnlyWebAddresses(string uri, bool valid)
 		{
 			Assert.Equal(valid, ConnectionManager.ValidServerUri(uri));
 			Assert.False(ConnectionManager.ValidServerName(""));
 		}
 
-		// C4/C3: the silent log-in (auto-connect, simple mode) never prompts: it fails for a server that needs credentials
+		// The silent log-in (auto-connect, simple mode) never prompts: it fails for a server that needs credentials
 		// and for a PAC with a password, leaving both logged out and giving no message.
 		[Fact]
-		public void C4_SilentLogin_FailsWithoutPromptWhenCredentialsAreNeeded()
+		public void SilentLogin_FailsWithoutPromptWhenCredentialsAreNeeded()
 		{
 			using (var root = new TempDataRoot())
 			{
@@ -51,22 +51,22 @@ namespace TorroNix.Tests
 			}
 		}
 
-		// F5/F10: a clashing upload or link name gets the next free " (n)" number, compared without case; the extension stays.
+		// A clashing upload or link name gets the next free " (n)" number, compared without case; the extension stays.
 		[Theory]
 		[InlineData("Report.pdf", true, "", "Report (2).pdf")]
 		[InlineData("Report.pdf", true, "report (2).PDF|Report (3).pdf", "Report (4).pdf")]
 		[InlineData("Report (4).pdf", true, "Report (5).pdf", "Report (6).pdf")]
 		[InlineData("Box v1.0", false, "Box v1.0 (2)", "Box v1.0 (3)")]
-		public void F5_GenNewName_TakesNextFreeNumber(string name, bool isFile, string existing, string expected)
+		public void GenNewName_TakesNextFreeNumber(string name, bool isFile, string existing, string expected)
 		{
 			var list = existing.Split(new[] { '|' }, System.StringSplitOptions.RemoveEmptyEntries).ToList();
 			Assert.Equal(expected, BgJobs.GenNewName(name, isFile, list));
 		}
 
-		// F6 (issue 48, item 6): an update drop whose source is gone (FileSystemDragDrop: the source extracted into a pipe on
+		// An update drop whose source is gone (FileSystemDragDrop: the source extracted into a pipe on
 		// another thread while UpdateFileFromStream updates the target from it) fails the update and leaves the target's content.
 		[Fact]
-		public void F6_UpdateFromAVanishedSource_FailsAndKeepsTheTarget()
+		public void UpdateFromAVanishedSource_FailsAndKeepsTheTarget()
 		{
 			using (new TempDataRoot())
 			{

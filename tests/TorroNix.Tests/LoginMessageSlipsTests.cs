@@ -1,4 +1,4 @@
-// Slips in log-in and message texts (issue 33, items 12-18) reachable without WPF: pushed configuration at start, password rules, default-language plural.
+// Slips in log-in and message texts reachable without WPF: pushed configuration at start, password rules, default-language plural.
 using System.Globalization;
 using System.Reflection;
 using MelnoTec.DMS.Connection;

@@ -1,4 +1,4 @@
-// The settings provider and ConfigManager save the one ini file on two threads at once (issue 40, item 3): neither save drops what the other wrote.
+// The settings provider and ConfigManager save the one ini file on two threads at once: neither save drops what the other wrote.
 using System;
 using System.Threading.Tasks;
 using Xunit;

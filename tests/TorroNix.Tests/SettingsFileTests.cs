@@ -1,4 +1,4 @@
-// The settings provider and ConfigManager share one ini file (issue 37, item 8): a settings save through ConfigManager keeps what the settings provider saved since ConfigManager read the file.
+// The settings provider and ConfigManager share one ini file: a settings save through ConfigManager keeps what the settings provider saved since ConfigManager read the file.
 using System.IO;
 using Xunit;
 
@@ -25,7 +25,7 @@ namespace TorroNix.Tests
 			});
 		}
 
-		// Issue 48, item 5: a save whose write fails (the file held by another program) leaves the change to the next save.
+		// A save whose write fails (the file held by another program) leaves the change to the next save.
 		[Fact]
 		public void AChangeWhoseWriteFailedIsWrittenByTheNextSave()
 		{
