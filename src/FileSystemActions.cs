@@ -1395,97 +1395,112 @@ namespace TorroNix
 
             try
             {
-            try
-            {
-                ProgressWrapper.RunJob(pwin, tr._("Update for archiving"),
-                    delegate { prepareExport(); });
-            }
-            catch (Exception ex)
-            {
-                if (ex is DMSSessionLostException || (ex is MelnoTec.Common.ContainerException && ex.InnerException is DMSSessionLostException))
-                    return;
-                // On this failure the method returns, and the finally block at the end releases
-                // the locks taken so far.
-                Message.Error(pwin, 32, ex, null,
-                    tr._("Lock of files failed. {0}", ex.Unwrap().Message));
-                return;
-            }
-
-            if (groupLock == null && lockCount > 0)
-            {
-                List<FileDataInfo> fileDataInfos = new List<FileDataInfo>();
-                bool doWarnForIndividually = false;
-
-                for (int i = 0; i < fileInfos.Length; i++)
+                try
                 {
-                    if (locksIndividual.ContainsKey(fileInfos[i].Id))
+                    ProgressWrapper.RunJob(pwin, tr._("Update for archiving"),
+                        delegate { prepareExport(); });
+                }
+                catch (Exception ex)
+                {
+                    if (ex is DMSSessionLostException || (ex is MelnoTec.Common.ContainerException && ex.InnerException is DMSSessionLostException))
+                        return;
+                    // On this failure the method returns, and the finally block at the end releases
+                    // the locks taken so far.
+                    Message.Error(pwin, 32, ex, null,
+                        tr._("Lock of files failed. {0}", ex.Unwrap().Message));
+                    return;
+                }
+
+                if (groupLock == null && lockCount > 0)
+                {
+                    List<FileDataInfo> fileDataInfos = new List<FileDataInfo>();
+                    bool doWarnForIndividually = false;
+
+                    for (int i = 0; i < fileInfos.Length; i++)
                     {
-                        fileDataInfos.Add(fileInfos[i]);
-                        continue;
+                        if (locksIndividual.ContainsKey(fileInfos[i].Id))
+                        {
+                            fileDataInfos.Add(fileInfos[i]);
+                            continue;
+                        }
+
+                        if (!doWarnForIndividually)
+                        {
+                            lockCount--;
+
+                            SimpleTaskDialogModel m = new SimpleTaskDialogModel(tr._("Lock of whole group failed"));
+
+                            if (fileInfos[i].Lock != null)
+                            {
+                                m.AddControl(new SimpleTaskLabel()
+                                {
+                                    Text = tr._("'{0}' is locked by '{1}'", fileInfos[i].Name, fileInfos[i].Lock.LockedBy),
+                                    Description = tr._("There are several possible reasons for this.")
+                                });
+                            }
+                            else
+                            {
+                                m.AddControl(new SimpleTaskLabel()
+                                {
+                                    Text = tr._("Pessimistic locking for '{0}' failed", fileInfos[i].Name),
+                                    Description = tr._("There are several possible reasons for this.")
+                                });
+                            }
+                            m.AddControl(new SimpleTaskInfoButton()
+                            {
+                                Text = tr._("Show data of the file"),
+                                Description = tr._("You can use them to investigate the issue, opening an error ticket or identifying the affected file in DOMEA."),
+                                Infos = Helper.GenFileDataHtml(fileInfos[i], connection),
+                                Result = SimpleTaskResult.Custom
+                            });
+                            if (lockCount > 0)
+                            {
+                                m.CheckBoxText = tr.P_(
+                                    "Ignore for '{0}' other file",
+                                    "Ignore for '{0}' other files",
+                                    lockCount,
+                                    lockCount);
+                                m.CheckBoxVisible = true;
+                            }
+                            else
+                            {
+                                m.CheckBoxVisible = false;
+                            }
+
+                            SimpleTaskDialog d = new SimpleTaskDialog() { DataContext = m };
+
+                            pwin.HostDialog(d);
+
+                            if (m.Result == SimpleTaskResult.Abort)
+                            {
+                                fileDataInfos.Clear();
+                                break;
+                            }
+
+                            doWarnForIndividually = m.CheckBoxChecked;
+                        }
                     }
-
-                    if (!doWarnForIndividually)
+                    if (fileDataInfos.Count > 0)
                     {
-                        lockCount--;
-
-                        SimpleTaskDialogModel m = new SimpleTaskDialogModel(tr._("Lock of whole group failed"));
-
-                        if (fileInfos[i].Lock != null)
-                        {
-                            m.AddControl(new SimpleTaskLabel()
-                            {
-                                Text = tr._("'{0}' is locked by '{1}'", fileInfos[i].Name, fileInfos[i].Lock.LockedBy),
-                                Description = tr._("There are several possible reasons for this.")
+                        // Dates can be kept only if every file has a last version that the current
+                        // user created personally.
+                        bool permitManageTimes = Helper.HasPermission(connection.Configuration, DMSProperties.PermissionManageTimes)
+                            && fileDataInfos.All(f => {
+                                versions.TryGetValue(f.Id, out VersionInfo ver);
+                                if (ver == null)
+                                    return false;
+                                if (!string.IsNullOrEmpty(ver.CreatedOnBehalfOf))
+                                    return false;
+                                return ver.CreatedBy == connection.ContentConnection.UserDisplayName;
                             });
-                        }
-                        else
-                        {
-                            m.AddControl(new SimpleTaskLabel()
-                            {
-                                Text = tr._("Pessimistic locking for '{0}' failed", fileInfos[i].Name),
-                                Description = tr._("There are several possible reasons for this.")
-                            });
-                        }
-                        m.AddControl(new SimpleTaskInfoButton()
-                        {
-                            Text = tr._("Show data of the file"),
-                            Description = tr._("You can use them to investigate the issue, opening an error ticket or identifying the affected file in DOMEA."),
-                            Infos = Helper.GenFileDataHtml(fileInfos[i], connection),
-                            Result = SimpleTaskResult.Custom
-                        });
-                        if (lockCount > 0)
-                        {
-                            m.CheckBoxText = tr.P_(
-                                "Ignore for '{0}' other file",
-                                "Ignore for '{0}' other files",
-                                lockCount,
-                                lockCount);
-                            m.CheckBoxVisible = true;
-                        }
-                        else
-                        {
-                            m.CheckBoxVisible = false;
-                        }
-
-                        SimpleTaskDialog d = new SimpleTaskDialog() { DataContext = m };
-
-                        pwin.HostDialog(d);
-
-                        if (m.Result == SimpleTaskResult.Abort)
-                        {
-                            fileDataInfos.Clear();
-                            break;
-                        }
-
-                        doWarnForIndividually = m.CheckBoxChecked;
+                        ArchiveFile file = new ArchiveFile(connection, fileDataInfos.ToArray(), permitManageTimes);
+                        file.ValidateAndShow(pwin);
                     }
                 }
-                if (fileDataInfos.Count > 0)
+                else
                 {
-                    // Dates can be kept only if every file has a last version that the current
-                    // user created personally.
                     bool permitManageTimes = Helper.HasPermission(connection.Configuration, DMSProperties.PermissionManageTimes)
-                        && fileDataInfos.All(f => {
+                        && fileInfos.All(f => {
                             versions.TryGetValue(f.Id, out VersionInfo ver);
                             if (ver == null)
                                 return false;
@@ -1493,35 +1508,19 @@ namespace TorroNix
                                 return false;
                             return ver.CreatedBy == connection.ContentConnection.UserDisplayName;
                         });
-                    ArchiveFile file = new ArchiveFile(connection, fileDataInfos.ToArray(), permitManageTimes);
+
+                    ArchiveFile file = new ArchiveFile(connection, fileInfos, permitManageTimes);
                     file.ValidateAndShow(pwin);
                 }
             }
-            else
-            {
-                bool permitManageTimes = Helper.HasPermission(connection.Configuration, DMSProperties.PermissionManageTimes)
-                    && fileInfos.All(f => {
-                        versions.TryGetValue(f.Id, out VersionInfo ver);
-                        if (ver == null)
-                            return false;
-                        if (!string.IsNullOrEmpty(ver.CreatedOnBehalfOf))
-                            return false;
-                        return ver.CreatedBy == connection.ContentConnection.UserDisplayName;
-                    });
-
-                ArchiveFile file = new ArchiveFile(connection, fileInfos, permitManageTimes);
-                file.ValidateAndShow(pwin);
-            }
-
-            }
             finally
             {
-            //Release locks
-            foreach (KeyValuePair<string, EntryLock> lk in locksIndividual)
-            {
-                lk.Value?.Release(false);
-            }
-            groupLock?.Release(false);
+                //Release locks
+                foreach (KeyValuePair<string, EntryLock> lk in locksIndividual)
+                {
+                    lk.Value?.Release(false);
+                }
+                groupLock?.Release(false);
             }
         }
 

@@ -414,13 +414,13 @@ namespace TorroNix
                     // Equal sort values fall back to the order of SystemConnection.Connections,
                     // whichever connection is listed first sorts first.
                     if (a.Connection != b.Connection)
-                    foreach (SystemConnection conn in SystemConnection.Connections)
-                    {
-                        if (conn == a.Connection)
-                            return -1;
-                        if (conn == b.Connection)
-                            return 1;
-                    }
+                        foreach (SystemConnection conn in SystemConnection.Connections)
+                        {
+                            if (conn == a.Connection)
+                                return -1;
+                            if (conn == b.Connection)
+                                return 1;
+                        }
                 } else
                 {
                     if (a.SortValue < b.SortValue)

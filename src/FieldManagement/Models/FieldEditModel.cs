@@ -90,17 +90,17 @@ namespace TorroNix.FieldManagement.Models
                     }
                     try
                     {
-                    ProgressWrapper.RunJob(m_ParentWindow, MelnoTec.Common.tr._("Save field"), progressParent =>
-                    {
+                        ProgressWrapper.RunJob(m_ParentWindow, MelnoTec.Common.tr._("Save field"), progressParent =>
                         {
-                            // The update is sent while holding the item's lock and the lock is
-                            // released even if it throws.
-                            using (m_Item.Connection.AcquireLock(m_Item.Id))
                             {
-                                m_Item.Connection.UpdateFieldData(m_Item.Field.ServerField);
+                                // The update is sent while holding the item's lock and the lock is
+                                // released even if it throws.
+                                using (m_Item.Connection.AcquireLock(m_Item.Id))
+                                {
+                                    m_Item.Connection.UpdateFieldData(m_Item.Field.ServerField);
+                                }
                             }
-                        }
-                    }, ProgressWindow.Options.HalfModal);
+                        }, ProgressWindow.Options.HalfModal);
                     }
                     catch
                     {
