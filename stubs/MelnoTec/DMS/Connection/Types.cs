@@ -156,7 +156,7 @@ namespace MelnoTec.DMS.Connection.Types
 
 	public class MetaField
 	{
-		public static class Values { public const string Text = "Text", Number = "Number", Date = "Date", Code = "Code", RelationSelection = "RelationSelection"; }
+		public static class Values { public const string Text = "text", Number = "number", Date = "date", Code = "code", RelationSelection = "relationselection"; }
 		public string Id { get; set; }
 		public string Name { get; set; }
 		public string Type { get; set; } = Values.Text;
