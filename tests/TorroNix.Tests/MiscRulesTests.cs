@@ -1,8 +1,11 @@
-// Rules and error paths under the miscellaneous jobs: update information fields, display texts, new names, Office checks, log folder.
+// Rules and error paths under the miscellaneous jobs: update information fields, display texts, new names, Office checks, log folder, item collections.
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Collections.Specialized;
 using System.IO;
 using MelnoTec.DMS.Connection.Types;
+using TorroNix.Collections;
 using TorroNix.Models;
 using TorroNix.Notifications;
 using Xunit;
@@ -53,6 +56,23 @@ namespace TorroNix.Tests
 		{
 			Assert.Throws<ArgumentException>(() => new SendLogfilesModel(null, Path.Combine(MiscTestEnv.NewDir(), "missing")));
 			Assert.Empty(new SendLogfilesModel(null, MiscTestEnv.NewDir()).AvailableLogs);
+		}
+
+		[Fact]
+		public void WrappedCollectionHandlerMayUnsubscribeWhileNotified()
+		{
+			// The item collections hand a source's changes on to their subscribers; one that leaves during the notice must not
+			// break it for the others.
+			var source = new ObservableCollection<int>();
+			INotifyCollectionChanged wrapped = new WrappedItemCollection<int>(source, null);
+			int calls = 0;
+			NotifyCollectionChangedEventHandler once = null;
+			once = (s, e) => { calls++; wrapped.CollectionChanged -= once; };
+			wrapped.CollectionChanged += once;
+			wrapped.CollectionChanged += (s, e) => calls++;
+			source.Add(1);
+			source.Add(2);
+			Assert.Equal(3, calls);
 		}
 	}
 }
