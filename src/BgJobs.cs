@@ -1844,9 +1844,7 @@ namespace TorroNix
 
                         // All locks are released inside the UI function, after the dialogs, on
                         // every path that reaches here.
-                        foreach (var l in locks.Values)
-                            l?.Release(true);
-                        folderLock?.Release(true);
+                        ReleaseVersionLocks(locks, folderLock);
                         return versionSuccess;
                     };
 

@@ -821,11 +821,7 @@ namespace TorroNix
             }
             catch (Exception ex)
             {
-                foreach (EntryLock l in locksIndividual.Values)
-                {
-                    l?.Release(false);
-                }
-                groupLock?.Release(false);
+                ReleaseLocks(locksIndividual, groupLock);
                 if (ex is DMSSessionLostException || (ex is MelnoTec.Common.ContainerException && ex.InnerException is DMSSessionLostException))
                     return;
                 Message.Error(pwin, 31, ex, null,
@@ -1337,12 +1333,17 @@ namespace TorroNix
             finally
             {
                 // Runs on every exit path, including an abort and an error from the dialog.
-                foreach (EntryLock l in locksIndividual.Values)
-                {
-                    l?.Release(false);
-                }
-                groupLock?.Release(false);
+                ReleaseLocks(locksIndividual, groupLock);
             }
+        }
+
+        private static void ReleaseLocks(Dictionary<string, EntryLock> locksIndividual, EntryLock groupLock)
+        {
+            foreach (EntryLock l in locksIndividual.Values)
+            {
+                l?.Release(false);
+            }
+            groupLock?.Release(false);
         }
 
         /// <summary>
@@ -1516,11 +1517,7 @@ namespace TorroNix
             finally
             {
                 //Release locks
-                foreach (KeyValuePair<string, EntryLock> lk in locksIndividual)
-                {
-                    lk.Value?.Release(false);
-                }
-                groupLock?.Release(false);
+                ReleaseLocks(locksIndividual, groupLock);
             }
         }
 
