@@ -306,19 +306,15 @@ namespace TorroNix.Preview
                 // previews added after a newer one. The snapshot taken below is still disposed in
                 // every case.
                 int ccnt = ++m_clearCnt;
-                var curItems = await InvokeAsyncIfNeeded(() =>
+                await InvokeAsyncIfNeeded(() =>
                 {
                     // The items are copied on the UI thread before the list is cleared, so the
-                    // removed collections can still be disposed afterwards.
-                    var snapshot = PreviewItems.ToArray();
+                    // removed collections can still be disposed afterwards, on the same thread.
+                    var curItems = PreviewItems.ToArray();
                     if (ccnt == m_clearCnt)
                         PreviewItems.Clear();
                     // The header is refreshed even when a newer clear skipped the Clear call.
                     RaisePropertyChanged(() => HeaderLocation);
-                    return snapshot;
-                });
-                await InvokeAsyncIfNeeded(() =>
-                {
                     foreach (var itm in curItems)
                         itm.Dispose();
                 });
