@@ -47,12 +47,12 @@ namespace TorroNix {
         return false;
 
       using (X509Certificate2 cert = new X509Certificate2(fileName)) {
-        // The subject is lowercased and ", " becomes "," so matching does not depend on spacing.
-        // For example, "CN=X, O=Y" becomes "cn=x,o=y".
-        string subject = cert.Subject.ToLowerInvariant().Replace(", ", ",");
+        // The subject's common name, lowercased, must equal one of the names exactly, so a longer
+        // name that merely contains one is not accepted.
+        string subject = cert.GetNameInfo(X509NameType.SimpleName, false)?.ToLowerInvariant();
         // Zertifikat des Herstellers oder eines Partners
-        return new string[] { "cn=melnotec gmbh,", "cn=example partner organisation" }
-          .Any(item => subject.Contains(item));
+        return new string[] { "melnotec gmbh", "example partner organisation" }
+          .Any(item => subject == item);
       }
     }
 
