@@ -102,10 +102,8 @@ namespace TorroNix.Config
             get
             {
                 var a = this.Connection?.Configuration;
-                // The second operand repeats the first test negated, so this is never true as
-                // written.
                 if ((a?.Permissions?.Contains(DMSConnection.TWO_FACTOR_AUTH) ?? false) && 
-                    !(this.Connection?.Configuration?.Permissions?.Contains(DMSConnection.TWO_FACTOR_AUTH) ?? true)) 
+                    (this.Connection?.Configuration?.Permissions?.Contains(DMSConnection.TWO_FACTOR_AUTH) ?? false)) 
                 {
                     return true;
                 }
