@@ -559,7 +559,7 @@ namespace TorroNix.Config
                 { return; }
             }
 
-            if (HomeDirectory == null && !MissingHomeDirectory && Message.Question(parentWindow, tr._("Das zugewiesene Basisverzeichnis für den Benutzer \"{0}\" existiert nicht. Trotzdem fortfahren?", Name))
+            if (HomeDirectory == null && MissingHomeDirectory && Message.Question(parentWindow, tr._("Das zugewiesene Basisverzeichnis für den Benutzer \"{0}\" existiert nicht. Trotzdem fortfahren?", Name))
                 != MessageBoxResult.Yes)
             { return; }
 
