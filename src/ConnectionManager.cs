@@ -169,10 +169,13 @@ namespace TorroNix
         /// </summary>
         public static void ResetConnections()
         {
-            ServerList = null;
-            PACList = null;
-            CloudConnectionList = null;
-            TorroNix.Properties.Settings.Default.Reload();
+            lock (LockObj)
+            {
+                ServerList = null;
+                PACList = null;
+                CloudConnectionList = null;
+                TorroNix.Properties.Settings.Default.Reload();
+            }
         }
 
         public static IEnumerable<SystemConnection> GetServers()
@@ -579,45 +582,48 @@ namespace TorroNix
 
         public static void RemoveConnection(SystemConnection conn, bool automaticRemove = false)
         {
-            if (CloudConnectionList.ContainsKey(conn))
+            lock (LockObj)
             {
-                if (conn.ReadOnly)
-                    return;
-
-                CloudConnectionList.Remove(conn);
-                TorroNix.Properties.Settings.Default.Clouds = GetUpdatedCloudList();
-            }
-
-            if (ServerList.ContainsKey(conn))
-            {
-                if (conn.ReadOnly)
-                    return;
-
-                var config = ServerList[conn];
-
-                ServerList.Remove(conn);
-                TorroNix.Properties.Settings.Default.Servers = GetUpdatedServerList();
-
-                if (!automaticRemove && (config.AutoDiscoveryState != Constants.AUTO_DISCOVERY_NO))
+                if (CloudConnectionList.ContainsKey(conn))
                 {
-                    foreach (var id in config.ConnectionIds)
+                    if (conn.ReadOnly)
+                        return;
+
+                    CloudConnectionList.Remove(conn);
+                    TorroNix.Properties.Settings.Default.Clouds = GetUpdatedCloudList();
+                }
+
+                if (ServerList.ContainsKey(conn))
+                {
+                    if (conn.ReadOnly)
+                        return;
+
+                    var config = ServerList[conn];
+
+                    ServerList.Remove(conn);
+                    TorroNix.Properties.Settings.Default.Servers = GetUpdatedServerList();
+
+                    if (!automaticRemove && (config.AutoDiscoveryState != Constants.AUTO_DISCOVERY_NO))
                     {
-                        if (!string.IsNullOrEmpty(id))
-                            TorroNix.Properties.Settings.Default.IgnoredServerIds.Add(id);
+                        foreach (var id in config.ConnectionIds)
+                        {
+                            if (!string.IsNullOrEmpty(id))
+                                TorroNix.Properties.Settings.Default.IgnoredServerIds.Add(id);
+                        }
                     }
                 }
+
+                if (PACList.ContainsKey(conn))
+                {
+                    PACList.Remove(conn);
+                    TorroNix.Properties.Settings.Default.PacFavorites = GetUpdatedPACList();
+                }
+
+                RemoveId(conn);
+
+                TorroNix.Properties.Settings.Default.Save();
+                conn.Dispose();
             }
-
-            if (PACList.ContainsKey(conn))
-            {
-                PACList.Remove(conn);
-                TorroNix.Properties.Settings.Default.PacFavorites = GetUpdatedPACList();
-            }
-
-            RemoveId(conn);
-
-            TorroNix.Properties.Settings.Default.Save();
-            conn.Dispose();
         }
 
         /// <summary>
