@@ -103,7 +103,7 @@ namespace TorroNix.Dashboard
             Dispatcher.BeginInvoke(() =>
             {
                 m_dataSource = GetDataSource(ds);
-                DataSource = m_dataSource.Data;
+                DataSource = m_dataSource?.Data;
 
                 if (ids?.Length > 0)
                 {
@@ -241,13 +241,13 @@ namespace TorroNix.Dashboard
                     return;
                 }
 
-                // Fallback when the grid or the async wrapper is not available: refresh, then
-                // select by raising the event.
+                // Fallback when the grid or the async wrapper is not available: refresh (through
+                // the grid's view only where there is a grid), then select by raising the event.
                 Refresh(dataSource);
 
                 if (dataSource is EntityInstantFeedbackDataSource || dataSource is ODataInstantFeedbackDataSource)
                 {
-                    grid.View.RefreshDataSourceAsync();
+                    grid?.View.RefreshDataSourceAsync();
                 }
 
                 SelectByKey(nameof(IDashboardEntry.Id), doFocus, ids);
@@ -275,7 +275,7 @@ namespace TorroNix.Dashboard
 
         /// <summary>
         /// Only OData results produce a data source. Any other query type returns null, and
-        /// DataSource is then set from m_dataSource.Data.
+        /// DataSource is then set to null, so the dashboard stays empty.
         /// </summary>
         public static DevExpress.Xpf.Core.DataSources.ListSourceDataSourceBase GetDataSource(QueryableResult<IDashboardEntry> query)
         {
