@@ -166,11 +166,11 @@ namespace TorroNix
             // the async download into a synchronous step.
             m_oDownloadEmediate = new AutoResetEvent(false);
 
-            // Starte den Dateidownload
-            wc.DownloadFileAsync(webAdress, m_sNewTempExePath);
-
             wc.DownloadProgressChanged += new DownloadProgressChangedEventHandler(DownloadChangeHandler);
             wc.DownloadFileCompleted += new AsyncCompletedEventHandler(DownloadCompleteHandler);
+
+            // Starte den Dateidownload
+            wc.DownloadFileAsync(webAdress, m_sNewTempExePath);
 
             // Warte auf das Ende des Downloads
             m_oDownloadEmediate.WaitOne();
