@@ -305,9 +305,9 @@ namespace TorroNix
                 if (!m_dndToExternal)
                     return;
 
-                // After a successful download the folder is deleted and tempPath cleared. The
-                // outer delete then has nothing left to do. If the download fails, the outer
-                // delete still removes any partial copies.
+                // DownloadFileTrees returns true only when the user cancelled: then the folder is
+                // deleted and tempPath cleared, and the outer delete has nothing left to do. After
+                // a finished download the files stay for the receiver to take over.
                 if (ProgressWrapper.RunJob(dndView.Window, tr._("Nach Windows kopieren..."), pw => BgJobs.DownloadFileTrees(pw, dndToDrop, tempPath)))
                 {
                     try
