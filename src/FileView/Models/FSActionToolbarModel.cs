@@ -214,16 +214,18 @@ namespace TorroNix.FileView.Models
             }
 
 
-            // Mail and web-presence visibility is set after InitToolbarItems and overrides it.
-            // This hides these buttons entirely instead of showing them disabled.
+            // Mail and web-presence visibility is set after InitToolbarItems and narrows it: the
+            // buttons are hidden entirely instead of shown disabled, and of the three fixed-state
+            // entries only the one InitToolbarItems made visible stays so. A Multi entry's
+            // visibility is left to this check alone.
             foreach (var item in m_actions.Where(a => a.Item1 == ToolbarEntryType.Mail).Select(a => a.Item2))
             {
-                item.IsVisible = newActions.ContainsKey(ToolbarEntryType.Mail);
+                item.IsVisible &= newActions.ContainsKey(ToolbarEntryType.Mail);
             }
             foreach (var item in m_actions.Where(a => a.Item1 == ToolbarEntryType.WebPresence).Select(a => a.Item2))
             {
                 // show button if (featured) webpresence is available
-                item.IsVisible = newActions.ContainsKey(ToolbarEntryType.WebPresence);
+                item.IsVisible = (item.Mode == MelnoTec.Common.WPF.Toolbar.DisplayMode.Multi || item.IsVisible) && newActions.ContainsKey(ToolbarEntryType.WebPresence);
                 // align right
                 item.AlignRight = true;
             }
