@@ -441,7 +441,8 @@ namespace DevExpress.Xpf.Grid
 			if (p != null && p.CanWrite) p.SetValue(row, Convert.ChangeType(value, Nullable.GetUnderlyingType(p.PropertyType) ?? p.PropertyType));
 			else (m_view as TreeListView)?.UnboundData(item as TreeListNode, column, value, false);
 		}
-		// Row items ordered by a column (grid and tree list): the control's CustomColumnSort first (raise gets both items and their cell values, gives the result if handled), else the fallback.
+		// Row items ordered by a column (grid and tree list): the control's CustomColumnSort first (raise gets both items and their cell values, gives the result if handled; a
+		// handled result is given as for ascending and reversed for a descending column), else the fallback.
 		internal void SortRows<T>(List<T> rows, ColumnBase column, Func<T, T, object, object, int?> raise, Comparison<T> fallback)
 		{
 			try { rows.Sort((a, b) => (column == null ? null : raise(a, b, GetCellValue(a, column), GetCellValue(b, column))) ?? fallback(a, b)); }
@@ -529,7 +530,7 @@ namespace DevExpress.Xpf.Grid
 				{
 					var e = new CustomColumnSortEventArgs { Column = column, Value1 = v1, Value2 = v2, ListSourceRowIndex1 = source.IndexOf(a), ListSourceRowIndex2 = source.IndexOf(b), SortOrder = column.SortOrder };
 					CustomColumnSort?.Invoke(this, e);
-					return e.Handled ? e.Result : (int?)null;
+					return e.Handled ? e.Result * sign : (int?)null;
 				}, (a, b) => Comparer.Default.Compare(GetCellValue(a, column), GetCellValue(b, column)) * sign);
 				return rows;
 			}
@@ -690,7 +691,7 @@ namespace DevExpress.Xpf.Grid
 				{
 					var e = new TreeListCustomColumnSortEventArgs { Column = column, Node1 = a, Node2 = b, Value1 = v1, Value2 = v2, SortOrder = sort.SortOrder };
 					View.RaiseCustomColumnSort(e);
-					return e.Handled ? e.Result : (int?)null;
+					return e.Handled ? (sort.SortOrder == ColumnSortOrder.Descending ? -e.Result : e.Result) : (int?)null;
 				}, controller.NodesComparer.Compare);
 			}
 			foreach (var n in list)

@@ -709,19 +709,11 @@ namespace TorroNix.FileView.Views
                 return;
             }
 
-            // The comparer is handed the opposite direction of the grid's sort order, and for
-            // descending the result is negated again below, so the two inversions together yield
-            // the order the grid asks for; change both or neither.
+            // The comparer is handed the opposite direction of the grid's sort order. The result
+            // is given as for ascending: the grid itself reverses it for a descending sort.
             e.Result = FileViewComparer.Compare(item1, item2, sortBy.Value,
                 e.SortOrder == DevExpress.Data.ColumnSortOrder.Ascending ? System.Windows.Forms.SortOrder.Descending : System.Windows.Forms.SortOrder.Ascending,
                 metaField);
-
-            // Negation here pairs with the inverted SortOrder passed above; an ascending request
-            // keeps the comparer's result, a descending one flips it.
-            if (e.SortOrder == DevExpress.Data.ColumnSortOrder.Descending)
-            {
-                e.Result *= -1;
-            }
 
             e.Handled = true;
         }
