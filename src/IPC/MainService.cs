@@ -321,8 +321,8 @@ namespace TorroNix.IPC
 			var win = WindowManager.Instance.GetOrStartAppWindow();
 			if (win == null) throw new RequestException(RequestResultType.InstanceNotReady, -1, null);
 
-			// Blocks on the async lookup. Its inner Invoke calls marshal to the UI thread, so the
-			// wait is on this thread only.
+			// Blocks on the async lookup. Its inner Invoke calls marshal to the UI thread (or run at
+			// once on it), and its other waits resume off it, so the wait is on this thread only.
 			var connAndAction = GetActionAndConnection(win, action).Result;
 			var results = new PerformFileActionResult();
 			IExtActionMainFileDataReturn[] actionResults;
@@ -466,7 +466,7 @@ namespace TorroNix.IPC
 					{
 						// Waits at most 30 s for plugins to load, on a pool thread, so the caller's
 						// thread is not blocked.
-						if (!await Task.Run(() => c.PluginLoadingTask.Wait(30000)))
+						if (!await Task.Run(() => c.PluginLoadingTask.Wait(30000)).ConfigureAwait(false))
 						{
 							throw new RequestException(RequestResultType.InstanceNotReady, -1, null);
 						}
