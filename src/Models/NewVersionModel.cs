@@ -132,9 +132,9 @@ namespace TorroNix.Models
 			m_forcePdfCreation = Array.Empty<string>();
 			m_PDFConversionSource = pdfConversionSource;
 
-			// PDF handling is only set up when this permission is absent. Otherwise every PDF
-			// counter stays zero and the option is hidden.
-			if (!Helper.HasPermission(m_connection.Configuration, DMSConnection.NO_META_DATA_TYPE_DATETIME))
+			// PDF handling is only set up when the server keeps subfiles (no NO_SUBFILES). Otherwise
+			// every PDF counter stays zero and the option is hidden.
+			if (!Helper.HasPermission(m_connection.Configuration, DMSConnection.NO_SUBFILES))
 			{
 				VersionData[] pdfSupported = m_data.Where(f => OfficeHelper.CanConvertToPdf(m_PDFConversionSource, Path.GetExtension(f.File.Name))).ToArray();
 				m_numPdfSupported = pdfSupported.Length;
