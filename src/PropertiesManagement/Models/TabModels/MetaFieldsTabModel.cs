@@ -153,10 +153,9 @@ namespace TorroNix.PropertiesManagement.Models.TabModels
                     // any folder can't save.
                     if (folder.CanSaveChanges)
                     {
-                        // Every folder gets its own array, but the FolderField objects in it are
-                        // the same instances. Each folder's loop sets FolderId on those shared
-                        // objects, so after the loop they carry the last saved folder's id.
-                        folder.FolderInfo.Fields = fields.ToArray();
+                        // Every folder gets its own copies of the FolderField objects, so the loop
+                        // below sets this folder's id on its own entries only.
+                        folder.FolderInfo.Fields = fields.Select(f => new FolderField { FieldId = f.FieldId, Position = f.Position, Flags = f.Flags, DefaultValue = f.DefaultValue }).ToArray();
                         foreach (var field in folder.FolderInfo.Fields)
                         {
                             field.FolderId = folder.FolderInfo.Id;
