@@ -97,13 +97,12 @@ namespace TorroNix.PropertiesManagement.Models.TabModels
                     version.Minor = VersionIncMinor;
                 if (m_pac.Configuration.DisplayedVersionFields > 2)
                     version.Patch = VersionIncPatch;
-                // The Build value can be set here, yet the result is written with ToString(3), so
-                // a Build increment never reaches the stored string.
                 if (m_pac.Configuration.DisplayedVersionFields > 3)
                     version.Build = VersionIncBuild;
 
-                // Store as 3-part version format
-                m_pac.Configuration.DefaultVersionIncrement = version.ToString(3);
+                // Store as 3-part version format, or 4-part where the archive shows the Build
+                // field, so its increment reaches the stored string
+                m_pac.Configuration.DefaultVersionIncrement = version.ToString(m_pac.Configuration.DisplayedVersionFields > 3 ? 4 : 3);
 
                 // Entries are written in list order; any timespans removed from the list are
                 // dropped from the configuration.
