@@ -119,6 +119,7 @@ namespace TorroNix
 
                     parentWindow = new WpfParentWindow(splashWindow);
 
+                    isActive = true;
                     waitHandle.SetResult(true);
                     splashWindow.DataContext = Status;
                     status.Reset();
@@ -133,7 +134,6 @@ namespace TorroNix
                         dispatcher.InvokeShutdown();
                     };
                     splashWindow.Show();
-                    isActive = true;
 
                     try
                     {
