@@ -77,7 +77,7 @@ namespace TorroNix.SystemItems
         /// <summary>
         /// Null lock info gives null here, and the == true comparison turns that into false.
         /// </summary>
-        public virtual bool OwnLock => m_lockInfo?.Flags.HasFlag(LockFlags.FULLNAME) == true;
+        public virtual bool OwnLock => m_lockInfo?.Flags.HasFlag(LockFlags.OwnLock) == true;
 
 
         public virtual bool PermanentLock => m_lockInfo?.Flags.HasFlag(LockFlags.PERMANENT) == true;
