@@ -1,5 +1,8 @@
-// Rules of the DATEV export's ledger parts: ExportLedgerPart.Check/ToDatevType.
+// Rules of the DATEV export's ledger parts: ExportLedgerPart.Check/ToDatevType, and the ledger XML's root.
 using System;
+using System.IO;
+using System.Xml.Linq;
+using System.Xml.Serialization;
 using WelvaRia.DatevOnlineExport;
 using WelvaRia.DatevOnlineExport.Ledger;
 using Xunit;
@@ -40,6 +43,17 @@ namespace TorroNix.Tests
 			var receivable = Assert.IsType<accountsReceivableLedger>(part.ToDatevType(ledger));
 			Assert.Equal("Papier GmbH", receivable.customerName);
 			Assert.False(receivable.discountPaymentDateSpecified);
+		}
+
+		[Fact]
+		public void LedgerXmlCarriesTheFixedXmlDataTextTheImportExpects()
+		{
+			// serialized as DatevExporter.InsertLedger writes it
+			var ledger = new ExportLedger { InvoiceId = "RE-1", CurrenyCode = "EUR", Date = new DateTime(2024, 3, 5) };
+			ledger.Parts.Add(new ExportLedgerPart { Amount = 119 });
+			var xml = new StringWriter();
+			new XmlSerializer(typeof(LedgerImport)).Serialize(xml, ledger.ToDatevType());
+			Assert.Equal("Kopie nur zur Verbuchung berechtigt nicht zum Vorsteuerabzug", XDocument.Parse(xml.ToString()).Root.Attribute("xml_data")?.Value);
 		}
 	}
 }

@@ -80,7 +80,7 @@ namespace WelvaRia.DatevOnlineExport.Ledger
 
 		public LedgerImport()
 		{
-			this.xml_dataField = "UTF-8";
+			this.xml_dataField = "Kopie nur zur Verbuchung berechtigt nicht zum Vorsteuerabzug";
 		}
 	}
 
