@@ -295,6 +295,7 @@ namespace TorroNix
          else if (e.Exception != null) {
             Logging.WriteException(e.Exception);
             Message.Error(null, Message.eErrorType.GeneralMFC, e.Exception, null, tr._("An exception occurred: \n\n{0}\n\nThe application will continue running.", e.Exception.Message));
+            e.Handled = true;
          }
       }
 
