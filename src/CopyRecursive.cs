@@ -797,11 +797,11 @@ namespace TorroNix
                          }
                         catch ( Exception e )
                         {
-                            // Closing the pipe ends the upload's read side so UploadNewFile
-                            // returns instead of waiting for data that will never come; the
-                            // captured error is raised after the upload returns.
-                            pipe.Close();
+                            // The error is captured before the pipe closes, so it is set once
+                            // UploadNewFile returns; closing the pipe ends the upload's read side
+                            // instead of leaving it waiting for data that will never come.
                             err = e;
+                            pipe.Close();
                         }
                     } );
 
@@ -813,7 +813,7 @@ namespace TorroNix
                         TmpFiles.Add( retFile, parent.Id );
 
                     // The read error is checked only after UploadNewFile returns, because the
-                    // writer runs on another thread and sets err only after closing the pipe.
+                    // writer runs on another thread and sets err just before closing the pipe.
                     if ( err != null )
                     {
                         throw new InvalidOperationException( tr._( Locale.Errors.WriteError, err.Message ), err );
@@ -1015,8 +1015,8 @@ namespace TorroNix
                          }
                          catch ( Exception e )
                          {
-                             pipe.Close();
                              err = e;
+                             pipe.Close();
                          }
                      } );
 
@@ -1108,8 +1108,8 @@ namespace TorroNix
                              }
                              catch ( Exception e )
                              {
-                                 pipe.Close();
                                  err = e;
+                                 pipe.Close();
                              }
                          } );
                         // The proxy is closed in finally so the reader side is released even when
@@ -1123,6 +1123,11 @@ namespace TorroNix
                             proxy.Close();
                             proxy.Dispose();
                             proxy = null;
+                        }
+
+                        if ( err != null )
+                        {
+                            throw new InvalidOperationException( tr._( Locale.Errors.WriteError, err.Message ), err );
                         }
                     }
 
