@@ -654,6 +654,7 @@ namespace TorroNix
                     string tmpOldPassword = oldPassword;
                     string tmpNewPassword = null;
                     var res = myParentWindow.Invoke(() => ChangePassword(isFirstTry, userName, ref tmpOldPassword, out tmpNewPassword));
+                    oldPassword = tmpOldPassword;
                     newPassword = tmpNewPassword;
                     return res;
                 }
@@ -779,6 +780,7 @@ namespace TorroNix
                     string tmpOldPassword = oldPassword;
                     string tmpNewPassword = null;
                     var res = myParentWindow.Invoke(() => ChangePassword(isFirstTry, userName, ref tmpOldPassword, out tmpNewPassword));
+                    oldPassword = tmpOldPassword;
                     newPassword = tmpNewPassword;
                     return res;
                 }
