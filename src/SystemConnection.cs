@@ -2010,22 +2010,22 @@ namespace TorroNix
 		}
 
 		/// <summary>
-		/// The containment check runs without the lock, so two callers may each create an entry;
-		/// the later write wins.
+		/// The lookup and the creation run under the lock that clearing the cache takes, so each
+		/// id gets one entry.
 		/// </summary>
 		public MetadataField GetField(string id)
 		{
-			if (m_fieldDataCache.ContainsKey(id))
-			{
-				return m_fieldDataCache[id];
-			}
-
 			lock (m_fieldDataCache)
 			{
-				m_fieldDataCache[id] = new MetadataField(this, id);
-			}
+				if (m_fieldDataCache.ContainsKey(id))
+				{
+					return m_fieldDataCache[id];
+				}
 
-			return m_fieldDataCache[id];
+				m_fieldDataCache[id] = new MetadataField(this, id);
+
+				return m_fieldDataCache[id];
+			}
 		}
 
 		/// <summary>
