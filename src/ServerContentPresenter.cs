@@ -451,7 +451,12 @@ namespace TorroNix
         /// <param name="e"></param>
         private void OnModelChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
-            this.EvaluateConstraints(false);
+            // Without constraints there is nothing to re-evaluate; evaluating would clear the
+            // user's input, as it does once when the mask is loaded.
+            if (this.constraints != null)
+            {
+                this.EvaluateConstraints(false);
+            }
         }
 
         /// <summary>
