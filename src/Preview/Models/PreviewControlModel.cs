@@ -85,9 +85,10 @@ namespace TorroNix.Preview.Models
                 m_preview = pref;
 
                 OnPropertyChanged(nameof(PreviewElement));
-                m_showPreviewElement = true;
-                OnPropertyChanged(nameof(ShowPreviewElement));
             }
+            // Shown again also when the plugin hands back the preview that is already loaded.
+            m_showPreviewElement = true;
+            OnPropertyChanged(nameof(ShowPreviewElement));
         }
 
         public string InfoText
