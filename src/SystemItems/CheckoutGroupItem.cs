@@ -207,6 +207,7 @@ class CheckoutGroupItem : BaseItem, IActionItem
 
     /// <summary>
     /// First throws if the server returns a version whose id matches no member of the group.
+    /// The entry's parent is this group, as VisibleChild expects; its version keeps the file.
     /// </summary>
     private CheckoutGroupVersionItem CreateCheckoutGroupVersionItem(VersionInfo vi)
     {
@@ -214,6 +215,6 @@ class CheckoutGroupItem : BaseItem, IActionItem
             this.Connection.GetItem(vi.Id),
             vi,
             this.group,
-            this.group.Items.First(a => a.Id == vi.Id));
+            this.group.Items.First(a => a.Id == vi.Id)) { Parent = this };
     }
 }
