@@ -134,7 +134,12 @@ namespace TorroNix.FileView.Models
                     if (value != null)
                         m_helper = new FileSystemViewHelper(value);
                     else
+                    {
                         m_helper = null;
+                        // Without a view the refresh below does nothing, so the entries are reset
+                        // to their disabled defaults here.
+                        UpdateActions();
+                    }
                     OnUpdateActions(this, EventArgs.Empty);
                 }
                 if (FileSystemView != null)
