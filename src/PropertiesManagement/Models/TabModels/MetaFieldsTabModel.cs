@@ -168,12 +168,13 @@ namespace TorroNix.PropertiesManagement.Models.TabModels
                 if (folder.CanSaveChanges)
                 {
                     // Turning off FromFilename, or leaving the pattern empty, clears the pattern
-                    // stored on the folder.
+                    // stored on the folder. Folders with differing patterns keep theirs while the
+                    // "different" placeholder is left untouched.
                     if (FromFilename && !String.IsNullOrEmpty(FilenameRegex))
                     {
                         folder.FolderInfo.SetFilenameRegex(FilenameRegex);
                     }
-                    else
+                    else if (FilenameRegex != s_DifferentValues)
                     {
                         folder.FolderInfo.SetFilenameRegex(null);
                     }
