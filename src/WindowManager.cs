@@ -1272,8 +1272,6 @@ namespace TorroNix
 
       public bool LastWindowClosing(IParentWindow win)
       {
-         Singleton<PushNotificationManager>.DisposeSingleton();
-
          // Ask to disconnect every connection
          foreach (var connection in SystemConnection.Connections.ToArray()) {
             if (connection != null) {
@@ -1294,7 +1292,9 @@ namespace TorroNix
             }
          }
 
-         // Plugins are unloaded only after every connection agreed to disconnect.
+         // The push notifications and the plugins end only after every connection agreed to
+         // disconnect, so a declined prompt leaves them running.
+         Singleton<PushNotificationManager>.DisposeSingleton();
          foreach (var connection in SystemConnection.Connections.ToArray()) {
             connection.UnloadPlugins();
          }
